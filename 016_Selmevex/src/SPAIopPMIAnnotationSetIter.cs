@@ -1,0 +1,17 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// Native annotation-set iterator; ReleasePMIAnnotationSet runs its deleting destructor and frees
+/// the memory.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 24), NativeCppClass]
+internal struct SPAIopPMIAnnotationSetIter
+{
+	private long dummy;
+	[SpecialName]
+	public unsafe static void ReleasePMIAnnotationSet(SPAIopPMIAnnotationSetIter* instance)
+	{
+		Module1.STU_SPAIopPMIAnnotationSetIter__STU_SPAIopPMIAnnotationSetIter_delDtor(instance);
+	}
+}

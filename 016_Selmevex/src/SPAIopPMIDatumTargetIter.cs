@@ -1,0 +1,17 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// Native datum-target iterator; ReleasePMIDatumTarget frees it, after which the pointer must not
+/// be used.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 24), NativeCppClass]
+internal struct SPAIopPMIDatumTargetIter
+{
+	private long dummy;
+	[SpecialName]
+	public unsafe static void ReleasePMIDatumTarget(SPAIopPMIDatumTargetIter* instance)
+	{
+		Module1.STU_SPAIopPMIDatumTargetIter__STU_SPAIopPMIDatumTargetIter_delDtor(instance);
+	}
+}

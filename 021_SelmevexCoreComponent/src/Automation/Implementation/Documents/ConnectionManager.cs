@@ -1,0 +1,25 @@
+using System.Data.SqlClient;
+
+namespace Selmevex.Core.Component.Automation.Implementation.Documents
+{
+    public class ConnectionManager
+    {
+        private ConnectionManager() { }
+
+        public static SqlConnection Session
+        {
+            get
+            {
+                // Each read opens a new connection. The caller owns it and must dispose it.
+                SqlConnection conn = new SqlConnection(ConnectionString);
+                conn.Open();
+                return conn;
+            }
+        }
+
+        /// <summary>
+        /// Starts empty, so a connection cannot be opened until this is assigned.
+        /// </summary>
+        public static string ConnectionString { get; set; } = "";
+    }
+}

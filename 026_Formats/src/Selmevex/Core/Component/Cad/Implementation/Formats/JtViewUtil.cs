@@ -1,0 +1,9 @@
+namespace Selmevex.Core.Component.Cad.Implementation.Formats
+{
+    /// <summary>
+    /// Helper functions for JT related code
+    /// </summary>
+    public class JtViewUtil
+    {
+    }
+}
