@@ -8,7 +8,6 @@ using System.Xml;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
-using Selmevex.Utility;
 
 #endregion
 

@@ -3,6 +3,7 @@
 using System;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
+using Selmevex.Core.Framework.Documents;
 
 #endregion
 

@@ -64,7 +64,7 @@ namespace Selmevex.Core.Framework.Documents
                 {
                     this.OriginalPublishedName = this.publishedName;
                 }
-                NotifyObservers(null, CustomEventArgs.DocUpdateType.NameChange);
+                NotifyObservers(null, Utility.CustomEventArgs.DocUpdateType.NameChange);
             }
         }
 
@@ -72,7 +72,7 @@ namespace Selmevex.Core.Framework.Documents
         {
             publishedName = name;
             OriginalPublishedName = publishedName;
-            NotifyObservers(null, CustomEventArgs.DocUpdateType.NameChange);
+            NotifyObservers(null, Utility.CustomEventArgs.DocUpdateType.NameChange);
         }
 
         public string OriginalPublishedName { get; private set; }

@@ -1,5 +1,4 @@
 using Selmevex.Core.Framework.Documents.Imposed;
-using Selmevex.Core.Framework.Documents.Remnant;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Logging.Documents;
@@ -83,6 +82,10 @@ namespace Selmevex.Core.Framework.Documents
             }
         }
 
+        /// <summary>
+        /// The action that created the component, which is its ActionId.
+        /// </summary>
+        public int SourceActionId => ActionId;
 
         /// <summary>
         /// Replaces each contained collection with deep copies that are owned by this component and

@@ -6,11 +6,8 @@ using Selmevex.Core.Component.Caching.Implementation.Manager;
 using Selmevex.Core.Component.Caching.Interfaces.Documents;
 using Selmevex.Core.Component.Caching.Interfaces.Manager;
 using Selmevex.Core.Framework.Primitives;
-using Selmevex.Core.Framework.Primitives.Geometry.Trimesh;
 using Selmevex.Core.Framework.Primitives.Mesh;
-using Selmevex.Core.Framework.Serialization;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Utilities.CommonCoreResources;
 // ReSharper disable RedundantCast
 
 namespace Selmevex.Core.Framework.Documents
@@ -704,130 +701,6 @@ namespace Selmevex.Core.Framework.Documents
         // Blobbed data id/data.
         private CadDocBlobData blobData;
         private readonly FingerprintedCollection<ICadFace> faces = new FingerprintedCollection<ICadFace>();
-        #endregion
-    }
-
-    /// <summary>
-    /// The physical mesh data for a part.
-    /// </summary>
-    [Serializable]
-    public class CadDocSharableMeshData : CadDocSharableHeavyData<ICadSharableMeshData>, ICadSharableMeshData
-    {
-        #region Constructors
-
-        /// <summary>
-        /// Constructor.
-        /// </summary>
-        /// <param name="ownedMeshList">Locator list.</param>
-        /// <param name="ownerPart">Owner part.</param>
-        /// <param name="processKey">The process key used to create the mesh</param>
-        /// <param name="mesh">Mesh</param>
-        /// <param name="meshControls"></param>
-        /// <param name="timeStamp"></param>
-        /// <param name="isDoubleSided"></param>
-        /// <param name="sourceBrepVariantKey"></param>
-        public CadDocSharableMeshData(
-            CadDocSharableDataList<ICadSharableMeshData> ownedMeshList,
-            ICadPart ownerPart,
-            string processKey,
-            PartMesh mesh,
-            MeshControls meshControls,
-            uint timeStamp,
-            bool isDoubleSided,
-            int sourceBrepVariantKey)
-            : base(ownerPart.OwnerCadDoc.AllocateNewId(), ownedMeshList, processKey)
-        {
-            IncrementRefCount(ownerPart);
-            MeshData = mesh;
-            MeshControls = meshControls;
-            TimeStamp = timeStamp;
-            IsDoubleSided = isDoubleSided;
-            SourceBrepVariantKey = sourceBrepVariantKey;
-        }
-
-        /// <summary>
-        /// Constructor.
-        /// </summary>
-        /// <param name="id"></param>
-        /// <param name="ownedMeshList">Locator list.</param>
-        /// <param name="ownerId">Owner part ID.</param>
-        /// <param name="processKey">The process key used to create the mesh</param>
-        /// <param name="mesh">Mesh</param>
-        /// <param name="meshControls"></param>
-        /// <param name="timeStamp"></param>
-        /// <param name="isDoubleSided"></param>
-        /// <param name="sourceBrepVariantKey"></param>
-        public CadDocSharableMeshData(
-            int id,
-            CadDocSharableDataList<ICadSharableMeshData> ownedMeshList,
-            int ownerId,
-            string processKey,
-            PartMesh mesh,
-            MeshControls meshControls,
-            uint timeStamp,
-            bool isDoubleSided,
-            int sourceBrepVariantKey)
-            : base(id, ownedMeshList, processKey)
-        {
-            IncrementRefCount(ownerId);
-            MeshData = mesh;
-            MeshControls = meshControls;
-            TimeStamp = timeStamp;
-            IsDoubleSided = isDoubleSided;
-            SourceBrepVariantKey = sourceBrepVariantKey;
-        }
-
-        #endregion
-
-        #region Public methods
-        /// <summary>
-        /// This function returns the mesh associated with this pool node.
-        /// </summary>
-        public PartMesh GetMesh()
-        {
-            return MeshData;
-        }
-
-        /// <summary>
-        /// this function sets the mesh associated with this pool node.
-        /// </summary>
-        /// <param name="mesh">Mesh.</param>
-        public void SetMesh(PartMesh mesh)
-        {
-            MeshData = mesh;
-        }
-
-        public MeshControls GetMeshControls()
-        {
-            return MeshControls;
-        }
-
-        #endregion
-
-        #region IDeserializationCallback implementation
-
-        public override void OnDeserialization(object sender)
-        {
-            // The base class restores its own state first, because OwnedList is needed below.
-            base.OnDeserialization(null);
-            var doc = OwnedList.OwnerCadDoc;
-            // Deserializing any mesh locks the document's representations, and this is traced
-            // once, when the flag changes.
-            if (doc.RepresentationsHaveBeenLocked == false)
-            {
-                doc.RepresentationsHaveBeenLocked = true;
-                TraceSwitches.Multithreading_TraceInfo.WriteLine("Warning: representations locked by use in " + doc.ToString());
-            }
-        }
-        #endregion
-
-        #region Public methods
-
-        public override string ToString()
-        {
-            return "CadDocSharableMeshData, id " + Id;
-        }
-
         #endregion
     }
 }

@@ -153,6 +153,15 @@ namespace Selmevex.Core.Framework.Documents
         }
         #endregion
 
+        protected override void NotifyObservers(DocUpdateType docUpdateType)
+        {
+            // As for GD&T and supplemental geometry, the change goes to every occurrence of this
+            // box in the product.
+            foreach (var occ in OwnerCadDoc.GetProduct().GetChildOccurrencesForEntity(this.Id))
+            {
+                ((ICadEntity)occ).NotifyObservers(null, docUpdateType);
+            }
+        }
 
         /// <summary>
         /// The fingerprint combines this box's identity with the owner's fingerprint and the index

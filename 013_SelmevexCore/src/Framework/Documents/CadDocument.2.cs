@@ -8,30 +8,11 @@ using System.Linq;
 using System.Runtime.Remoting;
 using System.Xml.Serialization;
 using Selmevex.Core.Collections;
-using Selmevex.Core.Framework.Annotations;
 using Selmevex.Core.Framework.Applications;
-using Selmevex.Core.Framework.Assemblies;
-using Selmevex.Core.Framework.Bodies;
 using Selmevex.Core.Framework.DynamicObjectModel;
-using Selmevex.Core.Framework.DynamicObjectModel.Queries;
-using Selmevex.Core.Framework.Features;
 using Selmevex.Core.Framework.Fingerprints;
-using Selmevex.Core.Framework.Images;
-using Selmevex.Core.Framework.Overlays;
-using Selmevex.Core.Framework.Parts;
 using Selmevex.Core.Framework.Primitives;
-using Selmevex.Core.Framework.Processing;
-using Selmevex.Core.Framework.Processing.Animation;
-using Selmevex.Core.Framework.Processing.Prizloader;
-using Selmevex.Core.Framework.Processing.Visitors;
-using Selmevex.Core.Framework.Properties;
-using Selmevex.Core.Framework.Publisher;
-using Selmevex.Core.Framework.Supplemental;
-using Selmevex.Core.Logging;
-using Selmevex.Core.Services;
-using Selmevex.Core.Util;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Diagnostics;
 
 namespace Selmevex.Core.Framework.Documents
 {

@@ -7,13 +7,9 @@ using System.Linq;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using Selmevex.Core.Framework.Applications;
-using Selmevex.Core.Framework.FaceSets;
 using Selmevex.Core.Framework.Fingerprints;
-using Selmevex.Core.Framework.Geometry;
-using Selmevex.Core.Framework.Serializers;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.CustomEventArgs;
-using Selmevex.Data;
 using PDFHandling;
 
 namespace Selmevex.Core.Framework.Documents

@@ -8,23 +8,13 @@ namespace Selmevex.Core.Framework.Documents
     using System.Runtime.CompilerServices;
     using System.Collections;
     using System.Xml.Serialization;
-    using Selmevex.Core.Serialization;
     using Selmevex.Core.Framework.Utility;
     using Selmevex.Core.Framework.Utility.Math;
-    using Selmevex.Core.DataCaching;
     using Selmevex.Core.Framework.Formats;
     using Selmevex.Core.Framework.Preferences;
     using Selmevex.Core.Framework.Applications;
-    using Selmevex.Core.Logging;
     using Selmevex.Core.Framework.DynamicObjectModel;
-    using Selmevex.Core.Framework.Utility.Extensions;
-    using Selmevex.Core.Framework.AssemblyRelationships;
-    using Selmevex.Core.Framework.BrepCache;
     using Selmevex.Core.Framework.Fingerprints;
-    using Selmevex.Core.Framework.CAM;
-    using Selmevex.Core.Serialization.Json;
-    using Selmevex.Core.Encryption;
-    using Selmevex.Core.Licensing;
 
 
     public partial class CadDocument : MarshalByRefObject, ICadDocument, IDocument, IDisposable, ICadProduct, IHideableEntityProvider, IFastEntityProvider, IXmlSerializable
@@ -235,7 +225,7 @@ namespace Selmevex.Core.Framework.Documents
 
             // Using the match lists, try to find the best match.
 
-            ICadInstance foundInstance = (ICadInstance)this.ResolveNamesAndSignatures(nameMatches, fingerprint.Name, fingerprint.NameIndex, signatureMatches, out outCode);
+            ICadInstance foundInstance = (ICadInstance)ResolveNamesAndSignatures(nameMatches, fingerprint.Name, fingerprint.NameIndex, signatureMatches, out outCode);
 
             // If the entity match for the fingerprint was weaker than a perfect match, return that result.
 

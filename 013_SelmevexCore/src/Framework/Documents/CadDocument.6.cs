@@ -2,23 +2,13 @@ using System;
 using System.Xml.Serialization;
 using Selmevex.Core.Framework.Applications;
 using Selmevex.Core.Framework.Fingerprints;
-using Selmevex.Core.Framework.DataTypes;
 using Selmevex.Core.Framework.DynamicObjectModel;
-using Selmevex.Core.Framework.Graphics;
-using Selmevex.Core.Framework.Graphics3d;
 using Selmevex.Core.Framework.Logging.Documents;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Documents.Script;
-using Selmevex.Core.Framework.Geometry;
-using CgxFormatId = Selmevex.Core.Framework.Documents.CadDocPart.CgxFormatId;
 using System.Xml;
 using System.Linq;
 using System.Collections.Generic;
-using Selmevex.Core.Framework.Collections;
-using Selmevex.Core.Framework.Conversion;
-using Selmevex.Core.Framework.PartitionedCollections;
-using Selmevex.Core.Framework.Remoting;
-using Selmevex.Core.Framework.Units;
 
 namespace Selmevex.Core.Framework.Documents
 {
@@ -242,7 +232,7 @@ namespace Selmevex.Core.Framework.Documents
 		        }
 	        }
 
-            foreach (ICadDocDocument doc in documents.Where(d => d.SourceActionId == actionIdHint).ToArray())
+            foreach (ICadDocDocument doc in documents.Where(d => d.ActionId == actionIdHint).ToArray())
             {
 	            // The document is removed and the event sent before it is disposed, so listeners
 	            // never see a disposed document still in the list.
@@ -251,7 +241,7 @@ namespace Selmevex.Core.Framework.Documents
                 doc.Dispose();
             }
 
-            foreach (ICadDocFile file in files.Where(f => f.SourceActionId == actionIdHint).ToArray())
+            foreach (ICadDocFile file in files.Where(f => f.ActionId == actionIdHint).ToArray())
             {
 	            files.Remove(file);
                 SendBrokeredEvent(BrokeredEventType.FileRemoved, null);

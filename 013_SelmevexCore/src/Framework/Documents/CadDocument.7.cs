@@ -10,16 +10,9 @@ using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
 using Selmevex.Core.Component.AuthoritativeRecord.Implementation.DataContracts;
-using Selmevex.Core.Framework.DocumentImplementations;
 using Selmevex.Core.Framework.DynamicObjectModel;
-using Selmevex.Core.Framework.Graphics;
-using Selmevex.Core.Framework.Primitives.Geometry.Trimesh;
 using Selmevex.Core.Framework.Primitives.Mesh;
-using Selmevex.Core.Framework.Serialization;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.GraphicsEngine.Interfaces.DataContracts.DocumentData;
-using Selmevex.Core.Utilities.CommonCoreResources;
-using Selmevex.Core.Utilities.Framework.Documents;
 
 #endregion
 

@@ -1,13 +1,8 @@
 using System;
 using System.Drawing;
-using Selmevex.Core.Framework.CrashHandling;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Utility;
-using BrepLib.BoundaryRepresentation;
-using Selmevex.Core.Framework.DocumentProto.Plugin.Quality;
-using Selmevex.Core.Framework.DynamicObjectModel.Impl;
 using System.Security;
-using Selmevex.Core.Framework.DocumentProto;
 
 namespace Selmevex.Core.Framework.Documents
 {

@@ -150,7 +150,7 @@ namespace Selmevex.Core.Framework.Documents
                         {
                             if (node.View == this)
                             {
-                                node.NotifyObservers(null, CustomEventArgs.DocUpdateType.Recipe);
+                                node.NotifyObservers(null, Utility.CustomEventArgs.DocUpdateType.Recipe);
                             }
                         }
                     }

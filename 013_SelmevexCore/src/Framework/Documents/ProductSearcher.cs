@@ -11,11 +11,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Selmevex.Core.Framework.DynamicObjectModel;
-using Selmevex.Core.Framework.Documents.Extensions;
-using Selmevex.Core.Framework.DynamicObjectModel.Util;
 using Selmevex.Core.Framework.Logging.Documents;
-using Selmevex.Interop.Framework.Documents;
-using Selmevex.Interop.Framework.Documents.EntityConversions;
 
 namespace Selmevex.Core.Framework.Documents
 {
@@ -267,7 +263,7 @@ namespace Selmevex.Core.Framework.Documents
         {
             // Body occurrences and the root itself are never candidates. User views are added only
             // on request and need a root to hang from.
-            var result = product.AllOccurrencesExceptRoot.Where(o => !(o is ICadBodyOccurrence));
+            IEnumerable<IDynamicObjectWithHierarchy> result = product.AllOccurrencesExceptRoot.Where(o => !(o is ICadBodyOccurrence));
             if (includeUserCreatedViews && rootOccurrence != null)
                 result = result.Concat(product.UserDefinedViews.Select(v => new CadDocViewOccurrence(null, v,
                     rootOccurrence)));
@@ -917,7 +913,7 @@ namespace Selmevex.Core.Framework.Documents
                     productSearcher.GetAttributeValue,
                     productSearcher.product.GetTopLevelObject,
                     productSearcher.product.GetDynamicObjectCollectionForEditingSession,
-                    QueryJsHelpers.GetAttributeNames);
+                    QueryJsHelpers.GetAttributeNames, null);
                 var parser = new QueryJsParser(optimizer);
 
                 foreach (var tokens in query.Tokens)
@@ -1063,7 +1059,7 @@ namespace Selmevex.Core.Framework.Documents
                     productSearcher.GetAttributeValue, null,
                     productSearcher.product.GetTopLevelObject,
                     productSearcher.product.GetDynamicObjectCollectionForEditingSession,
-                    QueryJsHelpers.GetAttributeNames);
+                    QueryJsHelpers.GetAttributeNames, null);
                 // The script must yield a string. Any other result is expected to surface as a
                 // QueryJsException, which is caught below.
                 interpreter.SetAllowedReturnTypes(new Type[] { typeof(string) });

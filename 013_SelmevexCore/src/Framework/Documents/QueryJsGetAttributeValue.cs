@@ -1,5 +1,4 @@
 using Selmevex.Core.Framework.DynamicObjectModel;
-using Selmevex.Core.Framework.Exceptions;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
 

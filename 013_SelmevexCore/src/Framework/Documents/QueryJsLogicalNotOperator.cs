@@ -1,6 +1,5 @@
 using System;
 using Selmevex.Core.Framework.DynamicObjectModel;
-using Selmevex.Core.Framework.Exceptions;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;

@@ -1,7 +1,4 @@
-using Selmevex.Core.Framework.Attributes;
-using Selmevex.Core.Framework.Documents.ResultsPanelFields;
 using Selmevex.Core.Framework.DynamicObjectModel;
-using Selmevex.Core.Framework.Exceptions;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Utility;
 

@@ -6,13 +6,11 @@ namespace Selmevex.Core.Framework.Documents.Script {
 	using System.Collections.Generic;
 
 	using Selmevex.Core.Framework;
-	using Selmevex.Core.Framework.Collections;
 	using Selmevex.Core.Framework.CommandSets;
 	using Selmevex.Core.Framework.Documents;
 	using Selmevex.Core.Framework.Documents.Script.Commands;
 	using Selmevex.Core.Framework.Factory;
 	using Selmevex.Core.Framework.Fingerprints;
-	using Selmevex.Core.Framework.Geom;
 	using Selmevex.Core.Framework.Logging.Documents;
 	using Selmevex.Core.Framework.Utility;
 	#region CadRefreshController

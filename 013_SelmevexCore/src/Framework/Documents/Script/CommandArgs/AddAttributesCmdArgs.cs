@@ -7,7 +7,6 @@ using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Formats;
-using Selmevex.Core.Framework.Resources;
 using Selmevex.Core.Framework.Utility;
 using System.Globalization;
 using System.Linq;

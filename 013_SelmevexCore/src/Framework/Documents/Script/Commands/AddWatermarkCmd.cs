@@ -1,4 +1,3 @@
-using Selmevex.Core.Component.Cad.Implementation.Formats;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents.Script.CommandArgs;
 using Selmevex.Core.Framework.Utility;

@@ -45,7 +45,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 				null,
 				CadProduct.GetTopLevelObject,
 				CadProduct.GetDynamicObjectCollectionForEditingSession,
-				QueryJsHelpers.GetAttributeNames);
+				QueryJsHelpers.GetAttributeNames, null);
 			// Only string results are allowed, which SetAttributeValue relies on when it casts the
 			// interpreter result.
 			interpreter.SetAllowedReturnTypes(typeof(String));
@@ -186,7 +186,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 							QueryJsGetAttributeValue,
 							CadProduct.GetTopLevelObject,
 							CadProduct.GetDynamicObjectCollectionForEditingSession,
-                            QueryJsHelpers.GetAttributeNames );
+                            QueryJsHelpers.GetAttributeNames, null );
 						var parser = new QueryJsParser(optimizer);
 						parsedExpressions.Add(attributeValue, parser.Parse(attributeValue));
 					}

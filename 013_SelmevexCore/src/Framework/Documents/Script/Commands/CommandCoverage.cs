@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.Utility.Extensions;
 
 namespace Selmevex.Core.Framework.Documents.Script.Commands
 {

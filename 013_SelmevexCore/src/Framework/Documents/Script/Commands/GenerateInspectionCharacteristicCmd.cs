@@ -10,7 +10,6 @@ using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
-using Selmevex.Core.Util;
 
 namespace Selmevex.Core.Framework.Documents.Script.Commands
 {

@@ -6,7 +6,6 @@ using System.Linq;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents.Script.CommandArgs;
 using Selmevex.Core.Framework.Documents.Script.Enums;
-using Selmevex.Core.Framework.Documents.TypeConstructors;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Logging.Documents;
 using Selmevex.Core.Framework.Primitives;
@@ -635,7 +634,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                 {
                     string errorText = "UNABLE TO GENERATE BITMAP: " + e.Message;
                     Console.WriteLine(errorText);
-                    errorText.LogError();
+                    LoggingDocument.LogError(errorText);
                 }
             }
             return result;

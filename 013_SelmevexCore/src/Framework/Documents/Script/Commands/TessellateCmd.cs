@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Selmevex.Core.Framework.CommandSets;
+using Selmevex.Core.Framework.Documents.Script.CommandArgs;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Primitives.Mesh;
 

@@ -4,16 +4,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.Documents.Exceptions;
 using Selmevex.Core.Framework.Primitives.Mesh;
-using Selmevex.Core.Framework.Units;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Primitives;
 using Selmevex.Core.Framework.Utility.Math;
-using Selmevex.Core.Framework.Documents.Script.Commands.SimpleExtension.FastMesh;
 using Selmevex.Core.Framework.Benchmark;
-using Selmevex.Core.Framework.Documents.Script.Commands.MeshOperation;
-using Selmevex.Core.Framework.Documents.Script.Commands.General;
 
 namespace Selmevex.Core.Framework.Documents.Script.Commands
 {

@@ -1,0 +1,82 @@
+using System;
+
+namespace Selmevex.Core.Framework.Documents
+{
+    /// <summary>
+    /// The kind of a GD&amp;T annotation. Documents store the number of the member, so members
+    /// are only ever added at the end.
+    /// </summary>
+    public enum GdtType
+    {
+        GD_T_UNSET = 0,
+        Unknown,
+        Unclassified,
+
+        // Dimensions and tolerances
+        Dimension,
+        DisplayDimension,
+        Size,
+        FeatureControlFrame,
+        COMPOSITE,
+        Profile,
+        CircularRunOut,
+        TotalRunOut,
+        RunoutFace,
+        AssemblyConital,
+
+        // Datums
+        DATUM_FEATURE,
+        DATUM_IDENTIFIER,
+        DATUM_TARGET,
+        DatumFeatureSymbol,
+        DatumTargetSymbol,
+        DatumReference,
+        ReferencePoint,
+        SurfacePoint,
+
+        // Surface finish and welds
+        SurfaceFinish,
+        SurfaceFinishSymbol,
+        SurfaceRoughnessSymbol,
+        WeldSymbol,
+        LineWeld,
+        SpotProjectionSymbol,
+
+        // Notes, symbols and tables
+        Note,
+        Annotations,
+        BalloonNote,
+        CachedDataText,
+        CustomSymbol,
+        SymbolInstance,
+        GenericPmiObject,
+        CenterLine,
+        CenterMark,
+        CosmeticThread,
+        Table,
+        TableAnnotation,
+        TableView,
+        RDF,
+        RootSpec,
+
+        // Half-width and half-height markers
+        Xhalc,
+        Xhalh,
+        Yhalc,
+        Yhalh,
+
+        // Markups and balloons
+        GDT_3D,
+        GDT_BALLOON,
+        GDT_AUXILIARY_BALLOON,
+        GDT_MARKUP,
+        GDT_MARKUP_TEXT,
+        GDT_MARKUP_LEADER,
+        InspectionBalloon,
+        InspectionBalloonAutomation,
+
+        // Curve-like annotations
+        FilletRadius,
+        StylizedCurve
+    }
+}

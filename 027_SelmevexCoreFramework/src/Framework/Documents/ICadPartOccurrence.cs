@@ -1,0 +1,23 @@
+using System;
+using Selmevex.Core.Framework.Primitives.Mesh;
+using Selmevex.Core.Framework.Utility.Math;
+
+namespace Selmevex.Core.Framework.Documents
+{
+    /// <summary>
+    /// An occurrence of a part; a leaf of the component occurrence tree.
+    /// </summary>
+    public interface ICadPartOccurrence : ICadComponentOccurrence
+    {
+        ICadPart ReferencedPart { get; }
+
+        int BodyNodesCount { get; }
+
+        /// <summary>
+        /// The colour that replaces the part's own colours for this occurrence; null for none.
+        /// </summary>
+        Color4f OverrideColor { get; set; }
+
+        PartMesh GetMesh();
+    }
+}

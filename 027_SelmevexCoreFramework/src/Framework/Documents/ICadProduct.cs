@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using Selmevex.Core.Framework.DynamicObjectModel;
+using Selmevex.Core.Framework.Fingerprints;
+using Selmevex.Core.Framework.Formats;
+using Selmevex.Core.Framework.Utility;
+
+namespace Selmevex.Core.Framework.Documents
+{
+    /// <summary>
+    /// The product side of a CAD document: parts, assemblies, instances, the occurrence tree,
+    /// annotations, views, animations, queries and planning data, with lookups by id and by
+    /// fingerprint.
+    /// </summary>
+    public interface ICadProduct : IHideableEntityProvider, IFastEntityProvider
+    {
+        ICadEntity Workspace { get; }
+
+        ICadAssembly RootAssembly { get; }
+
+        ICadAssemblyOccurrence RootOccurrence { get; }
+
+        ICadDagComponent RootComponentForExport { get; }
+
+        IEnumerable<ICadEntity> AllEntities { get; }
+
+        IEnumerable<ICadEntity> AllEntitiesExceptOccurrences { get; }
+
+        ICadOccurrence[] AllOccurrencesExceptRoot { get; }
+
+        IEnumerable<ICadComponentOccurrence> Occurrences { get; }
+
+        int OccurrenceCount { get; }
+
+        IEnumerable<ICadPart> Parts { get; }
+
+        IEnumerable<ICadAssembly> Assemblies { get; }
+
+        IEnumerable<ICadInstance> Instances { get; }
+
+        IEnumerable<ICadGdtAnnotation> GdtAnnotations { get; }
+
+        IEnumerable<ICadSupplementalGeometry> SupplementalGeometry { get; }
+
+        IList<INamedView> Views { get; }
+
+        IEnumerable<INamedView> UserDefinedViews { get; }
+
+        IEnumerable<INamedView> ImportedViews { get; }
+
+        IEnumerable<QueryInfo> Queries { get; }
+
+        InspectionPlanningInfo InspectionPlanning { get; set; }
+
+        ProcessPlanningInfo ProcessPlanning { get; set; }
+
+        event EventHandler<EntityIdEventArgs> OccurrenceAdded;
+
+        ICadAssembly CreateCadAssembly();
+
+        ICadInstance CreateCadInstance();
+
+        INamedView CreateNamedView(string name, RenderMode renderMode, int creatingActionId, ICadDagComponent ownerComponent);
+
+        void AddPart(ICadPart part);
+
+        void AddBody(ICadBody bod);
+
+        void AddGdt(ICadGdtAnnotation gdt);
+
+        void RemoveGdt(ICadGdtAnnotation gdt);
+
+        void AddSupplementalGeometry(ICadSupplementalGeometry sup);
+
+        void RemoveSupplementalGeometry(ICadSupplementalGeometry sup);
+
+        void AddOverlayTextBox(ICadOverlayTextBox overlayTextBox);
+
+        void RemoveOverlayTextBox(ICadOverlayTextBox overlayTextBox);
+
+        void CheckForUniqueId(int entityId);
+
+        ICadPart CopyCadPart(ICadPart sourcePart, string newName, string newPublishedName, int newActionId, bool copyAll);
+
+        ICadAssembly CopyOriginalAssembly(ICadAssembly sourceAssembly, bool copyAll);
+
+        void RemovePart(ICadPart part);
+
+        void RemoveAssembly(ICadAssembly assembly);
+
+        void RemoveInstance(ICadInstance instance);
+
+        void RemoveComponentsAndDanglingInstances(HashSet<int> componentIds);
+
+        void Purge(IList<ICadEntity> deadEntities, int actionIdHint);
+
+        void RebuildOccurrenceTree();
+
+        void RebuildFastNameIndex();
+
+        void ClearFastNameIndex();
+
+        int FindIndexOfName(ICadDagBase inEntity);
+
+        ICadDagComponent ComponentById(int componentId);
+
+        ICadPart PartById(int partId);
+
+        ICadAssembly AssemblyById(int assemblyId);
+
+        ICadComponentOccurrence OccurrenceById(int occurrenceId);
+
+        ICadGdtAnnotation GdtAnnotationById(int componentId, int gdtId);
+
+        ICadEntity FindEntityByCoreEntityId(CoreEntityId coreId);
+
+        ICadInstance InstanceById(int instanceId);
+
+        ICadChildOccurrence ChildOccurrenceById(int childOccurrenceId);
+
+        ICadComponentOccurrence OccurrenceByBreadcrumb(IList<int> path);
+
+        IEnumerable<ICadEntity> EntitiesByActionId(int actionId, EntityType entityTypeFlags);
+
+        int GetOccurrenceCountForEntity(int entityId);
+
+        IEnumerable<ICadComponentOccurrence> GetOccurrencesForEntity(int entityId);
+
+        IEnumerable<ICadChildOccurrence> GetChildOccurrencesForEntity(int entityId);
+
+        HashSet<int> GetOccurrencesThatAreUnavailableDueToCollapse();
+
+        Dictionary<ICadEntity, List<EntityUsage>> GetOccurrenceUsagesIgnoringLegalCollapseViewsUnderSpecifiedAssemblyOccurrences(IEnumerable<ICadAssemblyOccurrence> assemblyOccurrences, Dictionary<int, ICadOccurrence[]> occurrenceIdToSubTreeMap);
+
+        ICadDagBase DagEntityByFingerprint(ICoreFingerprint fingerprint);
+
+        ICadEntity FindEntityByFingerprint(ICoreFingerprint fingerprint);
+
+        ICadEntity FindEntityByFingerprint(ICoreFingerprint fingerprint, out EFingerprintMatchCodes outCode);
+
+        ICadPart FindPartByFingerprint(ICoreFingerprint fingerprint);
+
+        ICadAssembly FindAssemblyByFingerprint(ICoreFingerprint fingerprint);
+
+        ICadInstance FindInstanceByFingerprint(ICoreFingerprint fingerprint);
+
+        ICadComponentOccurrence FindOccurrenceByPath(IEnumerable<InstanceFingerprint> occurrencePath, out bool isGoodMatch);
+
+        ICadEntity FindGdtByFingerprint(ICoreFingerprint fingerprint);
+
+        ICadEntity FindOverlayTextBoxByFingerprint(ICoreFingerprint fingerprint);
+
+        IFingerprintable FindFingerprintableByFingerprint(ICoreFingerprint fingerprint);
+
+        IFingerprintable FindFingerprintableByCoreEntityId(CoreEntityId coreId);
+
+        bool DoBothFingerprintsReferToTheSameEntity(ICoreFingerprint fp1, ICoreFingerprint fp2);
+
+        ICadGdtAnnotation FindGdtAnnotationByName(int componentId, string name);
+
+        ICadOverlayTextBox FindOverlayTextBoxByName(int componentId, string name);
+
+        float GdtTextHeightInMeters(ICadGdtAnnotation gdt);
+
+        float RootTextHeightInMeters();
+
+        DynamicAttributeId AddImportedAttributeValue(ICadEntity objectContext, DynamicAttributeId attributeId, Type dataType, int importingActionId, IEnumerable<DynamicAttributeId> potentialConflicts);
+
+        void PreserveAttributeValues();
+
+        void SetOfflineAttributeValue(IDynamicObject nativeAndDynamicObjectContext, DynamicAttributeId attributeId, object attributeValue);
+
+        void AssociateActionIdWithFormatId(int actionId, FormatId formatId);
+
+        IDynamicObject GetTopLevelObject(DynamicObjectTypeId objectTypeId);
+
+        IEnumerable<IDynamicObject> GetDynamicObjectCollectionForEditingSession(DynamicObjectTypeId dynamicObjectTypeId);
+
+        void AddUserDefinedView(INamedView view);
+
+        void ReplaceUserDefinedView(INamedView view);
+
+        void RemoveUserDefinedView(int actionId);
+
+        void SortUserDefinedViews(int[] actionIdSortOrder);
+
+        void AutoAssignDefaultView();
+
+        INamedView GetViewById(ViewId viewId);
+
+        INamedView GetAViewForGdtOccurrence(ICadGdtOccurrence gdtOccurrence);
+
+        INamedView GetFirstViewContainingOccurrence(ICadOccurrence occurrence);
+
+        IEvaluatedNamedView GenerateEvaluatedNamedView(INamedView view, Dictionary<int, ICadOccurrence[]> occurrenceIdToSubTreeMap);
+
+        void AddAnimation(IAnimationSequence animationSequence);
+
+        void ReplaceAnimation(IAnimationSequence animationSequenceReplacement);
+
+        void RemoveAnimation(AnimationSequenceId animationSequenceId);
+
+        void OrderAnimations(List<AnimationSequenceId> order);
+
+        int GetAnimationFrameCount(AnimationSequenceId animationSequenceId);
+
+        int GetAnimationUpdateCount(AnimationSequenceId animationSequenceId);
+
+        void CopyAnimationSequencesForCollapse(ICadDocument targetDocument);
+
+        void ReplaceQueryInfo(IEnumerable<QueryInfo> queryInfoReplacement);
+
+        void SetQueryRefreshWarning(int queryId, string message);
+
+        void ResetAllQueryRefreshWarnings();
+    }
+}

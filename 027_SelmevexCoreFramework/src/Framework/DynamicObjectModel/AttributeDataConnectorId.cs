@@ -1,0 +1,59 @@
+using System;
+using System.Globalization;
+
+namespace Selmevex.Core.Framework.DynamicObjectModel
+{
+    /// <summary>
+    /// Identifies an attribute data connector; recipes refer to connectors by this id.
+    /// </summary>
+    [Serializable]
+    public sealed class AttributeDataConnectorId : IEquatable<AttributeDataConnectorId>
+    {
+        public static readonly AttributeDataConnectorId InvalidId = new AttributeDataConnectorId(Guid.Empty);
+
+        private readonly Guid id;
+
+        public AttributeDataConnectorId(Guid id)
+        {
+            this.id = id;
+        }
+
+        /// <summary>
+        /// Parses the text written by ToString.
+        /// </summary>
+        public AttributeDataConnectorId(string text)
+            : this(Guid.Parse(text))
+        {
+        }
+
+        public override string ToString()
+        {
+            return id.ToString("D", CultureInfo.InvariantCulture);
+        }
+
+        public bool Equals(AttributeDataConnectorId other)
+        {
+            return !ReferenceEquals(other, null) && id == other.id;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as AttributeDataConnectorId);
+        }
+
+        public override int GetHashCode()
+        {
+            return id.GetHashCode();
+        }
+
+        public static bool operator ==(AttributeDataConnectorId left, AttributeDataConnectorId right)
+        {
+            return ReferenceEquals(left, null) ? ReferenceEquals(right, null) : left.Equals(right);
+        }
+
+        public static bool operator !=(AttributeDataConnectorId left, AttributeDataConnectorId right)
+        {
+            return !(left == right);
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System.Collections.Specialized;
+using Selmevex.Core.Framework.Documents;
+using Selmevex.Core.Framework.Utility;
+
+namespace Selmevex.Core.Framework.Formats
+{
+    /// <summary>
+    /// A format adapter that imports CAD files into, and exports them from, the CAD document.
+    /// </summary>
+    public interface ICadFileFormat : IFormat
+    {
+        /// <summary>
+        /// Applies the options of a recipe step; a failed result names the option it rejects.
+        /// </summary>
+        IOutputArgs SetNamedOptions(ListDictionary optionSettings);
+
+        /// <summary>
+        /// Reads the file into the document, creating the document when it is null.
+        /// </summary>
+        IOutputArgs ReadDocument(string fileName, ref ICadDocument cadDocument, int importActionId, ProgressTracker progressTracker);
+
+        /// <summary>
+        /// Writes the document to the file; documentId is set when the target keeps its own id.
+        /// </summary>
+        IOutputArgs WriteDocument(string fileName, ICadDocument cadDocument, int exportActionId, ProgressTracker progressTracker, ref string documentId);
+
+        /// <summary>
+        /// Options the last read settled on that the import step should keep; null when none.
+        /// </summary>
+        ICommandOptions OptionsToCopyBackToCommandArgs { get; }
+    }
+}

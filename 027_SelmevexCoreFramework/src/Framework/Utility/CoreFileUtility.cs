@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+
+namespace Selmevex.Core.Framework.Utility
+{
+    /// <summary>
+    /// Where the application's files are: the root folder of the installation and the folder
+    /// that holds the format adapters.
+    /// </summary>
+    public static class CoreFileUtility
+    {
+        /// <summary>
+        /// The subfolder of the root that holds format adapters and their helper programs.
+        /// </summary>
+        private const string FormatFolderName = "Formats";
+
+        private static string rootPath;
+
+        /// <summary>
+        /// The installation folder, ending with a directory separator. Unless set, this is the
+        /// folder the application was started from.
+        /// </summary>
+        public static string GetRootPath()
+        {
+            string path = rootPath ?? AppDomain.CurrentDomain.BaseDirectory;
+            return EndWithSeparator(path);
+        }
+
+        /// <summary>
+        /// Points the application at another installation folder, e.g. the bin folder of a web
+        /// application. Null goes back to the start folder.
+        /// </summary>
+        public static void SetRootPath(string path)
+        {
+            rootPath = string.IsNullOrEmpty(path) ? null : EndWithSeparator(path);
+        }
+
+        /// <summary>
+        /// The folder of the format adapters, without a trailing separator: the "Formats" subfolder
+        /// of the root when there is one, otherwise the root itself.
+        /// </summary>
+        public static string GetFormatPath()
+        {
+            string root = GetRootPath();
+            string formatFolder = Path.Combine(root, FormatFolderName);
+            return Directory.Exists(formatFolder)
+                ? formatFolder
+                : root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        }
+
+        private static string EndWithSeparator(string path)
+        {
+            if (path.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
+                || path.EndsWith(Path.AltDirectorySeparatorChar.ToString(), StringComparison.Ordinal))
+            {
+                return path;
+            }
+
+            return path + Path.DirectorySeparatorChar;
+        }
+    }
+}

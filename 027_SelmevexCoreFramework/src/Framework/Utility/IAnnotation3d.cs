@@ -1,0 +1,66 @@
+using System;
+using System.Drawing;
+using System.Xml;
+using Selmevex.Core.Framework.Utility.Math;
+
+namespace Selmevex.Core.Framework.Utility
+{
+    /// <summary>
+    /// A 3D annotation as a recipe command carries it: text, style, placement plane and leader
+    /// line, and the occurrence it points at.
+    /// </summary>
+    public interface IAnnotation3d
+    {
+        string PublishedName { get; set; }
+
+        string AnnotationText { get; set; }
+
+        /// <summary>
+        /// The fingerprint of the component that owns the annotation.
+        /// </summary>
+        ICoreFingerprint OwnerComponent { get; set; }
+
+        /// <summary>
+        /// The fingerprint of the occurrence the leader line points at.
+        /// </summary>
+        ICoreFingerprint TargetOccurrence { get; set; }
+
+        double TargetOccurrenceAmount { get; set; }
+
+        Vector3d TargetOccurrenceCentroid { get; set; }
+
+        float TextHeightInMeters { get; }
+
+        Color TextColor { get; }
+
+        Color FillColor { get; }
+
+        Color BorderColor { get; }
+
+        bool HasFillColor { get; }
+
+        bool HasBorderColor { get; }
+
+        Font Font { get; }
+
+        float OutlineWidth { get; }
+
+        float TextBoundsWidth { get; }
+
+        TextHorizontalAlignment HorizontalAlignment { get; }
+
+        TextVerticalAlignment VerticalAlignment { get; }
+
+        Vector3d TextLocation { get; }
+
+        Vector3d AnnotationPlaneNormal { get; }
+
+        Vector3d AnnotationPlaneUpDirection { get; }
+
+        Color LeaderLineColor { get; }
+
+        Vector3d LeaderLineEndLocation { get; }
+
+        void WriteXml(XmlWriter writer, IFingerprintCatalog fingerprintCatalog);
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using Selmevex.Core.Framework.Documents;
+using Selmevex.Core.Framework.DynamicObjectModel;
+
+namespace Selmevex.Core.Framework.Utility
+{
+    /// <summary>
+    /// An imported non-3D document (a PDF, for example) held in the CAD document as a list of
+    /// page images.
+    /// </summary>
+    public interface ICadDocDocument : ICadEntity, IDynamicObjectWithHierarchy, IDisposable
+    {
+        IEnumerable<ICadDocDocumentPage> Pages { get; }
+
+        int TruePageCount { get; }
+
+        string PathToPdfFile { get; }
+    }
+}
