@@ -378,7 +378,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         {
             // Meshes not set to CreateOrUpdate produce an empty BagRep, and
             // someMeshDataWasExported stays false.
-            if (sharableMesh.GetMeshControls().MeshGeneration == EMeshGeneration.CreateOrUpdate)
+            if (sharableMesh != null && sharableMesh.GetMeshControls().MeshGeneration == EMeshGeneration.CreateOrUpdate)
             {
                 someMeshDataWasExported = true;
                 xmlWriter.WriteStartElement("Rep");

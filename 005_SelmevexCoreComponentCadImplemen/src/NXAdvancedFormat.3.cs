@@ -1,18 +1,10 @@
-using Selmevex.Core.Component.Cad.Implementation.Formats.ParasolidProcessing;
 using Selmevex.Core.Component.Cad.Implementation.Toolkits;
 using Selmevex.Core.Framework;
-using Selmevex.Core.Framework.Configuration;
-using Selmevex.Core.Framework.Configuration.Implementation;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.Documents.Transactions;
 using Selmevex.Core.Framework.Formats;
-using Selmevex.Core.Framework.Invoke;
 using Selmevex.Core.Framework.Kernel;
-using Selmevex.Core.Framework.Kernel.Implementation;
 using Selmevex.Core.Framework.Metadata;
 using Selmevex.Core.Framework.Primitives;
-using Selmevex.Core.Framework.Trace;
-using Selmevex.Core.Framework.Trace.Implementation;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
 using Microsoft.Extensions.Logging;
@@ -109,7 +101,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats {
                     var componentId = keyvalue.Key;
                     ICadInstance inst;
                     if (cadIdToInstancesMap.TryGetValue(componentId, out inst)) {
-                        ICadDagComponent cadPart = (inst.ReferencedAssembly ?? GetAssociatedCadPart(cadDocument, highestPartId, componentId));
+                        ICadDagComponent cadPart = ((ICadDagComponent)inst.ReferencedAssembly ?? GetAssociatedCadPart(cadDocument, highestPartId, componentId));
 
                         // First, delete any existing wireframe
                         foreach (var curveGeometry in cadPart.SupplementalGeometry.ToArray()) {
@@ -360,7 +352,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats {
                                 if (part != null && !cadPartToKernelPart.TryGetValue(part, out kernelPart)) {
                                     byte[] buffer = null;
                                     int bufferSize = 0;
-                                    part.GetBrepData(ref buffer, ref bufferSize);
+                                    part.GetBrepData(out buffer, out bufferSize);
                                     if (bufferSize > 0) {
                                         kernelPart = kernel.GetFactory().CreateKernelPart(kernel, buffer, buffer.Length, EParasolidFormatType.XT);
                                         cadPartToKernelPart.Add(part, kernelPart);
@@ -466,7 +458,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats {
                                 if (part != null && !cadPartToKernelPart.TryGetValue(part, out kernelPart)) {
                                     byte[] buffer = null;
                                     int bufferSize = 0;
-                                    part.GetBrepData(ref buffer, ref bufferSize);
+                                    part.GetBrepData(out buffer, out bufferSize);
                                     if (bufferSize > 0) {
                                         kernelPart = kernel.GetFactory().CreateKernelPart(kernel, buffer, buffer.Length, EParasolidFormatType.XT);
                                         cadPartToKernelPart.Add(part, kernelPart);

@@ -117,7 +117,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     {
                         List<ICadPartOccurrence> occurrencesToRelateTo = new List<ICadPartOccurrence>();
                         // Collects the part occurrences recursively into the list passed in.
-                        this.GetAllPartOccurrences(asmOccurrence, occurrencesToRelateTo);
+                        GetAllPartOccurrences(asmOccurrence, occurrencesToRelateTo);
 
                         foreach (var childOccurrence in occurrencesToRelateTo)
                         {

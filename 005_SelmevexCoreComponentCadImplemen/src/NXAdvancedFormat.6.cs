@@ -1,12 +1,7 @@
-using Selmevex.Core.Component.Cad.Implementation.Formats.NXAdvancedFormatDetail;
-using Selmevex.Core.Component.Cad.Implementation.Util;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.ExtensionMethods;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Formats;
-using Selmevex.Core.Framework.JtUtility;
 using Selmevex.Core.Framework.Kernel;
-using Selmevex.Core.Framework.MathUtilities;
 using Selmevex.Core.Framework.Primitives;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility;
@@ -287,7 +282,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     foreach (ICadSupplementalGeometry suppl in prod.SupplementalGeometry.ToList())
                     {
                         // We need to remove supplemental geometry from whatever component owns them
-                        uint parentCompId = suppl.OwnerComponentId;
+                        int parentCompId = suppl.OwnerComponentId;
                         var component = prod.ComponentById(parentCompId);
                         // Geometry whose owner id resolves to no component is skipped without
                         // logging and stays in the product.

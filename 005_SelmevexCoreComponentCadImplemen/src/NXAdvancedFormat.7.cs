@@ -1,15 +1,10 @@
-using Selmevex.Core.Component.Cad.Implementation.DataAnalytics;
-using Selmevex.Core.Component.Cad.Implementation.Formats.NXAdvancedDataModels;
 using Selmevex.Core.Component.Cad.Implementation.FormatUtility;
-using Selmevex.Core.Component.Cad.Implementation.Fingerprints;
-using Selmevex.Core.Component.Cad.Implementation.Graphics;
 using Selmevex.Core.Component.Cad.Implementation.Toolkits;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Formats;
-using Selmevex.Core.Framework.Graphics.Draw;
 using Selmevex.Core.Framework.Kernel;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility;
@@ -25,17 +20,10 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.ServiceModel;
-using Selmevex.Core.Component.Cad.Implementation.Formats.FileFormatUtility;
-using Selmevex.Core.Component.Cad.Implementation.Formats.NXFormatUtility;
-using Selmevex.Core.Framework.Annotations;
-using Selmevex.Core.Framework.Stat.Selection;
-using Selmevex.Core.Framework.Utility.ClassStatistics;
-using Selmevex.Core.Framework.VizData;
 using Attribute = System.Attribute;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, MaxItemsInObjectGraph = int.MaxValue)]
     public partial class NXAdvancedFormat : CadFileFormat, INXAdvancedFormatService
     {
         private void BuildPmiAssociations(ICadDocument cadDocument, int highestPartId, bool mergeBodies)

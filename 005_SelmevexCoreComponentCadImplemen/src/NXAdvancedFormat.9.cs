@@ -14,11 +14,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
     using System.Text;
     using Selmevex.Core.Component.Cad.Implementation.FormatUtility;
     using Selmevex.Core.Framework.Documents;
-    using Selmevex.Core.Framework.Extensions;
     using Selmevex.Core.Framework.Formats;
     using Selmevex.Core.Framework.Kernel;
     using Selmevex.Core.Framework.Preferences;
-    using Selmevex.Core.Framework.Units;
     using Selmevex.Core.Framework.Utility;
     using Microsoft.Extensions.Logging;
 
@@ -104,7 +102,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // The result stays failed until a translation actually reports success.
             outputArgs.Success = false;
 
-            if (!this.CreateTempFolder(tempFolder))
+            if (!CreateTempFolder(tempFolder))
             {
                 outputArgs.ErrorMessage = "Could not create storage for temp files";
                 return outputArgs;

@@ -9,27 +9,18 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Xml;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
-using Selmevex.Core.Framework.Exceptions;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Formats;
-using Selmevex.Core.Framework.Graphics;
 using Selmevex.Core.Framework.Kernel;
 using Selmevex.Core.Framework.Primitives;
-using Selmevex.Core.Framework.Rendering;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Framework.Visualization;
 using Color = System.Drawing.Color;
-using Selmevex.Core.Framework.CustomProperties;
 using Selmevex.Core.Component.Cad.Implementation.FormatUtility;
-using Selmevex.Core.Component.Cad.Implementation.Documents;
-using Selmevex.Core.Framework.CustomProperties.Model;
-using Selmevex.Core.Component.Cad.Implementation.Attributes;
 using Microsoft.Extensions.Logging;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats
@@ -532,7 +523,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				{
 					// An instance without an assembly is looked up by its associated part; the
 					// lookup result is used without a null check.
-					var owningComponent = cadInstance.ReferencedAssembly ?? GetAssociatedCadPart( cadDocument, highestPartId, kvp.Key );
+					var owningComponent = (ICadDagComponent)cadInstance.ReferencedAssembly ?? GetAssociatedCadPart( cadDocument, highestPartId, kvp.Key );
 					foreach( var pmiWithMissingIdInfo in kvp.Value )
 					{
 						string stringToMatch = "(" + pmiWithMissingIdInfo.pmiIndex + ")";

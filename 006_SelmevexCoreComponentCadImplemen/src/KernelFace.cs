@@ -4,7 +4,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Toolkits
     using System.Reflection;
     using Selmevex.Core.Component.Cad.Parasolid;
     using Selmevex.Core.Framework.Kernel;
-    using Selmevex.Core.Framework.Utility.BaseTypes;
     using Selmevex.Core.Framework.Utility.Math;
 
     /// <summary>

@@ -3,7 +3,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Toolkits
     using System;
     using System.Reflection;
     using Selmevex.Core.Framework.Kernel;
-    using Selmevex.Core.Framework.Utility.BaseTypes;
     using Selmevex.Core.Framework.Utility.Math;
 
     /// <summary>

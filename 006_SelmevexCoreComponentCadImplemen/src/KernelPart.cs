@@ -8,7 +8,6 @@ using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
 using Selmevex.Core.Framework.Logging.Documents;
 using System.Linq;
-using Selmevex.Core.Component.Cad.Parasolid.Enumerables;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Toolkits
 {
@@ -231,7 +230,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Toolkits
 
         // output params
         public IOutputArgs Tessellate(MeshControls inMeshSettings,
-                                         ref IPartMesh outMesh,
+                                         ref PartMesh outMesh,
                                          out uint outTimeStamp,
                                          out bool outIsDoubleSided)
         {
@@ -246,8 +245,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Toolkits
                                                          inMeshSettings.ChordHeight,
                                                          inMeshSettings.MaxFacetSize,
                                                          ref outMesh,
-                                                         out outTimeStamp,
-                                                         out outIsDoubleSided);
+                                                         ref outTimeStamp,
+                                                         ref outIsDoubleSided);
             }
 
             #region exception handling
@@ -286,8 +285,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Toolkits
                                                                       inMeshSettings.ChordHeight,
                                                                       inMeshSettings.MaxFacetSize,
                                                                       ref outMesh,
-                                                                      out outTimeStamp,
-                                                                      out outIsDoubleSided,
+                                                                      ref outTimeStamp,
+                                                                      ref outIsDoubleSided,
                                                                       inMeshSettings.JoinVertexData);
             }
 

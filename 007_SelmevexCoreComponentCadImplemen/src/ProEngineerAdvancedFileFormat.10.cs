@@ -1,15 +1,8 @@
-using Selmevex.Core.Component.Cad.Implementation.Documents;
-using Selmevex.Core.Framework.Application;
 using Selmevex.Core.Framework.CommandSets;
-using Selmevex.Core.Framework.Configuration;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.Documents.Features;
 using Selmevex.Core.Framework.Formats;
-using Selmevex.Core.Framework.Flags.Application;
 using Selmevex.Core.Framework.Preferences;
-using Selmevex.Core.Framework.Resource;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Framework.Units;
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.ComponentModel;

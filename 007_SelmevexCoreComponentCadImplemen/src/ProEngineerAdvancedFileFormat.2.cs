@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using ProductStructureSerializerData;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -7,11 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Xml.XPath;
 using System.Xml.Schema;
-using CoreFrameworkImplementation;
 using Selmevex.Core;
 using Selmevex.Core.Component;
 using Selmevex.Core.Framework;
-using Selmevex.Core.Framework.Configuration;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Primitives;
@@ -454,7 +451,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 suppGeom.CreateReferenceGeometry();
 
                 // Create the visual representation.
-                suppGeom.VisualRepresentation = cosmeticPrimitives;
+                suppGeom.VisualRepresentation = (Primitives)cosmeticPrimitives;
 
                 AddSuppGeomToFeatureMap(featureId, suppGeom);
 

@@ -3,16 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Xml.XPath;
 using Selmevex.Core.Component.Render.TextRendererManaged;
-using Selmevex.Core.Framework.Attributes;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Primitives;
 using Selmevex.Core.Framework.Primitives.Mesh;
-using Selmevex.Core.Framework.Recognition;
-using Selmevex.Core.Framework.Tessellation;
-using Selmevex.Core.Framework.Translator;
 using Selmevex.Core.Framework.Utility.Math;
-using PartLinks = Selmevex.Core.Framework.Documents.PartLinks;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats
 {
@@ -171,7 +166,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     var lineVertexList = new List<double[]>();
                     vertexMapList.Add(lineVertexList);
 
-                    IPrimitiveGroup lineGroup =
+                    PrimitiveGroup lineGroup =
                         new PrimitiveGroup(PrimitiveType.LineStrip, color, GroupType.Default, 0, 0.25f);
                     primitives.AddPrimitiveGroup(lineGroup);
                     var vertexIndexList = new List<int>();
@@ -332,7 +327,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 var quiltType = ReadString(quiltIterator, "type");
                 var suppGeomType = GetSuppGeomTypeFromTypeString(quiltType);
                 List<ICadSupplementalGeometry> suppGeoms =
-                    FindSupplementalGeometries(ownerName, ownerType, id, name, suppGeomType);
+                    new List<ICadSupplementalGeometry>(FindSupplementalGeometries(ownerName, ownerType, id, name, suppGeomType));
                 foreach (ICadSupplementalGeometry suppGeom in suppGeoms)
                 {
                     AddSuppGeomToFeatureMap(featureId, suppGeom);
@@ -568,7 +563,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             while (repIterator.MoveNext())
             {
                 var repName = ReadString(repIterator, "name");
-                IPartMesh newMesh = null;
+                PartMesh newMesh = null;
                 if (repIterator.Current.MoveToChild("PartMesh", ""))
                 {
                     // Welding at 1e-6 merges coincident vertices that come from the separate

@@ -1,9 +1,5 @@
-using Selmevex.Core.Framework.Calc;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.ExceptionHandling;
-using Selmevex.Core.Framework.Exceptions;
 using Selmevex.Core.Framework.Factory;
-using Selmevex.Core.Framework.PropertySystem;
 using Selmevex.Core.Framework.TranslationLogging;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
@@ -12,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.XPath;
-using Selmevex.Core.Common.Diagnostics.Assertion;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats
 {
@@ -628,7 +623,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 					foreach (var assoc in annot.GdtAssociations)
 					{
 						// focus on those associated to supplemental geometry
-						if (assoc.EntityType == GeometricEntityType.SuppGeomEntityCadType)
+						if (assoc.EntityType == EntityType.SupplementalGeometry)
 						{
 							var associatedEntity = component.OwnerCadDoc.GetProduct().FindEntityByCoreEntityId(assoc);
 							// the associated entity must be a datum plane

@@ -655,7 +655,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
                 else
                 {
-                    createdGdtAnnotation.VisualRepresentation = MakePrimitivesFromGraphics(annotIterator);
+                    createdGdtAnnotation.VisualRepresentation = (Selmevex.Core.Framework.Primitives.Primitives)MakePrimitivesFromGraphics(annotIterator);
                 }
             }
             return createdGdtAnnotations;

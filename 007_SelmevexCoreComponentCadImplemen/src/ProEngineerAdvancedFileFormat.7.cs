@@ -702,7 +702,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			duplicatedAnnot.Name = annot.Name + " " + explodeViewName;
 			duplicatedAnnot.PublishedName = annot.PublishedName + " Copy";
 			annot.OwnerComponent.AddGdt(duplicatedAnnot);
-			duplicatedAnnot.VisualRepresentation = primitives;
+			duplicatedAnnot.VisualRepresentation = (Primitives)primitives;
 			return duplicatedAnnot;
 		}
 		private static void AddExplodeStatesToView(XPathNodeIterator combinedStatesIterator, string ownerName, string ownerType, int ownerId, string viewName)

@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
 using System.Xml.XPath;
-using Selmevex.Core.Component.Cad.Implementation.Common;
 using Selmevex.Core.Component.Cad.Implementation.FormatUtility;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Factory;
@@ -12,7 +11,6 @@ using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Formats;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
-using Selmevex.Core.Framework.Extensions;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats
 {
@@ -128,7 +126,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         {
             if (featurePathCadDoc != null)
             {
-                IList<ICadComponentOccurrence> allOccurrences = featurePathCadDoc.GetProduct().Occurrences;
+                IList<ICadComponentOccurrence> allOccurrences = featurePathCadDoc.GetProduct().Occurrences.ToList();
                 foreach (ICadComponentOccurrence nextOccurrence in allOccurrences)
                 {
                     if (OccurrenceMatchesPath(nextOccurrence, path))
@@ -345,7 +343,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             ICadAssembly assembly = component as ICadAssembly;
             if (assembly != null)
             {
-                IList<ICadInstance> instances = assembly.Instances;
+                IList<ICadInstance> instances = assembly.Instances.ToList();
                 foreach (ICadInstance nextInstance in instances)
                 {
                     bool hideThisChild = false;
@@ -466,7 +464,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             path.AddId(assemblyToHide.Id);
             view.RemoveEntityToShow(new TemporaryOccurrencesFingerprint(path));
 
-            IList<ICadComponentOccurrence> occurrences = cadDocument.GetProduct().Occurrences;
+            IList<ICadComponentOccurrence> occurrences = cadDocument.GetProduct().Occurrences.ToList();
             foreach (ICadComponentOccurrence occurrence in occurrences)
             {
                 // Only part occurrences are added back. Assembly occurrences and occurrences
@@ -483,7 +481,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         private void ViewShowGdt(ICadDocument cadDocument, string ownerName, string ownerType, INamedView view, string typeStr, int id, string gdtName)
         {
-            ProjectedGdtTypes type = GetProGdtTypeFromString(typeStr);
+            ProGdtType type = GetProGdtTypeFromString(typeStr);
             IEnumerable<ICadGdtAnnotation> annotations = FindGdtAnnotationIgnoreOwnerId(ownerName, ownerType, id, gdtName, type);
             foreach (ICadGdtAnnotation annotation in annotations)
             {
@@ -502,11 +500,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 // Staggered linear dimensions bring their associated helper geometry into the
                 // view, even when the annotation was already shown.
-                if (annotation.GdtType == ProjectedGdtTypes.StaggeredLinearDimension)
+                if (annotation.GdtType == GdtType.StaggeredLinearDimension)
                 {
                     foreach (CoreEntityId nextAssociation in annotation.GdtAssociations)
                     {
-                        if (nextAssociation.EntityType == CoreEntityType.SupplementalGeometry)
+                        if (nextAssociation.EntityType == EntityType.SupplementalGeometry)
                         {
                             ICadSupplementalGeometry suppGeom = cadDocument.GetProduct().FindEntityByCoreEntityId(nextAssociation) as ICadSupplementalGeometry;
                             if (suppGeom != null)
@@ -521,14 +519,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         private static void ViewShowSuppGeomThatIsAssociatedToVisibleGdt(ICadDocument cadDocument, ICadDagComponent component, INamedView view)
         {
-            IList<ICadGdtAnnotation> allGdts = component.GdtAnnotations;
+            IList<ICadGdtAnnotation> allGdts = component.GdtAnnotations.ToList();
             foreach (ICadGdtAnnotation annotation in allGdts)
             {
-                if ((annotation.GdtType == ProjectedGdtTypes.StaggeredLinearDimension) && (view.EntitiesToShow.Contains(annotation.TemporaryFingerprint)))
+                if ((annotation.GdtType == GdtType.StaggeredLinearDimension) && (view.EntitiesToShow.Contains(annotation.TemporaryFingerprint)))
                 {
                     foreach (CoreEntityId nextAssociation in annotation.GdtAssociations)
                     {
-                        if (nextAssociation.EntityType == CoreEntityType.SupplementalGeometry)
+                        if (nextAssociation.EntityType == EntityType.SupplementalGeometry)
                         {
                             ICadEntity entity = cadDocument.GetProduct().FindEntityByCoreEntityId(nextAssociation);
                             if (entity != null)
@@ -780,12 +778,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// </summary>
         protected static void DiscardAllSupplementalGeometryButRecordCandidatesForCosmeticTextLines(ICadDocument cadDocument, int importActionId)
         {
-            IList<ICadDagComponent> components = cadDocument.GetProduct().Components;
+            IList<ICadDagComponent> components = cadDocument.GetProduct().Components.ToList();
             foreach (ICadDagComponent nextComponent in components)
             {
                 if (nextComponent.ActionId == importActionId)
                 {
-                    IList<ICadSupplementalGeometry> allSuppGeom = nextComponent.SupplementalGeometry;
+                    IList<ICadSupplementalGeometry> allSuppGeom = nextComponent.SupplementalGeometry.ToList();
                     foreach (ICadSupplementalGeometry nextSuppGeom in allSuppGeom)
                     {
                         if (nextSuppGeom.VisualRepresentation.VertexCount == 2)

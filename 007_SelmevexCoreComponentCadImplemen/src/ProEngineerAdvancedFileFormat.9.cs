@@ -2,20 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Configuration;
-using Selmevex.Core.Component.Cad.Implementation.CadDocumentImpl;
-using Selmevex.Core.Component.Cad.Implementation.Formats.ProEngineerAdvancedFile;
-using Selmevex.Core.Component.Cad.Implementation.Formats.ProEngineerAdvancedFile.Custom;
 using Selmevex.Core.Component.Render.TextRendererManaged;
 using Selmevex.Core.Framework;
-using Selmevex.Core.Framework.Data;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.Events;
 using Selmevex.Core.Framework.Formats;
-using Selmevex.Core.Framework.IO.FileData;
 using Selmevex.Core.Framework.Kernel;
 using Selmevex.Core.Framework.Preferences;
 using Selmevex.Core.Framework.Primitives;
-using Selmevex.Core.Framework.State;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
 using System.Diagnostics;
@@ -714,7 +707,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// Creates the ImportPreferences instance for this file format.
         /// </summary>
         /// <returns>ImportPreferences instance.</returns>
-        protected override Framework.Preferences.ICoreApplicationSettings CreateImportPreferences()
+        protected override ICoreApplicationSettings CreateImportPreferences()
         {
             return new ProEngineerAdvancedFileFormatImportPreferences();
         }

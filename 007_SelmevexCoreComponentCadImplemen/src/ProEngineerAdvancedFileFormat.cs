@@ -302,7 +302,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				// beat a count of 3, and 1mm has a count of 1.
 				if (gdt.TextHeightInMeters > 1.0E-6 &&
 					 frequencyDict[gdt.TextHeightInMeters] > numOccurrencesToBeatBest &&
-					 gdt.GdtType == ECadGdtType.DatumFeatureSymbol && gdt.VisualRepresentation.VertexCount > 0 &&
+					 gdt.GdtType == GdtType.DatumFeatureSymbol && gdt.VisualRepresentation.VertexCount > 0 &&
 					 gdt.TextHeightInMeters < best)
 				{
 					best = gdt.TextHeightInMeters;
@@ -496,7 +496,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			{
 				// This one annotation succumbed to the rendering that was just read in the XML.  So
 				// I just have to correct ONLY this one copy of the annotation.
-				annot.VisualRepresentation = primitives;
+				annot.VisualRepresentation = (Primitives)primitives;
 			}
 			else if (viewsThatShowAnnot.Count > 1)
 			{

@@ -1,4 +1,3 @@
-using Selmevex.Core.Component.Cad.Implementation.Documents.PmiEntities;
 using Selmevex.Core.Framework.Documents;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats

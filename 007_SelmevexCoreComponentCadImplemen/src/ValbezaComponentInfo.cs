@@ -1,4 +1,3 @@
-using Selmevex.Core.Component.Cad.Implementation.Documents;
 using Selmevex.Core.Framework.Documents;
 using System;
 

@@ -66,7 +66,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         static DwgVersion GetDwgVersion(DwgExportOptions exportOptions)
         {
-            return exportOptions.SaveVersion;
+            return (DwgVersion)exportOptions.SaveVersion;
         }
 
         IOutputArgs ExportToDatabase(Database database, ICadDocument inCadDocument, DwgExportOptions exportOptions)

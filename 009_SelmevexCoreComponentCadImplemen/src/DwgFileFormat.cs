@@ -6,8 +6,6 @@ using Selmevex.Core.Framework.Formats;
 using Selmevex.Core.Framework.Preferences;
 using Selmevex.Core.Framework.Kernel;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.CadApplication;
-using Selmevex.Core.Utility;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats
 {

@@ -6,8 +6,6 @@ using System.Reflection;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Kernel;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Framework.ExceptionHandling;
-using Selmevex.Core.Framework.Aggregation;
 
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Formats;
@@ -698,7 +696,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 					meshControls.MeshGeneration = EMeshGeneration.Fine;
 					// Each set mesh gets a new id from a static counter shared by all imports in
 					// the process.
-					part.SetMesh(meshControls.MakeProcessKey(1e10), partMesh, meshControls, s_IdGenerator++, true, 0);
+					part.SetMesh(meshControls.MakeProcessKey(1e10), (PartMesh)partMesh, meshControls, s_IdGenerator++, true, 0);
 					part.BBox.Set(partMesh.GetBBox());
 					part.BuildVizSignatures();
 				}

@@ -48,7 +48,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             ICadKernel cadKernel = null;
             // The kernel reference is filled in by the call. The session must be open before
             // PsImport is created, because PsImport is handed this kernel.
-            IOutputArgs nativeOutputArgs = PsUtility.InitializeParasolidSession(ref cadKernel);
+            IOutputArgs nativeOutputArgs = PsUtility.InitializeParasolidSession(out cadKernel);
             if (!nativeOutputArgs.Success)
                 return nativeOutputArgs;
 

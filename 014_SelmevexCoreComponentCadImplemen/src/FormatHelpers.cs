@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Fingerprints;
-using Selmevex.Core.Framework.MarkupAnnotations.MarkupModelLite;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
@@ -477,7 +476,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.FormatUtility
                     // The same fixed tolerance is used as in BuildComboMeshPart, so the new parts
                     // get matching process keys.
                     var generationProcessKey = controls.MakeProcessKey(1e10);
-                    newPart.SetMesh(generationProcessKey, newMesh, controls, 0, multiColoredPart.GetSharableMesh().IsDoubleSided, 0);
+                    newPart.SetMesh(generationProcessKey, (PartMesh)newMesh, controls, 0, multiColoredPart.GetSharableMesh().IsDoubleSided, 0);
                     newParts.Add(newPart);
                 }
             }
@@ -578,7 +577,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.FormatUtility
             part.PublishedName = string.Copy(replaceAssembly.PublishedName);
             var controls = new MeshControls() { MeshGeneration = EMeshGeneration.FormatSpecificProcessedMesh };
             var generationProcessKey = controls.MakeProcessKey(1e10);
-            part.SetMesh(generationProcessKey, partMesh, controls, 0, false, 0);
+            part.SetMesh(generationProcessKey, (PartMesh)partMesh, controls, 0, false, 0);
             part.DefaultColor = color;
             if (replaceAssembly.Layer != null)
                 part.Layer = string.Copy(replaceAssembly.Layer);

@@ -222,7 +222,7 @@ public class PsImport
 
                     byte[] brepData = kernelPart.GetBrepData(out var brepLength);
                     IPrimitives tessellation = kernelPart.TessellateAsPolyline();
-                    cadSupplementalGeometry.CreateBrepCurveData(brepData, tessellation);
+                    cadSupplementalGeometry.CreateBrepCurveData(brepData, (Primitives)tessellation);
                     assembly.AddGeometry(cadSupplementalGeometry);
                 }
             }

@@ -186,7 +186,7 @@ public static class PsUtility
 
         destinationCadPart.SetMeshControls(meshSettings);
 
-        IPartMesh mesh = new PartMesh();
+        PartMesh mesh = new PartMesh();
 
         // The tessellation error code and re-tessellate flag are not used on this path.
         sourceKernelPart.Tessellate(meshSettings, ref mesh, out uint psErrorCode, out bool isRetessellateRequired);
@@ -214,7 +214,7 @@ public static class PsUtility
         int desiredVariantKey = destinationCadPart.ActiveVariantKey;
         destinationCadPart.SetMeshControls(meshSettings);
 
-        IPartMesh mesh = new PartMesh();
+        PartMesh mesh = new PartMesh();
         sourceKernelPart.Tessellate(meshSettings, ref mesh, out uint psErrorCode, out bool isRetessellateRequired);
 
         // The argument passed to MakeProcessKey is a fixed value, so every mesh from this path
@@ -371,7 +371,7 @@ public static class PsUtility
     private static CadGeometricSignature GetGeometricSignature(IKernelPart kernelPart, ITriStripFace inMeshFace, IPartMesh inMesh)
     {
         double area;
-        Vector3d centroid = inMesh.GetCentroidAndArea(inMeshFace, out area);
+        Vector3d centroid = ((PartMesh)inMesh).GetCentroidAndArea((TriStripFace)inMeshFace, out area);
 
         IKernelFace face = kernelPart.FindFaceByPersistentId(inMeshFace.FacePid);
         Vector3d extremePoint = face.GetExtremePoint();
@@ -380,7 +380,7 @@ public static class PsUtility
         // instead.
         if (extremePoint == null)
         {
-            Coords3f coords = inMesh.GetExtremePoint(inMeshFace);
+            Coords3f coords = ((PartMesh)inMesh).GetExtremePoint((TriStripFace)inMeshFace);
             extremePoint = new Vector3d(coords.x, coords.y, coords.z);
         }
 

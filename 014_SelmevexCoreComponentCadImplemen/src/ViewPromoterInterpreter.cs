@@ -84,7 +84,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.FormatUtility  {
 				throw new NotImplementedException("Cannot generate annotation images in this environment.");
 			}
 
-			Bitmap GenerateImageFunc(IDynamicObject dynamicObject, int arg2, int arg3, int arg4, int arg5, int arg6, RenderMode renderMode, bool arg8) {
+			Bitmap GenerateImageFunc(IDynamicObject dynamicObject, int arg2, int arg3, int arg4, int arg5, int arg6, RenderMode renderMode, bool? arg8) {
 				throw new NotImplementedException("Cannot generate images in this environment.");
 			}
 		}

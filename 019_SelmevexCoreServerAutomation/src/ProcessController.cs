@@ -11,7 +11,6 @@ using Selmevex.Core.Component.Automation.Implementation.Formats;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Formats;
-using Selmevex.Core.Framework.Commerce;
 using System.Diagnostics;
 
 namespace Selmevex.Core.Server.Automation
@@ -63,8 +62,8 @@ namespace Selmevex.Core.Server.Automation
 
 		private int ExeInstancesCount()
 		{
-			Process[] wProcessArray = Process.GetProcessesByName("CoreWrapper");
-			Process[] sProcessArray = Process.GetProcessesByName("CoreServiceHelper");
+			Process[] wProcessArray = ProcessUtility.GetProcessesByName("CoreWrapper");
+			Process[] sProcessArray = ProcessUtility.GetProcessesByName("CoreServiceHelper");
 
 			return wProcessArray.Length + sProcessArray.Length;
 		}

@@ -11,7 +11,7 @@ namespace Selmevex.Core.Component.Cad.Parasolid
     /// Serializable attribute only marks the type.
     /// </summary>
     [Serializable]
-    public class CPkAssemblyLib
+    public partial class CPkAssemblyLib
     {
         #region CPkAssemblyLib Members
 

@@ -14,7 +14,7 @@ namespace Selmevex.Core.Component.Cad.Parasolid
     /// elsewhere in the partial class.
     /// </summary>
     [Serializable]
-    public class CPkDisplay
+    public partial class CPkDisplay
     {
     }
 }

@@ -10,7 +10,7 @@ namespace Selmevex.Core.Component.Cad.Parasolid
     /// Face-level helpers; colour is supported, material ids are not.
     /// </summary>
     [Serializable]
-    public class CPkFaceLib
+    public partial class CPkFaceLib
     {
         #region CPkFaceLib Members
 

@@ -9,7 +9,7 @@ namespace Selmevex.Core.Component.Cad.Parasolid
     /// Static helpers for kernel instance calls.
     /// </summary>
     [Serializable]
-    public class CPkInstanceLib
+    public partial class CPkInstanceLib
     {
         #region CPkInstanceLib Members
 

@@ -105,7 +105,7 @@ namespace Selmevex.Core.Component.Cad.Parasolid
         }
 
 
-        public static IOutputArgs GenerateFaceTessellations(int inPartId, double inAngle, double inChordHeight, double inMaxStepSize, ref IPartMesh outMesh, ref uint outTimeStamp, ref bool outIsDoubleSided)
+        public static IOutputArgs GenerateFaceTessellations(int inPartId, double inAngle, double inChordHeight, double inMaxStepSize, ref PartMesh outMesh, ref uint outTimeStamp, ref bool outIsDoubleSided)
         {
             CPkBoundingBoxLib.PkBoundingBoxS boundingBox = GetBoundingBox(inPartId);
             double boundingBoxSize = boundingBox.Size();
@@ -193,7 +193,7 @@ namespace Selmevex.Core.Component.Cad.Parasolid
         {
             // The status written by GetBrepData is never checked.
             int status = 0;
-            return GetBrepData(inPartId, ref status);
+            return GetBrepData(inPartId, out status);
         }
 
         public static int DeleteConvexInnerLoops(int inPartId, double inDiameter)

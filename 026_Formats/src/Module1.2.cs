@@ -14,6 +14,8 @@ using Microsoft.Extensions.Logging;
 
 internal partial class Module1
 {
+// The std:: glue below needs the native module (Module1.cs), which stays out of the build.
+#if NATIVE_MODULE1
 	internal static unsafe void DestructBf(std.bf* self)
 	{
 		awm((std.bv*)(self));
@@ -28,6 +30,7 @@ internal partial class Module1
 	{
 		awc((std.bt*)(self));
 	}
+#endif
 
 	/// <summary>
 	/// Returns a name that is unique within nameCounts and records the use in that dictionary. The
@@ -145,6 +148,9 @@ internal partial class Module1
 		return face.Color;
 	}
 
+// The std:: container and string glue below needs the native module (Module1.cs), which stays out
+// of the build.
+#if NATIVE_MODULE1
 	internal static unsafe std.bi* ConstructBi(std.bi* self, std.bw* first, std.bx* second)
 	{
 		awn((std.cg*)(self), first, second);
@@ -246,6 +252,7 @@ internal partial class Module1
 	{
 		ayq((std.gh*)(self));
 	}
+#endif
 
 	/// <summary>
 	/// Records the source units as an imported attribute named "OriginalUnits". Values outside the

@@ -1,9 +1,6 @@
 using Selmevex.Core.Component.Cad.Implementation.Formats;
-using Selmevex.Core.Implementation.CadFileFormat;
-using Selmevex.CS.Utility;
-using Selmevex.Device.Keyhole;
+using Microsoft.Extensions.Logging;
 using JTSSPILib;
-using JTUVRLIB;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -71,20 +68,20 @@ internal partial class Module1
 
                 foreach (var pid in inFromKernelPart.GetFacePids())
                 {
-                    var kernelId = aoh(inFromKernelPart, pid);
+                    var kernelId = GetJtEntityId(inFromKernelPart, pid);
                     // aoh returns -1 for topology it cannot map, and those entries are skipped.
                     if (kernelId != -1)
                     {
-                        aoo(kernelId, inToCadPart.Id, Selmevex.Core.Framework.Utility.EntityType.CadFace, gdtAssociationsList, jtEntityIdToCoreEntityCache);
+                        AddMatchingAssociations(kernelId, inToCadPart.Id, Selmevex.Core.Framework.Utility.EntityType.CadFace, gdtAssociationsList, jtEntityIdToCoreEntityCache);
                     }
                 }
 
                 foreach (var pid in inFromKernelPart.GetEdgePids())
                 {
-                    var kernelId = aoh(inFromKernelPart, pid);
+                    var kernelId = GetJtEntityId(inFromKernelPart, pid);
                     if (kernelId != -1)
                     {
-                        aoo(kernelId, inToCadPart.Id, Selmevex.Core.Framework.Utility.EntityType.CadEdge, gdtAssociationsList, jtEntityIdToCoreEntityCache);
+                        AddMatchingAssociations(kernelId, inToCadPart.Id, Selmevex.Core.Framework.Utility.EntityType.CadEdge, gdtAssociationsList, jtEntityIdToCoreEntityCache);
                     }
                 }
             }

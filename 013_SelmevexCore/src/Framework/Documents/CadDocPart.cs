@@ -1632,6 +1632,31 @@ namespace Selmevex.Core.Framework.Documents
             return DefaultColor;
         }
 
+        /// <summary>
+        /// Compares packed colours with the default substituted for uncoloured faces. An uncoloured
+        /// face and a face explicitly set to the default colour therefore match. Only the part mesh
+        /// is examined, never the bodies.
+        /// </summary>
+        public bool HasMultipleColors
+        {
+            get
+            {
+                PartMesh partMesh = GetMesh();
+                if (partMesh != null && partMesh.FaceCount > 0)
+                {
+                    UInt32 firstFaceRgb = GetFaceColor(partMesh.TriStripFaceList[0]).ToUint32();
+                    foreach (TriStripFace face in partMesh.TriStripFaceList)
+                    {
+                        if (GetFaceColor(face).ToUint32() != firstFaceRgb)
+                        {
+                            return true;
+                        }
+                    }
+                }
+                return false;
+            }
+        }
+
         public void RevertToOriginalMesh(int activeVariantKey)
         {
             if (HasGeometry == true)

@@ -13,9 +13,12 @@ namespace Selmevex.Core.Framework.CommandSets
         COMMAND_WARNING = 0,
         PROBLEM_ERROR = COMMAND_WARNING,
 
-        WARNING,
-        Warning = WARNING,
-        WARNING_CMD,
+        /// <summary>Repairable warning raised by a command about one of its own values (a missing
+        /// attribute, an unresolved reference); the command's RepairWarnings drops that value.</summary>
+        WARNING = COMMAND_WARNING,
+        Warning = COMMAND_WARNING,
+
+        WARNING_CMD = 1,
         WARNING_HITL,
         Review,
 

@@ -11,7 +11,7 @@ namespace Selmevex.Core.Framework.Documents
     /// Two paths are equal when they hold the same ids in the same order.
     /// </summary>
     [Serializable]
-    public class CadDocBreadCrumbPath
+    public class CadDocBreadCrumbPath : Formats.IdBasedPath<int>
     {
         private readonly List<int> path;
 
@@ -48,7 +48,7 @@ namespace Selmevex.Core.Framework.Documents
         /// <summary>
         /// The ids, root first.
         /// </summary>
-        public IList<int> Path
+        public override IList<int> Path
         {
             get { return path; }
         }
@@ -63,7 +63,7 @@ namespace Selmevex.Core.Framework.Documents
             get { return path[index]; }
         }
 
-        public void AddId(int id)
+        public override void AddId(int id)
         {
             path.Add(id);
         }

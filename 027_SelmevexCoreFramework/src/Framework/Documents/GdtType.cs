@@ -77,6 +77,9 @@ namespace Selmevex.Core.Framework.Documents
 
         // Curve-like annotations
         FilletRadius,
-        StylizedCurve
+        StylizedCurve,
+
+        // Dimensions whose witness lines are drawn as separate helper geometry
+        StaggeredLinearDimension
     }
 }

@@ -10,6 +10,8 @@ namespace Selmevex.Core.Framework.Documents
     /// </summary>
     public interface ICadAssembly : ICadDagComponent
     {
+        IEnumerable<ICadComponentOccurrence> AssemblyOccurrences { get; }
+
         IEnumerable<ICadInstance> Instances { get; }
 
         int InstanceCount { get; }
@@ -25,6 +27,10 @@ namespace Selmevex.Core.Framework.Documents
         /// Whether anything below the assembly can be drawn.
         /// </summary>
         bool ContainsAnythingThatCanBeSeen { get; }
+        /// <summary>
+        /// True when every instance of the assembly is deleted (or it has none).
+        /// </summary>
+        bool IsEmpty();
 
         void AddInstance(ICadInstance instance);
 
@@ -49,5 +55,9 @@ namespace Selmevex.Core.Framework.Documents
         ICadAssembly ShallowCopy(ICadDocument ownerDoc);
 
         ICadAssembly DeepCopy(ICadDocument ownerDoc, bool keepOriginalId, bool keepOriginalSupplementalGeometryIds, bool copyAll);
+    
+
+        /// <summary>Records the current instances as the original ones.</summary>
+        void SaveOriginalInstances();
     }
 }

@@ -40,6 +40,11 @@ namespace Selmevex.Core.Framework.Documents
         int GetDepth();
 
         Matrix4x4 GetFullyResolvedTransform();
+        /// <summary>
+        /// The instance transform as displaced by the default view's placement; the plain
+        /// instance transform when there is no default view.
+        /// </summary>
+        Matrix4x4 GetDisplacedTransformInDefaultView();
 
         Vector3d GetCentroidInWcs();
 
@@ -89,5 +94,8 @@ namespace Selmevex.Core.Framework.Documents
         /// Removes the child occurrences marked stale and returns them.
         /// </summary>
         IEnumerable<ICadChildOccurrence> RemoveStaleChildOccurrences();
+
+        /// <summary>The ids from the root assembly down to this occurrence (instance, then definition).</summary>
+        IList<int> BreadCrumb { get; }
     }
 }

@@ -17,7 +17,7 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         int SourceActionId { get; }
 
-        string Layer { get; }
+        string Layer { get; set; }
 
         int NumberOfPolygons { get; }
 
@@ -44,6 +44,8 @@ namespace Selmevex.Core.Framework.Documents
 
         IEnumerable<INamedView> Views { get; }
 
+        int ViewCount { get; }
+
         ICadGdtAnnotation CreateCadGdtAnnotation(string gdtId, GdtType gdtType);
 
         void AddGdt(ICadGdtAnnotation gdtAnnotation);
@@ -69,6 +71,12 @@ namespace Selmevex.Core.Framework.Documents
         int FindIndexOfGeometricSignature(ICadDisplayableChild entity);
 
         void RemoveView(INamedView view);
+        void AddView(INamedView view);
+        void AddGeometry(ICadSupplementalGeometry geometry);
+        /// <summary>
+        /// Copies the imported attribute values of the other component onto this one.
+        /// </summary>
+        void CopyImportedAttributesFromComponent(ICadDagComponent fromOtherComponent);
 
         INamedView GetViewByName(string viewName);
 
@@ -80,5 +88,11 @@ namespace Selmevex.Core.Framework.Documents
         /// Grows the box by the component's content placed with the given transform.
         /// </summary>
         void AddToBoundingBox(BBox boundingBox, Matrix4x4 transform, bool geometryOnly);
+    
+
+        /// <summary>Creates supplemental geometry owned by this component; it is added separately.</summary>
+        ICadSupplementalGeometry CreateCadGeometry(string supplementalGeometryId, SupplementalGeometryType supplementalGeometryType);
+
+        void RemoveSupplementalGeometry(ICadSupplementalGeometry suppGeom);
     }
 }

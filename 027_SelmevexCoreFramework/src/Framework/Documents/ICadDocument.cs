@@ -41,7 +41,18 @@ namespace Selmevex.Core.Framework.Documents
 
         void AddImportExportReport(ImportExportReport report);
 
+        /// <summary>
+        /// Adds an assembly read elsewhere (e.g. by a translator) under the product's root, and
+        /// moves the id counter past the ids it uses.
+        /// </summary>
+        void AppendAssemblyToProduct(ICadAssembly cadAssembly, int highestAllocatedId);
+
         ImportExportReport GetImportExportReport(int actionId);
+
+        /// <summary>
+        /// The report of the import or export action, made and added when there is none yet.
+        /// </summary>
+        ImportExportReport GetOrCreateImportExportReport(int actionId);
 
         void DocModifyNotification(object sender, DocUpdateArgs args);
 
@@ -49,6 +60,18 @@ namespace Selmevex.Core.Framework.Documents
 
         void FlushOccurrenceAttributeBuffer();
 
+        /// <summary>
+        /// Keeps data for a later step of the same import (see UnshelveTemporaryData).
+        /// </summary>
+        void ShelveTemporaryData(object data);
+
         object UnshelveTemporaryData();
+
+        /// <summary>
+        /// Makes the first of the views the document's default view.
+        /// </summary>
+        void AssignDefaultView(List<INamedView> views);
+
+        bool RemoveImportExportReport(ImportExportReport report);
     }
 }

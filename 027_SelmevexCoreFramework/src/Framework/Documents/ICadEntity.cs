@@ -53,6 +53,11 @@ namespace Selmevex.Core.Framework.Documents
 
         int ImportedAttributeCount { get; }
 
+        /// <summary>
+        /// Adds an attribute read from the source CAD file, under the entity's action.
+        /// </summary>
+        void AddImportedAttributeValue(string attributeName, object attributeValue);
+
         bool RemoveImportedAttribute(DynamicAttributeId attributeId);
 
         IEnumerable<DynamicAttributeId> GetImportedAttributeIdsWithActionId(int searchActionId);

@@ -36,7 +36,7 @@ namespace Selmevex.Core.Framework.Documents
 
         string LowerTolerance { get; set; }
 
-        ELengthUnit LengthUnit { get; }
+        ELengthUnit LengthUnit { get; set; }
 
         /// <summary>
         /// Annotations that belong together share a group id; empty when in no group.
@@ -70,11 +70,35 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         IEnumerable<CoreEntityId> GdtAssociations { get; }
 
+        int GdtAssociationCount { get; }
+
+        void AddGdtAssociation(CoreEntityId coreId);
+
+        void RemoveGdtAssociation(CoreEntityId coreId);
+
         void ClearGdtAssociations();
+
+        /// <summary>
+        /// The fingerprint that finds this annotation while it is being imported.
+        /// </summary>
+        ICoreFingerprint TemporaryFingerprint { get; }
 
         /// <summary>
         /// A copy of the annotation owned by the given component.
         /// </summary>
         ICadGdtAnnotation DeepCopy(ICadDagComponent newOwner);
+
+        /// <summary>
+        /// Names of the Qip envelopes, one per entry of QipEnvelope.
+        /// </summary>
+        List<string> QipEnvelopeName { get; set; }
+
+        /// <summary>
+        /// A copy of the annotation on the same component under another source id.
+        /// </summary>
+        ICadGdtAnnotation DeepCopy(string newSourceId);
+
+        /// <summary>Removes imported attributes the annotation should not carry.</summary>
+        void ClearUndesiredImportedAttributes(bool cleanControlCharactersFromAttributes);
     }
 }

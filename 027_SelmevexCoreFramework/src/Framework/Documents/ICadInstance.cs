@@ -53,5 +53,10 @@ namespace Selmevex.Core.Framework.Documents
         ICadInstance ShallowCopy(ICadDocument ownerDocument);
 
         ICadInstance DeepCopy(ICadDocument ownerDocument);
+
+        /// <summary>
+        /// The occurrences that place this instance in the product tree.
+        /// </summary>
+        IEnumerable<ICadComponentOccurrence> InstanceOccurrences { get; }
     }
 }

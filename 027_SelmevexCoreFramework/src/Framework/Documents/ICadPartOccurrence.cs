@@ -19,5 +19,15 @@ namespace Selmevex.Core.Framework.Documents
         Color4f OverrideColor { get; set; }
 
         PartMesh GetMesh();
+
+        /// <summary>
+        /// The referenced part's latest mesh data with its mesh controls; null without geometry.
+        /// </summary>
+        ICadSharableMeshData GetSharableMesh();
+        /// <summary>
+        /// A stand-in body occurrence id for a part without bodies, so that its mesh path has the
+        /// body step that collapsing expects.
+        /// </summary>
+        int BodyOccurrenceIdToSupportLegacyStylePartOccurrence { get; set; }
     }
 }

@@ -4,6 +4,7 @@ using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Formats;
 using Selmevex.Core.Framework.Utility;
+using Selmevex.Core.Framework.Utility.Math;
 
 namespace Selmevex.Core.Framework.Documents
 {
@@ -16,7 +17,14 @@ namespace Selmevex.Core.Framework.Documents
     {
         ICadEntity Workspace { get; }
 
-        ICadAssembly RootAssembly { get; }
+        ICadAssembly RootAssembly { get; set; }
+
+        ICadAssembly CreateRootAssembly();
+
+        /// <summary>
+        /// The only part with this name, or null when none or several have it.
+        /// </summary>
+        ICadPart PartByNameUnique(string name);
 
         ICadAssemblyOccurrence RootOccurrence { get; }
 
@@ -29,6 +37,7 @@ namespace Selmevex.Core.Framework.Documents
         ICadOccurrence[] AllOccurrencesExceptRoot { get; }
 
         IEnumerable<ICadComponentOccurrence> Occurrences { get; }
+        IEnumerable<ICadComponentOccurrence> OccurrencesNotDeleted { get; }
 
         int OccurrenceCount { get; }
 
@@ -59,6 +68,28 @@ namespace Selmevex.Core.Framework.Documents
         ICadAssembly CreateCadAssembly();
 
         ICadInstance CreateCadInstance();
+        ICadPart CreateCadPart();
+        /// <summary>
+        /// A new part with the given id, or with a newly allocated one for null.
+        /// </summary>
+        ICadPart CreateCadPart(int? id);
+        /// <summary>
+        /// A copy of the document sharing the parts' heavy data; the flag also copies user views,
+        /// animations, the process plan and occurrence override colours.
+        /// </summary>
+        ICadDocument ShallowCopy(bool copyUserDefinedViewsAndAnimationsAndProcessPlanAndOverrideColors);
+        /// <summary>
+        /// The override colours of the occurrences, keyed by breadcrumb path.
+        /// </summary>
+        Dictionary<CadDocBreadCrumbPath, Color4f> GetOccurrenceOverrideColorMap();
+        /// <summary>
+        /// Sets the override colours of the occurrences found at the map's breadcrumb paths.
+        /// </summary>
+        void ApplyOccurrenceOverrideColorMap(Dictionary<CadDocBreadCrumbPath, Color4f> breadCrumbToOverrideColorMap);
+        /// <summary>
+        /// The occurrence of this product that matches an occurrence of another copy of it, or null.
+        /// </summary>
+        ICadComponentOccurrence FindMatchingOccurrence(ICadComponentOccurrence otherOccurrence);
 
         INamedView CreateNamedView(string name, RenderMode renderMode, int creatingActionId, ICadDagComponent ownerComponent);
 
@@ -95,6 +126,13 @@ namespace Selmevex.Core.Framework.Documents
         void Purge(IList<ICadEntity> deadEntities, int actionIdHint);
 
         void RebuildOccurrenceTree();
+
+        /// <summary>
+        /// Adds occurrences for root children that have none yet; rebuilds when there is no tree.
+        /// </summary>
+        void RefreshOccurrenceTree();
+
+        int AssemblyCount { get; }
 
         void RebuildFastNameIndex();
 
@@ -213,5 +251,29 @@ namespace Selmevex.Core.Framework.Documents
         void SetQueryRefreshWarning(int queryId, string message);
 
         void ResetAllQueryRefreshWarnings();
+
+        int PartCount { get; }
+
+        /// <summary>
+        /// Every part and assembly of the product.
+        /// </summary>
+        IEnumerable<ICadDagComponent> Components { get; }
+
+        /// <summary>
+        /// Records the representative text height of the annotations one import brought in.
+        /// </summary>
+        void AddGdtTextHeightInMeters(int actionId, float textHeightInMeters);
+
+        BBox BoundingBox { get; }
+
+        /// <summary>The bounding box of the parts' geometry only (no annotations or views).</summary>
+        BBox BoundingBoxGeometryOnly { get; }
+
+        IEnumerable<ICadGdtAnnotation> GdtAnnotationsNotDeleted { get; }
+
+        IEnumerable<ICadSupplementalGeometry> SupplementalGeometryNotDeleted { get; }
+
+        /// <summary>The product's view of that name, or null.</summary>
+        INamedView GetViewByName(string viewName);
     }
 }

@@ -18,5 +18,8 @@ namespace Selmevex.Core.Framework.Documents
         ICadFace FindFaceByPid(int facePid);
 
         void ClearFaces();
+    
+
+        int FaceCount { get; }
     }
 }

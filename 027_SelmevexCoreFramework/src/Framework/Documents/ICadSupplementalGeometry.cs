@@ -9,6 +9,8 @@ namespace Selmevex.Core.Framework.Documents
     /// </summary>
     public interface ICadSupplementalGeometry : ICadDisplayableChild
     {
+        SupplementalGeometryType SupplementalGeometryType { get; }
+
         /// <summary>
         /// The id the geometry has in the source CAD file.
         /// </summary>
@@ -20,5 +22,29 @@ namespace Selmevex.Core.Framework.Documents
         bool IsGeneratedCap { get; }
 
         ICadSupplementalGeometry DeepCopy(ICadDagComponent newOwner, bool keepOriginalId);
+    
+
+        /// <summary>Stores the exact curve data and its polyline; only for brep curves.</summary>
+        void CreateBrepCurveData(byte[] brepData, Primitives.Primitives polylineData);
+
+        /// <summary>
+        /// The fingerprint that finds this geometry while it is being imported.
+        /// </summary>
+        ICoreFingerprint TemporaryFingerprint { get; }
+
+        /// <summary>Makes this a plain reference geometry drawn by its own primitives.</summary>
+        void CreateReferenceGeometry();
+
+        /// <summary>Makes this a datum plane through the four outline corners.</summary>
+        void CreateDatumPlane(Utility.Math.Vector3d[] points4);
+
+        /// <summary>Makes this a datum axis from p1 to p2, drawn with the colour, font and width.</summary>
+        void CreateDatumAxis(Utility.Math.Vector3d p1, Utility.Math.Vector3d p2, Utility.Math.Color4f axisColor, Utility.Math.LineFont lineFont, float lineWidth, bool fixedSize = false);
+
+        /// <summary>Makes this a datum point.</summary>
+        void CreateDatumPoint(Utility.Math.Vector3d p1);
+
+        /// <summary>Makes this a datum coordinate system with the placement of the matrix.</summary>
+        void CreateDatumCoordinateSystem(Utility.Math.Matrix4x4 t, bool rightHand = true);
     }
 }

@@ -56,6 +56,11 @@ namespace Selmevex.Core.Framework.Documents
         void GenerateNewId();
 
         INamedView DeepCopy(ICadDocument newOwnerDocument);
+        INamedView DeepCopy(ICadDagComponent newOwnerComponent);
+        /// <summary>
+        /// Replaces a fingerprint of a collapsed occurrence wherever the view uses it.
+        /// </summary>
+        void ReplaceCollapsedFingerprint(ICoreFingerprint searchFp, ICoreFingerprint replaceFp);
 
         INamedView DeepCopy(ICadDocument newOwnerDocument, ICadDagComponent newOwnerComponent);
 
@@ -86,5 +91,24 @@ namespace Selmevex.Core.Framework.Documents
         INamedView TransformWithRespectToOwnerOccurrence(ICadComponentOccurrence ownerOccurrence, ICadProduct product);
 
         void Refresh(ICadProduct product, ICommandArgs args, ref ICommandOutputArgs outputArgs, bool isUpdateRecipe);
+
+        /// <summary>
+        /// Adds a section plane that clips the model in this view.
+        /// </summary>
+        void AddClippingPlane(Plane3d plane);
+
+        /// <summary>
+        /// Places the entity with the fingerprint differently in this view (e.g. exploded).
+        /// </summary>
+        void AddPlacement(ICoreFingerprint fp, PlacementInfo placementInfo);
+
+        /// <summary>
+        /// Moves the camera back along its direction so that the box fills the view.
+        /// </summary>
+        void CameraFitToBbox(BBox bbox);
+
+        int ClippingPlaneCount { get; }
+
+        void ClearEntitiesToShow();
     }
 }

@@ -13,9 +13,9 @@ namespace Selmevex.Core.Framework.Documents
         public static readonly AttributeDataConnectorId Imported = new AttributeDataConnectorId("5B0E4C7A-2D91-4F38-86A3-E17C9D2B40F6");
 
         /// <summary>
-        /// The connector of the standard attributes every document has.
+        /// The connector of the standard attributes every document has (the id recipes carry).
         /// </summary>
-        public static readonly AttributeDataConnectorId Standard = new AttributeDataConnectorId("9D3A61F2-7C48-4E0B-B259-3F8E6A1D07C4");
+        public static readonly AttributeDataConnectorId Standard = new AttributeDataConnectorId("3EA54A23-D783-423D-84D5-E86348D57BC7");
 
         /// <summary>
         /// The connector of process planning attributes.

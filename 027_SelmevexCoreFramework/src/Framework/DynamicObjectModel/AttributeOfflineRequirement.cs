@@ -11,7 +11,8 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         None,
 
         /// <summary>
-        /// Values are saved and used when the connector is not available.
+        /// Values need not be saved with the document's attributes: the connector keeps them
+        /// itself, as the imported attributes do.
         /// </summary>
         Optional,
 

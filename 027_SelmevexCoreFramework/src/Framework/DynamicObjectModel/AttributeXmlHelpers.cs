@@ -22,19 +22,21 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
     {
         private static readonly Dictionary<string, Type> TypesByShortName = new Dictionary<string, Type>
         {
-            { "s", typeof(string) },
-            { "b", typeof(bool) },
-            { "i", typeof(int) },
+            // Recipes write S, B, I, F, C and T (see the add-in's recipes); the codes are case-sensitive.
+            { "S", typeof(string) },
+            { "B", typeof(bool) },
+            { "I", typeof(int) },
             { "ui", typeof(uint) },
             { "l", typeof(long) },
             { "ul", typeof(ulong) },
             { "sh", typeof(short) },
             { "ush", typeof(ushort) },
             { "by", typeof(byte) },
-            { "f", typeof(float) },
+            { "F", typeof(float) },
             { "d", typeof(double) },
             { "m", typeof(decimal) },
-            { "dt", typeof(DateTime) },
+            { "T", typeof(DateTime) },
+            { "C", typeof(Color) },
             { "g", typeof(Guid) },
             { "t", typeof(DataTable) },
             { "ba", typeof(byte[]) },
@@ -141,6 +143,10 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
                     return Convert.ToBase64String(stream.ToArray());
                 }
             }
+            if (value is Color color)
+            {
+                return ColorToText(color);
+            }
             if (value is DateTime date)
             {
                 return XmlConvert.ToString(date, XmlDateTimeSerializationMode.RoundtripKind);
@@ -199,6 +205,10 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
                     return new Bitmap(image);
                 }
             }
+            if (type == typeof(Color))
+            {
+                return (Color)new ColorConverter().ConvertFromInvariantString(text);
+            }
             if (type == typeof(DateTime))
             {
                 return XmlConvert.ToDateTime(text, XmlDateTimeSerializationMode.RoundtripKind);
@@ -228,6 +238,16 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
                 }
             }
             return text;
+        }
+
+        /// <summary>
+        /// A colour as "R, G, B" (alpha left out when opaque), the way recipes write colours.
+        /// </summary>
+        private static string ColorToText(Color color)
+        {
+            return color.A == 255
+                ? string.Format(CultureInfo.InvariantCulture, "{0}, {1}, {2}", color.R, color.G, color.B)
+                : string.Format(CultureInfo.InvariantCulture, "{0}, {1}, {2}, {3}", color.A, color.R, color.G, color.B);
         }
 
         /// <summary>

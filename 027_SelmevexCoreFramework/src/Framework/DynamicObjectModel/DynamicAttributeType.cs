@@ -52,7 +52,11 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
             DisplayName = displayName ?? id.Name;
             ShortDisplayName = shortDisplayName ?? DisplayName;
             DataType = dataType;
-            OfflineValueRequirement = (OfflineValueRequirement)(int)offlineRequirement;
+            // Only preserved values go into the document's attribute section; the values of an
+            // optional attribute are kept by its connector (imported attributes write their own).
+            OfflineValueRequirement = offlineRequirement == AttributeOfflineRequirement.Preserved
+                ? OfflineValueRequirement.Preserved
+                : OfflineValueRequirement.None;
             IsReadOnly = (options & ReadOnlyOption) != 0;
             IsStrictEnumeration = (options & StrictEnumerationOption) != 0;
             IsSystemAttribute = (options & SystemAttributeOption) != 0;

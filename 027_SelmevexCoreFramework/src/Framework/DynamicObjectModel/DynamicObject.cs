@@ -64,10 +64,20 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
             return ToText(GetAttributeValue(attributeId));
         }
 
+        /// <summary>
+        /// The value recorded on import; for an attribute kept by a data connector (imported
+        /// attributes), the connector's value as long as no action has changed it.
+        /// </summary>
         public object GetOriginalAttributeValue(DynamicAttributeId attributeId)
         {
-            originalValues.TryGetValue(attributeId, out object value);
-            return value;
+            if (originalValues.TryGetValue(attributeId, out object value))
+            {
+                return value;
+            }
+            IDynamicAttributeType attribute = GetAttribute(attributeId);
+            return attribute?.DataConnector != null && !setValues.ContainsKey(attributeId)
+                ? attribute.DataConnector.GetValue(owner, attributeId)
+                : null;
         }
 
         public string GetOriginalAttributeValueAsText(DynamicAttributeId attributeId)
@@ -95,6 +105,11 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         public void SetAttributeValue(DynamicAttributeId attributeId, object value, int setterActionId)
         {
             IDynamicAttributeType attribute = GetExistingAttribute(attributeId);
+            if (attribute.DataConnector != null && !setValues.ContainsKey(attributeId) && !originalValues.ContainsKey(attributeId))
+            {
+                // The connector holds only the current value, so the first change keeps the original.
+                originalValues[attributeId] = attribute.DataConnector.GetValue(owner, attributeId);
+            }
             setValues[attributeId] = new SetValue(value, setterActionId);
             attribute.DataConnector?.SetValue(owner, attributeId, value, setterActionId);
         }

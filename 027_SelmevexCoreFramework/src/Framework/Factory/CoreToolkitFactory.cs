@@ -51,9 +51,19 @@ namespace Selmevex.Core.Framework.Factory
 
         private CoreToolkitFactory()
         {
+            formats = new List<IFormat>();
+            dataConnectors = new List<IAttributeDataConnector>();
+        }
+
+        /// <summary>
+        /// Creates the plug-ins once the factory is the instance, so that a format whose
+        /// constructor asks the factory for another format gets this (still filling) factory.
+        /// </summary>
+        private void CreatePlugIns()
+        {
             List<Type> plugInTypes = FindPlugInTypes();
-            formats = CreatePlugIns<IFormat>(plugInTypes);
-            dataConnectors = CreatePlugIns<IAttributeDataConnector>(plugInTypes);
+            formats.AddRange(CreatePlugIns<IFormat>(plugInTypes));
+            dataConnectors.AddRange(CreatePlugIns<IAttributeDataConnector>(plugInTypes));
         }
 
         /// <summary>
@@ -68,6 +78,7 @@ namespace Selmevex.Core.Framework.Factory
                     if (instance == null)
                     {
                         instance = new CoreToolkitFactory();
+                        instance.CreatePlugIns();
                     }
                     return instance;
                 }
@@ -90,6 +101,11 @@ namespace Selmevex.Core.Framework.Factory
         /// Whether tessellation keeps optimized meshes in the mesh cache.
         /// </summary>
         public bool EnableMeshOptimizationCache { get; set; }
+
+        /// <summary>
+        /// The geometry kernel shared by the toolkits of this client; set by the kernel on first use.
+        /// </summary>
+        public Kernel.ICadKernel CadKernel { get; set; }
 
         /// <summary>
         /// The variables, such as "projectroot", that recipe steps are preprocessed with.
@@ -217,11 +233,27 @@ namespace Selmevex.Core.Framework.Factory
                     assemblyTypes = e.Types.Where(type => type != null).ToArray();
                 }
 
-                types.AddRange(assemblyTypes.Where(type => type.IsClass && !type.IsAbstract && type.IsVisible
-                                                          && !type.ContainsGenericParameters
-                                                          && type.GetConstructor(Type.EmptyTypes) != null));
+                types.AddRange(assemblyTypes.Where(IsPlugInCandidate));
             }
             return types;
+        }
+
+        /// <summary>
+        /// Whether the type is a public concrete class with a parameterless constructor. A type
+        /// whose base or members come from an assembly that is not installed is not.
+        /// </summary>
+        private static bool IsPlugInCandidate(Type type)
+        {
+            try
+            {
+                return type.IsClass && !type.IsAbstract && type.IsVisible && !type.ContainsGenericParameters
+                       && type.GetConstructor(Type.EmptyTypes) != null;
+            }
+            catch (Exception e) when (e is TypeLoadException || e is FileNotFoundException || e is FileLoadException)
+            {
+                Trace.TraceInformation("Skipped '{0}' while looking for format adapters: {1}", type.FullName, e.Message);
+                return false;
+            }
         }
 
         /// <summary>
@@ -267,12 +299,19 @@ namespace Selmevex.Core.Framework.Factory
                 {
                     plugIns.Add((T)Activator.CreateInstance(type));
                 }
-                catch (TargetInvocationException e)
+                catch (Exception e) when (e is TargetInvocationException || e is TypeLoadException || e is FileNotFoundException
+                                          || e is FileLoadException || e is MissingMethodException)
                 {
                     Trace.TraceWarning("Could not create '{0}': {1}", type.FullName, e.InnerException?.Message ?? e.Message);
                 }
             }
             return plugIns;
         }
+
+        /// <summary>
+        /// Whether inspection planning (Qip) is on: imports then keep annotation envelopes and
+        /// split annotations that share graphics, and Qip attributes are named without prefixes.
+        /// </summary>
+        public bool IsQipEnabled { get; set; }
     }
 }

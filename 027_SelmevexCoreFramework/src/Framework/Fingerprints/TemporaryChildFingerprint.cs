@@ -36,7 +36,15 @@ namespace Selmevex.Core.Framework.Fingerprints
         /// <summary>
         /// The document id of the owning part or assembly.
         /// </summary>
-        public int ComponentId { get; }
+        public int ComponentId { get; private set; }
+
+        /// <summary>
+        /// Moves the fingerprint to another owning component, e.g. when the owner is merged away.
+        /// </summary>
+        public void ResetComponentId(int componentId)
+        {
+            ComponentId = componentId;
+        }
 
         /// <summary>
         /// The occurrence the item is shown under, or null for every occurrence.

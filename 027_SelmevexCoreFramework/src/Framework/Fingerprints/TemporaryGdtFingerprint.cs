@@ -43,9 +43,15 @@ namespace Selmevex.Core.Framework.Fingerprints
         /// <summary>
         /// The same annotation, shown only under the occurrence at the given path.
         /// </summary>
-        public TemporaryGdtFingerprint WithSpecifiedOccurrence(CadDocBreadCrumbPath occurrencePath)
+        public TemporaryGdtFingerprint WithSpecifiedOccurrence(Formats.IdBasedPath<int> occurrencePath)
         {
-            return new TemporaryGdtFingerprint(GdtId, GdtType, Name, Signature, ComponentId, occurrencePath);
+            var path = occurrencePath as CadDocBreadCrumbPath;
+            if (path == null && occurrencePath != null)
+            {
+                path = new CadDocBreadCrumbPath();
+                path.AddPath(occurrencePath.Path);
+            }
+            return new TemporaryGdtFingerprint(GdtId, GdtType, Name, Signature, ComponentId, path);
         }
     }
 }

@@ -45,9 +45,15 @@ namespace Selmevex.Core.Framework.Fingerprints
         /// <summary>
         /// The same geometry, shown only under the occurrence at the given path.
         /// </summary>
-        public TemporarySupplementalGeometryFingerprint WithSpecifiedOccurrence(CadDocBreadCrumbPath occurrencePath)
+        public TemporarySupplementalGeometryFingerprint WithSpecifiedOccurrence(Formats.IdBasedPath<int> occurrencePath)
         {
-            return new TemporarySupplementalGeometryFingerprint(SupplementalGeometryId, SupplementalGeometryType, Name, Signature, ComponentId, occurrencePath);
+            var path = occurrencePath as CadDocBreadCrumbPath;
+            if (path == null && occurrencePath != null)
+            {
+                path = new CadDocBreadCrumbPath();
+                path.AddPath(occurrencePath.Path);
+            }
+            return new TemporarySupplementalGeometryFingerprint(SupplementalGeometryId, SupplementalGeometryType, Name, Signature, ComponentId, path);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using Selmevex.Core.Framework.Documents;
+using Selmevex.Core.Framework.Preferences;
 using Selmevex.Core.Framework.Utility;
 
 namespace Selmevex.Core.Framework.Formats
@@ -28,5 +29,31 @@ namespace Selmevex.Core.Framework.Formats
         /// Options the last read settled on that the import step should keep; null when none.
         /// </summary>
         ICommandOptions OptionsToCopyBackToCommandArgs { get; }
+
+        /// <summary>
+        /// Fresh import settings holding the options of the step, e.g. for a settings editor.
+        /// </summary>
+        ICoreApplicationSettings GetApplicationSettingsFromImportOptions(IArgsWithOptions args);
+
+        /// <summary>
+        /// Fresh export settings holding the options of the step, e.g. for a settings editor.
+        /// </summary>
+        ICoreApplicationSettings GetApplicationSettingsFromExportOptions(IArgsWithOptions args);
+
+        /// <summary>
+        /// Stores the keyed import settings as options of the step.
+        /// </summary>
+        void SetImportOptionsFromApplicationSettings(IArgsWithOptions args, ICoreApplicationSettings settings);
+
+        /// <summary>
+        /// Stores the keyed export settings as options of the step.
+        /// </summary>
+        void SetExportOptionsFromApplicationSettings(IArgsWithOptions args, ICoreApplicationSettings settings);
+
+        /// <summary>
+        /// The generic import options of the format (PMI, attribute and supplemental geometry
+        /// scopes...), applied by the next read.
+        /// </summary>
+        Kernel.ImportOptions GetImportOptions();
     }
 }

@@ -23,6 +23,26 @@ namespace Selmevex.Core.Framework.Formats
         bool CanHandleExportFile(string fileName);
 
         /// <summary>
+        /// The extensions, with the dot, of the files this format reads; empty when it reads none.
+        /// </summary>
+        string[] GetImportSupportedFileExtensions();
+
+        /// <summary>
+        /// The extensions, with the dot, of the files this format writes; empty when it writes none.
+        /// </summary>
+        string[] GetExportSupportedFileExtensions();
+
+        /// <summary>
+        /// The <see cref="EFormatGroupType"/> bits saying which lists and dialogs the format is in.
+        /// </summary>
+        uint GetFormatGroupType();
+
+        /// <summary>
+        /// Whether what the format needs besides its licence is installed.
+        /// </summary>
+        bool IsReadyForUse();
+
+        /// <summary>
         /// The settings that control reading; null when the format has none.
         /// </summary>
         ICoreApplicationSettings ImportPreferences { get; }
@@ -31,6 +51,11 @@ namespace Selmevex.Core.Framework.Formats
         /// The settings that control writing; null when the format has none.
         /// </summary>
         ICoreApplicationSettings ExportPreferences { get; }
+
+        /// <summary>
+        /// Whether the licence needed to read this format is held.
+        /// </summary>
+        bool ReadLicensed { get; }
 
         /// <summary>
         /// Whether the licence needed to write this format is held.

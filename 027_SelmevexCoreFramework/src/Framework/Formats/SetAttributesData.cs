@@ -83,6 +83,12 @@ namespace Selmevex.Core.Framework.Formats
                 writer.WriteStartElement(ValueElement);
                 writer.WriteAttributeString("Id", value.AttributeId.ToString());
                 Type type = value.DataType ?? value.AttributeValue?.GetType();
+                // A {{{ }}} expression given for an attribute of another type is text until it
+                // is evaluated, so it is written as the text it is.
+                if (value.AttributeValue != null && type != null && !type.IsInstanceOfType(value.AttributeValue))
+                {
+                    type = value.AttributeValue.GetType();
+                }
                 if (type != null)
                 {
                     writer.WriteAttributeString("Type", AttributeXmlHelpers.GetOptimizedTypeString(type));

@@ -13,7 +13,7 @@ namespace Selmevex.Core.Framework.Primitives
     /// added shows up in the group.
     /// </summary>
     [Serializable]
-    public class PrimitiveGroup
+    public class PrimitiveGroup : IPrimitiveGroup
     {
         public PrimitiveGroup(PrimitiveType primitiveType, Color4f color)
             : this(primitiveType, color, GroupType.Default, 0, 1f, LineFont.Continuous)
@@ -60,6 +60,8 @@ namespace Selmevex.Core.Framework.Primitives
         public LineFont LineFont { get; }
 
         public List<List<int>> VertexIndexData { get; } = new List<List<int>>();
+
+        IEnumerable<IList<int>> IPrimitiveGroup.VertexIndexData => VertexIndexData;
 
         /// <summary>
         /// Adds one index list, kept by reference.

@@ -18,7 +18,7 @@ namespace Selmevex.Core.Framework.Primitives
     /// UnRegisterSponsor is called. In XML it is one "Prims" element.
     /// </summary>
     [Serializable]
-    public class Primitives : MarshalByRefObject
+    public class Primitives : MarshalByRefObject, IPrimitives
     {
         private readonly List<ImmutablePrimitiveCoord> vertices = new List<ImmutablePrimitiveCoord>();
         private readonly List<ImmutablePrimitiveCoord> normals = new List<ImmutablePrimitiveCoord>();
@@ -421,6 +421,28 @@ namespace Selmevex.Core.Framework.Primitives
                     float.Parse(parts[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture),
                     float.Parse(parts[i + 2], NumberStyles.Float, CultureInfo.InvariantCulture));
             }
+        }
+
+        public PrimitiveGroup NewOrReusePrimitiveGroup(PrimitiveType primitiveType, Color4f color)
+        {
+            return NewOrReusePrimitiveGroup(primitiveType, color, LineFont.Continuous, 1f);
+        }
+
+        /// <summary>
+        /// The default-type group with the same kind, colour, font and width, or a new one added
+        /// to these primitives.
+        /// </summary>
+        public PrimitiveGroup NewOrReusePrimitiveGroup(PrimitiveType primitiveType, Color4f color, LineFont lineFont, float lineWidth)
+        {
+            PrimitiveGroup group = primitiveGroups.FirstOrDefault(g => g.GroupPrimitiveType == primitiveType
+                && g.GroupType == GroupType.Default && g.LineFont == lineFont && g.LineWidth == lineWidth
+                && (g.Color == null ? color == null : color != null && g.Color.Equals(color)));
+            if (group == null)
+            {
+                group = new PrimitiveGroup(primitiveType, color, GroupType.Default, 0, lineWidth, lineFont);
+                primitiveGroups.Add(group);
+            }
+            return group;
         }
     }
 }

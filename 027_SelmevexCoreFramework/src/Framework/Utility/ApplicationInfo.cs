@@ -57,5 +57,16 @@ namespace Selmevex.Core.Framework.Utility
             string entryName = entryAssembly.GetName().Name;
             return Array.Exists(ServerProgramNames, name => string.Equals(name, entryName, StringComparison.OrdinalIgnoreCase));
         }
+
+        /// <summary>
+        /// The folder for the suite's temporary files ("SelmevexCore" in the user's temp folder),
+        /// created when missing. The path ends with a directory separator.
+        /// </summary>
+        public static string GetSelmevexCoreTempDirectoryPath()
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "SelmevexCore");
+            System.IO.Directory.CreateDirectory(path);
+            return path + System.IO.Path.DirectorySeparatorChar;
+        }
     }
 }

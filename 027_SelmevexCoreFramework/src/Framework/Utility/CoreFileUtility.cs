@@ -48,6 +48,31 @@ namespace Selmevex.Core.Framework.Utility
                 : root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
 
+        /// <summary>
+        /// The name made safe as a file name on any system: characters that Windows or this
+        /// system forbid in file names, and control characters, become '_'. Null gives "".
+        /// </summary>
+        public static string SanitizeName(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                return string.Empty;
+            }
+
+            char[] invalid = Path.GetInvalidFileNameChars();
+            var result = name.ToCharArray();
+            for (int i = 0; i < result.Length; i++)
+            {
+                char c = result[i];
+                if (char.IsControl(c) || "\\/:*?\"<>|".IndexOf(c) >= 0 || Array.IndexOf(invalid, c) >= 0)
+                {
+                    result[i] = '_';
+                }
+            }
+
+            return new string(result);
+        }
+
         private static string EndWithSeparator(string path)
         {
             if (path.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)

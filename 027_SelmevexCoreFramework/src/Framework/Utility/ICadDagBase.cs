@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Selmevex.Core.Framework.Documents;
 
 namespace Selmevex.Core.Framework.Utility
@@ -21,5 +22,7 @@ namespace Selmevex.Core.Framework.Utility
         void ResetPublishedName(string name);
 
         void UpdateTimestamp();
+
+        IEnumerable<DynamicObjectModel.DynamicAttributeId> GetImportedAttributeIds();
     }
 }

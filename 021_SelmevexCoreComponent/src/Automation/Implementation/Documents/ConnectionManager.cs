@@ -1,17 +1,18 @@
+using System.Data;
 using System.Data.SqlClient;
 
 namespace Selmevex.Core.Component.Automation.Implementation.Documents
 {
-    public class ConnectionManager
+    public partial class ConnectionManager
     {
         private ConnectionManager() { }
 
-        public static SqlConnection Session
+        public static IDbConnection Session
         {
             get
             {
                 // Each read opens a new connection. The caller owns it and must dispose it.
-                SqlConnection conn = new SqlConnection(ConnectionString);
+                IDbConnection conn = CreateConnection(ConnectionString);
                 conn.Open();
                 return conn;
             }

@@ -15,7 +15,7 @@ namespace Selmevex.Core.Component.Automation.Implementation.Documents
     {
         private static MappingSource mappingSource = new AttributeMappingSource();
 
-        public CoreServerDataContext(string connection) : base(connection, mappingSource)
+        public CoreServerDataContext(string connection) : base(ConnectionManager.CreateConnection(connection), mappingSource)
         {
         }
         public CoreServerDataContext(IDbConnection connection) : base(connection, mappingSource)

@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 
 using Selmevex.Core.Framework.Connectors;
 using Selmevex.Core.Framework.Documents;
-using Parameters = Selmevex.Core.Framework.Documents.Parameters;
-using Parameter = Selmevex.Core.Framework.Documents.Parameter;
 
 namespace Selmevex.Core.Component.Automation.Implementation.Documents
 {

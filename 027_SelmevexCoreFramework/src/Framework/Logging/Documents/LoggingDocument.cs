@@ -8,7 +8,7 @@ namespace Selmevex.Core.Framework.Logging.Documents
     /// The application log. Entries go to the trace listeners as
     /// "time [level] category: message".
     /// </summary>
-    public class LoggingDocument
+    public partial class LoggingDocument
     {
         private static readonly LoggingDocument instance = new LoggingDocument();
 
@@ -21,6 +21,11 @@ namespace Selmevex.Core.Framework.Logging.Documents
             get { return instance; }
         }
 
+        /// <summary>
+        /// Entries below this level are dropped.
+        /// </summary>
+        public LoggingLevel LoggingLevel { get; set; } = LoggingLevel.Verbose;
+
         public static void LogError(string message)
         {
             Instance.Log(LoggingLevel.Error, "error", message);
@@ -28,8 +33,30 @@ namespace Selmevex.Core.Framework.Logging.Documents
 
         public void Log(LoggingLevel level, string category, string message)
         {
+            if (level < LoggingLevel)
+            {
+                return;
+            }
+
             Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss} [{1}] {2}: {3}",
-                DateTime.Now, level, category, message));
+                DateTime.Now, LevelName(level), category, message));
+        }
+
+        /// <summary>
+        /// One spelling per level; the enum has several names for each value.
+        /// </summary>
+        private static string LevelName(LoggingLevel level)
+        {
+            switch (level)
+            {
+                case LoggingLevel.Verbose: return "Verbose";
+                case LoggingLevel.Info: return "Info";
+                case LoggingLevel.OUTPUT: return "Output";
+                case LoggingLevel.Warning: return "Warning";
+                case LoggingLevel.Error: return "Error";
+                case LoggingLevel.Fatal: return "Fatal";
+                default: return level.ToString();
+            }
         }
     }
 }

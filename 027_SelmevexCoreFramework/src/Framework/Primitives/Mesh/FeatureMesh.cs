@@ -91,6 +91,80 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
             }
         }
 
+        /// <summary>
+        /// Splits each face into one face per planar region of its triangles. A face's first
+        /// region keeps its pid and the others get new pids past the highest of the mesh; the new
+        /// faces keep the face's colour and hold one strip per triangle. Degenerate triangles stay
+        /// with the face's first region.
+        /// </summary>
+        public void DivideMeshIntoFacesByRegion()
+        {
+            CollectTriangles();
+            var vertexTriangles = new List<int[]>();
+            foreach (TriStripFace face in mesh.TriStripFaceList)
+            {
+                foreach (int[] triangle in face.GetTriangles())
+                {
+                    int[] p = triangle.Select(v => mesh.Vertex2PositionMap[v]).ToArray();
+                    if (p[0] != p[1] && p[1] != p[2] && p[0] != p[2])
+                    {
+                        vertexTriangles.Add(triangle);
+                    }
+                }
+            }
+
+            var groups = new List<(int face, List<int[]> triangles)>();
+            var firstGroupOfFace = new Dictionary<int, List<int[]>>();
+            var assigned = new bool[triangles.Count];
+            foreach (List<int> region in PlanarRegions())
+            {
+                foreach (IGrouping<int, int> byFace in region.GroupBy(t => triangleFaces[t]))
+                {
+                    var list = byFace.Select(t => vertexTriangles[t]).ToList();
+                    groups.Add((byFace.Key, list));
+                    if (!firstGroupOfFace.ContainsKey(byFace.Key))
+                    {
+                        firstGroupOfFace.Add(byFace.Key, list);
+                    }
+                    foreach (int t in byFace)
+                    {
+                        assigned[t] = true;
+                    }
+                }
+            }
+
+            List<TriStripFace> oldFaces = mesh.TriStripFaceList.ToList();
+            int nextPid = oldFaces.Count == 0 ? 1 : oldFaces.Max(f => f.FacePid) + 1;
+            var newFaces = new List<TriStripFace>();
+            var pidUsed = new HashSet<int>();
+            foreach (var (faceIndex, list) in groups.OrderBy(g => g.face))
+            {
+                TriStripFace old = oldFaces[faceIndex];
+                var face = old.HasColorAttribute ? new TriStripFace(old.Color) { HasColorAttribute = true } : new TriStripFace();
+                face.FacePid = pidUsed.Add(old.FacePid) ? old.FacePid : nextPid++;
+                if (firstGroupOfFace[faceIndex] == list)
+                {
+                    for (int t = 0; t < assigned.Length; t++)
+                    {
+                        if (!assigned[t] && triangleFaces[t] == faceIndex)
+                        {
+                            list.Add(vertexTriangles[t]);
+                        }
+                    }
+                }
+                foreach (int[] triangle in list)
+                {
+                    var strip = new TriStrip();
+                    strip.vertexList.AddRange(triangle);
+                    face.StripData.Add(strip);
+                }
+                newFaces.Add(face);
+            }
+
+            mesh.TriStripFaceList.Clear();
+            mesh.TriStripFaceList.AddRange(newFaces);
+        }
+
         private void CollectTriangles()
         {
             for (int f = 0; f < mesh.TriStripFaceList.Count; f++)

@@ -168,6 +168,103 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
             }
         }
 
+        /// <summary>
+        /// Adds copies of the other mesh's vertices after this mesh's own, and each of its faces'
+        /// strips to the first face here of the same colour (faces without a colour of their own
+        /// go together); a face with no such match is added as it is.
+        /// </summary>
+        public void AppendStrips(IPartMesh other)
+        {
+            int firstAppended = TriStripFaceList.Count;
+            Append(other);
+            List<TriStripFace> appended = TriStripFaceList.GetRange(firstAppended, TriStripFaceList.Count - firstAppended);
+            TriStripFaceList.RemoveRange(firstAppended, appended.Count);
+            foreach (TriStripFace face in appended)
+            {
+                TriStripFace match = TriStripFaceList.FirstOrDefault(f => f.HasColorAttribute == face.HasColorAttribute
+                    && (!f.HasColorAttribute || Equals(f.Color, face.Color)));
+                if (match == null)
+                {
+                    TriStripFaceList.Add(face);
+                }
+                else
+                {
+                    match.StripData.AddRange(face.StripData);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds the face; one that is not a TriStripFace is added as a TriStripFace copy.
+        /// </summary>
+        public void AddFace(ITriStripFace face)
+        {
+            if (!(face is TriStripFace triStripFace))
+            {
+                triStripFace = new TriStripFace { FacePid = face.FacePid, Color = face.Color, HasColorAttribute = face.HasColorAttribute };
+                triStripFace.StripData.AddRange(face.StripData);
+            }
+
+            TriStripFaceList.Add(triStripFace);
+        }
+
+        public void BurnDefaultColorIntoMesh(Color4f color)
+        {
+            foreach (TriStripFace face in TriStripFaceList.Where(f => !f.HasColorAttribute))
+            {
+                face.Color = color;
+                face.HasColorAttribute = true;
+            }
+        }
+
+        /// <summary>
+        /// A copy with the same positions, normals and vertices, and only the faces whose own
+        /// colour packs to the same value as the colour; faces without a colour are left out.
+        /// </summary>
+        public PartMesh CopyByColor(Color4f color)
+        {
+            var copy = new PartMesh();
+            copy.PositionList.AddRange(PositionList);
+            copy.NormalList.AddRange(NormalList);
+            copy.Vertex2PositionMap.AddRange(Vertex2PositionMap);
+            copy.Vertex2NormalMap.AddRange(Vertex2NormalMap);
+            uint packed = color.ToUint32();
+            foreach (TriStripFace face in TriStripFaceList.Where(f => f.HasColorAttribute && f.Color != null && f.Color.ToUint32() == packed))
+            {
+                copy.TriStripFaceList.Add(CopyFace(face, v => v, false));
+            }
+            return copy;
+        }
+
+        /// <summary>
+        /// Positions and edge points go through the whole matrix; normals through its rotation
+        /// part only and are made unit length again.
+        /// </summary>
+        public void ApplyTransform(Matrix4x4 transform)
+        {
+            for (int i = 0; i < PositionList.Count; i++)
+            {
+                Coords3f p = PositionList[i];
+                PositionList[i] = new Coords3f(transform.TransformPosition(ToVector(p)));
+            }
+            for (int i = 0; i < NormalList.Count; i++)
+            {
+                NormalList[i] = new Coords3f(transform.TransformNormal(ToVector(NormalList[i])).NormalizeInPlace());
+            }
+            foreach (EdgeCurve edge in EdgeList)
+            {
+                for (int i = 0; i < edge.Points.Count; i++)
+                {
+                    edge.Points[i] = new Coords3f(transform.TransformPosition(ToVector(edge.Points[i])));
+                }
+            }
+        }
+
+        public int GetLargestFaceId()
+        {
+            return GetHighestFacePid();
+        }
+
         public PartMesh Copy()
         {
             var copy = new PartMesh();
@@ -795,6 +892,44 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
         {
             return (text ?? string.Empty).Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(t => int.Parse(t, CultureInfo.InvariantCulture));
+        }
+
+        public PartMeshType PartMeshType { get; set; } = PartMeshType.TRI_STRIPS;
+
+        /// <summary>
+        /// The mesh as display primitives: one triangle-strip group per face (in the face's
+        /// colour) and one line-strip group per edge; the reverse of the constructor from
+        /// primitives.
+        /// </summary>
+        public Primitives ToPrimitives()
+        {
+            var primitives = new Primitives();
+            var positionIndex = new Dictionary<int, int>();
+            Func<int, int> vertexOf = meshVertex =>
+            {
+                int position = meshVertex < Vertex2PositionMap.Count ? Vertex2PositionMap[meshVertex] : meshVertex;
+                if (!positionIndex.TryGetValue(position, out int index))
+                {
+                    index = primitives.AddVertex(PositionList[position]);
+                    positionIndex.Add(position, index);
+                }
+                return index;
+            };
+
+            foreach (TriStripFace face in TriStripFaceList)
+            {
+                var group = new PrimitiveGroup(PrimitiveType.TriangleStrip, face.Color ?? Color4f.DefaultColor);
+                foreach (TriStrip strip in face.StripData)
+                {
+                    primitives.AddVertexIndexList(group, strip.vertexList.Select(vertexOf).ToList());
+                }
+            }
+            foreach (EdgeCurve edge in EdgeList)
+            {
+                var group = new PrimitiveGroup(PrimitiveType.LineStrip, Color4f.Black);
+                primitives.AddVertexIndexList(group, edge.Points.Select(point => primitives.AddVertex(point)).ToList());
+            }
+            return primitives;
         }
     }
 }

@@ -180,5 +180,27 @@ namespace Selmevex.Core.Framework.Utility.Math
             min.Set(System.Math.Min(min.X, x), System.Math.Min(min.Y, y), System.Math.Min(min.Z, z));
             max.Set(System.Math.Max(max.X, x), System.Math.Max(max.Y, y), System.Math.Max(max.Z, z));
         }
+
+        /// <summary>
+        /// Whether the other box lies inside this one (edges may touch). An empty box encloses
+        /// nothing and is enclosed by nothing.
+        /// </summary>
+        public bool Encloses(BBox other)
+        {
+            return Encloses(other, 0.0);
+        }
+
+        /// <summary>
+        /// Whether the other box lies inside this one grown by the tolerance on every side.
+        /// </summary>
+        public bool Encloses(BBox other, double tolerance)
+        {
+            if (other == null || IsEmpty() || other.IsEmpty())
+            {
+                return false;
+            }
+            return other.Min.X >= Min.X - tolerance && other.Min.Y >= Min.Y - tolerance && other.Min.Z >= Min.Z - tolerance
+                   && other.Max.X <= Max.X + tolerance && other.Max.Y <= Max.Y + tolerance && other.Max.Z <= Max.Z + tolerance;
+        }
     }
 }

@@ -22,6 +22,11 @@ namespace Selmevex.Core.Framework.Utility.Math
         /// </summary>
         public static readonly Color4f DefaultColor = new Color4f(0.7f, 0.7f, 0.7f);
 
+        /// <summary>
+        /// The grey given to imported parts that bring no colour of their own.
+        /// </summary>
+        public static readonly Color4f GunMetalGray = new Color4f(0.553f, 0.569f, 0.553f);
+
         public Color4f(float r, float g, float b)
             : this(r, g, b, 1f)
         {

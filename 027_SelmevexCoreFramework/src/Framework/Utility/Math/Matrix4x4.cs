@@ -168,11 +168,54 @@ namespace Selmevex.Core.Framework.Utility.Math
         }
 
         /// <summary>
+        /// The axes the rotation maps X, Y and Z to (the first three rows), as SetRotations sets them.
+        /// </summary>
+        public Vector3d GetXRotation()
+        {
+            return new Vector3d(M11, M12, M13);
+        }
+
+        public Vector3d GetYRotation()
+        {
+            return new Vector3d(M21, M22, M23);
+        }
+
+        public Vector3d GetZRotation()
+        {
+            return new Vector3d(M31, M32, M33);
+        }
+
+        /// <summary>
         /// Like SetRotations, but left-handed: Z maps to the negated cross product of the two axes.
         /// </summary>
         public void SetLHRotations(Vector3d xAxis, Vector3d yAxis)
         {
             SetAxes(xAxis, yAxis, yAxis.Cross(xAxis));
+        }
+
+        /// <summary>
+        /// Removes scaling and shearing: the X axis is made unit length, the Y axis perpendicular
+        /// to it and unit length, and the Z axis their cross product, turned to the side the old Z
+        /// axis was on so that a mirror stays a mirror. The translation is kept; the last column
+        /// becomes 0, 0, 0, 1.
+        /// </summary>
+        public void MakeRigidTransform()
+        {
+            Vector3d xAxis = new Vector3d(M11, M12, M13).Normalize();
+            Vector3d oldY = new Vector3d(M21, M22, M23);
+            Vector3d oldZ = new Vector3d(M31, M32, M33);
+            Vector3d yAxis = oldY.Subtract(xAxis.Scale(oldY.Dot(xAxis))).Normalize();
+            Vector3d zAxis = xAxis.Cross(yAxis);
+            if (zAxis.Dot(oldZ) < 0.0)
+            {
+                zAxis = zAxis.Scale(-1.0);
+            }
+
+            SetAxes(xAxis, yAxis, zAxis);
+            M14 = 0.0;
+            M24 = 0.0;
+            M34 = 0.0;
+            M44 = 1.0;
         }
 
         /// <summary>

@@ -53,5 +53,23 @@ namespace Selmevex.Core.Framework.Utility.Math
         {
             return PointOnPlane + " " + NormalVector;
         }
+
+        /// <summary>
+        /// The foot of the perpendicular from the point onto the plane. Returns false (and the
+        /// point itself) when the plane has no normal.
+        /// </summary>
+        public bool ProjectPointOntoPlane(Vector3d point, out Vector3d projectedPoint)
+        {
+            double length = NormalVector.Length();
+            if (length < 1.0E-12)
+            {
+                projectedPoint = new Vector3d(point);
+                return false;
+            }
+            Vector3d normal = NormalVector.Scale(1.0 / length);
+            double distance = point.Subtract(PointOnPlane).Dot(normal);
+            projectedPoint = point.Subtract(normal.Scale(distance));
+            return true;
+        }
     }
 }

@@ -160,6 +160,17 @@ namespace Selmevex.Core.Framework.Utility.Math
             return new Vector3d(this).NormalizeInPlace();
         }
 
+        /// <summary>
+        /// Rounds each coordinate in place to the number of decimal places.
+        /// </summary>
+        public Vector3d RoundOff(int decimals)
+        {
+            X = System.Math.Round(X, decimals);
+            Y = System.Math.Round(Y, decimals);
+            Z = System.Math.Round(Z, decimals);
+            return this;
+        }
+
         public Vector3d NormalizeInPlace()
         {
             double length = Length();

@@ -971,7 +971,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // A distance-between tolerance can lack face attachments. The faces of both its origin
             // feature and its target feature are attached explicitly. The same feature variable is
             // reused, and the second call overwrites it.
-            if (dimXpertDistanceBetweenDimTol.GetOriginFeature(ref feature, ref featureSourceUsage))
+            if (dimXpertDistanceBetweenDimTol.GetOriginFeature(out feature, out featureSourceUsage))
             {
                 if (feature.GetFaceCount() > 0)
                 {
@@ -983,7 +983,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
             }
 
-            if (dimXpertDistanceBetweenDimTol.GetFeature(ref feature, ref featureSourceUsage))
+            if (dimXpertDistanceBetweenDimTol.GetFeature(out feature, out featureSourceUsage))
             {
                 if (feature.GetFaceCount() > 0)
                 {

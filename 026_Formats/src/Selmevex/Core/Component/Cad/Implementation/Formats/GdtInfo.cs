@@ -1,4 +1,3 @@
-using PkModel;
 using System.Collections.Generic;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats

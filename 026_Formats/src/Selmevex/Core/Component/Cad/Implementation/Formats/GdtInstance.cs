@@ -1,4 +1,4 @@
-using static Selmevex.Core.Component.Cad.Implementation.Formats.Module1;
+using static Module1;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats
 {

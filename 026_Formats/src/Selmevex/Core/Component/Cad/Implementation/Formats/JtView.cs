@@ -2,7 +2,6 @@ using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Utility.Math;
 using System;
 using System.Collections.Generic;
-using Attribute = Selmevex.Core.Framework.Model.Attribute;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats
 {

@@ -3,7 +3,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
     /// <summary>
     /// Helper functions for JT related code
     /// </summary>
-    public class JtViewUtil
+    public partial class JtViewUtil
     {
     }
 }

@@ -1,0 +1,64 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using Selmevex.Core.Framework.Documents;
+using Selmevex.Core.Framework.DynamicObjectModel;
+using Xunit;
+
+namespace Selmevex.Core.Tests.Documents
+{
+    [Collection(ProductCollection.Name)]
+    public class CadDocumentXmlTests
+    {
+        private static readonly DynamicAttributeId Material = DynamicAttributeId.CreateImportedId("Material");
+
+        /// <summary>
+        /// Writes the document as the CGX root element, indented as document files are.
+        /// </summary>
+        private static string Write(CadDocument document)
+        {
+            var text = new StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { Indent = true }))
+            {
+                writer.WriteStartElement("CgxFileFormat");
+                document.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            return text.ToString();
+        }
+
+        private static CadDocument Read(string xml)
+        {
+            var document = new CadDocument();
+            using (XmlReader reader = XmlReader.Create(new StringReader(xml)))
+            {
+                reader.MoveToContent();
+                document.ReadXml(reader);
+            }
+            return document;
+        }
+
+        [Fact]
+        public void ProductWrittenToXmlReadsBackEqual()
+        {
+            var product = TestProduct.Open();
+            TestProduct.AddAttribute(product.BoltInstance, "Torque", 25.0);
+            product.Bolt.SetAttributeValue(Material, "Brass", 2);
+            string xml = Write(product.Document);
+
+            CadDocument copy = Read(xml);
+
+            Assert.Equal(xml, Write(copy));
+            ICadProduct read = copy.GetProduct();
+            ICadPart bolt = read.Parts.Single(p => p.Name == "Bolt");
+            Assert.Equal(new object[] { "Brass", "Steel" }, new[] { bolt.GetAttributeValue(Material), bolt.GetOriginalAttributeValue(Material) });
+            ICadInstance boltInstance = read.RootAssembly.Instances.Single(i => i.ReferencedEntity == bolt);
+            Assert.Equal(25.0, boltInstance.GetAttributeValue(DynamicAttributeId.CreateImportedId("Torque")));
+            ICadPart plate = read.Parts.Single(p => p.Name == "Plate");
+            Assert.Equal(new[] { "Bolt", "Plate" }, read.RootAssembly.Instances.Select(i => i.ReferencedEntity.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Flatness" }, plate.GdtAnnotations.Select(g => g.PublishedName));
+            Assert.Equal(new[] { "Front" }, plate.Views.Select(v => v.Name));
+        }
+    }
+}

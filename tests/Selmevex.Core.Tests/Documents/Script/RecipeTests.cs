@@ -1,0 +1,181 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using Selmevex.Core.Framework.CommandSets;
+using Selmevex.Core.Framework.Documents;
+using Selmevex.Core.Framework.Documents.Script;
+using Selmevex.Core.Framework.Documents.Script.CommandArgs;
+using Selmevex.Core.Framework.DynamicObjectModel;
+using Selmevex.Core.Framework.Fingerprints;
+using Selmevex.Core.Framework.Utility;
+using Xunit;
+
+namespace Selmevex.Core.Tests.Documents.Script
+{
+    [Collection(ProductCollection.Name)]
+    public class RecipeTests
+    {
+        private static readonly DynamicAttributeId Material = DynamicAttributeId.CreateImportedId("Material");
+        private static readonly DynamicAttributeId Sizes = DynamicAttributeId.CreateImportedId("Sizes");
+
+        private readonly TestProduct product = TestProduct.Open();
+
+        private static string Write(ICadScriptDocument recipe)
+        {
+            var text = new StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { Indent = true }))
+            {
+                writer.WriteStartElement("CaxFileFormat");
+                ((CadScriptDocument)recipe).WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            return text.ToString();
+        }
+
+        private static CadScriptDocument Recipe(params ICommandArgs[] actions)
+        {
+            var recipe = new CadScriptDocument();
+            foreach (ICommandArgs action in actions)
+            {
+                recipe.AddCommandArg(action);
+            }
+            return recipe;
+        }
+
+        /// <summary>
+        /// Writes a recipe holding the actions and opens it again, as a saved recipe is opened.
+        /// </summary>
+        private static ICadScriptDocument Open(params ICommandArgs[] actions)
+        {
+            return CadScriptDocument.BuildFromXmlText(Write(Recipe(actions)), false);
+        }
+
+        private static IScriptOutputArgs Run(ICadScriptDocument recipe)
+        {
+            return recipe.ExecuteScript(new ProgressTracker(), recipe);
+        }
+
+        private static string Describe(IScriptOutputArgs result)
+        {
+            return string.Join("; ", result.Errors.SelectMany(e => e.ProblemArguments).Select(p => p.ErrorMessage));
+        }
+
+        /// <summary>
+        /// A query for the components of the given material, carrying the action; the token is
+        /// made the way the recipe itself makes generated queries.
+        /// </summary>
+        private static QueryCmdArgs Query(string name, string material, ICadCommandArgs action)
+        {
+            DynamicObjectTypeId componentType = StandardDynamicObjectTypes.ComponentType.Id;
+            var query = new QueryCmdArgs("QueryCmd") { Name = name };
+            query.Query.AddToken(new QueryToken
+            {
+                ObjectTypeId = componentType,
+                Lbaid = LateBindingAttributeIdResolver.CreateLateBindingAttributeId(componentType, "Material"),
+                Operator = QueryOperator.Equal,
+                Relationship = QueryRelationship.None,
+                SearchText = material,
+            });
+            query.AddAction(action);
+            return query;
+        }
+
+        private static ChangeAttributesCommandArgs Change(ICadEntity entity, DynamicAttributeId attributeId, Type type, string value)
+        {
+            var change = new ChangeAttributesCommandArgs("ChangeAttributesCmd")
+            {
+                ApplicableObjectTypeId = StandardDynamicObjectTypes.ComponentType.Id,
+                Fingerprint = entity?.Fingerprint,
+            };
+            change.AddOrUpdateAttributeValue(new ModifiedAttributeValue(attributeId, type, value));
+            return change;
+        }
+
+        [Fact]
+        public void RecipeReadFromXmlRunsItsQueryActionsRegeneratesAndWritesBackTheSame()
+        {
+            var reverseSizes = Change(null, Sizes, typeof(string), "{{{component.Sizes.split(\",\").reverse().join(\";\")}}}");
+            var delete = new DeleteCmdArgs("DeleteCmd") { DeleteAction = EPartDeletionMode.Erase };
+            ICadScriptDocument recipe = Open(Query("Steel parts", "Steel", reverseSizes), Query("Aluminium parts", "Aluminium", delete));
+            string xml = Write(recipe);
+
+            IScriptOutputArgs run = Run(recipe);
+
+            Assert.True(run.Success, Describe(run));
+            Assert.Equal("M10;M8", product.Bolt.GetAttributeValue(Sizes));
+            Assert.Equal("Steel", product.Bolt.GetAttributeValue(Material));
+            Assert.False(product.BoltInstance.IsDeleted);
+            Assert.True(product.PlateInstance.IsDeleted);
+
+            IScriptOutputArgs regenerated = recipe.RegenerateScript(ECadCommandType.Query, ECadCommandType.Query, new ProgressTracker());
+
+            Assert.True(regenerated.Success, Describe(regenerated));
+            Assert.Equal("M10;M8", product.Bolt.GetAttributeValue(Sizes));
+            Assert.Equal(xml, Write(recipe));
+        }
+
+        [Theory]
+        [InlineData("Finish", "Matt", "Gloss", "Gloss")]
+        [InlineData("Finish", "Matt", "{{{component.Finish.toUpperCase()}}}", "MATT")]
+        [InlineData("Finish", "Matt", "{{{component.Nope.toUpperCase()}}}", "{{{component.Nope.toUpperCase()}}}")]
+        [InlineData("Finish", "Matt", "{{{component.Finish +}}}", "{{{component.Finish +}}}")]
+        [InlineData("Count", 3, "{{{component.Count * 2}}}", 6)]
+        [InlineData("Count", 3, "{{{component.Count / 2}}}", "1.5")]
+        public void ChangedValueIsTheEvaluatedExpressionInTheAttributeTypeOrElseTheText(string name, object imported, string value, object expected)
+        {
+            TestProduct.AddAttribute(product.Bolt, name, imported);
+            var attributeId = DynamicAttributeId.CreateImportedId(name);
+
+            IScriptOutputArgs run = Run(Open(Change(product.Bolt, attributeId, imported.GetType(), value)));
+
+            Assert.True(run.Success, Describe(run));
+            Assert.Equal(expected, product.Bolt.GetAttributeValue(attributeId));
+        }
+
+        [Fact]
+        public void ChangeOfMissingAttributeWarnsAndIsRepairedOutOfTheRecipe()
+        {
+            ICadScriptDocument recipe = Open(Change(product.Bolt, DynamicAttributeId.CreateImportedId("Colour"), typeof(string), "Red"));
+
+            IScriptOutputArgs run = Run(recipe);
+            recipe.RepairWarningsInScript(run, product.Document);
+
+            Assert.False(run.Success);
+            Assert.Equal("Attribute 'Colour' not found", Describe(run));
+            Assert.True(recipe.IsEmpty);
+        }
+
+        [Theory]
+        [InlineData("Plate", EPartDeletionMode.Erase, EExecuteType.Create, "Plate.1")]
+        [InlineData("root", EPartDeletionMode.Erase, EExecuteType.Create, "Bolt.1,Plate.1")]
+        [InlineData("Bolt", EPartDeletionMode.Erase, EExecuteType.Create, "Bolt.1,Plate.1")]
+        [InlineData("Plate", EPartDeletionMode.Hidden, EExecuteType.Create, "")]
+        [InlineData("Plate", EPartDeletionMode.Erase, EExecuteType.KeepModel, "")]
+        public void DeleteErasesOrRestoresTheTargetInstances(string target, EPartDeletionMode mode, EExecuteType executeMode, string deleted)
+        {
+            // The plate starts deleted, so that restoring it shows.
+            product.PlateInstance.IsDeleted = true;
+            ICoreFingerprint fingerprint = target == "root" ? new RootAssemblyFingerprint()
+                : (target == "Bolt" ? product.BoltInstance : product.PlateInstance).Fingerprint;
+            var delete = new DeleteCmdArgs("DeleteCmd") { DeleteAction = mode, ExecuteMode = executeMode, Fingerprint = fingerprint };
+
+            // The execute mode is set on the replayed actions, not saved in the recipe.
+            IScriptOutputArgs run = Run(Recipe(delete));
+
+            Assert.True(run.Success, Describe(run));
+            Assert.Equal(deleted, string.Join(",", product.Root.Instances.Where(i => i.IsDeleted).Select(i => i.Name)));
+        }
+
+        [Fact]
+        public void RetiredCommandsAreSkippedAndUnknownOnesRefused()
+        {
+            const string recipe = "<CaxFileFormat><Version>4.5.56.8280</Version><FingerprintCatalog />" +
+                                  "<CommandList><CoreCommand><CommandName>{0}</CommandName><CommandArgsList /></CoreCommand></CommandList></CaxFileFormat>";
+
+            Assert.True(CadScriptDocument.BuildFromXmlText(string.Format(recipe, "FillHolesCmd"), false).IsEmpty);
+            var error = Assert.Throws<Exception>(() => CadScriptDocument.BuildFromXmlText(string.Format(recipe, "PaintCmd"), false));
+            Assert.Equal("Command 'PaintCmd' is unknown.", error.Message);
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using Autodesk.AutoCAD.Colors;
+using Selmevex.Core.Component.Cad.Implementation.Formats;
+using Selmevex.Core.Framework.Utility.Math;
+using Xunit;
+
+namespace Selmevex.Dwg.Tests
+{
+    public class AutoCadColorsTests
+    {
+        [Fact]
+        public void PaletteColoursMapToTheirIndexAndBack()
+        {
+            Assert.Equal(1, AutoCadColors.ConvertRgbToAci(Color4f.Red));
+            // Black is on rows 0 and 7; the lowest row wins.
+            Assert.Equal(0, AutoCadColors.ConvertRgbToAci(Color4f.Black));
+            Assert.Equal(Color4f.Blue.ToUint32(), AutoCadColors.ConvertAci2Rgb(5).ToUint32());
+            Assert.Equal(Color4f.Blue.ToUint32(), AutoCadColors.GetColor(Color.FromColorIndex(ColorMethod.ByAci, 5)).ToUint32());
+        }
+
+        [Fact]
+        public void OffPaletteColourHasNoIndexAndIsReadAsRgb()
+        {
+            var color = new Color4f(51 / 255f, 102 / 255f, 153 / 255f);
+
+            Assert.Equal(-1, AutoCadColors.ConvertRgbToAci(color));
+            Assert.Equal(color.ToUint32(), AutoCadColors.GetColor(Color.FromRgb(51, 102, 153)).ToUint32());
+        }
+    }
+}
