@@ -39,7 +39,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats {
         private void AddCurveGeometryToPrimitives( ICadDagComponent cadDagComponent, IPrimitives primitives, UInt32 groupId, UInt32 cadId, double[] points, Dictionary<string, string> cfw) {
             AssignColorFontWidthToPrimitiveGroup(cfw, out Color4f color, out LineFont font, out float width);
 
-            IPrimitiveGroup group = new PrimitiveGroup(PrimitiveType.Polyline, color, GroupType.Curve, cadId, width, font);
+            PrimitiveGroup group = new PrimitiveGroup(PrimitiveType.Polyline, color, GroupType.Curve, (int)cadId, width, font);
             primitives.AddPrimitiveGroup(group);
 
             // The index list is registered with the group first and then filled with the vertex
@@ -155,7 +155,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats {
                             primitives.Compress();
                             var curveGeometry = cadPart.CreateCadGeometry(groupId.ToString(CultureInfo.InvariantCulture), SupplementalGeometryType.Curve);
                             curveGeometry.Name = curveGeometry.PublishedName = "CurveGroup_" + groupId.ToString();
-                            curveGeometry.VisualRepresentation = primitives;
+                            curveGeometry.VisualRepresentation = (Primitives)primitives;
                             cadPart.AddGeometry(curveGeometry);
 
                             AddSupplementalGeometryToCache(groupId, groupId, curveGeometry);

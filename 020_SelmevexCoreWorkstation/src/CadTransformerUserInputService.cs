@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using Selmevex.Core.Workstation.Controllers;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
-using Selmevex.Core.DataObjectModel;
 using Selmevex.Core.Framework;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.DynamicObjectModel;

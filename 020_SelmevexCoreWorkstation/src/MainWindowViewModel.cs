@@ -6,8 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Component.UI.Interfaces.Utilities;
-using Selmevex.Core.Component.UI.Utilities;
 using Selmevex.Core.Workstation.Commands;
 using Selmevex.Core.Workstation.Controllers;
 using FormatReader;
@@ -15,8 +13,6 @@ using FormatReader.Pdf2011;
 using Seekford.DataObjects;
 using Seekford.Interfaces.Math;
 using Selmevex.Core.Component.UI.Implementation.CommonControls.Annotations;
-using Selmevex.Interop.Types;
-using Selmevex.UI.Controls;
 using Selmevex.Core.Framework.Utility.Math;
 
 namespace Selmevex.Core.Workstation

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Selmevex.Core.Component.Caching.Implementation.Manager;
 using Selmevex.Core.Component.Caching.Interfaces.Manager;
-using Selmevex.Core.Component.Render.Implementation.Toolkits;
 using Selmevex.Core.Component.UI.Implementation.CommonControls.Render;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Applications;

@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Windows;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Applications;
 using Selmevex.Core.Framework.Documents;

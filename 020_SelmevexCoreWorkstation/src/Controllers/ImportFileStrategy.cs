@@ -13,7 +13,6 @@ using System.IO;
 using Selmevex.Core.Framework.Formats;
 using System.Linq;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
-using Selmevex.Core.Framework.Documents.State;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Workstation.Interfaces;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Threading;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Applications;
 using Selmevex.Core.Framework.CommandSets;

@@ -1,8 +1,5 @@
 using System.Windows;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Console.Utility;
-using Selmevex.Core.Console.Views;
-using Selmevex.Core.Console.Windows;
 using Selmevex.Core.Framework;
 using Selmevex.Core.Framework.Applications;
 using Selmevex.Core.Framework.CommandSets;

@@ -4,11 +4,9 @@ using System.ComponentModel;
 using System.Linq;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
 using Selmevex.Core.Component.UI.Implementation.DataObjects;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Applications;
 using Selmevex.Core.Framework.CommandSets;
-using Selmevex.Core.Framework.CommandSets.ClausetGenerated;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Utility;
@@ -16,12 +14,8 @@ using Selmevex.Core.Workstation.Interfaces;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Workstation.LegacyCommands;
-using Selmevex.Core.Workstation.Properties;
 using DevExpress.Xpf.Core;
 using System.Windows;
-using Selmevex.Core.Component.UI.Implementation.Documents;
-using Selmevex.Core.Component.UI.Interfaces.Documents;
-using Selmevex.Core.Workstation.Helpers;
 
 namespace Selmevex.Core.Workstation.Controllers
 {

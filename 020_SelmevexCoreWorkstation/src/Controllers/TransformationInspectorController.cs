@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Selmevex.Core.Component.UI.Implementation.DataObjects;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;

@@ -1,4 +1,3 @@
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Framework;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;

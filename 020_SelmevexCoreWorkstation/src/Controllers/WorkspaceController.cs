@@ -1,5 +1,4 @@
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework;
 using Selmevex.Core.Framework.Applications;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.CommandSets;
-using Selmevex.Core.Framework.CommandSets.DataObjectSettings;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Utility;

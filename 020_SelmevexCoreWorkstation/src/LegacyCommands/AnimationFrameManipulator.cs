@@ -4,20 +4,11 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
     using Selmevex.Core.Component.UI.Implementation;
     using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-    using Selmevex.Core.Component.UIComponents;
-    using Selmevex.Core.Component.UIComponents.NamedViews;
-    using Selmevex.Core.Framework.BodRepository;
     using Selmevex.Core.Framework.CommandSets;
     using Selmevex.Core.Framework.Documents;
     using Selmevex.Core.Framework.Documents.Script;
-    using Selmevex.Core.Framework.Documents.Script.V1;
     using Selmevex.Core.Framework.Factory;
-    using Selmevex.Core.Framework.GeometricModeling;
-    using Selmevex.Core.Framework.IO;
-    using Selmevex.Core.Framework.SerializationFramework;
-    using Selmevex.Core.Framework.SerializationFramework.Json;
     using Selmevex.Core.Framework.Utility;
-    using Selmevex.Core.Framework.Utility.CollectionProperty;
 
     /// <summary>
     /// Base class for commands that act on one animation frame. Each bound parameter re-evaluates

@@ -1,25 +1,15 @@
 namespace Selmevex.Core.Workstation.LegacyCommands
 {
-    using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
     using Selmevex.Core.Framework.Documents;
-    using Selmevex.Core.Framework.Documents.Script.V1;
     using System.Collections;
     using System.Collections.Generic;
     using System.Linq;
     using Selmevex.Core.Framework.Utility;
     using Selmevex.Core.Component.UI.Implementation;
-    using Selmevex.Core.Component.UIComponents.NamedViews.Interfaces;
-    using Selmevex.Core.Component.UIComponents.NamedViews;
     using System.Windows;
     using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-    using Selmevex.Core.Component.HelperClasses.UI;
     using Selmevex.Core.Framework.CommandSets;
-    using Selmevex.Core.Framework.ConstraintSolver;
-    using Selmevex.Core.Framework.SerializationFramework;
     using Selmevex.Core.Framework.Factory;
-    using Selmevex.Core.Framework.BodRepository;
-    using Selmevex.Core.Framework.SerializationFramework.Json;
-    using Selmevex.Core.Framework.GeometricModeling;
 
     /// <summary>
     /// Sets the selected occurrences to one fixed visibility in every frame of the sequences a

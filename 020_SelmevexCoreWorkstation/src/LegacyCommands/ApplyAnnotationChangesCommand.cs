@@ -3,15 +3,10 @@ namespace Selmevex.Core.Workstation.LegacyCommands
     using System.Linq;
     using Selmevex.Core.Component.UI.Implementation.DataObjects;
     using Selmevex.Core.Framework.Documents;
-    using Selmevex.Core.Framework.BodRepository;
     using Selmevex.Core.Framework.CommandSets;
     using Selmevex.Core.Framework.Documents.Script;
     using Selmevex.Core.Framework.Utility;
-    using Selmevex.Core.Framework.Utility.CoreXml;
     using Selmevex.Core.Component.UI.Implementation;
-    using Selmevex.Core.Framework.EventBroker;
-    using Selmevex.Core.Framework.Utility.CoreApplicationEvents;
-    using Selmevex.Core.Framework.CoreApplicationComponent;
 
     /// <summary>
     /// Copies the edited annotation settings onto each selected 3D annotation. Only the settings

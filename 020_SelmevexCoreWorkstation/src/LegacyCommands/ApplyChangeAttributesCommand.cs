@@ -5,12 +5,10 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.Resources;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Documents.Script.CommandArgs;
-using Selmevex.Core.Framework.Serialization;
 using System.Globalization;
 using System.Drawing;
 

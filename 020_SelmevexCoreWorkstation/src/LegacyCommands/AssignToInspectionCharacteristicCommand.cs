@@ -1,4 +1,3 @@
-using Selmevex.Core.Component.External.Implementation.Elements.CoreCommands.Events;
 
 namespace Selmevex.Core.Workstation.LegacyCommands
 {
@@ -9,18 +8,11 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
     using Selmevex.Core.Framework.CommandSets;
     using Selmevex.Core.Framework.Documents;
-    using Selmevex.Core.Framework.Documents.Evaluated;
     using Selmevex.Core.Framework.Documents.Script.CommandArgs;
     using Selmevex.Core.Framework.Documents.Script.Commands;
     using Selmevex.Core.Framework.Logging.Documents;
-    using Selmevex.Core.Framework.Managers;
     using Selmevex.Core.Framework.Toolkits;
-    using Selmevex.Core.Framework.Toolkits.Helpers;
-    using Selmevex.Core.Framework.InspectionPlanning;
-    using Selmevex.Core.Framework.Math;
     using Selmevex.Core.Framework.Utility;
-    using Selmevex.Core.Framework.Resource;
-    using Selmevex.Core.Component.Caching.Interfaces.DataStructures;
     using Selmevex.Core.Component.Caching.Implementation.Documents;
     using Selmevex.Core.Component.Caching.Implementation.Manager;
 

@@ -2,18 +2,12 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 {
     using System.Linq;
 
-    using Selmevex.Core.Component.External.Implementation.Elements.CoreCommands.Events;
     using Selmevex.Core.Framework.CommandSets;
     using Selmevex.Core.Framework.Documents;
-    using Selmevex.Core.Framework.Documents.GeometryObjects;
     using Selmevex.Core.Framework.Documents.Script.CommandArgs;
     using Selmevex.Core.Framework.Logging.Documents;
-    using Selmevex.Core.Framework.Managers;
     using Selmevex.Core.Framework.Toolkits;
-    using Selmevex.Core.Framework.Toolkits.Helpers;
-    using Selmevex.Core.Framework.InspectionPlanning;
     using Selmevex.Core.Framework.Utility;
-    using Selmevex.Core.Framework.Resource;
 
     /// <summary>
     /// Command used to clear the entire inspection plan while in Inspection Mode.

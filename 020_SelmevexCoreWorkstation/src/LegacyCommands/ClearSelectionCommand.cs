@@ -1,4 +1,3 @@
-using Selmevex.Core.Component.Logging.Facade;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Utility;

@@ -1,5 +1,4 @@
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Component.UI.Interfaces.Manager;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Factory;

@@ -1,9 +1,7 @@
 using System;
 using System.ComponentModel;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Component.UI.Interfaces;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Component.UI.Interfaces.Utility;
 using Selmevex.Core.Framework;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
@@ -11,9 +9,6 @@ using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Utility;
-using Selmevex.Core.Workstation.Utility;
-using Selmevex.Core.Workstation.ViewModels;
 
 namespace Selmevex.Core.Workstation.LegacyCommands {
     /// <summary>

@@ -1,8 +1,6 @@
-using Selmevex.Core.Component.External.Implementation.Elements.CoreCommands.Events;
 
 namespace Selmevex.Core.Workstation.LegacyCommands
 {
-    using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
     using Selmevex.Core.Framework.CommandSets;
     using Selmevex.Core.Framework.Documents;
     using Selmevex.Core.Framework.Documents.Script;

@@ -1,4 +1,3 @@
-using Selmevex.Core.Component.External.Implementation.Elements.CoreCommands.Events;
 
 namespace Selmevex.Core.Workstation.LegacyCommands
 {
@@ -8,12 +7,8 @@ namespace Selmevex.Core.Workstation.LegacyCommands
     using Selmevex.Core.Component.UI.Interfaces.DataObjects;
     using Selmevex.Core.Framework.CommandSets;
     using Selmevex.Core.Framework.Documents;
-    using Selmevex.Core.Framework.Managers;
     using Selmevex.Core.Framework.Toolkits;
-    using Selmevex.Core.Framework.Toolkits.Helpers;
     using Selmevex.Core.Framework.Utility;
-    using Selmevex.Core.Framework.Documents.GeometryObjects;
-    using Selmevex.Core.Framework.Resource;
 
     /// <summary>
     /// Hides everything except the selected entities

@@ -4,15 +4,10 @@ namespace Selmevex.Core.Workstation.LegacyCommands
     using System.Windows;
     using Selmevex.Core.Component.UI.Implementation;
     using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-    using Selmevex.Core.Component.UIComponents;
-    using Selmevex.Core.Component.UIComponents.NamedViews;
-    using Selmevex.Core.Component.UIComponents.NamedViews.Interfaces;
     using Selmevex.Core.Framework.CommandSets;
     using Selmevex.Core.Framework.Documents;
-    using Selmevex.Core.Framework.Documents.Script.V1;
     using Selmevex.Core.Framework.Utility;
     using Selmevex.Core.Component.UI.Implementation.DataObjects;
-    using Selmevex.Core.Framework.CoreApplicationComponent;
 
     /// <summary>
     /// Shows the selection in every frame of every animation in the recipe. It needs no context

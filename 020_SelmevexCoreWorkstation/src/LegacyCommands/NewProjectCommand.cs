@@ -1,4 +1,3 @@
-using Selmevex.Core.Component.External.Implementation.Elements.CoreCommands.Events;
 
 namespace Selmevex.Core.Workstation.LegacyCommands
 {
@@ -7,19 +6,14 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
     using Selmevex.Core.Framework.CommandSets;
     using Selmevex.Core.Framework.Documents;
-    using Selmevex.Core.Framework.Documents.GeometryObjects;
     using Selmevex.Core.Framework.Documents.Script;
     using Selmevex.Core.Framework.Documents.Script.CommandArgs;
     using Selmevex.Core.Framework.Factory;
     using Selmevex.Core.Framework.Logging.Documents;
-    using Selmevex.Core.Framework.Managers;
     using Selmevex.Core.Framework.Toolkits;
-    using Selmevex.Core.Framework.Toolkits.Helpers;
     using Selmevex.Core.Framework.Utility;
-    using Selmevex.Core.Framework.ReportIntegration;
     using Selmevex.Core.Framework.DynamicObjectModel;
     using Selmevex.Core.Component.Caching.Interfaces.Manager;
-    using Selmevex.Core.Component.Caching.Implementation.ObjectModel.Product;
     using Selmevex.Core.Component.Caching.Implementation.Manager;
 
     /// <summary>

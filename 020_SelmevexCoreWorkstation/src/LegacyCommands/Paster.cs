@@ -1,13 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using Selmevex.Core.Component.UI.Implementation.DataObjects;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.CommandSets;
-using Selmevex.Core.Framework.DataObjects;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
-using Selmevex.Core.Framework.Documents.Utility;
 using Selmevex.Core.Framework.Utility;
 
 

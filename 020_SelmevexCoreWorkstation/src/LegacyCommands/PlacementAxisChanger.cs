@@ -1,5 +1,4 @@
 using System;
-using Selmevex.Core.Component.UI.Interfaces.CommandArgs;
 using Selmevex.Core.Framework.Documents;
 
 namespace Selmevex.Core.Workstation.LegacyCommands

@@ -1,4 +1,3 @@
-using Selmevex.Core.Component.UI.Interfaces.CommandArgs;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Documents;
 

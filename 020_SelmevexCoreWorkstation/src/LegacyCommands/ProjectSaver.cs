@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using Selmevex.Core.Component.UI.Implementation.Commands;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.CommandSets;

@@ -4,7 +4,6 @@ using Selmevex.Core.Component.Caching.Interfaces.Manager;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Logging.Documents;
-using Selmevex.Core.Framework.Logging.SeverityLog;
 using Selmevex.Core.Framework.Utility;
 
 

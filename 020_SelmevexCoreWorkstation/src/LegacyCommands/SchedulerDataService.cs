@@ -1,5 +1,4 @@
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Component.UI.Interfaces.Manager;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Preferences;
 using Selmevex.Core.Framework.WebService;

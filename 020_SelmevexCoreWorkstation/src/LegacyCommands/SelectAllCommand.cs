@@ -1,6 +1,5 @@
 using System.Linq;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Documents;

@@ -1,21 +1,15 @@
 namespace Selmevex.Core.Workstation.LegacyCommands
 {
-    using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
     using Selmevex.Core.Framework.Documents;
     using Selmevex.Core.Framework.Factory;
     using Selmevex.Core.Framework.Utility;
     using System.Collections.Generic;
-    using Selmevex.Core.Framework.HelperClasses.UI;
-    using Selmevex.Core.Component.UIComponents;
-    using Selmevex.Core.Framework.HelperClasses;
     using Selmevex.Core.Component.UI.Implementation;
     using Selmevex.Core.Component.UI.Interfaces.DataObjects;
     using Selmevex.Core.Framework.Documents.Script;
     using Selmevex.Core.Framework.CommandSets;
-    using Selmevex.Core.Framework.CoreApplicationComponent;
     using DevExpress.Xpf.Core;
     using System.Windows;
-    using Selmevex.Core.Framework.Documents.Script.V1;
 
     /// <summary>
     /// Selects every occurrence that the context frame places, taking the frame's placement list as

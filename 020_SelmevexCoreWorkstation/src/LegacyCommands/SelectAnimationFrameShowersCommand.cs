@@ -4,7 +4,6 @@ namespace Selmevex.Core.Workstation.LegacyCommands
     using System.Collections.Generic;
     using Selmevex.Core.Framework.Utility;
     using Selmevex.Core.Framework.Factory;
-    using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 
     /// <summary>
     /// Selects the occurrences that the context frame hides. The shared helper builds the items

@@ -4,7 +4,6 @@ using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.Fingerprints;
-using Selmevex.Core.Workstation.Utility;
 
 namespace Selmevex.Core.Workstation.LegacyCommands {
     public class SplitInspectionCharacteristicCommand : InspectionCharacteristicCommand {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Component.UI.Interfaces.Interfaces;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;

@@ -45,6 +45,35 @@ public enum EMessagingFailureCode
     RunCannotBeRetrievedFromDatabase,
     ServerCannotBeRetrievedFromDatabase,
     RecipeReplacementsNotReplaced,
+
+    // The names the web API (015) and the SOAP services (025) use: the same codes where they mean
+    // the same, new codes after the fixed ones otherwise.
+    NoError = None,
+    NO_FAILURE = None,
+    SuccessMessage = None,
+    GENERIC = OtherFailure,
+    FORMAT_NOT_FOUND = FormatNotFound,
+    DataConnectorNotFound = ConnectorNotFound,
+    InvalidRecipe = RecipeIsNotValid,
+    RecipeNotFound = RecipeCannotBeRetrievedFromDatabase,
+    RECIPE_NOT_RETRIEVED = RecipeCannotBeRetrievedFromDatabase,
+    RECIPE_NOT_SAVED = RecipeCannotBeSaved,
+    RECIPE_NOT_DELETED = RecipeCannotBeDeleted,
+    DUPLICATE_RECIPE_NAME = RecipeWithSameNameAlreadyExists,
+    RUN_NOT_SAVED = RunCannotBeSaved,
+    PROCESS_NOT_FOUND = ProcessDoesNotExist,
+    PROCESS_KILL_ATTEMPT_FAILURE = RecipeReplacementsNotReplaced + 1,
+    InvalidInput,
+    InputParameterNotSet,
+    InputFileNotFound,
+    INSUFFICIENT_CONTENT,
+    SaveFileFailure,
+    ProcessInputFailure,
+    EditRecipeFailure,
+    ModifyRecipeFailure,
+    ModifyExportFailure,
+    ModifyMiscOutputsFailure,
+    TransformMappingRefFindFailed,
 }
 
 namespace Selmevex.Core.Component.WebService.Implementation.Connectors

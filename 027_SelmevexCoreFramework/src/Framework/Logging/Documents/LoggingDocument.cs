@@ -38,8 +38,10 @@ namespace Selmevex.Core.Framework.Logging.Documents
                 return;
             }
 
-            Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss} [{1}] {2}: {3}",
-                DateTime.Now, LevelName(level), category, message));
+            string line = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss} [{1}] {2}: {3}",
+                DateTime.Now, LevelName(level), category, message);
+            Trace.WriteLine(line);
+            WriteToConnectors(level, line);
         }
 
         /// <summary>

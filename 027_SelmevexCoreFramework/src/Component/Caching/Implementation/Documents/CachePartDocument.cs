@@ -7,7 +7,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
     /// <summary>
     /// A part's cache document held in memory.
     /// </summary>
-    internal class CachePartDocument : ICachePartDocument
+    internal partial class CachePartDocument : ICachePartDocument
     {
         private readonly Dictionary<string, byte[]> breps = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, object> meshes = new Dictionary<string, object>();

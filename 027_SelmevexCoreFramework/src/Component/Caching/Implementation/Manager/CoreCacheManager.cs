@@ -9,7 +9,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
     /// The one cache manager of the process. It knows the cache mode and hands out the cache
     /// document of a part by its key (the part id).
     /// </summary>
-    public class CoreCacheManager
+    public partial class CoreCacheManager
     {
         private static readonly CoreCacheManager instance = new CoreCacheManager();
 

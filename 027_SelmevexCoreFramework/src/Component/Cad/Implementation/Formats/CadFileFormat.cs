@@ -515,6 +515,49 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         }
 
         /// <summary>
+        /// Reads the colour, line font and width a translator sends for a curve: "color" as
+        /// "r,g,b" (0 to 1, or 0 to 255 when any channel is above 1), "font" as a
+        /// <see cref="LineFont"/> name and "width" as a number. A missing or unreadable entry keeps
+        /// its default (the default part colour, continuous, 1).
+        /// </summary>
+        protected static void AssignColorFontWidthToPrimitiveGroup(System.Collections.Generic.IDictionary<string, string> cfw, out Color4f color, out LineFont font, out float width)
+        {
+            color = Color4f.DefaultColor;
+            font = LineFont.Continuous;
+            width = 1f;
+            if (cfw == null)
+            {
+                return;
+            }
+
+            if (cfw.TryGetValue("color", out string colorText) && !string.IsNullOrWhiteSpace(colorText))
+            {
+                string[] parts = colorText.Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                float[] rgb = new float[3];
+                bool read = parts.Length >= 3;
+                for (int i = 0; read && i < 3; i++)
+                {
+                    read = float.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out rgb[i]) && rgb[i] >= 0f;
+                }
+                if (read)
+                {
+                    float scale = rgb.Any(c => c > 1f) ? 255f : 1f;
+                    color = new Color4f(Math.Min(rgb[0] / scale, 1f), Math.Min(rgb[1] / scale, 1f), Math.Min(rgb[2] / scale, 1f));
+                }
+            }
+
+            if (cfw.TryGetValue("font", out string fontText) && Enum.TryParse(fontText, true, out LineFont readFont) && Enum.IsDefined(typeof(LineFont), readFont))
+            {
+                font = readFont;
+            }
+
+            if (cfw.TryGetValue("width", out string widthText) && float.TryParse(widthText, NumberStyles.Float, CultureInfo.InvariantCulture, out float readWidth) && readWidth > 0f)
+            {
+                width = readWidth;
+            }
+        }
+
+        /// <summary>
         /// The options of a step, as given to <see cref="SetNamedOptions"/>, seen as the
         /// arguments the preference mapper reads.
         /// </summary>

@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace Selmevex.Core.Component.Cad.Implementation.Formats.MBEWebFormat
+{
+    public interface IMBEWebServices
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
+{
+    public interface ICoreWindowManager
+    {
+    }
+}

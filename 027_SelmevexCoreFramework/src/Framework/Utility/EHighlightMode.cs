@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace Selmevex.Core.Framework.Utility
+{
+    public enum EHighlightMode
+    {
+        Added,
+        Highlight,
+        Hover,
+        Unhighlight,
+        ghmQuery
+    }
+}

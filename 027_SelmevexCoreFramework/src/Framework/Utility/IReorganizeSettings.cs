@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+namespace Selmevex.Core.Framework.Utility
+{
+    public interface IReorganizeSettings
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace Selmevex.Core.Framework.Utility
+{
+    public enum ReducedPointFont
+    {
+        Off
+    }
+}
