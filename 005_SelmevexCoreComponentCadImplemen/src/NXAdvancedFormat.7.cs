@@ -614,9 +614,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                 }
                             }
 
+                            IPartMesh trimmedMesh = mesh;
                             workingOutput = kernelPart.TessellateAfterIntersectingWithClippingPlanes(meshSettings,
                                   clippingPlanes.ToList(),
-                                  ref mesh, out numFacesWithNormals, out constructedIgnoreNormals);
+                                  ref trimmedMesh, out numFacesWithNormals, out constructedIgnoreNormals);
+                            mesh = (PartMesh)trimmedMesh;
                         }
                         else
                         {

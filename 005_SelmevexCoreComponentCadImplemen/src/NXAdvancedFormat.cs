@@ -157,7 +157,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			// The settings are read from the config of the format assembly, not from the host
 			// executable.
 			Configuration configFile = ConfigurationManager.OpenExeConfiguration( fmtPath + Path.DirectorySeparatorChar + "NXAdvancedFormat.dll" );
-			foreach( ConfigurationSectionGroup configSectionGroup in configFile.SectionGroups )
+			foreach( ConfigurationSectionGroup configSectionGroup in configFile.SectionGroups.Keys.Cast<string>().Select( key => configFile.SectionGroups[ key ] ) )
 			{
 				if( configSectionGroup.IsDeclared )
 				{
@@ -566,11 +566,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 						supplGeomCadId = GetCadIdFromSourceCadId( cadSupplementalGeometry.SourceCadId );
 
 					}
-					else if( supplGeomCadId == 0 || cadSupplementalGeometry.SupplementalGeometryType == ESupplementalGeometryType.NX_ARC_CENTERMARKS )
+					else if( supplGeomCadId == 0 || cadSupplementalGeometry.SupplementalGeometryType == SupplementalGeometryType.NX_ARC_CENTERMARKS )
 					{
 						continue;
 					}
-					else if( cadSupplementalGeometry.SupplementalGeometryType != ESupplementalGeometryType.NX_PLANE )
+					else if( cadSupplementalGeometry.SupplementalGeometryType != SupplementalGeometryType.NX_PLANE )
 					{	// Center mark named Center_Marks on NX_PLANE types shouldn't be screened out.  The rest that have no Cad ID are.
 						continue;
 					}

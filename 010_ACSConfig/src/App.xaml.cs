@@ -7,7 +7,6 @@ using System.Text;
 using System.Windows;
 using Selmevex.Core.Component.Automation.Implementation.Documents;
 using Selmevex.Core.Framework.Connectors;
-using Microsoft.Web.Administration;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 

@@ -13,7 +13,6 @@ using Selmevex.Core.Component.Automation.Implementation.Documents;
 using Selmevex.Core.Framework.Connectors;
 using System.Management;
 using System.Net.Sockets;
-using Cryptography = Selmevex.Core.Component.Authentication.Implementation.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 

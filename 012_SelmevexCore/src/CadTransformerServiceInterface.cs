@@ -2,7 +2,6 @@ using System;
 using Selmevex.Core.Framework.Factory;
 using System.Text.RegularExpressions;
 using Selmevex.Core.Framework.WebService;
-using Selmevex.Core.Framework.Service;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;

@@ -139,7 +139,7 @@ namespace Selmevex.Core.Solidworks.Addin
 		}
 
 		[Category("PDF Publishing")]
-		[DefaultSettingValue("")]
+		[DefaultSettingValue("<ArrayOfInt />")]
 		[UserScopedSetting]
 		public int[] CustomColors
 		{

@@ -12,7 +12,7 @@ namespace Selmevex.Core.Solidworks.Addin
     /// One handler per model view. It draws the annotations with OpenGL on every buffer swap and
     /// picks an annotation under the mouse on the swap that follows a left click.
     /// </summary>
-    public class DocView
+    public partial class DocView
     {
         private readonly ISldWorks iSwApp;
         private readonly QuasaRix userAddin;

@@ -15,6 +15,7 @@ namespace Selmevex.Core.Workstation
   using Selmevex.Core.Framework.Primitives;
   using Selmevex.Core.Framework.Utility;
   using System.Linq;
+  using ICommand = System.Windows.Input.ICommand;
 
   /// <summary>
   /// This class represents the ViewModel for MBEWebPublishingWindow

@@ -8,10 +8,6 @@ using Selmevex.Core.Component.UI.Implementation.CommonControls;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Workstation.Commands;
 using Selmevex.Core.Workstation.Controllers;
-using FormatReader;
-using FormatReader.Pdf2011;
-using Seekford.DataObjects;
-using Seekford.Interfaces.Math;
 using Selmevex.Core.Component.UI.Implementation.CommonControls.Annotations;
 using Selmevex.Core.Framework.Utility.Math;
 

@@ -230,7 +230,7 @@ public class CoreBaseInterface : WebService, ILicensedComponent
          CreateFaultNode(EMessagingFailureCode.ConnectorNotFound));
    }
 
-   protected void ThrowOtherErrorException(string inMessage, Exception inInnerException, EMessagingFailureCode detailCode)
+   protected void ThrowOtherErrorException(string inMessage, Exception inInnerException = null, EMessagingFailureCode detailCode = EMessagingFailureCode.OtherFailure)
    {
       throw new SoapException(inMessage, SoapException.ServerFaultCode, Context.Request.Url.AbsoluteUri, CreateFaultNode(detailCode), inInnerException);
    }

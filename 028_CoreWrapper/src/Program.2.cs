@@ -92,8 +92,6 @@ namespace Selmevex.Core.CoreWrapper
         /// </summary>
         private sealed class DaemonLogListener : TraceListener
         {
-            private static readonly Regex Line = new Regex(@"^\S+ \S+ \[(\w+)\] ([^:]*): (.*)$", RegexOptions.Singleline);
-
             private readonly IRemoteMessage daemon;
             private readonly Guid runId;
 
@@ -110,7 +108,7 @@ namespace Selmevex.Core.CoreWrapper
 
             public override void WriteLine(string message)
             {
-                Match line = Line.Match(message ?? string.Empty);
+                Match line = LogLine.Match(message ?? string.Empty);
                 if (!line.Success || !Enum.TryParse(line.Groups[1].Value, true, out LoggingLevel level))
                 {
                     return;

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
@@ -37,11 +38,17 @@ namespace Selmevex.Core.CoreWrapper
             Dictionary<string, string> options = ParseArguments(args);
             options.TryGetValue("logFile", out string logFile);
 
-            // Without a log file the log goes to the console.
-            TextWriterTraceListener logListener = string.IsNullOrEmpty(logFile)
-                ? new TextWriterTraceListener(Console.Out)
-                : new TextWriterTraceListener(new StreamWriter(logFile, false) { AutoFlush = true });
-            Trace.Listeners.Add(logListener);
+            // The steps are told on standard output; the log file (read by the CAD add-in, which takes
+            // any text in it besides the markers as a failure) holds the markers and the problems only.
+            var consoleListener = new TextWriterTraceListener(Console.Out);
+            Trace.Listeners.Add(consoleListener);
+            TraceListener logListener = string.IsNullOrEmpty(logFile)
+                ? null
+                : new ProblemLogListener(new StreamWriter(logFile, false) { AutoFlush = true });
+            if (logListener != null)
+            {
+                Trace.Listeners.Add(logListener);
+            }
 
             try
             {
@@ -53,10 +60,11 @@ namespace Selmevex.Core.CoreWrapper
             }
             finally
             {
-                logListener.Flush();
-                Trace.Listeners.Remove(logListener);
-                if (!string.IsNullOrEmpty(logFile))
+                consoleListener.Flush();
+                Trace.Listeners.Remove(consoleListener);
+                if (logListener != null)
                 {
+                    Trace.Listeners.Remove(logListener);
                     logListener.Close();
                 }
             }
@@ -166,6 +174,57 @@ namespace Selmevex.Core.CoreWrapper
 
             Log("recipe", result.Success ? "The recipe ran without errors." : "The recipe failed.");
             return result.Success ? ExitSucceeded : ExitRecipeFailed;
+        }
+
+        /// <summary>
+        /// A log entry as LoggingDocument writes it: "time [Level] category: message".
+        /// </summary>
+        private static readonly Regex LogLine = new Regex(@"^\S+ \S+ \[(\w+)\] ([^:]*): (.*)$", RegexOptions.Singleline);
+
+        /// <summary>
+        /// Tells whether a trace line belongs in the log file: log entries from warnings up, and
+        /// every other line (the markers and the problems traced outside the log).
+        /// </summary>
+        public static bool IsLogFileLine(string line)
+        {
+            Match entry = LogLine.Match(line ?? string.Empty);
+            return !entry.Success || !Enum.TryParse(entry.Groups[1].Value, true, out LoggingLevel level) || level >= LoggingLevel.Warning;
+        }
+
+        /// <summary>
+        /// The log file's listener: passes the lines <see cref="IsLogFileLine"/> takes, and traced
+        /// events from warnings up.
+        /// </summary>
+        private sealed class ProblemLogListener : TextWriterTraceListener
+        {
+            public ProblemLogListener(TextWriter writer)
+                : base(writer)
+            {
+            }
+
+            public override void WriteLine(string message)
+            {
+                if (IsLogFileLine(message))
+                {
+                    base.WriteLine(message);
+                }
+            }
+
+            public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
+            {
+                if (eventType <= TraceEventType.Warning)
+                {
+                    base.TraceEvent(eventCache, source, eventType, id, message);
+                }
+            }
+
+            public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
+            {
+                if (eventType <= TraceEventType.Warning)
+                {
+                    base.TraceEvent(eventCache, source, eventType, id, format, args);
+                }
+            }
         }
 
         private static void Log(string category, string message)

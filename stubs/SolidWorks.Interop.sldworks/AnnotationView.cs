@@ -28,7 +28,7 @@ namespace SolidWorks.Interop.sldworks
     public class SwAnnotationView : SwFeature, AnnotationView
     {
         public SwAnnotationView(SwDocument document, string name)
-            : base("AnnotationView", name)
+            : base("AnnotationViewFeat", name)
         {
             Document = document;
         }

@@ -16,14 +16,14 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>An assembly document (the class interface).</summary>
-    public interface AssemblyDoc : IAssemblyDoc
+    public partial interface AssemblyDoc : IAssemblyDoc
     {
         string GetExplodedViewConfigurationName(string explodedViewName);
         bool ViewExplodeAssembly();
     }
 
     /// <summary>An assembly of the stand-in.</summary>
-    public class SwAssemblyDocument : SwDocument, AssemblyDoc
+    public partial class SwAssemblyDocument : SwDocument, AssemblyDoc
     {
         private bool exploded;
 

@@ -8,7 +8,7 @@ using System.Linq;
 namespace SolidWorks.Interop.sldworks
 {
     /// <summary>A body.</summary>
-    public interface IBody2
+    public partial interface IBody2
     {
         string Name { get; set; }
         object MaterialPropertyValues2 { get; set; }
@@ -19,14 +19,14 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>An entity that can be selected and named.</summary>
-    public interface IEntity
+    public partial interface IEntity
     {
         string ModelName { get; set; }
         object GetComponent();
     }
 
     /// <summary>A face.</summary>
-    public interface IFace2
+    public partial interface IFace2
     {
         object MaterialPropertyValues { get; set; }
         object Normal { get; }
@@ -55,7 +55,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>A body of the stand-in: solid (type 0) or sheet (type 1).</summary>
-    public class SwBody : IBody2
+    public partial class SwBody : IBody2
     {
         public string Name { get; set; }
 
@@ -115,7 +115,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>A planar face of the stand-in.</summary>
-    public class SwFace : IFace2, IEntity
+    public partial class SwFace : IFace2, IEntity
     {
         private int faceId;
 

@@ -9,7 +9,7 @@ using System.Linq;
 namespace SolidWorks.Interop.sldworks
 {
     /// <summary>A component.</summary>
-    public interface IComponent2
+    public partial interface IComponent2
     {
         string Name { get; set; }
         string Name2 { get; set; }
@@ -32,7 +32,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>A component of the stand-in.</summary>
-    public class SwComponent : Component2
+    public partial class SwComponent : Component2
     {
         private readonly SwConfiguration configuration;
         private readonly SwComponent parent;

@@ -64,7 +64,7 @@ namespace SolidWorks.Interop.sldworks
         {
             Document = document;
             Name = name;
-            Root = new SwComponent(this, null, System.IO.Path.GetFileNameWithoutExtension(document.PathName)) { Document = document, ReferencedConfiguration = name };
+            Root = new SwComponent(this, null, System.IO.Path.GetFileNameWithoutExtension(document.GetTitle())) { Document = document, ReferencedConfiguration = name };
         }
 
         public SwDocument Document { get; }

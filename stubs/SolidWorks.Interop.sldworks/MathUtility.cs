@@ -12,7 +12,7 @@ namespace SolidWorks.Interop.sldworks
         object CreateTransform(object arrayDataIn);
         object CreatePoint(object arrayDataIn);
         object CreateVector(object arrayDataIn);
-        object ComposeTransform(object xAxis, object yAxis, object zAxis, object translation, double scale);
+        MathTransform ComposeTransform(object xAxis, object yAxis, object zAxis, object translation, double scale);
     }
 
     /// <summary>A rigid transform with uniform scale.</summary>
@@ -52,7 +52,7 @@ namespace SolidWorks.Interop.sldworks
 
         public object CreateVector(object arrayDataIn) => new SwMathVector((double[])arrayDataIn);
 
-        public object ComposeTransform(object xAxis, object yAxis, object zAxis, object translation, double scale)
+        public MathTransform ComposeTransform(object xAxis, object yAxis, object zAxis, object translation, double scale)
         {
             var x = (double[])((IMathVector)xAxis).ArrayData;
             var y = (double[])((IMathVector)yAxis).ArrayData;

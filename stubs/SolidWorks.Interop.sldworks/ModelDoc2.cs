@@ -9,7 +9,7 @@ using System.Linq;
 namespace SolidWorks.Interop.sldworks
 {
     /// <summary>A document.</summary>
-    public interface IModelDoc2
+    public partial interface IModelDoc2
     {
         object ActiveView { get; }
         ConfigurationManager ConfigurationManager { get; }
@@ -26,7 +26,7 @@ namespace SolidWorks.Interop.sldworks
         bool ShowConfiguration2(string configurationName);
         void ClearSelection2(bool all);
         bool EditUndo2(int steps);
-        object GetFirstModelView();
+        ModelView GetFirstModelView();
         bool GetUserPreferenceToggle(int userPreferenceToggle);
         void ViewZoomtofit2();
         object IGet3rdPartyStorage(string streamName, bool isStoring);
@@ -86,7 +86,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>A document of the stand-in: the base of parts, assemblies and drawings.</summary>
-    public abstract class SwDocument : ModelDoc2
+    public abstract partial class SwDocument : ModelDoc2
     {
         private readonly Dictionary<int, bool> toggles = new Dictionary<int, bool>();
         private readonly Dictionary<string, byte[]> thirdPartyStorage = new Dictionary<string, byte[]>();
@@ -104,6 +104,9 @@ namespace SolidWorks.Interop.sldworks
         public SldWorksClass Application { get; internal set; }
 
         public string PathName { get; internal set; }
+
+        /// <summary>The title of a document not saved yet (no path), such as "Part1".</summary>
+        internal string UnsavedTitle { get; set; } = string.Empty;
 
         /// <summary>The features in tree order.</summary>
         public List<SwFeature> Features { get; } = new List<SwFeature>();
@@ -164,7 +167,7 @@ namespace SolidWorks.Interop.sldworks
 
         public string GetPathName() => PathName;
 
-        public string GetTitle() => Path.GetFileName(PathName);
+        public string GetTitle() => PathName.Length == 0 ? UnsavedTitle : Path.GetFileName(PathName);
 
         public abstract int GetType();
 
@@ -189,7 +192,7 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>Undoes the last steps; the stand-in keeps no undo history, so only reports whether there was one.</summary>
         public bool EditUndo2(int steps) => false;
 
-        public object GetFirstModelView() => ModelViews.FirstOrDefault();
+        public ModelView GetFirstModelView() => ModelViews.FirstOrDefault();
 
         public bool GetUserPreferenceToggle(int userPreferenceToggle) => GetToggle(userPreferenceToggle);
 

@@ -8,7 +8,7 @@ using System.Linq;
 namespace SolidWorks.Interop.sldworks
 {
     /// <summary>More members of a document.</summary>
-    public interface IModelDocExtension
+    public partial interface IModelDocExtension
     {
         object AnnotationViews { get; }
         int AnnotationViewCount { get; }
@@ -34,7 +34,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>The extension of a stand-in document.</summary>
-    public class SwModelDocExtension : ModelDocExtension
+    public partial class SwModelDocExtension : ModelDocExtension
     {
         private readonly SwDocument document;
 

@@ -13,11 +13,11 @@ namespace SolidWorks.Interop.sldworks
         MathVector Translation3 { get; set; }
         double Scale2 { get; set; }
         MathTransform Transform { get; }
-        object GetNext();
+        ModelView GetNext();
     }
 
     /// <summary>A model view (the class interface).</summary>
-    public interface ModelView : IModelView
+    public partial interface ModelView : IModelView
     {
         double Scale { get; set; }
         void GraphicsRedraw(object rect);
@@ -30,7 +30,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>A model view of the stand-in.</summary>
-    public class SwModelView : ModelView
+    public partial class SwModelView : ModelView
     {
         public SwModelView(SwDocument document)
         {
@@ -65,15 +65,16 @@ namespace SolidWorks.Interop.sldworks
             }
         }
 
-        public object GetNext()
+        public ModelView GetNext()
         {
             int index = Document.ModelViews.IndexOf(this);
             return index + 1 < Document.ModelViews.Count ? Document.ModelViews[index + 1] : null;
         }
 
-        /// <summary>Redraws the window; the stand-in has nothing on screen to redraw.</summary>
+        /// <summary>Redraws the window: its buffers are swapped (AddinView.cs).</summary>
         public void GraphicsRedraw(object rect)
         {
+            Swap();
         }
 
         /// <summary>Turns the view about its x and y axes (radians).</summary>
@@ -96,9 +97,9 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>The view manager of a document.</summary>
-    public interface IModelViewManager
+    public partial interface IModelViewManager
     {
-        object CreateSectionViewData();
+        SectionViewData CreateSectionViewData();
         SectionViewData GetSectionViewData(string viewName);
         bool RemoveSectionView();
     }
@@ -109,7 +110,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>A section view: up to three planes, the first with offset, direction and rotations.</summary>
-    public interface ISectionViewData
+    public partial interface ISectionViewData
     {
         object FirstPlane { get; set; }
         double FirstOffset { get; set; }
@@ -121,11 +122,11 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>The view manager of a stand-in document: it keeps the active section view.</summary>
-    public class SwModelViewManager : ModelViewManager
+    public partial class SwModelViewManager : ModelViewManager
     {
         public SwSectionViewData Section { get; set; }
 
-        public object CreateSectionViewData() => new SwSectionViewData();
+        public SectionViewData CreateSectionViewData() => new SwSectionViewData();
 
         /// <summary>The section view shown; null when the model is not sectioned.</summary>
         public SectionViewData GetSectionViewData(string viewName) => Section;
@@ -144,7 +145,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>Section view data of the stand-in.</summary>
-    public class SwSectionViewData : SectionViewData
+    public partial class SwSectionViewData : SectionViewData
     {
         public object FirstPlane { get; set; }
 

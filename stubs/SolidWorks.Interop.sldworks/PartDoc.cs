@@ -7,7 +7,7 @@ using System.Linq;
 namespace SolidWorks.Interop.sldworks
 {
     /// <summary>A part document.</summary>
-    public interface IPartDoc
+    public partial interface IPartDoc
     {
         object GetBodies2(int bodyType, bool bVisibleOnly);
         object FeatureByName(string name);
@@ -22,7 +22,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>A part of the stand-in.</summary>
-    public class SwPartDocument : SwDocument, IPartDoc
+    public partial class SwPartDocument : SwDocument, IPartDoc
     {
         private readonly Dictionary<object, string> entityNames = new Dictionary<object, string>();
 

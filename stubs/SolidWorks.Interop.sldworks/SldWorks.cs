@@ -10,7 +10,7 @@ using System.Linq;
 namespace SolidWorks.Interop.sldworks
 {
     /// <summary>The application.</summary>
-    public interface ISldWorks
+    public partial interface ISldWorks
     {
         object ActiveDoc { get; }
         bool UserControl { get; set; }
@@ -35,7 +35,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>The application (the class interface).</summary>
-    public interface SldWorks : ISldWorks
+    public partial interface SldWorks : ISldWorks
     {
     }
 
@@ -70,7 +70,7 @@ namespace SolidWorks.Interop.sldworks
     }
 
     /// <summary>The application of the stand-in.</summary>
-    public class SldWorksClass : SldWorks
+    public partial class SldWorksClass : SldWorks
     {
         private readonly List<SwDocument> documents = new List<SwDocument>();
         private readonly Dictionary<int, int> integerPreferences = new Dictionary<int, int>();
@@ -112,7 +112,7 @@ namespace SolidWorks.Interop.sldworks
             spec.Error = error;
             if (document != null)
             {
-                active = document;
+                SetActiveDocument(document);
             }
             return document;
         }
@@ -134,6 +134,7 @@ namespace SolidWorks.Interop.sldworks
             try
             {
                 var document = ModelFile.Load(this, fileName);
+                DocumentLoaded(document);
                 return document;
             }
             catch (FormatException)
@@ -154,7 +155,7 @@ namespace SolidWorks.Interop.sldworks
         }
 
         private static bool PathsEqual(string a, string b) =>
-            string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.Ordinal);
+            a.Length > 0 && string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.Ordinal);
 
         /// <summary>Makes an open document active; errors is 1 (swGenericActivateError) when none has that name.</summary>
         public object ActivateDoc3(string name, bool useUserPreferences, int option, ref int errors)
@@ -166,7 +167,7 @@ namespace SolidWorks.Interop.sldworks
                 return null;
             }
             errors = 0;
-            active = document;
+            SetActiveDocument(document);
             return document;
         }
 
@@ -182,9 +183,10 @@ namespace SolidWorks.Interop.sldworks
                 return;
             }
             documents.Remove(document);
+            document.Destroyed();
             if (ReferenceEquals(active, document))
             {
-                active = documents.LastOrDefault();
+                SetActiveDocument(documents.LastOrDefault());
             }
         }
 
@@ -247,11 +249,11 @@ namespace SolidWorks.Interop.sldworks
             {
                 return null;
             }
-            var part = new SwPartDocument("Part" + ++newDocuments);
+            var part = new SwPartDocument(string.Empty) { UnsavedTitle = "Part" + ++newDocuments };
             part.Configurations.Add(new SwConfiguration(part, "Default"));
             part.ModelViews.Add(new SwModelView(part));
             Register(part);
-            active = part;
+            SetActiveDocument(part);
             return part;
         }
     }

@@ -45,37 +45,58 @@ namespace Selmevex.Core.CoreWrapper.Tests
             }
             string log = Path.Combine(folder, "pump.log");
             string current = Directory.GetCurrentDirectory();
+            TextWriter console = Console.Out;
+            var steps = new StringWriter();
             int exitCode;
             try
             {
-                // The recipe names its files relative to the folder it is run in.
+                // The recipe names its files relative to the folder it is run in; the arguments are
+                // the CAD add-in's.
                 Directory.SetCurrentDirectory(folder);
-                exitCode = Program.Main(new[] { "-recipeFile", "pump.cax", "-logFile", log });
+                Console.SetOut(steps);
+                exitCode = Program.Main(new[] { "-recipeFile", "pump.cax", "-logFile", log, "-id", "1", "-deletecax", "False", "-deletecad", "False" });
             }
             finally
             {
+                Console.SetOut(console);
                 Directory.SetCurrentDirectory(current);
             }
 
+            // The add-in takes any log text besides the markers as a failure: the steps go to
+            // standard output.
             string logText = File.ReadAllText(log);
-            Assert.True(exitCode == Program.ExitSucceeded, logText);
-            foreach (string step in new[] { "step: Import", "step: Add Annotation", "step: Inspection Planning", "step: View",
+            Assert.True(exitCode == Program.ExitSucceeded, steps.ToString());
+            Assert.Equal("Started:" + Environment.NewLine + "Finished:" + Environment.NewLine, logText);
+            foreach (string step in new[] { "step: Import", "step: Add Annotation", "step: Set Initial Position", "step: Inspection Planning",
+                                            "step: Add Callout", "step: Add Overlay Text Box", "step: Process Planning", "step: View", "step: Animation",
                                             "Query 'Steel parts' produced 1 results:  Bolt", "Applying query action 'Delete'",
                                             "Applying query action 'Reorganize'", "Applying query action 'Tessellate'",
-                                            "Exporting 'pump-out.cgx'", "The recipe ran without errors." })
+                                            "step: Generate Inspection Characteristic", "Exporting 'pump-out.cgx'", "The recipe ran without errors." })
             {
-                Assert.Contains(step, logText);
+                Assert.Contains(step, steps.ToString());
             }
 
             string output = File.ReadAllText(Path.Combine(folder, "pump-out.cgx"));
+            string[] lines = output.Split('\n');
             Assert.Contains(">Titanium<", output);
-            Assert.Contains("name=\"Washer.1\"", output.Split('\n').Single(line => line.Contains("isDeleted=\"True\"") && line.Contains("<Instance")));
-            Assert.Contains("collapse=\"true\"", output.Split('\n').Single(line => line.Contains("<Assembly id") && line.Contains("name=\"Frame\"")));
+            Assert.Contains("name=\"Washer.1\"", lines.Single(line => line.Contains("isDeleted=\"True\"") && line.Contains("<Instance")));
+            Assert.Contains("collapse=\"true\"", lines.Single(line => line.Contains("<Assembly id") && line.Contains("name=\"Frame\"")));
+            Assert.Contains("transform=\"1 0 0 0 0 1 0 0 0 0 1 0 0 0 0.25 1\"", lines.Single(line => line.Contains("<Instance") && line.Contains("name=\"Plate.1\"")));
+            Assert.Contains(lines, line => line.Contains("<Part id") && line.Contains("name=\"Inlet\""));
+            Assert.Contains(lines, line => line.Contains("<OverlayTextBox ") && line.Contains("publishedName=\"Service note\""));
             Assert.Contains("publishedName=\"Note-1\"", output);
-            Assert.Contains("Inspection Class", output);
-            // User views belong to the recipe; the run adds them to the product it worked on.
+            // One balloon from the recipe's inspection plan, one generated for the placed GD&T.
+            Assert.Contains("type=\"InspectionBalloon\"", output);
+            Assert.Contains("type=\"InspectionBalloonAutomation\"", output);
+
+            // Views, animations and the process plan belong to the recipe; the run adds them to the
+            // product it worked on.
             ICadProduct product = CoreToolkitFactory.Instance.GetCadDocument().GetProduct();
             Assert.Contains(product.UserDefinedViews, view => view.Name == "Overview");
+            Assert.Contains(((CadDocument)product).Animations, animation => animation.Name == "Assembly");
+            Assert.Contains(product.ProcessPlanning.StepAssignments, step => step.Key == "Mount plate" && step.Value.Single().Item1.Name == "Plate");
+            // The GD&T image generators drew the annotations the inspection plan points at.
+            Assert.All(product.InspectionPlanning.InspectionPlan, record => Assert.NotNull(record.OriginalBitmap));
         }
 
         [Fact]

@@ -81,6 +81,38 @@ namespace Selmevex.Core.CoreWrapper.Tests
             Assert.False(bolt.IsDeleted);
         }
 
+        [Fact]
+        public void ProcessPlanTableKeepsItsStepTextsThroughTheRecipe()
+        {
+            var commandSet = new CoreCommandSet();
+            var plan = (ProcessPlanningCmdArgs)commandSet.GetNewCommandInstance("ProcessPlanningCmd").CreateCommandArgs();
+            var linked = new LinkingText("Torque as in ");
+            linked.Add(new Hyperlink("http://127.0.0.1/spec", "the spec", ""));
+            plan.UserDefinedProcessPlan.Rows.Add(new LinkingText("Mount plate"), 1, linked);
+            var recipe = new CadScriptDocument();
+            recipe.AddCommandArg(plan);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".cax");
+            try
+            {
+                using (XmlWriter writer = XmlWriter.Create(file, new XmlWriterSettings { Indent = true }))
+                {
+                    writer.WriteStartElement("CaxFileFormat");
+                    recipe.WriteXml(writer);
+                    writer.WriteEndElement();
+                }
+                ICadScriptDocument read = CadScriptDocument.OpenRecipeFile(file, false, out string error, new ProgressTracker());
+                Assert.True(read != null, error + File.ReadAllText(file));
+
+                var table = ((ProcessPlanningCmdArgs)read.GetCommandArgByActionId(plan.ActionId)).UserDefinedProcessPlan;
+                Assert.Equal(new LinkingText("Mount plate"), table.Rows[0]["Step"]);
+                Assert.Equal(linked, table.Rows[0]["Description"]);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         private static IQueryCmdArgs Query(CoreCommandSet commandSet, string material, ICadCommandArgs action)
         {
             var query = (QueryCmdArgs)commandSet.GetNewCommandInstance("QueryCmd").CreateCommandArgs();

@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using Selmevex.Core.Component.Automation.Implementation.Documents;
 using Selmevex.Core.Framework.RemotingSupport;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Automation.Tests
@@ -16,6 +17,8 @@ namespace Selmevex.Automation.Tests
     public sealed class DaemonFixture : IDisposable
     {
         public const string CoreMessageUrl = "ipc://SelmevexCoreDaemon/CoreMessage";
+
+        private readonly DaemonTurn turn = new DaemonTurn(TimeSpan.FromMinutes(20));
 
         private readonly Process daemon;
 
@@ -69,7 +72,9 @@ namespace Selmevex.Automation.Tests
             if (!daemon.HasExited)
             {
                 daemon.Kill();
+                daemon.WaitForExit();
             }
+            turn.Dispose();
         }
     }
 

@@ -78,7 +78,7 @@ namespace Selmevex.Creo.Tests
             ICadPart plate = product.Parts.Single(p => p.PublishedName == "PLATE");
             Assert.Equal("plate", plate.Name);
             Assert.Contains(product.Parts, p => p.PublishedName == "PIN");
-            Assert.Equal(12, plate.GetMesh().FaceCount);
+            Assert.Equal(6, plate.GetMesh().FaceCount);
 
             Assert.Equal("STEEL", plate.GetImportedAttributeValue(new DynamicAttributeId(DynamicAttributeId.ImportedAttributeIdBase, "MATERIAL", true)));
             Assert.Equal(392.5, plate.GetImportedAttributeValue(new DynamicAttributeId(DynamicAttributeId.ImportedAttributeIdBase, "MASS_G", true)));

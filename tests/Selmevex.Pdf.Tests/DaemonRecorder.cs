@@ -7,6 +7,7 @@ using System.Runtime.Remoting.Channels.Ipc;
 using System.Threading;
 using Selmevex.Core.Framework.Logging;
 using Selmevex.Core.Framework.RemotingSupport;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Pdf.Tests
@@ -17,6 +18,8 @@ namespace Selmevex.Pdf.Tests
     /// </summary>
     public sealed class DaemonRecorder : MarshalByRefObject, IRemoteMessage, IDisposable
     {
+        private readonly DaemonTurn turn = new DaemonTurn(TimeSpan.FromMinutes(20));
+
         private readonly IpcChannel channel;
 
         private readonly List<Tuple<Guid, ProcessStatusMessage, string>> messages = new List<Tuple<Guid, ProcessStatusMessage, string>>();
@@ -80,6 +83,7 @@ namespace Selmevex.Pdf.Tests
         {
             RemotingServices.Disconnect(this);
             ChannelServices.UnregisterChannel(channel);
+            turn.Dispose();
         }
     }
 

@@ -1,12 +1,5 @@
 using ACSConfig.Pages;
-using Selmevex.Core.Component.Plugin;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Framework.Web;
-using Selmevex.Core.Framework.Web.Authentication;
-using Selmevex.Core.Framework.Web.Authorization;
-using Selmevex.Core.Framework.Web.Content;
-using Selmevex.Core.Framework.Web.Controller;
-using Selmevex.Core.Framework.Web.Internationalization;
 using System.Web;
 using System.Windows.Controls;
 

@@ -1,11 +1,4 @@
 using ACSConfig.Pages;
-using Selmevex.Core.Framework.Web;
-using Selmevex.Core.Framework.Web.Authentication;
-using Selmevex.Core.Framework.Web.Authorization;
-using Selmevex.Core.Framework.Web.Content;
-using Selmevex.Core.Framework.Web.Controller;
-using Selmevex.Core.Framework.Web.Internationalization;
-using Selmevex.Core.Framework.Web.Routing;
 using System.Security;
 using System.Web;
 using System.Windows;

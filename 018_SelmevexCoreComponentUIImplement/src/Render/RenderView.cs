@@ -14,7 +14,6 @@ using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
 using Selmevex.Core.Component.Render.Implementation.Toolkits;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Browser = Selmevex.Core.Component.Render.Implementation.Toolkits.Browser;
 
 namespace Selmevex.Core.Component.UI.Implementation.CommonControls.Render

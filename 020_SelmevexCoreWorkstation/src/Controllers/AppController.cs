@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Selmevex.Core.Component.Caching.Implementation.Manager;
 using Selmevex.Core.Component.Caching.Interfaces.Manager;
-using Selmevex.Core.Component.UI.Implementation.CommonControls.Render;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Applications;
 using Selmevex.Core.Framework.CommandSets;
@@ -351,7 +350,7 @@ namespace Selmevex.Core.Workstation.Controllers
         /// <summary>
         /// This function shuts down all objects of the core controller
         /// </summary>
-        public void Shutdown(RenderView inRenderView)
+        public void Shutdown(ICoreRenderer inRenderView)
         {
             // The document is captured before the cache is terminated and before the render view
             // is detached, so it can be disposed afterwards.
@@ -381,7 +380,7 @@ namespace Selmevex.Core.Workstation.Controllers
             CoreToolkitFactory.Instance.CadKernel = null;
         }
 
-        private void SetRenderDocumentToNull(RenderView inRenderView)
+        private void SetRenderDocumentToNull(ICoreRenderer inRenderView)
         {
             if (RenderTK != null && !RenderTK.SetDocument(null))
             {

@@ -3,6 +3,7 @@ using Selmevex.Core.Component.UI.Implementation.CommonControls;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework;
 using Selmevex.Core.Framework.CommandSets;
+using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.DynamicObjectModel;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.CommandSets;
+using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Formats;
 using Selmevex.Core.Framework.Utility;

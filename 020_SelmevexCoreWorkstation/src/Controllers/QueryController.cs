@@ -14,7 +14,6 @@ using Selmevex.Core.Workstation.Interfaces;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Workstation.LegacyCommands;
-using DevExpress.Xpf.Core;
 using System.Windows;
 
 namespace Selmevex.Core.Workstation.Controllers

@@ -521,7 +521,7 @@ namespace Selmevex.Core.Workstation.Controllers
         {
             var viewItem = (ViewItem)parameter;
 
-            var confirm = _userInputService.AskYesNoQuestion("Are you sure you want to delete view '" + viewItem.ViewName + "'?", "Delete View?", default_yes: true);
+            var confirm = _userInputService.AskYesNoQuestion("Are you sure you want to delete view '" + viewItem.ViewName + "'?", "Delete View?", defaultAnswer: true);
 
             if (!confirm)
                 return;

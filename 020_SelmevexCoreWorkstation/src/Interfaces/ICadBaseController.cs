@@ -1,6 +1,8 @@
+using System;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
+using Selmevex.Core.Framework.Utility;
 
 namespace Selmevex.Core.Workstation.Interfaces
 {
@@ -58,5 +60,6 @@ namespace Selmevex.Core.Workstation.Interfaces
       /// </summary>
       ICommandOutputArgs RemoveImportCmd(ICommandArgs argToRemove, ProgressTracker progressTracker);
       void RemoveExportCmd(IImportExportCmdArgs inDeadExportArg);
+      event EventHandler<BrokeredEventArgs> BrokeredEvent;
    }
 }

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
+using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Utility;
 

@@ -245,7 +245,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 		{
 			// Property-value items are dropped from the selection after the recipe changes.
 			CurrentSelection.RemoveItemsWithEntityType(EntityType.PropertyValue);
-			userInputService.HandlePostToolApply(CoreScriptOutputArgs.SucceededArgs, shouldZoom: true);
+			userInputService.HandlePostToolApply(CoreScriptOutputArgs.SucceededArgs, refreshTree: true);
 		}
 	}
 }

@@ -34,7 +34,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 		protected override void OnPostExecute(IUserInputService userInputService)
 		{
 			treeObjectProvider.ResumeTreeUpdates();
-			userInputService.HandlePostToolApply(CoreScriptOutputArgs.SucceededArgs, shouldZoom: true);
+			userInputService.HandlePostToolApply(CoreScriptOutputArgs.SucceededArgs, refreshTree: true);
 		}
 
 		protected override void OnRecipeModified()

@@ -139,16 +139,16 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
                 // so make sure we're saved and the cache dir is deleted.
 
                 ConfirmationResponse response = ConfirmSave(userInputService);
-                if (response == ConfirmationResponse.YES) {
+                if (response == ConfirmationResponse.Yes) {
                     string fileName = GetFileToSaveProjectAs(userInputService);
                     if (fileName == null) {
-                        response = ConfirmationResponse.CANCEL;
+                        response = ConfirmationResponse.Cancel;
                     }
                     else {
                         ICommandOutputArgs saveArgs = SaveProject(fileName, new ProgressTracker());
                         if (!saveArgs.Success) {
                             ProjectSaver.HandlePossibleSaveError(saveArgs, userInputService);
-                            response = ConfirmationResponse.CANCEL;
+                            response = ConfirmationResponse.Cancel;
                         }
                         else {
                             IsProjectSaved = true;
@@ -156,7 +156,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
                     }
                 }
 
-                if (response == ConfirmationResponse.CANCEL) {
+                if (response == ConfirmationResponse.Cancel) {
                     return false;
                 }
             }

@@ -2,7 +2,6 @@
 namespace Selmevex.Core.Workstation.LegacyCommands
 {
     using System.Windows;
-    using CommonControls;
 
     using Selmevex.Core.Framework.CommandSets;
     using Selmevex.Core.Framework.Documents;

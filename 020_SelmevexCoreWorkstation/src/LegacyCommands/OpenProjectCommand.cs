@@ -462,7 +462,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             string wiRowName = null;
             string processKeyColumnName = null;
             var workInstructionTable = cadProduct.ProcessPlanning.GetWorkInstructionTable(cadProduct,
-                ref stepAttrId, ref wiRowName, ref processKeyColumnName);
+                out stepAttrId, out wiRowName, out processKeyColumnName);
             if (workInstructionTable != null)
             {
                 var processColExists = workInstructionTable.Columns.Contains("Process");

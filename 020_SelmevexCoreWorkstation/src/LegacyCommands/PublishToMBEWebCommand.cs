@@ -23,7 +23,6 @@ using Selmevex.Core.Framework.Licensing;
 using Selmevex.Core.Framework.Logging;
 using Selmevex.Core.Framework.Logging.Documents;
 using Selmevex.Core.Framework.Utility;
-using Seekford.Controls.WPFTreeListView;
 
 namespace Selmevex.Core.Workstation.LegacyCommands
 {

@@ -1,6 +1,3 @@
-using SELMEVEX.Core.Component.Base.Logging;
-using SELMEVEX.Core.Component.UI.ProgressDialog;
-using SELMEVEX.Core.Component.UI.UserInputs.Async;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;

@@ -165,7 +165,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
       // do this so that some of our required entities are zero'd out (like instance information)
       CurrentSelection.MakeCurrentSelection(_reselectionItems.ToArray());
 
-      userInputService.HandlePostToolApply(CoreScriptOutputArgs.SucceededArgs, applyCompleted:true);
+      userInputService.HandlePostToolApply(CoreScriptOutputArgs.SucceededArgs, refreshTree:true);
     }
 
     /// <summary>

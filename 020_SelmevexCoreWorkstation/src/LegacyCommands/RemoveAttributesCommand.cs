@@ -1,4 +1,5 @@
 using Selmevex.Core.Framework.CommandSets;
+using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Utility;
 using System.Collections.Generic;

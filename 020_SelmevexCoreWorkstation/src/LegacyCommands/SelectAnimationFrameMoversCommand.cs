@@ -8,7 +8,6 @@ namespace Selmevex.Core.Workstation.LegacyCommands
     using Selmevex.Core.Component.UI.Interfaces.DataObjects;
     using Selmevex.Core.Framework.Documents.Script;
     using Selmevex.Core.Framework.CommandSets;
-    using DevExpress.Xpf.Core;
     using System.Windows;
 
     /// <summary>

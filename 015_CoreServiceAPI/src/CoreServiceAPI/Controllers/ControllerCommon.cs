@@ -9,7 +9,6 @@ using System.Web.Http;
 using Selmevex.Core.Framework.Factory;
 
 using CUtility = Selmevex.Core.Framework.Utility.CoreFileUtility;
-using EMessagingFailureCode = Selmevex.Core.Framework.Messaging.EMessagingFailureCode;
 
 using CAutomationService = Selmevex.Core.Component.WebService.Implementation.Connectors.AutomationService;
 using Run = Selmevex.Core.Component.Automation.Implementation.Documents.Run;

@@ -14,11 +14,9 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 
-using Constants = Selmevex.Core.Framework.Constants;
 
 using CoreApplicationSettingsPersistenceSetting = Selmevex.Core.Framework.Preferences.CoreApplicationSettingsPersistenceSettingSingleton;
 
-using EMessagingFailureCode = Selmevex.Core.Framework.Messaging.EMessagingFailureCode;
 
 using ICadScript = Selmevex.Core.Framework.Documents.Script.ICadScriptDocument;
 using CadScript = Selmevex.Core.Framework.Documents.Script.CadScriptDocument;

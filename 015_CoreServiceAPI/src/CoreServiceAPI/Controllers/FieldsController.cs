@@ -6,9 +6,7 @@ using ProcessInputArgs = Selmevex.Core.Server.Automation.ProcessInputArgs;
 
 using EProcessToExecute = Selmevex.Core.Framework.Toolkits.EProcessToExecute;
 
-using Constants = Selmevex.Core.Framework.Constants;
 
-using EMessagingFailureCode = Selmevex.Core.Framework.Messaging.EMessagingFailureCode;
 
 
 using System;

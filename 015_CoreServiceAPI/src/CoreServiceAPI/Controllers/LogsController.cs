@@ -3,7 +3,6 @@ using System.Web.Http;
 
 using _ControllerCommon = CoreServiceAPI.Controllers.ControllerCommon;
 using EProcessToExecute = Selmevex.Core.Framework.Toolkits.EProcessToExecute;
-using Constants = Selmevex.Core.Framework.Constants;
 
 using LogEntry = Selmevex.Core.Framework.Logging.Documents.LogEntry;
 

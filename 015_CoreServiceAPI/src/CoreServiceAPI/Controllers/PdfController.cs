@@ -9,7 +9,6 @@ using FormatIds = Selmevex.Core.Framework.Utility.FormatIds;
 
 using CoreFileUtility = Selmevex.Core.Framework.Utility.CoreFileUtility;
 
-using EMessagingFailureCode = Selmevex.Core.Framework.Messaging.EMessagingFailureCode;
 
 using ServiceInputParameters = Selmevex.Core.Framework.WebService.ServiceInputParameters;
 

@@ -1,7 +1,5 @@
 using AppPreferencesSingleton = Selmevex.Core.Framework.Preferences.CoreApplicationSettingsPersistenceSettingSingleton;
-using Constants = Selmevex.Core.Framework.Constants;
 using ControllerCommon = CoreServiceAPI.Controllers.ControllerCommon;
-using EMessagingFailureCode = Selmevex.Core.Framework.Messaging.EMessagingFailureCode;
 using ICadScript = Selmevex.Core.Framework.Documents.Script.ICadScriptDocument;
 using CadScript = Selmevex.Core.Framework.Documents.Script.CadScriptDocument;
 using IImportExportCmdArgs = Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs;

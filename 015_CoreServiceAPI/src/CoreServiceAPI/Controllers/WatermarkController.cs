@@ -1,5 +1,4 @@
 using Selmevex.Core.Framework.CommandSets;
-using Selmevex.Core.Framework.Database;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Documents.Script.CommandArgs;
@@ -39,11 +38,11 @@ namespace CoreServiceAPI.Controllers
             script.AddCommandArg(arg);
             Guid recipeId = Guid.Empty;
             string recipeName = "Watermark_" + Guid.NewGuid().ToString();
-            PublishingHelpers.UpdateOrOverwriteRecipe(recipeName, script, ref recipeId, dbConnectionString, overwrite: true);
+            PublishingHelpers.UpdateOrOverwriteRecipe(recipeName, script, ref recipeId, dbConnectionString, isTemporaryRecipe: true);
             var run = ControllerCommon.CreateAndSaveRun(runId, runMetadata, dbConnectionString, recipeId, true, runPriority);
             PublishingHelpers.StartAutomationRun(run, dbConnectionString);
             var response = Request.CreateResponse(HttpStatusCode.Accepted);
-            string uri = Url.Link("DefaultApi", new { id = $"{"Runs"}", params1 = run.Id });
+            string uri = Url.Link("DefaultApi", new { id = run.Id, controller = "Runs" });
             response.Headers.Location = new Uri(uri);
             return response;
         }
@@ -76,7 +75,7 @@ namespace CoreServiceAPI.Controllers
             var cmdArg = new AddWatermarkCmdArgs("AddWatermarkCmd")
             {
                 DocumentFilename = pdfWaterMarkParameters.PdfFileLocation,
-                PdfWatermarks = new PdfWatermarkInformation[1] { new PdfWatermarkInformation(pdfWaterMarkParameters.PdfWatermarkTextParams, addWatermarkParams) }
+                PdfWatermarks = new PdfWatermarkInformation[1] { new PdfTextWatermarkInformation(pdfWaterMarkParameters.PdfWatermarkTextParams, addWatermarkParams) }
             };
             return ExecuteTempRecipe(cmdArg, pdfWaterMarkParameters.RunId, pdfWaterMarkParameters.RunMetaData, pdfWaterMarkParameters.RunPriority, dbConnectionString);
         }

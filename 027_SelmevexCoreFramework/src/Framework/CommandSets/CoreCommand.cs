@@ -18,7 +18,7 @@ namespace Selmevex.Core.Framework.CommandSets
     /// A command is written as &lt;CommandName&gt; followed by one &lt;CommandArgsList&gt; element
     /// per action.
     /// </remarks>
-    public abstract class CoreCommand : ICommand
+    public abstract partial class CoreCommand : ICommand
     {
         private const string CommandNameElement = "CommandName";
         private const string ArgsElement = "CommandArgsList";

@@ -10,6 +10,7 @@ namespace Selmevex.Core.Framework.Connectors
     public class CoreFileConnector : IDataConnector, IDisposable
     {
         private readonly ProgressTracker progressTracker;
+        private readonly FileMode writeMode = FileMode.Create;
 
         public CoreFileConnector()
         {
@@ -20,6 +21,13 @@ namespace Selmevex.Core.Framework.Connectors
         {
             FilePath = filePath;
             this.progressTracker = progressTracker;
+        }
+
+        /// <param name="writeMode">How the file is opened for writing, e.g. <see cref="FileMode.Append"/> for a log.</param>
+        public CoreFileConnector(string filePath, FileMode writeMode)
+        {
+            FilePath = filePath;
+            this.writeMode = writeMode;
         }
 
         public string FilePath { get; set; }
@@ -56,7 +64,7 @@ namespace Selmevex.Core.Framework.Connectors
                 Directory.CreateDirectory(folder);
             }
             progressTracker?.SetStatus("Writing " + Path.GetFileName(FilePath));
-            DataStream = new FileStream(FilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+            DataStream = new FileStream(FilePath, writeMode, writeMode == FileMode.Append ? FileAccess.Write : FileAccess.ReadWrite, FileShare.None);
             return true;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility;
 
 namespace Selmevex.Core.Framework.Documents
@@ -63,6 +64,19 @@ namespace Selmevex.Core.Framework.Documents
         public static CoreEntityId CreateCoreEntityId(ICadFace face, ICadComponentOccurrence partOccurrence)
         {
             return new CoreEntityId(EntityType.Face, face.FacePid, face.OwnerPartId, BreadcrumbOf(partOccurrence));
+        }
+
+        /// <summary>
+        /// An edge is identified by its pid within the part the occurrence references, as seen
+        /// through that occurrence.
+        /// </summary>
+        public static CoreEntityId CreateCoreEntityId(IEdgeCurve edge, ICadPartOccurrence partOccurrence)
+        {
+            if (edge == null)
+            {
+                throw new ArgumentNullException(nameof(edge));
+            }
+            return new CoreEntityId(EntityType.Edge, edge.EdgePid, partOccurrence.ReferencedPart.Id, BreadcrumbOf(partOccurrence));
         }
 
         private static bool TryCreate(ICadEntity entity, out CoreEntityId id)

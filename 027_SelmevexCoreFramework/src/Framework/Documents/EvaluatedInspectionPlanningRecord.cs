@@ -15,7 +15,7 @@ namespace Selmevex.Core.Framework.Documents
     /// inspection characteristic type, so queries and tables read its number and details as
     /// attributes.
     /// </summary>
-    public class EvaluatedInspectionPlanningRecord : IDynamicObject
+    public class EvaluatedInspectionPlanningRecord : DynamicObjectHolder
     {
         private static readonly DynamicAttributeId NumberId = new DynamicAttributeId(new Guid("bd8dd9de-975d-465a-8dcc-3c96289be1b2"), "Number");
         private static readonly DynamicAttributeId TypeId = new DynamicAttributeId(new Guid("62d63ee1-88b2-4d08-bbc7-bc389702fe13"), "Type");
@@ -50,7 +50,6 @@ namespace Selmevex.Core.Framework.Documents
 
         private readonly ICadProduct product;
         private readonly EvaluatedInspectionPlanningAssociation[] associations;
-        private readonly DynamicObject dynamicObject;
         private ViewId associatedViewId;
         private string number;
         private InspectionPlanningDetails details;
@@ -65,6 +64,7 @@ namespace Selmevex.Core.Framework.Documents
             ICameraSettings cameraSettings,
             Bitmap originalBitmap,
             ViewId associatedViewId)
+            : base(StandardDynamicObjectTypes.InspectionCharacteristicType)
         {
             this.product = product;
             Id = id;
@@ -75,7 +75,6 @@ namespace Selmevex.Core.Framework.Documents
             CameraSettings = cameraSettings;
             OriginalBitmap = originalBitmap;
             this.associatedViewId = associatedViewId;
-            dynamicObject = new DynamicObject(ObjectType, this);
             UpdateAttributeValues();
         }
 
@@ -182,19 +181,19 @@ namespace Selmevex.Core.Framework.Documents
 
         private void UpdateAttributeValues()
         {
-            dynamicObject.SetOriginalValue(NumberId, number);
-            dynamicObject.SetOriginalValue(WarningId, Warning);
-            dynamicObject.SetOriginalValue(TypeId, details?.Type);
-            dynamicObject.SetOriginalValue(InspectionClassId, details?.InspectionClass);
-            dynamicObject.SetOriginalValue(NominalValueId, details?.NominalValue);
-            dynamicObject.SetOriginalValue(UpperSpecificationLimitId, details?.UpperSpecificationLimit);
-            dynamicObject.SetOriginalValue(LowerSpecificationLimitId, details?.LowerSpecificationLimit);
-            dynamicObject.SetOriginalValue(UpperAllowanceId, details?.UpperAllowance);
-            dynamicObject.SetOriginalValue(LowerAllowanceId, details?.LowerAllowance);
-            dynamicObject.SetOriginalValue(UnitDescriptionId, details?.UnitDescription);
-            dynamicObject.SetOriginalValue(IsKeyCharacteristicId, details != null && details.IsKeyCharacteristic);
-            dynamicObject.SetOriginalValue(SpecialNoteId, details?.SpecialNote);
-            dynamicObject.SetOriginalValue(RequirementTextId, details?.RequirementText);
+            Values.SetOriginalValue(NumberId, number);
+            Values.SetOriginalValue(WarningId, Warning);
+            Values.SetOriginalValue(TypeId, details?.Type);
+            Values.SetOriginalValue(InspectionClassId, details?.InspectionClass);
+            Values.SetOriginalValue(NominalValueId, details?.NominalValue);
+            Values.SetOriginalValue(UpperSpecificationLimitId, details?.UpperSpecificationLimit);
+            Values.SetOriginalValue(LowerSpecificationLimitId, details?.LowerSpecificationLimit);
+            Values.SetOriginalValue(UpperAllowanceId, details?.UpperAllowance);
+            Values.SetOriginalValue(LowerAllowanceId, details?.LowerAllowance);
+            Values.SetOriginalValue(UnitDescriptionId, details?.UnitDescription);
+            Values.SetOriginalValue(IsKeyCharacteristicId, details != null && details.IsKeyCharacteristic);
+            Values.SetOriginalValue(SpecialNoteId, details?.SpecialNote);
+            Values.SetOriginalValue(RequirementTextId, details?.RequirementText);
         }
 
         #region IDynamicObject Members
@@ -202,7 +201,7 @@ namespace Selmevex.Core.Framework.Documents
         /// <summary>
         /// Gets the object id: the characteristic id's sixteen bytes as a path of four numbers.
         /// </summary>
-        public DynamicObjectId UniqueId
+        public override DynamicObjectId UniqueId
         {
             get
             {
@@ -214,114 +213,6 @@ namespace Selmevex.Core.Framework.Documents
                 }
                 return new DynamicObjectId(ObjectType.Id, path);
             }
-        }
-
-        public IDynamicObjectType ObjectType
-        {
-            get { return StandardDynamicObjectTypes.InspectionCharacteristicType; }
-        }
-
-        public object GetAttributeValue(DynamicAttributeId attributeId)
-        {
-            return dynamicObject.GetAttributeValue(attributeId);
-        }
-
-        public string GetAttributeValueAsText(DynamicAttributeId attributeId)
-        {
-            return dynamicObject.GetAttributeValueAsText(attributeId);
-        }
-
-        public bool HasAttribute(DynamicAttributeId attributeId)
-        {
-            return dynamicObject.HasAttribute(attributeId);
-        }
-
-        public void SetAttributeValue(DynamicAttributeId attributeId, object value, int setterActionId)
-        {
-            dynamicObject.SetAttributeValue(attributeId, value, setterActionId);
-        }
-
-        public void RevertAttributeValue(DynamicAttributeId attributeId)
-        {
-            dynamicObject.RevertAttributeValue(attributeId);
-        }
-
-        public DynamicValidationResult ValidateValue(DynamicAttributeId attributeId, object value)
-        {
-            return dynamicObject.ValidateValue(attributeId, value);
-        }
-
-        public object GetOriginalAttributeValue(DynamicAttributeId attributeId)
-        {
-            return dynamicObject.GetOriginalAttributeValue(attributeId);
-        }
-
-        public bool HasValueBeenSet(DynamicAttributeId attributeId)
-        {
-            return dynamicObject.HasValueBeenSet(attributeId);
-        }
-
-        public bool HasValueBeenSetByAction(DynamicAttributeId attributeId, HashSet<int> actionIds)
-        {
-            return dynamicObject.HasValueBeenSetByAction(attributeId, actionIds);
-        }
-
-        public string GetOriginalAttributeValueAsText(DynamicAttributeId attributeId)
-        {
-            return dynamicObject.GetOriginalAttributeValueAsText(attributeId);
-        }
-
-        public void PreserveAttributeValues(DynamicAttributeId[] idsToPreserve)
-        {
-            dynamicObject.PreserveAttributeValues(idsToPreserve);
-        }
-
-        public void SetOriginalValue(DynamicAttributeId attributeId, object value)
-        {
-            dynamicObject.SetOriginalValue(attributeId, value);
-        }
-
-        public void DeleteAttribute(DynamicAttributeId attributeId)
-        {
-            dynamicObject.DeleteAttribute(attributeId);
-        }
-
-        public void DeleteAllAttributes()
-        {
-            dynamicObject.DeleteAllAttributes();
-        }
-
-        public void UndeleteAttribute(DynamicAttributeId attributeId)
-        {
-            dynamicObject.UndeleteAttribute(attributeId);
-        }
-
-        public bool UndeleteAllAttributes()
-        {
-            return dynamicObject.UndeleteAllAttributes();
-        }
-
-        public bool IsAttributeDeleted(DynamicAttributeId attributeId)
-        {
-            return dynamicObject.IsAttributeDeleted(attributeId);
-        }
-
-        public IEnumerable<DynamicAttributeId> DeletedAttributeIds
-        {
-            get { return dynamicObject.DeletedAttributeIds; }
-        }
-
-        public IEnumerable<IDynamicAttributeType> AttributesNotDeleted
-        {
-            get { return dynamicObject.AttributesNotDeleted; }
-        }
-
-        /// <summary>
-        /// An inspection characteristic holds no collections of other objects.
-        /// </summary>
-        public HashSet<DynamicObjectId> GetObjectCollectionIds(DynamicObjectTypeId objectTypeId)
-        {
-            return new HashSet<DynamicObjectId>();
         }
 
         #endregion

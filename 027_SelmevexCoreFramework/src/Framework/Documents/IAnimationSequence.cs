@@ -1,6 +1,11 @@
 using System.Collections.ObjectModel;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Utility;
+using System;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
 
 namespace Selmevex.Core.Framework.Documents
 {
@@ -24,5 +29,15 @@ namespace Selmevex.Core.Framework.Documents
         IAnimationSequence DeepCopy(ICadDocument cadDocument);
 
         IAnimationSequence DeepCopyAndPreserveId(ICadDocument cadDocument);
+
+        int GetFrameIndex(ViewId containedViewId);
+
+        void IncrementUpdateCounter();
+
+        void InsertDuplicateFrame(ViewId containedViewId, string newFrameName);
+
+        PlayState PlayState { get; set; }
+
+        event EventHandler<AnimationSequenceChangedEventArgs> SequenceChanged;
     }
 }

@@ -119,7 +119,9 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         ICadBody BodyByName(string sourceName);
 
-        bool HasGeometry { get; }
+        bool HasGeometry { get; set; }
+
+        int ModifiableBodiesCount { get; }
 
         int PartOccurrenceCount { get; }
 

@@ -22,6 +22,16 @@ namespace Selmevex.Core.Framework.Documents
         ICadAssembly CreateRootAssembly();
 
         /// <summary>
+        /// Creates the root assembly with the given id; throws when there is one already.
+        /// </summary>
+        ICadAssembly CreateRootAssemblyAndForceSetId(int id);
+
+        /// <summary>
+        /// The first instance with this name, or null.
+        /// </summary>
+        ICadInstance InstanceByName(string name);
+
+        /// <summary>
         /// The only part with this name, or null when none or several have it.
         /// </summary>
         ICadPart PartByNameUnique(string name);

@@ -38,6 +38,9 @@ namespace Selmevex.Core.Framework.Documents
         /// <summary>Makes this a datum plane through the four outline corners.</summary>
         void CreateDatumPlane(Utility.Math.Vector3d[] points4);
 
+        /// <summary>Makes this a datum axis from p1 to p2 in the default axis look.</summary>
+        void CreateDatumAxis(Utility.Math.Vector3d p1, Utility.Math.Vector3d p2);
+
         /// <summary>Makes this a datum axis from p1 to p2, drawn with the colour, font and width.</summary>
         void CreateDatumAxis(Utility.Math.Vector3d p1, Utility.Math.Vector3d p2, Utility.Math.Color4f axisColor, Utility.Math.LineFont lineFont, float lineWidth, bool fixedSize = false);
 

@@ -110,5 +110,27 @@ namespace Selmevex.Core.Framework.Documents
         int ClippingPlaneCount { get; }
 
         void ClearEntitiesToShow();
+    
+        // Members the workstation calls (NamedView has them).
+        void AddColorOverride(ICoreFingerprint fp, Color4f color);
+        void AddQuery(ViewQueryInfo queryInfo);
+        int AnnotationCount { get; }
+        IEnumerable<ICadAnnotation> Annotations { get; }
+        Selmevex.Core.Framework.Utility.Math.BBox CapturedSelectionBoundingBox { get; set; }
+        void ClearAnnotations();
+        void ClearClippingPlanes();
+        void ClearColorOverrides();
+        void ClearFlashingStates();
+        void ClearPlacedOccurrencesAndCoordinateSystems();
+        void ClearQueries();
+        BoxClippingPlaneInfo ClippingPlaneInfo { get; set; }
+        bool EqualsIgnoreCameraAndPlacement(INamedView otherView, ICadProduct product);
+        bool IsLegacyHideView { get; set; }
+        bool RemovePlacedOccurrenceAndCoordinateSystem(ICoreFingerprint fingerPrint);
+        void RemoveQuery(int queryActionId);
+        RenderMode RenderMode { get; set; }
+        void SetFlashing(ICoreFingerprint fingerprint, bool state);
+        void UpdateViewShowList(ICadDocument document, IEvaluatedNamedView evaluatedView, bool checkCollapseRule, HashSet<int> actionIdsToIgnore);
+        int VisibilityUpdateCount { get; }
     }
 }

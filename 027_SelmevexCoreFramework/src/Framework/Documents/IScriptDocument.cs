@@ -7,7 +7,7 @@ namespace Selmevex.Core.Framework.Documents
     /// <summary>
     /// A script (recipe): an ordered list of commands that can be run as a whole.
     /// </summary>
-    public interface IScriptDocument : IDocument
+    public partial interface IScriptDocument : IDocument
     {
         /// <summary>
         /// Version of the application that wrote the script that was read.

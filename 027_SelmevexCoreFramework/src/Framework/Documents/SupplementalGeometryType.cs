@@ -27,6 +27,9 @@ namespace Selmevex.Core.Framework.Documents
         Surface = Plane,
         ImportedPlane = Plane,
 
+        /// <summary>A datum plane read from an NX part.</summary>
+        NX_PLANE = Plane,
+
         Csys = 4,
         DatumCsys = Csys,
         DatumCoordinateSystem = Csys,
@@ -55,6 +58,11 @@ namespace Selmevex.Core.Framework.Documents
         PmiAnnotation = 15,
         PmiDatumFeatureSymbol = 16,
         PmiDatumTarget = 17,
-        PmiFeatureControlFrame = 18
+        PmiFeatureControlFrame = 18,
+
+        /// <summary>
+        /// The centre marks NX draws on arcs.
+        /// </summary>
+        NX_ARC_CENTERMARKS = 19
     }
 }

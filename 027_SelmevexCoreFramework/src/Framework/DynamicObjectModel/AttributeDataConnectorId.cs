@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Selmevex.Core.Framework.Formats;
 
 namespace Selmevex.Core.Framework.DynamicObjectModel
 {
@@ -19,10 +20,10 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         }
 
         /// <summary>
-        /// Parses the text written by ToString.
+        /// Parses the text written by ToString, or a recipe's "guid (Name)" as FormatId reads it.
         /// </summary>
         public AttributeDataConnectorId(string text)
-            : this(Guid.Parse(text))
+            : this(new FormatId(text).Id)
         {
         }
 

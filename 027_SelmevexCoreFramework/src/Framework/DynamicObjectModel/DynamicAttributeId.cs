@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Selmevex.Core.Framework.Formats;
 
 namespace Selmevex.Core.Framework.DynamicObjectModel
 {
@@ -52,7 +53,8 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         }
 
         /// <summary>
-        /// Parses the text written by ToString or ToCompressedString.
+        /// Parses the text written by ToString or ToCompressedString, or a recipe's "guid (Name)"
+        /// (a '(' before any ':') as FormatId reads it.
         /// </summary>
         public DynamicAttributeId(string text)
         {
@@ -61,6 +63,13 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
                 throw new ArgumentNullException(nameof(text));
             }
             int separator = text.IndexOf(':');
+            int open = text.IndexOf('(');
+            if (open >= 0 && (separator < 0 || open < separator))
+            {
+                var named = new FormatId(text);
+                this = new DynamicAttributeId(named.Id, named.Name);
+                return;
+            }
             string guidText = separator < 0 ? text : text.Substring(0, separator);
             string parsedName = separator < 0 ? string.Empty : text.Substring(separator + 1);
             bool significant = guidText.StartsWith("!", StringComparison.Ordinal);

@@ -19,6 +19,11 @@ namespace Selmevex.Core.Framework.Kernel
 
         IOutputArgs Tessellate(MeshControls meshSettings, ref PartMesh mesh, out uint timeStamp, out bool isDoubleSided);
 
+        /// <summary>
+        /// Trims the body by the clipping planes, then tessellates what is left into the mesh.
+        /// </summary>
+        IOutputArgs TessellateAfterIntersectingWithClippingPlanes(MeshControls meshSettings, IList<Plane3d> clippingPlanes, ref IPartMesh mesh, out uint timeStamp, out bool isDoubleSided);
+
         /// <summary>The wire edges as polylines.</summary>
         IPrimitives TessellateAsPolyline();
 

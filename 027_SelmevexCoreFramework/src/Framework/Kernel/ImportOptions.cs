@@ -25,6 +25,9 @@ namespace Selmevex.Core.Framework.Kernel
         /// <summary>Whether components whose reference sets are empty are left out.</summary>
         public bool DeleteComponentsWithEmptyReferenceSets { get; set; }
 
+        /// <summary>Whether the separate bodies of one part are joined into a single body.</summary>
+        public bool CombineDisjointBodies { get; set; }
+
         /// <summary>Whether wireframe geometry is skipped.</summary>
         public bool IgnoreWireframes { get; set; }
 

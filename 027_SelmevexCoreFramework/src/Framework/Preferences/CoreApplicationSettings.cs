@@ -47,6 +47,18 @@ namespace Selmevex.Core.Framework.Preferences
         }
 
         /// <summary>
+        /// Writes the settings to the store unless persistence is turned off
+        /// (<see cref="CoreApplicationSettingsPersistenceSettingSingleton"/>).
+        /// </summary>
+        public override void Save()
+        {
+            if (CoreApplicationSettingsPersistenceSettingSingleton.Instance.IsPersistenceEnabled)
+            {
+                base.Save();
+            }
+        }
+
+        /// <summary>
         /// The attributes these settings refer to; none unless a derived class names some.
         /// </summary>
         public virtual IEnumerable<AttributeUsage> GetAttributeUsages()

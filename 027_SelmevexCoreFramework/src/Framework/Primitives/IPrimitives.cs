@@ -28,7 +28,17 @@ namespace Selmevex.Core.Framework.Primitives
 
         void Compress();
 
+        /// <summary>
+        /// Appends the vertices and groups of other primitives after these.
+        /// </summary>
+        void AppendPrimitives(IPrimitives other);
+
         int AddVertex(Mesh.Coords3f vertex);
+
+        /// <summary>
+        /// Replaces the vertex list by the given vertices (index lists keep their numbers).
+        /// </summary>
+        void ReplaceVertices(IList<Mesh.Coords3f> newVertices);
 
         /// <summary>
         /// The group of that kind and colour (continuous, width 1) these primitives hold, added

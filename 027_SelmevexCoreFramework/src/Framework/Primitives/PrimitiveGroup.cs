@@ -55,6 +55,12 @@ namespace Selmevex.Core.Framework.Primitives
         /// </summary>
         public int GroupId { get; }
 
+        /// <summary>
+        /// The group id read as the unsigned cad id of the entity the group draws (for a
+        /// wireframe curve, the curve's cad id).
+        /// </summary>
+        public uint EntityId => unchecked((uint)GroupId);
+
         public float LineWidth { get; }
 
         public LineFont LineFont { get; }

@@ -87,6 +87,15 @@ namespace Selmevex.Core.Framework.Primitives
             return AddVertex((float)vertex.X, (float)vertex.Y, (float)vertex.Z);
         }
 
+        public void ReplaceVertices(IList<Coords3f> newVertices)
+        {
+            vertices.Clear();
+            foreach (Coords3f vertex in newVertices)
+            {
+                vertices.Add(new ImmutablePrimitiveCoord(vertex));
+            }
+        }
+
         /// <summary>
         /// Appends a normal and returns its number.
         /// </summary>
@@ -118,6 +127,67 @@ namespace Selmevex.Core.Framework.Primitives
             }
 
             group.AddVertexIndexList2(indices);
+        }
+
+        /// <summary>
+        /// Appends the vertices, normals and groups of <paramref name="other"/> after these,
+        /// renumbering the copied index lists. When the other primitives hold normals, the index
+        /// lists of their surface groups are (normal, vertex) pairs and both halves are renumbered.
+        /// </summary>
+        public void AppendPrimitives(IPrimitives other)
+        {
+            if (other == null || ReferenceEquals(other, this))
+            {
+                return;
+            }
+
+            int vertexOffset = vertices.Count;
+            int normalOffset = normals.Count;
+            for (int i = 0; i < other.VertexCount; i++)
+            {
+                vertices.Add(other.GetVertex(i));
+            }
+
+            bool otherHasNormals = false;
+            if (other is Primitives otherPrimitives && otherPrimitives.normals.Count > 0)
+            {
+                normals.AddRange(otherPrimitives.normals);
+                otherHasNormals = true;
+            }
+
+            foreach (PrimitiveGroup group in other.PrimitiveGroups)
+            {
+                var copy = new PrimitiveGroup(group);
+                bool pairs = otherHasNormals && IsSurfaceType(copy.GroupPrimitiveType);
+                foreach (List<int> indices in copy.VertexIndexData)
+                {
+                    for (int i = 0; i < indices.Count; i++)
+                    {
+                        indices[i] += pairs && i % 2 == 0 ? normalOffset : vertexOffset;
+                    }
+                }
+
+                primitiveGroups.Add(copy);
+            }
+
+            Compressed = false;
+        }
+
+        private static bool IsSurfaceType(PrimitiveType type)
+        {
+            switch (type)
+            {
+                case PrimitiveType.TRIANGLES:
+                case PrimitiveType.Triangle:
+                case PrimitiveType.IndividualTriangles:
+                case PrimitiveType.TriangleStrip:
+                case PrimitiveType.TriangleFan:
+                case PrimitiveType.Quads:
+                case PrimitiveType.Polygon:
+                    return true;
+                default:
+                    return false;
+            }
         }
 
         /// <summary>

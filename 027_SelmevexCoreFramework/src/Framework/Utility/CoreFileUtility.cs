@@ -49,6 +49,45 @@ namespace Selmevex.Core.Framework.Utility
         }
 
         /// <summary>
+        /// True when the file carries the mark of the Internet zone: a "Zone.Identifier" stream
+        /// (read as "file:Zone.Identifier") whose ZoneId is 3 (Internet) or 4 (restricted). Such a
+        /// file is refused by the system until it is unblocked. A file without the mark, or whose
+        /// mark cannot be read, is not blocked.
+        /// </summary>
+        public static bool IsFileBlocked(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName))
+            {
+                return false;
+            }
+
+            try
+            {
+                string zoneStream = fileName + ":Zone.Identifier";
+                if (!File.Exists(zoneStream))
+                {
+                    return false;
+                }
+
+                foreach (string line in File.ReadAllLines(zoneStream))
+                {
+                    string[] parts = line.Split('=');
+                    if (parts.Length == 2 && parts[0].Trim().Equals("ZoneId", StringComparison.OrdinalIgnoreCase)
+                        && int.TryParse(parts[1].Trim(), out int zone))
+                    {
+                        return zone >= 3;
+                    }
+                }
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is NotSupportedException || e is ArgumentException)
+            {
+                return false;
+            }
+
+            return false;
+        }
+
+        /// <summary>
         /// The name made safe as a file name on any system: characters that Windows or this
         /// system forbid in file names, and control characters, become '_'. Null gives "".
         /// </summary>

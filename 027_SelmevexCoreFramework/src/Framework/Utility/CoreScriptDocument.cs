@@ -13,7 +13,7 @@ namespace Selmevex.Core.Framework.Utility
     /// A script of commands run in list order. Adding or removing commands, and any change to a
     /// listed command's actions, raises DocumentModified.
     /// </summary>
-    public class CoreScriptDocument : IScriptDocument
+    public partial class CoreScriptDocument : IScriptDocument
     {
         /// <summary>
         /// Guards the command list; derived classes lock it when they change the list themselves.

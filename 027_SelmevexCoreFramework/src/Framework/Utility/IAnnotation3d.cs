@@ -61,6 +61,9 @@ namespace Selmevex.Core.Framework.Utility
 
         Vector3d LeaderLineEndLocation { get; }
 
+        /// <summary>Takes plane, text and leader positions and box size from the viewer's layout.</summary>
+        Annotation3dLayoutData LayoutData { set; }
+
         void WriteXml(XmlWriter writer, IFingerprintCatalog fingerprintCatalog);
     }
 }

@@ -2,16 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
 
 namespace Selmevex.Core.Framework.Utility
 {
     /// <summary>
     /// Text that may contain hyperlinks, such as a process step name or a work instruction: a
     /// run of plain text pieces and <see cref="Hyperlink"/> pieces. Its plain text is the pieces'
-    /// texts joined. Two linking texts are equal when they have the same pieces.
+    /// texts joined. Two linking texts are equal when they have the same pieces. In XML (a table
+    /// cell of a recipe) each piece is a child: &lt;T&gt;text&lt;/T&gt; or &lt;H Link="" Target=""&gt;text&lt;/H&gt;.
     /// </summary>
     [Serializable]
-    public class LinkingText : IEquatable<LinkingText>
+    public class LinkingText : IEquatable<LinkingText>, IXmlSerializable
     {
         private readonly List<object> pieces = new List<object>();
 
@@ -67,6 +71,58 @@ namespace Selmevex.Core.Framework.Utility
             }
 
             return value as LinkingText ?? new LinkingText(value.ToString());
+        }
+
+        public XmlSchema GetSchema()
+        {
+            return null;
+        }
+
+        public void ReadXml(XmlReader reader)
+        {
+            pieces.Clear();
+            bool isEmpty = reader.IsEmptyElement;
+            reader.ReadStartElement();
+            if (isEmpty)
+            {
+                return;
+            }
+
+            reader.MoveToContent();
+            while (reader.NodeType == XmlNodeType.Element)
+            {
+                if (reader.Name == "H")
+                {
+                    string link = reader.GetAttribute("Link");
+                    string target = reader.GetAttribute("Target");
+                    pieces.Add(new Hyperlink(link, reader.ReadElementContentAsString(), target));
+                }
+                else
+                {
+                    Add(reader.ReadElementContentAsString());
+                }
+                reader.MoveToContent();
+            }
+            reader.ReadEndElement();
+        }
+
+        public void WriteXml(XmlWriter writer)
+        {
+            foreach (object piece in pieces)
+            {
+                if (piece is Hyperlink hyperlink)
+                {
+                    writer.WriteStartElement("H");
+                    writer.WriteAttributeString("Link", hyperlink.Link);
+                    writer.WriteAttributeString("Target", hyperlink.Target);
+                    writer.WriteString(hyperlink.Text);
+                    writer.WriteEndElement();
+                }
+                else
+                {
+                    writer.WriteElementString("T", (string)piece);
+                }
+            }
         }
 
         public override string ToString()

@@ -14,7 +14,7 @@ namespace Selmevex.Core.Framework.Utility
     /// attribute or the user-defined table), which occurrences each step adds or removes, and the
     /// scene each step shows.
     /// </summary>
-    public class ProcessPlanningInfo
+    public partial class ProcessPlanningInfo
     {
         /// <summary>
         /// The plan attribute id that stands for the user-defined table instead of a workspace
@@ -255,137 +255,31 @@ namespace Selmevex.Core.Framework.Utility
         /// process step type with the column's name, and the step index is its position in the
         /// table.
         /// </summary>
-        private sealed class ProcessStep : IDynamicObject
+        private sealed class ProcessStep : DynamicObjectHolder
         {
             private readonly int stepIndex;
-            private readonly DynamicObject dynamicObject;
 
             public ProcessStep(DataRow row, int stepIndex)
+                : base(StandardDynamicObjectTypes.ProcessStepType)
             {
                 this.stepIndex = stepIndex;
-                dynamicObject = new DynamicObject(ObjectType, this);
                 foreach (IDynamicAttributeType attribute in ObjectType.Attributes)
                 {
                     if (attribute.Id == ProcessStepRecord.ProcessStepIndexId)
                     {
-                        dynamicObject.SetOriginalValue(attribute.Id, stepIndex);
+                        Values.SetOriginalValue(attribute.Id, stepIndex);
                     }
                     else if (row.Table.Columns.Contains(attribute.Id.Name))
                     {
                         object value = row[attribute.Id.Name];
-                        dynamicObject.SetOriginalValue(attribute.Id, value is DBNull ? null : value);
+                        Values.SetOriginalValue(attribute.Id, value is DBNull ? null : value);
                     }
                 }
             }
 
-            public DynamicObjectId UniqueId
+            public override DynamicObjectId UniqueId
             {
                 get { return new DynamicObjectId(ObjectType.Id, stepIndex); }
-            }
-
-            public IDynamicObjectType ObjectType
-            {
-                get { return StandardDynamicObjectTypes.ProcessStepType; }
-            }
-
-            public object GetAttributeValue(DynamicAttributeId attributeId)
-            {
-                return dynamicObject.GetAttributeValue(attributeId);
-            }
-
-            public string GetAttributeValueAsText(DynamicAttributeId attributeId)
-            {
-                return dynamicObject.GetAttributeValueAsText(attributeId);
-            }
-
-            public bool HasAttribute(DynamicAttributeId attributeId)
-            {
-                return dynamicObject.HasAttribute(attributeId);
-            }
-
-            public void SetAttributeValue(DynamicAttributeId attributeId, object value, int setterActionId)
-            {
-                dynamicObject.SetAttributeValue(attributeId, value, setterActionId);
-            }
-
-            public void RevertAttributeValue(DynamicAttributeId attributeId)
-            {
-                dynamicObject.RevertAttributeValue(attributeId);
-            }
-
-            public DynamicValidationResult ValidateValue(DynamicAttributeId attributeId, object value)
-            {
-                return dynamicObject.ValidateValue(attributeId, value);
-            }
-
-            public object GetOriginalAttributeValue(DynamicAttributeId attributeId)
-            {
-                return dynamicObject.GetOriginalAttributeValue(attributeId);
-            }
-
-            public bool HasValueBeenSet(DynamicAttributeId attributeId)
-            {
-                return dynamicObject.HasValueBeenSet(attributeId);
-            }
-
-            public bool HasValueBeenSetByAction(DynamicAttributeId attributeId, HashSet<int> actionIds)
-            {
-                return dynamicObject.HasValueBeenSetByAction(attributeId, actionIds);
-            }
-
-            public string GetOriginalAttributeValueAsText(DynamicAttributeId attributeId)
-            {
-                return dynamicObject.GetOriginalAttributeValueAsText(attributeId);
-            }
-
-            public void PreserveAttributeValues(DynamicAttributeId[] idsToPreserve)
-            {
-                dynamicObject.PreserveAttributeValues(idsToPreserve);
-            }
-
-            public void SetOriginalValue(DynamicAttributeId attributeId, object value)
-            {
-                dynamicObject.SetOriginalValue(attributeId, value);
-            }
-
-            public void DeleteAttribute(DynamicAttributeId attributeId)
-            {
-                dynamicObject.DeleteAttribute(attributeId);
-            }
-
-            public void DeleteAllAttributes()
-            {
-                dynamicObject.DeleteAllAttributes();
-            }
-
-            public void UndeleteAttribute(DynamicAttributeId attributeId)
-            {
-                dynamicObject.UndeleteAttribute(attributeId);
-            }
-
-            public bool UndeleteAllAttributes()
-            {
-                return dynamicObject.UndeleteAllAttributes();
-            }
-
-            public bool IsAttributeDeleted(DynamicAttributeId attributeId)
-            {
-                return dynamicObject.IsAttributeDeleted(attributeId);
-            }
-
-            public IEnumerable<DynamicAttributeId> DeletedAttributeIds
-            {
-                get { return dynamicObject.DeletedAttributeIds; }
-            }
-
-            public IEnumerable<IDynamicAttributeType> AttributesNotDeleted
-            {
-                get { return dynamicObject.AttributesNotDeleted; }
-            }
-
-            public HashSet<DynamicObjectId> GetObjectCollectionIds(DynamicObjectTypeId objectTypeId)
-            {
-                return new HashSet<DynamicObjectId>();
             }
         }
     }

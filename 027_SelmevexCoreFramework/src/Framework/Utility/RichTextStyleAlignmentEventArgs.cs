@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class RichTextStyleAlignmentEventArgs
+    /// <summary>The viewer's style editor changed the rich text alignment.</summary>
+    public class RichTextStyleAlignmentEventArgs : EventArgs
     {
+        public readonly string alignment;
+
+        public RichTextStyleAlignmentEventArgs(string alignment)
+        {
+            this.alignment = alignment;
+        }
     }
 }

@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class RichTextStyleBoldEventArgs
+    /// <summary>The viewer's style editor changed the rich text bold switch.</summary>
+    public class RichTextStyleBoldEventArgs : EventArgs
     {
+        public readonly bool bold;
+
+        public RichTextStyleBoldEventArgs(bool bold)
+        {
+            this.bold = bold;
+        }
     }
 }

@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class RichTextStyleColorEventArgs
+    /// <summary>The viewer's style editor changed the rich text color.</summary>
+    public class RichTextStyleColorEventArgs : EventArgs
     {
+        public readonly string color;
+
+        public RichTextStyleColorEventArgs(string color)
+        {
+            this.color = color;
+        }
     }
 }

@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class RichTextStyleFontEventArgs
+    /// <summary>The viewer's style editor changed the rich text font.</summary>
+    public class RichTextStyleFontEventArgs : EventArgs
     {
+        public readonly string font;
+
+        public RichTextStyleFontEventArgs(string font)
+        {
+            this.font = font;
+        }
     }
 }

@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class RichTextStyleFontSizeEventArgs
+    /// <summary>The viewer's style editor changed the rich text font size.</summary>
+    public class RichTextStyleFontSizeEventArgs : EventArgs
     {
+        public readonly string size;
+
+        public RichTextStyleFontSizeEventArgs(string size)
+        {
+            this.size = size;
+        }
     }
 }

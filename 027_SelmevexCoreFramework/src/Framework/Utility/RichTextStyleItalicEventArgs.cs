@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class RichTextStyleItalicEventArgs
+    /// <summary>The viewer's style editor changed the rich text italic switch.</summary>
+    public class RichTextStyleItalicEventArgs : EventArgs
     {
+        public readonly bool italic;
+
+        public RichTextStyleItalicEventArgs(bool italic)
+        {
+            this.italic = italic;
+        }
     }
 }

@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class TextBoxStyleBackgroundColorEventArgs
+    /// <summary>The viewer's style editor changed the text box background color.</summary>
+    public class TextBoxStyleBackgroundColorEventArgs : EventArgs
     {
+        public readonly string backgroundColor;
+
+        public TextBoxStyleBackgroundColorEventArgs(string backgroundColor)
+        {
+            this.backgroundColor = backgroundColor;
+        }
     }
 }

@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class TextBoxStyleBorderColorEventArgs
+    /// <summary>The viewer's style editor changed the text box border color.</summary>
+    public class TextBoxStyleBorderColorEventArgs : EventArgs
     {
+        public readonly string borderColor;
+
+        public TextBoxStyleBorderColorEventArgs(string borderColor)
+        {
+            this.borderColor = borderColor;
+        }
     }
 }

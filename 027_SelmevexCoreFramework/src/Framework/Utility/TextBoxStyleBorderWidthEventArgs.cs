@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class TextBoxStyleBorderWidthEventArgs
+    /// <summary>The viewer's style editor changed the text box border width.</summary>
+    public class TextBoxStyleBorderWidthEventArgs : EventArgs
     {
+        public readonly string borderWidth;
+
+        public TextBoxStyleBorderWidthEventArgs(string borderWidth)
+        {
+            this.borderWidth = borderWidth;
+        }
     }
 }

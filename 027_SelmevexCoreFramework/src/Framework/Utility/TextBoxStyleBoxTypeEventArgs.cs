@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class TextBoxStyleBoxTypeEventArgs
+    /// <summary>The viewer's style editor changed the text box type.</summary>
+    public class TextBoxStyleBoxTypeEventArgs : EventArgs
     {
+        public readonly string boxType;
+
+        public TextBoxStyleBoxTypeEventArgs(string boxType)
+        {
+            this.boxType = boxType;
+        }
     }
 }

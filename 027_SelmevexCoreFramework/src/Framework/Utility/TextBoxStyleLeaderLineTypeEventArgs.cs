@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class TextBoxStyleLeaderLineTypeEventArgs
+    /// <summary>The viewer's style editor changed the text box leader line type.</summary>
+    public class TextBoxStyleLeaderLineTypeEventArgs : EventArgs
     {
+        public readonly string leaderLineType;
+
+        public TextBoxStyleLeaderLineTypeEventArgs(string leaderLineType)
+        {
+            this.leaderLineType = leaderLineType;
+        }
     }
 }

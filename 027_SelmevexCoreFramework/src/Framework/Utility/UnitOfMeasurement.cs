@@ -1,9 +1,12 @@
-using System;
-using System.Collections.Generic;
-
 namespace Selmevex.Core.Framework.Utility
 {
-    public class UnitOfMeasurement
+    /// <summary>The length unit a publication shows its measurements in.</summary>
+    public enum UnitOfMeasurement
     {
+        Millimeter,
+        Centimeter,
+        Meter,
+        Inch,
+        Foot
     }
 }

@@ -1,9 +1,17 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class VariableSetEventArgs
+    /// <summary>
+    /// Sent by a command container after one of its variables was set.
+    /// </summary>
+    public class VariableSetEventArgs : EventArgs
     {
+        public VariableSetEventArgs(string variableName)
+        {
+            VariableName = variableName;
+        }
+
+        public string VariableName { get; }
     }
 }

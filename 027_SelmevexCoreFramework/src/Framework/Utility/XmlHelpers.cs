@@ -96,6 +96,28 @@ namespace Selmevex.Core.Framework.Utility
         }
 
         /// <summary>
+        /// The object's XML as text, as the serializer writes it: a root element named by the type's
+        /// XmlRoot attribute (or the type name) holding what the object writes. The text reads back
+        /// with <see cref="ReadXmlTextIntoSerializableObject"/>.
+        /// </summary>
+        public static string GetXmlTextFromSerializableObject(IXmlSerializable serializable)
+        {
+            var root = (XmlRootAttribute)Attribute.GetCustomAttribute(serializable.GetType(), typeof(XmlRootAttribute), true);
+            using (var textWriter = new StringWriter())
+            {
+                using (XmlWriter writer = XmlWriter.Create(textWriter, new XmlWriterSettings { Indent = true }))
+                {
+                    writer.WriteStartDocument();
+                    writer.WriteStartElement(root?.ElementName ?? serializable.GetType().Name);
+                    serializable.WriteXml(writer);
+                    writer.WriteEndElement();
+                    writer.WriteEndDocument();
+                }
+                return textWriter.ToString();
+            }
+        }
+
+        /// <summary>
         /// Lets the object read itself from the XML text. The optional wrapper can replace the
         /// reader, e.g. with one that passes on only part of the document.
         /// </summary>

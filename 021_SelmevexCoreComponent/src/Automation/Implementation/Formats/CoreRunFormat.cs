@@ -194,8 +194,8 @@ namespace Selmevex.Core.Component.Automation.Implementation.Formats
                var ids = (Guid[])filters[FilterHashKeys.GUIDS];
                foreach (var id in ids)
                {
-                  sql = string.Format(CultureInfo.InvariantCulture, @"{0} where guid = @guid0", sql);
-                  Hashtable.Add(string.Format(CultureInfo.InvariantCulture, @"@guid0"), id);
+                  sql = string.Format(CultureInfo.InvariantCulture, @"{0} {1} run_pk = @guid{2}", sql, Hashtable.Count == 0 ? "where" : "or", Hashtable.Count);
+                  Hashtable.Add(string.Format(CultureInfo.InvariantCulture, @"@guid{0}", Hashtable.Count), id);
                }
             }
 

@@ -7,7 +7,7 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
     /// A model edge kept with a mesh as a polyline, found by its persistent id.
     /// </summary>
     [Serializable]
-    public class EdgeCurve
+    public class EdgeCurve : IEdgeCurve
     {
         public EdgeCurve(int edgePid)
         {

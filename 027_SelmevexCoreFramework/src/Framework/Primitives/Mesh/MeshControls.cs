@@ -19,7 +19,7 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
         public MeshControls(double facetAngle, double chordHeight, double maxFacetSize, TessellationType tessellateType,
             double meshOptimizationPercent, double smoothAngle, bool preserveColorBoundaries, double minHoleSize,
             double maxHoleSize, double meshOptimizationHolePlanarAngleTolerance, EMeshGeneration meshGeneration,
-            bool appliesToWholeProduct, bool incorporateClippingPlanes, bool joinVertexData, bool ignoreFaceColors)
+            bool appliesToWholeProduct, bool incorporateClippingPlanes, bool joinVertexData, bool ignoreFaceColors = false)
         {
             FacetAngle = facetAngle;
             ChordHeight = chordHeight;

@@ -411,6 +411,118 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
         }
 
         /// <summary>
+        /// Removes every edge curve; the faces are kept.
+        /// </summary>
+        public void ClearEdges()
+        {
+            EdgeList.Clear();
+        }
+
+        /// <summary>
+        /// Adds an edge curve; one of another kind is copied into an <see cref="EdgeCurve"/>.
+        /// </summary>
+        public void AddEdge(IEdgeCurve edge)
+        {
+            if (edge is EdgeCurve edgeCurve)
+            {
+                EdgeList.Add(edgeCurve);
+                return;
+            }
+
+            var copy = new EdgeCurve(edge.EdgePid);
+            copy.Points.AddRange(edge.Points);
+            EdgeList.Add(copy);
+        }
+
+        /// <summary>
+        /// Drops the positions, normals and vertices no face strip uses and renumbers the rest in
+        /// first-use order. With <paramref name="joinVertexData"/>, vertices with an equal
+        /// position and normal become one. Edge curves lose repeated consecutive points, and
+        /// edges left with no points are removed.
+        /// </summary>
+        public void CompressAndMergeFaceAndEdgeIndices(bool joinVertexData)
+        {
+            var positions = new List<Coords3f>();
+            var normals = new List<Coords3f>();
+            var vertexToPosition = new List<int>();
+            var vertexToNormal = new List<int>();
+            var positionMap = new Dictionary<int, int>();
+            var normalMap = new Dictionary<int, int>();
+            var vertexMap = new Dictionary<int, int>();
+            var joinedVertices = new Dictionary<((float, float, float), (float, float, float)), int>();
+
+            int MapVertex(int vertex)
+            {
+                if (vertexMap.TryGetValue(vertex, out int mapped))
+                {
+                    return mapped;
+                }
+
+                Coords3f position = PositionList[Vertex2PositionMap[vertex]];
+                Coords3f normal = NormalList[Vertex2NormalMap[vertex]];
+                var key = ((position.x, position.y, position.z), (normal.x, normal.y, normal.z));
+                if (!joinVertexData || !joinedVertices.TryGetValue(key, out mapped))
+                {
+                    mapped = vertexToPosition.Count;
+                    vertexToPosition.Add(MapIndex(Vertex2PositionMap[vertex], PositionList, positions, positionMap));
+                    vertexToNormal.Add(MapIndex(Vertex2NormalMap[vertex], NormalList, normals, normalMap));
+                    if (joinVertexData)
+                    {
+                        joinedVertices.Add(key, mapped);
+                    }
+                }
+
+                vertexMap.Add(vertex, mapped);
+                return mapped;
+            }
+
+            foreach (TriStripFace face in TriStripFaceList)
+            {
+                foreach (TriStrip strip in face.StripData)
+                {
+                    for (int i = 0; i < strip.vertexList.Count; i++)
+                    {
+                        strip.vertexList[i] = MapVertex(strip.vertexList[i]);
+                    }
+                }
+            }
+
+            PositionList.Clear();
+            PositionList.AddRange(positions);
+            NormalList.Clear();
+            NormalList.AddRange(normals);
+            Vertex2PositionMap.Clear();
+            Vertex2PositionMap.AddRange(vertexToPosition);
+            Vertex2NormalMap.Clear();
+            Vertex2NormalMap.AddRange(vertexToNormal);
+
+            foreach (EdgeCurve edge in EdgeList)
+            {
+                for (int i = edge.Points.Count - 1; i > 0; i--)
+                {
+                    if (edge.Points[i].Equals(edge.Points[i - 1]))
+                    {
+                        edge.Points.RemoveAt(i);
+                    }
+                }
+            }
+
+            EdgeList.RemoveAll(edge => edge.Points.Count == 0);
+        }
+
+        private static int MapIndex(int index, List<Coords3f> source, List<Coords3f> target, Dictionary<int, int> map)
+        {
+            if (!map.TryGetValue(index, out int mapped))
+            {
+                mapped = target.Count;
+                target.Add(source[index]);
+                map.Add(index, mapped);
+            }
+
+            return mapped;
+        }
+
+        /// <summary>
         /// Joins all faces into the first one, which keeps its pid and colour.
         /// </summary>
         public void MergeFaceIndices()

@@ -14,7 +14,7 @@ namespace Selmevex.Core.Framework.Primitives.TextGeneration
     /// units high (the capital height), advance 6 units and lines are 10 units apart; each stroke
     /// becomes one polyline (index list) of a LINE group.
     /// </summary>
-    public static class TextGenerator
+    public static partial class TextGenerator
     {
         private const double GlyphHeight = 6.0;
         private const double Advance = 6.0;
@@ -198,7 +198,7 @@ namespace Selmevex.Core.Framework.Primitives.TextGeneration
         /// Adds the strokes of the text, one polyline per stroke, aligned on the frame's origin.
         /// Lower-case letters are drawn as capitals; characters without a glyph as a box.
         /// </summary>
-        private static void AddText(Primitives primitives, PrimitiveGroup group, TextFrame frame, string text,
+        private static void AddText(IPrimitives primitives, PrimitiveGroup group, TextFrame frame, string text,
             TextHorizontalAlignment horizontal, TextVerticalAlignment vertical)
         {
             string[] lines = SplitLines(text);

@@ -22,6 +22,14 @@ namespace Selmevex.Core.Framework.Utility.Math
         }
 
         /// <summary>
+        /// Takes the 16 values row by row (as the viewer sends them).
+        /// </summary>
+        public Matrix4x4(double[] values)
+        {
+            SetValues(values);
+        }
+
+        /// <summary>
         /// Parses the text written by ToString.
         /// </summary>
         public Matrix4x4(string text)
@@ -238,6 +246,18 @@ namespace Selmevex.Core.Framework.Utility.Math
         }
 
         /// <summary>
+        /// Maps the point (x, y, z) as <see cref="TransformPosition(Vector3d)"/> does, into the
+        /// three out values.
+        /// </summary>
+        public void TransformPosition(double x, double y, double z, ref double tx, ref double ty, ref double tz)
+        {
+            Vector3d mapped = TransformPosition(new Vector3d(x, y, z));
+            tx = mapped.X;
+            ty = mapped.Y;
+            tz = mapped.Z;
+        }
+
+        /// <summary>
         /// Maps a direction through the upper 3x3 part only, without translation. The result is not
         /// renormalised.
         /// </summary>
@@ -251,10 +271,15 @@ namespace Selmevex.Core.Framework.Utility.Math
 
         /// <summary>
         /// Reads the 16 values written by ToString. Twelve values are read as an affine matrix
-        /// (four rows of three). An empty text gives the identity.
+        /// (four rows of three). An empty text, or "I", gives the identity.
         /// </summary>
         public void FromString(string text)
         {
+            if (text != null && text.Trim() == "I")
+            {
+                SetIdentity();
+                return;
+            }
             double[] values = Vector3d.ParseDoubles(text);
             if (values.Length == 0)
             {

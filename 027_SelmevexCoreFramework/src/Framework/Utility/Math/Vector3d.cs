@@ -28,6 +28,14 @@ namespace Selmevex.Core.Framework.Utility.Math
         }
 
         /// <summary>
+        /// Takes x, y and z from the first three values (as the viewer sends points).
+        /// </summary>
+        public Vector3d(double[] xyz)
+            : this(xyz[0], xyz[1], xyz[2])
+        {
+        }
+
+        /// <summary>
         /// The vector from <paramref name="from"/> to <paramref name="to"/>, that is to - from.
         /// </summary>
         public Vector3d(Vector3d from, Vector3d to)
@@ -122,6 +130,17 @@ namespace Selmevex.Core.Framework.Utility.Math
         public Vector3d ScaleAndAdd(Vector3d direction, double factor)
         {
             return new Vector3d(X + direction.X * factor, Y + direction.Y * factor, Z + direction.Z * factor);
+        }
+
+        /// <summary>
+        /// Moves this point by direction * factor.
+        /// </summary>
+        public Vector3d ScaleAndAddInPlace(Vector3d direction, double factor)
+        {
+            X += direction.X * factor;
+            Y += direction.Y * factor;
+            Z += direction.Z * factor;
+            return this;
         }
 
         public double Dot(Vector3d other)

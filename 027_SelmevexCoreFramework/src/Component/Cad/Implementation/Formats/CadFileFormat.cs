@@ -186,6 +186,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 ApplyOption<EScope>(optionSettings, ImportKeyPrefix + "SupplementalGeometryScope", value => import.ImportSupplementalGeometryScope = value, result);
                 ApplyOption<bool>(optionSettings, ImportKeyPrefix + "FitViewsToVisibleGDT", value => import.FitViewsToVisibleGDT = value, result);
                 ApplyOption<bool>(optionSettings, ImportKeyPrefix + "IgnoreWireframes", value => import.IgnoreWireframes = value, result);
+                ApplyOption<bool>(optionSettings, ImportKeyPrefix + "CombineDisjointBodies", value => import.CombineDisjointBodies = value, result);
                 ApplyOption<bool>(optionSettings, ImportKeyPrefix + "DeleteComponentsWithEmptyReferenceSets", value => import.DeleteComponentsWithEmptyReferenceSets = value, result);
                 ApplyDefaultPartColor(optionSettings, import, result);
             }

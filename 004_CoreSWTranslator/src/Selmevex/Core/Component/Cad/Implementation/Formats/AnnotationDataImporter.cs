@@ -1200,7 +1200,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 // The plane origin is moved to the projection of the model's bounding-box centre
                 // onto the plane. The plane itself does not change, but the origin then lies near
                 // the model.
-                localCuttingPlane.ProjectPointOntoPlane(bbox.Center(), ref localOrigin);
+                localCuttingPlane.ProjectPointOntoPlane(bbox.Center(), out localOrigin);
 
                 // Set new plane rotations
                 localAxisZ.RotateAboutAxisInPlace(swSectionViewData.FirstRotationX, transformMatrix.GetYRotation());
@@ -1351,7 +1351,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             if (primitives != null)
                             {
                                 ICadDisplayableChild gdt = (ICadDisplayableChild)SWImporter.swAnnotationToCadDocGdtMap[swAnnotation];
-                                gdt.VisualRepresentation = primitives;
+                                gdt.VisualRepresentation = (Primitives)primitives;
                             }
                         }
                     }
@@ -1726,7 +1726,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                     }
 
                                     var primitives = coreSWAnnotationsVizDataExtracter.GetAnnotationPrimitives(swValidAnnotation);
-                                    gdt.VisualRepresentation = primitives;
+                                    gdt.VisualRepresentation = (Primitives)primitives;
 
                                     if (swModelDoc is IPartDoc)
                                     {
@@ -2131,7 +2131,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             }
 
             ICadDisplayableChild gdt = (ICadDisplayableChild)gdtAnnotation;
-            gdt.VisualRepresentation = vizData;
+            gdt.VisualRepresentation = (Primitives)vizData;
         }
 
         private static void AddSyntheticAssemblyAnnotationFaceAssociations(ICadGdtAnnotation gdtAnnotation, Dictionary<int, List<int>> faceIds)

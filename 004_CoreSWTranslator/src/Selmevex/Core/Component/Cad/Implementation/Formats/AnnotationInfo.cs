@@ -3,7 +3,6 @@ using System.Reflection;
 using Selmevex.Core.Framework;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Primitives;
-using Selmevex.Core.Framework.Properties;
 using Selmevex.Core.Framework.Utility.Math;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats

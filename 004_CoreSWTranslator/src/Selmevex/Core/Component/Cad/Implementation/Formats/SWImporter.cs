@@ -408,10 +408,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                                                                  SupplementalGeometryType.Curve);
                 csg.PublishedName = csg.Name = part.GetName();
                 int dataSize = 0;
-                byte[] data = part.GetBrepData(ref dataSize);
+                byte[] data = part.GetBrepData(out dataSize);
                 IPrimitives pl = part.TessellateAsPolyline();
 
-                csg.CreateBrepCurveData(data, pl);
+                csg.CreateBrepCurveData(data, (Primitives)pl);
                 cadDagComponent.AddGeometry(csg);
                 AddReferenceGeometryToComponentViews(null, swComponent, cadDagComponent, csg,
                     VisibilityState.Curve);
@@ -1933,7 +1933,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 var swRefCurveFeature = swFeature.GetSpecificFeature2() as IReferenceCurve;
 
                 var swSegments = (object[])swRefCurveFeature.GetSegments();
-                var primitives = new Primitives.Primitives();
+                var primitives = new Primitives();
                 foreach (IEdge swSegment in swSegments)
                 {
                     var swCurve = swSegment.GetCurve() as ICurve;
@@ -3672,7 +3672,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                             if (computedDistance > threshold * partLength)
                             {
-                                cadGdtAnnotation.VisualRepresentation = new Primitives.Primitives();
+                                cadGdtAnnotation.VisualRepresentation = new Primitives();
                             }
                         }
                     }

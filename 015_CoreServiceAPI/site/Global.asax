@@ -1,0 +1,1 @@
+<%@ Application Inherits="CoreServiceAPI.WebApiApplication" Language="C#" %>

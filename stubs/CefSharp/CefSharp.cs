@@ -1,0 +1,70 @@
+// Stand-in for the embedded browser library's core types (handlers, settings, script binding).
+using System;
+using System.Collections.Generic;
+
+namespace CefSharp
+{
+    /// <summary>Stand-in: receives the keys pressed in the browser.</summary>
+    public interface IKeyboardHandler
+    {
+    }
+
+    /// <summary>Stand-in: receives what is dragged onto the browser.</summary>
+    public interface IDragHandler
+    {
+    }
+
+    /// <summary>Stand-in: the page's loading state.</summary>
+    public class LoadingStateChangedEventArgs : EventArgs
+    {
+        public LoadingStateChangedEventArgs(bool isLoading)
+        {
+            IsLoading = isLoading;
+        }
+
+        public bool IsLoading { get; private set; }
+    }
+
+    /// <summary>Stand-in: process-wide browser settings.</summary>
+    public static class CefSharpSettings
+    {
+        public static bool WcfEnabled { get; set; }
+    }
+
+    /// <summary>Stand-in: how a bound object's members are converted.</summary>
+    public class BindingOptions
+    {
+        public static BindingOptions DefaultBinder { get; } = new BindingOptions();
+    }
+
+    /// <summary>Stand-in: settings of the script object repository.</summary>
+    public class JavascriptBindingSettings
+    {
+        public bool LegacyBindingEnabled { get; set; }
+    }
+
+    /// <summary>Stand-in: the objects the page's script can call, by name.</summary>
+    public class JavascriptObjectRepository
+    {
+        private readonly Dictionary<string, object> objects = new Dictionary<string, object>();
+
+        public JavascriptBindingSettings Settings { get; } = new JavascriptBindingSettings();
+
+        public void Register(string name, object objectToBind, bool isAsync, BindingOptions options)
+        {
+            objects[name] = objectToBind;
+        }
+
+        public bool IsBound(string name)
+        {
+            return objects.ContainsKey(name);
+        }
+
+        /// <summary>The object registered under the name, or null.</summary>
+        public object Get(string name)
+        {
+            object bound;
+            return objects.TryGetValue(name, out bound) ? bound : null;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for the vendor utility library's look-and-feel settings (DevExpress.LookAndFeel); only
+// the members the designer code of 018 sets. Painting here always uses the plain system style.
+namespace DevExpress.LookAndFeel
+{
+    public enum LookAndFeelStyle
+    {
+        Flat,
+        UltraFlat,
+        Style3D,
+        Office2003,
+        Skin
+    }
+
+    /// <summary>
+    /// The paint style a control asks for.
+    /// </summary>
+    public class UserLookAndFeel
+    {
+        public string SkinName { get; set; }
+
+        public LookAndFeelStyle Style { get; set; }
+
+        public bool UseDefaultLookAndFeel { get; set; }
+
+        public bool UseWindowsXPTheme { get; set; }
+    }
+}

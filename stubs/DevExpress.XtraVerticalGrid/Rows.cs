@@ -1,0 +1,98 @@
+// Stand-in for the vendor vertical grid's rows and events (DevExpress.XtraVerticalGrid.Rows,
+// .Events); only the members the property grid control of 018 calls.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using DevExpress.XtraEditors.Repository;
+using DevExpress.XtraVerticalGrid.Rows;
+
+namespace DevExpress.XtraVerticalGrid.Rows
+{
+    /// <summary>
+    /// The data field a row shows.
+    /// </summary>
+    public class RowProperties
+    {
+        public RowProperties(string fieldName, string caption)
+        {
+            FieldName = fieldName;
+            Caption = caption;
+        }
+
+        public string FieldName { get; private set; }
+
+        public string Caption { get; private set; }
+    }
+
+    /// <summary>
+    /// One row of the grid: one property of the selected object.
+    /// </summary>
+    public class BaseRow
+    {
+        public BaseRow(PropertyDescriptor descriptor)
+        {
+            Descriptor = descriptor;
+            Properties = new RowProperties(descriptor == null ? null : descriptor.Name, descriptor == null ? null : descriptor.DisplayName);
+        }
+
+        internal PropertyDescriptor Descriptor { get; private set; }
+
+        public RowProperties Properties { get; private set; }
+    }
+
+    /// <summary>
+    /// The editor the grid gives every row of a value type.
+    /// </summary>
+    public class DefaultEditor
+    {
+        public DefaultEditor(Type editingType, RepositoryItem edit)
+        {
+            EditingType = editingType;
+            Edit = edit;
+        }
+
+        public Type EditingType { get; private set; }
+
+        public RepositoryItem Edit { get; private set; }
+    }
+
+    public class DefaultEditors : List<DefaultEditor>
+    {
+    }
+}
+
+namespace DevExpress.XtraVerticalGrid.Events
+{
+    public class FocusedRowChangedEventArgs : EventArgs
+    {
+        public FocusedRowChangedEventArgs(BaseRow row, BaseRow oldRow)
+        {
+            Row = row;
+            OldRow = oldRow;
+        }
+
+        public BaseRow Row { get; private set; }
+
+        public BaseRow OldRow { get; private set; }
+    }
+
+    /// <summary>
+    /// Lets a handler give a row's cell another editor.
+    /// </summary>
+    public class GetCustomRowCellEditEventArgs : EventArgs
+    {
+        public GetCustomRowCellEditEventArgs(BaseRow row, RepositoryItem repositoryItem)
+        {
+            Row = row;
+            RepositoryItem = repositoryItem;
+        }
+
+        public BaseRow Row { get; private set; }
+
+        public RepositoryItem RepositoryItem { get; set; }
+    }
+
+    public delegate void FocusedRowChangedEventHandler(object sender, FocusedRowChangedEventArgs e);
+
+    public delegate void GetCustomRowCellEditEventHandler(object sender, GetCustomRowCellEditEventArgs e);
+}

@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Selmevex.Core.Component.Cad.Implementation.Formats;
+using Selmevex.Core.Framework.Documents;
+using Selmevex.Core.Framework.DynamicObjectModel;
+using Selmevex.Core.Framework.TranslationLogging;
+using Selmevex.Core.Framework.Utility;
+using Xunit;
+
+namespace Selmevex.SolidWorks.Tests
+{
+    /// <summary>
+    /// The import of the CAD system's files. The format (008) normally starts the translator
+    /// (004) as a process that calls back over a named pipe, which does not run under Mono here;
+    /// these tests start behind the format's read licence check and do the translator's part in
+    /// process: the translator's settings as its Main sets them from the arguments the format
+    /// passes, with the format itself as the translator's service.
+    /// </summary>
+    public class SolidWorksImportTests
+    {
+        private static readonly string Models = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "models");
+
+        [Fact]
+        public void AssemblyArrivesInTheDocumentWithColoursPropertiesAnnotationsAndViews()
+        {
+            ICadDocument cadDocument = Import(Path.Combine(Models, "bracket.sldasm"));
+            ICadProduct product = cadDocument.GetProduct();
+
+            // Components: the assembly under the root, its two plates sharing one part.
+            ICadAssembly bracket = (ICadAssembly)product.RootAssembly.Instances.Single(i => i.Name == "bracket").ReferencedEntity;
+            Assert.Equal(new[] { "plate-1", "plate-2" }, bracket.Instances.Select(i => i.Name).OrderBy(n => n).ToArray());
+            Assert.Equal(1, product.PartCount);
+
+            ICadPart plate = product.Parts.Single();
+            Assert.Equal("PL-100", ImportedValue(plate, "PartNumber"));
+            Assert.Equal("Example bracket", ImportedValue(bracket, "Project"));
+
+            // Colours: the face's own colour and the body's colour on the other faces.
+            var faceColours = plate.Bodies.SelectMany(b => b.GetMesh().TriStripFaceList).Select(f => f.Color).ToList();
+            Assert.Contains(faceColours, c => c != null && System.Math.Abs(c.B - 0.9) < 1e-3 && System.Math.Abs(c.R - 0.1) < 1e-3);
+            Assert.Contains(faceColours, c => c != null && System.Math.Abs(c.R - 0.8) < 1e-3 && System.Math.Abs(c.B - 0.2) < 1e-3);
+
+            var gdts = product.AllEntities.OfType<ICadGdtAnnotation>().ToList();
+            Assert.Contains(gdts, g => g.GdtType == GdtType.Note);
+            Assert.Contains(gdts, g => g.GdtType == GdtType.FeatureControlFrame);
+            Assert.Contains(gdts, g => g.GdtType == GdtType.DisplayDimension);
+            ICadGdtAnnotation flatness = gdts.Single(g => g.GdtType == GdtType.FeatureControlFrame);
+            Assert.Equal("Flatness1", ImportedValue(flatness, "DimXpert Annotation Name"));
+            Assert.Contains(product.Views, v => v.Name == "Inspection (3D View)");
+        }
+
+        [Fact]
+        public void DrawingIsRefusedByTheFormat()
+        {
+            var format = new SolidWorksAdvancedFormat();
+            Assert.True(format.CanHandleImportFile(Path.Combine(Models, "bracket.sldasm")));
+            Assert.False(format.CanHandleImportFile(Path.Combine(Models, "sheet.slddrw")));
+        }
+
+        [Fact]
+        public void ReadingWithoutLicenceFails()
+        {
+            var format = new SolidWorksAdvancedFormat();
+            ICadDocument cadDocument = new CadDocument();
+            IOutputArgs result = format.ReadDocument(Path.Combine(Models, "bracket.sldasm"), ref cadDocument, 1, null);
+            Assert.False(result.Success);
+            Assert.Contains("license", result.ErrorMessage);
+        }
+
+        /// <summary>
+        /// What the format's read does once its licence check passed, with the translator run in
+        /// this process instead of as CoreSWTranslator.exe.
+        /// </summary>
+        private static ICadDocument Import(string fileName)
+        {
+            // The screen resolution the annotation drawing reads, as every Windows user profile
+            // has it (Mono keeps a registry of its own, without it).
+            using (var desktop = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Control Panel\\Desktop"))
+            {
+                if (desktop.GetValue("LogPixels") == null)
+                {
+                    desktop.SetValue("LogPixels", 96);
+                }
+            }
+
+            var format = new SolidWorksAdvancedFormat();
+            ICadDocument cadDocument = new CadDocument();
+            cadDocument.GetProduct().CreateRootAssembly();
+            SetField(format, "currentDocument", cadDocument);
+
+            // The translator's arguments: -i -f -rootId -docId -pid -importActionId.
+            SWTranslator.InputFilePath = fileName;
+            SWTranslator.TempFolderPath = Path.Combine(Path.GetTempPath(), "SWTemp", Guid.NewGuid().ToString());
+            Directory.CreateDirectory(SWTranslator.TempFolderPath);
+            SWTranslator.RootId = cadDocument.GetProduct().RootAssembly.Id;
+            SWTranslator.HighestAllocatedDocId = cadDocument.HighestAllocatedId;
+            SWTranslator.ImportActionId = 1;
+
+            using (var logger = new TranslationLoggerBuilder().Build())
+            {
+                SWTranslator.logger = logger;
+                SWTranslator.FormatServiceChannel = format;
+                typeof(SWTranslator).GetMethod("ConnectToSolidWorks", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { true });
+                SWTranslator.SolidWorksAlreadyRunning = false;
+                try
+                {
+                    SWImporter.DoImport();
+                }
+                finally
+                {
+                    SWTranslator.FormatServiceChannel = null;
+                    SWTranslator.SolidWorksApp.ExitApp();
+                }
+            }
+
+            cadDocument.GetProduct().RefreshOccurrenceTree();
+            cadDocument.GetProduct().AutoAssignDefaultView();
+            return cadDocument;
+        }
+
+        private static string ImportedValue(ICadEntity entity, string name)
+        {
+            return entity.GetImportedAttributeValue(new DynamicAttributeId(DynamicAttributeId.ImportedAttributeIdBase, name, true))?.ToString();
+        }
+
+        private static void SetField(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+        }
+    }
+}
