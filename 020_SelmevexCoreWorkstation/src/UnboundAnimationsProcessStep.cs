@@ -13,7 +13,7 @@ namespace Selmevex.Core.Workstation
         public const string StepName = "Unbound animations";
 
         public UnboundAnimationsProcessStep(ProcessPlanningViewModel viewModel)
-            : base(viewModel, new LinkingText(StepName), 0, 0, false, null, new[] { StepName }, false)
+            : base(viewModel, new LinkingText(StepName), 0, 0, false, null, new LinkingText(StepName), false)
         {
             HasAnimation = true;
         }

@@ -30,6 +30,12 @@ namespace DevExpress.XtraTreeList
 
     public class TreeListOptionsSelection
     {
+        public TreeListOptionsSelection()
+        {
+            EnableAppearanceFocusedCell = true;
+            EnableAppearanceFocusedRow = true;
+        }
+
         public bool EnableAppearanceFocusedCell { get; set; }
 
         public bool EnableAppearanceFocusedRow { get; set; }
@@ -160,9 +166,14 @@ namespace DevExpress.XtraTreeList
 
         public object SelectImageList { get; set; }
 
+        /// <summary>
+        /// The node with the focus; setting it asks BeforeFocusNode first and raises
+        /// FocusedNodeChanged.
+        /// </summary>
         public TreeListNode FocusedNode
         {
             get { return focusedNode; }
+            set { FocusNode(value); }
         }
 
         /// <summary>
@@ -337,6 +348,33 @@ namespace DevExpress.XtraTreeList
             return info;
         }
 
+        private void FocusNode(TreeListNode node)
+        {
+            if (node == focusedNode)
+            {
+                return;
+            }
+            if (node != null)
+            {
+                var before = new BeforeFocusNodeEventArgs(node);
+                if (BeforeFocusNode != null)
+                {
+                    BeforeFocusNode(this, before);
+                }
+                if (!before.CanFocus)
+                {
+                    return;
+                }
+            }
+            var old = focusedNode;
+            focusedNode = node;
+            if (FocusedNodeChanged != null && node != null)
+            {
+                FocusedNodeChanged(this, new FocusedNodeChangedEventArgs(old, node));
+            }
+            Invalidate();
+        }
+
         internal void OnColumnsChanged()
         {
             Invalidate();
@@ -488,6 +526,8 @@ namespace DevExpress.XtraTreeList
             {
                 NodesReloaded(this, EventArgs.Empty);
             }
+            // As with a fresh load the first node takes the focus.
+            FocusNode(Nodes.Count > 0 ? Nodes[0] : null);
             Invalidate();
         }
 
@@ -509,6 +549,12 @@ namespace DevExpress.XtraTreeList
                 }
                 infos.Add(new ColumnInfo(column, new Rectangle(left, 0, width, headerHeight)));
                 left += width;
+            }
+            if (OptionsView.AutoWidth && infos.Count > 0 && left < ClientSize.Width - rightWidth)
+            {
+                var last = infos[infos.Count - 1];
+                infos[infos.Count - 1] = new ColumnInfo(last.Column, new Rectangle(last.Bounds.X, 0, ClientSize.Width - rightWidth - last.Bounds.X, headerHeight));
+                left = ClientSize.Width - rightWidth;
             }
             int right = Math.Max(left, ClientSize.Width - rightWidth);
             foreach (var column in visible.Where(c => c.Fixed == FixedStyle.Right))
@@ -570,7 +616,7 @@ namespace DevExpress.XtraTreeList
                 }
                 else
                 {
-                    TextRenderer.DrawText(g, info.Column.Caption ?? string.Empty, Font, Rectangle.Inflate(bounds, -3, 0), SystemColors.ControlText, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+                    TextRenderer.DrawText(g, info.Column.Caption ?? string.Empty, Font, Rectangle.Inflate(bounds, -3, 0), SystemColors.ControlText, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
                 }
             }
         }
@@ -594,7 +640,9 @@ namespace DevExpress.XtraTreeList
         /// </summary>
         private void PaintCell(Graphics g, TreeListNode node, TreeListColumn column, Rectangle bounds)
         {
-            var appearance = new AppearanceObject { BackColor = BackColor, ForeColor = ForeColor, Font = Font };
+            var focusedRow = Appearance.FocusedRow;
+            bool paintFocus = node == focusedNode && OptionsSelection.EnableAppearanceFocusedRow && focusedRow.Options.UseBackColor;
+            var appearance = new AppearanceObject { BackColor = paintFocus ? focusedRow.BackColor : BackColor, ForeColor = ForeColor, Font = Font };
             appearance.TextOptions.HAlignment = column.AppearanceCell.TextOptions.HAlignment;
             var args = new CustomDrawNodeCellEventArgs(g, bounds, node, column, appearance);
             if (CustomDrawNodeCell != null)
@@ -624,7 +672,7 @@ namespace DevExpress.XtraTreeList
                 return;
             }
             var text = value == null && column.ColumnEdit is RepositoryItemPictureEdit ? ((RepositoryItemPictureEdit)column.ColumnEdit).NullText : Convert.ToString(value);
-            var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis;
+            var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
             if (appearance.TextOptions.HAlignment == HorzAlignment.Far)
             {
                 flags |= TextFormatFlags.Right;
@@ -654,20 +702,7 @@ namespace DevExpress.XtraTreeList
             }
             else if (hit.Node != null)
             {
-                var before = new BeforeFocusNodeEventArgs(hit.Node);
-                if (BeforeFocusNode != null)
-                {
-                    BeforeFocusNode(this, before);
-                }
-                if (before.CanFocus && hit.Node != focusedNode)
-                {
-                    var old = focusedNode;
-                    focusedNode = hit.Node;
-                    if (FocusedNodeChanged != null)
-                    {
-                        FocusedNodeChanged(this, new FocusedNodeChangedEventArgs(old, focusedNode));
-                    }
-                }
+                FocusNode(hit.Node);
                 dragStart = e.Location;
                 dragNode = e.Button == MouseButtons.Left ? hit.Node : null;
             }

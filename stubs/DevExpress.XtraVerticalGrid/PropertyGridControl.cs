@@ -108,13 +108,21 @@ namespace DevExpress.XtraVerticalGrid
         {
             base.OnSelectedObjectsChanged(e);
             ChooseEditors();
+            // The grid selects a row of the new object on its own, which the row event may not
+            // report.
+            FocusRow(SelectedGridItem);
         }
 
         protected override void OnSelectedGridItemChanged(SelectedGridItemChangedEventArgs e)
         {
             base.OnSelectedGridItemChanged(e);
+            FocusRow(e.NewSelection);
+        }
+
+        private void FocusRow(GridItem item)
+        {
             var old = focusedRow;
-            focusedRow = e.NewSelection == null || e.NewSelection.PropertyDescriptor == null ? null : new BaseRow(e.NewSelection.PropertyDescriptor);
+            focusedRow = item == null || item.PropertyDescriptor == null ? null : new BaseRow(item.PropertyDescriptor);
             if (FocusedRowChanged != null)
             {
                 FocusedRowChanged(this, new FocusedRowChangedEventArgs(focusedRow, old));

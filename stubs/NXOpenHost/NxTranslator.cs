@@ -28,30 +28,32 @@ namespace NXOpenHost
         }
 
         /// <summary>
-        /// Writes the JT file: the root assembly with one instance per component, box meshes,
-        /// component attributes as properties, PMI with face and edge references, and model views.
+        /// Writes the JT file as the host's JT export lays it out: the file's root node holds one
+        /// instance (NX component id 0) of the part's top assembly, which carries the PMI (with
+        /// face and edge references) and the model views (names in single quotes) and holds one
+        /// instance per component (its NX id in a "CADID" property, named Name_id) of a box part.
+        /// Component attributes are not written: the translator sends them back instead.
         /// </summary>
         public unsafe bool WriteJt(string jtFileName, out string errorMessage)
         {
             JtkEnvironment.Init();
             try
             {
+                JtkAssembly* file = JtkEntityFactory.CreateAssembly(model.Name + ".prt");
+                ((JtkUnitHierarchy*)file)->SetUnits(JtkUnits.JtkMILLIMETERS);
                 JtkAssembly* root = JtkEntityFactory.CreateAssembly(model.Name);
-                ((JtkHierarchy*)root)->AddProperty("CADID", "0");
                 ((JtkUnitHierarchy*)root)->SetUnits(JtkUnits.JtkMILLIMETERS);
+                JtkInstance* rootInstance = JtkEntityFactory.CreateInstance((JtkHierarchy*)root, model.Name + "_0");
+                ((JtkHierarchy*)rootInstance)->AddProperty("CADID", "0");
+                file->AddChild((JtkHierarchy*)rootInstance);
                 foreach (PrtComponent component in model.Components)
                 {
                     JtkPart* part = JtkEntityFactory.CreatePart(component.Name);
-                    var node = (JtkHierarchy*)part;
-                    node->AddProperty("CADID", component.Id.ToString(CultureInfo.InvariantCulture));
-                    foreach (KeyValuePair<string, string> attribute in component.Attributes)
-                    {
-                        node->AddProperty(attribute.Key, attribute.Value);
-                    }
-
                     ((JtkUnitHierarchy*)part)->SetUnits(JtkUnits.JtkMILLIMETERS);
                     part->SetTriStripSet(BoxMesh(component));
-                    JtkInstance* instance = JtkEntityFactory.CreateInstance(node, component.Name + "_" + component.Id.ToString(CultureInfo.InvariantCulture));
+                    string id = component.Id.ToString(CultureInfo.InvariantCulture);
+                    JtkInstance* instance = JtkEntityFactory.CreateInstance((JtkHierarchy*)part, component.Name + "_" + id);
+                    ((JtkHierarchy*)instance)->AddProperty("CADID", id);
                     double[] p = component.Position;
                     ((JtkHierarchy*)instance)->SetTransform(new[] { 1.0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, p[0], p[1], p[2], 1 });
                     root->AddChild((JtkHierarchy*)instance);
@@ -71,7 +73,7 @@ namespace NXOpenHost
                     var modelView = new JtkPMIModelView
                     {
                         Id = view.Id.ToString(CultureInfo.InvariantCulture),
-                        Name = view.Name,
+                        Name = "'" + view.Name + "'",
                         Direction = view.Direction,
                         Up = view.Up,
                         Eye = view.Direction.Select(d => -10 * d).ToArray(),
@@ -80,7 +82,7 @@ namespace NXOpenHost
                     unitRoot->AddModelView(modelView);
                 }
 
-                return JtkCADExporter.Export((JtkHierarchy*)root, jtFileName, out errorMessage);
+                return JtkCADExporter.Export((JtkHierarchy*)file, jtFileName, out errorMessage);
             }
             finally
             {
@@ -111,6 +113,7 @@ namespace NXOpenHost
                 {
                     var list = pmi.FacePids.Select(f => Association(pmi, NXEntityType.Face, f))
                         .Concat(pmi.EdgePids.Select(e => Association(pmi, NXEntityType.Edge, e)))
+                        .Concat(pmi.ComponentIds.Select(c => Association(pmi, NXEntityType.Component, c)))
                         .ToList();
                     if (!associations.TryGetValue(0, out List<NXAssociatedEntityInfo> rootList))
                     {
@@ -121,34 +124,57 @@ namespace NXOpenHost
                 }
 
                 service.AddPmiAssociations(associations);
+                // The part file form holds no composite PMI (notes joined with curves): the map
+                // goes back empty, as the translator sends it for such a part.
+                service.AddCompositePMIs(new Dictionary<uint, Dictionary<string, CompositePMI>>());
 
+                // Each view's hide/show states are keyed by its global name, which the root's
+                // view names map to.
+                service.AddComponentIdToViewNameToGlobalViewNameMap(new Dictionary<uint, Dictionary<string, string>>
+                {
+                    { 0, model.Views.ToDictionary(v => v.Name, GlobalViewName) },
+                });
                 foreach (PrtView view in model.Views)
                 {
+                    // A shown PMI is named by its group (the PMI id); a shown component by its id
+                    // under its parent, the top assembly.
                     var shown = new List<NXViewHideShowInfo>();
-                    if (view.ShownPmiIds.Count > 0)
-                    {
-                        shown.Add(new NXViewHideShowInfo { visibleGroupId = view.Id, visibleEntityType = NXEntityType.Annotation, visibleEntityIds = view.ShownPmiIds.ToArray(), parentCrumbPath = PathOf(0) });
-                    }
-
-                    foreach (uint componentId in view.ShownComponentIds)
-                    {
-                        shown.Add(new NXViewHideShowInfo { visibleGroupId = view.Id, visibleEntityType = NXEntityType.Component, visibleEntityIds = new[] { componentId }, parentCrumbPath = PathOf(componentId) });
-                    }
-
-                    service.AddArrayOfHideShowStatesForViews(0, view.Name, shown.ToArray());
+                    shown.AddRange(view.ShownPmiIds.Select(pmiId => new NXViewHideShowInfo { visibleGroupId = pmiId, visibleEntityType = NXEntityType.Annotation, visibleEntityIds = new[] { pmiId }, parentCrumbPath = PathOf() }));
+                    shown.AddRange(view.ShownComponentIds.Select(componentId => new NXViewHideShowInfo { visibleGroupId = componentId, visibleEntityType = NXEntityType.Component, visibleEntityIds = new[] { componentId }, parentCrumbPath = PathOf() }));
+                    service.AddArrayOfHideShowStatesForViews(0, GlobalViewName(view), shown.ToArray());
                 }
             }
         }
 
-        private static NXAssociatedEntityInfo Association(PrtPmi pmi, NXEntityType type, uint pid)
+        /// <summary>
+        /// A view's name across the session: its name and id.
+        /// </summary>
+        private static string GlobalViewName(PrtView view)
         {
-            return new NXAssociatedEntityInfo { pmiId = pmi.Id, associatedEntityType = type, associatedEntityId = pid, parentCrumbPath = PathOf(pmi.ComponentId) };
+            return view.Name + "@" + view.Id.ToString(CultureInfo.InvariantCulture);
         }
 
-        private static CadDocBreadCrumbPath PathOf(uint componentId)
+        private static NXAssociatedEntityInfo Association(PrtPmi pmi, NXEntityType type, uint id)
+        {
+            // A face or edge is named under the path of its component; a component under the path
+            // of its parent.
+            CadDocBreadCrumbPath path = type == NXEntityType.Component ? PathOf() : PathOf(pmi.ComponentId);
+            return new NXAssociatedEntityInfo { pmiId = pmi.Id, associatedEntityType = type, associatedEntityId = id, parentCrumbPath = path };
+        }
+
+        /// <summary>
+        /// The NX component path (leaf first, ending at the top assembly, id 0) of the components
+        /// given from the top down.
+        /// </summary>
+        private static CadDocBreadCrumbPath PathOf(params uint[] componentIds)
         {
             var path = new CadDocBreadCrumbPath();
-            path.AddId((int)componentId);
+            foreach (uint componentId in componentIds.Reverse())
+            {
+                path.AddId((int)componentId);
+            }
+
+            path.AddId(0);
             return path;
         }
 

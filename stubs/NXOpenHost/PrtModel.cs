@@ -6,6 +6,7 @@
 //   </Component>                                            a box part, face pids 1..6 (-x +x -y +y -z +z)
 //   <Pmi id="101" name="Width" kind="Dimension" component="11">
 //     <Face pid="2" />  <Edge pid="3" />                    associated faces and edges of that component
+//     <Component ref="12" />                                associated components
 //   </Pmi>
 //   <View id="201" name="Top" direction="0 0 -1" up="0 1 0">
 //     <Show pmi="101" />  <Show component="11" />           PMI and components shown in the view
@@ -74,6 +75,7 @@ namespace NXOpenHost
                 };
                 pmi.FacePids.AddRange(p.Elements("Face").Select(f => (uint)f.Attribute("pid")));
                 pmi.EdgePids.AddRange(p.Elements("Edge").Select(e => (uint)e.Attribute("pid")));
+                pmi.ComponentIds.AddRange(p.Elements("Component").Select(e => (uint)e.Attribute("ref")));
                 model.Pmis.Add(pmi);
             }
 
@@ -123,7 +125,7 @@ namespace NXOpenHost
         public Dictionary<string, string> Attributes { get; } = new Dictionary<string, string>();
     }
 
-    /// <summary>A PMI of the root with the faces and edges of one component it refers to.</summary>
+    /// <summary>A PMI of the root with the faces and edges of one component and the components it refers to.</summary>
     public class PrtPmi
     {
         public uint Id { get; set; }
@@ -137,6 +139,8 @@ namespace NXOpenHost
         public List<uint> FacePids { get; } = new List<uint>();
 
         public List<uint> EdgePids { get; } = new List<uint>();
+
+        public List<uint> ComponentIds { get; } = new List<uint>();
     }
 
     /// <summary>A model view of the root and the PMI and components it shows.</summary>

@@ -447,7 +447,7 @@ namespace Selmevex.Core.Workstation.Controllers
                         var fingerprintMatchCode = new EFingerprintMatchCodes();
 
                         var entityToMatch = CadProduct.FindEntityByFingerprint(fingerprintArgs.Fingerprint,
-                            ref fingerprintMatchCode);
+                            out fingerprintMatchCode);
 
                         // An argument is dropped when its fingerprint no longer resolves to an
                         // entity, or when it resolves to an entity about to be purged.
@@ -502,7 +502,7 @@ namespace Selmevex.Core.Workstation.Controllers
             CadScriptDocument.ForceInspectionPlanningRefresh();
 
             // The script is regenerated last, after the purge and the cache cleanup.
-            CadScriptDocument.RegenerateScript(progressTracker.CreateSubtracker());
+            CadScriptDocument.RegenerateScript(ECadCommandType.Init, ECadCommandType.Invalid, progressTracker.CreateSubtracker());
 
             return CoreCommandOutputArgs.SucceededArgs;
         }

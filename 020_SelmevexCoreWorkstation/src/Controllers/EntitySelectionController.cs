@@ -6,6 +6,7 @@ using Selmevex.Core.Framework;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
+using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Workstation.Interfaces;
 using IEntityIdList = System.Collections.Generic.IEnumerable<int>;

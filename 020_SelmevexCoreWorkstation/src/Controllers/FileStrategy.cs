@@ -26,7 +26,7 @@ namespace Selmevex.Core.Workstation.Controllers
         /// </summary>
         public override void Edit()
         {
-            var args = Item.CommandArgs;
+            var args = (Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs)Item.CommandArgs;
             var format = FindExportFormat(args);
 
             if (format != null)
@@ -95,7 +95,7 @@ namespace Selmevex.Core.Workstation.Controllers
                 // Falling back to the filename only happens when the stored format id does not
                 // resolve to a file format; the first format that accepts the file and is ready
                 // for use wins.
-                var fileName = PreprocessedArgs.Filename;
+                var fileName = ((Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs)PreprocessedArgs).Filename;
 
                 format = Selmevex.Core.Framework.Factory.CoreToolkitFactory.Instance.GetAllFormats().OfType<Selmevex.Core.Framework.Formats.ICadFileFormat>().FirstOrDefault(
                         f =>
@@ -129,9 +129,9 @@ namespace Selmevex.Core.Workstation.Controllers
         {
             // The format is looked up before the filename is decoded, and it only decides whether
             // the folder or the file is opened.
-            var format = FindExportFormat(Item.CommandArgs);
+            var format = FindExportFormat((Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs)Item.CommandArgs);
 
-            var fileName = PreprocessedArgs.Filename;
+            var fileName = ((Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs)PreprocessedArgs).Filename;
 
             if (Selmevex.Core.Framework.Utility.MultiFilenameHelpers.IsMultiFileEncodedString(fileName))
             {
@@ -198,7 +198,7 @@ namespace Selmevex.Core.Workstation.Controllers
         /// </summary>
         public override void Browse()
         {
-            var cmdArgs = Item.CommandArgs;
+            var cmdArgs = (Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs)Item.CommandArgs;
 
             var format = this.FindExportFormat(cmdArgs);
             var encodedFileNames = cmdArgs.Filename;
@@ -265,15 +265,15 @@ namespace Selmevex.Core.Workstation.Controllers
         /// <inheritdoc/>
         public override string PrimaryPath
         {
-            get => Item.CommandArgs.Filename;
+            get => ((Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs)Item.CommandArgs).Filename;
 
-            set => Item.CommandArgs.Filename = value;
+            set => ((Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs)Item.CommandArgs).Filename = value;
         }
 
         /// <inheritdoc/>
         public override void UpdateSecondaryPaths(System.Func<string, string> pathUpdater)
         {
-            var args = Item.CommandArgs;
+            var args = (Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs)Item.CommandArgs;
             var format = FindExportFormat(args);
 
             if (format == null)

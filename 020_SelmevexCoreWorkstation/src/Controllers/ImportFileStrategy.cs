@@ -256,7 +256,7 @@ namespace Selmevex.Core.Workstation.Controllers
             {
                 // The dictionary holds only Component, Instance and Gdt type ids; an entity whose
                 // object type is any other type makes this indexer throw KeyNotFoundException.
-                entity.FinishAttributeImport( actionId , suppressedAttributes[((IDynamicObject)entity).ObjectType.Id] );
+                entity.FinishAttributeImport( actionId , suppressedAttributes[((IDynamicObject)entity).ObjectType.Id], false );
             }
             // Then remove suppressed attribute values
             foreach ( IDynamicObjectType objectType in StandardDynamicObjectTypes.AllTypes )

@@ -109,23 +109,25 @@ namespace Selmevex.Core.Workstation.Controllers {
             viewModel.PropertyChanged += ViewModel_PropertyChanged;
 
             viewModel.CommandContainer = commandContainer;
+            // The controller is built on the UI thread; its wrappers raise CanExecuteChanged there.
+            var uiDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
             var insertDuplicateAnimationFrameCommand = commandContainer.AddCommand("Trans_InsertDuplicateAnimationFrame",
                                                                                    new InsertDuplicateAnimationFrameCommand());
-            viewModel.InsertDuplicateAnimationFrameCommand = new CoreCommandWrapper(commandContainer, insertDuplicateAnimationFrameCommand);
+            viewModel.InsertDuplicateAnimationFrameCommand = new CoreCommandWrapper(commandContainer, insertDuplicateAnimationFrameCommand, uiDispatcher);
             var goToCameraCommand = commandContainer.AddCommand("Trans_GoToAnimationFrameCamera", new GoToAnimationFrameCameraCommand());
-            viewModel.GotoCameraCommand = new CoreCommandWrapper(commandContainer, goToCameraCommand);
+            viewModel.GotoCameraCommand = new CoreCommandWrapper(commandContainer, goToCameraCommand, uiDispatcher);
             var selectMoversCommand = commandContainer.AddCommand("Trans_SelectAnimationFrameMovers", new SelectAnimationFrameMoversCommand());
-            viewModel.SelectMoversCommand = new CoreCommandWrapper(commandContainer, selectMoversCommand);
+            viewModel.SelectMoversCommand = new CoreCommandWrapper(commandContainer, selectMoversCommand, uiDispatcher);
             var selectShowersCommand = commandContainer.AddCommand("Trans_SelectAnimationFrameShowers", new SelectAnimationFrameShowersCommand());
-            viewModel.SelectShowersCommand = new CoreCommandWrapper(commandContainer, selectShowersCommand);
+            viewModel.SelectShowersCommand = new CoreCommandWrapper(commandContainer, selectShowersCommand, uiDispatcher);
             var selectHidersCommand = commandContainer.AddCommand("Trans_SelectAnimationFrameHiders", new SelectAnimationFrameHidersCommand());
-            viewModel.SelectHidersCommand = new CoreCommandWrapper(commandContainer, selectHidersCommand);
+            viewModel.SelectHidersCommand = new CoreCommandWrapper(commandContainer, selectHidersCommand, uiDispatcher);
             var resetViewCommand = commandContainer.AddCommand("Trans_ResetAnimationFrameView", new ResetViewCommand());
-            viewModel.ResetViewCommand = new CoreCommandWrapper(commandContainer, resetViewCommand);
+            viewModel.ResetViewCommand = new CoreCommandWrapper(commandContainer, resetViewCommand, uiDispatcher);
             var makeVisibleInSequenceCommand = commandContainer.AddCommand("MakeVisibleInAnimationSequence", new MakeVisibleInAnimationSequence());
-            viewModel.MakeVisibleInSequenceCommand = new CoreCommandWrapper(commandContainer, makeVisibleInSequenceCommand);
+            viewModel.MakeVisibleInSequenceCommand = new CoreCommandWrapper(commandContainer, makeVisibleInSequenceCommand, uiDispatcher);
             var makeHiddenInSequenceCommand = commandContainer.AddCommand("Trans_MakeHiddenInAnimationSequence", new MakeHiddenInAnimationSequence());
-            viewModel.MakeHiddenInSequenceCommand = new CoreCommandWrapper(commandContainer, makeHiddenInSequenceCommand);
+            viewModel.MakeHiddenInSequenceCommand = new CoreCommandWrapper(commandContainer, makeHiddenInSequenceCommand, uiDispatcher);
 
             viewModel.SelectOccurrencesNotInBuildoutCommand =
                 new DumbCommand(SelectOccurrencesNotInBuildout);
@@ -1051,7 +1053,7 @@ namespace Selmevex.Core.Workstation.Controllers {
             else {
                 var highlighted = new HashSet<int>();
                 foreach (var id in occurrenceIds) {
-                    var first = Product.OccurrenceById(id) ?? Product.ChildOccurrenceById(id);
+                    var first = (ICadOccurrence)Product.OccurrenceById(id) ?? Product.ChildOccurrenceById(id);
                     // Ancestors are added so the tree keeps the path down to each kept occurrence.
                     // For child occurrences the parent chain is followed as well.
                     for (ICadOccurrence ancestor = first.Parent; ancestor != null; ancestor = ancestor.Parent) {

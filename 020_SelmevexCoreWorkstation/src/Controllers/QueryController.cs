@@ -141,7 +141,7 @@ namespace Selmevex.Core.Workstation.Controllers
             //unselect recipe
             ViewModel.SelectedQuery = null;
 
-            var cadEntities = new ProductSearcher(AppController.CadDocument, traverseCadDrawingViews: true, traverseAttachedDocuments: false).Search(expr, null);
+            var cadEntities = new ProductSearcher(AppController.CadDocument, includeUserCreatedViews: true).Search(expr, null);
             AddResultsToSelection(cadEntities);
         }
 
@@ -247,7 +247,7 @@ namespace Selmevex.Core.Workstation.Controllers
                         }
                         // addToAppController is false because the whole expression is pushed once
                         // after the loop, not once per statement.
-                        UpdateQueryStatement(queryStmt, updateQueryExpression: true, addToAppController: false);
+                        UpdateQueryStatement(queryStmt, true, false);
                     }
                 }
             }
@@ -282,7 +282,7 @@ namespace Selmevex.Core.Workstation.Controllers
             var entitiesToHighlightInDocumentStructure = new HashSet<int>();
             if (queryExpr != null)
             {
-                var productSearcher = new ProductSearcher(AppController.CadDocument, traverseCadDrawingViews: true, traverseAttachedDocuments: false);
+                var productSearcher = new ProductSearcher(AppController.CadDocument, includeUserCreatedViews: true);
                 var rr = new List<int>();
 
                 foreach (var entity in productSearcher.Search(queryExpr, null))

@@ -26,6 +26,7 @@ using Selmevex.Core.Framework.Documents.Animation;
 using Selmevex.Core.Framework.Utility.CustomEventArgs;
 using Selmevex.Core.Workstation.Interfaces;
 using RenderMode = Selmevex.Core.Framework.Utility.RenderMode;
+using EEntityType = Selmevex.Core.Framework.Utility.EntityType;
 
 namespace Selmevex.Core.Workstation.Controllers
 {
@@ -747,7 +748,7 @@ namespace Selmevex.Core.Workstation.Controllers
         {
             // When no annotation target occurrence exists, the annotation's target fields are left
             // unchanged.
-            var c = this.CadProduct.OccurrenceById(this.appCtrl.GetAnnotationOccurrenceId());
+            var c = this.CadProduct.OccurrenceById(this.renderer.GetAnnotationOccurrenceId());
             if (c == null)
                 return;
             e.TargetOccurrence = c.Fingerprint;
@@ -942,7 +943,7 @@ namespace Selmevex.Core.Workstation.Controllers
 
         IAddAnnotationsCmdArgs GetCommandRunningAssociatedWithGdtOccurrence(ICadGdtOccurrence graphNode)
         {
-            return (this.CadScriptDocument.FindFirstCommandWithName("AddAnnotationsCmd") as IAddAnnotationsCmd)?.GetCommandArgByActionId(graphNode.ActionId);
+            return (this.CadScriptDocument.FindFirstCommandWithName("AddAnnotationsCmd") as IAddAnnotationsCmd)?.GetCommandArgByActionId(graphNode.ActionId) as IAddAnnotationsCmdArgs;
         }
 
         IEnumerable<ICadGdtOccurrence> GetCadGdtOccurrenceListFromAnnotation3D(IAnnotation3d annotation3D)

@@ -245,7 +245,7 @@ namespace Selmevex.Core.Workstation.Controllers
         private bool ProcessEntity(ICadEntity entity, SettingsCombiner combiner)
         {
             EPartDeletionMode mode = default;
-            appController.CadScriptDocument.GetDeleteValuesFromCommandArgs(appController.CadProduct, entity, ref mode);
+            appController.CadScriptDocument.GetDeleteValuesFromCommandArgs(appController.CadProduct, entity, out mode);
 
             if (mode != EPartDeletionMode.Default)
             {

@@ -796,7 +796,7 @@ namespace Selmevex.Core.Workstation.Controllers
 
 			foreach (var importInfo in GetImportInfoLines())
 			{
-				var actionIds = importInfo.ActionIds;
+				var actionIds = new[] { importInfo.ActionId };
 
 				var instances = actionIds.SelectMany(actionId => instancesForEachActionId.GetList(actionId)
 				                                                 ?? new List<ICadInstance>(capacity: 0))

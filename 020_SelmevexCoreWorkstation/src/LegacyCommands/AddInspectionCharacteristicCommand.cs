@@ -20,7 +20,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
         protected override void OnExecute(ProgressTracker progressTracker, object commandParameter) {
             // Balloon GD&T occurrences are excluded, and non-GD&T selections go in as extra
             // associations.
-            var selectedGdts = CurrentSelection.GetSelectedNonBalloonGdtOccurrences().Select(a => new InspectionPlanningGdtOccurrenceAssociation(a)).ToArray();
+            var selectedGdts = CurrentSelection.GetSelectedNonBalloonGdtOccurrences().Select(a => new InspectionPlanningGdtOccurrenceAssociation(a, -1)).ToArray();
             var additionalAssociations = InspectionPlanningHelpers.GetAdditionalNonGdtSelectedAssociationFingerprints(CurrentSelection).Select(a => new InspectionPlanningRecordAssociation(a)).ToArray();
 
             IInspectionPlanningCmdArgs inspectionCommand = recipe.GetInspectionPlanningCmdArgs(true);
@@ -36,7 +36,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
                     // Every call receives Guid.Empty as its first argument, including the calls
                     // after line 0.
                     var tmpId = InspectionPlanningHelpers.AddInspectionCharacteristic(createdInspectionCharacteristicIdParameter, selectedGdt, additionalAssociations,
-                        Product, ref outsideViews, renderView.CameraSettings, inspectionCommand);
+                        Product, out outsideViews, renderView.CameraSettings, inspectionCommand, null, false, null);
                     // Only the id from line 0 is exposed as the created characteristic.
                     if (i == 0)
                         createdInspectionCharacteristicIdParameter = tmpId;
@@ -46,7 +46,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
                 // FirstOrDefault gives null when nothing is selected, and only the first
                 // occurrence is used when several are selected.
                 createdInspectionCharacteristicIdParameter = InspectionPlanningHelpers.AddInspectionCharacteristic(Guid.Empty, selectedGdts.FirstOrDefault(), additionalAssociations,
-                    Product, ref outsideViews, renderView.CameraSettings, inspectionCommand);
+                    Product, out outsideViews, renderView.CameraSettings, inspectionCommand, null, false, null);
             }
 
             // Only the inspection planning action is regenerated.

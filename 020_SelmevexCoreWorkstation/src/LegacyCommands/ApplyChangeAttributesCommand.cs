@@ -207,7 +207,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         /// </summary>
         private static string CheckValuesOnEntities(ModifiedAttributeValue[] values, IEnumerable<ICadEntity> entities)
         {
-            var parser = new QueryJsParser();
+            var parser = new QueryJsParser(null);
             foreach (ICadEntity entity in entities)
             {
                 foreach (ModifiedAttributeValue val in values)

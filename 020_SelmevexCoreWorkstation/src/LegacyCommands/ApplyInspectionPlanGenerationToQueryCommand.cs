@@ -55,7 +55,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
         protected override bool OnPreExecute(IUserInputService userInputService, object commandParameter = null)
         {
-            if (recipe.GetInspectionPlanningCmdArgs() == null)
+            if (recipe.GetInspectionPlanningCmdArgs(false) == null)
             {
                 return true;
             }
@@ -68,7 +68,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         {
             // The manual plan is removed first, because the query-based plan replaces it and both
             // are not kept.
-            if (recipe.GetInspectionPlanningCmdArgs() != null)
+            if (recipe.GetInspectionPlanningCmdArgs(false) != null)
             {
                 progressTracker.Init(2);
 

@@ -3,6 +3,7 @@ using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Utility;
 using System.Linq;
+using DocUpdateType = Selmevex.Core.Framework.Utility.CustomEventArgs.DocUpdateType;
 
 namespace Selmevex.Core.Workstation.LegacyCommands
 {

@@ -207,7 +207,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                 {
                     // A null entry in GetInstances stands for the root assembly, so its current
                     // delete mode comes from the recipe's command args for a null entity.
-                    recipe.GetDeleteValuesFromCommandArgs(CadProduct, null, ref deleteValuesFromCommandArgs);
+                    recipe.GetDeleteValuesFromCommandArgs(CadProduct, null, out deleteValuesFromCommandArgs);
                     if (deleteSettings.DeleteAction != deleteValuesFromCommandArgs) return true;
                 }
             }

@@ -2,6 +2,7 @@ using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using System.Linq;
+using DocUpdateType = Selmevex.Core.Framework.Utility.CustomEventArgs.DocUpdateType;
 
 namespace Selmevex.Core.Workstation.LegacyCommands
 {

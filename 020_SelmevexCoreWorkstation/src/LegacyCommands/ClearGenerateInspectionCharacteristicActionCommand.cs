@@ -82,7 +82,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
 		protected override void OnExecute(ProgressTracker progressTracker, object commandParameter)
 		{
-			IInspectionPlanningCmdArgs commandArgs = recipe.GetInspectionPlanningCmdArgs(createIfNoneFound: false);
+			IInspectionPlanningCmdArgs commandArgs = recipe.GetInspectionPlanningCmdArgs(createIfMissing: false);
 			// With no inspection plan, the query path is taken; it relies on a selected query,
 			// since that is the other way the command becomes enabled.
 			if (commandArgs == null)
@@ -99,7 +99,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 				}
 				// The counter is bumped once after all removals, then the plan is regenerated a
 				// single time.
-				commandArgs.IncrementAllRecordsUpdateCounter(incrementIfNoChangeInValue: false);
+				commandArgs.IncrementAllRecordsUpdateCounter(includeHeavyUpdates: false);
 				recipe.RegenerateSingleArg(commandArgs.ActionId, progressTracker);
 			}
 			base.IsProjectSaved = false;

@@ -346,8 +346,8 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             {
                 progressTracker.SetStatus("Undoing deletes from the selected query...");
                 recipe.RevertContainedQueryActions(selection.SelectedRecipeQuery.ActionId,
-                                                   cadProduct: CadProduct,
-                                                   referenceCommandType: ECadCommandType.Delete,
+                                                   product: CadProduct,
+                                                   actionType: ECadCommandType.Delete,
                                                    progressTracker: progressTracker.CreateSubtracker());
                 progressTracker.FinishedItem();
             }

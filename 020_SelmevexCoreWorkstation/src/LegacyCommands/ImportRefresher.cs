@@ -179,7 +179,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
                 if (CoreCacheManager.Instance.GetCacheMode() != ECacheMode.None) {
                     // Kept so a failed refresh can restore it and a successful one can delete it.
                     oldCacheLocation = CoreCacheManager.Instance.GetCacheLocation();
-                    if (!CoreCacheManager.Instance.SetCacheLocation(ApplicationInfo.GetCacheDirectoryName(oldCacheLocation), deleteOldCacheDirectory: false))
+                    if (!CoreCacheManager.Instance.SetCacheLocation(ApplicationInfo.GetCacheDirectoryName(oldCacheLocation), deleteExisting: false))
                         LoggingDocument.Instance.Log(LoggingLevel.Error, "error", "Error setting cache location during refresh");
                 }
 
@@ -272,7 +272,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
                 foreach (ICadEntity entity in CadProduct.AllEntities.Where(entity => entity.ActionId == actionId)) {
                     // The map holds every standard type, so an entity whose type is not among them
                     // would throw here.
-                    entity.FinishAttributeImport(actionId, objectTypeIdAttributesMap[entity.ObjectType.Id]);
+                    entity.FinishAttributeImport(actionId, objectTypeIdAttributesMap[entity.ObjectType.Id], false);
                 }
             }
         }

@@ -8,6 +8,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
     using Selmevex.Core.Framework.Documents.Script;
     using Selmevex.Core.Framework.Documents.Script.CommandArgs;
     using Selmevex.Core.Framework.Factory;
+    using Selmevex.Core.Framework.Logging;
     using Selmevex.Core.Framework.Logging.Documents;
     using Selmevex.Core.Framework.Toolkits;
     using Selmevex.Core.Framework.Utility;

@@ -278,7 +278,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                 // only logged, and loading continues.
                 var cacheDirectoryName =
                     ApplicationInfo.GetCacheDirectoryName(Path.GetFileName(fileName), isCacheLocationExist: false);
-                if (!CoreCacheManager.Instance.SetCacheLocation(cacheDirectoryName, shouldCreateIfNotExist: true))
+                if (!CoreCacheManager.Instance.SetCacheLocation(cacheDirectoryName, deleteExisting: false))
                 {
                     LoggingDocument.Instance.Log(LoggingLevel.Error, "error", "Error setting cache location in OpenProject command");
                 }

@@ -251,7 +251,8 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         public string GetAllRecipes(out List<RecipeMetadata> recipes)
         {
             // recipes is always assigned, and stays empty if the call fails.
-            recipes = new List<RecipeMetadata>();
+            var found = new List<RecipeMetadata>();
+            recipes = found;
 
             return HttpHelper_Get("coreservice/api/recipes", "Recipes", s =>
                                                                         {
@@ -270,7 +271,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                                                                                         // are skipped without an error.
                                                                                         if (guidString != null && recipeElement.TryGetProperty("Name", out var nameElement))
                                                                                         {
-                                                                                            recipes.Add(new RecipeMetadata
+                                                                                            found.Add(new RecipeMetadata
                                                                                                 {
                                                                                                     Id = new Guid(guidString),
                                                                                                     Name = nameElement.GetString()

@@ -25,12 +25,12 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
             EvaluatedInspectionPlanningRecord record = Product.InspectionPlanning.GetCharacteristicById((Guid)commandParameter);
 
             // Only GD&T occurrence associations are kept, and only the first is passed on.
-            var associations = record.Associations.OfType<ICadGdtOccurrence>().Select(a => new InspectionPlanningGdtOccurrenceAssociation(a));
+            var associations = record.Associations.OfType<ICadGdtOccurrence>().Select(a => new InspectionPlanningGdtOccurrenceAssociation(a, -1));
             
             IInspectionPlanningCmdArgs cmdargs = recipe.GetInspectionPlanningCmdArgs(true);
             var cameraSettings = renderView.CameraSettings;
             // The split reuses the original record's id and inspection class.
-            InspectionPlanningHelpers.SplitInspectionCharacteristic(Product, associations.FirstOrDefault(), innerTracker, cameraSettings, cmdargs, record.Id, record.Details.InspectionClass);
+            InspectionPlanningHelpers.SplitInspectionCharacteristic(Product, associations.FirstOrDefault(), innerTracker, cameraSettings, cmdargs, record.Id, record.Details.InspectionClass, record.Details.IsKeyCharacteristic, record.Details.RequirementText);
 
             progressTracker.FinishedItem();
             recipe.RegenerateSingleArg(cmdargs.ActionId, progressTracker.CreateSubtracker());

@@ -17,7 +17,7 @@ namespace Selmevex.Core.Framework.Documents
     /// Document NamedView.
     ///</summary>
     [Serializable]
-    public class NamedView : CadDocEntity, INamedView
+    public partial class NamedView : CadDocEntity, INamedView
     {
         /// <summary>
         /// Starts as an empty box. ReadXml fills it only when SelBBox is present.

@@ -166,7 +166,7 @@ namespace CoreServiceAPI.Controllers
 
 		internal static string GetProcessPath()
 		{
-			return Path.Combine(HttpContext.Current.Server.MapPath("~/"), "bin\\CoreServiceHelper.exe");
+			return Path.Combine(HttpContext.Current.Server.MapPath("~/"), "bin", "CoreServiceHelper.exe");
 		}
 	}
 }

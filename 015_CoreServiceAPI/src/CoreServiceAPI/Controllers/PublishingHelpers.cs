@@ -468,7 +468,7 @@ namespace CoreServiceAPI.Controllers
             string coreWrapperPath = null;
             try
             {
-                coreWrapperPath = Path.Combine(System.Web.HttpContext.Current.Server.MapPath("~/"), @"..\CadTransformerWebInterface\bin\CoreWrapper.exe");
+                coreWrapperPath = Path.Combine(System.Web.HttpContext.Current.Server.MapPath("~/"), "..", "CadTransformerWebInterface", "bin", "CoreWrapper.exe");
             }
             catch (Exception e)
             {

@@ -24,6 +24,7 @@ namespace Selmevex.Core.Framework.CommandSets
         /// </summary>
         public bool Execute(IUserInputService userInputService, ProgressTracker progressTracker, object commandParameter)
         {
+            UserInputService = userInputService ?? UserInputService;
             if (!OnPreExecute(userInputService, commandParameter))
             {
                 return false;

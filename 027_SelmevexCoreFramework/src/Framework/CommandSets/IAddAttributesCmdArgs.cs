@@ -7,7 +7,7 @@ namespace Selmevex.Core.Framework.CommandSets
     /// <summary>
     /// Arguments that attach the attributes of one data connector to object types.
     /// </summary>
-    public interface IAddAttributesCmdArgs : ICadCommandArgs
+    public interface IAddAttributesCmdArgs : ICadCommandArgs, Selmevex.Core.Framework.Formats.IArgsWithOptions
     {
         /// <summary>
         /// Gets or sets the data connector the attributes come from.

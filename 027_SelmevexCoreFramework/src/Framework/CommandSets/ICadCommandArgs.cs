@@ -12,6 +12,9 @@ namespace Selmevex.Core.Framework.CommandSets
     {
         ECadCommandType CadCommandType { get; }
 
+        /// <summary>The action's id together with its command type.</summary>
+        ActionInfo ActionInfo { get; }
+
         /// <summary>
         /// Whether the action is applied or reverted when its command runs.
         /// </summary>

@@ -13,8 +13,12 @@ namespace Selmevex.Core.Framework.Documents
 
         double Time { get; }
 
-        bool UseThisCamera { get; }
+        bool UseThisCamera { get; set; }
 
         IAnimationFrame DeepCopy(ICadDocument cadDocument, bool preserveId);
+
+        bool HasAnimationProblem { get; set; }
+
+        bool IsDirty { get; set; }
     }
 }

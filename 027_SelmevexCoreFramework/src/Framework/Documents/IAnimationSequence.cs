@@ -22,7 +22,7 @@ namespace Selmevex.Core.Framework.Documents
 
         int UpdateCounter { get; }
 
-        KeyCellBinding WorkInstructionBinding { get; }
+        KeyCellBinding WorkInstructionBinding { get; set; }
 
         IAnimationFrame GetFrame(ViewId containedViewId);
 

@@ -20,5 +20,7 @@ namespace Selmevex.Core.Framework.Documents
         /// The occurrence at the given breadcrumb path below this one, or null.
         /// </summary>
         ICadComponentOccurrence FindByPath(IList<int> inBreadCrumb);
+
+        List<ICadOccurrence> GetVisibilityChildren();
     }
 }

@@ -2,6 +2,18 @@ using System;
 using System.Collections.Generic;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.CustomEventArgs;
+using System.Collections;
+using System.ComponentModel;
+using System.Data;
+using System.Drawing;
+using System.Linq;
+using System.Runtime.Remoting;
+using System.Xml.Serialization;
+using Selmevex.Core.Collections;
+using Selmevex.Core.Framework.Applications;
+using Selmevex.Core.Framework.DynamicObjectModel;
+using Selmevex.Core.Framework.Fingerprints;
+using Selmevex.Core.Framework.Primitives;
 
 namespace Selmevex.Core.Framework.Documents
 {
@@ -73,5 +85,17 @@ namespace Selmevex.Core.Framework.Documents
         void AssignDefaultView(List<INamedView> views);
 
         bool RemoveImportExportReport(ImportExportReport report);
+
+        void Clear();
+
+        IEventBroker EventBroker { get; set; }
+
+        ICadDocDocument GetDocument(int entityId);
+
+        ICadDocDocumentPage GetDocumentPage(int id);
+
+        bool Has3DData { get; }
+
+        bool HasNon3DData { get; }
     }
 }

@@ -80,5 +80,7 @@ namespace Selmevex.Core.Framework.Documents
         void WriteOfflineAttributeValues(XmlWriter writer, Dictionary<DynamicAttributeId, int> idToIndexMap);
 
         void WriteOriginalAttributeValues(XmlWriter writer, Dictionary<DynamicAttributeId, int> idToIndexMap);
+
+        bool IsNew { get; set; }
     }
 }

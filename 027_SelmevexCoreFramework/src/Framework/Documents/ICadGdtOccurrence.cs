@@ -17,5 +17,7 @@ namespace Selmevex.Core.Framework.Documents
         /// The entities of the product that the annotation's associations resolve to.
         /// </summary>
         IEnumerable<IFingerprintable> GetAssociatedEntities();
+
+        bool IsAnnotation3D { get; }
     }
 }

@@ -29,5 +29,13 @@ namespace Selmevex.Core.Framework.Documents
         /// body step that collapsing expects.
         /// </summary>
         int BodyOccurrenceIdToSupportLegacyStylePartOccurrence { get; set; }
+
+        float? OverrideOpacityToDisplay { get; }
+
+        float? QueryViewOverrideOpacity { get; set; }
+
+        bool ViewFlashing { get; set; }
+
+        Color4f ViewOverrideColor { get; set; }
     }
 }

@@ -285,5 +285,29 @@ namespace Selmevex.Core.Framework.Documents
 
         /// <summary>The product's view of that name, or null.</summary>
         INamedView GetViewByName(string viewName);
+
+        IEnumerable<ICadChildOccurrence> AllNonComponentOccurrences { get; }
+
+        IEnumerable<ICadAssembly> CollapsedAssemblies { get; }
+
+        string GenerateNextViewName();
+
+        IEvaluatedAnimationSequence GetAnimation(AnimationSequenceId animationSequenceId);
+
+        IEvaluatedAnimationFrame GetAnimationFrameById(AnimationSequenceId animationSequenceId, ViewId containedViewId);
+
+        IEvaluatedAnimationFrame GetAnimationFrameById(ViewId containedViewId);
+
+        INamedView GetDefaultView();
+
+        string GetQueryWarning(int queryId);
+
+        INamedView GetUserCreatedViewById(ViewId viewId);
+
+        ICadViewOccurrence GetViewOccurrenceById(int viewOccurrenceId);
+
+        bool HasAnyData { get; }
+
+        IEnumerable<ICadOverlayTextBox> OverlayTextBoxes { get; }
     }
 }

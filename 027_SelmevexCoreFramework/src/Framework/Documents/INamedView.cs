@@ -72,6 +72,9 @@ namespace Selmevex.Core.Framework.Documents
 
         bool IsEntityInHideShowCollection(ICoreFingerprint fp);
 
+        /// <summary>Adds every entity the view shows to the given set (value true).</summary>
+        void CollectAllShowEntities(Dictionary<ICoreFingerprint, bool> showEntities);
+
         PlacementInfo GetPlacement(ICoreFingerprint fp);
 
         void AddMissingFingerprintInformation(ICadProduct product);

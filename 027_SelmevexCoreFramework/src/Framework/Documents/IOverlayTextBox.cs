@@ -15,25 +15,25 @@ namespace Selmevex.Core.Framework.Documents
 
         ICoreFingerprint OwnerComponent { get; set; }
 
-        string RichText { get; }
+        string RichText { get; set; }
 
-        string TextBoxBoxType { get; }
+        string TextBoxBoxType { get; set; }
 
-        string TextBoxLeaderLineType { get; }
+        string TextBoxLeaderLineType { get; set; }
 
-        string TextBoxBorderWidth { get; }
+        string TextBoxBorderWidth { get; set; }
 
-        string TextBoxBorderColor { get; }
+        string TextBoxBorderColor { get; set; }
 
-        string TextBoxBackgroundColor { get; }
+        string TextBoxBackgroundColor { get; set; }
 
-        float TextBoxWidth { get; }
+        float TextBoxWidth { get; set; }
 
-        bool HasLeaderLine3dAnchorPoint { get; }
+        bool HasLeaderLine3dAnchorPoint { get; set; }
 
-        Vector3d LeaderLine3dAnchorPoint { get; }
+        Vector3d LeaderLine3dAnchorPoint { get; set; }
 
-        Vector2d LeaderLineEnd { get; }
+        Vector2d LeaderLineEnd { get; set; }
 
         void WriteXml(XmlWriter writer, IFingerprintCatalog fingerprintCatalog);
     }

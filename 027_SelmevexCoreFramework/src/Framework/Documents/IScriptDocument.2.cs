@@ -62,6 +62,6 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         bool ExecuteCommand(string commandInstanceName, object commandParameter = null);
 
-        bool ExecuteCommand(ICommand command, object commandParameter);
+        bool ExecuteCommand(ICommand command, object commandParameter = null);
     }
 }

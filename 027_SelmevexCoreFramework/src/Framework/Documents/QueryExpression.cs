@@ -13,7 +13,7 @@ namespace Selmevex.Core.Framework.Documents
     /// one group. Copies of a query expression share the same groups, so a copy can be filled in
     /// place (e.g. by <see cref="ReadXml"/> through a property).
     /// </summary>
-    public struct QueryExpression : IEquatable<QueryExpression>
+    public sealed class QueryExpression : IEquatable<QueryExpression>
     {
         private readonly List<List<QueryToken>> groups;
 
@@ -107,6 +107,11 @@ namespace Selmevex.Core.Framework.Documents
 
         public bool Equals(QueryExpression other)
         {
+            if (ReferenceEquals(other, null))
+            {
+                return false;
+            }
+
             List<List<QueryToken>> otherGroups = other.groups;
             if (ReferenceEquals(groups, otherGroups))
             {
@@ -129,12 +134,33 @@ namespace Selmevex.Core.Framework.Documents
 
         public static bool operator ==(QueryExpression left, QueryExpression right)
         {
-            return left.Equals(right);
+            return ReferenceEquals(left, null) ? ReferenceEquals(right, null) : left.Equals(right);
         }
 
         public static bool operator !=(QueryExpression left, QueryExpression right)
         {
-            return !left.Equals(right);
+            return !(left == right);
+        }
+
+        /// <summary>A copy with copies of the groups and tokens, so that editing it leaves this expression as it is.</summary>
+        public QueryExpression DeepCopy()
+        {
+            var copy = new QueryExpression();
+            foreach (List<QueryToken> group in Tokens)
+            {
+                copy.groups.Add(group.Select(token => new QueryToken
+                {
+                    ObjectTypeId = token.ObjectTypeId,
+                    Lbaid = token.Lbaid,
+                    ColumnSpecification = token.ColumnSpecification,
+                    Operator = token.Operator,
+                    Relationship = token.Relationship,
+                    Not = token.Not,
+                    SearchText = token.SearchText,
+                }).ToList());
+            }
+
+            return copy;
         }
 
         /// <summary>

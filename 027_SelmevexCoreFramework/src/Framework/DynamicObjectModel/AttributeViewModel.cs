@@ -46,6 +46,12 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
 
         public System.Windows.Input.ICommand AllowTypingCommand { get; set; }
 
+        /// <summary>Applies the edited values.</summary>
+        public System.Windows.Input.ICommand AcceptChangesCommand { get; set; }
+
+        /// <summary>Drops the edited values.</summary>
+        public System.Windows.Input.ICommand ClearAllChangesCommand { get; set; }
+
         public Action AddToDeleteList { get; set; }
 
         public Action<DisplayedAttribute> RemoveAttributeFromAttributesList { get; set; }

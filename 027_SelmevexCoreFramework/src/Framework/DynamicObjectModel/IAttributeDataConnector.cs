@@ -50,5 +50,11 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         void SetValue(IDynamicObject nativeAndDynamicObjectContext, DynamicAttributeId attributeId, object value, int actionId);
 
         void RevertValue(IDynamicObject nativeAndDynamicObjectContext, DynamicAttributeId attributeId, object originalValue);
+
+        /// <summary>Whether the connector can deliver its attributes now.</summary>
+        AttributeDataConnectorStatus CurrentStatus { get; }
+
+        /// <summary>The preference that names the connector's source file; null when it reads no file.</summary>
+        string GetPrimaryFilePreferenceKey();
     }
 }

@@ -21,5 +21,24 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         public LinkingText KeyValue { get; }
 
         public bool IsEmpty => string.IsNullOrEmpty(ColumnName);
+
+        /// <summary>True when the table has the column and a row whose cell in it holds the key value.</summary>
+        public bool IsValid(System.Data.DataTable table)
+        {
+            if (table == null || IsEmpty || !table.Columns.Contains(ColumnName))
+            {
+                return false;
+            }
+
+            foreach (System.Data.DataRow row in table.Rows)
+            {
+                if (Equals(LinkingText.From(row[ColumnName]), KeyValue))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
     /// The object types of a document. There is one set per process; attributes added to a type
     /// apply to every document, so they are cleared when a new project starts.
     /// </summary>
-    public static class StandardDynamicObjectTypes
+    public static partial class StandardDynamicObjectTypes
     {
         public static IDynamicObjectType WorkspaceType { get; } = Create("0E3D5B91-47A2-4C8F-9B16-D2F07A4E6C35", "Workspace");
 
@@ -79,10 +79,13 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         /// </summary>
         public static void Clear()
         {
+            var removed = AllTypes.SelectMany(type => type.Attributes.Select(attribute => attribute.Id)).ToList();
             foreach (IDynamicObjectType type in AllTypes)
             {
                 type.Clear();
             }
+
+            NotifyAttributesRemoved(removed);
         }
 
         /// <summary>
@@ -90,13 +93,17 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         /// </summary>
         public static void ClearAttributesWithActionId(int actionId)
         {
+            var removed = new List<DynamicAttributeId>();
             foreach (IDynamicObjectType type in AllTypes)
             {
                 foreach (IDynamicAttributeType attribute in type.Attributes.Where(a => a.HasCreatingActionId(actionId)).ToArray())
                 {
                     type.RemoveAttributeWithActionIdAndAttributeId(actionId, attribute.Id);
+                    removed.Add(attribute.Id);
                 }
             }
+
+            NotifyAttributesRemoved(removed);
         }
 
         private static IDynamicObjectType Create(string guid, string displayName)

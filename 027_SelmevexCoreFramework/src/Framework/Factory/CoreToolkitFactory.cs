@@ -19,7 +19,7 @@ namespace Selmevex.Core.Framework.Factory
     /// assemblies of the root and format folders and those already loaded. One instance of each is
     /// created when <see cref="Instance"/> is first used.
     /// </summary>
-    public sealed class CoreToolkitFactory : ISelmevexFormatProvider
+    public sealed partial class CoreToolkitFactory : ISelmevexFormatProvider
     {
         private static readonly object Sync = new object();
 
@@ -64,6 +64,7 @@ namespace Selmevex.Core.Framework.Factory
             List<Type> plugInTypes = FindPlugInTypes();
             formats.AddRange(CreatePlugIns<IFormat>(plugInTypes));
             dataConnectors.AddRange(CreatePlugIns<IAttributeDataConnector>(plugInTypes));
+            sdkPlugIns.AddRange(CreateSdkPlugIns(plugInTypes));
         }
 
         /// <summary>
@@ -123,6 +124,7 @@ namespace Selmevex.Core.Framework.Factory
         public void SetCadDocument(ICadDocument document)
         {
             cadDocument = document;
+            CadDocumentChanged?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>

@@ -55,5 +55,11 @@ namespace Selmevex.Core.Framework.Formats
         /// scopes...), applied by the next read.
         /// </summary>
         Kernel.ImportOptions GetImportOptions();
+
+        /// <summary>
+        /// Whether one step of this format takes several files, kept in one encoded file name
+        /// (see <see cref="MultiFilenameHelpers"/>).
+        /// </summary>
+        bool SupportsMultipleFiles();
     }
 }

@@ -149,5 +149,35 @@ namespace Selmevex.Core.Framework.Formats
 
             return false;
         }
+
+        /// <summary>
+        /// Copies the keyed preferences of source onto target, with the preprocessor variables
+        /// (such as the project root) substituted in the text ones; target is what a run reads.
+        /// </summary>
+        public static void PreprocessPreferences(ICoreApplicationSettings source, ICoreApplicationSettings target, IDictionary<string, string> preprocessorVariables)
+        {
+            if (source == null || target == null)
+            {
+                return;
+            }
+
+            var preprocessor = new Selmevex.Core.Framework.Utility.ScriptPreprocessor(preprocessorVariables);
+            foreach (var keyedProperty in GetKeyedProperties(source))
+            {
+                PropertyInfo property = keyedProperty.Key;
+                if (!property.CanRead || !property.CanWrite || !property.DeclaringType.IsInstanceOfType(target))
+                {
+                    continue;
+                }
+
+                object value = property.GetValue(source, null);
+                if (value is string text)
+                {
+                    value = preprocessor.Process(text);
+                }
+
+                property.SetValue(target, value, null);
+            }
+        }
     }
 }

@@ -22,5 +22,8 @@ namespace Selmevex.Core.Framework.Preferences
         /// The attributes these settings refer to, e.g. an attribute used as a file name source.
         /// </summary>
         IEnumerable<AttributeUsage> GetAttributeUsages();
+
+        /// <summary>Reads the stored values again, dropping unsaved changes.</summary>
+        void Reload();
     }
 }

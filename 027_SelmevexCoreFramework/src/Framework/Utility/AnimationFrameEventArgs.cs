@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class AnimationFrameEventArgs
+    /// <summary>The animation reached a frame of the playing sequence.</summary>
+    public class AnimationFrameEventArgs : EventArgs
     {
+        public AnimationFrameEventArgs(int frameIndex)
+        {
+            FrameIndex = frameIndex;
+        }
+
+        public int FrameIndex { get; private set; }
     }
 }

@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class AnimationSequenceEventArgs
+    /// <summary>An animation sequence started playing.</summary>
+    public class AnimationSequenceEventArgs : EventArgs
     {
+        public AnimationSequenceEventArgs(IEvaluatedAnimationSequence animationSequence)
+        {
+            AnimationSequence = animationSequence;
+        }
+
+        public IEvaluatedAnimationSequence AnimationSequence { get; private set; }
     }
 }

@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class AnimationSequenceFinishedEventArgs
+    /// <summary>An animation sequence stopped playing: at its end (Completed) or paused.</summary>
+    public class AnimationSequenceFinishedEventArgs : EventArgs
     {
+        public AnimationSequenceFinishedEventArgs(bool completed)
+        {
+            Completed = completed;
+        }
+
+        public bool Completed { get; private set; }
     }
 }

@@ -68,5 +68,28 @@ namespace Selmevex.Core.Framework.Utility
             System.IO.Directory.CreateDirectory(path);
             return path + System.IO.Path.DirectorySeparatorChar;
         }
+
+        /// <summary>
+        /// A cache folder name made unique by the current time: name_ddhhmmssfff for a new cache,
+        /// or, when the cache location already exists, the name with the time after its last '_'
+        /// replaced (null when it has none).
+        /// </summary>
+        public static string GetCacheDirectoryName(string name, bool isCacheLocationExist = true)
+        {
+            if (name == null)
+            {
+                return null;
+            }
+
+            var now = DateTime.Now;
+            string stamp = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}{1}{2}{3}{4}", now.Day, now.Hour, now.Minute, now.Second, now.Millisecond);
+            if (!isCacheLocationExist)
+            {
+                return name + "_" + stamp;
+            }
+
+            int underscore = name.LastIndexOf('_');
+            return underscore < 0 ? null : name.Substring(0, underscore + 1) + stamp;
+        }
     }
 }

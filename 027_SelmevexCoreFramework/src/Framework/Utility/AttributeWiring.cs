@@ -6,7 +6,7 @@ namespace Selmevex.Core.Framework.Utility
     /// An attribute a data connector supplies, with the object types it can be set on and whether
     /// users may change its values.
     /// </summary>
-    public class AttributeWiring
+    public class AttributeWiring : IDynamicAttributeInfo
     {
         public AttributeWiring(IDynamicAttributeType attributeType, CoreDynamicObjectTypeCollection applicableObjectTypes, bool canEdit = true)
         {
@@ -23,5 +23,8 @@ namespace Selmevex.Core.Framework.Utility
         /// False makes the attribute read-only on the object types it is added to.
         /// </summary>
         public bool CanEdit { get; }
+
+        /// <summary>The attribute's place in its connector's list (the order the connector shows them in).</summary>
+        public int SortIndex { get; set; }
     }
 }

@@ -85,7 +85,7 @@ namespace Selmevex.Core.Framework.Utility
             var removed = items.ToList();
             items.Clear();
             LastItemAdded = null;
-            Raise(null, removed);
+            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs<ISelectedItem>(null, removed, SelectionChangeType.RemoveAll));
         }
 
         public void MakeCurrentSelection(params ISelectedItem[] newItems)

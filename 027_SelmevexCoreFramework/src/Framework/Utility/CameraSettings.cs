@@ -272,5 +272,30 @@ namespace Selmevex.Core.Framework.Utility
         {
             return a != null && b != null && Near(a.X, b.X) && Near(a.Y, b.Y) && Near(a.Z, b.Z);
         }
+
+        /// <summary>
+        /// The camera t of the way from a to b: positions, distances and sizes move straight,
+        /// directions turn through the normalized blend; the projection switches at the middle.
+        /// </summary>
+        public static ICameraSettings LerpCameraSettings(ICameraSettings a, ICameraSettings b, double t)
+        {
+            return new CameraSettings
+            {
+                Projection = t < 0.5 ? a.Projection : b.Projection,
+                Position = Lerp(a.Position, b.Position, t),
+                UpVector = Lerp(a.UpVector, b.UpVector, t).Normalize(),
+                ViewDirection = Lerp(a.ViewDirection, b.ViewDirection, t).Normalize(),
+                TargetDistance = (float)(a.TargetDistance + (b.TargetDistance - a.TargetDistance) * t),
+                WindowSize = (float)(a.WindowSize + (b.WindowSize - a.WindowSize) * t),
+                FieldOfView = (float)(a.FieldOfView + (b.FieldOfView - a.FieldOfView) * t),
+                ClipX = (float)(a.ClipX + (b.ClipX - a.ClipX) * t),
+                ClipY = (float)(a.ClipY + (b.ClipY - a.ClipY) * t),
+            };
+        }
+
+        private static Vector3d Lerp(Vector3d a, Vector3d b, double t)
+        {
+            return new Vector3d(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, a.Z + (b.Z - a.Z) * t);
+        }
     }
 }

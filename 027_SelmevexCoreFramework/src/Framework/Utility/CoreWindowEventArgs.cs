@@ -1,9 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Framework.Utility
 {
-    public class CoreWindowEventArgs
+    /// <summary>A docked window of the workstation was shown, hidden or moved.</summary>
+    public class CoreWindowEventArgs : EventArgs
     {
+        public CoreWindowEventArgs(string windowName)
+        {
+            WindowName = windowName;
+        }
+
+        public string WindowName { get; private set; }
     }
 }

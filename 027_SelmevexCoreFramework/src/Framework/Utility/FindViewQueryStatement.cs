@@ -176,6 +176,32 @@ namespace Selmevex.Core.Framework.Utility
         }
 
 
+        private bool showLeftParenthesis;
+
+        /// <summary>Shows a bracket at this end of an "or" group of statements.</summary>
+        public bool ShowLeftParenthesis
+        {
+            get { return showLeftParenthesis; }
+            set
+            {
+                showLeftParenthesis = value;
+                OnPropertyChanged();
+            }
+        }
+
+        private bool showRightParenthesis;
+
+        /// <summary>Shows a bracket at this end of an "or" group of statements.</summary>
+        public bool ShowRightParenthesis
+        {
+            get { return showRightParenthesis; }
+            set
+            {
+                showRightParenthesis = value;
+                OnPropertyChanged();
+            }
+        }
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)

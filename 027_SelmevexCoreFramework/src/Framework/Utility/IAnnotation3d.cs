@@ -29,29 +29,29 @@ namespace Selmevex.Core.Framework.Utility
 
         Vector3d TargetOccurrenceCentroid { get; set; }
 
-        float TextHeightInMeters { get; }
+        float TextHeightInMeters { get; set; }
 
-        Color TextColor { get; }
+        Color TextColor { get; set; }
 
-        Color FillColor { get; }
+        Color FillColor { get; set; }
 
-        Color BorderColor { get; }
+        Color BorderColor { get; set; }
 
-        bool HasFillColor { get; }
+        bool HasFillColor { get; set; }
 
-        bool HasBorderColor { get; }
+        bool HasBorderColor { get; set; }
 
-        Font Font { get; }
+        Font Font { get; set; }
 
         float OutlineWidth { get; }
 
         float TextBoundsWidth { get; }
 
-        TextHorizontalAlignment HorizontalAlignment { get; }
+        TextHorizontalAlignment HorizontalAlignment { get; set; }
 
         TextVerticalAlignment VerticalAlignment { get; }
 
-        Vector3d TextLocation { get; }
+        Vector3d TextLocation { get; set; }
 
         Vector3d AnnotationPlaneNormal { get; }
 

@@ -1,4 +1,7 @@
 using System;
+using Selmevex.Core.Framework.Documents;
+using Selmevex.Core.Framework.Utility;
+using Selmevex.Core.Framework.Utility.Math;
 
 namespace Selmevex.Core.Framework.Utility
 {
@@ -10,5 +13,11 @@ namespace Selmevex.Core.Framework.Utility
         int Id { get; }
 
         ICadAnnotation DeepCopy();
+
+        Vector3d TargetOccurrenceCentroid { get; set; }
+
+        ICoreFingerprint TargetOccurrenceFingerprint { get; set; }
+
+        ITextNote TextNote { get; set; }
     }
 }

@@ -2,6 +2,12 @@ using System;
 using System.Collections.Generic;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
+using System.Linq;
+using System.ComponentModel;
+using System.Xml;
+using System.Globalization;
+using Selmevex.Core.Framework.Fingerprints;
+using Selmevex.Core.Framework.Utility;
 
 namespace Selmevex.Core.Framework.Utility
 {
@@ -16,5 +22,11 @@ namespace Selmevex.Core.Framework.Utility
         int TruePageCount { get; }
 
         string PathToPdfFile { get; }
+
+        BindingList<DisplayedDocumentImageInfo> CachedImageSource { get; set; }
+
+        bool IsTruncated { get; }
+
+        ICadDocDocumentPage GetPage(int pageNumber);
     }
 }

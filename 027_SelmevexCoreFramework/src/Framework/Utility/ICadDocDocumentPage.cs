@@ -9,5 +9,9 @@ namespace Selmevex.Core.Framework.Utility
     public interface ICadDocDocumentPage : ICadEntity, IDynamicObjectWithHierarchy
     {
         ICadDocDocument ContainingDocument { get; set; }
+
+        byte[] PageImageData { get; }
+
+        int PageNumber { get; }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Selmevex.Core.Framework.Documents;
 
 namespace Selmevex.Core.Framework.Utility
 {
@@ -15,5 +16,9 @@ namespace Selmevex.Core.Framework.Utility
         IEvaluatedAnimationFrame this[int frameIndex] { get; }
 
         void AddFrame(IEvaluatedAnimationFrame frame);
+
+        IEvaluatedAnimationFrame FirstValidFrame { get; }
+
+        AnimationSequenceId Id { get; }
     }
 }

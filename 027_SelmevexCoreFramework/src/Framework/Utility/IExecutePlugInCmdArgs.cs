@@ -13,5 +13,7 @@ namespace Selmevex.Core.Framework.Utility
         /// Gets or sets the name the plug-in is shown under.
         /// </summary>
         string PlugInDisplayName { get; set; }
+
+        Guid PlugInId { get; set; }
     }
 }

@@ -1,9 +1,10 @@
-using System;
-using System.Collections.Generic;
+using Selmevex.Core.Framework.DynamicObjectModel;
 
 namespace Selmevex.Core.Framework.Utility
 {
+    /// <summary>The find panel.</summary>
     public interface IFindView
     {
+        FindViewModel ViewModel { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace Selmevex.Core.Framework.Utility
     /// <summary>
     /// Small bitmap operations used by queries and document pages.
     /// </summary>
-    public static class ImageHelpers
+    public static partial class ImageHelpers
     {
         /// <summary>
         /// Decodes an encoded image (PNG, JPEG, BMP...). The bytes are copied into the image, so

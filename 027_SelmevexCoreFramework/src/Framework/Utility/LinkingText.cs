@@ -63,6 +63,12 @@ namespace Selmevex.Core.Framework.Utility
         /// A value from a table cell or an attribute as linking text: null and DBNull give null,
         /// a linking text is returned as it is, and anything else becomes plain text.
         /// </summary>
+        /// <summary>The text as a linking text (see From).</summary>
+        public static explicit operator LinkingText(string text)
+        {
+            return From(text);
+        }
+
         public static LinkingText From(object value)
         {
             if (value == null || value is DBNull)

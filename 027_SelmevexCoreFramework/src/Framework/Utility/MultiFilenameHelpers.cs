@@ -86,6 +86,47 @@ namespace Selmevex.Core.Framework.Utility
             return string.Join(" ", DecodeMultipleFilenames(fileNames).Select(name => "\"" + Path.GetFileName(name) + "\""));
         }
 
+        /// <summary>The file name with its folder, or for a list the quoted names separated by spaces.</summary>
+        public static string GetFilenameTextForUserPresentation(string fileNames)
+        {
+            if (!IsMultiFileEncodedString(fileNames))
+            {
+                return fileNames;
+            }
+
+            return FormatFilenameTextForUserPresentation(DecodeMultipleFilenames(fileNames));
+        }
+
+        /// <summary>One name as it is; several as quoted names separated by spaces.</summary>
+        public static string FormatFilenameTextForUserPresentation(IList<string> fileNames)
+        {
+            if (fileNames == null || fileNames.Count == 0)
+            {
+                return string.Empty;
+            }
+
+            return fileNames.Count == 1 ? fileNames[0] : string.Join(" ", fileNames.Select(name => "\"" + name + "\""));
+        }
+
+        /// <summary>
+        /// The file name text a user chose (quoted names separated by spaces, or one plain name),
+        /// as the step stores it: an encoded list when the step's format takes several files, when
+        /// the step already held a list, or when more than one name was chosen; otherwise the one
+        /// name as it is.
+        /// </summary>
+        public static string EncodeMultipleFilenamesFromUserText(Selmevex.Core.Framework.CommandSets.IImportExportCmdArgs args, string userText, string previousFileNames)
+        {
+            var names = ParseUserText(userText);
+            var format = args == null ? null : Selmevex.Core.Framework.Factory.CoreToolkitFactory.Instance.GetFormat(args.SpecifiedFormatId) as Selmevex.Core.Framework.Formats.ICadFileFormat;
+
+            if (names.Count > 1 || IsMultiFileEncodedString(previousFileNames) || (format != null && format.SupportsMultipleFiles()))
+            {
+                return EncodeMultipleFilenames(names);
+            }
+
+            return names[0];
+        }
+
         private static List<string> ParseUserText(string text)
         {
             var names = new List<string>();

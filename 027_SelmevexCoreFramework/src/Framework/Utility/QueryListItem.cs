@@ -77,6 +77,19 @@ namespace Selmevex.Core.Framework.Utility
         }
 
 
+        private string warning;
+
+        /// <summary>What is wrong with the query, null or empty when nothing.</summary>
+        public string Warning
+        {
+            get { return warning; }
+            set
+            {
+                warning = value;
+                OnPropertyChanged();
+            }
+        }
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)

@@ -26,5 +26,18 @@ namespace Selmevex.Core.Framework.Utility
                 Marshal.ZeroFreeGlobalAllocUnicode(unmanaged);
             }
         }
+
+        /// <summary>A read-only secure copy of the text (an empty one for null).</summary>
+        public static SecureString ConvertToSecureString(this string text)
+        {
+            var secure = new SecureString();
+            foreach (char c in text ?? string.Empty)
+            {
+                secure.AppendChar(c);
+            }
+
+            secure.MakeReadOnly();
+            return secure;
+        }
     }
 }

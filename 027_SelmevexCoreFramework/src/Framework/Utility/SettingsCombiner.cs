@@ -31,6 +31,12 @@ namespace Selmevex.Core.Framework.Utility
             return this;
         }
 
+        /// <summary>This combiner, to chain another WithField.</summary>
+        public SettingsCombiner And
+        {
+            get { return this; }
+        }
+
         public bool HasAnyConflict
         {
             get { return conflicts.Count > 0; }

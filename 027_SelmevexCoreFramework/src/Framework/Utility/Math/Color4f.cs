@@ -112,5 +112,11 @@ namespace Selmevex.Core.Framework.Utility.Math
         {
             return value.ToString("R", CultureInfo.InvariantCulture);
         }
+
+        /// <summary>The color t of the way from a to b (each channel, alpha too).</summary>
+        public static Color4f Interpolate(Color4f a, Color4f b, double t)
+        {
+            return new Color4f(a.R + (b.R - a.R) * t, a.G + (b.G - a.G) * t, a.B + (b.B - a.B) * t, a.A + (b.A - a.A) * t);
+        }
     }
 }

@@ -22,5 +22,7 @@ namespace Selmevex.Core.Framework.Utility.Math
         Color LeaderLineColor { get; set; }
 
         ITextNote DeepCopy();
+
+        int TextBoxWidth { get; set; }
     }
 }

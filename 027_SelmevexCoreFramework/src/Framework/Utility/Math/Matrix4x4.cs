@@ -375,5 +375,102 @@ namespace Selmevex.Core.Framework.Utility.Math
             M31 = v[8]; M32 = v[9]; M33 = v[10]; M34 = v[11];
             M41 = v[12]; M42 = v[13]; M43 = v[14]; M44 = v[15];
         }
+
+        /// <summary>
+        /// The rigid transform t of the way from a to b: the translation moves straight and the
+        /// rotation turns along the shortest arc (quaternion slerp).
+        /// </summary>
+        public static Matrix4x4 LerpMatrix(Matrix4x4 a, Matrix4x4 b, double t)
+        {
+            double[] qa = ToQuaternion(a);
+            double[] qb = ToQuaternion(b);
+            double dot = qa[0] * qb[0] + qa[1] * qb[1] + qa[2] * qb[2] + qa[3] * qb[3];
+            if (dot < 0)
+            {
+                dot = -dot;
+                for (int i = 0; i < 4; i++)
+                {
+                    qb[i] = -qb[i];
+                }
+            }
+
+            double wa, wb;
+            if (dot > 0.9995)
+            {
+                wa = 1 - t;
+                wb = t;
+            }
+            else
+            {
+                double angle = System.Math.Acos(dot);
+                double sin = System.Math.Sin(angle);
+                wa = System.Math.Sin((1 - t) * angle) / sin;
+                wb = System.Math.Sin(t * angle) / sin;
+            }
+
+            var q = new double[4];
+            double norm = 0;
+            for (int i = 0; i < 4; i++)
+            {
+                q[i] = wa * qa[i] + wb * qb[i];
+                norm += q[i] * q[i];
+            }
+
+            norm = System.Math.Sqrt(norm);
+            double x = q[0] / norm, y = q[1] / norm, z = q[2] / norm, w = q[3] / norm;
+            var result = new Matrix4x4(new[]
+            {
+                1 - 2 * (y * y + z * z), 2 * (x * y + z * w), 2 * (x * z - y * w), 0,
+                2 * (x * y - z * w), 1 - 2 * (x * x + z * z), 2 * (y * z + x * w), 0,
+                2 * (x * z + y * w), 2 * (y * z - x * w), 1 - 2 * (x * x + y * y), 0,
+                a.M41 + (b.M41 - a.M41) * t, a.M42 + (b.M42 - a.M42) * t, a.M43 + (b.M43 - a.M43) * t, 1
+            });
+            return result;
+        }
+
+        /// <summary>The rotation of a row-vector transform as a unit quaternion (x, y, z, w).</summary>
+        private static double[] ToQuaternion(Matrix4x4 m)
+        {
+            // Column-vector rotation R is the transpose of the upper 3x3 block.
+            double r00 = m.M11, r01 = m.M21, r02 = m.M31;
+            double r10 = m.M12, r11 = m.M22, r12 = m.M32;
+            double r20 = m.M13, r21 = m.M23, r22 = m.M33;
+            double trace = r00 + r11 + r22;
+            double x, y, z, w;
+            if (trace > 0)
+            {
+                double s = System.Math.Sqrt(trace + 1.0) * 2;
+                w = 0.25 * s;
+                x = (r21 - r12) / s;
+                y = (r02 - r20) / s;
+                z = (r10 - r01) / s;
+            }
+            else if (r00 > r11 && r00 > r22)
+            {
+                double s = System.Math.Sqrt(1.0 + r00 - r11 - r22) * 2;
+                w = (r21 - r12) / s;
+                x = 0.25 * s;
+                y = (r01 + r10) / s;
+                z = (r02 + r20) / s;
+            }
+            else if (r11 > r22)
+            {
+                double s = System.Math.Sqrt(1.0 + r11 - r00 - r22) * 2;
+                w = (r02 - r20) / s;
+                x = (r01 + r10) / s;
+                y = 0.25 * s;
+                z = (r12 + r21) / s;
+            }
+            else
+            {
+                double s = System.Math.Sqrt(1.0 + r22 - r00 - r11) * 2;
+                w = (r10 - r01) / s;
+                x = (r02 + r20) / s;
+                y = (r12 + r21) / s;
+                z = 0.25 * s;
+            }
+
+            return new[] { x, y, z, w };
+        }
     }
 }

@@ -293,5 +293,15 @@ namespace Selmevex.Core.Framework.Utility.Math
 
             return values;
         }
+
+        /// <summary>The unit vector along Z.</summary>
+        public static Vector3d UnitZ => new Vector3d(0, 0, 1);
+
+        /// <summary>The part of this vector along the direction (zero for a zero direction).</summary>
+        public Vector3d ProjectOnto(Vector3d direction)
+        {
+            double lengthSquared = direction.Dot(direction);
+            return lengthSquared == 0 ? new Vector3d() : new Vector3d(direction).Scale(Dot(direction) / lengthSquared);
+        }
     }
 }

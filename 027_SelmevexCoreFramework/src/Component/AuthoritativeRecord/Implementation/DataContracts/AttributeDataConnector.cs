@@ -44,6 +44,15 @@ namespace Selmevex.Core.Component.AuthoritativeRecord.Implementation.DataContrac
 
         public virtual bool MultipleInstancesAllowed => false;
 
+        /// <summary>Healthy unless a connector reports otherwise.</summary>
+        public virtual AttributeDataConnectorStatus CurrentStatus => AttributeDataConnectorStatus.Healthy;
+
+        /// <summary>Null: a connector that reads a file names the preference holding it.</summary>
+        public virtual string GetPrimaryFilePreferenceKey()
+        {
+            return null;
+        }
+
         public IEnumerable<AttributeWiring> SupportedAttributes => supportedAttributes.ToArray();
 
         public AttributeWiring GetSupportedAttribute(DynamicAttributeId attributeId)
@@ -118,6 +127,7 @@ namespace Selmevex.Core.Component.AuthoritativeRecord.Implementation.DataContrac
                 throw new ArgumentNullException(nameof(wiring));
             }
             supportedAttributes.RemoveAll(w => w.AttributeType.Id == wiring.AttributeType.Id);
+            wiring.SortIndex = supportedAttributes.Count;
             supportedAttributes.Add(wiring);
         }
     }

@@ -15,7 +15,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
 
         private readonly Dictionary<string, object> documents = new Dictionary<string, object>();
         private readonly object sync = new object();
-        private readonly ECacheMode cacheMode = ECacheMode.NoCache;
+        private ECacheMode cacheMode = ECacheMode.NoCache;
 
         private CoreCacheManager()
         {

@@ -105,6 +105,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         }
 
         /// <summary>
+        /// One file per step unless the format reads or writes several files in one step.
+        /// </summary>
+        public virtual bool SupportsMultipleFiles()
+        {
+            return false;
+        }
+
+        /// <summary>
         /// Whether what the format needs besides its licence (a translator, a host program) is
         /// installed.
         /// </summary>

@@ -12,7 +12,7 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
         /// <summary>The query's action id.</summary>
         public int Id { get; private set; }
 
-        public string Name { get; private set; }
+        public string Name { get; set; }
 
         public override string ToString()
         {

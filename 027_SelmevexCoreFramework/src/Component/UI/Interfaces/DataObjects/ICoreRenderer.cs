@@ -130,6 +130,9 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
         BoxClippingPlaneInfo GetBoxClippingPlaneInfo();
         BBox GetBoundingBox(List<int> occurrenceIds);
         Vector3d GetAnnotationPlaneDirection();
+
+        /// <summary>The occurrence a new annotation is being placed on.</summary>
+        int GetAnnotationOccurrenceId();
         Vector3d GetAnnotation3DTextLocationLeaderLineAnchor(ICadGdtOccurrence gdtOccurrence);
         Vector3d GetAnnotation3DTextBox3(ICadGdtOccurrence gdtOccurrence);
         Vector3d GetAnnotation3DTextBox2(ICadGdtOccurrence gdtOccurrence);

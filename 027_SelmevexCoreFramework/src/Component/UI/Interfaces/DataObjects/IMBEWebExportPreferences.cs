@@ -9,7 +9,7 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
     /// document's name, description, properties, template and attachments, and the image and
     /// callout settings of the publication.
     /// </summary>
-    public interface IMBEWebExportPreferences
+    public interface IMBEWebExportPreferences : Selmevex.Core.Framework.Preferences.ICoreApplicationSettings
     {
         string ServerBaseUrl { get; set; }
 

@@ -19,6 +19,9 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
     {
         void ClearHighlighting();
 
+        /// <summary>Whether the tree takes input.</summary>
+        bool Enabled { get; set; }
+
         event EventHandler<EventArgs> ColumnVisibilityChange;
 
         event EventHandler<EventArgs> FilterChanged;

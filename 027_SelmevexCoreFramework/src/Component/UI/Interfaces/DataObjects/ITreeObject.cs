@@ -31,6 +31,18 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
         /// <summary>Shown, hidden or partly shown (some children hidden).</summary>
         EHideFlag Visibility { get; }
 
+        /// <summary>The object the node shows (the entity itself), null for a folder.</summary>
+        object DataObject { get; }
+
+        /// <summary>The entity is deleted (the tree strikes it through).</summary>
+        bool IsDeleted { get; }
+
+        /// <summary>A recipe action is attached to the entity.</summary>
+        bool HasSticker { get; }
+
+        /// <summary>An action of the given command's kind is attached to the entity.</summary>
+        bool HasActiveSticker(ECadCommandType commandType);
+
         /// <summary>The selection item that selects the node's entity.</summary>
         ISelectedItem CreateSelectedItem();
     }

@@ -24,7 +24,7 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
             }
         }
 
-        public ObservableCollection<InspectionCharacteristic> InspectionPlan { get; } = new ObservableCollection<InspectionCharacteristic>();
+        public BindingList<InspectionCharacteristic> InspectionPlan { get; } = new BindingList<InspectionCharacteristic>();
 
         public ObservableCollection<string> AvailableInspectionClasses { get; } = new ObservableCollection<string>();
 

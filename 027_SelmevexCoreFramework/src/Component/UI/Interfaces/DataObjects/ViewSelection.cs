@@ -17,6 +17,9 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
         {
             None,
             View,
+            NamedView = View,
+            /// <summary>A named view the user picked.</summary>
+            User = View,
             Animation,
             TreeView
         }

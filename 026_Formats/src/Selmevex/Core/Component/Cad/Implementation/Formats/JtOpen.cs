@@ -296,7 +296,32 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     instance.ReferencedEntity = component;
                     instance.SetTransform(ToMatrix(child->GetTransform(), Module1.aau));
                     assembly.AddInstance(instance);
+                    if (child != original && InScope(importOptions.ImportAttributesScope, topLevel))
+                    {
+                        ReadInstanceProperties(child, instance);
+                    }
                 }
+            }
+
+            /// <summary>
+            /// The properties of an instance node as the instance's imported attributes. From an
+            /// NX client, the component id ("CADID") is a number, as the NX import reads it.
+            /// </summary>
+            private void ReadInstanceProperties(JtkHierarchy* node, ICadInstance instance)
+            {
+                foreach (var property in node->GetProperties())
+                {
+                    object value = property.Value;
+                    if (importOptions.ClientFormatType == EClientFormatType.NX && property.Key == "CADID"
+                        && uint.TryParse(property.Value, NumberStyles.None, CultureInfo.InvariantCulture, out uint cadId))
+                    {
+                        value = cadId;
+                    }
+
+                    instance.AddImportedAttributeValue(property.Key, value);
+                }
+
+                entitiesWithAttributes.Add(instance);
             }
 
             /// <summary>
