@@ -791,7 +791,7 @@ namespace Selmevex.Core.Workstation.Controllers
             return fingerprintable is ICadFace
                        ? (ISelectedItem) new SelectedFaceItem (
                            this.Product.PartById (((ICadFace) fingerprintable).OwnerPartId).Occurrences.First ().Id,
-                           (ICadFace) fingerprintable)
+                           ((ICadFace) fingerprintable).FacePid)
                        : new SelectedChildOccurrenceItem (
                            ((ICadGdtOccurrence) fingerprintable).TypeOfEntity,
                            ((ICadGdtOccurrence) fingerprintable).Parent.Id,

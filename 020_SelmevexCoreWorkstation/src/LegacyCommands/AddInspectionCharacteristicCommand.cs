@@ -30,7 +30,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
             // A single multi-line GD&T that is not parameterized text gets one characteristic per
             // line. For example, a 3-line GD&T gives lines 0, 1 and 2. Every other case creates
             // one characteristic.
-            if (selectedGdts.Length == 1 && selectedGdts[0].GdtOccurrence.Gdt.NumberOfLines > 1 && selectedGdts[0].GdtOccurrence.Gdt.GdtType != Selmevex.Core.Framework.Fingerprints.GdtFeature.GdtType.ParameterizedText) {
+            if (selectedGdts.Length == 1 && selectedGdts[0].GdtOccurrence.Gdt.NumberOfLines > 1 && selectedGdts[0].GdtOccurrence.Gdt.GdtType != Selmevex.Core.Framework.Documents.GdtType.ParameterizedText) {
                 for (int i = 0; i < selectedGdts[0].GdtOccurrence.Gdt.NumberOfLines; i++) {
                     InspectionPlanningGdtOccurrenceAssociation selectedGdt = new InspectionPlanningGdtOccurrenceAssociation(selectedGdts[0].GdtOccurrence, i);
                     // Every call receives Guid.Empty as its first argument, including the calls

@@ -680,7 +680,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                         // Names are numbered per view with two digits, for example
                         // "Comment-Front-01". The counter advances only for comments with text, so
                         // numbers stay contiguous.
-                        var annotation = new Annotation3d("Comment-" + namedView.PublishedName + (++commentCount).ToString("-00"),
+                        var annotation = new Selmevex.Core.Framework.Annotation3d("Comment-" + namedView.PublishedName + (++commentCount).ToString("-00"),
                             CadProduct.RootAssembly.Fingerprint)
                         {
                             AnnotationText = legacyComment.TextNote.Text
@@ -820,7 +820,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         /// Passes the document to the render toolkit, logging an error if that is not possible.
         /// </summary>
         /// <param name="document">The document to render, may be null.</param>
-        private void ClearCadDocumentIfNull(IDocument document)
+        private void ClearCadDocumentIfNull(ICadDocument document)
         {
             if (renderToolkit != null)
             {

@@ -371,7 +371,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                                               LoggingDocument.Instance.Log(LoggingLevel.eError, "error",
                                                                            "Error flushing cache documents in export command");
                                           }
-                                          result = ImportExportFileHelpers.ExportFile(CADDoc, args, progressTracker, ref outputId);
+                                          result = ImportExportFileHelpers.ExportFile(CADDoc, args, progressTracker, out outputId);
                                       }
                                       finally
                                       {

@@ -686,7 +686,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         {
             var instanceToDelete = uiReorganizeSettings.SourceLocation.Instance;
             // Stays failed if DeleteCmd does not produce IDeleteCmdArgs.
-            var resultArgs = CoreScriptOutputArgs.FailedArgs.WithMessage("Could not create delete command arguments.");
+            IScriptOutputArgs resultArgs = CoreScriptOutputArgs.FailedArgs.WithMessage("Could not create delete command arguments.");
 
             if (BuildDeleteCmd().CreateCommandArgs() is IDeleteCmdArgs deleteArgs)
             {

@@ -11,19 +11,22 @@ namespace Selmevex.Core.Framework.CommandSets
 
         /// <summary>
         /// Runs the work off the calling thread and waits for it. A failure is shown to the user
-        /// and returned in errorMessage (null when the work succeeded).
+        /// and returned in errorMessage (null when the work succeeded); the exception itself is
+        /// returned (null when the work succeeded).
         /// </summary>
-        public static void ExecuteInBackgroundThread(Action<ProgressTracker> work, IUserInputService userInputService, out string errorMessage)
+        public static Exception ExecuteInBackgroundThread(Action<ProgressTracker> work, IUserInputService userInputService, out string errorMessage)
         {
             errorMessage = null;
             try
             {
                 Task.Run(() => work(new ProgressTracker())).GetAwaiter().GetResult();
+                return null;
             }
             catch (Exception e)
             {
                 errorMessage = e.Message;
                 userInputService?.ShowErrorMessage(e.Message);
+                return e;
             }
         }
     }

@@ -46,6 +46,17 @@ namespace Selmevex.Core.Framework.CommandSets
         }
 
         /// <summary>
+        /// Records a repairable warning of the action as the problem of a successful command
+        /// output, so the recipe keeps its Success and a repair can drop the action.
+        /// </summary>
+        public void AddProblem(string problemMessage, ICommandArgs args, string targetName)
+        {
+            var commandOutput = CoreCommandOutputArgs.SucceededArgs;
+            commandOutput.AddProblem(new CommandArgumentProblems(args.ActionId, args.CommandName, targetName, ECommandErrorClassification.PROBLEM_ERROR, problemMessage));
+            AddError(commandOutput);
+        }
+
+        /// <summary>
         /// Sets the message and returns this instance.
         /// </summary>
         public CoreScriptOutputArgs WithMessage(string errorMessage)

@@ -16,5 +16,10 @@ namespace Selmevex.Core.Framework.CommandSets
         /// Records a command's result; a failed result also fails the recipe.
         /// </summary>
         void AddError(ICommandOutputArgs commandOutput);
+
+        /// <summary>
+        /// Records a repairable problem of one action found outside a command's run.
+        /// </summary>
+        void AddProblem(string problemMessage, ICommandArgs args, string targetName);
     }
 }

@@ -80,6 +80,9 @@ namespace Selmevex.Core.Framework.Documents
         StylizedCurve,
 
         // Dimensions whose witness lines are drawn as separate helper geometry
-        StaggeredLinearDimension
+        StaggeredLinearDimension,
+
+        // A note whose text is filled from parameters; its lines are not separate characteristics
+        ParameterizedText
     }
 }

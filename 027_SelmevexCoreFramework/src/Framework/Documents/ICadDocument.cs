@@ -70,6 +70,11 @@ namespace Selmevex.Core.Framework.Documents
 
         void NotifyObservers();
 
+        /// <summary>
+        /// Tells the observers in one notification that the colours of the given entities changed.
+        /// </summary>
+        void SetColorForMultipleEntities(List<int> entityIds);
+
         void FlushOccurrenceAttributeBuffer();
 
         /// <summary>

@@ -121,7 +121,7 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
             return FromText(dataType, text);
         }
 
-        private static string ToText(Type type, object value)
+        internal static string ToText(Type type, object value)
         {
             if (type == typeof(string) || type == typeof(object))
             {
@@ -183,7 +183,7 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
             return value.ToString();
         }
 
-        private static object FromText(Type type, string text)
+        internal static object FromText(Type type, string text)
         {
             if (type == null || type == typeof(string) || type == typeof(object))
             {

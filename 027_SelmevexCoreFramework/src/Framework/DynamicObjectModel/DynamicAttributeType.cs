@@ -78,7 +78,7 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
 
         public bool IsStrictEnumeration { get; }
 
-        public IEnumerable<object> PossibleEnumeratedValues => possibleEnumeratedValues?.AsReadOnly();
+        public IReadOnlyList<object> PossibleEnumeratedValues => possibleEnumeratedValues?.AsReadOnly();
 
         public UiWidgetInfo UserInterfaceWidget { get; set; }
 

@@ -33,7 +33,7 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         /// <summary>
         /// Values offered to the user, or null.
         /// </summary>
-        IEnumerable<object> PossibleEnumeratedValues { get; }
+        IReadOnlyList<object> PossibleEnumeratedValues { get; }
 
         /// <summary>
         /// The widget the attribute is shown with, or null for the default.

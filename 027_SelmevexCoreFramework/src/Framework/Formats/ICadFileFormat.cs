@@ -8,7 +8,7 @@ namespace Selmevex.Core.Framework.Formats
     /// <summary>
     /// A format adapter that imports CAD files into, and exports them from, the CAD document.
     /// </summary>
-    public interface ICadFileFormat : IFormat
+    public interface ICadFileFormat : IFormat, Selmevex.Core.Component.UI.Interfaces.DataObjects.IImportExportOptionProvider
     {
         /// <summary>
         /// Applies the options of a recipe step; a failed result names the option it rejects.
@@ -29,26 +29,6 @@ namespace Selmevex.Core.Framework.Formats
         /// Options the last read settled on that the import step should keep; null when none.
         /// </summary>
         ICommandOptions OptionsToCopyBackToCommandArgs { get; }
-
-        /// <summary>
-        /// Fresh import settings holding the options of the step, e.g. for a settings editor.
-        /// </summary>
-        ICoreApplicationSettings GetApplicationSettingsFromImportOptions(IArgsWithOptions args);
-
-        /// <summary>
-        /// Fresh export settings holding the options of the step, e.g. for a settings editor.
-        /// </summary>
-        ICoreApplicationSettings GetApplicationSettingsFromExportOptions(IArgsWithOptions args);
-
-        /// <summary>
-        /// Stores the keyed import settings as options of the step.
-        /// </summary>
-        void SetImportOptionsFromApplicationSettings(IArgsWithOptions args, ICoreApplicationSettings settings);
-
-        /// <summary>
-        /// Stores the keyed export settings as options of the step.
-        /// </summary>
-        void SetExportOptionsFromApplicationSettings(IArgsWithOptions args, ICoreApplicationSettings settings);
 
         /// <summary>
         /// The generic import options of the format (PMI, attribute and supplemental geometry

@@ -18,6 +18,7 @@ namespace Selmevex.Core.Framework.Formats
         private const string SettingsElement = "Settings";
         private const string ValueElement = "Value";
         private const string DeleteElement = "Delete";
+        private const string OriginalAttribute = "Original";
 
         private List<ModifiedAttributeValue> attributeValues = new List<ModifiedAttributeValue>();
         private List<LateBindingAttributeId> deletedAttributes = new List<LateBindingAttributeId>();
@@ -93,6 +94,15 @@ namespace Selmevex.Core.Framework.Formats
                 {
                     writer.WriteAttributeString("Type", AttributeXmlHelpers.GetOptimizedTypeString(type));
                 }
+                if (value.HasOriginalAttributeValue)
+                {
+                    object original = value.GetOriginalAttributeValue();
+                    writer.WriteAttributeString(OriginalAttribute, AttributeXmlHelpers.IsNull(original) ? string.Empty : AttributeXmlHelpers.ToText(type ?? original.GetType(), original));
+                    if (AttributeXmlHelpers.IsNull(original))
+                    {
+                        writer.WriteAttributeString("OriginalIsNull", bool.TrueString);
+                    }
+                }
                 if (AttributeXmlHelpers.IsNull(value.AttributeValue))
                 {
                     writer.WriteAttributeString("IsNull", bool.TrueString);
@@ -151,8 +161,12 @@ namespace Selmevex.Core.Framework.Formats
                     string typeText = reader.GetAttribute("Type");
                     Type type = typeText != null ? AttributeXmlHelpers.GetTypeFromOptimizedString(typeText) : typeof(string);
                     bool isNull = reader.GetAttribute("IsNull") != null;
+                    // A step may record the value the attribute had when read; it is read before
+                    // the value, which moves the reader past the element's attributes.
+                    string originalText = reader.GetAttribute(OriginalAttribute);
+                    object original = originalText == null || reader.GetAttribute("OriginalIsNull") != null ? null : AttributeXmlHelpers.FromText(type, originalText);
                     object value = AttributeXmlHelpers.ConvertValueFromXml(reader, type, isNull);
-                    attributeValues.Add(new ModifiedAttributeValue(id, type, value));
+                    attributeValues.Add(originalText == null ? new ModifiedAttributeValue(id, type, value) : new ModifiedAttributeValue(id, type, value, original));
                 }
                 else if (reader.NodeType == XmlNodeType.Element && reader.Name == DeleteElement)
                 {

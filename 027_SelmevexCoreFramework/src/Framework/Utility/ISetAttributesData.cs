@@ -6,9 +6,9 @@ namespace Selmevex.Core.Framework.Utility
 {
     /// <summary>
     /// The attribute changes of a change-attributes step: new values, and which attributes to
-    /// delete in which mode.
+    /// delete in which mode. A copy is taken before it is applied to each entity.
     /// </summary>
-    public interface ISetAttributesData
+    public interface ISetAttributesData : System.ICloneable
     {
         IEnumerable<ModifiedAttributeValue> AttributeValues { get; }
 

@@ -16,10 +16,32 @@ namespace Selmevex.Core.Framework.Utility
             AttributeValue = attributeValue;
         }
 
+        /// <summary>
+        /// A new value that also records the value the attribute had when it was read from its
+        /// file (projects of older versions keep it in the step).
+        /// </summary>
+        public ModifiedAttributeValue(DynamicAttributeId attributeId, Type dataType, object attributeValue, object originalAttributeValue)
+            : this(attributeId, dataType, attributeValue)
+        {
+            this.originalAttributeValue = originalAttributeValue;
+            HasOriginalAttributeValue = true;
+        }
+
+        private readonly object originalAttributeValue;
+
         public DynamicAttributeId AttributeId { get; }
 
         public Type DataType { get; }
 
         public object AttributeValue { get; }
+
+        /// <summary>True when the value the attribute had when read is recorded (it may be null).</summary>
+        public bool HasOriginalAttributeValue { get; }
+
+        /// <summary>The value the attribute had when it was read; null when none is recorded.</summary>
+        public object GetOriginalAttributeValue()
+        {
+            return originalAttributeValue;
+        }
     }
 }

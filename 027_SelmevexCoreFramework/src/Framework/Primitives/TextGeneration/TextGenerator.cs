@@ -123,6 +123,17 @@ namespace Selmevex.Core.Framework.Primitives.TextGeneration
         /// </summary>
         public static Primitives BuildCoreFormatAnnotation(IAnnotation3d annotation)
         {
+            RectangleF textBounds = default(RectangleF);
+            return BuildCoreFormatAnnotation(annotation, true, ref textBounds);
+        }
+
+        /// <summary>
+        /// The drawing of a 3D annotation, with its leader line only when asked for; textBounds
+        /// receives the box around the text in the annotation plane, in meters from the text
+        /// location (X along the plane's right, Y along its up direction).
+        /// </summary>
+        public static Primitives BuildCoreFormatAnnotation(IAnnotation3d annotation, bool includeLeaderLine, ref RectangleF textBounds)
+        {
             var primitives = new Primitives();
             var frame = new TextFrame(annotation.TextLocation, annotation.AnnotationPlaneNormal, annotation.AnnotationPlaneUpDirection, ScaleFor(annotation.TextHeightInMeters));
             string text = annotation.AnnotationText ?? string.Empty;
@@ -137,6 +148,7 @@ namespace Selmevex.Core.Framework.Primitives.TextGeneration
             double margin = GlyphHeight / 3.0;
             double x0 = (left - margin) * frame.Scale, x1 = (left + width + margin) * frame.Scale;
             double y0 = (top - height - margin) * frame.Scale, y1 = (top + margin) * frame.Scale;
+            textBounds = new RectangleF((float)x0, (float)y0, (float)(x1 - x0), (float)(y1 - y0));
 
             if (annotation.HasFillColor)
             {
@@ -171,7 +183,7 @@ namespace Selmevex.Core.Framework.Primitives.TextGeneration
             AddText(primitives, textGroup, frame, text, annotation.HorizontalAlignment, annotation.VerticalAlignment);
 
             Vector3d leaderEnd = annotation.LeaderLineEndLocation;
-            if (leaderEnd != null && !leaderEnd.Equals(annotation.TextLocation))
+            if (includeLeaderLine && leaderEnd != null && !leaderEnd.Equals(annotation.TextLocation))
             {
                 // The leader starts at the point of the box outline nearest to its end.
                 double u = frame.U(leaderEnd), v = frame.V(leaderEnd);
