@@ -1,9 +1,0 @@
-using System;
-using System.Collections.Generic;
-
-namespace Selmevex.Core.Framework.Utility
-{
-    public class WorkspaceControl
-    {
-    }
-}
