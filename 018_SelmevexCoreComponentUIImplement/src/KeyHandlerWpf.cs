@@ -17,6 +17,7 @@ namespace Selmevex.Core.Component.UI.Implementation.CommonControls
         private readonly IScriptDocument commandContainer;
         private readonly Dispatcher dispatcher;
         private readonly Dictionary<Keys, ICommand> shortcuts = new Dictionary<Keys, ICommand>();
+        private readonly Dictionary<Keys, Action> actions = new Dictionary<Keys, Action>();
 
         public KeyHandlerWpf(IScriptDocument commandContainer, Dispatcher dispatcher)
         {
@@ -37,10 +38,35 @@ namespace Selmevex.Core.Component.UI.Implementation.CommonControls
         }
 
         /// <summary>
-        /// Runs the command bound to the keys if it can run now; true when the keys are bound.
+        /// Binds every combination of the text to a window action (not a recipe command).
+        /// </summary>
+        public void AddKeyShortcut(string shortcutKeyDisplayString, Action action)
+        {
+            foreach (var alternative in shortcutKeyDisplayString.Split(new[] { " or " }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                actions[ParseKeys(alternative)] = action;
+            }
+        }
+
+        /// <summary>Whether the keys are bound to a command or an action.</summary>
+        public bool IsKeyHandled(Keys keys)
+        {
+            return shortcuts.ContainsKey(keys) || actions.ContainsKey(keys);
+        }
+
+        /// <summary>
+        /// Runs the command bound to the keys if it can run now, or the action bound to them;
+        /// true when the keys are bound.
         /// </summary>
         public bool HandleKeys(Keys keys)
         {
+            Action action;
+            if (actions.TryGetValue(keys, out action))
+            {
+                action();
+                return true;
+            }
+
             ICommand command;
             if (!shortcuts.TryGetValue(keys, out command))
             {

@@ -2,14 +2,13 @@ namespace Selmevex.Core.Workstation
 {
     using System;
     using System.Collections.Generic;
-    using System.Linq;
     using System.Windows;
-    using System.Windows.Controls;
     using Selmevex.Core.Component.UI.Interfaces.DataObjects;
     using Selmevex.Core.Framework.DynamicObjectModel;
 
     /// <summary>
-    /// A window holding the attribute inspectors, one tab per object type, with an apply button.
+    /// A window holding the attribute inspectors (an <see cref="AttributeInspectorControl"/>) with a
+    /// close button; shown modally.
     /// </summary>
     public partial class AttributeWindow : Window, IAttributeControlHost
     {
@@ -19,66 +18,34 @@ namespace Selmevex.Core.Workstation
         }
 
         /// <summary>Raised when another inspector comes to the front.</summary>
-        public event EventHandler ActiveAttributeViewChanged;
+        public event EventHandler ActiveAttributeViewChanged
+        {
+            add { Inspector.ActiveAttributeViewChanged += value; }
+            remove { Inspector.ActiveAttributeViewChanged -= value; }
+        }
 
-        /// <summary>This window has no clear-all button.</summary>
-        public bool SupportsClearAction => false;
+        public bool SupportsClearAction => Inspector.SupportsClearAction;
 
-        /// <summary>The inspector of the selected tab.</summary>
         public AttributeViewModel ActiveAttributeViewModel
         {
-            get { return (InspectorTabs.SelectedItem as TabItem)?.DataContext as AttributeViewModel; }
-            set { InspectorTabs.SelectedItem = Tabs().FirstOrDefault(t => t.DataContext == value); }
+            get { return Inspector.ActiveAttributeViewModel; }
+            set { Inspector.ActiveAttributeViewModel = value; }
         }
 
-        /// <summary>Adds a tab with the rows of the inspector.</summary>
-        public void AddViewModel(AttributeViewModel viewModel)
-        {
-            var grid = new DataGrid { ItemsSource = viewModel.Rows, AutoGenerateColumns = true };
-            InspectorTabs.Items.Add(new TabItem { Header = viewModel.ObjectTypeDisplayName, DataContext = viewModel, Content = grid });
-        }
+        public void AddViewModel(AttributeViewModel viewModel) => Inspector.AddViewModel(viewModel);
 
-        public IEnumerable<AttributeViewModel> GetViewModels()
-        {
-            return Tabs().Select(t => (AttributeViewModel)t.DataContext).ToList();
-        }
+        public IEnumerable<AttributeViewModel> GetViewModels() => Inspector.GetViewModels();
 
-        public IEnumerable<AttributeViewModel> GetVisibleViewModels()
-        {
-            return Tabs().Where(t => t.Visibility == Visibility.Visible).Select(t => (AttributeViewModel)t.DataContext).ToList();
-        }
+        public IEnumerable<AttributeViewModel> GetVisibleViewModels() => Inspector.GetVisibleViewModels();
 
-        /// <summary>Shows or hides the tab of the object type.</summary>
-        public void HideShowView(Guid objectTypeId, bool isVisible)
-        {
-            foreach (var tab in Tabs().Where(t => ((AttributeViewModel)t.DataContext).ObjectTypeId == objectTypeId))
-            {
-                tab.Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed;
-            }
-        }
+        public void HideShowView(Guid objectTypeId, bool isVisible) => Inspector.HideShowView(objectTypeId, isVisible);
 
-        public void BindApplyButton(System.Windows.Input.ICommand command)
-        {
-            ApplyButton.Command = command;
-        }
+        public void BindApplyButton(System.Windows.Input.ICommand command) => Inspector.BindApplyButton(command);
 
         /// <summary>Shows the window modally.</summary>
         public void GetUserInput()
         {
             ShowDialog();
-        }
-
-        private IEnumerable<TabItem> Tabs()
-        {
-            return InspectorTabs.Items.OfType<TabItem>();
-        }
-
-        private void InspectorTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
-        {
-            if (e.OriginalSource == InspectorTabs)
-            {
-                ActiveAttributeViewChanged?.Invoke(this, EventArgs.Empty);
-            }
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

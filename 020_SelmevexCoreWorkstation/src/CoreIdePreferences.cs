@@ -11,7 +11,7 @@ namespace Selmevex.Core.Workstation
     /// <summary>
     /// Selmevex Core user settings.
     /// </summary>
-    public class CoreIdePreferences : CoreApplicationSettings
+    public class CoreIdePreferences : CoreApplicationSettings, IGeneralApplicationPreferences
     {
         const string CATEGORY_SERVER_CONNECTION = "Server Connection";
         const string CATEGORY_WORKSTATION = "Workstation";

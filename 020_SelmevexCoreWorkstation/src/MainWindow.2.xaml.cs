@@ -2,7 +2,6 @@ using Selmevex.Core.Component.Render.Implementation.Toolkits;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
 using Selmevex.Core.Component.UI.Implementation.CommonControls.Render;
 using Selmevex.Core.Component.UI.Implementation.DataObjects;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Applications;
 using Selmevex.Core.Framework.CommandSets;
@@ -19,11 +18,9 @@ using Selmevex.Core.Framework.Logging.Formats;
 using Selmevex.Core.Framework.Preferences;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.License;
-using Selmevex.Core.License.Products;
 using Selmevex.Core.Workstation.Controllers;
 using Selmevex.Core.Workstation.LegacyCommands;
 using CefSharp;
-using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Docking.Base;
 using System;
 using System.ComponentModel;
@@ -71,25 +68,25 @@ namespace Selmevex.Core.Workstation
             var f1 = System.Environment.GetEnvironmentVariable("SELMEVEX_F1_RELOADS_BROWSER");
             // Only the exact value "1" turns this on; an unset or any other value leaves it off.
             if (f1 != null && f1 == "1")
-                qn = true;
-            pw = new LicenseWatcher(this);
+                _f1ReloadsBrowser = true;
+            _licenseWatcher = new LicenseWatcher(this);
             bool selmevexLicenseAcquired = false;
             // The licence checkout runs on a worker task so the window can be built meanwhile. The
             // result flag is read only after the wait further down, and it stays false if that
             // wait times out.
             Task t = new Task(new Action(() =>
             {
-                selmevexLicenseAcquired = pw.TryCheckoutAppLicense(false);
+                selmevexLicenseAcquired = _licenseWatcher.TryCheckoutAppLicense(false);
             }));
             t.Start();
-            pt = preferences;
+            _preferences = preferences;
             Name = "Transformer";
             DataContext = _mainWindowModel;
 
 
             // This is registered early so that exceptions from the rest of construction and from
             // worker threads are reported.
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandledException);
+            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(onCoreException);
             CustomColorSingleton.CustomColors = preferences.GetCustomColors();
 
             CoreToolkitFactory.Instance.DataConnectorModel = new AttributeDataConnectorModel(GetScriptDocument, GetLoadedProduct, GetAttributeValue);
@@ -139,26 +136,26 @@ namespace Selmevex.Core.Workstation
             _selectImageList.Images.SetKeyName(19, "overlaytextbox-partial.bmp");
             _selectImageList.Images.SetKeyName(20, "overlaytextbox-hidden.bmp");
 
-            // The named controls (tz, tv, ur, tx, ut, up and others) exist only after this call,
+            // The named controls (AssemblyTreeControl, tv, ur, tx, ut, up and others) exist only after this call,
             // so everything that uses them must come after it.
             InitializeComponent();
             // This captures the UI synchronization context after InitializeComponent. Handlers
             // raised on other threads, such as the CefSharp loading event, post their UI work back
             // through it.
-            pd = AsyncOperationManager.SynchronizationContext;
+            _synchronizationContext = AsyncOperationManager.SynchronizationContext;
 
             HandleCommandLineRequest += OnHandleCommandLineRequest;
             HandleReloadBrowserRequest += OnHandleReloadBrowserRequest;
             HandleAutoOpenProjectRequest += OnHandleAutoOpenProjectRequest;
             this.Name = "Transformer";
-            this.IsVisibleChanged += OnIsVisibleChanged;
+            this.IsVisibleChanged += HandleIsVisibleChanged;
             this.Loaded += new RoutedEventHandler(OnLoaded);
-            this.Closing += new System.ComponentModel.CancelEventHandler(OnClosing);
-            this.Closed += new EventHandler(OnClose);
+            this.Closing += new System.ComponentModel.CancelEventHandler(HandleClosingEvent);
+            this.Closed += new EventHandler(HandleContextMenu);
             this.DragOver += new DragEventHandler(OnDragOver);
             this.Drop += new DragEventHandler(OnDrop);
-            this.KeyDown += new KeyEventHandler(OnKeyPressed);
-            this.PreviewKeyDown += new KeyEventHandler(OnPreviewKeyPressed);
+            this.KeyDown += new KeyEventHandler(HandleKeyDown);
+            this.PreviewKeyDown += new KeyEventHandler(HandleRenderViewMouseOverKeyDown);
 
             var cacheSetting = System.Environment.GetEnvironmentVariable("SELMEVEX_CACHE");
             bool useCache = preferences.CachingEnabled;
@@ -168,23 +165,23 @@ namespace Selmevex.Core.Workstation
                 System.Console.WriteLine("Disabling AppController Cache");
                 useCache = false;
             }
-            ph = new AppController(useCache);
-            ph.ImportExportCommandRemoved += OnImportExportCommandRemoved;
-            ph.BrokeredEvent += new EventHandler<BrokeredEventArgs>(OnDocumentBrokeredEvent);
+            _appController = new AppController(useCache);
+            _appController.ImportExportCommandRemoved += OnImportExportCommandRemoved;
+            _appController.BrokeredEvent += new EventHandler<BrokeredEventArgs>(OnDocumentBrokeredEvent);
 
             UserInputService = new CadTransformerUserInputService(this);
             Selection = new BasicSelection();
             ViewSelection selectionInfo = new ViewSelection();
-            GetExecutionContext().SetVariable<ViewSelection>("ViewSelection", selectionInfo);
+            CommandContainer.SetVariable<ViewSelection>("ViewSelection", selectionInfo);
             TargetLocation = -1;
-            GetExecutionContext().SetVariable<CadTransformerClipboardInfo>("Clipboard", null);
+            CommandContainer.SetVariable<CadTransformerClipboardInfo>("Clipboard", null);
             // The clipboard variable must be set to null before this call.
             OnCommandExecuted();//This enables/disables the cut and pasteCommand based on the clipboard state
 
-            pp = new KeyHandlerWpf(GetExecutionContext(), Dispatcher);
-            pq = new AcwDragHandler();
+            _keyHandler = new KeyHandlerWpf(CommandContainer, Dispatcher);
+            _acwDragHandler = new AcwDragHandler();
 
-            RenderView = new RenderView(browserType, uj, this as IKeyboardHandler, pq);
+            RenderView = new RenderView(browserType, uj, this as IKeyboardHandler, _acwDragHandler);
 
             // The loading-state and file-drop handlers are hooked only for the on-screen browser.
             // Other browser types never raise OnLoadingStateEvent.
@@ -195,20 +192,20 @@ namespace Selmevex.Core.Workstation
                 RenderView.FileDropEvent += OnRenderViewFileDrop;
             }
 
-            this.GetExecutionContext().CommandExecuting += new EventHandler<CommandExecuteEventArgs>(OnCommandExecuting);
-            this.GetExecutionContext().CommandExecuted += new EventHandler<CommandExecuteEventArgs>(OnCommandExecuted);
-            this.GetExecutionContext().VariableSet += new EventHandler<VariableSetEventArgs>(FireCommandStateChanged);
+            this.CommandContainer.CommandExecuting += new EventHandler<CommandExecuteEventArgs>(OnBeforeCommandExecutes);
+            this.CommandContainer.CommandExecuted += new EventHandler<CommandExecuteEventArgs>(OnCommandExecutes);
+            this.CommandContainer.VariableSet += new EventHandler<VariableSetEventArgs>(OnVariabledSet);
 
-            AssemblyTree = tz;
+            AssemblyTree = AssemblyTreeControl;
             AssemblyTree.Selection = Selection;
 
 
-            // tz is passed for two parameters.
+            // AssemblyTreeControl is passed for two parameters.
             TreeObjectProvider = new TreeObjectProvider(
-                tz,
+                AssemblyTreeControl,
                 Selection,
-                tz,
-                OnTreeObjectsChanged);
+                AssemblyTreeControl,
+                setTreeData);
 
             AssemblyTree.TreeObjectProvider = TreeObjectProvider;
 
@@ -224,51 +221,51 @@ namespace Selmevex.Core.Workstation
             AssemblyTree.AddNumberColumn("Number of Polygons", "PolygonCount", false, 7);
             AssemblyTree.AddNumberColumn("Number of Faces", "FaceCount", false, 8);
             AssemblyTree.AddTheImageColumn("Action Type", "HasSticker", true, 0);
-            tz.AutosizeColumns();
+            AssemblyTreeControl.AutosizeColumns();
 
             // A failed licence check requests a close of the window.
             if (!CheckLicense())
                 this.Close();
 
-            pj = new RenderController(RenderView, ph, _mainWindowModel, TreeObjectProvider, Selection);
+            _renderController = new RenderController(RenderView, _appController, _mainWindowModel, TreeObjectProvider, Selection);
 
-            AnimationEngine animationToolKit = new AnimationEngine(pj, new UiTimer(8));
+            AnimationEngine animationToolKit = new AnimationEngine(_renderController, new UiTimer(8));
             animationToolKit.StartedPlaying += new EventHandler<AnimationSequenceEventArgs>(OnStartedPlaying);
             animationToolKit.FinishedPlaying += new EventHandler<AnimationSequenceFinishedEventArgs>(OnFinishedPlaying);
-            GetExecutionContext().SetVariable<IAnimationEngine>("AnimationEngine", animationToolKit);
+            CommandContainer.SetVariable<IAnimationEngine>("AnimationEngine", animationToolKit);
 
             CurrentProjectFileName = "";
             IsProjectSaved = true;
 
-            SetTitleBar(this);
+            UpdateTitle();
 
-            GetExecutionContext().SetVariable<DeleteSettings>("DeleteSettings", new DeleteSettings { DeleteAction = EPartDeletionMode.DeleteRecord });
-            GetExecutionContext().SetVariable<RenderView>("RenderView", RenderView);
-            GetExecutionContext().SetVariable<IGeneralApplicationPreferences>("Ide_GeneralPreferences", GetPreferenceManager());
+            CommandContainer.SetVariable<DeleteSettings>("DeleteSettings", new DeleteSettings { DeleteAction = EPartDeletionMode.DeleteRecord });
+            CommandContainer.SetVariable<RenderView>("RenderView", RenderView);
+            CommandContainer.SetVariable<IGeneralApplicationPreferences>("Ide_GeneralPreferences", _preferences);
             
             // These named constants let commands refer to true, false and null through the
             // execution context.
-            GetExecutionContext().SetVariable<bool>("True", true);
-            GetExecutionContext().SetVariable<bool>("False", false);
-            GetExecutionContext().SetVariable<bool?>("Null", null);
+            CommandContainer.SetVariable<bool>("True", true);
+            CommandContainer.SetVariable<bool>("False", false);
+            CommandContainer.SetVariable<bool?>("Null", null);
             
-            ql = GetExecutionContext().AddCommand("Trans_Context_ApplyDeleteAction", new ApplyReorganizeActionCommand(_reorganizeOptimizeViewModel));
-            qk = GetExecutionContext().AddCommand("Trans_ZoomToExtents", new ZoomToExtentsCommand());
-            qj = GetExecutionContext().AddCommand("Trans_ResetView", new ResetViewCommand());
-            qi = GetExecutionContext().AddCommand("Trans_SaveProject", new SaveProjectCommand());
-            this.tv.DockItemClosed += new DockItemClosedEventHandler(this.OnToolItemClosed);
+            assemblyHiddenItemOperations = CommandContainer.AddCommand("Trans_Context_ApplyDeleteAction", new ApplyReorganizeActionCommand(_reorganizeOptimizeViewModel));
+            _zoomToExtentsCommand = CommandContainer.AddCommand("Trans_ZoomToExtents", new ZoomToExtentsCommand());
+            _resetViewCommand = CommandContainer.AddCommand("Trans_ResetView", new ResetViewCommand());
+            _saveProjectGuid = CommandContainer.AddCommand("Trans_SaveProject", new SaveProjectCommand());
+            this.DockManager.DockItemClosed += new DockItemClosedEventHandler(this.onWindowPanel_Closed);
 
             ObjectTypeFilter objectTypeFilter = new ObjectTypeFilter(this);
-            po = new ViewsController(ur, ph, RenderView, Selection, qj, UserInputService, selectionInfo, TreeObjectProvider, this);
-            pl = new FindController(tx, ph, Selection, new FindViewModel(), objectTypeFilter, _mainWindowModel.DocumentStructureViewModel);
-            pk = new QueryController(InspectorView.QueryView, uc, ue, ph, _columnsImageList, Selection, objectTypeFilter, _mainWindowModel.DocumentStructureViewModel, _mainWindowModel);
-            pm = new DocumentStructureController(_mainWindowModel.DocumentStructureViewModel, ph, Selection, this);
-            qq = new TransformationInspectorController(tz, tz, pj, GetExecutionContext(), uv, TreeObjectProvider, ph, UserInputService, new ReorganizeSettingsMapper(GetLoadedProduct), Selection, animationToolKit, objectTypeFilter, _mainWindowModel);
+            _viewsController = new ViewsController(ur, _appController, RenderView, Selection, _resetViewCommand, UserInputService, selectionInfo, TreeObjectProvider, this);
+            _findController = new FindController(tx, _appController, Selection, new FindViewModel(), objectTypeFilter, _mainWindowModel.DocumentStructureViewModel);
+            _queryController = new QueryController(InspectorView.QueryView, uc, ue, _appController, _columnsImageList, Selection, objectTypeFilter, _mainWindowModel.DocumentStructureViewModel, _mainWindowModel);
+            _documentStructureController = new DocumentStructureController(_mainWindowModel.DocumentStructureViewModel, _appController, Selection, this);
+            _transformPropertiesController = new TransformationInspectorController(AssemblyTreeControl, AssemblyTreeControl, _renderController, CommandContainer, uv, TreeObjectProvider, _appController, UserInputService, new ReorganizeSettingsMapper(GetLoadedProduct), Selection, animationToolKit, objectTypeFilter, _mainWindowModel);
 
-            GetCommandManager().ActiveCommandChanged += OnActiveCommandChanged;
+            Inspector.ActiveCommandChanged += UpdateTitle;
             // This is called once by hand so that the initial active command is reflected before
             // any change event fires.
-            OnActiveCommandChanged();
+            UpdateTitle(this, EventArgs.Empty);
 
 
             RenderView.PropertyChanged += (sender, e) =>
@@ -277,22 +274,22 @@ namespace Selmevex.Core.Workstation
                 // true.
                 if (e.PropertyName == "ResetViewOnReload" && RenderView.GetResetViewOnReload())
                 {
-                    qq.ResetInspectionToolState();
+                    _transformPropertiesController.ResetInspectionToolState();
                 }
             };
 
             ut.ViewModel = new AnnotationToolViewModel();
-            ps = new AnnotationController(GetExecutionContext(), ut.ViewModel, Selection, ph, selectionInfo);
-            pi = new WorkspaceController(up, AppController, UserInputService, Selection, _mainWindowModel);
-            CreateMenuCommandBindings();
+            _annotationController = new AnnotationController(CommandContainer, ut.ViewModel, Selection, _appController, selectionInfo);
+            _workspaceController = new WorkspaceController(up, AppController, UserInputService, Selection, _mainWindowModel);
+            InitialiseCommands();
             CreateCommandBindings();
             CreateContextMenu();
             EnableRestructure(false);
-            tz.ShortcutKeyHandler = pp;
-            RenderView.ShortcutKeyHandler = pp;
-            AssemblyTree.TreeDragDropOccurred += new EventHandler<EventArgs>(OnTreeDragDrop);
-            AssemblyTree.TreeDragOverNode += new EventHandler<Selmevex.Core.Framework.Utility.CustomEventArgs.SelmevexTreeDragDropEventArgs>(OnTreeDragOver);
-            ((INotifyPropertyChanged)preferences).PropertyChanged += new PropertyChangedEventHandler(OnPropertyChange);
+            AssemblyTreeControl.ShortcutKeyHandler = _keyHandler;
+            RenderView.ShortcutKeyHandler = _keyHandler;
+            AssemblyTree.TreeDragDropOccurred += new EventHandler<EventArgs>(onDragDrop);
+            AssemblyTree.TreeDragOverNode += new EventHandler<Selmevex.Core.Framework.Utility.CustomEventArgs.SelmevexTreeDragDropEventArgs>(onDragOver);
+            ((INotifyPropertyChanged)preferences).PropertyChanged += new PropertyChangedEventHandler(OnPreferencesChanged);
             CoreToolkitFactory.Instance.EnableMeshOptimizationCache = preferences.EnableMeshOptimizationCache;
             // The preference is divided by 1000 before use, so a stored 5 becomes 0.005f.
             RenderController.MvcView.AnnotationTextHeight = preferences.AnnotationTextHeight / 1000.0f;
@@ -317,7 +314,7 @@ namespace Selmevex.Core.Workstation
             var monitorSettings = preferences.BarAndDockLayout5;
             // The saved bar and dock layout is applied after the controls are created and the
             // window size is set.
-            LoadLayout(monitorSettings);            
+            LoadLayoutSettings(monitorSettings);            
 
             // This waits at most 30 seconds (30 * 1000 ms) for the background checkout. On a
             // timeout the user is warned and startup goes on, and the still-false flag sends it
@@ -334,7 +331,7 @@ namespace Selmevex.Core.Workstation
             {
                 LoggingDocument.Instance.Log(LoggingLevel.Error, "error", "Core Workstation license could not be obtained.");
                 CloseLicense(DevType.WS);
-                pw.TryCheckoutAppLicense(false);
+                _licenseWatcher.TryCheckoutAppLicense(false);
             }
 
             if (IsLicensed())
@@ -369,7 +366,7 @@ namespace Selmevex.Core.Workstation
                             Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Selmevex", "LastWorkstationSoftwareUpdateCheck", DateTime.Now.Ticks);
                         }
                         catch { }
-                        var thread = new Thread(AutoCheckForUpdates) { Name = "Auto Check For Updates Thread" };
+                        var thread = new Thread(openSoftwareUpdatesPage) { Name = "Auto Check For Updates Thread" };
                         // The update check runs on its own STA thread so it does not block
                         // startup.
                         thread.SetApartmentState(ApartmentState.STA);
@@ -378,7 +375,7 @@ namespace Selmevex.Core.Workstation
                 }
             }
 
-            ph.RenderTK.RenderTarget.SetIsTestMode(browserType == Selmevex.Core.Component.Render.Implementation.Toolkits.Browser.Type.OnScreenTest);
+            _appController.RenderTK.RenderTarget.SetIsTestMode(browserType == Selmevex.Core.Component.Render.Implementation.Toolkits.Browser.Type.OnScreenTest);
 
             ValidateLicense();
             // The initial empty project is created last, once all controllers and commands are
@@ -411,20 +408,20 @@ namespace Selmevex.Core.Workstation
         {
             if (!e.IsLoading)
             {
-                RenderView.SetBackgroundGradientTopColor(pt.SceneBackgroundGradientTopColor);
-                RenderView.SetBackgroundGradientBottomColor(pt.SceneBackgroundGradientBottomColor);
+                RenderView.SetBackgroundGradientTopColor(_preferences.SceneBackgroundGradientTopColor);
+                RenderView.SetBackgroundGradientBottomColor(_preferences.SceneBackgroundGradientBottomColor);
                 // The scene colours, camera and widget settings are applied each time the page
                 // finishes loading, because the reloaded page starts without them.
-                RenderView.SetCameraSettings(qm, true);
-                RenderView.SetEnablePlacementWidgets(pt.EnablePlacementWidgets);
+                RenderView.SetCameraSettings(_cameraSettings, true);
+                RenderView.SetEnablePlacementWidgets(_preferences.EnablePlacementWidgets);
                 // The follow-up work and the context-menu change are posted to the UI thread,
                 // since this event is not raised on it.
-                pd.Post(HandleOnLoadingStateEvent, null);
+                _synchronizationContext.Post(HandleOnLoadingStateEvent, null);
 
                 #region PLM-88497
                 if (RenderView.browser.BrowserType == Selmevex.Core.Component.Render.Implementation.Toolkits.Browser.Type.OnScreen)
                 {
-                    pd.Post(DisableBrowserEmbeddedContextMenu, null);
+                    _synchronizationContext.Post(DisableBrowserEmbeddedContextMenu, null);
                 }
                 #endregion
             }
@@ -432,7 +429,7 @@ namespace Selmevex.Core.Workstation
 
         private void OnHandleCommandLineRequest(object window, object args)
         {
-            if (HandleCommandLine())
+            if (HandleAddtionalCommandLineArgs())
             {
                 this.Close();
             }
@@ -460,7 +457,7 @@ namespace Selmevex.Core.Workstation
         {
             get
             {
-                return po.ViewModel;
+                return _viewsController.ViewModel;
             }
         }
 

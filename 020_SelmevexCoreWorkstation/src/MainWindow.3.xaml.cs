@@ -1,51 +1,20 @@
-using Selmevex.Core.Component.UI.Implementation.CommandProcessors;
-using Selmevex.Core.Component.UI.Implementation.CommandProcessors.CommandProcessorTypes;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
-using Selmevex.Core.Component.UI.Implementation.CommonControls.GUIBinding.DataBinding;
-using Selmevex.Core.Component.UI.Implementation.CommonControls.Renderer;
 using Selmevex.Core.Component.UI.Implementation.CommonControls.Render;
-using Selmevex.Core.Component.UI.Implementation.CommonControls.SceneDefinitions;
-using Selmevex.Core.Component.UI.Implementation.CommonControls.SceneDefinitions.PlacementWidget;
-using Selmevex.Core.Component.UI.Implementation.CommonControls.TreeView;
-using Selmevex.Core.Component.UI.Implementation.CommonControls.ViewTypes;
 using Selmevex.Core.Component.UI.Implementation.DataObjects;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Script.CommandArgs;
-using Selmevex.Core.Component.UI.Implementation.Documents;
-using Selmevex.Core.Component.UI.Implementation.ProcessControls;
-using Selmevex.Core.Component.UI.Implementation.ProcessControls.Controls;
-using Selmevex.Core.Component.UI.Implementation.SceneGraph;
-using Selmevex.Core.Component.UI.Implementation.SceneGraph.RequiredFeatures;
-using Selmevex.Core.Component.UI.Implementation.SceneGraph.Shape;
-using Selmevex.Core.Component.UI.Interfaces.CommandProcessors.CommandProcessor;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Component.UI.Interfaces.GuiBinding;
-using Selmevex.Core.Component.UI.Interfaces.GuiBinding.DataBinding;
-using Selmevex.Core.Component.UI.Interfaces.ViewTypes;
-using Selmevex.Core.Component.UI.Views;
 using Selmevex.Core.Framework.CommandSets;
-using Selmevex.Core.Framework.CommandSets.Dtos;
-using Selmevex.Core.Framework.Diagnostics;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Logging;
 using Selmevex.Core.Framework.Logging.Documents;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.CustomEventArgs;
-using Selmevex.Core.Framework.Workspace.Dtos;
-using Selmevex.Core.Framework.XMLTypes;
 using Selmevex.Core.Workstation.Controllers;
-using Selmevex.Core.Workstation.HotKey;
-using Selmevex.Core.Workstation.UserInterfaces.OnSaving;
-using Selmevex.Core.Workstation.ViewModels;
 using Selmevex.Core.License;
 using Selmevex.Core.Framework.Licensing;
 using CefSharp;
-using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Docking;
 using DevExpress.Xpf.Docking.Base;
-using DevExpress.Xpf.Layout.Core;
-using LicenseProducts.TransformProductType;
-using LicenseProducts.Workstation;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -56,40 +25,12 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Controls.Primitives;
-using Selmevex.Core.Framework.Exceptions;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
-using InteropFormat;
-using CadDocument;
-using Selmevex.Core.Framework.LoggingConfigurator;
-using Selmevex.Core.Component.UI.Implementation.Services;
-using Selmevex.Core.Framework.CommandSets.CommandEnabling;
-using Selmevex.Core.Framework.Diagnostics.Documents;
+using Selmevex.Core.Framework.Documents.Script.CommandArgs;
 using Selmevex.Core.Framework.Formats;
-using Selmevex.Core.Framework.Formats.Default.Options;
-using Selmevex.Core.Framework.Formats.OPT.Formats;
-using Selmevex.Core.Framework.Formats.OPT.Options;
-using Selmevex.Core.Framework.Licensing.Products;
 using Selmevex.Core.Framework.Preferences;
-using Selmevex.Core.Framework.Workflow;
-using Selmevex.Core.Framework.Workflow.Navigator;
-using Selmevex.Core.Workstation.HotKey.Context;
-using Selmevex.Core.Workstation.OpenFiles.Options;
-using Selmevex.Core.Workstation.OpenFiles.Options.Viewmodels;
-using Selmevex.Core.WorkStation.BatchMode;
-using Selmevex.Core.WorkStation.BatchMode.CommandLine;
-using Selmevex.Core.WorkStation.BatchMode.CommandLine.Errors;
 using Selmevex.Core.Workstation;
-using Selmevex.Core.Workstation.HotKey.WorkspaceCapture;
-using Selmevex.Core.Workstation.Menu;
-using Selmevex.Core.Workstation.OnlineHelp;
-using Selmevex.Core.Workstation.UserInterfaces.Utility;
-using Selmevex.UI.Controls;
-using Selmevex.UI.Controls.Model;
-using Selmevex.Core.Workstation.PMI;
-using Selmevex.Core.Workstation.ViewModels.NavigateByArt;
-using DevExpress.Diagram.Core;
-using WPFCustomMessageBox;
 
 namespace Selmevex.Core.Workstation
 {
@@ -105,7 +46,7 @@ namespace Selmevex.Core.Workstation
         private void ExecuteImportExportCommands(IEnumerable<CommandlineImportExport> importExports, bool isImport)
         {
             var cmdInstanceName = isImport ? "Trans_ImportFile" : "Trans_ExportFile";
-            var importExportCommandInstance = ((IImportExportCommandArgsBuilderUser)m_AppController.CommandContainer.GetCommandInstance(cmdInstanceName));
+            var importExportCommandInstance = ((IImportExportCommandArgsBuilderUser)_appController.CommandContainer.GetCommandInstance(cmdInstanceName));
             // The original builder is captured here so the finally block can restore it; every
             // later command run interactively depends on getting it back.
             var originalCommandArgsBuilder = importExportCommandInstance.ImportExportCommandArgsBuilder;
@@ -231,36 +172,36 @@ namespace Selmevex.Core.Workstation
         {
             switch (args.PropertyName)
             {
-                case nameof(ApplicationPreferences.EnableMeshOptimizationCache):
-                    CoreToolkitFactory.Instance.EnableMeshOptimizationCache = _generalApplicationPreferences.EnableMeshOptimizationCache;
+                case nameof(IGeneralApplicationPreferences.EnableMeshOptimizationCache):
+                    CoreToolkitFactory.Instance.EnableMeshOptimizationCache = _preferences.EnableMeshOptimizationCache;
                     break;
 
-                case nameof(ApplicationPreferences.AnnotationTextHeight):
+                case nameof(IGeneralApplicationPreferences.AnnotationTextHeight):
                     // The preference is divided by 1000 for the view; for example, a stored 5
                     // becomes 0.005.
-                    m_RenderController.MvcView.AnnotationTextHeight = _generalApplicationPreferences.AnnotationTextHeight / 1000f;
+                    _renderController.MvcView.AnnotationTextHeight = _preferences.AnnotationTextHeight / 1000f;
                     break;
 
-                case nameof(ApplicationPreferences.SceneBackgroundGradientTopColor):
-                    RenderView.SetBackgroundGradientTopColor(_generalApplicationPreferences.SceneBackgroundGradientTopColor);
+                case nameof(IGeneralApplicationPreferences.SceneBackgroundGradientTopColor):
+                    RenderView.SetBackgroundGradientTopColor(_preferences.SceneBackgroundGradientTopColor);
                     break;
 
-                case nameof(ApplicationPreferences.SceneBackgroundGradientBottomColor):
-                    RenderView.SetBackgroundGradientBottomColor(_generalApplicationPreferences.SceneBackgroundGradientBottomColor);
+                case nameof(IGeneralApplicationPreferences.SceneBackgroundGradientBottomColor):
+                    RenderView.SetBackgroundGradientBottomColor(_preferences.SceneBackgroundGradientBottomColor);
                     break;
 
-                case nameof(ApplicationPreferences.SceneSelectionColor):
-                    RenderView.SetSelectionColor(_generalApplicationPreferences.SceneSelectionColor);
+                case nameof(IGeneralApplicationPreferences.SceneSelectionColor):
+                    RenderView.SetSelectionColor(_preferences.SceneSelectionColor);
                     break;
 
-                case nameof(ApplicationPreferences.HotkeyOpacity):
-                    RenderView.HotkeyOpacity = _generalApplicationPreferences.HotkeyOpacity;
+                case nameof(IGeneralApplicationPreferences.HotkeyOpacity):
+                    RenderView.HotkeyOpacity = _preferences.HotkeyOpacity;
                     break;
 
-                case nameof(ApplicationPreferences.QueryHighlightColor):
+                case nameof(IGeneralApplicationPreferences.QueryHighlightColor):
                     // One highlight colour drives the scene, the assembly tree and the document
                     // structure panel so all three stay in step.
-                    var queryHighlightColor = _generalApplicationPreferences.QueryHighlightColor;
+                    var queryHighlightColor = _preferences.QueryHighlightColor;
                     RenderView.SetQueryColor(queryHighlightColor);
                     AssemblyTreeControl.SetHighlightColor(queryHighlightColor);
                     // The document structure panel takes a WPF Color built from the RGB parts
@@ -269,37 +210,37 @@ namespace Selmevex.Core.Workstation
                         Color.FromRgb(queryHighlightColor.R, queryHighlightColor.G, queryHighlightColor.B);
                     break;
 
-                case nameof(ApplicationPreferences.SceneAssociationColor):
-                    RenderView.SetAssociationColor(_generalApplicationPreferences.SceneAssociationColor);
+                case nameof(IGeneralApplicationPreferences.SceneAssociationColor):
+                    RenderView.SetAssociationColor(_preferences.SceneAssociationColor);
                     break;
 
-                case nameof(ApplicationPreferences.SceneCrossSectionCapColor):
-                    RenderView.SetCrossSectionCapColor(_generalApplicationPreferences.SceneCrossSectionCapColor);
+                case nameof(IGeneralApplicationPreferences.SceneCrossSectionCapColor):
+                    RenderView.SetCrossSectionCapColor(_preferences.SceneCrossSectionCapColor);
                     break;
 
-                case nameof(ApplicationPreferences.MouseWheelZoomInDirection):
-                    RenderView.MouseWheelZoomInDirection = _generalApplicationPreferences.MouseWheelZoomInDirection;
+                case nameof(IGeneralApplicationPreferences.MouseWheelZoomInDirection):
+                    RenderView.MouseWheelZoomInDirection = _preferences.MouseWheelZoomInDirection;
                     break;
 
-                case nameof(ApplicationPreferences.AutoRefreshExports):
-                    m_WorkspaceController.AutoRefreshExports = _generalApplicationPreferences.AutoRefreshExports;
+                case nameof(IGeneralApplicationPreferences.AutoRefreshExports):
+                    _workspaceController.AutoRefreshExports = _preferences.AutoRefreshExports;
                     break;
 
-                case nameof(ApplicationPreferences.PlacementWidgetSize):
-                    RenderView.SetPlacementWidgetSize(GetSizeInt(_generalApplicationPreferences.PlacementWidgetSize));
+                case nameof(IGeneralApplicationPreferences.PlacementWidgetSize):
+                    RenderView.SetPlacementWidgetSize(GetSizeInt(_preferences.PlacementWidgetSize));
                     break;
 
-                case nameof(ApplicationPreferences.XAxisLabel):
+                case nameof(IGeneralApplicationPreferences.XAxisLabel):
                     // The second argument selects the axis: 0 for X, 1 for Y, 2 for Z.
-                    RenderView.SetAxisLabel(_generalApplicationPreferences.XAxisLabel, 0);
+                    RenderView.SetAxisLabel(_preferences.XAxisLabel, 0);
                     break;
 
-                case nameof(ApplicationPreferences.YAxisLabel):
-                    RenderView.SetAxisLabel(_generalApplicationPreferences.YAxisLabel, 1);
+                case nameof(IGeneralApplicationPreferences.YAxisLabel):
+                    RenderView.SetAxisLabel(_preferences.YAxisLabel, 1);
                     break;
 
-                case nameof(ApplicationPreferences.ZAxisLabel):
-                    RenderView.SetAxisLabel(_generalApplicationPreferences.ZAxisLabel, 2);
+                case nameof(IGeneralApplicationPreferences.ZAxisLabel):
+                    RenderView.SetAxisLabel(_preferences.ZAxisLabel, 2);
                     break;
             }
         }
@@ -357,7 +298,7 @@ namespace Selmevex.Core.Workstation
                     UpdateTitle();
                     break;
                 case "Recipe":
-                    m_RenderController.Update();
+                    _renderController.Update();
                     break;
             }
         }
@@ -492,7 +433,7 @@ namespace Selmevex.Core.Workstation
                 case ("Trans_DragAndDrop_Reorganize"):
                 case ("Trans_ClearReorganizeAction"):
                     AssemblyTree.RefreshTreeFilter();
-                    m_RenderController.Update();
+                    _renderController.Update();
                     break;
                 case ("Trans_ShowTableViewer"):
                 case ("Trans_ShowDocumentViewer"):
@@ -500,7 +441,7 @@ namespace Selmevex.Core.Workstation
                     ViewModel.ProcessTabVisibility = Visibility.Collapsed;
                     ViewModel.ReorganizeTabVisibility = Visibility.Collapsed;
                     ViewModel.ThreeDVisibility = Visibility.Hidden;
-                    m_FindController.ResetQueryStatements();
+                    _findController.ResetQueryStatements();
 
                     // Leaves an inspector command that belongs to a tab just hidden by switching
                     // to the query command.
@@ -517,7 +458,7 @@ namespace Selmevex.Core.Workstation
                     ViewModel.ProcessTabVisibility = Visibility.Visible;
                     ViewModel.ReorganizeTabVisibility = Visibility.Visible;
                     ViewModel.ThreeDVisibility = Visibility.Visible;
-                    m_FindController.ResetQueryStatements();
+                    _findController.ResetQueryStatements();
                     break;
             }
             // Redraw comes before ResumeRepaint, so a background command paints its result once
@@ -659,7 +600,7 @@ namespace Selmevex.Core.Workstation
 
             userInputService.ShowProgressAndWaitForCompletionBehavior = (workDelegate) =>
             {
-                ProcessWorkWithPhaseUpdate(workDelegate);
+                createProgressWindow(workDelegate);
             };
         }
 
@@ -717,7 +658,7 @@ namespace Selmevex.Core.Workstation
             AppController.CommandContainer.ExecuteCommand(AssemblyTreeDragDropCommand, null);
         }
 
-        private IScriptDocument CommandContainer => m_AppController.CommandContainer;
+        private IScriptDocument CommandContainer => _appController.CommandContainer;
 
         private void onWindowPanel_Closed(object sender, DockItemClosedEventArgs e)
         {
@@ -730,7 +671,7 @@ namespace Selmevex.Core.Workstation
                 return;
             }
 
-            if (panel == ProStructurePanel)
+            if (panel == ProductStructurePanel)
             {
                 panelName = "ProductStructure";
             }
@@ -742,39 +683,39 @@ namespace Selmevex.Core.Workstation
             {
                 panelName = "TransformationInspector";
             }
-            else if (panel == WorkspacePane)
+            else if (panel == DeploymentSettingsPanel)
             {
                 panelName = "Workspace";
             }
-            else if (panel == FindPanel)
+            else if (panel == FindDockPanel)
             {
                 panelName = "Find";
             }
-            else if (panel == ViewsLayoutPanel)
+            else if (panel == ViewPanel)
             {
                 panelName = "Views";
             }
-            else if (panel == AnnotationsPanel)
+            else if (panel == AnnotationPanel)
             {
                 panelName = "AnnotationSettings";
             }
-            else if (panel == QueriesLayoutPanel)
+            else if (panel == QueryPanel)
             {
                 panelName = "Queries";
             }
-            else if (panel == ViewQueriesLayoutPanel)
+            else if (panel == ViewQueryPanel)
             {
                 panelName = "ViewQueries";
             }
-            else if (panel == ThreeDViewPanel)
+            else if (panel == ThreeDPanel)
             {
                 panelName = "ThreeD";
             }
-            else if (panel == DocumentViewerPanel)
+            else if (panel == DocumentPanel)
             {
                 panelName = "DocumentViewer";
             }
-            else if (panel == TableViewerPanel)
+            else if (panel == TablePanel)
             {
                 panelName = "TableViewer";
             }
@@ -784,14 +725,14 @@ namespace Selmevex.Core.Workstation
 
         private void RaiseWindowItemClosedEvent(string name)
         {
-            m_OnDockLayoutChange?.Invoke(this, new CoreWindowEventArgs(name));
+            _windowChange?.Invoke(this, new CoreWindowEventArgs(name));
         }
 
         private void UpdateTitle(object sender, EventArgs e)
         {
             ECadCommandType commandEnumName = CadCommandNames.GetCommandEnumFromStringName(SelectedCadCommandName);
             AssemblyTreeControl.UpdateImageInfo(commandEnumName);
-            m_QueryController.UpdateImageInfo(commandEnumName);
+            _queryController.UpdateImageInfo(commandEnumName);
         }
 
         private ICoreWindowManager WindowManager
@@ -820,7 +761,7 @@ namespace Selmevex.Core.Workstation
             private set { AppController.CommandContainer.SetVariable("CurrentProjectFileName", value); }
         }
 
-        public AppController AppController => m_AppController;
+        public AppController AppController => _appController;
 
         public IUserInputService UserInputService {
             get => (IUserInputService)AppController.CommandContainer.GetVariable("UserInputService");

@@ -14,11 +14,7 @@ using System.Windows;
 using System.Windows.Forms;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
 using Selmevex.Core.Component.UI.Implementation.DataObjects;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
-using Selmevex.Core.Component.UI.Implementation.SelectionLinks;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Component.UI.Interfaces.LinkedCommands;
-using Selmevex.Core.Component.UI.Interfaces.RenderView;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
@@ -28,7 +24,6 @@ using Selmevex.Core.Framework.Logging;
 using Selmevex.Core.Framework.Logging.Documents;
 using Selmevex.Core.Framework.Preferences;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Workstation.ViewModel;
 using CefSharp;
 using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Docking;
@@ -115,7 +110,7 @@ public partial class MainWindow : ICoreWindowManager
     {
         var preferenceItems = new List<PreferencesItem>
         {
-            new PreferencesItem("Core Workstation", "Application", _settings),
+            new PreferencesItem("Core Workstation", "Application", _preferences),
         };
 
         preferenceItems.AddRange(CoreToolkitFactory.Instance.GetPreferenceItems());
@@ -150,7 +145,7 @@ public partial class MainWindow : ICoreWindowManager
         {
             checkItem.Command = new DumbCommand(() =>
             {
-                cmd.ExecuteCommand();
+                CommandContainer.ExecuteCommand(cmd);
                 SetBinding(null, null);
             });
         }
@@ -159,7 +154,7 @@ public partial class MainWindow : ICoreWindowManager
 
         checkItem.Command = new DumbCommand(() =>
         {
-            cmd.ExecuteCommand();
+            CommandContainer.ExecuteCommand(cmd);
             SetBinding(null, null);
         });
 
@@ -176,7 +171,7 @@ public partial class MainWindow : ICoreWindowManager
         {
             checkItem.Command = new DumbCommand(() =>
             {
-                linkedCmd.ExecuteCommand();
+                CommandContainer.ExecuteCommand(linkedCmd);
                 SetBinding(null, null);
             });
         }
@@ -185,7 +180,7 @@ public partial class MainWindow : ICoreWindowManager
 
         checkItem.Command = new DumbCommand(() =>
         {
-            mainCmd.ExecuteCommand();
+            CommandContainer.ExecuteCommand(mainCmd);
             SetBinding(null, null);
         });
 
@@ -202,8 +197,8 @@ public partial class MainWindow : ICoreWindowManager
         showAttributeEditorMenuItem.Command = new CoreCommandWrapper(CommandContainer, openProjectCmdInstance, Dispatcher);
 
         // Set/override existing variables
-        _commandContainer.SetVariableInCommandContainer<IAddAttributesCmdArgs>("UserInterfaceAttributeSettings", null);
-        _commandContainer.SetVariableInCommandContainer("SelectedDeploymentSettingsActionId", -1);
+        _appController.SetVariableInCommandContainer<IAddAttributesCmdArgs>("UserInterfaceAttributeSettings", null);
+        _appController.SetVariableInCommandContainer("SelectedDeploymentSettingsActionId", -1);
 
         CommandContainer.AddCommand("Trans_RemoveSelectedDataConnector", new RemoveAttributesCommand());
 
@@ -265,12 +260,12 @@ public partial class MainWindow : ICoreWindowManager
             }
             else if (IsImportableStructureFile(applicationCommandLine.FileToOpen))
             {
-                DoImportsOrExports(applicationCommandLine.Imports, true);
+                ExecuteImportExportCommands(applicationCommandLine.Imports, true);
             }
 
             if (applicationCommandLine.Exports.Count > 0)
             {
-                DoImportsOrExports(applicationCommandLine.Exports, false);
+                ExecuteImportExportCommands(applicationCommandLine.Exports, false);
             }
         }
 
@@ -326,9 +321,9 @@ public partial class MainWindow : ICoreWindowManager
     {
         bool renderInitilized = false;
 
-        if (RenderView.Initialize(_commandContainer.RenderTK, TreeObjectProvider))
+        if (RenderView.Initialize(_appController.RenderTK, TreeObjectProvider))
         {
-            Selection.SelectionChanged += HandleSelectionChanged;
+            Selection.SelectionChanged += onSelectionChanged;
             RenderView.SetSelectionObject(this.Selection);
             RenderView.EntityVisibilityChanged += HandleEntityVisibilityChanged;
             RenderView.AddedAnnotation += HandleAddedAnnotation;
@@ -380,7 +375,7 @@ public partial class MainWindow : ICoreWindowManager
     private bool OnApplicationClosing()
     {
         ConfirmationResponse response = UserInputService.AskWhetherToSaveTheProjectOrCancelTheAction();
-        if (response == ConfirmationResponse.Confirm)
+        if (response == ConfirmationResponse.Yes)
         {
             CommandContainer.ExecuteCommand(_saveProjectGuid, null);
             if (!IsProjectSaved)
@@ -407,7 +402,7 @@ public partial class MainWindow : ICoreWindowManager
         if (updateAssemblyTree)
         {
             // The tree is rebuilt only when a product with a root assembly is loaded.
-            if (_commandContainer.CadProduct?.RootAssembly != null)
+            if (_appController.CadProduct?.RootAssembly != null)
             {
                 UpdateTreeObjectProvider();
                 AssemblyTree.RefreshTreeFilter();
@@ -416,17 +411,17 @@ public partial class MainWindow : ICoreWindowManager
 
         IRichSelection selection = ConstructSelection();
 
-        BeginRestructureControl.Update(true);
+        _viewsController.Update(true);
 
-        QueryView.Update(selection);
-        WorkspaceView.Update();
-        SummaryView.Update(selection, !IsWindowHidden("AnnotationSettings"));
+        Inspector.Update(selection);
+        _renderController.Update();
+        _annotationController.Update(selection, !IsWindowHidden("AnnotationSettings"));
         RenderView.ResumeRepaint();
     }
 
     private void UpdateTreeObjectProvider()
     {
-        TreeObjectProvider.Update(_commandContainer.CadScriptDocument.GetAllEntitiesWithActions(_commandContainer.CadProduct));
+        TreeObjectProvider.Update(_appController.CadScriptDocument.GetAllEntitiesWithActions(_appController.CadProduct));
     }
 
     private void HandleAddedAnnotation(object sender, EventArgs eventArgs)
@@ -468,7 +463,7 @@ public partial class MainWindow : ICoreWindowManager
     private void HandleClosingEvent(object sender, CancelEventArgs e)
     {
         _isShuttingDown = true;
-        _loader?.ShutDown();
+        _licenseWatcher?.ShutDown();
 
         // The save prompt is skipped when the project is saved or the command line disables it.
         if (!IsProjectSaved && !new ApplicationCommandLine().SaveProjectPromptDisabled)
@@ -490,11 +485,11 @@ public partial class MainWindow : ICoreWindowManager
     {
         // The position and size are truncated to whole pixels. For example, Left 100.7 is stored
         // as 100.
-        StoredSettings.IdeWindowState4 = this.WindowState.ToString();
-        StoredSettings.IdeLocation = new System.Drawing.Point((int)Left, (int)Top);
-        StoredSettings.IdeSize = new System.Drawing.Size((int)Width, (int)Height);
-        StoredSettings.SetCustomColors(CustomColorSingleton.CustomColors);
-        ((ICoreApplicationSettings)StoredSettings).Save();
+        _preferences.IdeWindowState4 = this.WindowState.ToString();
+        _preferences.IdeLocation = new System.Drawing.Point((int)Left, (int)Top);
+        _preferences.IdeSize = new System.Drawing.Size((int)Width, (int)Height);
+        _preferences.SetCustomColors(CustomColorSingleton.CustomColors);
+        ((ICoreApplicationSettings)_preferences).Save();
     }
 
     private void save3DRenderOptions()
@@ -505,9 +500,9 @@ public partial class MainWindow : ICoreWindowManager
         save3DViewSettings();
         saveProductStructureSettings();
         saveCommandContainerSettings();
-        StoredSettings.SelectedCadCommandName = GetActiveCommandName();
+        _preferences.SelectedCadCommandName = SelectedCadCommandName;
 
-        ((ICoreApplicationSettings)StoredSettings).Save();
+        ((ICoreApplicationSettings)_preferences).Save();
     }
 
     /// <summary>
@@ -525,8 +520,8 @@ public partial class MainWindow : ICoreWindowManager
         {
             // The name is parsed only to validate it. An unknown name throws, and the active
             // command keeps its current value.
-            CadCommandNames.GetCommandEnumFromStringName(this.StoredSettings.SelectedCadCommandName);
-            _userInputSettings.ActiveCommandName = this.StoredSettings.SelectedCadCommandName;
+            CadCommandNames.GetCommandEnumFromStringName(this._preferences.SelectedCadCommandName);
+            InspectorView.ActiveCommandName = this._preferences.SelectedCadCommandName;
         }
         catch (Exception)
         {
@@ -534,30 +529,30 @@ public partial class MainWindow : ICoreWindowManager
         }
 
         // Load the misc options
-        RenderView.SetPlacementWidgetSize(ConvertOrientationButtonSize(StoredSettings.PlacementWidgetSize));
-        RenderView.SetSelectionColor(StoredSettings.SceneSelectionColor);
+        RenderView.SetPlacementWidgetSize(GetSizeInt(_preferences.PlacementWidgetSize));
+        RenderView.SetSelectionColor(_preferences.SceneSelectionColor);
 
-        Color highlightColor = StoredSettings.QueryHighlightColor;
+        Color highlightColor = _preferences.QueryHighlightColor;
         AssemblyTree.SetHighlightColor(highlightColor);
         ViewModel.DocumentStructureViewModel.HighlightColor = System.Windows.Media.Color.FromRgb(highlightColor.R, highlightColor.G, highlightColor.B);
 
         RenderView.SetQueryColor(highlightColor);
-        RenderView.SetAssociationColor(StoredSettings.SceneAssociationColor);
-        RenderView.SetCrossSectionCapColor(StoredSettings.SceneCrossSectionCapColor);
-        RenderView.MouseWheelZoomInDirection = StoredSettings.MouseWheelZoomInDirection;
+        RenderView.SetAssociationColor(_preferences.SceneAssociationColor);
+        RenderView.SetCrossSectionCapColor(_preferences.SceneCrossSectionCapColor);
+        RenderView.MouseWheelZoomInDirection = _preferences.MouseWheelZoomInDirection;
 
-        RenderView.SetAxisLabel(StoredSettings.XAxisLabel, 0);
-        RenderView.SetAxisLabel(StoredSettings.YAxisLabel, 1);
-        RenderView.SetAxisLabel(StoredSettings.ZAxisLabel, 2);
+        RenderView.SetAxisLabel(_preferences.XAxisLabel, 0);
+        RenderView.SetAxisLabel(_preferences.YAxisLabel, 1);
+        RenderView.SetAxisLabel(_preferences.ZAxisLabel, 2);
 
         // The render style always starts as solid, regardless of what was stored.
         ViewModel.RenderModeSolidCommand.Execute(null);
         ViewModel.RenderStyleSolidButtonIsChecked = true;
 
-        _exportContext.AutoRefreshExports = StoredSettings.AutoRefreshExports;
+        _workspaceController.AutoRefreshExports = _preferences.AutoRefreshExports;
 
         // Override any untransformed URL settings with a valid URL since the defaults were removed
-        if (StoredSettings is CoreIdePreferences idePreferences)
+        if (_preferences is CoreIdePreferences idePreferences)
         {
             // When the automation server has a real host but the core server URL still has the
             // placeholder host, the core server URL is rebuilt from the automation server's scheme
@@ -592,7 +587,7 @@ public partial class MainWindow : ICoreWindowManager
                 DockManager.SaveLayoutToStream(stream);
                 stream.Position = 0;
                 var dockLayout = reader.ReadToEnd();
-                StoredSettings.BarAndDockLayout5 = dockLayout;
+                _preferences.BarAndDockLayout5 = dockLayout;
             }
         }
     }
@@ -622,7 +617,7 @@ public partial class MainWindow : ICoreWindowManager
 
         // Restructure controls are reset to match the current selection count after the layout
         // changes.
-        RestructureFromSelection(Selection.Count);
+        updateProductStructureTitle(Selection.Count);
 
         // Lock down tabs
         FindDockPanel.AllowHide = false;
@@ -630,38 +625,38 @@ public partial class MainWindow : ICoreWindowManager
         // closed only through ShowWindow and HideWindow.
         FindDockPanel.AllowContextMenu = false;
 
-        ProductStructureDockPanel.AllowHide = false;
-        ProductStructureDockPanel.AllowContextMenu = false;
+        ProductStructurePanel.AllowHide = false;
+        ProductStructurePanel.AllowContextMenu = false;
 
-        TransformationInspectorDockPanel.AllowHide = false;
-        TransformationInspectorDockPanel.AllowContextMenu = false;
+        TransformationInspectorPanel.AllowHide = false;
+        TransformationInspectorPanel.AllowContextMenu = false;
 
-        WorkspaceDockPanel.AllowHide = false;
-        WorkspaceDockPanel.AllowContextMenu = false;
+        DeploymentSettingsPanel.AllowHide = false;
+        DeploymentSettingsPanel.AllowContextMenu = false;
 
-        DocumentStructureDockPanel.AllowHide = false;
-        DocumentStructureDockPanel.AllowContextMenu = false;
+        DocumentStructurePanel.AllowHide = false;
+        DocumentStructurePanel.AllowContextMenu = false;
 
-        ThreeDDockPanel.AllowHide = false;
-        ThreeDDockPanel.AllowContextMenu = false;
+        ThreeDPanel.AllowHide = false;
+        ThreeDPanel.AllowContextMenu = false;
 
-        SummaryViewDockPanel.AllowHide = false;
-        SummaryViewDockPanel.AllowContextMenu = false;
+        ViewPanel.AllowHide = false;
+        ViewPanel.AllowContextMenu = false;
 
-        AnnotationDockPanel.AllowHide = false;
-        AnnotationDockPanel.AllowContextMenu = false;
+        AnnotationPanel.AllowHide = false;
+        AnnotationPanel.AllowContextMenu = false;
 
-        DocumentViewerPanel.AllowHide = false;
-        DocumentViewerPanel.AllowContextMenu = false;
+        DocumentPanel.AllowHide = false;
+        DocumentPanel.AllowContextMenu = false;
 
-        TableViewerPanel.AllowHide = false;
-        TableViewerPanel.AllowContextMenu = false;
+        TablePanel.AllowHide = false;
+        TablePanel.AllowContextMenu = false;
 
-        QueryViewDockPanel.AllowHide = false;
-        QueryViewDockPanel.AllowContextMenu = false;
+        QueryPanel.AllowHide = false;
+        QueryPanel.AllowContextMenu = false;
 
-        ViewQueryDockPanel.AllowHide = false;
-        ViewQueryDockPanel.AllowContextMenu = false;
+        ViewQueryPanel.AllowHide = false;
+        ViewQueryPanel.AllowContextMenu = false;
 
         // Refresh the view menu state of every panel
         updateViewMenuState("ProductStructure");
@@ -682,9 +677,9 @@ public partial class MainWindow : ICoreWindowManager
 
     private void save3DViewSettings()
     {
-        StoredSettings.RenderSettings = RenderView.RenderSettings;
-        StoredSettings.ViewProjectionMode = RenderView.CameraSettings.Projection;
-        StoredSettings.EnablePlacementWidgets = RenderView.EnablePlacementWidgets;
+        _preferences.RenderSettings = RenderView.RenderSettings;
+        _preferences.ViewProjectionMode = RenderView.CameraSettings.Projection;
+        _preferences.EnablePlacementWidgets = RenderView.EnablePlacementWidgets;
     }
 
     /// <summary>
@@ -693,43 +688,43 @@ public partial class MainWindow : ICoreWindowManager
     /// </summary>
     private void LoadViewSettings()
     {
-        RenderView.RenderSettings = StoredSettings.RenderSettings;
-        _defaultCameraSettings = new CameraSettings();
-        _defaultCameraSettings.CopySettingsFrom(this.RenderView.CameraSettings);
+        RenderView.RenderSettings = _preferences.RenderSettings;
+        _cameraSettings = new CameraSettings();
+        _cameraSettings.CopySettingsFrom(this.RenderView.CameraSettings);
 
-        if (_defaultCameraSettings.TargetDistance < 1E-8)
+        if (_cameraSettings.TargetDistance < 1E-8)
         {
-            _defaultCameraSettings.TargetDistance = 1.0f;
+            _cameraSettings.TargetDistance = 1.0f;
         }
 
-        _defaultCameraSettings.Projection = StoredSettings.ViewProjectionMode;
+        _cameraSettings.Projection = _preferences.ViewProjectionMode;
     }
 
     private void saveProductStructureSettings()
     {
-        StoredSettings.ProductStructureColumns = AssemblyTree.VisibleColumns;
+        _preferences.ProductStructureColumns = AssemblyTree.VisibleColumns;
 
         // The two flags follow the single tree filter, so at most one of them is ever true.
-        StoredSettings.ProductStructureHideDeletedItems = AssemblyTree.TreeVisibilityFilter == SimpleTreeFilters.ExcludeDeleted;
-        StoredSettings.ProductStructureHideHiddenItems = AssemblyTree.TreeVisibilityFilter == SimpleTreeFilters.ExcludeHidden;
+        _preferences.ProductStructureHideDeletedItems = AssemblyTree.TreeVisibilityFilter == SimpleTreeFilters.ExcludeDeleted;
+        _preferences.ProductStructureHideHiddenItems = AssemblyTree.TreeVisibilityFilter == SimpleTreeFilters.ExcludeHidden;
     }
 
     private void LoadProductStructureSettings()
     {
-        var columnString = StoredSettings.ProductStructureColumns;
+        var columnString = _preferences.ProductStructureColumns;
         AssemblyTree.VisibleColumns = columnString;
     }
 
     private void saveCommandContainerSettings()
     {
-        StoredSettings.DefaultImportDirectory = (string)CommandContainer.GetVariable("DefaultImportDirectory");
-        StoredSettings.DefaultExportDirectory = (string)CommandContainer.GetVariable("DefaultExportDirectory");
+        _preferences.DefaultImportDirectory = (string)CommandContainer.GetVariable("DefaultImportDirectory");
+        _preferences.DefaultExportDirectory = (string)CommandContainer.GetVariable("DefaultExportDirectory");
     }
 
     private void LoadCommandContainerSettings()
     {
-        SetCommandContainerVariable(StoredSettings.DefaultImportDirectory, "DefaultImportDirectory");
-        SetCommandContainerVariable(StoredSettings.DefaultExportDirectory, "DefaultExportDirectory");
+        SetCommandContainerVariable(_preferences.DefaultImportDirectory, "DefaultImportDirectory");
+        SetCommandContainerVariable(_preferences.DefaultExportDirectory, "DefaultExportDirectory");
     }
 
     /// <summary>
@@ -803,7 +798,7 @@ public partial class MainWindow : ICoreWindowManager
 
         if (keys == (System.Windows.Forms.Keys.A | (System.Windows.Forms.Keys.Control)))
         {
-            e.Handled = _softKeys.HandleKeys(keys);
+            e.Handled = _keyHandler.HandleKeys(keys);
         }
     }
 
@@ -820,7 +815,7 @@ public partial class MainWindow : ICoreWindowManager
     {
         if (_windowHasFocus && keys == System.Windows.Forms.Keys.F1)
         {
-            _syncContext.Post(ShowContextualHelp, null);
+            _synchronizationContext.Post(ShowContextualHelp, null);
         }
 
         if (AssemblyTree.ContextMenuStrip.Visible && keys == System.Windows.Forms.Keys.Escape)
@@ -832,7 +827,7 @@ public partial class MainWindow : ICoreWindowManager
             return true;
         }
 
-        return _softKeys.HandleKeys(keys);
+        return _keyHandler.HandleKeys(keys);
     }
 
     /// <summary>
@@ -888,10 +883,10 @@ public partial class MainWindow : ICoreWindowManager
         if (keys == (System.Windows.Forms.Keys.A | (System.Windows.Forms.Keys.Control)))
         {
             isKeyboardShortcut = true;
-            return _softKeys.HandleKeys(keys);
+            return _keyHandler.HandleKeys(keys);
         }
 
-        isKeyboardShortcut = _softKeys.IsKeyHandled(keys);
+        isKeyboardShortcut = _keyHandler.IsKeyHandled(keys);
         return false;
     }
 
@@ -954,9 +949,9 @@ public partial class MainWindow : ICoreWindowManager
         return false;
     }
 
-    private IRichSelection ConstructSelection() => new RichSelection(Selection, _commandContainer.CadProduct, _commandContainer.CadScriptDocument);
+    private IRichSelection ConstructSelection() => new RichSelection(Selection, _appController.CadProduct, _appController.CadScriptDocument);
 
-    public ICommandOutputArgs ExecuteCommandInstance(string commandInstanceName)
+    public bool ExecuteCommandInstance(string commandInstanceName)
     {
         return this.CommandContainer.ExecuteCommand(commandInstanceName, null);
     }
@@ -981,29 +976,29 @@ public partial class MainWindow : ICoreWindowManager
         switch (windowName)
         {
             case "ProductStructure":
-                return ProductStructureDockPanel;
+                return ProductStructurePanel;
             case "DocumentStructure":
-                return DocumentStructureDockPanel;
+                return DocumentStructurePanel;
             case "Workspace":
-                return WorkspaceDockPanel;
+                return DeploymentSettingsPanel;
             case "TransformationInspector":
-                return TransformationInspectorDockPanel;
+                return TransformationInspectorPanel;
             case "Find":
                 return FindDockPanel;
             case "Views":
-                return SummaryViewDockPanel;
+                return ViewPanel;
             case "AnnotationSettings":
-                return AnnotationDockPanel;
+                return AnnotationPanel;
             case "Queries":
-                return QueryViewDockPanel;
+                return QueryPanel;
             case "ViewQueries":
-                return ViewQueryDockPanel;
+                return ViewQueryPanel;
             case "ThreeD":
-                return ThreeDDockPanel;
+                return ThreeDPanel;
             case "DocumentViewer":
-                return DocumentViewerPanel;
+                return DocumentPanel;
             case "TableViewer":
-                return TableViewerPanel;
+                return TablePanel;
             default:
                 return null;
         }
@@ -1016,7 +1011,7 @@ public partial class MainWindow : ICoreWindowManager
         if (windowName == "AddAttributes")
         {
             var attributeEditor = new AttributeEditorForm();
-            _ = new AttributeEditorController(_commandContainer.CadScriptDocument, -1, attributeEditor, _commandContainer.CommandContainer, CoreToolkitFactory.Instance, UserInputService);
+            _ = new AttributeEditorController(_appController.CadScriptDocument, -1, attributeEditor, _appController.CommandContainer, CoreToolkitFactory.Instance, UserInputService);
 
             attributeEditor.ShowDialog();
         }

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
-using Selmevex.Core.Component.UI.Implementation.DataObjects.Selection;
 using Selmevex.Core.Component.UI.Interfaces;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.DynamicObjectModel;
@@ -16,14 +15,12 @@ using Selmevex.Core.Framework.Logging;
 using Selmevex.Core.Framework.Logging.Documents;
 using Selmevex.Core.Framework.Preferences;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Graphics;
 using Selmevex.Core.License;
 using Selmevex.Core.Workstation.Controllers;
 using CefSharp;
 using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Docking;
 using DevExpress.Xpf.Editors;
-using DevExpress.Xpf.Editors.Settings;
 
 namespace Selmevex.Core.Workstation
 {
@@ -32,8 +29,8 @@ namespace Selmevex.Core.Workstation
         public IBasicSelection Selection
         {
             // Selection lives in a shared core variable, so other components see the same list.
-            get => (IBasicSelection) CoreServices.GetVariable("CoreSelectionList");
-            private set => CoreServices.SetVariable("CoreSelectionList", value);
+            get => (IBasicSelection) CommandContainer.GetVariable("CoreSelectionList");
+            private set => CommandContainer.SetVariable("CoreSelectionList", value);
         }
 
         public FindViewModel FindViewModel => tx.ViewModel;
@@ -42,19 +39,19 @@ namespace Selmevex.Core.Workstation
 
         public WorkspaceViewModel WorkspaceViewModel => up.ViewModel;
 
-        public RenderController RenderController => pj;
+        public RenderController RenderController => _renderController;
 
         public TransformationInspectorView InspectorView => uv;
 
-        public WorkspaceController WorkspaceController => pi;
+        public WorkspaceController WorkspaceController => _workspaceController;
 
-        private IGeneralApplicationPreferences Preferences => pt;
+        private IGeneralApplicationPreferences Preferences => _preferences;
 
         public int Bit => 4;
 
-        private TransformationInspectorController Inspector => qq;
+        private TransformationInspectorController Inspector => _transformPropertiesController;
 
-        public MainWindowViewModel ViewModel => px;
+        public MainWindowViewModel ViewModel => _mainWindowModel;
 
         private void openSoftwareUpdatesPage()
         {
@@ -81,14 +78,14 @@ namespace Selmevex.Core.Workstation
         {
             // The rich selection is read once so the inspector and annotations get the same
             // snapshot.
-            var selection = RichSelection;
+            var selection = ConstructSelection();
 
             updateProductStructureTitle(Selection.Count);
 
             Inspector.Update(selection);
 
             // The second argument is true only while the annotation settings window is visible.
-            ps.Update(
+            _annotationController.Update(
                 selection,
                 !IsWindowHidden("AnnotationSettings"));
         }
@@ -100,7 +97,7 @@ namespace Selmevex.Core.Workstation
 
         private void updateProductStructureTitle(int selcount)
         {
-            if (RichSelection.IsAnyQuerySelected)
+            if (ConstructSelection().IsAnyQuerySelected)
             {
                 // A selected query is counted in the selection but is not a tree entity, so one is
                 // taken off before the count goes into the title.
@@ -111,15 +108,15 @@ namespace Selmevex.Core.Workstation
             // Delegate equality compares target and method, so a newly built delegate over the
             // same static filter matches the one stored on the tree; any other non-null filter
             // falls through to "custom filter".
-            if (tz.TreeVisibilityFilter == new Func<ITreeObject, bool>(SimpleTreeFilters.ExcludeDeleted))
+            if (AssemblyTreeControl.TreeVisibilityFilter == new Func<ITreeObject, bool>(SimpleTreeFilters.ExcludeDeleted))
             {
                 hidden = "deleted entities not shown";
             }
-            else if (tz.TreeVisibilityFilter == new Func<ITreeObject, bool>(SimpleTreeFilters.ExcludeHidden))
+            else if (AssemblyTreeControl.TreeVisibilityFilter == new Func<ITreeObject, bool>(SimpleTreeFilters.ExcludeHidden))
             {
                 hidden = "hidden entities not shown";
             }
-            else if (tz.TreeVisibilityFilter != null)
+            else if (AssemblyTreeControl.TreeVisibilityFilter != null)
             {
                 hidden = "custom filter";
             }
@@ -148,7 +145,7 @@ namespace Selmevex.Core.Workstation
                 title = "Product Structure (" + selected + hidden + ")";
             }
 
-            px.ProductStructureTitle = title;
+            _mainWindowModel.ProductStructureTitle = title;
         }
 
         public bool IsLicensed()
@@ -174,7 +171,7 @@ namespace Selmevex.Core.Workstation
                     "Core Workstation", MessageBoxButton.OK,
                     MessageBoxImage.Error);
                 // Cleanup runs after the user dismisses the dialog and before the forced exit.
-                cleanupBeforeExit();
+                InternalShutDown();
             }
             finally
             {
@@ -184,31 +181,31 @@ namespace Selmevex.Core.Workstation
             }
         }
 
-        private object getValue(IDynamicObject obj, DynamicAttributeId attr)
+        private object GetAttributeValue(IDynamicObject obj, DynamicAttributeId attr)
         {
             return workspace.GetOfflineValue(obj, attr);
         }
 
         private void setTreeData(BindingList<ITreeObject> data)
         {
-            tz.DataSource = data;
+            AssemblyTreeControl.DataSource = data;
         }
 
         private void notifyUpdateSelection(object parameter)
         {
-            pe(this, null);
+            onSelectionChanged(this, null);
         }
 
         private void notifyUpdateProductStructureTitle(object parameter)
         {
-            pg(this, null);
+            onUpdateSelection(this, null);
         }
 
         private void createProgressWindow(Func<Tuple<string, double>> getProgress)
         {
             // With no dialog shown, this blocks the calling thread, polling every 10 ms until
             // progress reaches 100; it never returns if progress stalls below 100.
-            if (pn || !qa)
+            if (_IsBatchMode || !IsLoaded)
             {
                 while (getProgress().Item2 < 100)
                 {

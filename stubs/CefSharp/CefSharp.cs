@@ -7,6 +7,11 @@ namespace CefSharp
     /// <summary>Stand-in: receives the keys pressed in the browser.</summary>
     public interface IKeyboardHandler
     {
+        /// <summary>Called before the page sees the key; true when the handler took it.</summary>
+        bool OnPreKeyEvent(IWebBrowser chromiumWebBrowser, IBrowser browser, KeyType type, int windowsKeyCode, int nativeKeyCode, CefEventFlags modifiers, bool isSystemKey, ref bool isKeyboardShortcut);
+
+        /// <summary>Called after the page had the key; true when the handler took it.</summary>
+        bool OnKeyEvent(IWebBrowser chromiumWebBrowser, IBrowser browser, KeyType type, int windowsKeyCode, int nativeKeyCode, CefEventFlags modifiers, bool isSystemKey);
     }
 
     /// <summary>Stand-in: receives what is dragged onto the browser.</summary>

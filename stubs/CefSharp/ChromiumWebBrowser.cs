@@ -7,7 +7,7 @@ using System.Windows.Controls;
 namespace CefSharp.Wpf
 {
     /// <summary>Stand-in: the browser control hosted in the render view's grid.</summary>
-    public class ChromiumWebBrowser : ContentControl
+    public class ChromiumWebBrowser : ContentControl, IWebBrowser
     {
         private readonly List<string> executedScripts = new List<string>();
 
@@ -44,6 +44,12 @@ namespace CefSharp.Wpf
         public void ExecuteScriptAsync(string script)
         {
             executedScripts.Add(script);
+        }
+
+        /// <summary>The browser behind the control.</summary>
+        public IBrowser GetBrowser()
+        {
+            return new BrowserHost(this);
         }
 
         public void ShowDevTools()

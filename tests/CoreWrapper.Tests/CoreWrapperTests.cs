@@ -85,13 +85,13 @@ namespace Selmevex.Core.CoreWrapper.Tests
             Assert.Contains(lines, line => line.Contains("<Part id") && line.Contains("name=\"Inlet\""));
             Assert.Contains(lines, line => line.Contains("<OverlayTextBox ") && line.Contains("publishedName=\"Service note\""));
             Assert.Contains("publishedName=\"Note-1\"", output);
-            // One balloon from the recipe's inspection plan, one generated for the placed GD&T.
-            Assert.Contains("type=\"InspectionBalloon\"", output);
-            Assert.Contains("type=\"InspectionBalloonAutomation\"", output);
 
             // Views, animations and the process plan belong to the recipe; the run adds them to the
             // product it worked on.
             ICadProduct product = CoreToolkitFactory.Instance.GetCadDocument().GetProduct();
+            // The generation for the placed GD&T runs after the recipe's own inspection plan and
+            // replaces it, balloon and all.
+            Assert.Equal(GdtType.InspectionBalloonAutomation, Assert.Single(product.GdtAnnotations, g => g.IsBalloon).GdtType);
             Assert.Contains(product.UserDefinedViews, view => view.Name == "Overview");
             Assert.Contains(((CadDocument)product).Animations, animation => animation.Name == "Assembly");
             Assert.Contains(product.ProcessPlanning.StepAssignments, step => step.Key == "Mount plate" && step.Value.Single().Item1.Name == "Plate");

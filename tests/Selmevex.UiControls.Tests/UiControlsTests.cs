@@ -23,7 +23,7 @@ namespace Selmevex.UiControls.Tests
     [Collection("X display")]
     public class UiControlsTests
     {
-        private static ICadProduct ReadPump([CallerFilePath] string sourceFile = "")
+        internal static ICadProduct ReadPump([CallerFilePath] string sourceFile = "")
         {
             StandardDynamicObjectTypes.Clear();
             string file = Path.Combine(Path.GetDirectoryName(sourceFile), "..", "..", "examples", "pump.cgx");
@@ -145,6 +145,45 @@ namespace Selmevex.UiControls.Tests
             Assert.Same(product.Parts.Single(p => p.Name == "Plate"), grid.SelectedObject);
             list.FocusedNode = category;
             Assert.Null(grid.SelectedObject);
+        }
+
+        [Fact]
+        public void ControlsOpenOnThePump()
+        {
+            var product = ReadPump();
+            var provider = new TreeObjectProvider(product);
+            string[] shownNodes = null;
+            using (var window = new Form { Text = "Pump", ClientSize = new System.Drawing.Size(400, 300) })
+            {
+                var tree = CreateTree(provider, new BasicSelection());
+                tree.Dock = DockStyle.Fill;
+                window.Controls.Add(tree);
+                ModalDialog.Drive<Form, DialogResult>("tree", form =>
+                {
+                    shownNodes = ((TreeList)tree.Controls[0]).Nodes.Single().Nodes.Select(n => (string)n["PublishedName"]).ToArray();
+                    form.Close();
+                }, window.ShowDialog);
+            }
+            Assert.Contains("Frame", shownNodes);
+            Assert.Contains("Plate", shownNodes);
+
+            using (var editor = new AttributeEditorForm())
+            {
+                editor.DataSource = new BindingList<AttributeRow> { new AttributeRow { AttributeDisplayName = "Material", ApplyToComponent = true } };
+                editor.AddDataConnector("Local file");
+                ModalDialog.Drive<AttributeEditorForm, DialogResult>("attribute-editor", form => ModalDialog.Click(form, "Cancel"), editor.ShowDialog);
+            }
+
+            var plate = product.Parts.Single(p => p.Name == "Plate");
+            using (var grid = new PropertyGridForm { Title = "Plate", DataSource = plate })
+            {
+                ModalDialog.Drive<PropertyGridForm, int>("property-grid", form => ModalDialog.Click(form, "OK"), () =>
+                {
+                    grid.GetUserInput();
+                    return 0;
+                });
+                Assert.True(grid.OkToApplyChanges);
+            }
         }
 
         [Fact]

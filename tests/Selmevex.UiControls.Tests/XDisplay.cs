@@ -25,7 +25,7 @@ namespace Selmevex.UiControls.Tests
             {
                 number++;
             }
-            server = Process.Start(new ProcessStartInfo("Xvfb", ":" + number + " -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false });
+            server = Process.Start(new ProcessStartInfo("Xvfb", ":" + number + " -screen 0 1280x1024x24 -nolisten tcp") { UseShellExecute = false });
             for (int wait = 0; wait < 100 && !File.Exists("/tmp/.X11-unix/X" + number); wait++)
             {
                 Thread.Sleep(50);

@@ -22,23 +22,12 @@ namespace Selmevex.Workstation.Tests
         public void DeleteACharacteristicAndClearThePlan()
         {
             // The pump project gives the plan a product with a root assembly to number balloons in.
-            CoreToolkitFactory.Instance.SetCadDocument(new CadDocument());
-            var userInput = new ProjectCommandsTests.FileUserInputService { FileToOpen = ProjectCommandsTests.Example("pump.cax") };
             var container = new CoreScriptDocument();
-            var open = new OpenProjectCommand();
-            container.AddCommand("Trans_OpenProject", open);
-            container.SetVariable(CoreScriptDocument.UserInputServiceVariable, userInput);
-            container.SetVariable("Recipe", new CadScriptDocument());
-            container.SetVariable("IsProjectSaved", true);
-            container.SetVariable("CoreSelectionList", new BasicSelection());
-            container.SetVariable("ViewSelection", new ViewSelection());
-            Assert.True(container.ExecuteCommand("Trans_OpenProject"));
-            var recipe = open.Recipe;
+            var recipe = PumpProject.Open(container, new TestUserInputService(), new BasicSelection()).Recipe;
             var product = CoreToolkitFactory.Instance.GetCadDocument().GetProduct();
             var tree = new CountingTree();
             container.AddCommand("Trans_DeleteInspectionCharacteristic", new DeleteInspectionCharacteristicCommand());
             container.AddCommand("Trans_ClearInspectionPlan", new ClearInspectionPlanCommand());
-            container.SetVariable("Recipe", recipe);
             container.SetVariable("AssemblyTreeObsolete", tree);
 
             Guid first = AddCharacteristic(recipe, product);

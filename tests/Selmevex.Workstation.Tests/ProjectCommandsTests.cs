@@ -1,14 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
-using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
-using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Framework.WebService;
 using Selmevex.Core.Workstation.LegacyCommands;
 using Xunit;
 
@@ -28,7 +24,7 @@ namespace Selmevex.Workstation.Tests
             try
             {
                 CoreToolkitFactory.Instance.SetCadDocument(new CadDocument());
-                var userInput = new FileUserInputService();
+                var userInput = new TestUserInputService();
                 var container = new CoreScriptDocument();
                 var open = new OpenProjectCommand();
                 var saveAs = new SaveProjectAsCommand();
@@ -41,19 +37,23 @@ namespace Selmevex.Workstation.Tests
                 container.SetVariable("CoreSelectionList", new BasicSelection());
                 container.SetVariable("ViewSelection", new ViewSelection());
                 container.SetVariable("IsProjectSaved", true);
+                container.SetVariable("CurrentProjectFileName", "");
 
                 // An old-style project name opens the .cax recipe and .cgx geometry beside it.
-                userInput.FileToOpen = Example("pump.cgx");
+                userInput.FileToOpen = PumpProject.Example("pump.cgx");
                 Assert.True(container.ExecuteCommand("Trans_OpenProject"));
                 Assert.True(CoreToolkitFactory.Instance.GetCadDocument().GetProduct().HasAnyData);
 
                 string saved = Path.Combine(folder, "copy.cpx");
                 userInput.FileToSaveAs = saved;
-                container.SetVariable("Recipe", open.Recipe);
+                // The opened recipe reaches the other commands through the container.
+                Assert.Same(open.Recipe, container.GetVariable("Recipe"));
                 Assert.True(container.ExecuteCommand("Trans_SaveProjectAs"));
                 Assert.True(File.Exists(Path.Combine(folder, "copy.cax")));
                 Assert.True(File.Exists(Path.Combine(folder, "copy.cgx")));
-                Assert.Equal(Path.Combine(folder, "copy.cax"), saveAs.CurrentProjectFileName);
+                // The window's title reads the saved name and state back from the container.
+                Assert.Equal(Path.Combine(folder, "copy.cax"), container.GetVariable("CurrentProjectFileName"));
+                Assert.Equal(true, container.GetVariable("IsProjectSaved"));
 
                 Assert.True(container.ExecuteCommand("Trans_NewProject"));
                 Assert.False(CoreToolkitFactory.Instance.GetCadDocument()?.GetProduct()?.HasAnyData ?? false);
@@ -69,51 +69,48 @@ namespace Selmevex.Workstation.Tests
             }
         }
 
-        /// <summary>The full path of a file in the repository's examples folder.</summary>
-        internal static string Example(string name) => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile()), "..", "..", "examples", name));
-
-        private static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = null) => path;
-
-        /// <summary>Hands out the file names set on it and fails the test on any error shown.</summary>
-        internal sealed class FileUserInputService : IUserInputService
+        [Fact]
+        public void SaveToTheCurrentProjectOrAskAndSaveAsCaxOrCgx()
         {
-            public string FileToOpen { get; set; }
+            string folder = Path.Combine(Path.GetTempPath(), "wsjobs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                File.Copy(PumpProject.Example("pump.cax"), Path.Combine(folder, "pump.cax"));
+                File.Copy(PumpProject.Example("pump.cgx"), Path.Combine(folder, "pump.cgx"));
+                var userInput = new TestUserInputService { FileToOpen = Path.Combine(folder, "pump.cax") };
+                var container = new CoreScriptDocument();
+                var open = PumpProject.Open(container, userInput, new BasicSelection());
+                container.AddCommand("Trans_SaveProject", new SaveProjectCommand());
+                container.AddCommand("Trans_SaveProjectAs", new SaveProjectAsCommand());
 
-            public string FileToSaveAs { get; set; }
+                // Plain save writes the open project's files without asking for a name.
+                File.Delete(Path.Combine(folder, "pump.cgx"));
+                container.SetVariable("CurrentProjectFileName", open.CurrentProjectFileName);
+                Assert.True(container.ExecuteCommand("Trans_SaveProject"));
+                Assert.True(File.Exists(Path.Combine(folder, "pump.cgx")));
+                Assert.Null(userInput.SuggestedName);
 
-            public bool AskYesNoQuestion(string message, string caption, bool defaultAnswer = false) => true;
+                // Without a project name, the name is asked for, suggested after the imported file.
+                container.SetVariable("CurrentProjectFileName", "");
+                userInput.FileToSaveAs = Path.Combine(folder, "asked.cax");
+                Assert.True(container.ExecuteCommand("Trans_SaveProject"));
+                Assert.Equal(".cax", Path.GetExtension(userInput.SuggestedName));
+                Assert.True(File.Exists(Path.Combine(folder, "asked.cgx")));
 
-            public void ShowErrorMessage(string message) => throw new Xunit.Sdk.XunitException(message);
-
-            public void ShowErrorMessage(string message, string caption) => throw new Xunit.Sdk.XunitException(message);
-
-            public void ShowInformationMessage(string message) { }
-
-            public void ShowWarningMessage(string message, string caption) { }
-
-            public ConfirmationResponse AskWhetherToSaveTheProjectOrCancelTheAction() => ConfirmationResponse.No;
-
-            public void BufferMessages() { }
-
-            public void FlushMessageBuffer() { }
-
-            public bool DiscardProjectErrorsMessage(string message, ECommandsDiscarded whatWasDiscarded) => false;
-
-            public bool ShouldRepairProjectWarnings(string message) => false;
-
-            public string GetFileNameForProjectToOpen() => FileToOpen;
-
-            public string GetFileNameForSaveAs(string defaultName) => FileToSaveAs;
-
-            public string GetNewName(string caption, string prompt, string defaultValue, Func<string, string> validateAction) => null;
-
-            public void GetRecipeNameToDeploy(string title, List<RecipeMetadata> existingRecipes, ref string recipeName) { }
-
-            public ICoreFingerprint GetComponent(object selection, IEnumerable<int> instanceIdConstraint) => null;
-
-            public void ShowAttributeConflicts(string message, List<AttributeUsage> conflicts) { }
-
-            public void HandlePostToolApply(IScriptOutputArgs status, bool refreshTree = false) { }
+                // Save as a recipe or a geometry name writes both files under the recipe name.
+                foreach (string name in new[] { "a.cax", "b.cgx" })
+                {
+                    userInput.FileToSaveAs = Path.Combine(folder, name);
+                    Assert.True(container.ExecuteCommand("Trans_SaveProjectAs"));
+                    string stem = Path.Combine(folder, Path.GetFileNameWithoutExtension(name));
+                    Assert.True(File.Exists(stem + ".cax") && File.Exists(stem + ".cgx"));
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

@@ -19,7 +19,7 @@ using Browser = Selmevex.Core.Component.Render.Implementation.Toolkits.Browser;
 namespace Selmevex.Core.Component.UI.Implementation.CommonControls.Render
 {
     /// Warning: RenderView is heavy weight code. RenderView has wide ranging direct access to other UI regions without abstractions.
-    public class RenderView : ICoreRenderer, INotifyPropertyChanged, ITestBrowserExternalProcessRenderView
+    public partial class RenderView : ICoreRenderer, INotifyPropertyChanged, ITestBrowserExternalProcessRenderView
     {
         /// <summary>
         /// Wraps a browser-hosted renderer and turns its picks and callbacks into selection changes

@@ -694,7 +694,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                 // created.
                 deleteArgs.DeleteAction = EPartDeletionMode.OnlyDeleteOccurrence;
                 deleteArgs.Fingerprint = instanceToDelete.Fingerprint;
-                resultArgs = ExecuteSingleCommand(deleteArgs);
+                resultArgs = BuildCadRefreshController().ModifyAndRegenerate(deleteArgs, new List<ICadEntity> { instanceToDelete }, EStickerType.SyntheticArgs, ECadCommandType.Modify, recipe);
             }
 
             return resultArgs;

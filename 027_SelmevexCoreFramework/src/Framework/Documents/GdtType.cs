@@ -72,11 +72,13 @@ namespace Selmevex.Core.Framework.Documents
         GDT_MARKUP,
         GDT_MARKUP_TEXT,
         GDT_MARKUP_LEADER,
-        InspectionBalloon,
-        InspectionBalloonAutomation,
+        // The inspection plan's balloons (manual and generated) are the balloon kinds IsBalloon
+        // tells apart; the values after them stay as they were.
+        InspectionBalloon = GDT_BALLOON,
+        InspectionBalloonAutomation = GDT_AUXILIARY_BALLOON,
 
         // Curve-like annotations
-        FilletRadius,
+        FilletRadius = GDT_MARKUP_LEADER + 3,
         StylizedCurve,
 
         // Dimensions whose witness lines are drawn as separate helper geometry

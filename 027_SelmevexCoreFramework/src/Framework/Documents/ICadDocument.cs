@@ -25,6 +25,9 @@ namespace Selmevex.Core.Framework.Documents
     {
         int Id { get; }
 
+        /// <summary>Turns entity ids written as text into selectable items.</summary>
+        EntitySolutions Solutions { get; }
+
         Version Version { get; }
 
         ICadEntity Workspace { get; }

@@ -40,9 +40,35 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         public Guid ParentId { get; }
 
-        public IEnumerable<InspectionPlanningRecordAssociation> Associations { get; set; }
+        private IEnumerable<InspectionPlanningRecordAssociation> associations;
+        private InspectionPlanningDetails details;
 
-        public InspectionPlanningDetails Details { get; set; }
+        /// <summary>
+        /// Setting them raises the heavyweight counter, so the next evaluation resolves them again.
+        /// They are kept as a list: callers hand in queries over the live selection.
+        /// </summary>
+        public IEnumerable<InspectionPlanningRecordAssociation> Associations
+        {
+            get { return associations; }
+            set
+            {
+                associations = value?.ToList();
+                HeavyweightUpdateCounter++;
+            }
+        }
+
+        /// <summary>
+        /// Setting them raises the lightweight counter, so the next evaluation takes them over.
+        /// </summary>
+        public InspectionPlanningDetails Details
+        {
+            get { return details; }
+            set
+            {
+                details = value;
+                LightweightUpdateCounter++;
+            }
+        }
 
         /// <summary>
         /// Gets or sets the balloon position the user chose, or null to place it automatically.

@@ -121,6 +121,19 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
             return FromText(dataType, text);
         }
 
+        /// <summary>
+        /// Reads a value of the given type from its text, as ConvertValueFromXml reads an
+        /// element's content: null when isNull, the empty text when isEmptyElement.
+        /// </summary>
+        public static object ConvertValueFromXml(Type dataType, string text, bool isNull, bool isEmptyElement)
+        {
+            if (isNull)
+            {
+                return null;
+            }
+            return FromText(dataType, isEmptyElement ? string.Empty : text);
+        }
+
         internal static string ToText(Type type, object value)
         {
             if (type == typeof(string) || type == typeof(object))

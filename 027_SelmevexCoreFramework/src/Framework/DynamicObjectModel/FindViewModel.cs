@@ -41,14 +41,16 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
 
         public Func<FindViewQueryStatement> AddQueryStatement { get; set; }
 
-        private Visibility relationshipVisibility;
+        // Kept as its number, so the view model loads where the WPF assemblies are absent (the
+        // find logic runs headless in tests).
+        private int relationshipVisibility;
 
         public Visibility RelationshipVisibility
         {
-            get { return relationshipVisibility; }
+            get { return (Visibility)relationshipVisibility; }
             set
             {
-                relationshipVisibility = value;
+                relationshipVisibility = (int)value;
                 OnPropertyChanged();
             }
         }

@@ -33,5 +33,22 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         public bool Not { get; set; }
 
         public string SearchText { get; set; }
+
+        /// <summary>
+        /// Equal when every part of the condition is, so a copied query equals its original and
+        /// only a changed condition counts as a change of the query.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as QueryToken;
+            return other != null && Equals(ObjectTypeId, other.ObjectTypeId) && Equals(Lbaid, other.Lbaid) &&
+                   Equals(ColumnSpecification, other.ColumnSpecification) && Operator == other.Operator &&
+                   Relationship == other.Relationship && Not == other.Not && string.Equals(SearchText, other.SearchText, StringComparison.Ordinal);
+        }
+
+        public override int GetHashCode()
+        {
+            return (ObjectTypeId?.GetHashCode() ?? 0) ^ (SearchText?.GetHashCode() ?? 0);
+        }
     }
 }

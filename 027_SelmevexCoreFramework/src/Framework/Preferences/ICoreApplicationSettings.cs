@@ -25,5 +25,8 @@ namespace Selmevex.Core.Framework.Preferences
 
         /// <summary>Reads the stored values again, dropping unsaved changes.</summary>
         void Reload();
+
+        /// <summary>Stores the current values.</summary>
+        void Save();
     }
 }

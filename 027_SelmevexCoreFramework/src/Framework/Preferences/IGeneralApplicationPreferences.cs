@@ -3,7 +3,7 @@ using System;
 namespace Selmevex.Core.Framework.Preferences
 {
     /// <summary>The workstation's general settings: the automation server and how to log in to it.</summary>
-    public interface IGeneralApplicationPreferences
+    public partial interface IGeneralApplicationPreferences
     {
         /// <summary>The server's base address (its web API is under /coreservice).</summary>
         Uri SelmevexCoreServerUrl { get; }

@@ -163,7 +163,9 @@ namespace Selmevex.Core.Framework.Utility
             CommandExecuting?.Invoke(this, args);
             try
             {
-                return coreCommand.Execute(userInputService, new ProgressTracker(), commandParameter);
+                bool executed = coreCommand.Execute(userInputService, new ProgressTracker(), commandParameter);
+                Pull(command);
+                return executed;
             }
             catch (Exception e) when (userInputService != null)
             {
@@ -232,6 +234,28 @@ namespace Selmevex.Core.Framework.Utility
             }
 
             binding.Property.SetValue(binding.Command, value);
+            binding.Pushed = true;
+            binding.PushedValue = value;
+        }
+
+        /// <summary>
+        /// Carries back what the command changed in its inputs (IsProjectSaved,
+        /// CurrentProjectFileName, the opened Recipe...) to the variables they are bound to, so the
+        /// window and the other commands see it.
+        /// </summary>
+        private void Pull(ICommand command)
+        {
+            foreach (ParameterBinding binding in bindings.Where(b => ReferenceEquals(b.Command, command) && b.Pushed && b.Property.GetGetMethod() != null).ToList())
+            {
+                object value = binding.Property.GetValue(command);
+                if (!Equals(value, binding.PushedValue))
+                {
+                    foreach (string variableName in binding.VariableNames.Where(variables.ContainsKey).ToList())
+                    {
+                        SetVariable(variableName, variables[variableName].Type, value);
+                    }
+                }
+            }
         }
 
         private sealed class Variable
@@ -267,6 +291,10 @@ namespace Selmevex.Core.Framework.Utility
             public List<string> VariableNames { get; }
 
             public bool IsOptional { get; }
+
+            public bool Pushed { get; set; }
+
+            public object PushedValue { get; set; }
         }
     }
 }

@@ -47,7 +47,6 @@ namespace Selmevex.Core.Framework.Utility
         // Kinds that have no recipe command of their own.
         None,
         All,
-        UNKNOWN,
         Add,
         AddQuery,
         Modify,
@@ -55,23 +54,12 @@ namespace Selmevex.Core.Framework.Utility
         Expand,
         Graphic,
         ImportedView,
-        IMPORT_COMPONENT,
-        CollapsedInstance,
-        CameraUpdate,
         CAD_COMMAND_ADD_VIEW,
-        E_CCMD_EXPORT_OBJECT,
-        E_CCMD_OCD_EXPORT,
-        InspectionAutomation,
-        InspectionQcs,
-        GenerateSamplingPlanOnQuery,
-        Synchronous,
-        Asynchronous,
         TopAssemblyLoad,
         PreLoadAssemblyOccurrence,
         PreGetModelSummary,
         PreExportObjectModel,
         RibbonCloseCad,
-        ChangeAttributesOnEntity,
         ALIGN_STRUCT,
         cctTessellate,
         cctSimplify,
@@ -92,6 +80,8 @@ namespace Selmevex.Core.Framework.Utility
         RestructureProductAssemblyOnly = RestructureProduct,
         Delete = DeleteParts,
         Collapse = CollapseAssembly,
+        // The delete of an instance replays through the collapse step.
+        CollapsedInstance = CollapseAssembly,
         TessellateBounds = AddCharm,
         CollectSections = AddOverlayTextBox,
         Shift = ProcessPlanning,
@@ -102,13 +92,34 @@ namespace Selmevex.Core.Framework.Utility
         AnimationCommand = Animation,
         Animations = Animation,
         CAD_COMMAND_ANIMATION = Animation,
+        /// <summary>The frames' views of the animation sequences changed (AnimationSequenceHideShowChanger).</summary>
+        CameraUpdate = Animation,
         QueryCmd = Query,
         Queries = Query,
         InspectionPlanningCmd = InspectionPlanning,
         GenerateInspectionCharacteristic = Inspection,
+        // The inspection planning tab and its commands name the query's generate action so.
+        InspectionAutomation = Inspection,
+        GenerateSamplingPlanOnQuery = Inspection,
         AddAttributes = ChangeAttributes,
         ChangeAttributesCmd = ChangeAttributes,
+        // A change of one entity's attributes replays through the change-attributes step.
+        ChangeAttributesOnEntity = ChangeAttributes,
         Facet = Tessellate,
-        GeometricRelationship = Invalid
+        GeometricRelationship = Invalid,
+
+        // The workstation's refresh names: the import step (UNKNOWN is where a whole refresh starts
+        // reading the imports again), the export step, and the last step before the exports (a
+        // refresh of the imports that leaves the export files alone).
+        UNKNOWN = Import,
+        IMPORT_COMPONENT = Import,
+        E_CCMD_EXPORT_OBJECT = Export,
+        E_CCMD_OCD_EXPORT = InvokeContextCommand,
+
+        // The inspector's tabs: inspection planning, and process planning, whose changes to the
+        // animation sequences replay through the animation step.
+        InspectionQcs = InspectionPlanning,
+        Asynchronous = ProcessPlanning,
+        Synchronous = Animation
     }
 }

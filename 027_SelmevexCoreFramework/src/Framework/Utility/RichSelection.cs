@@ -146,6 +146,8 @@ namespace Selmevex.Core.Framework.Utility
         public IEnumerable<ICadEntity> GetEntities(DynamicObjectTypeId objectTypeId)
         {
             var entities = ResolvedEntities.ToList();
+            // A selected occurrence also stands for its component and its instance.
+            entities.AddRange(GetComponentOccurrences().SelectMany(o => new ICadEntity[] { o.DagComponent, o.Instance }).Where(e => e != null).ToList());
             if (IsWorkspaceSelected && product?.Workspace != null)
             {
                 entities.Add(product.Workspace);

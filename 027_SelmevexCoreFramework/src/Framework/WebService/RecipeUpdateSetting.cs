@@ -10,7 +10,7 @@ namespace Selmevex.Core.Framework.WebService
     {
         /// <summary>
         /// The command type named (case-insensitive); an empty name means every type and an
-        /// unknown one <see cref="ECadCommandType.UNKNOWN"/>, which matches no action.
+        /// unknown one <see cref="ECadCommandType.Invalid"/>, which matches no action.
         /// </summary>
         public static ECadCommandType GetActionType(string actionType)
         {
@@ -21,7 +21,7 @@ namespace Selmevex.Core.Framework.WebService
 
             return Enum.TryParse(actionType.Trim(), true, out ECadCommandType type) && Enum.IsDefined(typeof(ECadCommandType), type)
                 ? type
-                : ECadCommandType.UNKNOWN;
+                : ECadCommandType.Invalid;
         }
     }
 }

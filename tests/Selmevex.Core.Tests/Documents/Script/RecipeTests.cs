@@ -150,7 +150,7 @@ namespace Selmevex.Core.Tests.Documents.Script
         [InlineData("Plate", EPartDeletionMode.Erase, EExecuteType.Create, "Plate.1")]
         [InlineData("root", EPartDeletionMode.Erase, EExecuteType.Create, "Bolt.1,Plate.1")]
         [InlineData("Bolt", EPartDeletionMode.Erase, EExecuteType.Create, "Bolt.1,Plate.1")]
-        [InlineData("Plate", EPartDeletionMode.Hidden, EExecuteType.Create, "")]
+        [InlineData("Plate", EPartDeletionMode.LogicalMove, EExecuteType.Create, "")]
         [InlineData("Plate", EPartDeletionMode.Erase, EExecuteType.KeepModel, "")]
         public void DeleteErasesOrRestoresTheTargetInstances(string target, EPartDeletionMode mode, EExecuteType executeMode, string deleted)
         {

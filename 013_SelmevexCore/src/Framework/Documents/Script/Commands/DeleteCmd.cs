@@ -54,7 +54,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                     }
                     else
                     {
-                        Delete(isRoot, lastKnownEntity, dArgs.DeleteAction == EPartDeletionMode.Erase);
+                        Delete(isRoot, lastKnownEntity, dArgs.DeleteAction == EPartDeletionMode.Erase || dArgs.DeleteAction == EPartDeletionMode.DeleteRecord);
                     }
                 }
 

@@ -10,12 +10,13 @@ namespace Selmevex.Core.Component.UI.Implementation.DataObjects
 {
     /// <summary>
     /// The assembly tree's model built from a product: one node per component occurrence, and
-    /// under each a "GD&amp;T" and a "Views" folder holding its GD&amp;T and view occurrences.
+    /// under each a "GD&amp;T" and a "Views" folder holding its GD&amp;T and view occurrences (and
+    /// folders of its supplemental geometry and text boxes, when it has any).
     /// TreeObjects is the flat list the tree control binds to (ID and ParentID link the nodes).
     /// </summary>
-    public class TreeObjectProvider : ITreeObjectProvider
+    public partial class TreeObjectProvider : ITreeObjectProvider
     {
-        private readonly ICadProduct product;
+        private ICadProduct product;
         private readonly Dictionary<int, ITreeObject> byId = new Dictionary<int, ITreeObject>();
         private int pauseCount;
         private int nextFolderId;
@@ -156,6 +157,8 @@ namespace Selmevex.Core.Component.UI.Implementation.DataObjects
             Add(node);
             AddFolder("GD&T", node, occurrence.GdtNodes);
             AddFolder("Views", node, occurrence.ViewNodes);
+            AddFolder("Supplemental Geometry", node, occurrence.SupplementalGeometryNodes);
+            AddFolder("Text Boxes", node, occurrence.OverlayTextBoxNodes);
             var assemblyOccurrence = occurrence as ICadAssemblyOccurrence;
             if (assemblyOccurrence != null)
             {

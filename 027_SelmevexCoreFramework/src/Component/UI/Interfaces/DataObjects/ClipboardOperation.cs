@@ -3,11 +3,16 @@ using System.Collections.Generic;
 
 namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
 {
+    /// <summary>
+    /// How the occurrences came onto the clipboard. The copy and cut commands record the
+    /// "Instances" names and the paste commands and the tree read the short ones: they are the
+    /// same operations.
+    /// </summary>
     public enum ClipboardOperation
     {
         Copy,
-        CopyInstances,
         Cut,
-        CutInstances
+        CopyInstances = Copy,
+        CutInstances = Cut
     }
 }

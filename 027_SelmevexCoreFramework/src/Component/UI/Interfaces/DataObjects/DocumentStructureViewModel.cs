@@ -14,7 +14,9 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
     public class DocumentStructureViewModel : INotifyPropertyChanged
     {
         private int selectedNodeId = -1;
-        private Color highlightColor;
+        // Boxed, so the view model's type loads where the WPF assemblies are absent (the find
+        // controller that holds it runs headless in tests).
+        private object highlightColor;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -41,7 +43,7 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
 
         public Color HighlightColor
         {
-            get { return highlightColor; }
+            get { return highlightColor is Color color ? color : default(Color); }
             set
             {
                 highlightColor = value;

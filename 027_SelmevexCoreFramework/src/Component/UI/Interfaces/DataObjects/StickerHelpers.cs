@@ -20,7 +20,6 @@ namespace Selmevex.Core.Component.UI.Interfaces.DataObjects
                 case ECadCommandType.CollapseAssembly:
                     return ActionFlags.Collapse;
                 case ECadCommandType.ChangeAttributes:
-                case ECadCommandType.ChangeAttributesOnEntity:
                     return ActionFlags.ChangeAttributes;
                 case ECadCommandType.Tessellate:
                 case ECadCommandType.cctTessellate:
