@@ -12,6 +12,7 @@ using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Project;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Factory;
+using Selmevex.Core.Framework.Formats;
 using Selmevex.Core.Framework.Toolkits;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Workstation;
@@ -192,6 +193,28 @@ namespace Selmevex.Workstation.Tests
             Assert.Equal("", new ExportFileStrategy(null, Item(exportArgs), recipe, container, userInput, formats).ErrorText);
         }
 
+        [Fact]
+        public void ImportIntoAnOpenProjectReplaysTheLaterStepsOverTheNewParts()
+        {
+            // A second file brings a shim into the open pump project, whose recipe gives every
+            // occurrence the data connector's "Type" attribute in the step after the imports. (A
+            // .cgx import goes into a new document, dropped when one is open, so the shim comes
+            // through a format that reads into the open product as the CAD formats do.)
+            PumpProject.Open(container, userInput, new BasicSelection(), viewSelection);
+            string shim = Path.Combine(folder, "shim" + PartFileFormat.Extension);
+            const string entity = "isNew=\"True\" numberOfVariants=\"1\" activeVariant=\"0\" refreshStatusCode=\"1\" timestamp=\"1\" actionId=\"1\" signature=\"-1 0 0 0 0 0 0\" Layer=\"\"";
+            File.WriteAllText(shim, "<CgxFileFormat><Version>4.6.2.22683</Version><Product>"
+                + "<Assembly id=\"901\" name=\"root\" publishedName=\"root\" originalPublishedName=\"root\" componentRefIds=\"902\" " + entity + " />"
+                + "<Instance id=\"902\" name=\"Shim.1\" publishedName=\"Shim.1\" originalPublishedName=\"Shim.1\" referencedEntityId=\"903\" originalReferencedEntityId=\"903\" transform=\"1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1\" " + entity + " />"
+                + "<Part id=\"903\" name=\"Shim\" publishedName=\"Shim\" originalPublishedName=\"Shim\" color=\"0.7 0.7 0.7\" bbox=\"\" isPartActuallyABody=\"False\" v=\"2\" " + entity + " /></Product></CgxFileFormat>");
+            importView.Choice = shim;
+            Run("Trans_ImportFile");
+
+            ICadPart part = CoreToolkitFactory.Instance.GetCadDocument().GetProduct().AllEntities.OfType<ICadPart>().Single(p => p.Name == "Shim");
+            Assert.Contains(part.ObjectType.Attributes, a => a.Id.Name == "Type" && part.GetAttributeValueAsText(a.Id) == "Occurrence");
+            Assert.Empty(userInput.Errors);
+        }
+
         /// <summary>Runs a command of the container; it must run, and any error shown is named.</summary>
         private void Run(string command) => Assert.True(container.ExecuteCommand(command), command + " did not run. " + string.Join(" | ", userInput.Errors));
 
@@ -230,6 +253,23 @@ namespace Selmevex.Workstation.Tests
             }
 
             public void ShowError(string errorMessage) => throw new Xunit.Sdk.XunitException(errorMessage);
+        }
+
+        /// <summary>
+        /// A CAD format as the workstation's readers are: reads its file into the open product.
+        /// Its files hold cached geometry under another extension.
+        /// </summary>
+        public sealed class PartFileFormat : CgxFileFormat
+        {
+            public const string Extension = ".cgxpart";
+
+            public override FormatId Id { get; } = new FormatId(Guid.NewGuid(), "PartFileFormat");
+
+            public override string GetPopularName() => "Part file";
+
+            public override string[] GetImportSupportedFileExtensions() => new[] { Extension };
+
+            public override string[] GetExportSupportedFileExtensions() => new string[0];
         }
 
         /// <summary>The 3D view: records the names of the members called on it.</summary>

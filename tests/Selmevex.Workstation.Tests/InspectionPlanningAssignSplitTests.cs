@@ -128,6 +128,28 @@ namespace Selmevex.Workstation.Tests
             Assert.True(ws.Tree.TreeObjects.RaiseListChangedEvents);
         }
 
+        [Fact]
+        public void ClearASelectedGeneratedCharacteristic()
+        {
+            var ws = Planning.Open();
+            var container = ws.App.CommandContainer;
+            // The pump's generation on the position tolerance drew the plan's generated balloon.
+            var generated = ws.Product.InspectionPlanning.InspectionPlan.Single(r => r.Associations.Contains(ws.GdtOccurrence("Position")));
+            ws.Selection.Add(RichSelection.MakeSelectedItemFromOccurrence(ws.BalloonOccurrence(generated.Id)));
+
+            Assert.True(container.ExecuteCommand("Trans_ClearGenerateInspectionCharacteristicAction"));
+
+            // The plan was regenerated from the manual records alone: the generated
+            // characteristic and its balloon are gone, the manual flatness is back.
+            Assert.DoesNotContain(ws.Product.InspectionPlanning.InspectionPlan, r => r.Id == generated.Id);
+            Assert.DoesNotContain(ws.Product.AllNonComponentOccurrences.OfType<ICadGdtOccurrence>(), o => o.Gdt.Name == generated.Id.ToString());
+            var manual = ws.Product.InspectionPlanning.InspectionPlan.Single();
+            // A manual balloon is no generated characteristic: clearing it is not offered.
+            ws.Selection.Clear();
+            ws.Selection.Add(RichSelection.MakeSelectedItemFromOccurrence(ws.BalloonOccurrence(manual.Id)));
+            Assert.False(container.ExecuteCommand("Trans_ClearGenerateInspectionCharacteristicAction"));
+        }
+
         /// <summary>Two 10 mm squares 10 mm apart in the XY plane, faces 1 and 2, sharing no edge.</summary>
         private static PartMesh TwoSquares()
         {

@@ -22,10 +22,11 @@ namespace Selmevex.Core.Framework.Documents
         CircularRunOut,
         TotalRunOut,
         RunoutFace,
-        AssemblyConital,
+        // 12 stays unused: AssemblyConital, which stood here, is a name of the generated balloon
+        // kind below.
 
         // Datums
-        DATUM_FEATURE,
+        DATUM_FEATURE = RunoutFace + 2,
         DATUM_IDENTIFIER,
         DATUM_TARGET,
         DatumFeatureSymbol,
@@ -73,9 +74,11 @@ namespace Selmevex.Core.Framework.Documents
         GDT_MARKUP_TEXT,
         GDT_MARKUP_LEADER,
         // The inspection plan's balloons (manual and generated) are the balloon kinds IsBalloon
-        // tells apart; the values after them stay as they were.
+        // tells apart; the values after them stay as they were. AssemblyConital is the name the
+        // command clearing generated characteristics gives the generated balloons.
         InspectionBalloon = GDT_BALLOON,
         InspectionBalloonAutomation = GDT_AUXILIARY_BALLOON,
+        AssemblyConital = GDT_AUXILIARY_BALLOON,
 
         // Curve-like annotations
         FilletRadius = GDT_MARKUP_LEADER + 3,

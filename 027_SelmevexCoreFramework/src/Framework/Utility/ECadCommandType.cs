@@ -60,7 +60,6 @@ namespace Selmevex.Core.Framework.Utility
         PreGetModelSummary,
         PreExportObjectModel,
         RibbonCloseCad,
-        ALIGN_STRUCT,
         cctTessellate,
         cctSimplify,
         cctDefeaturePart,
@@ -115,6 +114,8 @@ namespace Selmevex.Core.Framework.Utility
         IMPORT_COMPONENT = Import,
         E_CCMD_EXPORT_OBJECT = Export,
         E_CCMD_OCD_EXPORT = InvokeContextCommand,
+        // An import into an open project replays the later steps up to here, leaving the export files alone.
+        ALIGN_STRUCT = InvokeContextCommand,
 
         // The inspector's tabs: inspection planning, and process planning, whose changes to the
         // animation sequences replay through the animation step.

@@ -83,6 +83,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 return CoreOutputArgs.Fail(errorMessage);
             }
 
+            // What was read belongs to this import (ImportCmd counts an import without its entities as empty).
+            foreach (ICadEntity entity in read.GetProduct().AllEntities)
+            {
+                entity.ActionId = importActionId;
+            }
             bool wasEmpty = cadDocument.GetProduct().AssemblyCount == 0;
             if (read.GetProduct().RootAssembly != null)
             {
