@@ -23,7 +23,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 	/// </summary>
 	public partial class ProEngineerAdvancedFileFormat : CadFileFormat
 	{
-		private const string ProToolkitTranslatorName = "CoreProETranslator.exe";
 		private const string LicensingMutexName = "Selmevex Creo Application";
 		private const string DefaultParametricExe = @"Parametric\bin\parametric.exe";
 		private const int TranslatorTimeoutMinutes = 60;
@@ -33,7 +32,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 		/// </summary>
 		private static string GetProToolkitTranslatorName()
 		{
-			return ProToolkitTranslatorName;
+			return "CoreProETranslator.exe";
 		}
 
 		/// <summary>

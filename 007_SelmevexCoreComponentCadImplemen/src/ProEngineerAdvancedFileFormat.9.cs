@@ -28,7 +28,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// The path is built by string concatenation and ends with a separator, so file names can
         /// be appended to it directly. It assumes the core temp path also ends with a separator.
         /// </summary>
-        private static readonly string TempFolderPath = ApplicationInfo.GetSelmevexCoreTempDirectoryPath() + "ProETemp" + Path.DirectorySeparatorChar;
+        private static readonly string TempFolderPath = ApplicationInfo.GetSelmevexCoreTempDirectoryPath() + @"ProETemp\";
         private static readonly string ToolkitExeLocation = CoreFileUtility.GetFormatPath();
         /// <summary>
         /// These collections are static, so they are shared by every instance of this format and by

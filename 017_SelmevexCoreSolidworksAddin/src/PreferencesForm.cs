@@ -14,7 +14,6 @@ namespace Selmevex.Core.Solidworks.Addin
 	{
 		private readonly ObjectOrderViewModel objectOrderViewModel = new ObjectOrderViewModel();
 		private Color sceneBackgroundColor;
-		private int[] customColors;
 
 		public PreferencesForm()
 		{
@@ -68,11 +67,7 @@ namespace Selmevex.Core.Solidworks.Addin
 		}
 
 		/// <summary>The colour dialog's custom colours, kept between sessions.</summary>
-		public int[] CustomColors
-		{
-			get { return customColors; }
-			set { customColors = value; }
-		}
+		public int[] CustomColors { get; set; }
 
 		/// <summary>
 		/// The sections in the order of the list, as "SectionId,attach,embed;..." (the text that
@@ -120,12 +115,12 @@ namespace Selmevex.Core.Solidworks.Addin
 		{
 			using (var dialog = new ColorDialog { Color = SceneBackgroundColor, FullOpen = true })
 			{
-				if (customColors != null)
-					dialog.CustomColors = customColors;
+				if (CustomColors != null)
+					dialog.CustomColors = CustomColors;
 				if (dialog.ShowDialog(this) != DialogResult.OK)
 					return;
 				SceneBackgroundColor = dialog.Color;
-				customColors = dialog.CustomColors;
+				CustomColors = dialog.CustomColors;
 			}
 		}
 	}

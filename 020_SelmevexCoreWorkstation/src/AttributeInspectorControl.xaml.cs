@@ -36,6 +36,14 @@ namespace Selmevex.Core.Workstation
         public void AddViewModel(AttributeViewModel viewModel)
         {
             var grid = new DataGrid { ItemsSource = viewModel.Rows, AutoGenerateColumns = true };
+            // A typed value goes through the inspector, which marks the row and reports the edit.
+            grid.CellEditEnding += (sender, e) =>
+            {
+                if (e.EditAction == DataGridEditAction.Commit && e.EditingElement is TextBox text && e.Row.Item is AttributeEditorRow row)
+                {
+                    viewModel.OnValueEdited(row.FieldName, text.Text);
+                }
+            };
             InspectorTabs.Items.Add(new TabItem { Header = viewModel.ObjectTypeDisplayName, DataContext = viewModel, Content = grid });
         }
 

@@ -74,20 +74,6 @@ namespace Selmevex.Core.Server.Daemon
             return null;
         }
 
-        /// <summary>
-        /// The number of requests waiting for a run slot.
-        /// </summary>
-        public static int WaitingCount
-        {
-            get
-            {
-                lock (syncRoot)
-                {
-                    return waiting.Count;
-                }
-            }
-        }
-
         private static void StartWaiting()
         {
             lock (syncRoot)

@@ -24,14 +24,12 @@ namespace Selmevex.Core.Solidworks.Addin.Example
     public static class Program
     {
         private const string StreamName = "SELMEVEX-ANNOTATIONVIZDATA";
-        private static string screenshotFile;
 
         [STAThread]
         public static int Main(string[] args)
         {
             string work = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(Path.GetTempPath(), "swaddin-example");
             Directory.CreateDirectory(work);
-            screenshotFile = Path.Combine(work, "PreferencesForm.png");
             string install = Install(work);
             Console.WriteLine("Workstation installed for the add-in at " + install);
 
@@ -289,8 +287,8 @@ namespace Selmevex.Core.Solidworks.Addin.Example
         }
 
         /// <summary>
-        /// Answers the dialogs as the user: takes a screenshot of the preferences, ticks "Attach
-        /// STEP file" and presses OK; closes message boxes.
+        /// Answers the dialogs as the user: ticks "Attach STEP file" in the preferences and presses
+        /// OK; closes message boxes.
         /// </summary>
         private static Timer StartUserHelper()
         {
@@ -301,7 +299,6 @@ namespace Selmevex.Core.Solidworks.Addin.Example
                 {
                     if (form is PreferencesForm preferences && preferences.Visible)
                     {
-                        Screenshot(screenshotFile);
                         preferences.AttachStepFileToPdf = true;
                         ((Button)preferences.AcceptButton).PerformClick();
                     }
@@ -314,21 +311,6 @@ namespace Selmevex.Core.Solidworks.Addin.Example
             };
             timer.Start();
             return timer;
-        }
-
-        private static void Screenshot(string file)
-        {
-            try
-            {
-                Application.DoEvents();
-                var process = Process.Start("import", "-window root \"" + file + "\"");
-                process.WaitForExit();
-                Console.WriteLine("  screenshot: " + file);
-            }
-            catch (System.ComponentModel.Win32Exception)
-            {
-                Console.WriteLine("  no screenshot tool (import) found");
-            }
         }
     }
 }

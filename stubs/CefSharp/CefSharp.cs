@@ -1,6 +1,5 @@
 // Stand-in for the embedded browser library's core types (handlers, settings, script binding).
 using System;
-using System.Collections.Generic;
 
 namespace CefSharp
 {
@@ -48,28 +47,13 @@ namespace CefSharp
         public bool LegacyBindingEnabled { get; set; }
     }
 
-    /// <summary>Stand-in: the objects the page's script can call, by name.</summary>
+    /// <summary>Stand-in: the objects the page's script can call, by name; there is no page to call them.</summary>
     public class JavascriptObjectRepository
     {
-        private readonly Dictionary<string, object> objects = new Dictionary<string, object>();
-
         public JavascriptBindingSettings Settings { get; } = new JavascriptBindingSettings();
 
         public void Register(string name, object objectToBind, bool isAsync, BindingOptions options)
         {
-            objects[name] = objectToBind;
-        }
-
-        public bool IsBound(string name)
-        {
-            return objects.ContainsKey(name);
-        }
-
-        /// <summary>The object registered under the name, or null.</summary>
-        public object Get(string name)
-        {
-            object bound;
-            return objects.TryGetValue(name, out bound) ? bound : null;
         }
     }
 }

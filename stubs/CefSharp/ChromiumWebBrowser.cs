@@ -1,20 +1,13 @@
-// Stand-in for the embedded browser library's WPF control: a plain control that records the
-// scripts sent to its page (no page runs here).
+// Stand-in for the embedded browser library's WPF control: a plain control with no page engine, so
+// scripts sent to the page go nowhere.
 using System;
-using System.Collections.Generic;
 using System.Windows.Controls;
 
 namespace CefSharp.Wpf
 {
     /// <summary>Stand-in: the browser control hosted in the render view's grid.</summary>
-    public class ChromiumWebBrowser : ContentControl, IWebBrowser
+    public class ChromiumWebBrowser : ContentControl, IWebBrowser, IBrowser
     {
-        private readonly List<string> executedScripts = new List<string>();
-
-        public ChromiumWebBrowser()
-        {
-        }
-
         public event EventHandler<LoadingStateChangedEventArgs> LoadingStateChanged;
 
         public IKeyboardHandler KeyboardHandler { get; set; }
@@ -23,33 +16,22 @@ namespace CefSharp.Wpf
 
         public JavascriptObjectRepository JavascriptObjectRepository { get; } = new JavascriptObjectRepository();
 
-        /// <summary>The page address.</summary>
-        public string Address { get; set; }
-
-        /// <summary>The scripts sent to the page, in order.</summary>
-        public IList<string> ExecutedScripts
+        /// <summary>Loads the page again; the load ends at once (there is no page engine).</summary>
+        public void Reload(bool ignoreCache)
         {
-            get { return executedScripts; }
-        }
-
-        /// <summary>Loads the address; the load ends at once (there is no page engine).</summary>
-        public void Load(string address)
-        {
-            Address = address;
             LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(true));
             LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(false));
         }
 
-        /// <summary>Sends a script to the page without waiting for it.</summary>
+        /// <summary>Sends a script to the page without waiting for it; there is no page to run it.</summary>
         public void ExecuteScriptAsync(string script)
         {
-            executedScripts.Add(script);
         }
 
-        /// <summary>The browser behind the control.</summary>
+        /// <summary>The browser behind the control: the control itself.</summary>
         public IBrowser GetBrowser()
         {
-            return new BrowserHost(this);
+            return this;
         }
 
         public void ShowDevTools()

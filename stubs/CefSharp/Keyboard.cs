@@ -7,10 +7,7 @@ namespace CefSharp
     /// <summary>Stand-in: the kind of a key event.</summary>
     public enum KeyType
     {
-        RawKeyDown,
-        KeyDown,
-        KeyUp,
-        Char
+        RawKeyDown
     }
 
     /// <summary>Stand-in: the modifier keys held during a key event.</summary>
@@ -33,21 +30,5 @@ namespace CefSharp
     public interface IBrowser
     {
         void Reload(bool ignoreCache);
-    }
-
-    /// <summary>Stand-in: the browser of the WPF control; a reload loads the control's address again.</summary>
-    public class BrowserHost : IBrowser
-    {
-        private readonly Wpf.ChromiumWebBrowser control;
-
-        public BrowserHost(Wpf.ChromiumWebBrowser control)
-        {
-            this.control = control;
-        }
-
-        public void Reload(bool ignoreCache)
-        {
-            control.Load(control.Address);
-        }
     }
 }

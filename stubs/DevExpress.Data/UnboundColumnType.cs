@@ -8,11 +8,6 @@ namespace DevExpress.Data
     public enum UnboundColumnType
     {
         Bound,
-        Integer,
-        Decimal,
-        DateTime,
-        String,
-        Boolean,
-        Object
+        Boolean
     }
 }

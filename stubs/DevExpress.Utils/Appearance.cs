@@ -56,16 +56,13 @@ namespace DevExpress.Utils
     public enum HorzAlignment
     {
         Default,
-        Near,
-        Center,
         Far
     }
 
     public enum WordWrap
     {
         Default,
-        Wrap,
-        NoWrap
+        Wrap
     }
 
     /// <summary>

@@ -8,59 +8,29 @@ using System.Windows.Forms;
 namespace DevExpress.Utils.Menu
 {
     /// <summary>
-    /// One menu entry; Click runs when it is chosen.
+    /// A menu entry with a check mark; the handler runs, with this entry as sender, when it is chosen.
     /// </summary>
-    public class DXMenuItem
+    public class DXMenuCheckItem
     {
-        public DXMenuItem(string caption, EventHandler click)
-        {
-            Caption = caption;
-            Click = click;
-        }
+        private readonly string caption;
+        private readonly bool check;
+        private readonly Image image;
+        private readonly EventHandler checkedChanged;
 
-        public string Caption { get; set; }
+        public DXMenuCheckItem(string caption, bool check, Image image, EventHandler checkedChanged)
+        {
+            this.caption = caption;
+            this.check = check;
+            this.image = image;
+            this.checkedChanged = checkedChanged;
+        }
 
         public object Tag { get; set; }
 
-        public Image Image { get; set; }
-
-        public EventHandler Click { get; set; }
-
-        /// <summary>
-        /// The entry as a strip item; choosing it calls Click with this entry as sender.
-        /// </summary>
-        internal virtual ToolStripMenuItem ToStripItem()
+        internal ToolStripMenuItem ToStripItem()
         {
-            var item = new ToolStripMenuItem(Caption, Image);
-            item.Click += (s, e) =>
-            {
-                if (Click != null)
-                {
-                    Click(this, EventArgs.Empty);
-                }
-            };
-            return item;
-        }
-    }
-
-    /// <summary>
-    /// A menu entry with a check mark.
-    /// </summary>
-    public class DXMenuCheckItem : DXMenuItem
-    {
-        public DXMenuCheckItem(string caption, bool check, Image image, EventHandler checkedChanged)
-            : base(caption, checkedChanged)
-        {
-            Checked = check;
-            Image = image;
-        }
-
-        public bool Checked { get; set; }
-
-        internal override ToolStripMenuItem ToStripItem()
-        {
-            var item = base.ToStripItem();
-            item.Checked = Checked;
+            var item = new ToolStripMenuItem(caption, image) { Checked = check };
+            item.Click += (s, e) => checkedChanged?.Invoke(this, EventArgs.Empty);
             return item;
         }
     }
@@ -70,12 +40,7 @@ namespace DevExpress.Utils.Menu
     /// </summary>
     public class DXPopupMenu
     {
-        public DXPopupMenu()
-        {
-            Items = new List<DXMenuItem>();
-        }
-
-        public List<DXMenuItem> Items { get; private set; }
+        public List<DXMenuCheckItem> Items { get; } = new List<DXMenuCheckItem>();
 
         /// <summary>
         /// Shows the entries at a point of the given control.

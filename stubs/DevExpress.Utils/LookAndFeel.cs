@@ -5,10 +5,7 @@ namespace DevExpress.LookAndFeel
     public enum LookAndFeelStyle
     {
         Flat,
-        UltraFlat,
-        Style3D,
-        Office2003,
-        Skin
+        Office2003
     }
 
     /// <summary>

@@ -91,7 +91,7 @@ namespace DevExpress.Xpf.Docking
         }
 
         /// <summary>The panels under the manager's content.</summary>
-        public IEnumerable<LayoutPanel> GetPanels()
+        private IEnumerable<LayoutPanel> GetPanels()
         {
             var panels = new List<LayoutPanel>();
             Collect(Content as DependencyObject, panels);

@@ -9,13 +9,6 @@ namespace DevExpress.Mvvm.UI.Interactivity
         /// <summary>The element the behaviour is attached to.</summary>
         protected T AssociatedObject { get; private set; }
 
-        /// <summary>Attaches the behaviour to the element.</summary>
-        public void Attach(T associatedObject)
-        {
-            AssociatedObject = associatedObject;
-            OnAttached();
-        }
-
         protected virtual void OnAttached()
         {
         }

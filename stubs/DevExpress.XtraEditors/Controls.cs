@@ -6,18 +6,13 @@ namespace DevExpress.XtraEditors.Controls
 {
     public enum ButtonPredefines
     {
-        Ellipsis,
-        Combo,
-        DropDown,
-        Glyph
+        Combo
     }
 
     public enum BorderStyles
     {
         Default,
-        NoBorder,
-        Simple,
-        Flat
+        NoBorder
     }
 
     /// <summary>

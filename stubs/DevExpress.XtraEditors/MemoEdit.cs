@@ -1,7 +1,5 @@
 // Stand-in for the vendor editors library's multi-line editor (DevExpress.XtraEditors.MemoEdit): a
 // plain multi-line text box whose Properties carry its settings.
-using System;
-using System.ComponentModel;
 using System.Windows.Forms;
 using DevExpress.XtraEditors.Repository;
 
@@ -24,7 +22,7 @@ namespace DevExpress.XtraEditors
     /// <summary>
     /// The memo editor's settings, passed on to its text box.
     /// </summary>
-    public class MemoEditProperties : RepositoryItemMemoEdit, ISupportInitialize
+    public class MemoEditProperties : RepositoryItem
     {
         private readonly TextBox owner;
 
@@ -33,13 +31,13 @@ namespace DevExpress.XtraEditors
             this.owner = owner;
         }
 
-        public new bool ReadOnly
+        public bool ReadOnly
         {
             get { return owner.ReadOnly; }
             set { owner.ReadOnly = value; }
         }
 
-        public new ScrollBars ScrollBars
+        public ScrollBars ScrollBars
         {
             get { return owner.ScrollBars; }
             set { owner.ScrollBars = value; }

@@ -21,8 +21,6 @@ namespace DevExpress.XtraEditors.Repository
 
         public bool AutoHeight { get; set; }
 
-        public bool ReadOnly { get; set; }
-
         public void BeginInit()
         {
         }
@@ -56,14 +54,6 @@ namespace DevExpress.XtraEditors.Repository
     public class RepositoryItemTextEdit : RepositoryItem
     {
         public char PasswordChar { get; set; }
-    }
-
-    /// <summary>
-    /// A multi-line text editor's settings.
-    /// </summary>
-    public class RepositoryItemMemoEdit : RepositoryItemTextEdit
-    {
-        public ScrollBars ScrollBars { get; set; }
     }
 
     /// <summary>
@@ -102,17 +92,6 @@ namespace DevExpress.XtraEditors.Repository
         public int TickFrequency { get; set; }
 
         public TickStyle TickStyle { get; set; }
-
-        /// <summary>
-        /// Raised by the host cell while the slider moves.
-        /// </summary>
-        public void RaiseValueChanged(object sender)
-        {
-            if (ValueChanged != null)
-            {
-                ValueChanged(sender ?? this, EventArgs.Empty);
-            }
-        }
     }
 
     /// <summary>

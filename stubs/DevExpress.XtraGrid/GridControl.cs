@@ -15,7 +15,6 @@ namespace DevExpress.XtraGrid
     public class GridControl : UserControl, ISupportInitialize
     {
         private readonly DataGridView grid = new DataGridView();
-        private BaseView mainView;
 
         public GridControl()
         {
@@ -29,11 +28,7 @@ namespace DevExpress.XtraGrid
 
         public List<BaseView> ViewCollection { get; private set; }
 
-        public BaseView MainView
-        {
-            get { return mainView; }
-            set { mainView = value; }
-        }
+        public BaseView MainView { get; set; }
 
         public object DataSource
         {
@@ -50,10 +45,9 @@ namespace DevExpress.XtraGrid
         /// </summary>
         public void EndInit()
         {
-            var view = mainView as GridView;
+            var view = MainView as GridView;
             if (view != null)
             {
-                view.GridControl = this;
                 view.Attach(grid);
             }
         }

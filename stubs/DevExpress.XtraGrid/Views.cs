@@ -18,10 +18,7 @@ namespace DevExpress.XtraGrid.Views.Base
     public enum ShowButtonModeEnum
     {
         Default,
-        ShowAlways,
-        ShowForFocusedRow,
-        ShowForFocusedCell,
-        ShowOnlyInEditor
+        ShowAlways
     }
 
     /// <summary>
@@ -46,18 +43,6 @@ namespace DevExpress.XtraGrid.Views.Base
 
     public class CellValueChangedEventArgs : EventArgs
     {
-        public CellValueChangedEventArgs(int rowHandle, GridColumn column, object value)
-        {
-            RowHandle = rowHandle;
-            Column = column;
-            Value = value;
-        }
-
-        public int RowHandle { get; private set; }
-
-        public GridColumn Column { get; private set; }
-
-        public object Value { get; private set; }
     }
 
     /// <summary>
@@ -65,20 +50,15 @@ namespace DevExpress.XtraGrid.Views.Base
     /// </summary>
     public class RowCellCustomDrawEventArgs : EventArgs
     {
-        public RowCellCustomDrawEventArgs(int rowHandle, GridColumn column, AppearanceObject appearance)
+        public RowCellCustomDrawEventArgs(int rowHandle, AppearanceObject appearance)
         {
             RowHandle = rowHandle;
-            Column = column;
             Appearance = appearance;
         }
 
         public int RowHandle { get; private set; }
 
-        public GridColumn Column { get; private set; }
-
         public AppearanceObject Appearance { get; private set; }
-
-        public bool Handled { get; set; }
     }
 
     public delegate void CellValueChangedEventHandler(object sender, CellValueChangedEventArgs e);
@@ -92,9 +72,7 @@ namespace DevExpress.XtraGrid.Views.Grid.ViewInfo
     {
         None,
         Column,
-        Row,
-        RowCell,
-        EmptyRow
+        Row
     }
 
     /// <summary>
@@ -112,9 +90,7 @@ namespace DevExpress.XtraGrid.Views.Grid
 {
     public enum DrawFocusRectStyle
     {
-        None,
-        CellFocus,
-        RowFocus
+        None
     }
 
     public class GridOptionsCustomization
@@ -211,8 +187,8 @@ namespace DevExpress.XtraGrid.Views.Grid
             {
                 if (grid != null && value >= 0 && value < grid.Rows.Count)
                 {
-                    int column = grid.CurrentCell == null ? FirstVisibleColumnIndex() : grid.CurrentCell.ColumnIndex;
-                    if (column >= 0)
+                    int column = grid.CurrentCell == null ? 0 : grid.CurrentCell.ColumnIndex;
+                    if (column < grid.Columns.Count)
                     {
                         grid.CurrentCell = grid.Rows[value].Cells[column];
                     }
@@ -340,11 +316,6 @@ namespace DevExpress.XtraGrid.Views.Grid
             }
         }
 
-        private int FirstVisibleColumnIndex()
-        {
-            return grid.Columns.Count > 0 ? 0 : -1;
-        }
-
         private GridColumn ColumnAt(int index)
         {
             return index >= 0 && index < grid.Columns.Count ? grid.Columns[index].Tag as GridColumn : null;
@@ -378,7 +349,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             var appearance = new AppearanceObject { BackColor = e.CellStyle.BackColor, ForeColor = e.CellStyle.ForeColor };
             if (CustomDrawCell != null)
             {
-                CustomDrawCell(this, new RowCellCustomDrawEventArgs(e.RowIndex, column, appearance));
+                CustomDrawCell(this, new RowCellCustomDrawEventArgs(e.RowIndex, appearance));
             }
             e.CellStyle.BackColor = appearance.BackColor;
             e.CellStyle.ForeColor = appearance.ForeColor;
@@ -424,7 +395,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             var column = ColumnAt(e.ColumnIndex);
             if (column != null && e.RowIndex >= 0 && CellValueChanged != null)
             {
-                CellValueChanged(this, new CellValueChangedEventArgs(e.RowIndex, column, grid.Rows[e.RowIndex].Cells[e.ColumnIndex].Value));
+                CellValueChanged(this, new CellValueChangedEventArgs());
             }
         }
     }

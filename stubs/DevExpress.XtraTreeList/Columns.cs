@@ -10,7 +10,6 @@ namespace DevExpress.XtraTreeList.Columns
     public enum FixedStyle
     {
         None,
-        Left,
         Right
     }
 

@@ -12,7 +12,6 @@ namespace DevExpress.XtraTreeList
 {
     public enum HitInfoType
     {
-        None,
         Empty,
         Column,
         Button,
@@ -29,22 +28,18 @@ namespace DevExpress.XtraTreeList
     public enum DragNodesMode
     {
         None,
-        Single,
-        Multiple
+        Single
     }
 
     public enum ScrollVisibility
     {
-        Never,
-        Always,
-        Auto
+        Auto,
+        Always
     }
 
     public enum DrawFocusRectStyle
     {
-        None,
-        CellFocus,
-        RowFocus
+        None
     }
 
     /// <summary>
@@ -111,12 +106,9 @@ namespace DevExpress.XtraTreeList
 
     public class FocusedNodeChangedEventArgs : NodeEventArgs
     {
-        public FocusedNodeChangedEventArgs(TreeListNode oldNode, TreeListNode node) : base(node)
+        public FocusedNodeChangedEventArgs(TreeListNode node) : base(node)
         {
-            OldNode = oldNode;
         }
-
-        public TreeListNode OldNode { get; private set; }
     }
 
     /// <summary>
@@ -176,14 +168,11 @@ namespace DevExpress.XtraTreeList
         {
             Menu = menu;
             Point = point;
-            Allow = true;
         }
 
         public DXPopupMenu Menu { get; private set; }
 
         public Point Point { get; private set; }
-
-        public bool Allow { get; set; }
     }
 
     public delegate void NodeChangedEventHandler(object sender, NodeChangedEventArgs e);

@@ -13,11 +13,10 @@ namespace DevExpress.XtraTreeList.Nodes
         private bool expanded;
         private bool visible = true;
 
-        internal TreeListNode(TreeList treeList, object record, TreeListNode parent)
+        internal TreeListNode(TreeList treeList, object record)
         {
             this.treeList = treeList;
             Record = record;
-            ParentNode = parent;
             Nodes = new TreeListNodes();
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the vendor tree list control (DevExpress.XtraTreeList.TreeList): a data-bound tree
 // with columns that paints itself as a plain Windows Forms control. Records of DataSource become
-// nodes by KeyFieldName and ParentFieldName; a record whose parent is RootValue or missing is a root.
+// nodes by their ID and ParentID fields; a record whose parent is RootValue or missing is a root.
 // Only the members the Windows Forms controls of 018 call.
 using System;
 using System.Collections;
@@ -126,8 +126,6 @@ namespace DevExpress.XtraTreeList
             OptionsDragAndDrop = new TreeListOptionsDragAndDrop();
             Appearance = new ViewAppearances();
             RepositoryItems = new RepositoryItemCollection();
-            KeyFieldName = "ID";
-            ParentFieldName = "ParentID";
             RootValue = 0;
             RowHeight = 18;
         }
@@ -151,10 +149,6 @@ namespace DevExpress.XtraTreeList
         public TreeListColumnCollection Columns { get; private set; }
 
         public TreeListNodes Nodes { get; private set; }
-
-        public string KeyFieldName { get; set; }
-
-        public string ParentFieldName { get; set; }
 
         public object RootValue { get; set; }
 
@@ -366,11 +360,10 @@ namespace DevExpress.XtraTreeList
                     return;
                 }
             }
-            var old = focusedNode;
             focusedNode = node;
             if (FocusedNodeChanged != null && node != null)
             {
-                FocusedNodeChanged(this, new FocusedNodeChangedEventArgs(old, node));
+                FocusedNodeChanged(this, new FocusedNodeChangedEventArgs(node));
             }
             Invalidate();
         }
@@ -493,13 +486,13 @@ namespace DevExpress.XtraTreeList
                 var created = new List<KeyValuePair<TreeListNode, object>>();
                 foreach (var record in records)
                 {
-                    var node = new TreeListNode(this, record, null);
-                    var key = GetFieldValue(record, KeyFieldName);
+                    var node = new TreeListNode(this, record);
+                    var key = GetFieldValue(record, "ID");
                     if (key != null && !byKey.ContainsKey(key))
                     {
                         byKey.Add(key, node);
                     }
-                    created.Add(new KeyValuePair<TreeListNode, object>(node, GetFieldValue(record, ParentFieldName)));
+                    created.Add(new KeyValuePair<TreeListNode, object>(node, GetFieldValue(record, "ParentID")));
                 }
                 foreach (var pair in created)
                 {
@@ -677,10 +670,6 @@ namespace DevExpress.XtraTreeList
             {
                 flags |= TextFormatFlags.Right;
             }
-            else if (appearance.TextOptions.HAlignment == HorzAlignment.Center)
-            {
-                flags |= TextFormatFlags.HorizontalCenter;
-            }
             TextRenderer.DrawText(g, text ?? string.Empty, appearance.Font ?? Font, bounds, appearance.ForeColor, flags);
             if (OptionsView.ShowHorzLines)
             {
@@ -714,7 +703,7 @@ namespace DevExpress.XtraTreeList
                 {
                     PopupMenuShowing(this, args);
                 }
-                if (args.Allow && menu.Items.Count > 0)
+                if (menu.Items.Count > 0)
                 {
                     menu.Show(this, e.Location);
                 }
@@ -766,19 +755,6 @@ namespace DevExpress.XtraTreeList
         {
             base.OnMouseWheel(e);
             TopVisibleNodeIndex -= Math.Sign(e.Delta) * 3;
-        }
-
-        protected override bool IsInputKey(Keys keyData)
-        {
-            switch (keyData & Keys.KeyCode)
-            {
-                case Keys.Up:
-                case Keys.Down:
-                case Keys.Left:
-                case Keys.Right:
-                    return true;
-            }
-            return base.IsInputKey(keyData);
         }
     }
 }

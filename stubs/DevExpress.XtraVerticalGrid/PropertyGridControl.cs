@@ -1,10 +1,8 @@
 // Stand-in for the vendor property grid (DevExpress.XtraVerticalGrid.PropertyGridControl): the
-// plain Windows Forms property grid, raising the focused-row and cell-editor events over its grid
-// items. The editor a row gets (CustomRecordCellEdit, DefaultEditors) is kept per row; the plain
-// grid shows password properties masked on its own. Only the members 018 calls.
-using System.Collections.Generic;
+// plain Windows Forms property grid, raising the focused-row event over its grid items. The plain
+// grid picks its own cell editors (it masks password properties itself), so the editor settings
+// (CustomRecordCellEdit, DefaultEditors) are taken and not used. Only the members 018 calls.
 using System.ComponentModel;
-using System.Linq;
 using System.Windows.Forms;
 using DevExpress.LookAndFeel;
 using DevExpress.Utils;
@@ -17,9 +15,7 @@ namespace DevExpress.XtraVerticalGrid
     public enum ShowButtonModeEnum
     {
         Default,
-        ShowAlways,
-        ShowForFocusedRow,
-        ShowOnlyInEditor
+        ShowAlways
     }
 
     /// <summary>
@@ -27,9 +23,6 @@ namespace DevExpress.XtraVerticalGrid
     /// </summary>
     public class PropertyGridControl : PropertyGrid, ISupportInitialize
     {
-        private readonly Dictionary<string, RepositoryItem> rowEditors = new Dictionary<string, RepositoryItem>();
-        private BaseRow focusedRow;
-
         public event FocusedRowChangedEventHandler FocusedRowChanged;
         public event GetCustomRowCellEditEventHandler CustomRecordCellEdit;
 
@@ -56,11 +49,6 @@ namespace DevExpress.XtraVerticalGrid
 
         public ShowButtonModeEnum ShowButtonMode { get; set; }
 
-        public BaseRow FocusedRow
-        {
-            get { return focusedRow; }
-        }
-
         public void BeginInit()
         {
         }
@@ -70,22 +58,11 @@ namespace DevExpress.XtraVerticalGrid
         }
 
         /// <summary>
-        /// The descriptor of the property a row shows; null for a row without one.
+        /// The descriptor of the property a row shows.
         /// </summary>
         public PropertyDescriptor GetPropertyDescriptor(BaseRow row)
         {
-            return row == null ? null : row.Descriptor;
-        }
-
-        /// <summary>
-        /// The editor chosen for a field: the type's default editor unless CustomRecordCellEdit
-        /// gave another.
-        /// </summary>
-        public RepositoryItem GetRowEdit(string fieldName)
-        {
-            RepositoryItem item;
-            rowEditors.TryGetValue(fieldName ?? string.Empty, out item);
-            return item;
+            return row.Descriptor;
         }
 
         /// <summary>
@@ -107,7 +84,6 @@ namespace DevExpress.XtraVerticalGrid
         protected override void OnSelectedObjectsChanged(System.EventArgs e)
         {
             base.OnSelectedObjectsChanged(e);
-            ChooseEditors();
             // The grid selects a row of the new object on its own, which the row event may not
             // report.
             FocusRow(SelectedGridItem);
@@ -121,42 +97,10 @@ namespace DevExpress.XtraVerticalGrid
 
         private void FocusRow(GridItem item)
         {
-            var old = focusedRow;
-            focusedRow = item == null || item.PropertyDescriptor == null ? null : new BaseRow(item.PropertyDescriptor);
             if (FocusedRowChanged != null)
             {
-                FocusedRowChanged(this, new FocusedRowChangedEventArgs(focusedRow, old));
+                FocusedRowChanged(this, new FocusedRowChangedEventArgs(item == null || item.PropertyDescriptor == null ? null : new BaseRow(item.PropertyDescriptor)));
             }
-        }
-
-        /// <summary>
-        /// Asks CustomRecordCellEdit for each row's editor, starting from the type's default.
-        /// </summary>
-        private void ChooseEditors()
-        {
-            rowEditors.Clear();
-            foreach (var descriptor in CollectDescriptors())
-            {
-                var defaultEditor = DefaultEditors.FirstOrDefault(d => d.EditingType == descriptor.PropertyType);
-                var args = new GetCustomRowCellEditEventArgs(new BaseRow(descriptor), defaultEditor == null ? null : defaultEditor.Edit);
-                if (CustomRecordCellEdit != null)
-                {
-                    CustomRecordCellEdit(this, args);
-                }
-                if (args.RepositoryItem != null)
-                {
-                    rowEditors[descriptor.Name] = args.RepositoryItem;
-                }
-            }
-        }
-
-        private IEnumerable<PropertyDescriptor> CollectDescriptors()
-        {
-            if (SelectedObject == null)
-            {
-                return Enumerable.Empty<PropertyDescriptor>();
-            }
-            return TypeDescriptor.GetProperties(SelectedObject, new System.Attribute[] { BrowsableAttribute.Yes }).Cast<PropertyDescriptor>();
         }
     }
 }

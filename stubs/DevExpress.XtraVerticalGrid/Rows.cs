@@ -13,15 +13,12 @@ namespace DevExpress.XtraVerticalGrid.Rows
     /// </summary>
     public class RowProperties
     {
-        public RowProperties(string fieldName, string caption)
+        public RowProperties(string fieldName)
         {
             FieldName = fieldName;
-            Caption = caption;
         }
 
         public string FieldName { get; private set; }
-
-        public string Caption { get; private set; }
     }
 
     /// <summary>
@@ -32,7 +29,7 @@ namespace DevExpress.XtraVerticalGrid.Rows
         public BaseRow(PropertyDescriptor descriptor)
         {
             Descriptor = descriptor;
-            Properties = new RowProperties(descriptor == null ? null : descriptor.Name, descriptor == null ? null : descriptor.DisplayName);
+            Properties = new RowProperties(descriptor.Name);
         }
 
         internal PropertyDescriptor Descriptor { get; private set; }
@@ -47,13 +44,7 @@ namespace DevExpress.XtraVerticalGrid.Rows
     {
         public DefaultEditor(Type editingType, RepositoryItem edit)
         {
-            EditingType = editingType;
-            Edit = edit;
         }
-
-        public Type EditingType { get; private set; }
-
-        public RepositoryItem Edit { get; private set; }
     }
 
     public class DefaultEditors : List<DefaultEditor>
@@ -65,15 +56,12 @@ namespace DevExpress.XtraVerticalGrid.Events
 {
     public class FocusedRowChangedEventArgs : EventArgs
     {
-        public FocusedRowChangedEventArgs(BaseRow row, BaseRow oldRow)
+        public FocusedRowChangedEventArgs(BaseRow row)
         {
             Row = row;
-            OldRow = oldRow;
         }
 
         public BaseRow Row { get; private set; }
-
-        public BaseRow OldRow { get; private set; }
     }
 
     /// <summary>
@@ -81,12 +69,6 @@ namespace DevExpress.XtraVerticalGrid.Events
     /// </summary>
     public class GetCustomRowCellEditEventArgs : EventArgs
     {
-        public GetCustomRowCellEditEventArgs(BaseRow row, RepositoryItem repositoryItem)
-        {
-            Row = row;
-            RepositoryItem = repositoryItem;
-        }
-
         public BaseRow Row { get; private set; }
 
         public RepositoryItem RepositoryItem { get; set; }

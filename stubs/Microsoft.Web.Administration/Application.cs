@@ -1,23 +1,10 @@
 // Stands in for the web server's administration library: one application of a site.
-using System.Xml.Linq;
-
 namespace Microsoft.Web.Administration
 {
     /// <summary>
-    /// An application: its path under the site.
+    /// An application of a site; the callers only ask whether one is there.
     /// </summary>
     public sealed class Application
     {
-        private readonly XElement element;
-
-        internal Application(XElement element)
-        {
-            this.element = element;
-        }
-
-        public string Path
-        {
-            get { return (string)element.Attribute("path"); }
-        }
     }
 }

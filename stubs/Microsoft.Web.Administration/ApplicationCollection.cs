@@ -25,15 +25,14 @@ namespace Microsoft.Web.Administration
             {
                 XElement element = site.Elements("application")
                     .FirstOrDefault(e => string.Equals((string)e.Attribute("path"), path, System.StringComparison.OrdinalIgnoreCase));
-                return element == null ? null : new Application(element);
+                return element == null ? null : new Application();
             }
         }
 
         public Application Add(string path, string physicalPath)
         {
-            var element = new XElement("application", new XAttribute("path", path), new XAttribute("physicalPath", physicalPath));
-            site.Add(element);
-            return new Application(element);
+            site.Add(new XElement("application", new XAttribute("path", path), new XAttribute("physicalPath", physicalPath)));
+            return new Application();
         }
     }
 }

@@ -38,31 +38,6 @@ namespace PkKernel
             return Ok();
         }
 
-        /// <summary>Creates a wire body: one edge per polyline segment.</summary>
-        public static int BODY_create_wire(IList<double[]> polyline, out int body)
-        {
-            body = 0;
-            int status = Check();
-            if (status != NoErrors)
-            {
-                return status;
-            }
-
-            if (polyline == null || polyline.Count < 2)
-            {
-                return Fail(ErrorBadArgument, "a wire needs at least two points");
-            }
-
-            var b = Register(new PkBody { Type = PkBodyType.Wire }, PkClass.Body);
-            for (int i = 0; i + 1 < polyline.Count; i++)
-            {
-                AddEdge(b, polyline[i], polyline[i + 1], 0);
-            }
-
-            body = b.Tag;
-            return Ok();
-        }
-
         public static int BODY_create_empty(out int body)
         {
             body = 0;

@@ -18,7 +18,6 @@ namespace PkKernel
         public const int ErrorCorruptFile = 5;
         public const int ErrorNewerVersion = 6;
         public const int ErrorBadArgument = 7;
-        public const int ErrorOutOfMemory = 901;
         public const int ErrorAborted = 945;
 
         /// <summary>Transmit version this kernel writes by default and the newest it reads.</summary>
@@ -264,17 +263,6 @@ namespace PkKernel
             if (status == NoErrors)
             {
                 e.TextAttributes.TryGetValue(name, out value);
-            }
-
-            return status;
-        }
-
-        public static int ATTRIB_set_string(int tag, string name, string value)
-        {
-            int status = Find(tag, out PkEntity e);
-            if (status == NoErrors)
-            {
-                e.TextAttributes[name] = value;
             }
 
             return status;

@@ -19,7 +19,8 @@ namespace Selmevex.Core.Solidworks.Addin.Support
 
         private static readonly Dictionary<int, Primitives> annotations = new Dictionary<int, Primitives>();
         private static readonly HashSet<int> selected = new HashSet<int>();
-        private static int[] viewport = { 0, 0, 1024, 768 };
+        /// <summary>The window's viewport; the stand-in has no window, so it is a fixed size.</summary>
+        private static readonly int[] viewport = { 0, 0, 1024, 768 };
         private static int[] savedViewport = { 0, 0, 1024, 768 };
 
         /// <summary>The annotations the last draw showed.</summary>
@@ -30,12 +31,6 @@ namespace Selmevex.Core.Solidworks.Addin.Support
 
         /// <summary>The selected (highlighted) annotations.</summary>
         public static IEnumerable<int> Selected => selected;
-
-        /// <summary>Sets the window's viewport (what the host window does when it is sized).</summary>
-        public static void Viewport(int x, int y, int width, int height)
-        {
-            viewport = new[] { x, y, width, height };
-        }
 
         /// <summary>Keeps the current viewport for ViewportWidth and ViewportHeight.</summary>
         public static void SaveViewport()

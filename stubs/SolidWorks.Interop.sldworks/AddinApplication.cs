@@ -2,7 +2,7 @@
 // callback object and command manager, the file-open items it adds, its property-manager pages,
 // messages to the user, the application's events, and the commands the user runs. The stand-in's
 // host (a test or the example playing the user) loads the add-in (LoadAddin), calls its commands by
-// their callback names (CallAddin) and answers its messages (Replies).
+// their callback names (CallAddin); the user takes each message's default answer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,13 +31,10 @@ namespace SolidWorks.Interop.sldworks
         event DSldWorksEvents_CommandCloseNotifyEventHandler CommandCloseNotify;
     }
 
-    /// <summary>A message the application showed the user, with the button pressed.</summary>
+    /// <summary>A message the application showed the user.</summary>
     public class SwUserMessage
     {
         public string Text { get; set; }
-        public int Icon { get; set; }
-        public int Buttons { get; set; }
-        public int Reply { get; set; }
     }
 
     public partial class SldWorksClass
@@ -54,13 +51,6 @@ namespace SolidWorks.Interop.sldworks
 
         /// <summary>The messages shown to the user, in order.</summary>
         public List<SwUserMessage> Messages { get; } = new List<SwUserMessage>();
-
-        /// <summary>
-        /// The user's answers to the next questions (swMessageBoxResult_e values). Without one the
-        /// user takes OK for a message, No for a yes/no or yes/no/cancel question and Cancel for
-        /// the others.
-        /// </summary>
-        public Queue<int> Replies { get; } = new Queue<int>();
 
         /// <summary>The file-open items added: extension to (cookie, method, description).</summary>
         public Dictionary<string, Tuple<int, string, string>> FileOpenItems { get; } = new Dictionary<string, Tuple<int, string, string>>(StringComparer.OrdinalIgnoreCase);
@@ -170,22 +160,15 @@ namespace SolidWorks.Interop.sldworks
             return true;
         }
 
-        /// <summary>Shows a message (written to the console) and returns the user's reply.</summary>
+        /// <summary>
+        /// Shows a message (written to the console) and returns the user's reply (swMessageBoxResult_e):
+        /// OK for a message, No for a yes/no or yes/no/cancel question and Cancel for the others.
+        /// </summary>
         public int SendMsgToUser2(string message, int icon, int buttons)
         {
-            int reply;
-            if (Replies.Count > 0)
-            {
-                reply = Replies.Dequeue();
-            }
-            else
-            {
-                // swMbOk: Ok; swMbYesNo, swMbYesNoCancel: No; others: Cancel.
-                reply = buttons == 2 ? 4 : buttons == 5 || buttons == 6 ? 3 : 7;
-            }
-            Messages.Add(new SwUserMessage { Text = message, Icon = icon, Buttons = buttons, Reply = reply });
+            Messages.Add(new SwUserMessage { Text = message });
             Console.WriteLine("[message] " + message);
-            return reply;
+            return buttons == 2 ? 4 : buttons == 5 || buttons == 6 ? 3 : 7;
         }
 
         /// <summary>A new page with the add-in's handler; errors is 0 (swPropertyManagerPage_Okay), or 1 without a handler.</summary>
@@ -197,7 +180,7 @@ namespace SolidWorks.Interop.sldworks
                 return null;
             }
             errors = 0;
-            var page = new SwPropertyManagerPage(title, options, pageHandler);
+            var page = new SwPropertyManagerPage(title, pageHandler);
             PropertyManagerPages.Add(page);
             return page;
         }
@@ -213,12 +196,9 @@ namespace SolidWorks.Interop.sldworks
 
         /// <summary>
         /// Runs a command of the user interface (by its command id): the add-ins hear
-        /// CommandOpenPreNotify first (a non-zero answer cancels the command), then
-        /// CommandCloseNotify. Returns whether the command ran.
+        /// CommandOpenPreNotify first (a non-zero answer cancels the command), then command does
+        /// its work and they hear CommandCloseNotify. Returns whether the command ran.
         /// </summary>
-        public bool RunCommand(int commandId, string newTitle) => RunCommand(commandId, newTitle, null);
-
-        /// <summary>Runs a command as RunCommand does; command is what the command itself does between the notifications.</summary>
         public bool RunCommand(int commandId, string newTitle, Action command)
         {
             if (CommandOpenPreNotify != null)

@@ -32,16 +32,12 @@ namespace SolidWorks.Interop.sldworks
         public event DModelViewEvents_RepaintNotifyEventHandler RepaintNotify;
         public event DModelViewEvents_BufferSwapNotifyEventHandler BufferSwapNotify;
 
-        /// <summary>How many times the window's buffers were swapped.</summary>
-        public int BufferSwaps { get; private set; }
-
         public Mouse GetMouse() => mouse ?? (mouse = new SwMouse(this));
 
         /// <summary>Draws the window: repaint, then the buffer swap (where add-ins draw over the model).</summary>
         internal void Swap()
         {
             RepaintNotify?.Invoke(0);
-            BufferSwaps++;
             BufferSwapNotify?.Invoke();
         }
 

@@ -77,8 +77,6 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>Display states by name: hidden component names (Name2) of each.</summary>
         public Dictionary<string, HashSet<string>> DisplayStates { get; } = new Dictionary<string, HashSet<string>>();
 
-        public string ActiveDisplayState { get; private set; }
-
         public string ExplodeViewName { get; set; } = string.Empty;
 
         public List<SwExplodeStep> ExplodeSteps { get; } = new List<SwExplodeStep>();
@@ -96,7 +94,6 @@ namespace SolidWorks.Interop.sldworks
             {
                 component.Visible = hidden.Contains(component.Name2) ? 0 : 1;
             }
-            ActiveDisplayState = displayStateName;
             return true;
         }
 

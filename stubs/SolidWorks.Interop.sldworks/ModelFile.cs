@@ -10,7 +10,7 @@
 //   <body name type="solid|sheet" colour><face name feature colour>x y z; x y z; ...</face></body>
 //   <annotation-view name rotation="9 values" unassigned always2d/>
 //   <annotation type="note|gtol|dimension|datum|datum-target|finish|weld|thread|table" name view
-//     position faces="face names" feature hidden dimxpert>
+//     position faces="face names" feature hidden dimxpert allowed-views="annotation view names">
 //     <text index>..</text> <value name value/> <frame values="t1|t2|d1|d2|d3" symbols="s|s"/>
 //     <row>a|b|c</row> <dimension type value max min tolerance reference/>
 //     <display><line|arc|arrow|point|polygon|polyline|triangle|ellipse|parabola>values</...>
@@ -302,6 +302,7 @@ namespace SolidWorks.Interop.sldworks
                 AnnotationView = document.AnnotationViews.FirstOrDefault(v => v.Name == (string)a.Attribute("view"))
                                  ?? document.AnnotationViews.FirstOrDefault(v => v.Unassigned)
             };
+            annotation.AllowedViews.UnionWith(Names((string)a.Attribute("allowed-views")));
             foreach (var t in a.Elements("text"))
             {
                 annotation.Data.Texts[(int?)t.Attribute("index") ?? annotation.Data.Texts.Count] = t.Value;

@@ -89,11 +89,6 @@ namespace SolidWorks.Interop.sldworks
         /// <summary>The selected objects.</summary>
         public List<object> Selection { get; } = new List<object>();
 
-        /// <summary>Document kinds whose windows are hidden (swDocumentTypes_e).</summary>
-        public HashSet<int> HiddenDocumentTypes { get; } = new HashSet<int>();
-
-        public bool Exited { get; private set; }
-
         public object ActiveDoc => active;
 
         public bool UserControl { get; set; }
@@ -197,7 +192,6 @@ namespace SolidWorks.Interop.sldworks
         {
             documents.Clear();
             active = null;
-            Exited = true;
             return true;
         }
 
@@ -205,16 +199,9 @@ namespace SolidWorks.Interop.sldworks
 
         public object GetDocuments() => documents.Cast<object>().ToArray();
 
+        /// <summary>Shows or hides the windows of a document kind: the stand-in has no windows.</summary>
         public void DocumentVisible(bool visible, int type)
         {
-            if (visible)
-            {
-                HiddenDocumentTypes.Remove(type);
-            }
-            else
-            {
-                HiddenDocumentTypes.Add(type);
-            }
         }
 
         public IMathUtility GetMathUtility() => mathUtility;
@@ -229,12 +216,6 @@ namespace SolidWorks.Interop.sldworks
 
         public string GetUserPreferenceStringValue(int userPreferenceValue) =>
             stringPreferences.TryGetValue(userPreferenceValue, out string value) ? value : string.Empty;
-
-        /// <summary>Sets a string preference (such as the default part template, swDefaultTemplatePart = 0).</summary>
-        public void SetUserPreferenceStringValue(int userPreferenceValue, string value)
-        {
-            stringPreferences[userPreferenceValue] = value;
-        }
 
         public bool SetUserPreferenceIntegerValue(int userPreferenceValue, int value)
         {

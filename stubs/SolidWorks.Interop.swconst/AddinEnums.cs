@@ -7,19 +7,14 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swMessageBoxIcon_e.</summary>
     public enum swMessageBoxIcon_e
     {
-        swMbWarning = 1,
         swMbInformation = 2,
-        swMbQuestion = 3,
-        swMbStop = 4
+        swMbQuestion = 3
     }
 
     /// <summary>Values of swMessageBoxBtn_e.</summary>
     public enum swMessageBoxBtn_e
     {
-        swMbAbortRetryIgnore = 1,
         swMbOk = 2,
-        swMbOkCancel = 3,
-        swMbRetryCancel = 4,
         swMbYesNo = 5,
         swMbYesNoCancel = 6
     }
@@ -27,11 +22,6 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swMessageBoxResult_e: the button the user pressed.</summary>
     public enum swMessageBoxResult_e
     {
-        swMbHitAbort = 1,
-        swMbHitIgnore = 2,
-        swMbHitNo = 3,
-        swMbHitOk = 4,
-        swMbHitRetry = 5,
         swMbHitYes = 6,
         swMbHitCancel = 7
     }
@@ -39,7 +29,6 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swCreateCommandGroupErrors.</summary>
     public enum swCreateCommandGroupErrors
     {
-        swCreateCommandGroup_Success = 0,
         swCreateCommandGroupError_Unknown = 1,
         swCreateCommandGroupError_ExceedsMaxToolBarIDs = 2
     }
@@ -55,8 +44,6 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swCommandTabButtonTextDisplayStyle_e.</summary>
     public enum swCommandTabButtonTextDisplayStyle_e
     {
-        swCommandTabButton_NoText = 0,
-        swCommandTabButton_TextHorizontal = 1,
         swCommandTabButton_TextBelow = 2
     }
 
@@ -65,34 +52,20 @@ namespace SolidWorks.Interop.swconst
     public enum swPropertyManagerPageOptions_e
     {
         swPropertyManagerOptions_OkayButton = 1,
-        swPropertyManagerOptions_CancelButton = 2,
         swPropertyManagerOptions_LockedPage = 4,
-        swPropertyManagerOptions_CloseDialogButton = 8,
         swPropertyManagerOptions_CanEscapeCancel = 8192
     }
 
     /// <summary>Values of swPropertyManagerPageStatus_e.</summary>
     public enum swPropertyManagerPageStatus_e
     {
-        swPropertyManagerPage_Okay = 0,
-        swPropertyManagerPage_UnsupportedParameter = 1,
-        swPropertyManagerPage_CreationFailure = 2
-    }
-
-    /// <summary>Values of swPropertyManagerPageCloseReasons_e.</summary>
-    public enum swPropertyManagerPageCloseReasons_e
-    {
-        swPropertyManagerPageClose_UnknownReason = 0,
-        swPropertyManagerPageClose_Okay = 1,
-        swPropertyManagerPageClose_Cancel = 2
+        swPropertyManagerPage_Okay = 0
     }
 
     /// <summary>Values of swGroupBoxOptions_e.</summary>
     [Flags]
     public enum swGroupBoxOptions_e
     {
-        swGroupBoxOptions_Checkbox = 1,
-        swGroupBoxOptions_Checked = 2,
         swGroupBoxOptions_Visible = 4,
         swGroupBoxOptions_Expanded = 8
     }
@@ -100,19 +73,13 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swPropertyManagerPageControlType_e.</summary>
     public enum swPropertyManagerPageControlType_e
     {
-        swControlType_Label = 1,
-        swControlType_Checkbox = 2,
-        swControlType_Button = 3,
-        swControlType_Textbox = 6,
         swControlType_WindowFromHandle = 16
     }
 
     /// <summary>Values of swPropertyManagerPageControlLeftAlign_e.</summary>
     public enum swPropertyManagerPageControlLeftAlign_e
     {
-        swControlAlign_LeftEdge = 1,
-        swControlAlign_Indent = 2,
-        swControlAlign_DoubleIndent = 3
+        swControlAlign_LeftEdge = 1
     }
 
     /// <summary>Values of swAddControlOptions_e.</summary>
@@ -120,8 +87,7 @@ namespace SolidWorks.Interop.swconst
     public enum swAddControlOptions_e
     {
         swControlOptions_Visible = 1,
-        swControlOptions_Enabled = 2,
-        swControlOptions_SmallGapAbove = 4
+        swControlOptions_Enabled = 2
     }
 
     /// <summary>Values of swDeleteSelectionOptions_e.</summary>
@@ -139,8 +105,7 @@ namespace SolidWorks.Interop.swconst
         swCM = 1,
         swMETER = 2,
         swINCHES = 3,
-        swFEET = 4,
-        swFEETINCHES = 5
+        swFEET = 4
     }
 
     /// <summary>Values of swSaveAsOptions_e.</summary>
@@ -154,8 +119,6 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swRebuildOnActivation_e.</summary>
     public enum swRebuildOnActivation_e
     {
-        swUserDecision = 0,
-        swDontRebuildActiveDoc = 1,
-        swRebuildActiveDoc = 2
+        swDontRebuildActiveDoc = 1
     }
 }

@@ -5,8 +5,7 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swActivateDocError_e.</summary>
     public enum swActivateDocError_e
     {
-        swGenericActivateError = 1,
-        swDocNeedsRebuildWarning = 2
+        swGenericActivateError = 1
     }
 
     /// <summary>Values of swAnnotationType_e.</summary>
@@ -20,11 +19,6 @@ namespace SolidWorks.Interop.swconst
         swNote = 6,
         swSFSymbol = 7,
         swWeldSymbol = 8,
-        swCustomSymbol = 9,
-        swDowelSym = 10,
-        swLeader = 11,
-        swBlock = 12,
-        swCenterMarkSym = 13,
         swTableAnnotation = 14,
         swCenterLine = 15,
         swDatumOrigin = 16,
@@ -35,8 +29,7 @@ namespace SolidWorks.Interop.swconst
     public enum swAnnotationVisibilityState_e
     {
         swAnnotationHidden = 0,
-        swAnnotationVisible = 1,
-        swAnnotationHalfHidden = 2
+        swAnnotationVisible = 1
     }
 
     /// <summary>Values of swAttachableEntityTypes_e.</summary>
@@ -50,14 +43,12 @@ namespace SolidWorks.Interop.swconst
     {
         swAllBodies = -1,
         swSolidBody = 0,
-        swSheetBody = 1,
-        swWireBody = 2
+        swSheetBody = 1
     }
 
     /// <summary>Values of swComponentVisibility_e.</summary>
     public enum swComponentVisibility_e
     {
-        swComponentHidden = 0,
         swComponentVisible = 1
     }
 
@@ -84,7 +75,6 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swDimensionDrivenState_e.</summary>
     public enum swDimensionDrivenState_e
     {
-        swDimensionDrivenUnknown = 0,
         swDimensionDriven = 1,
         swDimensionDriving = 2
     }
@@ -101,7 +91,6 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swDimensionType_e.</summary>
     public enum swDimensionType_e
     {
-        swDimensionTypeUnknown = 0,
         swOrdinateDimension = 1,
         swLinearDimension = 2,
         swAngularDimension = 3,
@@ -120,20 +109,14 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swDocTemplateTypes_e.</summary>
     public enum swDocTemplateTypes_e
     {
-        swDocTemplateTypeNONE = 0,
-        swDocTemplateTypePART = 1,
-        swDocTemplateTypeASSEMBLY = 2,
-        swDocTemplateTypeDRAWING = 3,
         swDocPART = 1
     }
 
     /// <summary>Values of swDocumentTypes_e.</summary>
     public enum swDocumentTypes_e
     {
-        swDocNONE = 0,
         swDocPART = 1,
-        swDocASSEMBLY = 2,
-        swDocDRAWING = 3
+        swDocASSEMBLY = 2
     }
 
     /// <summary>Values of swDwgTemplates_e.</summary>
@@ -145,25 +128,19 @@ namespace SolidWorks.Interop.swconst
     /// <summary>Values of swFeatureVisibility_e.</summary>
     public enum swFeatureVisibility_e
     {
-        swFeatureVisible_Yes = 1,
-        swFeatureVisible_No = 2
+        swFeatureVisible_Yes = 1
     }
 
     /// <summary>Values of swInConfigurationOpts_e.</summary>
     public enum swInConfigurationOpts_e
     {
-        swConfigPropertySuppressFeatures = 0,
-        swThisConfiguration = 1,
-        swAllConfiguration = 2,
-        swSpecifyConfiguration = 3
+        swThisConfiguration = 1
     }
 
     /// <summary>Values of swObjectEquality.</summary>
     public enum swObjectEquality
     {
-        swObjectNotSame = 0,
-        swObjectSame = 1,
-        swObjectUnsupported = 2
+        swObjectSame = 1
     }
 
     /// <summary>Values of swSFLaySym_e.</summary>
@@ -204,8 +181,6 @@ namespace SolidWorks.Interop.swconst
         swSumInfoKeywords = 3,
         swSumInfoComment = 4,
         swSumInfoSavedBy = 5,
-        swSumInfoCreateDate = 6,
-        swSumInfoSaveDate = 7,
         swSumInfoCreateDate2 = 8,
         swSumInfoSaveDate2 = 9
     }

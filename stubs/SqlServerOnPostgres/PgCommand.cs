@@ -1,5 +1,6 @@
 // Stands in for SQL Server (see PgConnection): a command whose SQL Server text is translated to PostgreSQL
 // when it runs, and whose duplicate-key failures come back as SQL Server's.
+using System;
 using System.Data;
 using System.Data.Common;
 using Npgsql;
@@ -15,10 +16,6 @@ namespace SqlServerOnPostgres
         private PgConnection connection;
         private PgTransaction transaction;
         private string commandText = string.Empty;
-
-        public PgCommand()
-        {
-        }
 
         internal PgCommand(PgConnection connection)
         {
@@ -87,48 +84,26 @@ namespace SqlServerOnPostgres
             return inner.CreateParameter();
         }
 
-        public override int ExecuteNonQuery()
-        {
-            Translate();
-            try
-            {
-                return inner.ExecuteNonQuery();
-            }
-            catch (PostgresException e)
-            {
-                throw SqlErrors.AsSqlServerError(e);
-            }
-        }
+        public override int ExecuteNonQuery() => Run(inner.ExecuteNonQuery);
 
-        public override object ExecuteScalar()
-        {
-            Translate();
-            try
-            {
-                return inner.ExecuteScalar();
-            }
-            catch (PostgresException e)
-            {
-                throw SqlErrors.AsSqlServerError(e);
-            }
-        }
+        public override object ExecuteScalar() => Run(inner.ExecuteScalar);
 
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
-        {
-            Translate();
-            try
-            {
-                return inner.ExecuteReader(behavior);
-            }
-            catch (PostgresException e)
-            {
-                throw SqlErrors.AsSqlServerError(e);
-            }
-        }
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Run(() => inner.ExecuteReader(behavior));
 
-        private void Translate()
+        /// <summary>
+        /// Sends the translation of CommandText; a PostgreSQL error comes back as SQL Server's.
+        /// </summary>
+        private T Run<T>(Func<T> execute)
         {
             inner.CommandText = SqlDialect.ToPostgres(commandText);
+            try
+            {
+                return execute();
+            }
+            catch (PostgresException e)
+            {
+                throw SqlErrors.AsSqlServerError(e);
+            }
         }
 
         protected override void Dispose(bool disposing)

@@ -12,7 +12,7 @@ using System.Web.Hosting;
 namespace XspHost
 {
     /// <summary>
-    /// mono xsp4.exe --address 127.0.0.1 --port 8080 --applications /vpath:/dir[,/vpath2:/dir2] [--root dir]
+    /// mono xsp4.exe --address 127.0.0.1 --port 8080 --applications /vpath:/dir[,/vpath2:/dir2]
     /// Each application runs in its own application domain; requests go to the one with the longest
     /// matching virtual path. Runs until stopped (Ctrl+C).
     /// </summary>
@@ -22,7 +22,6 @@ namespace XspHost
         {
             string address = "0.0.0.0";
             int port = 9000;
-            string root = Directory.GetCurrentDirectory();
             string applications = null;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
@@ -30,18 +29,17 @@ namespace XspHost
                 {
                     case "--address": address = args[i + 1]; break;
                     case "--port": port = int.Parse(args[i + 1]); break;
-                    case "--root": root = args[i + 1]; break;
                     case "--applications": applications = args[i + 1]; break;
                     default: i--; break;
                 }
             }
 
             var hosts = new List<KeyValuePair<string, ApplicationRequestHost>>();
-            foreach (string entry in (applications ?? "/:" + root).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string entry in applications.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int colon = entry.IndexOf(':');
                 string virtualPath = entry.Substring(0, colon).TrimEnd('/');
-                string physicalPath = Path.GetFullPath(Path.Combine(root, entry.Substring(colon + 1)));
+                string physicalPath = Path.GetFullPath(entry.Substring(colon + 1));
                 CopyHostInto(physicalPath);
                 var host = (ApplicationRequestHost)ApplicationHost.CreateApplicationHost(typeof(ApplicationRequestHost),
                     virtualPath.Length == 0 ? "/" : virtualPath, physicalPath);

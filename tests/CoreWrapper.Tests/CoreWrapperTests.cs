@@ -1,11 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Selmevex.Core.CoreWrapper;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Factory;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Core.CoreWrapper.Tests
@@ -26,11 +26,6 @@ namespace Selmevex.Core.CoreWrapper.Tests
             Directory.CreateDirectory(folder);
         }
 
-        private static string ExamplesFolder([CallerFilePath] string sourceFile = "")
-        {
-            return Path.Combine(Path.GetDirectoryName(sourceFile), "..", "..", "examples");
-        }
-
         public void Dispose()
         {
             Directory.Delete(folder, true);
@@ -41,7 +36,7 @@ namespace Selmevex.Core.CoreWrapper.Tests
         {
             foreach (string file in new[] { "pump.cax", "pump.cgx" })
             {
-                File.Copy(Path.Combine(ExamplesFolder(), file), Path.Combine(folder, file));
+                File.Copy(Examples.FullPath(file), Path.Combine(folder, file));
             }
             string log = Path.Combine(folder, "pump.log");
             string current = Directory.GetCurrentDirectory();

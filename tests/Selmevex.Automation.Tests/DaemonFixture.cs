@@ -1,8 +1,6 @@
 using System;
 using System.Configuration;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Selmevex.Core.Component.Automation.Implementation.Documents;
 using Selmevex.Core.Framework.RemotingSupport;
 using Selmevex.Tests;
@@ -16,11 +14,7 @@ namespace Selmevex.Automation.Tests
     /// </summary>
     public sealed class DaemonFixture : IDisposable
     {
-        public const string CoreMessageUrl = "ipc://SelmevexCoreDaemon/CoreMessage";
-
-        private readonly DaemonTurn turn = new DaemonTurn(TimeSpan.FromMinutes(20));
-
-        private readonly Process daemon;
+        private readonly MonoHosts hosts = new MonoHosts();
 
         public DaemonFixture()
         {
@@ -30,35 +24,7 @@ namespace Selmevex.Automation.Tests
                 .ConnectionStrings.ConnectionStrings["CoreDBConnection"].ConnectionString;
             ConnectionManager.ConnectionString = ConnectionString;
             CoreWrapperPath = Path.Combine(folder, "CoreWrapper.exe");
-
-            var start = new ProcessStartInfo("mono", "SelmevexCoreDaemon.exe")
-            {
-                WorkingDirectory = folder,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            start.EnvironmentVariables["AKPERF"] = "1";
-            start.EnvironmentVariables["SELMEVEX_MAX_PROCESSES"] = "1";
-            daemon = Process.Start(start);
-            daemon.OutputDataReceived += (s, e) => { };
-            daemon.ErrorDataReceived += (s, e) => { };
-            daemon.BeginOutputReadLine();
-            daemon.BeginErrorReadLine();
-
-            Daemon = (IRemoteProcessStart)Activator.GetObject(typeof(IRemoteProcessStart), CoreMessageUrl);
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    Daemon.IsLicensed();
-                    break;
-                }
-                catch (Exception) when (i < 100)
-                {
-                    Thread.Sleep(300);
-                }
-            }
+            Daemon = hosts.StartDaemon(Path.Combine(folder, "SelmevexCoreDaemon.exe"), "AKPERF=1", "SELMEVEX_MAX_PROCESSES=1");
         }
 
         public string ConnectionString { get; }
@@ -69,12 +35,7 @@ namespace Selmevex.Automation.Tests
 
         public void Dispose()
         {
-            if (!daemon.HasExited)
-            {
-                daemon.Kill();
-                daemon.WaitForExit();
-            }
-            turn.Dispose();
+            hosts.Dispose();
         }
     }
 

@@ -3,6 +3,7 @@ using System.IO;
 using Selmevex.Core.Component.Cad.Implementation.Formats;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Utility;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Dwg.Tests
@@ -18,7 +19,7 @@ namespace Selmevex.Dwg.Tests
         public void WriteStopsAtTheLicenceCheck()
         {
             var product = new DwgProduct();
-            string file = DwgProduct.TempFile(".dwg");
+            string file = TestMesh.TempFile(".dwg");
             string documentId = "unchanged";
 
             IOutputArgs result = new DwgFileFormat().WriteDocument(file, product.Document, 1, new ProgressTracker(), ref documentId);
@@ -34,7 +35,7 @@ namespace Selmevex.Dwg.Tests
         {
             ICadDocument document = null;
 
-            IOutputArgs result = new DwgFileFormat().ReadDocument(DwgProduct.TempFile(".dwg"), ref document, 1, new ProgressTracker());
+            IOutputArgs result = new DwgFileFormat().ReadDocument(TestMesh.TempFile(".dwg"), ref document, 1, new ProgressTracker());
 
             Assert.False(result.Success);
             Assert.Equal("eFileNotFound", result.ErrorMessage);

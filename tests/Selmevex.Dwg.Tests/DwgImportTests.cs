@@ -7,6 +7,7 @@ using Selmevex.Core.Framework.Kernel;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Dwg.Tests
@@ -30,7 +31,7 @@ namespace Selmevex.Dwg.Tests
         [Fact]
         public void ThickenedCircleBecomesAMeshFlatArcIsSkippedAndSolidIsReported()
         {
-            string file = DwgProduct.TempFile(".dwg");
+            string file = TestMesh.TempFile(".dwg");
             File.WriteAllText(file, Drawing);
             ICadDocument document = new CadDocument();
 

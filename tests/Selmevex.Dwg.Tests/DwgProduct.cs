@@ -1,8 +1,7 @@
-using System;
-using System.IO;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility.Math;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Dwg.Tests
@@ -32,17 +31,12 @@ namespace Selmevex.Dwg.Tests
         public ICadPart Bracket { get; }
         public ICadPart Plate { get; }
 
-        public static string TempFile(string extension)
-        {
-            return Path.Combine(Path.GetTempPath(), "dwg-" + Guid.NewGuid().ToString("N") + extension);
-        }
-
         private ICadPart AddPart(string name, string layer, Color4f color, double x)
         {
             ICadPart part = Document.CreateCadPart();
             part.Name = part.PublishedName = name;
             part.Layer = layer;
-            part.SetMesh("test", Square(color), new MeshControls { MeshGeneration = EMeshGeneration.B_Rep }, 0, false, 0);
+            part.SetMesh("test", TestMesh.Square(color), new MeshControls { MeshGeneration = EMeshGeneration.B_Rep }, 0, false, 0);
 
             ICadInstance instance = Product.CreateCadInstance();
             var transform = new Matrix4x4();
@@ -52,27 +46,6 @@ namespace Selmevex.Dwg.Tests
             instance.ReferencedEntity = part;
             Root.AddInstance(instance);
             return part;
-        }
-
-        private static PartMesh Square(Color4f color)
-        {
-            var mesh = new PartMesh();
-            mesh.PositionList.Add(new Coords3f(0f, 0f, 0f));
-            mesh.PositionList.Add(new Coords3f(0.01f, 0f, 0f));
-            mesh.PositionList.Add(new Coords3f(0f, 0.01f, 0f));
-            mesh.PositionList.Add(new Coords3f(0.01f, 0.01f, 0f));
-            mesh.NormalList.Add(new Coords3f(0f, 0f, 1f));
-            var face = new TriStripFace(color) { FacePid = 1 };
-            var strip = new TriStrip();
-            for (int i = 0; i < 4; i++)
-            {
-                mesh.Vertex2PositionMap.Add(i);
-                mesh.Vertex2NormalMap.Add(0);
-                strip.vertexList.Add(i);
-            }
-            face.StripData.Add(strip);
-            mesh.TriStripFaceList.Add(face);
-            return mesh;
         }
     }
 

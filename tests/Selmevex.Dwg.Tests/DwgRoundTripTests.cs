@@ -7,6 +7,7 @@ using Selmevex.Core.Framework.Kernel;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Dwg.Tests
@@ -23,7 +24,7 @@ namespace Selmevex.Dwg.Tests
         public void ExportedAssemblyImportsBackWithPartsMeshesColoursAndLayers()
         {
             var product = new DwgProduct();
-            string file = DwgProduct.TempFile(".dwg");
+            string file = TestMesh.TempFile(".dwg");
             var options = new DwgExportOptions
             {
                 LengthUnit = ELengthUnit.Millimeters,
@@ -64,7 +65,7 @@ namespace Selmevex.Dwg.Tests
         public void FacesWithoutBlocksCarryTheirOwnColours()
         {
             var product = new DwgProduct();
-            string file = DwgProduct.TempFile(".dwg");
+            string file = TestMesh.TempFile(".dwg");
             var options = new DwgExportOptions
             {
                 LengthUnit = ELengthUnit.Inches,

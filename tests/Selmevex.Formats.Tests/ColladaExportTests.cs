@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using Selmevex.Core.Component.Cad.Implementation.Formats;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Utility;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Formats.Tests
@@ -18,7 +19,7 @@ namespace Selmevex.Formats.Tests
         public void ExportWritesPartGeometryAndPlacedNodes()
         {
             var product = new MeshProduct();
-            string file = MeshProduct.TempFile(".dae");
+            string file = TestMesh.TempFile(".dae");
             var export = new CColladaExport(new ProgressTracker());
 
             IOutputArgs result = export.WriteToFile(product.Document, file);
@@ -65,7 +66,7 @@ namespace Selmevex.Formats.Tests
             instance.Name = instance.PublishedName = "Empty.1";
             instance.ReferencedEntity = empty;
             product.Root.AddInstance(instance);
-            string file = MeshProduct.TempFile(".dae");
+            string file = TestMesh.TempFile(".dae");
             var export = new CColladaExport(new ProgressTracker());
 
             Assert.True(export.WriteToFile(product.Document, file).Success);
@@ -88,7 +89,7 @@ namespace Selmevex.Formats.Tests
         [Fact]
         public void ReadBackRejectsIndexOutsideItsSource()
         {
-            string file = MeshProduct.TempFile(".dae");
+            string file = TestMesh.TempFile(".dae");
             var export = new CColladaExport(new ProgressTracker());
             Assert.True(export.WriteToFile(new MeshProduct().Document, file).Success);
             XDocument document = XDocument.Load(file);

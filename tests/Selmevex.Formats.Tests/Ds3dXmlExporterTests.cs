@@ -7,6 +7,7 @@ using Selmevex.Core.Component.Cad.Implementation.Formats;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Formats.Tests
@@ -20,7 +21,7 @@ namespace Selmevex.Formats.Tests
         public void ExportWritesZipWithManifestStructureAndOneRepPerPart()
         {
             var product = new MeshProduct();
-            string file = MeshProduct.TempFile(".3dxml");
+            string file = TestMesh.TempFile(".3dxml");
 
             IOutputArgs result = new Ds3dXmlExporter().WriteTo3dXml(product.Document, file, new Ds3dXmlExportOptions());
 
@@ -69,7 +70,7 @@ namespace Selmevex.Formats.Tests
             instance.Name = instance.PublishedName = "Bare.1";
             instance.ReferencedEntity = bare;
             product.Root.AddInstance(instance);
-            string file = MeshProduct.TempFile(".3dxml");
+            string file = TestMesh.TempFile(".3dxml");
 
             IOutputArgs result = new Ds3dXmlExporter().WriteTo3dXml(product.Document, file, new Ds3dXmlExportOptions());
 

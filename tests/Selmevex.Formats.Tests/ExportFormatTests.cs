@@ -4,6 +4,7 @@ using Selmevex.Core.Component.Cad.Implementation.Formats;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Formats;
 using Selmevex.Core.Framework.Utility;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Formats.Tests
@@ -23,7 +24,7 @@ namespace Selmevex.Formats.Tests
             foreach (var (id, extension, message) in cases)
             {
                 var format = (ICadFileFormat)CoreToolkitFactory.Instance.GetFormat(id);
-                string file = MeshProduct.TempFile(extension);
+                string file = TestMesh.TempFile(extension);
                 string documentId = "unset";
 
                 IOutputArgs result = format.WriteDocument(file, product.Document, 1, null, ref documentId);

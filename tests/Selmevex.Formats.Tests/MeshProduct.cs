@@ -1,8 +1,7 @@
-using System;
-using System.IO;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility.Math;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Formats.Tests
@@ -37,41 +36,11 @@ namespace Selmevex.Formats.Tests
         public ICadPart Plate { get; }
         public ICadPart Bracket { get; }
 
-        /// <summary>
-        /// A 10 mm square in the XY plane: one strip of four vertices, two triangles.
-        /// </summary>
-        public static PartMesh Square(Color4f faceColor)
-        {
-            var mesh = new PartMesh();
-            mesh.PositionList.Add(new Coords3f(0f, 0f, 0f));
-            mesh.PositionList.Add(new Coords3f(0.01f, 0f, 0f));
-            mesh.PositionList.Add(new Coords3f(0f, 0.01f, 0f));
-            mesh.PositionList.Add(new Coords3f(0.01f, 0.01f, 0f));
-            mesh.NormalList.Add(new Coords3f(0f, 0f, 1f));
-            var face = faceColor == null ? new TriStripFace() : new TriStripFace(faceColor);
-            face.FacePid = 1;
-            var strip = new TriStrip();
-            for (int i = 0; i < 4; i++)
-            {
-                mesh.Vertex2PositionMap.Add(i);
-                mesh.Vertex2NormalMap.Add(0);
-                strip.vertexList.Add(i);
-            }
-            face.StripData.Add(strip);
-            mesh.TriStripFaceList.Add(face);
-            return mesh;
-        }
-
-        public static string TempFile(string extension)
-        {
-            return Path.Combine(Path.GetTempPath(), "formats-" + Guid.NewGuid().ToString("N") + extension);
-        }
-
         private ICadPart AddPart(string name, EMeshGeneration meshGeneration, Color4f faceColor)
         {
             ICadPart part = Document.CreateCadPart();
             part.Name = part.PublishedName = name;
-            part.SetMesh("test", Square(faceColor), new MeshControls { MeshGeneration = meshGeneration }, 0, false, 0);
+            part.SetMesh("test", TestMesh.Square(faceColor), new MeshControls { MeshGeneration = meshGeneration }, 0, false, 0);
             return part;
         }
 

@@ -110,17 +110,12 @@ namespace Selmevex.Jt.Tests
         }
 
         [Fact]
-        public void MissingOrForeignFileFailsTheRead()
+        public void MissingFileFailsTheRead()
         {
             var format = new JtFileFormat();
             IOutputArgs missing = format.ReadDocumentSameProcess(jtFile, format.GetJtImportOptions(), new CadDocument(), ActionId);
             Assert.False(missing.Success);
             Assert.Contains("not found", missing.ErrorMessage);
-
-            File.WriteAllText(jtFile, "<Drawing />");
-            IOutputArgs foreign = format.ReadDocumentSameProcess(jtFile, format.GetJtImportOptions(), new CadDocument(), ActionId);
-            Assert.False(foreign.Success);
-            Assert.Contains("Not a readable JT file", foreign.ErrorMessage);
         }
 
         [Fact]

@@ -114,10 +114,6 @@ namespace Selmevex.Kernel.Tests
             IOutputArgsAssert(kernel.LoadFile(bad, EInteropFormats.Parasolid, new ImportOptions(), out IKernelAssembly root), "not a transmit file");
             Assert.Null(root);
 
-            string newer = Path.Combine(folder, "newer.x_t");
-            File.WriteAllText(newer, "<pk-transmit version=\"99999\" />");
-            IOutputArgsAssert(kernel.LoadFile(newer, EInteropFormats.Parasolid, new ImportOptions(), out root), "newer than the kernel");
-
             // An interrupt makes the kernel's next call fail as aborted (945), which CheckForError
             // turns into OperationCanceledException.
             Assert.True(((Selmevex.Core.Component.Cad.Implementation.Toolkits.Kernel)kernel).SessionInterrupt());

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using DevExpress.XtraTreeList;
 using Selmevex.Core.Component.UI.Implementation.CommonControls;
@@ -13,6 +12,7 @@ using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Utility;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.UiControls.Tests
@@ -23,10 +23,10 @@ namespace Selmevex.UiControls.Tests
     [Collection("X display")]
     public class UiControlsTests
     {
-        internal static ICadProduct ReadPump([CallerFilePath] string sourceFile = "")
+        internal static ICadProduct ReadPump()
         {
             StandardDynamicObjectTypes.Clear();
-            string file = Path.Combine(Path.GetDirectoryName(sourceFile), "..", "..", "examples", "pump.cgx");
+            string file = Examples.FullPath("pump.cgx");
             ICadDocument document = null;
             var result = ImportCmd.ImportCgxFile(file, ref document, null, new ProgressTracker());
             Assert.True(result.Success, result.ErrorMessage);

@@ -1,15 +1,10 @@
 using System;
 using System.Configuration;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using Selmevex.Core.Component.Automation.Implementation.Documents;
-using Selmevex.Core.Framework.RemotingSupport;
 using Selmevex.Tests;
 using Xunit;
 
@@ -23,10 +18,7 @@ namespace Selmevex.WebServices.Tests
     {
         public static readonly XNamespace Core = "http://vendor.example/webservices/core";
 
-        private readonly DaemonTurn turn = new DaemonTurn(TimeSpan.FromMinutes(20));
-
-        private readonly Process daemon;
-        private readonly Process server;
+        private readonly MonoHosts hosts = new MonoHosts();
 
         public WebServerFixture()
         {
@@ -35,40 +27,10 @@ namespace Selmevex.WebServices.Tests
             ConnectionManager.ConnectionString = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None)
                 .ConnectionStrings.ConnectionStrings["CoreDBConnection"].ConnectionString;
 
-            daemon = Start(folder, "SelmevexCoreDaemon.exe");
-            var remote = (IRemoteProcessStart)Activator.GetObject(typeof(IRemoteProcessStart), "ipc://SelmevexCoreDaemon/CoreMessage");
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    remote.IsLicensed();
-                    break;
-                }
-                catch (Exception) when (i < 100)
-                {
-                    Thread.Sleep(300);
-                }
-            }
-
+            hosts.StartDaemon(Path.Combine(folder, "SelmevexCoreDaemon.exe"));
             string web = File.ReadAllText(Path.Combine(folder, "webroot.txt")).Trim();
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = Start(folder, string.Format("xsp4.exe --address 127.0.0.1 --port {0} --applications /coreservice:{1}coreservice,/Automation:{1}Automation,/CadTransformer:{1}CadTransformerWebInterface", port, web));
-            Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/"), Timeout = TimeSpan.FromMinutes(2) };
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    Client.GetAsync("coreservice/api/Servers").Wait();
-                    break;
-                }
-                catch (Exception) when (i < 100)
-                {
-                    Thread.Sleep(300);
-                }
-            }
+            Uri address = hosts.StartWebServer(Path.Combine(folder, "xsp4.exe"), string.Format("/coreservice:{0}coreservice,/Automation:{0}Automation,/CadTransformer:{0}CadTransformerWebInterface", web));
+            Client = new HttpClient { BaseAddress = address, Timeout = TimeSpan.FromMinutes(2) };
         }
 
         public HttpClient Client { get; }
@@ -92,36 +54,10 @@ namespace Selmevex.WebServices.Tests
             return (XElement)XDocument.Parse(text).Root.Element(soap + "Body").FirstNode;
         }
 
-        private static Process Start(string folder, string arguments)
-        {
-            var start = new ProcessStartInfo("mono", arguments)
-            {
-                WorkingDirectory = folder,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var process = Process.Start(start);
-            process.OutputDataReceived += (s, e) => { };
-            process.ErrorDataReceived += (s, e) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
-        }
-
         public void Dispose()
         {
             Client.Dispose();
-            foreach (var process in new[] { server, daemon })
-            {
-                if (!process.HasExited)
-                {
-                    process.Kill();
-                    process.WaitForExit();
-                }
-            }
-            turn.Dispose();
+            hosts.Dispose();
         }
     }
 

@@ -134,7 +134,7 @@ namespace Selmevex.Workstation.Tests
         {
             CoreToolkitFactory.Instance.SetCadDocument(null);
             var container = new CoreScriptDocument();
-            var windows = new Windows();
+            var windows = new QueryUpdateReorderFindTests.Windows();
             var show = container.AddCommand("Trans_ShowAttributeEditor", new ShowAttributeEditorCommand());
             container.SetVariable<ICoreWindowManager>("WindowManager", windows);
             container.InitializeCommands();
@@ -144,23 +144,7 @@ namespace Selmevex.Workstation.Tests
             Pump.Open();
             Assert.True(show.CanExecute);
             Assert.True(container.ExecuteCommand("Trans_ShowAttributeEditor"));
-            Assert.Equal("AddAttributes", windows.Shown);
-        }
-
-        /// <summary>Records the window shown; every window starts hidden.</summary>
-        private sealed class Windows : ICoreWindowManager
-        {
-            public string Shown { get; private set; }
-
-            public event EventHandler<CoreWindowEventArgs> WindowChange { add { } remove { } }
-
-            public void FocusWindow(string windowName) { }
-
-            public void HideWindow(string windowName) { }
-
-            public bool IsWindowHidden(string windowName) => true;
-
-            public void ShowWindow(string windowName) => Shown = windowName;
+            Assert.Equal(new[] { "show AddAttributes" }, windows.Calls);
         }
 
         private static void RegisterAttributeCommands(Pump pump)

@@ -18,6 +18,7 @@ using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Workstation;
 using Selmevex.Core.Workstation.Controllers;
 using Selmevex.Core.Workstation.LegacyCommands;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Workstation.Tests
@@ -65,7 +66,7 @@ namespace Selmevex.Workstation.Tests
 
             // The example's geometry without its part view: that view shows GD&T by fingerprints of
             // the example's own import action, which ImportCmd rejects under a new action.
-            File.WriteAllText(geometry, Regex.Replace(File.ReadAllText(PumpProject.Example("pump.cgx")), "<Views>.*?</Views>", "<Views />", RegexOptions.Singleline));
+            File.WriteAllText(geometry, Regex.Replace(File.ReadAllText(Examples.FullPath("pump.cgx")), "<Views>.*?</Views>", "<Views />", RegexOptions.Singleline));
         }
 
         public void Dispose()
@@ -186,7 +187,7 @@ namespace Selmevex.Workstation.Tests
             Assert.StartsWith("Target directory", new ExportFileStrategy(null, Item(exportArgs), recipe, container, userInput, formats).ErrorText);
 
             // Existing file and folder: no error.
-            importArgs.Filename = PumpProject.Example("pump.cgx");
+            importArgs.Filename = Examples.FullPath("pump.cgx");
             importArgs.SpecifiedFormatId = FormatIds.CgxFileFormat;
             exportArgs.Filename = Path.Combine(folder, "out.cgx");
             Assert.Equal("", new ImportFileStrategy(null, Item(importArgs), recipe, container, userInput, formats).ErrorText);

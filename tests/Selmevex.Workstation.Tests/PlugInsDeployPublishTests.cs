@@ -1,19 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Threading;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Factory;
-using Selmevex.Core.Framework.RemotingSupport;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Workstation;
 using Selmevex.Core.Workstation.LegacyCommands;
@@ -41,7 +33,7 @@ namespace Selmevex.Workstation.Tests
             container.AddCommand("Trans_AddPlugIns", new AddPlugInsCommand());
             container.AddCommand("Trans_RefreshPlugIns", new RefreshPlugInsCommand());
             container.SetVariable(CoreScriptDocument.UserInputServiceVariable, userInput);
-            ICadScriptDocument recipe = CadScriptDocument.BuildFromXmlText(File.ReadAllText(PumpProject.Example("pump.cax")), false);
+            ICadScriptDocument recipe = CadScriptDocument.BuildFromXmlText(File.ReadAllText(Examples.FullPath("pump.cax")), false);
             container.SetVariable("Recipe", recipe);
 
             // The factory offers the plug-in below (a class with a Guid in an assembly built on the core).
@@ -64,24 +56,29 @@ namespace Selmevex.Workstation.Tests
         [Fact]
         public void DeployingARecipeEndsInTheWebApisLicenceRefusal()
         {
-            using (var host = new LocalWebApi())
+            using (var host = new MonoHosts())
             {
+                // The daemon and the /coreservice web API on 127.0.0.1, from the programs hosts.txt
+                // names (see the test project).
+                string[] hosts = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hosts.txt"));
+                host.StartDaemon(hosts[0]);
+                Uri address = host.StartWebServer(hosts[1], "/coreservice:" + hosts[2] + "coreservice");
                 // The server address is the workstation's setting, pointed at this machine's web API.
-                var preferences = new CoreIdePreferences { SelmevexCoreServerUrl = host.Address };
+                var preferences = new CoreIdePreferences { SelmevexCoreServerUrl = address };
                 var userInput = new TestUserInputService { RecordErrors = true };
                 var container = new CoreScriptDocument();
                 container.AddCommand("Trans_DeployAutomationRecipe", new DeployAutomationRecipeCommand());
                 container.SetVariable(CoreScriptDocument.UserInputServiceVariable, userInput);
                 container.SetVariable("Ide_GeneralPreferences", preferences);
-                container.SetVariable("CurrentProjectFileName", PumpProject.Example("pump.cax"));
-                ICadScriptDocument recipe = CadScriptDocument.BuildFromXmlText(File.ReadAllText(PumpProject.Example("pump.cax")), false);
+                container.SetVariable("CurrentProjectFileName", Examples.FullPath("pump.cax"));
+                ICadScriptDocument recipe = CadScriptDocument.BuildFromXmlText(File.ReadAllText(Examples.FullPath("pump.cax")), false);
                 container.SetVariable("Recipe", recipe);
 
                 // GET api/recipes (for the name prompt) is refused by the web API's licence check, so
                 // the command stops before asking for a name.
                 Assert.False(container.ExecuteCommand("Trans_DeployAutomationRecipe"));
                 string error = Assert.Single(userInput.Errors);
-                Assert.StartsWith("An error occurred when calling Recipes web service on server " + host.Address, error);
+                Assert.StartsWith("An error occurred when calling Recipes web service on server " + address, error);
                 Assert.Contains("Required license to run Web Service could not be obtained", error);
                 Assert.Null(userInput.RecipeNamePrompt);
 
@@ -112,79 +109,6 @@ namespace Selmevex.Workstation.Tests
         [DisplayName("Part numbers")]
         public class PartNumbersPlugIn
         {
-        }
-
-        /// <summary>
-        /// The automation daemon and the /coreservice web API on 127.0.0.1, started as the README
-        /// does, from the programs hosts.txt names (see the test project).
-        /// </summary>
-        private sealed class LocalWebApi : IDisposable
-        {
-            private readonly DaemonTurn turn = new DaemonTurn(TimeSpan.FromMinutes(20));
-            private readonly List<Process> processes = new List<Process>();
-
-            public LocalWebApi()
-            {
-                string[] hosts = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hosts.txt"));
-                Start(hosts[0], "");
-                var daemon = (IRemoteProcessStart)Activator.GetObject(typeof(IRemoteProcessStart), "ipc://SelmevexCoreDaemon/CoreMessage");
-                Retry(() => daemon.IsLicensed());
-
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Start(hosts[1], $"--address {IPAddress.Loopback} --port {port} --applications /coreservice:{hosts[2]}coreservice");
-                Address = new UriBuilder("http", IPAddress.Loopback.ToString(), port).Uri;
-                using (var client = new HttpClient { BaseAddress = Address })
-                {
-                    Retry(() => client.GetAsync("coreservice/api/Servers").Wait());
-                }
-            }
-
-            public Uri Address { get; }
-
-            private void Start(string program, string arguments)
-            {
-                var start = new ProcessStartInfo("mono", "\"" + program + "\" " + arguments)
-                {
-                    WorkingDirectory = Path.GetDirectoryName(program),
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true
-                };
-                start.EnvironmentVariables["MONO_IOMAP"] = "all";
-                Process process = Process.Start(start);
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                processes.Add(process);
-            }
-
-            private static void Retry(Action action)
-            {
-                for (int i = 0; ; i++)
-                {
-                    try
-                    {
-                        action();
-                        return;
-                    }
-                    catch (Exception) when (i < 100)
-                    {
-                        Thread.Sleep(300);
-                    }
-                }
-            }
-
-            public void Dispose()
-            {
-                foreach (Process process in Enumerable.Reverse(processes).Where(p => !p.HasExited))
-                {
-                    process.Kill();
-                    process.WaitForExit();
-                }
-                turn.Dispose();
-            }
         }
     }
 }

@@ -6,6 +6,7 @@ using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Workstation.LegacyCommands;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Workstation.Tests
@@ -40,7 +41,7 @@ namespace Selmevex.Workstation.Tests
                 container.SetVariable("CurrentProjectFileName", "");
 
                 // An old-style project name opens the .cax recipe and .cgx geometry beside it.
-                userInput.FileToOpen = PumpProject.Example("pump.cgx");
+                userInput.FileToOpen = Examples.FullPath("pump.cgx");
                 Assert.True(container.ExecuteCommand("Trans_OpenProject"));
                 Assert.True(CoreToolkitFactory.Instance.GetCadDocument().GetProduct().HasAnyData);
 
@@ -76,8 +77,8 @@ namespace Selmevex.Workstation.Tests
             Directory.CreateDirectory(folder);
             try
             {
-                File.Copy(PumpProject.Example("pump.cax"), Path.Combine(folder, "pump.cax"));
-                File.Copy(PumpProject.Example("pump.cgx"), Path.Combine(folder, "pump.cgx"));
+                File.Copy(Examples.FullPath("pump.cax"), Path.Combine(folder, "pump.cax"));
+                File.Copy(Examples.FullPath("pump.cgx"), Path.Combine(folder, "pump.cgx"));
                 var userInput = new TestUserInputService { FileToOpen = Path.Combine(folder, "pump.cax") };
                 var container = new CoreScriptDocument();
                 var open = PumpProject.Open(container, userInput, new BasicSelection());

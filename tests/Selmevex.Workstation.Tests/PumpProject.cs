@@ -1,10 +1,10 @@
-using System.IO;
 using Selmevex.Core.Component.UI.Interfaces.DataObjects;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Factory;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Workstation.LegacyCommands;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Workstation.Tests
@@ -12,9 +12,6 @@ namespace Selmevex.Workstation.Tests
     /// <summary>The repository's example project and its opening as MainWindow opens a project.</summary>
     internal static class PumpProject
     {
-        /// <summary>The full path of a file in the repository's examples folder.</summary>
-        public static string Example(string name) => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile()), "..", "..", "examples", name));
-
         /// <summary>
         /// Opens the project the user input hands out (the pump project unless it names another)
         /// through Trans_OpenProject into a new document, with the variables MainWindow sets; the
@@ -23,7 +20,7 @@ namespace Selmevex.Workstation.Tests
         public static OpenProjectCommand Open(IScriptDocument container, TestUserInputService userInput, BasicSelection selection, ViewSelection viewSelection = null)
         {
             CoreToolkitFactory.Instance.SetCadDocument(new CadDocument());
-            userInput.FileToOpen = userInput.FileToOpen ?? Example("pump.cax");
+            userInput.FileToOpen = userInput.FileToOpen ?? Examples.FullPath("pump.cax");
             var open = new OpenProjectCommand();
             container.AddCommand("Trans_OpenProject", open);
             container.SetVariable(CoreScriptDocument.UserInputServiceVariable, userInput);
@@ -35,7 +32,5 @@ namespace Selmevex.Workstation.Tests
             container.SetVariable("Recipe", open.Recipe);
             return open;
         }
-
-        private static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = null) => path;
     }
 }

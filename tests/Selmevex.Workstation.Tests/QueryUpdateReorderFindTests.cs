@@ -139,7 +139,7 @@ namespace Selmevex.Workstation.Tests
         }
 
         /// <summary>The window manager: records what is shown and focused; every window starts hidden.</summary>
-        private sealed class Windows : ICoreWindowManager
+        internal sealed class Windows : ICoreWindowManager
         {
             public List<string> Calls { get; } = new List<string>();
 

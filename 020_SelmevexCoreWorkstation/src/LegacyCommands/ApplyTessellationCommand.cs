@@ -148,7 +148,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 				Dictionary<ICadDagComponent, ICadDagComponent> dictionary = currentSelection.GetComponents().ToDictionary((ICadDagComponent component) => component);
 				// Standard and Custom write settings; any other type clears or reverts existing
 				// tessellate actions.
-				if (tessellationSettings.TessellateType == TessellationType.Standard || tessellationSettings.TessellateType == TessellationType.Custom || tessellationSettings.TessellateType == TessellationType.Mesh || tessellationSettings.TessellateType == TessellationType.BoundingBox)
+				if (tessellationSettings.TessellateType == TessellationType.Standard || tessellationSettings.TessellateType == TessellationType.Custom)
 				{
 					progressTracker.SetStatus(string.Format(CultureInfo.CurrentCulture, "Tessellating...", Array.Empty<object>()));
 					if (queryCmdArgs == null)

@@ -17,8 +17,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.manager = manager;
         }
 
-        public bool IsCommitted { get; private set; }
-
         public DBObject GetObject(ObjectId id, OpenMode mode)
         {
             return manager.GetObject(id, mode);
@@ -31,7 +29,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Commit()
         {
-            IsCommitted = true;
             End();
         }
 

@@ -12,16 +12,8 @@ namespace ceTe.DynamicPDF.Merger
     {
         public PdfDocument(string filePath)
         {
-            if (!File.Exists(filePath))
-            {
-                throw new FileNotFoundException("PDF file '" + filePath + "' does not exist.", filePath);
-            }
-
-            FilePath = filePath;
             Reader = new PdfReader(File.ReadAllBytes(filePath));
         }
-
-        public string FilePath { get; }
 
         internal PdfReader Reader { get; }
     }

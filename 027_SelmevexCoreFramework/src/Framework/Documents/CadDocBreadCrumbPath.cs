@@ -69,17 +69,6 @@ namespace Selmevex.Core.Framework.Documents
         }
 
         /// <summary>
-        /// Appends all ids of the other path.
-        /// </summary>
-        public void AddPath(CadDocBreadCrumbPath other)
-        {
-            if (other != null)
-            {
-                path.AddRange(other.path);
-            }
-        }
-
-        /// <summary>
         /// Appends the given ids.
         /// </summary>
         public void AddPath(IList<int> ids)

@@ -256,7 +256,7 @@ namespace Selmevex.Core.Framework.Documents
         /// Triangulates the region inside the loops by the even-odd rule: a loop inside an odd
         /// number of others is a hole of the smallest loop around it.
         /// </summary>
-        private static IEnumerable<Vector2[]> Triangulate(List<List<Vector2>> loops)
+        internal static IEnumerable<Vector2[]> Triangulate(List<List<Vector2>> loops)
         {
             int[] depth = new int[loops.Count];
             int[] parent = Enumerable.Repeat(-1, loops.Count).ToArray();
@@ -472,7 +472,7 @@ namespace Selmevex.Core.Framework.Documents
         /// <summary>
         /// A point in the plane of a cap; points within 1e-6 of each other share a key.
         /// </summary>
-        private struct Vector2
+        internal struct Vector2
         {
             public Vector2(double x, double y)
             {

@@ -16,7 +16,11 @@ namespace Selmevex.Core.Framework.Documents
     [Serializable]
     public class CoreEntityId : IEquatable<CoreEntityId>
     {
-        private const int NoParentId = -1;
+        /// <summary>
+        /// The parent id of an id made without a parent.
+        /// </summary>
+        internal const int NoParent = -1;
+
         private const char Separator = '|';
 
         private readonly ReadOnlyCollection<int> occurrenceBreadcrumb;
@@ -44,7 +48,7 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         public int ParentId { get; }
 
-        public bool HasParentId => ParentId != NoParentId;
+        public bool HasParentId => ParentId != NoParent;
 
         /// <summary>
         /// The breadcrumb path of the occurrence the entity is seen through; empty for a
@@ -53,11 +57,6 @@ namespace Selmevex.Core.Framework.Documents
         public IList<int> OccurrenceBreadcrumb => occurrenceBreadcrumb;
 
         public bool HasBreadcrumb => occurrenceBreadcrumb.Count > 0;
-
-        /// <summary>
-        /// An id made without a parent.
-        /// </summary>
-        internal static int NoParent => NoParentId;
 
         public static CoreEntityId FromString(string text)
         {
@@ -72,7 +71,7 @@ namespace Selmevex.Core.Framework.Documents
             }
             EntityType entityType = (EntityType)Enum.Parse(typeof(EntityType), parts[0]);
             int entityId = int.Parse(parts[1], CultureInfo.InvariantCulture);
-            int parentId = parts[2].Length == 0 ? NoParentId : int.Parse(parts[2], CultureInfo.InvariantCulture);
+            int parentId = parts[2].Length == 0 ? NoParent : int.Parse(parts[2], CultureInfo.InvariantCulture);
             IEnumerable<int> crumb = parts[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(id => int.Parse(id, CultureInfo.InvariantCulture));
             return new CoreEntityId(entityType, entityId, parentId, crumb);

@@ -10,8 +10,7 @@ namespace Selmevex.Core.Framework.Documents
 {
     /// <summary>
     /// A search: groups of tokens, where an object matches when it passes every token of at least
-    /// one group. Copies of a query expression share the same groups, so a copy can be filled in
-    /// place (e.g. by <see cref="ReadXml"/> through a property).
+    /// one group.
     /// </summary>
     public sealed class QueryExpression : IEquatable<QueryExpression>
     {
@@ -25,19 +24,19 @@ namespace Selmevex.Core.Framework.Documents
         /// <summary>
         /// The groups of tokens, in order.
         /// </summary>
-        public IEnumerable<List<QueryToken>> Tokens => groups ?? Enumerable.Empty<List<QueryToken>>();
+        public IEnumerable<List<QueryToken>> Tokens => groups;
 
         /// <summary>
         /// True when there is no token in any group.
         /// </summary>
-        public bool IsEmpty => groups == null || groups.All(group => group.Count == 0);
+        public bool IsEmpty => groups.All(group => group.Count == 0);
 
         /// <summary>
         /// Starts a new group; the following tokens are added to it.
         /// </summary>
         public void AddGroup()
         {
-            Groups.Add(new List<QueryToken>());
+            groups.Add(new List<QueryToken>());
         }
 
         /// <summary>
@@ -45,7 +44,7 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         public void AddToken(QueryToken token)
         {
-            if (Groups.Count == 0)
+            if (groups.Count == 0)
             {
                 AddGroup();
             }
@@ -83,7 +82,7 @@ namespace Selmevex.Core.Framework.Documents
                 throw new XmlException("Query element expected, found '" + reader.Name + "'.");
             }
 
-            Groups.Clear();
+            groups.Clear();
             if (reader.IsEmptyElement || !reader.ReadToDescendant("Group"))
             {
                 return;
@@ -161,22 +160,6 @@ namespace Selmevex.Core.Framework.Documents
             }
 
             return copy;
-        }
-
-        /// <summary>
-        /// The groups of an expression made with new(); a default value has none and cannot be
-        /// added to.
-        /// </summary>
-        private List<List<QueryToken>> Groups
-        {
-            get
-            {
-                if (groups == null)
-                {
-                    throw new InvalidOperationException("A query expression must be created with new QueryExpression() before tokens are added.");
-                }
-                return groups;
-            }
         }
 
         private static void WriteToken(XmlWriter writer, QueryToken token)

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Selmevex.Core.Framework.Applications;
+using Selmevex.Core.Framework.Utility;
 
 namespace Selmevex.Core.Framework.DynamicObjectModel
 {
@@ -8,8 +10,10 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
     /// The object types of a document. There is one set per process; attributes added to a type
     /// apply to every document, so they are cleared when a new project starts.
     /// </summary>
-    public static partial class StandardDynamicObjectTypes
+    public static class StandardDynamicObjectTypes
     {
+        private static IEventBroker eventBroker;
+
         public static IDynamicObjectType WorkspaceType { get; } = Create("0E3D5B91-47A2-4C8F-9B16-D2F07A4E6C35", "Workspace");
 
         public static IDynamicObjectType ComponentType { get; } = Create("6A1F0C84-92D7-4E3B-A5C0-3B8E4F17D92A", "Component");
@@ -104,6 +108,20 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
             }
 
             NotifyAttributesRemoved(removed);
+        }
+
+        /// <summary>The broker told when attributes are removed from the types (null: nobody).</summary>
+        public static void SetEventBroker(IEventBroker broker)
+        {
+            eventBroker = broker;
+        }
+
+        private static void NotifyAttributesRemoved(List<DynamicAttributeId> removed)
+        {
+            if (removed.Count > 0)
+            {
+                eventBroker?.ReceiveEvent(BrokeredEventType.AttributeRemoved, removed);
+            }
         }
 
         private static IDynamicObjectType Create(string guid, string displayName)

@@ -12,7 +12,7 @@ namespace Selmevex.Core.Framework.Fingerprints
         internal const string KindName = "gdtocc";
 
         public GdtOccurrenceFingerprint(OccurrenceFingerprint parentOccurrenceFingerprint, GdtFingerprint gdtFingerprint)
-            : base(parentOccurrenceFingerprint, gdtFingerprint)
+            : base("gdt", parentOccurrenceFingerprint, gdtFingerprint)
         {
         }
 
@@ -22,8 +22,6 @@ namespace Selmevex.Core.Framework.Fingerprints
         }
 
         protected override string Kind => KindName;
-
-        protected override string ChildField => "gdt";
 
         public GdtFingerprint GdtFingerprint => (GdtFingerprint)ChildFingerprint;
 

@@ -14,14 +14,18 @@ namespace Selmevex.Core.Framework.Fingerprints
     {
         private const string ParentField = "parent";
 
-        protected OccurrenceChildFingerprint(OccurrenceFingerprint parentOccurrenceFingerprint, ICoreFingerprint childFingerprint)
+        private readonly string childField;
+
+        /// <param name="childField">The field name of the child in the text form.</param>
+        protected OccurrenceChildFingerprint(string childField, OccurrenceFingerprint parentOccurrenceFingerprint, ICoreFingerprint childFingerprint)
         {
+            this.childField = childField;
             ParentOccurrenceFingerprint = parentOccurrenceFingerprint;
             ChildFingerprint = childFingerprint;
         }
 
         internal OccurrenceChildFingerprint(FingerprintFields fields, string childField)
-            : this((OccurrenceFingerprint)fields.GetFingerprint(ParentField), fields.GetFingerprint(childField))
+            : this(childField, (OccurrenceFingerprint)fields.GetFingerprint(ParentField), fields.GetFingerprint(childField))
         {
         }
 
@@ -31,11 +35,6 @@ namespace Selmevex.Core.Framework.Fingerprints
         /// The fingerprint of the definition shown by the child occurrence.
         /// </summary>
         protected ICoreFingerprint ChildFingerprint { get; }
-
-        /// <summary>
-        /// The field name of the child in the text form.
-        /// </summary>
-        protected abstract string ChildField { get; }
 
         public override bool IsBalloon => ChildFingerprint != null && ChildFingerprint.IsBalloon;
 
@@ -61,7 +60,7 @@ namespace Selmevex.Core.Framework.Fingerprints
         internal override void WriteFields(FingerprintFields fields)
         {
             fields.Add(ParentField, ParentOccurrenceFingerprint);
-            fields.Add(ChildField, ChildFingerprint);
+            fields.Add(childField, ChildFingerprint);
         }
 
         protected override bool EqualsSameKind(CoreFingerprint other)

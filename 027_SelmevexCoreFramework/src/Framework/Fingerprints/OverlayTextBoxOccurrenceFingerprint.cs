@@ -12,7 +12,7 @@ namespace Selmevex.Core.Framework.Fingerprints
         internal const string KindName = "textboxocc";
 
         public OverlayTextBoxOccurrenceFingerprint(OccurrenceFingerprint parentOccurrenceFingerprint, OverlayTextBoxFingerprint textBoxFingerprint)
-            : base(parentOccurrenceFingerprint, textBoxFingerprint)
+            : base("textBox", parentOccurrenceFingerprint, textBoxFingerprint)
         {
         }
 
@@ -22,8 +22,6 @@ namespace Selmevex.Core.Framework.Fingerprints
         }
 
         protected override string Kind => KindName;
-
-        protected override string ChildField => "textBox";
 
         public OverlayTextBoxFingerprint OverlayTextBoxFingerprint => (OverlayTextBoxFingerprint)ChildFingerprint;
 

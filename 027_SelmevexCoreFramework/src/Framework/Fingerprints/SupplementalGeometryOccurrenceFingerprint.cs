@@ -12,7 +12,7 @@ namespace Selmevex.Core.Framework.Fingerprints
         internal const string KindName = "suppgeomocc";
 
         public SupplementalGeometryOccurrenceFingerprint(OccurrenceFingerprint parentOccurrenceFingerprint, SupplementalGeometryFingerprint geometryFingerprint)
-            : base(parentOccurrenceFingerprint, geometryFingerprint)
+            : base("geometry", parentOccurrenceFingerprint, geometryFingerprint)
         {
         }
 
@@ -22,8 +22,6 @@ namespace Selmevex.Core.Framework.Fingerprints
         }
 
         protected override string Kind => KindName;
-
-        protected override string ChildField => "geometry";
 
         public SupplementalGeometryFingerprint SupplementalGeometryFingerprint => (SupplementalGeometryFingerprint)ChildFingerprint;
 

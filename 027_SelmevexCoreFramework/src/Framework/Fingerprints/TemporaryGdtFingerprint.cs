@@ -45,12 +45,8 @@ namespace Selmevex.Core.Framework.Fingerprints
         /// </summary>
         public TemporaryGdtFingerprint WithSpecifiedOccurrence(Formats.IdBasedPath<int> occurrencePath)
         {
-            var path = occurrencePath as CadDocBreadCrumbPath;
-            if (path == null && occurrencePath != null)
-            {
-                path = new CadDocBreadCrumbPath();
-                path.AddPath(occurrencePath.Path);
-            }
+            var path = occurrencePath as CadDocBreadCrumbPath
+                ?? (occurrencePath == null ? null : TemporaryOccurrencesFingerprint.ToBreadCrumbPath(occurrencePath.Path));
             return new TemporaryGdtFingerprint(GdtId, GdtType, Name, Signature, ComponentId, path);
         }
     }

@@ -47,12 +47,8 @@ namespace Selmevex.Core.Framework.Fingerprints
         /// </summary>
         public TemporarySupplementalGeometryFingerprint WithSpecifiedOccurrence(Formats.IdBasedPath<int> occurrencePath)
         {
-            var path = occurrencePath as CadDocBreadCrumbPath;
-            if (path == null && occurrencePath != null)
-            {
-                path = new CadDocBreadCrumbPath();
-                path.AddPath(occurrencePath.Path);
-            }
+            var path = occurrencePath as CadDocBreadCrumbPath
+                ?? (occurrencePath == null ? null : TemporaryOccurrencesFingerprint.ToBreadCrumbPath(occurrencePath.Path));
             return new TemporarySupplementalGeometryFingerprint(SupplementalGeometryId, SupplementalGeometryType, Name, Signature, ComponentId, path);
         }
     }

@@ -12,7 +12,7 @@ namespace Selmevex.Core.Framework.Fingerprints
         internal const string KindName = "viewocc";
 
         public ViewOccurrenceFingerprint(OccurrenceFingerprint parentOccurrenceFingerprint, ViewFingerprint viewFingerprint)
-            : base(parentOccurrenceFingerprint, viewFingerprint)
+            : base("view", parentOccurrenceFingerprint, viewFingerprint)
         {
         }
 
@@ -22,8 +22,6 @@ namespace Selmevex.Core.Framework.Fingerprints
         }
 
         protected override string Kind => KindName;
-
-        protected override string ChildField => "view";
 
         public ViewFingerprint ViewFingerprint => (ViewFingerprint)ChildFingerprint;
 

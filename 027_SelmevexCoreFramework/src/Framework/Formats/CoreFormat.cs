@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
-using System.IO;
-using System.Linq;
+using Selmevex.Core.Component.Cad.Implementation.Formats;
 using Selmevex.Core.Framework.Connectors;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Licensing;
@@ -65,12 +64,12 @@ namespace Selmevex.Core.Framework.Formats
 
         public bool CanHandleImportFile(string fileName)
         {
-            return HasExtension(fileName, GetImportSupportedFileExtensions());
+            return CadFileFormat.MatchesExtension(fileName, GetImportSupportedFileExtensions());
         }
 
         public bool CanHandleExportFile(string fileName)
         {
-            return HasExtension(fileName, GetExportSupportedFileExtensions());
+            return CadFileFormat.MatchesExtension(fileName, GetExportSupportedFileExtensions());
         }
 
         /// <summary>
@@ -121,12 +120,6 @@ namespace Selmevex.Core.Framework.Formats
         public virtual bool DeleteDocument(IDocument document, IDataConnector dataConnector)
         {
             throw new NotSupportedException(GetPopularName() + " documents cannot be deleted.");
-        }
-
-        private static bool HasExtension(string fileName, string[] extensions)
-        {
-            return !string.IsNullOrEmpty(fileName)
-                   && extensions.Any(extension => string.Equals(Path.GetExtension(fileName), extension, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

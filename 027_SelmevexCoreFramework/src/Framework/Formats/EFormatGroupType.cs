@@ -9,8 +9,6 @@ namespace Selmevex.Core.Framework.Formats
     [Flags]
     public enum EFormatGroupType : uint
     {
-        ioNone = 0,
-
         /// <summary>Reads 3D CAD files.</summary>
         ioImport = 8,
 

@@ -33,11 +33,6 @@ namespace Selmevex.Core.Framework.Formats
         /// </summary>
         public FormatId(string text)
         {
-            if (text == null)
-            {
-                throw new ArgumentNullException(nameof(text));
-            }
-
             string trimmed = text.Trim();
             int open = trimmed.IndexOf('(');
             string guidPart = open < 0 ? trimmed : trimmed.Substring(0, open).Trim();

@@ -100,7 +100,7 @@ namespace Selmevex.Core.Framework.Formats
         /// Options read from a recipe may hold the value as text or as another numeric type, and
         /// enum values are kept as their names, so they are converted to the property type here.
         /// </summary>
-        private static bool TryConvert(object option, Type targetType, out object value)
+        internal static bool TryConvert(object option, Type targetType, out object value)
         {
             value = null;
             Type type = Nullable.GetUnderlyingType(targetType) ?? targetType;

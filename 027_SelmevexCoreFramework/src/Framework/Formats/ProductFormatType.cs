@@ -9,9 +9,6 @@ namespace Selmevex.Core.Framework.Formats
         CoreCADFormat = EFormatGroupType.ioImport | EFormatGroupType.ioExport,
 
         /// <summary>A format that publishes to a server.</summary>
-        CoreServerFormat = EFormatGroupType.ioServerPublishing,
-
-        /// <summary>A format for files that are not 3D models.</summary>
-        CoreDocumentFormat = EFormatGroupType.ioNonGeometric
+        CoreServerFormat = EFormatGroupType.ioServerPublishing
     }
 }

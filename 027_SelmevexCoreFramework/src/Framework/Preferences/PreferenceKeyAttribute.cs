@@ -17,11 +17,6 @@ namespace Selmevex.Core.Framework.Preferences
 
         public PreferenceKeyAttribute(string shortKey, string key)
         {
-            if (string.IsNullOrEmpty(key))
-            {
-                throw new ArgumentException("A preference key must not be empty.", nameof(key));
-            }
-
             ShortKey = shortKey;
             Key = key;
         }

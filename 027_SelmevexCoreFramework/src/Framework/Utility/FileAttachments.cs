@@ -21,12 +21,6 @@ namespace Selmevex.Core.Framework.Utility
             this.files = copy || !(given is List<string>) ? given.Where(f => !string.IsNullOrEmpty(f)).ToList() : (List<string>)given;
         }
 
-        /// <summary>Reads the text form.</summary>
-        public FileAttachments(string text)
-            : this((text ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries), true)
-        {
-        }
-
         public IList<string> Files
         {
             get { return files; }

@@ -153,14 +153,8 @@ namespace Selmevex.Core.Framework.Utility
         /// </summary>
         private static bool KeyHasName(PreferenceKeyAttribute key, string settingName)
         {
-            if (key == null)
-            {
-                return false;
-            }
-
-            return key.GetType().GetProperties()
-                .Where(p => p.PropertyType == typeof(string) && p.GetIndexParameters().Length == 0)
-                .Any(p => string.Equals((string)p.GetValue(key, null), settingName, StringComparison.OrdinalIgnoreCase));
+            return key != null && (string.Equals(key.ShortKey, settingName, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(key.Key, settingName, StringComparison.OrdinalIgnoreCase));
         }
 
         private static T ConvertValue<T>(string text)

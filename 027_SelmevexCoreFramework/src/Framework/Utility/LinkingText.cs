@@ -29,11 +29,6 @@ namespace Selmevex.Core.Framework.Utility
         }
 
         /// <summary>
-        /// The plain text and hyperlink pieces, in order.
-        /// </summary>
-        public IEnumerable<object> Pieces => pieces.AsReadOnly();
-
-        /// <summary>
         /// Appends a piece: a hyperlink is kept as a link, the pieces of another linking text are
         /// appended one by one, and anything else is appended as its text. Null adds nothing.
         /// </summary>

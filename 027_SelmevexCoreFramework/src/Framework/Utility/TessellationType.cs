@@ -1,7 +1,8 @@
 namespace Selmevex.Core.Framework.Utility
 {
     /// <summary>
-    /// How a part is (re)tessellated.
+    /// How a part is (re)tessellated. The tessellate command's Standard and Custom are the
+    /// simplify tab's Mesh and BoundingBox.
     /// </summary>
     public enum TessellationType
     {
@@ -9,12 +10,12 @@ namespace Selmevex.Core.Framework.Utility
         Automatic,
         BoundingBox,
         Brep,
-        Custom,
         Default,
         Linear,
         Mesh,
         None,
-        Standard,
-        e_render_tess
+        e_render_tess,
+        Standard = Mesh,
+        Custom = BoundingBox
     }
 }

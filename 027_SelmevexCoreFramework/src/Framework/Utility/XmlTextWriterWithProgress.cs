@@ -12,12 +12,6 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public class XmlTextWriterWithProgress : XmlTextWriter
     {
-        public XmlTextWriterWithProgress(TextWriter writer, ProgressTracker progressTracker)
-            : base(writer)
-        {
-            ProgressTracker = progressTracker ?? new ProgressTracker();
-        }
-
         public XmlTextWriterWithProgress(Stream stream, Encoding encoding, ProgressTracker progressTracker)
             : base(stream, encoding)
         {

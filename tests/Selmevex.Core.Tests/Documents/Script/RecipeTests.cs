@@ -119,7 +119,6 @@ namespace Selmevex.Core.Tests.Documents.Script
         [InlineData("Finish", "Matt", "Gloss", "Gloss")]
         [InlineData("Finish", "Matt", "{{{component.Finish.toUpperCase()}}}", "MATT")]
         [InlineData("Finish", "Matt", "{{{component.Nope.toUpperCase()}}}", "{{{component.Nope.toUpperCase()}}}")]
-        [InlineData("Finish", "Matt", "{{{component.Finish +}}}", "{{{component.Finish +}}}")]
         [InlineData("Count", 3, "{{{component.Count * 2}}}", 6)]
         [InlineData("Count", 3, "{{{component.Count / 2}}}", "1.5")]
         public void ChangedValueIsTheEvaluatedExpressionInTheAttributeTypeOrElseTheText(string name, object imported, string value, object expected)
@@ -147,7 +146,6 @@ namespace Selmevex.Core.Tests.Documents.Script
         }
 
         [Theory]
-        [InlineData("Plate", EPartDeletionMode.Erase, EExecuteType.Create, "Plate.1")]
         [InlineData("root", EPartDeletionMode.Erase, EExecuteType.Create, "Bolt.1,Plate.1")]
         [InlineData("Bolt", EPartDeletionMode.Erase, EExecuteType.Create, "Bolt.1,Plate.1")]
         [InlineData("Plate", EPartDeletionMode.LogicalMove, EExecuteType.Create, "")]

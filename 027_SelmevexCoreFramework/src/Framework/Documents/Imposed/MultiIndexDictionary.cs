@@ -49,11 +49,6 @@ namespace Selmevex.Core.Framework.Documents.Imposed
             return byFirstKey.ContainsKey(key1);
         }
 
-        public bool ContainsKey(TKey2 key2)
-        {
-            return bySecondKey.ContainsKey(key2);
-        }
-
         public bool TryGetValue(TKey1 key1, out TValue value)
         {
             return byFirstKey.TryGetValue(key1, out value);

@@ -482,8 +482,7 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
 
         private Vector3d Point(int position)
         {
-            Coords3f c = mesh.PositionList[position];
-            return new Vector3d(c.x, c.y, c.z);
+            return PartMesh.ToVector(mesh.PositionList[position]);
         }
 
         private static (int, int) EdgeKey(int a, int b)

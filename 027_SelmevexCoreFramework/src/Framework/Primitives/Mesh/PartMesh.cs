@@ -366,7 +366,7 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
             int count = 0;
             foreach (Coords3f p in FacePositions(face))
             {
-                sum.AddInPlace(new Vector3d(p.x, p.y, p.z));
+                sum.AddInPlace(ToVector(p));
                 count++;
             }
 
@@ -691,8 +691,7 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
 
         internal Vector3d Position(int vertex)
         {
-            Coords3f p = PositionList[Vertex2PositionMap[vertex]];
-            return new Vector3d(p.x, p.y, p.z);
+            return ToVector(PositionList[Vertex2PositionMap[vertex]]);
         }
 
         internal void Clear()
@@ -965,7 +964,7 @@ namespace Selmevex.Core.Framework.Primitives.Mesh
                    || float.IsInfinity(c.x) || float.IsInfinity(c.y) || float.IsInfinity(c.z);
         }
 
-        private static Vector3d ToVector(Coords3f c)
+        internal static Vector3d ToVector(Coords3f c)
         {
             return new Vector3d(c.x, c.y, c.z);
         }

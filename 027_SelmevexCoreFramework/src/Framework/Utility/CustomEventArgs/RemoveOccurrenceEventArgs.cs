@@ -17,7 +17,7 @@ namespace Selmevex.Core.Framework.Utility.CustomEventArgs
         public int OccurrenceId { get; }
 
         /// <summary>
-        /// True when the occurrence was the last one listed for its component.
+        /// True when the occurrence was listed under its component.
         /// </summary>
         public bool WasLazyLoaded { get; }
     }

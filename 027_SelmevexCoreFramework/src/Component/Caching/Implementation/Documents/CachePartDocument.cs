@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Selmevex.Core.Component.Caching.Interfaces.Documents;
 
 namespace Selmevex.Core.Component.Caching.Implementation.Documents
@@ -7,7 +8,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
     /// <summary>
     /// A part's cache document held in memory.
     /// </summary>
-    internal partial class CachePartDocument : ICachePartDocument
+    internal class CachePartDocument : ICachePartDocument
     {
         private readonly Dictionary<string, byte[]> breps = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, object> meshes = new Dictionary<string, object>();
@@ -68,6 +69,25 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
             lock (sync)
             {
                 return processKey != null && meshes.Remove(processKey);
+            }
+        }
+
+        /// <summary>
+        /// Writes each stored B-rep to "&lt;process key&gt;.brep" in the folder, which is created.
+        /// </summary>
+        internal void WriteBreps(string folder)
+        {
+            lock (sync)
+            {
+                if (breps.Count == 0)
+                {
+                    return;
+                }
+                Directory.CreateDirectory(folder);
+                foreach (KeyValuePair<string, byte[]> brep in breps)
+                {
+                    File.WriteAllBytes(Path.Combine(folder, brep.Key + ".brep"), brep.Value);
+                }
             }
         }
     }

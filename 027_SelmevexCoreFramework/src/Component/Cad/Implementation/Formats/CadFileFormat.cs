@@ -30,7 +30,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// The out-of-process translator that <see cref="ReadInteropFile"/> and
         /// <see cref="WriteInteropFile"/> run, looked up in the root folder.
         /// </summary>
-        public const string InteropTranslatorName = "CoreTranslator.exe";
+        private const string InteropTranslatorName = "CoreTranslator.exe";
 
         private const string ImportKeyPrefix = "Selmevex.Core.CadAdapter.Import.";
         private const string ExportKeyPrefix = "Selmevex.Core.CadAdapter.Export.";
@@ -440,7 +440,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// Whether the name ends in one of the extensions, ignoring case; a '*' in an extension
         /// stands for any characters.
         /// </summary>
-        private static bool MatchesExtension(string fileName, string[] extensions)
+        internal static bool MatchesExtension(string fileName, string[] extensions)
         {
             if (string.IsNullOrEmpty(fileName) || extensions == null)
             {
@@ -460,7 +460,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         }
 
         /// <summary>
-        /// Sets an option when the step has it. Text and other numeric types are converted; a
+        /// Sets an option when the step has it, converted as the preference mapper converts; a
         /// value that does not convert fails the result with the key and leaves the option.
         /// </summary>
         private static void ApplyOption<T>(ListDictionary optionSettings, string key, Action<T> setter, IOutputArgs result)
@@ -471,25 +471,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 return;
             }
 
-            try
+            if (PreferenceOptionMapper.TryConvert(value, typeof(T), out object converted))
             {
-                if (value is T typed)
-                {
-                    setter(typed);
-                }
-                else if (typeof(T).IsEnum)
-                {
-                    setter((T)(value is string text ? Enum.Parse(typeof(T), text, true) : Enum.ToObject(typeof(T), value)));
-                }
-                else
-                {
-                    setter((T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture));
-                }
+                setter((T)converted);
             }
-            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is ArgumentException || e is OverflowException)
+            else
             {
                 result.Success = false;
-                result.ErrorMessage = string.Format(CultureInfo.InvariantCulture, "{0} has bad setting: {1}", key, e.Message);
+                result.ErrorMessage = string.Format(CultureInfo.InvariantCulture, "{0} has bad setting: {1}", key, value);
             }
         }
 
@@ -509,16 +498,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 {
                     return;
                 }
-                try
-                {
-                    rgb[i] = Convert.ToSingle(value, CultureInfo.InvariantCulture);
-                }
-                catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
+                if (!PreferenceOptionMapper.TryConvert(value, typeof(float), out object channel))
                 {
                     result.Success = false;
-                    result.ErrorMessage = string.Format(CultureInfo.InvariantCulture, "{0}{1} has bad setting: {2}", key, channels[i], e.Message);
+                    result.ErrorMessage = string.Format(CultureInfo.InvariantCulture, "{0}{1} has bad setting: {2}", key, channels[i], value);
                     return;
                 }
+                rgb[i] = (float)channel;
             }
             import.DefaultPartColor = new Color4f(rgb[0], rgb[1], rgb[2]);
         }

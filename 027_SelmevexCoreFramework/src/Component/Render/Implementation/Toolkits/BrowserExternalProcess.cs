@@ -1,16 +1,15 @@
 using System;
-using System.Collections.Generic;
 
 namespace Selmevex.Core.Component.Render.Implementation.Toolkits
 {
     /// <summary>
     /// The browser of test runs: one shared instance whose page runs in another process, reached
-    /// through TestBrowserExternalProcessManager. Scripts are queued until that process takes them.
+    /// through TestBrowserExternalProcessManager. No such process is joined in this build, so the
+    /// scripts go nowhere.
     /// </summary>
     public class BrowserExternalProcess : Browser
     {
         private static BrowserExternalProcess instance;
-        private readonly Queue<string> pendingScripts = new Queue<string>();
 
         private BrowserExternalProcess()
             : base(Type.ExternalProcess)
@@ -25,21 +24,6 @@ namespace Selmevex.Core.Component.Render.Implementation.Toolkits
 
         public override void ExecuteScript(string script)
         {
-            lock (pendingScripts)
-            {
-                pendingScripts.Enqueue(script);
-            }
-        }
-
-        /// <summary>Takes the scripts sent since the last call.</summary>
-        public List<string> TakePendingScripts()
-        {
-            lock (pendingScripts)
-            {
-                var scripts = new List<string>(pendingScripts);
-                pendingScripts.Clear();
-                return scripts;
-            }
         }
 
         public override void ShowDevTools()

@@ -112,12 +112,6 @@ namespace Selmevex.Core.Component.Render.Implementation.Toolkits
             AddedOverlayTextBox?.Invoke(this, EventArgs.Empty);
         }
 
-        /// <summary>Raised by the page when an annotation was added.</summary>
-        public void FireAddedAnnotation()
-        {
-            AddedAnnotation?.Invoke(this, EventArgs.Empty);
-        }
-
         public void SetRichTextStyleFont(string font)
         {
             Send("setRichTextStyle", "font", font);
