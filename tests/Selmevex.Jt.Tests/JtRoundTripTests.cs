@@ -8,6 +8,7 @@ using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Formats;
+using Selmevex.Core.Framework.Kernel;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
@@ -32,21 +33,9 @@ namespace Selmevex.Jt.Tests
         [Fact]
         public void ExportThenImportKeepsAssemblyViewAndGdt()
         {
-            StandardDynamicObjectTypes.Clear();
-            var source = new CadDocument();
+            CadDocument source = CreateBracket(out ICadPart plate);
             ICadProduct product = source.GetProduct();
-            ICadAssembly root = source.CreateRootAssembly();
-            root.Name = root.PublishedName = "Bracket";
-            ICadPart plate = product.CreateCadPart();
-            plate.Name = plate.PublishedName = "Plate";
-            plate.ActionId = ActionId;
-            ((CadDocEntity)plate).AddImportedAttributeValue("Material", "Steel");
-            plate.FinishAttributeImport(ActionId, new List<string>(), false);
-            var controls = new MeshControls();
-            plate.SetMesh(controls.MakeProcessKey(1e10), SquareMesh(), controls, 1, false, 0);
-            AddInstance(product, root, plate, 0.0);
-            AddInstance(product, root, plate, 0.5);
-
+            ICadAssembly root = product.RootAssembly;
             ICadGdtAnnotation gdt = root.CreateCadGdtAnnotation("7", GdtType.Dimension);
             gdt.Name = gdt.PublishedName = "Width";
             gdt.AddGdtAssociation(new CoreEntityId(EntityType.Face, 2, plate.Id, null));
@@ -91,6 +80,32 @@ namespace Selmevex.Jt.Tests
             // The view's GD&T was turned to face the camera on the way in.
             Assert.Equal(1.0, readGdt.Orientation.PlaneNormal.Z, 6);
             Assert.Equal(1.0, readGdt.Orientation.PlaneUpDirection.Y, 6);
+        }
+
+        [Fact]
+        public void OutOfProcessTranslatorWritesAndReadsBack()
+        {
+            // The spawning path that OnWriteDocument/OnReadDocument take after their licence checks,
+            // through CoreTranslator.exe beside the format.
+            CadDocument source = CreateBracket(out _);
+            source.GetProduct().RebuildOccurrenceTree();
+            var format = new SpawningJtFormat();
+            IOutputArgs written = format.Write(jtFile, source);
+            Assert.True(written.Success, written.ErrorMessage);
+
+            var target = new CadDocument();
+            IOutputArgs read = format.Read(jtFile, target);
+            Assert.True(read.Success, read.ErrorMessage);
+            ICadAssembly readRoot = target.GetProduct().RootAssembly;
+            Assert.Equal("Bracket", readRoot.PublishedName);
+            Assert.Equal(new[] { "Plate", "Plate" }, readRoot.Instances.Select(i => i.ReferencedPart.Name));
+            Assert.Equal(2, readRoot.Instances.First().ReferencedPart.GetMesh().TriStripFaceList.Count);
+
+            File.Delete(jtFile);
+            IOutputArgs missing = format.Read(jtFile, new CadDocument());
+            Assert.False(missing.Success);
+            Assert.Contains("exit code 1", missing.ErrorMessage);
+            Assert.Contains("not found", missing.ErrorMessage);
         }
 
         [Fact]
@@ -165,6 +180,28 @@ namespace Selmevex.Jt.Tests
             Assert.Equal(1.0, gdt.Orientation.PlaneUpDirection.X, 6);
         }
 
+        /// <summary>
+        /// An assembly "Bracket" placing the part "Plate" (steel, a square mesh of two faces) twice.
+        /// </summary>
+        private static CadDocument CreateBracket(out ICadPart plate)
+        {
+            StandardDynamicObjectTypes.Clear();
+            var document = new CadDocument();
+            ICadProduct product = document.GetProduct();
+            ICadAssembly root = document.CreateRootAssembly();
+            root.Name = root.PublishedName = "Bracket";
+            plate = product.CreateCadPart();
+            plate.Name = plate.PublishedName = "Plate";
+            plate.ActionId = ActionId;
+            ((CadDocEntity)plate).AddImportedAttributeValue("Material", "Steel");
+            plate.FinishAttributeImport(ActionId, new List<string>(), false);
+            var controls = new MeshControls();
+            plate.SetMesh(controls.MakeProcessKey(1e10), SquareMesh(), controls, 1, false, 0);
+            AddInstance(product, root, plate, 0.0);
+            AddInstance(product, root, plate, 0.5);
+            return document;
+        }
+
         private static void AddInstance(ICadProduct product, ICadAssembly root, ICadPart part, double x)
         {
             ICadInstance instance = product.CreateCadInstance();
@@ -196,6 +233,16 @@ namespace Selmevex.Jt.Tests
             mesh.TriStripFaceList.Add(first);
             mesh.TriStripFaceList.Add(second);
             return mesh;
+        }
+
+        /// <summary>
+        /// The JT format's hand-over to the out-of-process translator, reached as the format reaches it.
+        /// </summary>
+        private sealed class SpawningJtFormat : JtFileFormat
+        {
+            public IOutputArgs Read(string fileName, ICadDocument document) => ReadInteropFile(fileName, EInteropFormats.JT, document, ActionId);
+
+            public IOutputArgs Write(string fileName, ICadDocument document) => WriteInteropFile(fileName, document, EInteropFormats.JT, new ProgressTracker());
         }
 
         private static TriStrip Strip(params int[] vertices)
