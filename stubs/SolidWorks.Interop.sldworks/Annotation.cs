@@ -253,8 +253,15 @@ namespace SolidWorks.Interop.sldworks
 
         public string GetText() => string.Join(Environment.NewLine, Texts.OrderBy(t => t.Key).Select(t => t.Value));
 
+        /// <summary>Sets a note's text, as one step the document can undo.</summary>
         public bool SetText(string text)
         {
+            var old = Texts.ToList();
+            (annotation.AnnotationView as SwAnnotationView)?.Document?.UndoSteps.Push(() =>
+            {
+                Texts.Clear();
+                old.ForEach(t => Texts[t.Key] = t.Value);
+            });
             Texts.Clear();
             Texts[0] = text;
             return true;
@@ -282,17 +289,18 @@ namespace SolidWorks.Interop.sldworks
 
         public int GetFrameCount() => FrameValues.Count;
 
-        public object GetFrameValues(short frameNumber) => frameNumber < FrameValues.Count ? FrameValues[frameNumber].Clone() : null;
+        /// <summary>The values of frame 1 or 2 (frame numbers start at 1); null for a frame the tolerance does not have.</summary>
+        public object GetFrameValues(short frameNumber) => frameNumber >= 1 && frameNumber <= FrameValues.Count ? FrameValues[frameNumber - 1].Clone() : null;
 
-        public object GetFrameSymbols2(short frameNumber) => frameNumber < FrameSymbols.Count ? FrameSymbols[frameNumber].Clone() : null;
+        public object GetFrameSymbols2(short frameNumber) => frameNumber >= 1 && frameNumber <= FrameSymbols.Count ? FrameSymbols[frameNumber - 1].Clone() : null;
 
         public bool SetFrameValues(short frameNumber, string tol1, string tol2, string datum1, string datum2, string datum3)
         {
-            if (frameNumber >= FrameValues.Count)
+            if (frameNumber < 1 || frameNumber > FrameValues.Count)
             {
                 return false;
             }
-            FrameValues[frameNumber] = new[] { tol1, tol2, datum1, datum2, datum3 };
+            FrameValues[frameNumber - 1] = new[] { tol1, tol2, datum1, datum2, datum3 };
             return true;
         }
 

@@ -57,7 +57,7 @@ namespace SolidWorks.Interop.sldworks
     /// <summary>Display data of the stand-in: primitives by kind.</summary>
     public class SwDisplayData : DisplayData
     {
-        /// <summary>Lines: start (x, y, z), end (x, y, z) and the line style values as the CAD system gives them.</summary>
+        /// <summary>Lines as the CAD system gives them: colour, line type, style and weight, start (x, y, z), end (x, y, z).</summary>
         public List<double[]> Lines { get; } = new List<double[]>();
 
         public List<double[]> Arcs { get; } = new List<double[]>();

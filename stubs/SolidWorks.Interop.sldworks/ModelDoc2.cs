@@ -189,8 +189,22 @@ namespace SolidWorks.Interop.sldworks
             Application?.Selection.Clear();
         }
 
-        /// <summary>Undoes the last steps; the stand-in keeps no undo history, so only reports whether there was one.</summary>
-        public bool EditUndo2(int steps) => false;
+        /// <summary>What undoes each change kept for undo (note texts set), the latest on top.</summary>
+        public Stack<Action> UndoSteps { get; } = new Stack<Action>();
+
+        /// <summary>Undoes the last steps; false when there were fewer to undo.</summary>
+        public bool EditUndo2(int steps)
+        {
+            for (int i = 0; i < steps; i++)
+            {
+                if (UndoSteps.Count == 0)
+                {
+                    return false;
+                }
+                UndoSteps.Pop()();
+            }
+            return true;
+        }
 
         public ModelView GetFirstModelView() => ModelViews.FirstOrDefault();
 

@@ -70,11 +70,18 @@ namespace SolidWorks.Interop.sldworks
         public double GetUserPreferenceDouble(int userPreferenceValue, int userPreferenceOption) =>
             document.Doubles.TryGetValue(userPreferenceValue, out double value) ? value : 0;
 
-        /// <summary>The DimXpert manager of a configuration; null when it has no scheme and none is to be made.</summary>
+        /// <summary>
+        /// The DimXpert manager of a configuration; when the configuration has no scheme and none
+        /// is to be made, a manager whose DimXpertPart is null.
+        /// </summary>
         public IDimXpertManager get_DimXpertManager(string configurationName, bool createSchema)
         {
-            if (!document.DimXpertManagers.TryGetValue(configurationName ?? string.Empty, out SwDimXpertManager manager) && createSchema)
+            if (!document.DimXpertManagers.TryGetValue(configurationName ?? string.Empty, out SwDimXpertManager manager))
             {
+                if (!createSchema)
+                {
+                    return new SwDimXpertManager(null);
+                }
                 manager = new SwDimXpertManager(new SolidWorks.Interop.swdimxpert.SwDimXpertPart());
                 document.DimXpertManagers[configurationName ?? string.Empty] = manager;
             }

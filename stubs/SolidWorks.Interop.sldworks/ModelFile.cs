@@ -15,6 +15,8 @@
 //     <row>a|b|c</row> <dimension type value max min tolerance reference/>
 //     <display><line|arc|arrow|point|polygon|polyline|triangle|ellipse|parabola>values</...>
 //       <text position height font>string</text></display></annotation>
+//     (display values are the arrays the CAD system gives; a line of only "start end" gets the
+//     default colour, type, style and weight in front)
 //   <dimxpert configuration><feature name type faces/><annotation name type feature display tolerance
 //     nominal plus minus identifier datums="A,B" modifier zone max/></dimxpert>
 //   <view3d name configuration display-state views="annotation view names" rotation translation scale/>
@@ -313,8 +315,8 @@ namespace SolidWorks.Interop.sldworks
             }
             foreach (var f in a.Elements("frame"))
             {
-                annotation.Data.FrameValues.Add(((string)f.Attribute("values") ?? string.Empty).Split('|'));
-                annotation.Data.FrameSymbols.Add(((string)f.Attribute("symbols") ?? string.Empty).Split('|'));
+                annotation.Data.FrameValues.Add(Fields((string)f.Attribute("values"), 5));
+                annotation.Data.FrameSymbols.Add(Fields((string)f.Attribute("symbols"), 6));
             }
             foreach (var r in a.Elements("row"))
             {
@@ -362,7 +364,7 @@ namespace SolidWorks.Interop.sldworks
             {
                 switch (e.Name.LocalName)
                 {
-                    case "line": display.Lines.Add(Numbers(e.Value)); break;
+                    case "line": display.Lines.Add(Line(Numbers(e.Value))); break;
                     case "arc": display.Arcs.Add(Numbers(e.Value)); break;
                     case "arrow": display.ArrowHeads.Add(Numbers(e.Value)); break;
                     case "point": display.Points.Add(Numbers(e.Value)); break;
@@ -444,6 +446,13 @@ namespace SolidWorks.Interop.sldworks
         private static IEnumerable<string> Names(string list) =>
             string.IsNullOrEmpty(list) ? Enumerable.Empty<string>() : list.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0);
 
+        /// <summary>The first count fields of a "|" list, missing ones empty: a frame's five values or six symbols.</summary>
+        private static string[] Fields(string list, int count)
+        {
+            var fields = (list ?? string.Empty).Split('|');
+            return Enumerable.Range(0, count).Select(i => i < fields.Length ? fields[i] : string.Empty).ToArray();
+        }
+
         private static double[] Numbers(string text)
         {
             if (string.IsNullOrWhiteSpace(text))
@@ -453,6 +462,9 @@ namespace SolidWorks.Interop.sldworks
             return text.Split(new[] { ' ', ';', ',', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries)
                        .Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         }
+
+        /// <summary>A display line as the CAD system gives it: colour, type, style, weight, start, end.</summary>
+        private static double[] Line(double[] values) => values.Length == 6 ? new double[4].Concat(values).ToArray() : values;
 
         private static List<double[]> Points(string text)
         {

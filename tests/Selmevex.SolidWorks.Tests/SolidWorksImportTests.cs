@@ -52,6 +52,45 @@ namespace Selmevex.SolidWorks.Tests
         }
 
         [Fact]
+        public void PartAsTopDocumentArrivesWithItsFacesPropertiesAndAnnotations()
+        {
+            // A block of its own (no DimXpert scheme): coloured faces, a note, a flatness frame on
+            // the top face and a 3D view showing both.
+            string folder = Path.Combine(Path.GetTempPath(), "SWTemp", Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            string[] colours = { "1 0 0", "0 1 0", "0 0 1", "1 1 0", "0 1 1", "1 0 1" };
+            string[] faces = { "0 0 1; 1 0 1; 1 1 1; 0 1 1", "0 0 0; 0 1 0; 1 1 0; 1 0 0", "0 0 0; 1 0 0; 1 0 1; 0 0 1",
+                               "0 1 0; 0 1 1; 1 1 1; 1 1 0", "0 0 0; 0 0 1; 0 1 1; 0 1 0", "1 0 0; 1 1 0; 1 1 1; 1 0 1" };
+            File.WriteAllText(Path.Combine(folder, "block.sldprt"), "<model kind='part'>"
+                + "<property name='PartNumber' type='text' value='BL-7' configuration='Default'/><body name='Block'>"
+                + string.Concat(faces.Select((f, i) => $"<face name='F{i}' colour='{colours[i]}'>{f}</face>"))
+                + "</body><annotation-view name='*Front'/>"
+                + "<annotation type='note' name='DetailItem1' view='*Front' position='0.5 1.2 1'><text>PAINT ALL FACES</text>"
+                + "<display><text position='0.5 1.2 1'>PAINT ALL FACES</text></display></annotation>"
+                + "<annotation type='gtol' name='DetailItem2' view='*Front' position='0.5 0.5 1.1' faces='F0'><frame values='0.05' symbols='FLAT'/>"
+                + "<display><line>0.5 0.5 1.1 0.7 0.5 1.1</line><text position='0.5 0.5 1.1'>0.05</text></display></annotation>"
+                + "<view3d name='Check' views='*Front'/></model>");
+
+            ICadProduct product = Import(Path.Combine(folder, "block.sldprt")).GetProduct();
+
+            ICadPart block = product.Parts.Single();
+            Assert.Equal("BL-7", ImportedValue(block, "PartNumber"));
+            var faceColours = block.Bodies.SelectMany(b => b.GetMesh().TriStripFaceList).Select(f => f.Color).ToList();
+            Assert.Equal(6, faceColours.Count);
+            Assert.Contains(faceColours, c => c != null && c.R > 0.99 && c.G < 0.01 && c.B > 0.99);
+
+            // The part's annotations and the 3D view's copies: texts kept, the frame on the top face.
+            var gdts = product.AllEntities.OfType<ICadGdtAnnotation>().ToList();
+            Assert.Equal(2, gdts.Count(g => g.GdtType == GdtType.Note));
+            Assert.All(gdts.Where(g => g.GdtType == GdtType.Note), g => Assert.Equal("PAINT ALL FACES", ImportedValue(g, "Text")));
+            var frames = gdts.Where(g => g.GdtType == GdtType.FeatureControlFrame).ToList();
+            Assert.Equal(2, frames.Count);
+            Assert.All(frames, g => Assert.Equal(1, g.GdtAssociationCount));
+            Assert.Equal("0.05", ImportedValue(frames[0], "Frame1:Tolerance1"));
+            Assert.Contains(product.Views, v => v.Name == "Check (3D View)");
+        }
+
+        [Fact]
         public void DrawingIsRefusedByTheFormat()
         {
             var format = new SolidWorksAdvancedFormat();
