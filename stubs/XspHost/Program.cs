@@ -14,10 +14,13 @@ namespace XspHost
     /// <summary>
     /// mono xsp4.exe --address 127.0.0.1 --port 8080 --applications /vpath:/dir[,/vpath2:/dir2]
     /// Each application runs in its own application domain; requests go to the one with the longest
-    /// matching virtual path. Runs until stopped (Ctrl+C).
+    /// matching virtual path; an application that ASP.NET unloaded (its Web.config or bin changed) starts again
+    /// at the next request, as with xsp4. Runs until stopped (Ctrl+C).
     /// </summary>
     public static class Program
     {
+        private static readonly Dictionary<string, ApplicationRequestHost> Hosts = new Dictionary<string, ApplicationRequestHost>();
+
         public static int Main(string[] args)
         {
             string address = "0.0.0.0";
@@ -34,16 +37,15 @@ namespace XspHost
                 }
             }
 
-            var hosts = new List<KeyValuePair<string, ApplicationRequestHost>>();
+            var hosts = new List<KeyValuePair<string, string>>();
             foreach (string entry in applications.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int colon = entry.IndexOf(':');
                 string virtualPath = entry.Substring(0, colon).TrimEnd('/');
                 string physicalPath = Path.GetFullPath(entry.Substring(colon + 1));
                 CopyHostInto(physicalPath);
-                var host = (ApplicationRequestHost)ApplicationHost.CreateApplicationHost(typeof(ApplicationRequestHost),
-                    virtualPath.Length == 0 ? "/" : virtualPath, physicalPath);
-                hosts.Add(new KeyValuePair<string, ApplicationRequestHost>(virtualPath, host));
+                hosts.Add(new KeyValuePair<string, string>(virtualPath, physicalPath));
+                HostOf(hosts.Last(), null);
                 Console.WriteLine("Application {0} from {1}", virtualPath.Length == 0 ? "/" : virtualPath, physicalPath);
             }
             hosts = hosts.OrderByDescending(h => h.Key.Length).ToList();
@@ -74,7 +76,25 @@ namespace XspHost
             }
         }
 
-        private static void Serve(HttpListenerContext context, List<KeyValuePair<string, ApplicationRequestHost>> hosts)
+        /// <summary>
+        /// The host of an application (virtual path, folder): the one created before, or a new one in place of
+        /// the given host, whose domain ASP.NET unloaded.
+        /// </summary>
+        private static ApplicationRequestHost HostOf(KeyValuePair<string, string> application, ApplicationRequestHost unloaded)
+        {
+            lock (Hosts)
+            {
+                if (!Hosts.TryGetValue(application.Key, out ApplicationRequestHost host) || host == unloaded)
+                {
+                    host = (ApplicationRequestHost)ApplicationHost.CreateApplicationHost(typeof(ApplicationRequestHost),
+                        application.Key.Length == 0 ? "/" : application.Key, application.Value);
+                    Hosts[application.Key] = host;
+                }
+                return host;
+            }
+        }
+
+        private static void Serve(HttpListenerContext context, List<KeyValuePair<string, string>> hosts)
         {
             HttpListenerResponse response = context.Response;
             try
@@ -112,7 +132,29 @@ namespace XspHost
                     .Concat(new[] { new[] { "Content-Length", request.Body.Length.ToString() } })
                     .ToArray();
 
-                ResponseData result = match.Value.Process(request);
+                // ASP.NET unloads an application whose Web.config or bin changes: the request goes to it started again.
+                // The call has a thread of its own that ends with it, as Mono stops (an assertion in handle.c) when it
+                // frees a domain while a thread that found the domain unloaded still runs.
+                ApplicationRequestHost host = HostOf(match, null);
+                ResponseData result = null;
+                var call = new Thread(() =>
+                {
+                    try
+                    {
+                        result = host.Process(request);
+                    }
+                    catch (AppDomainUnloadedException)
+                    {
+                    }
+                    catch (Exception e)
+                    {
+                        Console.Error.WriteLine(e);
+                        result = new ResponseData { Status = 500 };
+                    }
+                });
+                call.Start();
+                call.Join();
+                result = result ?? HostOf(match, host).Process(request);
                 response.StatusCode = result.Status;
                 response.StatusDescription = result.StatusDescription ?? string.Empty;
                 foreach (string[] header in result.Headers)

@@ -1,10 +1,15 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
+using ACSConfig;
 using Newtonsoft.Json.Linq;
+using Selmevex.Core.Component.Automation.Implementation.Documents;
 using Xunit;
 
 namespace Selmevex.WebServices.Tests
@@ -75,6 +80,43 @@ namespace Selmevex.WebServices.Tests
                 new XElement(ns + "serviceInputParameters", new XElement(ns + "RecipeId", Guid.NewGuid()), new XElement(ns + "CadFileLocation", "/tmp/pump.cgx")));
             Assert.Equal("Fault", fault.Name.LocalName);
             Assert.Contains(refusal, (string)fault.Element("faultstring"));
+        }
+
+        [Fact]
+        public void ApplicationStartsAgainWithTheConfigurationToolsChange()
+        {
+            // The configuration tool writes the database login into the laid-out Web.config; ASP.NET unloads the
+            // running application, and the next requests reach it started again with the new settings.
+            string folder = Path.Combine(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "webroot.txt")).Trim(), "coreservice");
+            string webConfig = Path.Combine(folder, "Web.config");
+            byte[] laidOut = File.ReadAllBytes(webConfig);
+            Get("coreservice/api/Runs?numberOfRuns=1", HttpStatusCode.OK);
+            try
+            {
+                new AcsConfigTools(new CoreDatabaseConnector(), () => new AcsConfigServerManager()).SetDatabasePassword("changed", folder);
+                Assert.Contains("password authentication failed for user \"selmevex\"", RunsOnceAnswering(HttpStatusCode.InternalServerError));
+            }
+            finally
+            {
+                File.WriteAllBytes(webConfig, laidOut);
+            }
+            Assert.IsType<JArray>(JToken.Parse(RunsOnceAnswering(HttpStatusCode.OK)));
+        }
+
+        /// <summary>
+        /// The answer of api/Runs once it has the given status: until ASP.NET has unloaded the application, the
+        /// application answers as it did before its Web.config changed.
+        /// </summary>
+        private string RunsOnceAnswering(HttpStatusCode expected)
+        {
+            HttpResponseMessage response;
+            var waited = Stopwatch.StartNew();
+            while ((response = web.Client.GetAsync("coreservice/api/Runs?numberOfRuns=1").Result).StatusCode != expected && waited.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                Thread.Sleep(200);
+            }
+            Assert.Equal(expected, response.StatusCode);
+            return response.Content.ReadAsStringAsync().Result;
         }
 
         private string Get(string uri, HttpStatusCode expected)
