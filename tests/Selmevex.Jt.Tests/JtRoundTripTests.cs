@@ -99,7 +99,9 @@ namespace Selmevex.Jt.Tests
             ICadAssembly readRoot = target.GetProduct().RootAssembly;
             Assert.Equal("Bracket", readRoot.PublishedName);
             Assert.Equal(new[] { "Plate", "Plate" }, readRoot.Instances.Select(i => i.ReferencedPart.Name));
-            Assert.Equal(2, readRoot.Instances.First().ReferencedPart.GetMesh().TriStripFaceList.Count);
+            ICadPart readPlate = readRoot.Instances.First().ReferencedPart;
+            Assert.Equal(2, readPlate.GetMesh().TriStripFaceList.Count);
+            Assert.Equal("Steel", readPlate.GetImportedAttributeValue(new DynamicAttributeId(DynamicAttributeId.ImportedAttributeIdBase, "Material", true)));
 
             File.Delete(jtFile);
             IOutputArgs missing = format.Read(jtFile, new CadDocument());

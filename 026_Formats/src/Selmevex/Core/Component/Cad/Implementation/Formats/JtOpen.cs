@@ -493,12 +493,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             }
 
             /// <summary>
-            /// The component's imported attributes (those its creating action imported) as string
-            /// properties; suppressed ones have no value and are left out.
+            /// The component's imported attributes as string properties (also those of a document
+            /// read from a .cgx, which keep no action id of the component's); suppressed ones have
+            /// no value and are left out.
             /// </summary>
             private static void WriteAttributes(ICadDagComponent component, JtkHierarchy* node)
             {
-                foreach (var attributeId in component.GetImportedAttributeIdsWithActionId(component.ActionId))
+                foreach (var attributeId in component.GetImportedAttributeIds())
                 {
                     object value = component.GetImportedAttributeValue(attributeId);
                     if (value != null)
