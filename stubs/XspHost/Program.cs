@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Web.Hosting;
 
@@ -137,6 +138,7 @@ namespace XspHost
                 // frees a domain while a thread that found the domain unloaded still runs.
                 ApplicationRequestHost host = HostOf(match, null);
                 ResponseData result = null;
+                ExceptionDispatchInfo failure = null;
                 var call = new Thread(() =>
                 {
                     try
@@ -148,12 +150,12 @@ namespace XspHost
                     }
                     catch (Exception e)
                     {
-                        Console.Error.WriteLine(e);
-                        result = new ResponseData { Status = 500 };
+                        failure = ExceptionDispatchInfo.Capture(e);
                     }
                 });
                 call.Start();
                 call.Join();
+                failure?.Throw();
                 result = result ?? HostOf(match, host).Process(request);
                 response.StatusCode = result.Status;
                 response.StatusDescription = result.StatusDescription ?? string.Empty;
