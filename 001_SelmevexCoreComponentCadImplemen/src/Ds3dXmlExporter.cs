@@ -188,16 +188,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             if (view.Projection == EViewProjectionMode.Perspective)
             {
                 xmlWriter.WriteAttributeString("xsi", "type", null, "PerspectiveViewpointType");
-                // ToString uses the current culture, so a comma decimal separator can appear here,
-                // unlike in WriteMatrix.
-                xmlWriter.WriteAttributeString("targetDistance", (view.TargetDistance * 1000f).ToString());
-                xmlWriter.WriteAttributeString("fieldOfView", view.FieldOfView.ToString());
+                // Values use invariant culture, as in WriteMatrix.
+                xmlWriter.WriteAttributeString("targetDistance", (view.TargetDistance * 1000f).ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteAttributeString("fieldOfView", view.FieldOfView.ToString(CultureInfo.InvariantCulture));
             }
             else
             {
                 xmlWriter.WriteAttributeString("xsi", "type", null, "ParallelViewpointType");
-                xmlWriter.WriteAttributeString("targetDistance", (view.TargetDistance * 1000f).ToString());
-                xmlWriter.WriteAttributeString("visualizedHeight", view.WindowSize.ToString());
+                xmlWriter.WriteAttributeString("targetDistance", (view.TargetDistance * 1000f).ToString(CultureInfo.InvariantCulture));
+                xmlWriter.WriteAttributeString("visualizedHeight", view.WindowSize.ToString(CultureInfo.InvariantCulture));
             }
             WriteVector3d(xmlWriter, "Position", view.Position);
             WriteVector3d(xmlWriter, "Sight", view.ViewDirection);
@@ -393,7 +392,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 // Within a strip, vertex indices are separated by spaces; strips are separated by
                 // commas. Example: "0 1 2,3 4 5".
-                foreach (ITriStripFace face in BuildSingleOrTwoSidedMesh(sharableMesh, ownerPart).TriStripFaceList)
+                var exportMesh = BuildSingleOrTwoSidedMesh(sharableMesh, ownerPart);
+                foreach (ITriStripFace face in exportMesh.TriStripFaceList)
                 {
                     xmlWriter.WriteStartElement("Face");
                     xmlWriter.WriteStartAttribute("strips");
@@ -424,8 +424,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 // Positions are scaled to millimeters; normals keep a scale of 1. Both are
                 // expanded through the vertex maps, so entry i matches vertex index i used in the
                 // strips.
-                WriteListOfCoords3f(xmlWriter, "Positions", sharableMesh.GetMesh().PositionList, sharableMesh.GetMesh().Vertex2PositionMap, 1000.0f);
-                WriteListOfCoords3f(xmlWriter, "Normals", sharableMesh.GetMesh().NormalList, sharableMesh.GetMesh().Vertex2NormalMap, 1.0f);
+                WriteListOfCoords3f(xmlWriter, "Positions", exportMesh.PositionList, exportMesh.Vertex2PositionMap, 1000.0f);
+                WriteListOfCoords3f(xmlWriter, "Normals", exportMesh.NormalList, exportMesh.Vertex2NormalMap, 1.0f);
                 xmlWriter.WriteEndElement();
                 xmlWriter.WriteEndElement();
 
@@ -458,9 +458,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         {
             xmlWriter.WriteStartElement("Color");
             xmlWriter.WriteAttributeString("xsi", "type", null, "RGBAColorType");
-            xmlWriter.WriteAttributeString("red", color4f.R.ToString());
-            xmlWriter.WriteAttributeString("green", color4f.G.ToString());
-            xmlWriter.WriteAttributeString("blue", color4f.B.ToString());
+            xmlWriter.WriteAttributeString("red", color4f.R.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("green", color4f.G.ToString(CultureInfo.InvariantCulture));
+            xmlWriter.WriteAttributeString("blue", color4f.B.ToString(CultureInfo.InvariantCulture));
             // Alpha is always written as 1; any alpha in Color4f is ignored.
             xmlWriter.WriteAttributeString("alpha", "1");
             xmlWriter.WriteEndElement();
