@@ -93,7 +93,9 @@ namespace CoreSWTranslator
 
                     viewsHandler(viewName, view);
 
-                    reader.Read();
+                    while (!(reader.NodeType == XmlNodeType.EndElement && reader.Name == "View") && reader.Read())
+                    {
+                    }
                 }
                 while (reader.ReadToNextSibling("View"));
             }
