@@ -42,9 +42,103 @@ namespace DimXpertImport
                     "Model Feature",
                     mf.Name + " (" + mf.GetTypeName2() + ")");
 
-            // Only the generic annotation attributes are written here. The type-specific writers
-            // below are not called from this entry point.
+            // The generic annotation attributes are written first, then the type-specific writer
+            // chosen by the annotation type.
             WriteAnnotationDataToCad(dimXAnno, anno);
+            switch (dimXAnno.Type)
+            {
+                case swDimXpertAnnotationType_e.swDimXpertAnno_Datum:
+                    WriteDatumDataToCad(dimXAnno as IDimXpertDatum, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_PositionTolerance:
+                    WritePositionToleranceDataToCad(dimXAnno as IDimXpertPositionTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CompositePositionTolerance:
+                    WriteCPositionToleranceDataToCad(dimXAnno as IDimXpertCompositePositionTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_SymmetryTolerance:
+                    WriteSymmetryToleranceDataToCad(dimXAnno as IDimXpertSymmetryTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_ConcentricityTolerance:
+                    WriteConcentricityToleranceDataToCad(dimXAnno as IDimXpertConcentricityTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_LineProfileTolerance:
+                    WriteLineProfileToleranceDataToCad(dimXAnno as IDimXpertLineProfileTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CompositeLineProfileTolerance:
+                    WriteLineCProfileToleranceDataToCad(dimXAnno as IDimXpertCompositeLineProfileTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_SurfaceProfileTolerance:
+                    WriteSurfaceProfileToleranceDataToCad(dimXAnno as IDimXpertSurfaceProfileTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CompositeSurfaceProfileTolerance:
+                    WriteSurfaceCProfileToleranceDataToCad(dimXAnno as IDimXpertCompositeSurfaceProfileTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_AngularityTolerance:
+                case swDimXpertAnnotationType_e.swDimXpertAnno_ParallelismTolerance:
+                case swDimXpertAnnotationType_e.swDimXpertAnno_PerpendicularityTolerance:
+                    WriteOrientationToleranceDataToCad(dimXAnno as IDimXpertOrientationTolerance, anno, dimXAnno.Type);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_TotalRunoutTolerance:
+                    WriteTotalRunoutToleranceDataToCad(dimXAnno as IDimXpertTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CircularRunoutTolerance:
+                    WriteCircularRunoutToleranceDataToCad(dimXAnno as IDimXpertTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_FlatnessTolerance:
+                    WriteFlatnessToleranceDataToCad(dimXAnno as IDimXpertFlatnessTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CircularityTolerance:
+                    WriteCircularityToleranceDataToCad(dimXAnno as IDimXpertTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CylindricityTolerance:
+                    WriteCylindricityToleranceDataToCad(dimXAnno as IDimXpertTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_StraightnessTolerance:
+                    WriteStraightnessToleranceDataToCad(dimXAnno as IDimXpertStraightnessTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_TangencyTolerance:
+                    WriteTangencyToleranceDataToCad(dimXAnno as IDimXpertTangencyTolerance, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_DistanceBetweenDimension:
+                    WriteDistanceBetweenDimToleranceDataToCad(dimXAnno as IDimXpertDistanceBetweenDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CompositeDistanceBetweenDimension:
+                    WriteCompositeDistanceBetweenDimToleranceDataToCad(dimXAnno as IDimXpertCompositeDistanceBetweenDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CounterBore:
+                    WriteCounterBoreDimToleranceDataToCad(dimXAnno as IDimXpertCounterBoreDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_Depth:
+                    WriteDepthDimToleranceDataToCad(dimXAnno as IDimXpertDepthDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CounterSinkDiameter:
+                    WriteCounterSinkDiameterDimToleranceDataToCad(dimXAnno as IDimXpertCounterSinkDiameterDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_Chamfer:
+                    WriteChamferDimToleranceDataToCad(dimXAnno as IDimXpertChamferDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_AngleBetweenDimension:
+                    WriteAngleBetweenDimToleranceDataToCad(dimXAnno as IDimXpertAngleBetweenDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_CounterSinkAngle:
+                    WriteCounterSinkAngleDimToleranceDataToCad(dimXAnno as IDimXpertCounterSinkAngleDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_Radius:
+                    WriteRadiusDimToleranceDataToCad(dimXAnno as IDimXpertRadiusDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_Diameter:
+                    WriteDiameterDimToleranceDataToCad(dimXAnno as IDimXpertDiameterDimTol, anno);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_Length:
+                case swDimXpertAnnotationType_e.swDimXpertAnno_Width:
+                    WriteDimensionToleranceDataToCad(dimXAnno as IDimXpertDimensionTolerance, anno, false);
+                    break;
+                case swDimXpertAnnotationType_e.swDimXpertAnno_ConeAngle:
+                case swDimXpertAnnotationType_e.swDimXpertAnno_PatternAngleBetweenDimension:
+                    WriteDimensionToleranceDataToCad(dimXAnno as IDimXpertDimensionTolerance, anno, true);
+                    break;
+            }
         }
         
         /// <summary>
