@@ -1072,9 +1072,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         internal static bool IsAnnotationVisible(IAnnotation swAnnotation)
         {
-            // Hidden annotations count as visible here, and every other state is rejected.
-            return swAnnotation.Visible == (int)swAnnotationVisibilityState_e.swAnnotationVisible ||
-                swAnnotation.Visible == (int)swAnnotationVisibilityState_e.swAnnotationHidden;
+            // Only visible annotations pass, and every other state is rejected.
+            return swAnnotation.Visible == (int)swAnnotationVisibilityState_e.swAnnotationVisible;
         }
 
         #endregion Views
@@ -1308,6 +1307,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 if (swAnnotations.Count > 0)
                 {
                     // Process Annotations
+                    var unsupportedAnnotations = new List<IAnnotation>();
                     foreach (IAnnotation swAnnotation in swAnnotations)
                     {
                         ICadGdtAnnotation gdtAnnotation;
@@ -1315,8 +1315,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         {
                             gdtAnnotation = ProcessAnnotation(swAnnotation);
                             // ProcessAnnotation returns null for unsupported annotation types.
-                            // That null is still stored here, and the OwnerComponentId read just
-                            // below dereferences it.
+                            // Those are not stored and are skipped.
+                            if (gdtAnnotation == null)
+                            {
+                                unsupportedAnnotations.Add(swAnnotation);
+                                continue;
+                            }
+
                             SWImporter.swAnnotationToCadDocGdtMap.Add(swAnnotation, gdtAnnotation);
                         }
                         else
@@ -1335,13 +1340,18 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     CoreSWAnnotationsVizDataExtracter coreSWAnnotationsVizDataExtracter = new CoreSWAnnotationsVizDataExtracter();
                     coreSWAnnotationsVizDataExtracter.ExtractViewAnnotations(swModelDoc, (AnnotationView)swAnnotationView, swAnnotations, bbox, viewVizData, out isModelPartiallyShown);
 
-                    // Every annotation in the view must have an entry in the map by now, since the
-                    // loop above adds any that are missing. A missing entry is treated as a hard
-                    // error.
+                    // Every supported annotation in the view must have an entry in the map by now,
+                    // since the loop above adds any that are missing. A missing entry is treated
+                    // as a hard error.
                     if (SWImporter.swAnnotationToCadDocGdtMap.Count > 0)
                     {
                         foreach (IAnnotation swAnnotation in swAnnotations)
                         {
+                            if (unsupportedAnnotations.Contains(swAnnotation))
+                            {
+                                continue;
+                            }
+
                             if (!SWImporter.swAnnotationToCadDocGdtMap.ContainsKey(swAnnotation))
                             {
                                 throw new ApplicationException("An error occurred while retrieving annotation viz data.");
@@ -1797,7 +1807,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                 }
 
                                 // Add instance
-                                if (componentVisibility > 0)
+                                if (componentVisibility >= 0)
                                 {
                                     SWImporter.AddComponentToView(namedView, swChild, childCadComponent);
                                 }
