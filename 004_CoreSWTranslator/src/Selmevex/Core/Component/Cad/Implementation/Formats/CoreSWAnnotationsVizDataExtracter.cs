@@ -861,9 +861,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 					IGtol GTol = annotationObject as IGtol;
 					Array fcValues = (Array)GTol.GetFrameValues(frameNumber);
 
-					// The frame values are stripped of markup tags before they are stored.
-					// Restoring them with SetFrameValues therefore writes back the text without
-					// its tags. Only frame 1, value 1 is replaced by the placeholders.
+					// The frame values are stripped of markup tags for the placeholder layout.
+					// Restoring them with SetFrameValues writes back the original text with its
+					// tags. Only frame 1, value 1 is replaced by the placeholders.
 					string ft1 = (StripXMLTags(fcValues.GetValue(0).ToString()));
 					string ft2 = (StripXMLTags(fcValues.GetValue(1).ToString()));
 					string ft3 = (StripXMLTags(fcValues.GetValue(2).ToString()));
@@ -874,7 +874,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 					DisplayData displayData = (DisplayData)annotation.GetDisplayData();
 
 					CalculatePose(displayData, ref normal, ref direction);
-					GTol.SetFrameValues(frameNumber, ft1, ft2, ft3, ft4, ft5);
+					GTol.SetFrameValues(frameNumber, fcValues.GetValue(0).ToString(), fcValues.GetValue(1).ToString(),
+						fcValues.GetValue(2).ToString(), fcValues.GetValue(3).ToString(), fcValues.GetValue(4).ToString());
 				}
 				break;
 
@@ -1346,11 +1347,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				for (int i = 0; i < polyLineCount; i++)
 				{
 					double[] polyLine = (double[])displayData.GetPolylineAtIndex2(i);
-					// Index 6 holds the vertex count and the points follow from index 7. Because
-					// they are drawn as Lines, the points pair as separate segments, not a
-					// connected chain: 4 points give 2 segments.
+					// Index 6 holds the vertex count and the points follow from index 7. They
+					// are drawn as a connected chain: 4 points give 3 segments.
 					int vertexCount = (int)polyLine[6];
-					EstablishAnnotationPrimitiveGroup(DrawMode.Lines);
+					EstablishAnnotationPrimitiveGroup(DrawMode.LineStrip);
 					for (int j = 0; j < vertexCount; j++)
 					{
 						AddAnnotationPrimitiveVertex(polyLine[7 + j * 3], polyLine[7 + j * 3 + 1], polyLine[7 + j * 3 + 2]);
@@ -1404,10 +1404,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				{
 					double[] polygon = (double[])displayData.GetPolygonAtIndex(i);
 					// Index 4 holds the vertex count and the points start at 5. The first point is
-					// appended again to close the shape, and all the vertices are paired as Lines.
+					// appended again to close the shape, and the vertices are drawn as a connected chain.
 					int vertexCount = (int)polygon[4];
 
-					EstablishAnnotationPrimitiveGroup(DrawMode.Lines);
+					EstablishAnnotationPrimitiveGroup(DrawMode.LineStrip);
 					for (int j = 0; j < vertexCount; ++j)
 					{
 						AddAnnotationPrimitiveVertex(polygon[5 + j * 3], polygon[5 + j * 3 + 1], polygon[5 + j * 3 + 2]);
@@ -2706,8 +2706,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			}
 
 			Vector3d rotated = new Vector3d();
-			Vector3d pivot = new Vector3d(normal[0], normal[1], normal[2]);
-			Vector3d axis = new Vector3d(position3[0], position3[1], position3[2]);
+			Vector3d pivot = new Vector3d(position3[0], position3[1], position3[2]);
+			Vector3d axis = new Vector3d(normal[0], normal[1], normal[2]);
 
 			double angleIncrement = sweep / 32;
 			double currRotAngle = 0;
