@@ -713,6 +713,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 // failed export removes a new instance.
                 try
                 {
+                    hasBodies = ((IPartDoc)part).GetBodies2((int)swBodyType_e.swAllBodies, true) != null;
                     if (swComponentCrumbPath != null)
                     {
                         AnnotationDataImporter.GetPartAnnotationsAndViews(swTempPart as IPartDoc, originalswPart as IPartDoc, cadPart, configurationName,
@@ -724,15 +725,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             " since an error occurred when retrieving crumb path.");
                     }
 
-                    hasBodies = ((IPartDoc)part).GetBodies2((int)swBodyType_e.swAllBodies, true) != null;
                     if (hasBodies)
                     {
                         isConverted = ConvertToParasolid(psFilePath, part, configurationName);
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-
+                    SWTranslator.logger.LogError(e, "An error occurred while importing annotations or geometry for {Name2}", swComponent.Name2);
                 }
 
                 if (isConverted)
@@ -2468,7 +2468,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     if (!CreateCadDocPartsForCutListBodies(tempswPart ?? swPart, configurationName, weldmentAssy, swComponent))
                     {
                         parentCadAssembly.RemoveInstance(cadInstance);
-                        RemoveCadAssemblyAndInstanceFromDocument(weldmentAssy, cadInstance, null);
+                        RemoveCadAssemblyAndInstanceFromDocument(weldmentAssy, cadInstance, instanceKey);
                     }
                     else
                     {
@@ -2514,8 +2514,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 {
                     cadInstance = cadDocument.GetProduct().CreateCadInstance();
                     cadInstance.ReferencedEntity = weldmentAssy;
+                    AddCadAssemblyToInstance(cadInstance, parentCadAssembly, swComponent, swParentTransform, isTopLevel);
+                    instanceKeyToCadInstanceMap.Add(instanceKey, cadInstance);
                 }
-                AddCadAssemblyToInstance(cadInstance, parentCadAssembly, swComponent, swParentTransform, isTopLevel);
             }
             return false;
         }
