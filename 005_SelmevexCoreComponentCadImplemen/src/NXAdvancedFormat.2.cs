@@ -483,6 +483,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     // An instance of an assembly binds to that assembly; otherwise the associated
                     // part is resolved, which can be null.
                     ICadDagComponent component = (ICadDagComponent)instance.ReferencedAssembly ?? GetAssociatedCadPart(cadDocument, highestPartId, pair.Key);
+                    if (component == null)
+                    {
+                        continue;
+                    }
 
                     Dictionary<string, HashSet<NXViewHideShowInfo>> viewToViewInfos = pair.Value;
 
