@@ -257,9 +257,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         List<ICadGdtAnnotation> pmis = null;
                         if (this.cadIdToPmiMap.TryGetValue(pmiEntityId, out pmis))
                         {
-                            // Only the first annotation for the id is saved and cleared. The
-                            // others in the list keep their associations.
-                            var annotation = pmis.First();
+                            // Every annotation for the id is saved and cleared.
+                            foreach (var annotation in pmis)
+                            {
                             if (annotation.GdtAssociationCount > 0)
                             {
                                 //we want to store the gdt associations from the SE parts, so that we can restore them after they have been replaced by the ones from NX (due to reparsing an nx model)
@@ -283,6 +283,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             // Clearing happens even when nothing was saved, so the NX associations
                             // added later replace rather than add to the old ones.
                             annotation.ClearGdtAssociations();
+                            }
                         }
                     }
                 }
