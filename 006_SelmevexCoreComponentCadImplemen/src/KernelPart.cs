@@ -213,9 +213,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Toolkits
 
         public bool IsValid()
         {
-            // A deleted part holds -1, which differs from the null tag, so IsValid still returns
-            // true after Delete.
-            return BrepId != PK_Entity_null;
+            // A deleted part holds -1, which differs from the null tag, so both are checked.
+            return BrepId != PK_Entity_null && BrepId != -1;
         }
 
         public bool PassesGeometryChecks()
