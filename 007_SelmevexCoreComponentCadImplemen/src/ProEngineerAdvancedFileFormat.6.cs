@@ -183,7 +183,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         /// <summary>
         /// This expects exactly three space-separated numbers, such as "1 2 3". Double spaces, a
-        /// missing coordinate or a null input give null. Parsing uses the current culture.
+        /// missing coordinate or a null input give null. Parsing uses the invariant culture.
         /// </summary>
         private static Vector3d QipPoint(string point)
         {
@@ -192,9 +192,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 var vec = point.Split(' ');
                 System.Double x, y, z;
                 if (vec.Length == 3 &&
-                    System.Double.TryParse(vec[0], out x) &&
-                    System.Double.TryParse(vec[1], out y) &&
-                    System.Double.TryParse(vec[2], out z))
+                    System.Double.TryParse(vec[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x) &&
+                    System.Double.TryParse(vec[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y) &&
+                    System.Double.TryParse(vec[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out z))
                     return new Vector3d(x, y, z);
             }
 
