@@ -184,9 +184,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 							}
 							else if (annotType == "FEATURE" || annotType == "CURVE")
 							{
-								// The view's owner id is passed here, not the annotation's owner
+								// The annotation's owner id is passed here, not the view's owner
 								// id.
-								ViewShowSuppGeomByFeature(annotOwnerName, annotOwnerType, ownerId, managedView, annotType, annotId, annotName);
+								ViewShowSuppGeomByFeature(annotOwnerName, annotOwnerType, annotOwnerId, managedView, annotType, annotId, annotName);
 							}
 							else if (annotIsInactive == "0" && annotIsShown == "1")
 							{
