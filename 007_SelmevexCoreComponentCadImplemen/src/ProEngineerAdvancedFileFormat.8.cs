@@ -447,7 +447,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         /// <summary>
         /// Hiding works by removing the whole last root instance's assembly from the view and then
-        /// re-adding every part occurrence that is not in the hide list. If that last instance is
+        /// re-adding every part occurrence that is neither in the hide list nor below an occurrence
+        /// in it. If that last instance is
         /// not an assembly, nothing changes.
         /// </summary>
         private static void HideOccurrencesInView(ICadDocument cadDocument, List<ICadComponentOccurrence> occurrenceToHide, INamedView view)
@@ -470,13 +471,26 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 // Only part occurrences are added back. Assembly occurrences and occurrences
                 // without an instance are skipped.
                 if (occurrence.Instance?.ReferencedPart == null
-                    || occurrenceToHide.Contains(occurrence))
+                    || OccurrenceOrAncestorIsInList(occurrence, occurrenceToHide))
                 {
                     continue;
                 }
 
                 AddEntityToView(view, new TemporaryOccurrencesFingerprint(occurrence.BreadCrumbPath));
             }
+        }
+
+        private static bool OccurrenceOrAncestorIsInList(ICadComponentOccurrence occurrence, List<ICadComponentOccurrence> occurrences)
+        {
+            for (ICadComponentOccurrence current = occurrence; current != null; current = current.Parent)
+            {
+                if (occurrences.Contains(current))
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         private void ViewShowGdt(ICadDocument cadDocument, string ownerName, string ownerType, INamedView view, string typeStr, int id, string gdtName)
