@@ -164,11 +164,16 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 // WaitForExit has no timeout, so a translator that hangs blocks this import
                 // indefinitely.
                 t1.WaitForExit();
+
+                if (t1.ExitCode != 0)
+                {
+                    outputArgs.Success = false;
+                    outputArgs.ErrorMessage = "SolidWorks translator exited with an error.";
+                }
             }
             catch (Exception )
             {
-                // Only failures to launch end up here; a nonzero exit code from the translator is
-                // not checked.
+                // Only failures to launch end up here.
                 outputArgs.Success = false;
                 outputArgs.ErrorMessage = "An error occurred when starting SolidWorks translator.";
             }
@@ -308,6 +313,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 if (!CreateTempFolder(tempSubFolderPath))
                 {
                     outputArgs.ErrorMessage = "Could not create storage for temp files";
+                    m.ReleaseMutex();
                     return outputArgs;
                 }
 
@@ -377,6 +383,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     {
                         host?.Abort();
                     }
+                    m.ReleaseMutex();
                 }
                 return outputArgs;
             }
