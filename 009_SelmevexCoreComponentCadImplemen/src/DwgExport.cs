@@ -226,7 +226,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 BlockTableRecord modelSpace = new BlockTableRecord();
                 SafeSetName(modelSpace, blockName);
-                BlockTable blockTable = (BlockTable)database.TransactionManager.GetObject(database.BlockTableId, OpenMode.ForWrite, false);
+                BlockTable blockTable = (BlockTable)database.TransactionManager.GetObject(database.BlockTableId, OpenMode.ForRead, false);
 
                 modelSpace.Units = DesiredDwgUnits(exportOptions);
                 // UpgradeOpen must come before Add, which needs write access to the table.
