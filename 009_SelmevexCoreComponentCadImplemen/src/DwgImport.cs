@@ -468,11 +468,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 		private void AddBrepFromThickenedEntity(Entity thickenedEntity, Color4f partColor, Matrix4x4 transform)
 		{
-			// The created surface is not used further; the entity itself is faceted below.
+			// The created surface takes the entity's properties and is faceted below.
 			Surface thickenedSurface = Surface.CreateFrom(thickenedEntity);
+			thickenedSurface.SetPropertiesFrom(thickenedEntity);
 			logger.LogDebug("Thickened entity " + thickenedEntity.Layer + " type " + thickenedEntity);
 
-			ProcessSolidEntityAsMeshData(thickenedEntity, partColor, transform);
+			ProcessSolidEntityAsMeshData(thickenedSurface, partColor, transform);
 		}
 
 		private void ProcessSurface(Surface surface, Color4f partColor, Matrix4x4 transform)

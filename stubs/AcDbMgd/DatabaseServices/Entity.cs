@@ -32,6 +32,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>
+        /// Gives the entity the layer and colour of another entity.
+        /// </summary>
+        public void SetPropertiesFrom(Entity entity)
+        {
+            Layer = entity.Layer;
+            color = entity.Color;
+        }
+
+        /// <summary>
         /// Puts the entity on layer "0" with the by-layer colour, the defaults of a new drawing.
         /// </summary>
         public void SetDatabaseDefaults()
