@@ -32,7 +32,14 @@ namespace ACSConfig
                 // elevation; no arguments are passed, so the new instance opens the window.
                 System.Diagnostics.ProcessStartInfo processInfo = new System.Diagnostics.ProcessStartInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
                 processInfo.Verb = "runas";
-                System.Diagnostics.Process.Start(processInfo);
+                try
+                {
+                    System.Diagnostics.Process.Start(processInfo);
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // Declining the elevation prompt lands here; the process still exits below.
+                }
                 // The unelevated instance quits at once; whether the user accepts or declines the
                 // elevation prompt, this process does not show the window.
                 Environment.Exit(0);
