@@ -51,7 +51,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
             // The face fingerprint may be null, so it goes through the static Equals.
             return id == other.id && textNote.Equals(other.textNote)
                    && targetOccurrenceCentroid.Equals(other.targetOccurrenceCentroid)
-                   && targetOccurrenceFingerprint.Equals(other.targetOccurrenceFingerprint)
+                   && Equals(targetOccurrenceFingerprint, other.targetOccurrenceFingerprint)
                    && Equals(targetFaceFingerprint, other.targetFaceFingerprint);
         }
 
