@@ -290,25 +290,24 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
         var referencedEntityTransform = transform.Multiply(instance.Transform);
         //Add geometry to bbox.
         instance.ReferencedEntity.AddToBoundingBox(boundingBox, referencedEntityTransform, geometryOnly);
+      }
 
-        // GDT annotations derive their bounding box from their get vertices. At this time, the visual representation
-        // stores a polydata object that doesn't have a bounding box attached to it. Additionally, the gdt vertex
-        // array doesn't get filled in until after loading the pmimdata object. There is time missing here to fill in
-        // the gdt array without making the pmimdata object lazy loadable.
-        if (instance.ReferencedAssembly != null && !geometryOnly)
-        {
-          // One point is reused for every vertex to avoid allocating inside the loop.
-          var vertex = new Point3d();
-          // The annotations of this assembly are added once per subassembly instance, each time
-          // under that instance's transform.
-          foreach (var gdtAnnotation in GdtAnnotationsNotDeleted)
-            foreach (var v in gdtAnnotation.VisualRepresentation.Vertices)
-            {
-              vertex.Set(v.X, v.Y, v.Z);
-              boundingBox.Add(referencedEntityTransform.Transform(vertex));
-            }
-        }
-
+      // GDT annotations derive their bounding box from their get vertices. At this time, the visual representation
+      // stores a polydata object that doesn't have a bounding box attached to it. Additionally, the gdt vertex
+      // array doesn't get filled in until after loading the pmimdata object. There is time missing here to fill in
+      // the gdt array without making the pmimdata object lazy loadable.
+      if (!geometryOnly)
+      {
+        // One point is reused for every vertex to avoid allocating inside the loop.
+        var vertex = new Point3d();
+        // The annotations of this assembly are added once under this assembly's transform;
+        // subassemblies add their own through the recursive calls above.
+        foreach (var gdtAnnotation in GdtAnnotationsNotDeleted)
+          foreach (var v in gdtAnnotation.VisualRepresentation.Vertices)
+          {
+            vertex.Set(v.X, v.Y, v.Z);
+            boundingBox.Add(transform.Transform(vertex));
+          }
       }
     }
 
