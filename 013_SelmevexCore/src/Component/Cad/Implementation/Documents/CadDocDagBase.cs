@@ -5,6 +5,7 @@ using Selmevex.Core.Framework.Interfaces.Logging;
 using Selmevex.Core.Framework.Interfaces.Utility;
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Xml;
 
@@ -14,10 +15,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
   public abstract class CadDocDagBase : CadDocEntity, ICadDagBase
   {
     /// <summary>
-    /// A single static counter is shared by every instance, so Timestamp returns the latest value
-    /// issued to any object, not a per-object one.
+    /// A single static counter is shared by every instance; each object keeps the value it was
+    /// last issued.
     /// </summary>
-    private static int timestamp = 1;//Make sure we don't start at zero
+    private static int timestampCounter = 1;//Make sure we don't start at zero
+    [OptionalField]
+    private int timestamp;
 
     private string originalPublishedName;
     private string publishedName = "";
@@ -41,7 +44,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
     private static int MakeTimestamp()
     {
       // Interlocked keeps concurrent increments from issuing duplicate values.
-      return Interlocked.Increment(ref timestamp);
+      return Interlocked.Increment(ref timestampCounter);
     }
 
     public int Timestamp { get { return timestamp; } }
@@ -113,10 +116,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
         throw new Framework.Implementation.Utility.CoreException("originalPublishedName attribute not found!");
       originalPublishedName = reader.ReadContentAsString();
 
-      // A stored timestamp overwrites the shared counter, which can move it backwards; files
-      // without one get a new value.
+      // A stored timestamp is restored on this object and the shared counter moved past it;
+      // files without one get a new value.
       if (reader.MoveToAttribute("timestamp"))
+      {
         timestamp = reader.ReadContentAsInt();
+        if (timestampCounter < timestamp)
+          timestampCounter = timestamp;
+      }
       else
         timestamp = MakeTimestamp();
 
