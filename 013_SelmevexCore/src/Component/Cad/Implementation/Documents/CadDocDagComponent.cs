@@ -383,10 +383,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 
 		public ICadSupplementalGeometry FindSupById(int supId)
 		{
-			if (supplementalGeometry == null)
+			if (supplementalGeometry == null && generatedSectionCaps == null)
 				return null;
 
-			ICadSupplementalGeometry sup = supplementalGeometry.FindByPrimaryId(supId);
+			ICadSupplementalGeometry sup = supplementalGeometry == null ? null : supplementalGeometry.FindByPrimaryId(supId);
 			if (sup == null && generatedSectionCaps != null)
 			{
 				sup = generatedSectionCaps.FindByPrimaryId(supId);
