@@ -248,6 +248,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
                                 // from the right level.
                                 reader.ReadEndElement();
                             }
+                            else
+                            {
+                                // Absorb the self-closing RS tag.
+                                reader.Skip();
+                            }
                             reader.ReadEndElement();
                         }
 
