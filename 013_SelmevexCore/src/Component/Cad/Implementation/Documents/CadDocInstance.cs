@@ -146,7 +146,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
                 if (originalReferencedEntityId == -1)
                 {
                     ValidateFingerprintModification();
-                    OriginalReferencedEntity = referencedEntity;
+                    originalReferencedEntityId = referencedEntity == null ? -1 : referencedEntity.Id;
                 }
             }
         }
@@ -411,10 +411,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
         {
             writer.WriteStartElement("Instance");
             base.WriteXml(writer, fingerprintCatalog, idToIndexMap);
-            // A fingerprint-only pass writes just the base data; the element is still closed
-            // below.
+            // A fingerprint-only pass writes just the base data; the element is still closed.
             if (fingerprintCatalog.IsFingerprintOnlyPass)
             {
+                writer.WriteEndElement();
                 return;
             }
             writer.WriteStartAttribute("referencedEntityId");
