@@ -848,7 +848,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
         {
             foreach (var sharableMesh in sharableHeavyPool.GetSharableMeshes(0).DataList)
             {
-                sharableMesh.GetMeshControls().MeshGeneration = EMeshGeneration.eUserDefined;
+                if (sharableMesh != null)
+                {
+                    sharableMesh.GetMeshControls().MeshGeneration = EMeshGeneration.eUserDefined;
+                }
             }
         }
 
@@ -1100,8 +1103,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 
         public bool HasPerFaceCharacteristics()
         {
-            // Requires a brep at or below the active variant.
-            return GetBrep().GetFaces().Cast<ICadBrepFace>().Any(face => face.HasColorAttribute);
+            // A part without a brep at or below the active variant gives false.
+            var brep = GetBrep();
+            return brep != null && brep.GetFaces().Cast<ICadBrepFace>().Any(face => face.HasColorAttribute);
         }
 
         public int FindVariantSlotIndex(int brepId)
