@@ -84,9 +84,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
             if (inDepth > 0)
             {
                 string breadCrumbName = inBreadCrumbNames[inDepth - 1];
-                // Here the instance step is checked against the parent occurrence's name. The
-                // assembly version checks Instance.Name instead.
-                if (breadCrumbName != "*" && Parent.Name != breadCrumbName)
+                // Here the instance step is checked against this occurrence's instance name, as
+                // in the assembly version.
+                if (breadCrumbName != "*" && Instance.Name != breadCrumbName)
                 {
                     return null;
                 }
