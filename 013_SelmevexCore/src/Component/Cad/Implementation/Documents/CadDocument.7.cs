@@ -547,7 +547,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 
                     temporaryOverrideColorMap.Add(col, fp);
                 }
-            } while (reader.ReadToNextSibling("C"));
+            } while ((reader.NodeType == XmlNodeType.Element && reader.Name == "C")
+                     || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("C")));
         }
 
         public Dictionary<CadDocBreadCrumbPath, Color4f> GetOccurrenceOverrideColorMap()
