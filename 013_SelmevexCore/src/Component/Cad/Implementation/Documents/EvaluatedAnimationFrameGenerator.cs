@@ -98,10 +98,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
                 {
                     // Entities hidden in this view that were not effectively hidden in the
                     // previous step.
-                    entitiesToShow = new List<ICadEntity>(hiddenEntities.Keys.Where(e => !lastStepEffectiveHiddenEntities.ContainsKey(e)));
+                    entitiesToHide = new List<ICadEntity>(hiddenEntities.Keys.Where(e => !lastStepEffectiveHiddenEntities.ContainsKey(e)));
                     // Entities effectively hidden in the previous step but not in this one, passed
                     // through the optimizer before their keys are taken.
-                    entitiesToHide = new List<ICadEntity>(EvaluatedNamedView.CreateOptimizedEntitiesToShowList(lastStepEffectiveHiddenEntities.Keys.Where(e => !effectiveHiddenEntities.ContainsKey(e)).ToDictionary(e => e, e => false),true).Keys);
+                    entitiesToShow = new List<ICadEntity>(EvaluatedNamedView.CreateOptimizedEntitiesToShowList(lastStepEffectiveHiddenEntities.Keys.Where(e => !effectiveHiddenEntities.ContainsKey(e)).ToDictionary(e => e, e => false),true).Keys);
                 }
             }
 
