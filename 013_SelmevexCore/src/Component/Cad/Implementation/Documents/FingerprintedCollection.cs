@@ -23,10 +23,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
         /// <param name="item"></param>
         public void Add(T item)
         {
-            // The list and the map are kept in step; Dictionary.Add throws when the PrimaryId is
-            // already present.
+            // The list and the map are kept in step; the map keeps the first item added for each
+            // PrimaryId.
             this.itemsSortedByFingerprint.Add(item);
-            primaryIdToItemMap.Add(item.PrimaryId, item);
+            if (!primaryIdToItemMap.ContainsKey(item.PrimaryId))
+            {
+                primaryIdToItemMap.Add(item.PrimaryId, item);
+            }
             // Records the first item only while the field still holds default(T), including after
             // Clear.
             if (Object.Equals(this.firstAddedItem, default(T)))
