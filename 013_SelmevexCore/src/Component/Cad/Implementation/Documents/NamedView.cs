@@ -244,8 +244,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 		public bool IsDeleted
 		{
 			// Setting the current value returns early, so observers are notified only on a real
-			// change. Any change needs a non-null OwnerComponent, because every view occurrence of
-			// that component that points at this view is notified.
+			// change. On a change with a non-null OwnerComponent, every view occurrence of that
+			// component that points at this view is notified.
 			get { return this.isDeleted; }
 			set
 			{
@@ -256,6 +256,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 
 				this.UpdateCount++;
 				this.isDeleted = value;
+				if (this.OwnerComponent == null)
+				{
+					return;
+				}
+
 				foreach (ICadViewOccurrence occurrence in this.OwnerComponent.Occurrences.SelectMany(i => i.ViewNodes.Where(n => n.View == this)))
 				{
 					occurrence.NotifyObservers();
@@ -495,8 +500,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 			string isDeleted = reader.GetAttribute("IsDeleted");
 			if (isDeleted != null)
 			{
-				// Goes through the property setter, so a change notifies observers and needs a
-				// non-null OwnerComponent.
+				// Goes through the property setter, so a change notifies observers of the
+				// OwnerComponent, if there is one.
 				this.IsDeleted = bool.Parse(isDeleted);
 			}
 			else if (scriptVersion > new Version("4.1.0.9999"))
@@ -1027,7 +1032,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 			foreach (KeyValuePair<ICoreFingerprint, Color4f> kv in this.ColorOverride)
 			{
 				writer.WriteStartElement("O");
-				if (!fingerprintCatalog.IsFingerprintOnlyPass)
+				if (!fingerprintCatalog.IsFingerprintOnlyPass && kv.Value != null)
 				{
 					writer.WriteAttributeString("color", kv.Value.ToString());
 				}
@@ -1268,8 +1273,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 			result.CopySettingsFrom(this);
 			result.RenderMode = this.RenderMode;
 			result.IsDefault = this.IsDefault;
-			// The setter walks the owner component's occurrences on a change, so newOwnerComponent
-			// must be non-null when this view is deleted.
+			// The setter walks the owner component's occurrences on a change, when there is an
+			// owner component.
 			result.IsDeleted = this.IsDeleted;
 			// Reading through the property picks up the fallback name as well. The copy therefore
 			// always has an explicit published name, and WriteXml writes it.
