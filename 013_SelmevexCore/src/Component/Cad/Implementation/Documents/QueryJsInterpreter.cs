@@ -1022,14 +1022,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 
         public object VisitNotEquals(int sourceIndex, object lhs, object rhs)
         {
-            // Negates strict equality rather than loose equality, so 1 != "1" is true here.
-            // StrictNotEquals below delegates to this method.
-            return !(bool)this.VisitStrictEquals(sourceIndex, lhs, rhs);
+            // Negates loose equality, so 1 != "1" is false here.
+            return !(bool)this.VisitEquals(sourceIndex, lhs, rhs);
         }
 
         public object VisitStrictNotEquals(int sourceIndex, object lhs, object rhs)
         {
-            return this.VisitNotEquals(sourceIndex, lhs, rhs);
+            return !(bool)this.VisitStrictEquals(sourceIndex, lhs, rhs);
         }
 
         public object VisitConditionalOperator(int sourceIndex, object condition, Func<object> getAssignmentTrue, Func<object> getAssignmentFalse, QueryJsConditionalOperator originalNode)
@@ -1482,9 +1481,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
             this.AddStackFrame();
             try
             {
-                // Undefined values sort last and never reach the compare function. The callback
-                // result goes through ToInt32, so a fraction such as 0.4 rounds to 0 and counts as
-                // equal. Array.Sort is not stable, so equal elements may change order.
+                // Undefined values sort last and never reach the compare function. Only the sign
+                // of the callback result counts, so 0.4 is greater and NaN is equal. Array.Sort is
+                // not stable, so equal elements may change order.
                 Array.Sort(arrayCopy, delegate(object x, object y) {
                     if (x is QueryJsLiteralUndefined && y is QueryJsLiteralUndefined)
                     {
@@ -1503,7 +1502,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
                         this.SetVariable(parameterNames[0], this.ConvertToJavascriptTypeIfNeeded(x));
                         this.SetVariable(parameterNames[1], this.ConvertToJavascriptTypeIfNeeded(y));
 
-                        return this.ToInt32(compareFunction());
+                        double compareResult = this.ToNumber(compareFunction());
+                        return double.IsNaN(compareResult) ? 0 : Math.Sign(compareResult);
                     }
                 });
             }
@@ -1689,15 +1689,16 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
                     // Supports whitespace padding per:
                     // https://msdn.microsoft.com/en-us/library/6wh97ck1
                     double output;
-                    // Only whitespace, a sign and a decimal point are accepted. Exponents such as
-                    // "1e3", thousands separators and "Infinity" all give NaN. An empty or
+                    // Only whitespace, a sign, a decimal point and an exponent are accepted.
+                    // Thousands separators and "Infinity" give NaN. An empty or
                     // all-whitespace string also fails to parse and gives NaN, unlike JavaScript,
                     // where it gives 0.
                     var success = double.TryParse(originalValueString, 
                         NumberStyles.AllowLeadingWhite |
                         NumberStyles.AllowTrailingWhite |
                         NumberStyles.AllowLeadingSign |
-                        NumberStyles.AllowDecimalPoint,
+                        NumberStyles.AllowDecimalPoint |
+                        NumberStyles.AllowExponent,
                         CultureInfo.InvariantCulture, 
                         out output);
                     if (success)
