@@ -118,6 +118,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
                 // example unary minus or negation.
                 if (currentTokenText == "-" || currentTokenText == "+" || currentTokenText == "!" || currentTokenText == "<" || currentTokenText == ">")
                 {
+                    if (this.GetOperatorPrecedence(currentSourceIndex, currentTokenText) < parseOptions.MinOperatorPrecedence)
+                    {
+                        this.tokenTracker.Advance();
+                        return this.CreateOperator(currentTokenText, null, this.ParseStatement(new QueryJsParser.ParseOptions(false, parseOptions.StopChainingOperatorsAtToken, this.GetOperatorPrecedence(currentSourceIndex, "!"), parseOptions.AllowedVariableNames), false), currentSourceIndex, parseOptions);
+                    }
                     return this.TryParseOperator(null, parseOptions);
                 }
                 // Bare words become string literals only when the caller allows it. Every call
@@ -258,9 +263,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 				}
 				this.tokenTracker.Advance();
 				string text = "";
-				// A ',' or '.' right after the closing '/' means there are no flags. Otherwise the
-				// next token is read as the flag string and only m, i and g are accepted.
-				if (this.tokenTracker.CurrentTokenText != "," && this.tokenTracker.CurrentTokenText != ".")
+				// A ',', '.' or ')' right after the closing '/' means there are no flags. Otherwise
+				// the next token is read as the flag string and only m, i and g are accepted.
+				if (this.tokenTracker.CurrentTokenText != "," && this.tokenTracker.CurrentTokenText != "." && this.tokenTracker.CurrentTokenText != ")")
 				{
 					text = this.tokenTracker.GetNextTokenAndAdvance();
 				}
@@ -493,9 +498,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 					rhs = this.TryParseOperator(rhs, new QueryJsParser.ParseOptions(parseOptions.DescendIntoOperators, "?", parseOptions.MinOperatorPrecedence, parseOptions.AllowedVariableNames));
 				}
 				this.tokenTracker.Advance();
-				// The false branch is parsed with '?' as the stop token, so a following
-				// conditional is not chained inside it by the operator loop.
-				return new QueryJsConditionalOperator(sourceIndex, lhs, rhs, this.ParseStatement(new QueryJsParser.ParseOptions(parseOptions.DescendIntoOperators, "?", parseOptions.MinOperatorPrecedence, parseOptions.AllowedVariableNames), false));
+				// The false branch is parsed with the caller's stop token, so a following
+				// conditional is chained inside it, which keeps conditionals right-associative.
+				return new QueryJsConditionalOperator(sourceIndex, lhs, rhs, this.ParseStatement(new QueryJsParser.ParseOptions(parseOptions.DescendIntoOperators, parseOptions.StopChainingOperatorsAtToken, parseOptions.MinOperatorPrecedence, parseOptions.AllowedVariableNames), false));
 			default:
 				throw new QueryJsException(sourceIndex, "Operator '" + op + "' not supported at " + sourceIndex);
 			}
@@ -1073,7 +1078,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 				{
 					break;
 				}
-				QueryJsAstNode item = this.ParseStatement(parseOptions, false);
+				QueryJsAstNode item = this.ParseStatement(new QueryJsParser.ParseOptions(true, null, -1, parseOptions.AllowedVariableNames), false);
 				queryJsToken = null;
 				list.Add(item);
 				if (moreArgumentsRequired)
@@ -1186,9 +1191,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 				if (this.tokenTracker.CurrentTokenIndex + 2 < this.tokenTracker.TokenCount && this.tokenTracker.NextTokenText == "." && this.ContainsOnlyNumberDigits(this.tokenTracker.GetToken(this.tokenTracker.CurrentTokenIndex + 2)))
 				{
 					double value = 0.0;
-					// This parse uses the current culture, unlike the invariant parse above, so
-					// the joined text with '.' depends on the thread culture.
-					if (double.TryParse(currentTokenText + "." + this.tokenTracker.GetToken(this.tokenTracker.CurrentTokenIndex + 2).Text, out value))
+					// This parse uses the invariant culture, like the parse above, so the joined
+					// text with '.' does not depend on the thread culture.
+					if (double.TryParse(currentTokenText + "." + this.tokenTracker.GetToken(this.tokenTracker.CurrentTokenIndex + 2).Text, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
 					{
 						number = value;
 						// Consumes the integer part, the '.' token and the fraction token
