@@ -494,7 +494,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents.Script
             if (sourceEntity == null)
                 LoggingDocument.LogError("CopyStickersToEntity:  sourceEntity == null");
             if (targetEntity == null)
+            {
                 LoggingDocument.LogError("CopyStickersToEntity:  targetEntity == null");
+                return CoreScriptOutputArgs.FailedArgs.WithMessage("CopyStickersToEntity:  targetEntity == null");
+            }
 
             var documentList = new List<ICadEntity> { targetEntity };
 
