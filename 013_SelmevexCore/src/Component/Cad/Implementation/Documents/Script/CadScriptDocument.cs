@@ -220,10 +220,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents.Script
                         if (foundEntity != null && !foundEntities.Contains(foundEntity) && !visitedEntities.Contains(foundEntity))
                         {
                             foundEntities.Add(foundEntity);
-                            // The list passed down is this level's list; the caller's visited list
-                            // is not passed on, so deeper levels check only their ancestor's
+                            // The list passed down holds this level's results together with the
+                            // caller's visited list, so deeper levels check every ancestor's
                             // results.
-                            foundEntities.AddRange(FindAllSpawnedEntitiesRecursive(foundEntity, foundEntities, cadProduct, restructureCommand));
+                            foundEntities.AddRange(FindAllSpawnedEntitiesRecursive(foundEntity, foundEntities.Concat(visitedEntities).ToList(), cadProduct, restructureCommand));
                         }
                     }
                 }
@@ -1975,10 +1975,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents.Script
         {
             ReadOptimizedFingerprintCatalog catalog = new ReadOptimizedFingerprintCatalog();
             bool minimalRead = reader is IMinimalXmlReader;
+            bool positionedOnNext = false;
             // EndElement nodes are skipped. Any element not handled by the switch is passed over
             // node by node.
-            while (reader.Read())
+            while (positionedOnNext || reader.Read())
             {
+                positionedOnNext = false;
                 if (reader.NodeType == XmlNodeType.EndElement)
                     continue;
 
@@ -1988,6 +1990,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents.Script
                 {
                     case "Version":
                         string versionString = reader.ReadElementContentAsString();
+                        positionedOnNext = true;
 
                         if (string.IsNullOrEmpty(versionString))
                         {
