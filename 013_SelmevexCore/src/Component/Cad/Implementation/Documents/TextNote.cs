@@ -89,7 +89,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
             newObject.Text = (string)Text.Clone();
             // The font is cloned rather than shared, so disposing either note's font leaves the
             // other's usable.
-            newObject.font = (Font)font.Clone();
+            newObject.font = font == null ? null : (Font)font.Clone();
             // Fresh Point3d instances keep a later change to one note's positions from moving the
             // other's.
             newObject.textLocation = new Point3d(textLocation);
