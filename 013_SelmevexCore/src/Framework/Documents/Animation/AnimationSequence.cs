@@ -30,6 +30,13 @@ namespace Selmevex.Core.Framework.Documents.Animation
 			Frames = frames;
 			this.workInstructionBinding = workInstructionBinding;
 			frames.CollectionChanged += StepsCollectionChanged;
+			foreach (var frame in frames)
+			{
+				if (frame != null)
+				{
+					frame.PropertyChanged += HandleItemInCollectionChanged;
+				}
+			}
 		}
 
 		/// <summary>
@@ -139,8 +146,8 @@ namespace Selmevex.Core.Framework.Documents.Animation
 				copiedFrames.Add(step == null ? null : step.DeepCopy(cadDocument, preserveId));
 			}
 
-			// The new sequence subscribes to the copied collection, but the frames added before
-			// construction get no PropertyChanged handler.
+			// The new sequence subscribes to the copied collection and to the frames added before
+			// construction.
 			return new AnimationSequence(Id, name, copiedFrames, workInstructionBinding)
 			{
 				UpdateCounter = UpdateCounter
