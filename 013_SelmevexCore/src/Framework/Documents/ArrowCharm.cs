@@ -31,9 +31,9 @@ namespace Selmevex.Core.Framework.Documents
             }
 
             var o = (ArrowCharm) obj;
-            // Compares the vectors by reference, so two arrows with equal but separate coordinates
-            // are not equal.
-            return ReferenceEquals(To, o.To) && ReferenceEquals(From, o.From) && ReferenceEquals(Normal, o.Normal);
+            // Compares the vectors by value, so two arrows with equal but separate coordinates
+            // are equal.
+            return Equals(To, o.To) && Equals(From, o.From) && Equals(Normal, o.Normal);
         }
         
         public override int GetHashCode()
@@ -132,7 +132,7 @@ namespace Selmevex.Core.Framework.Documents
 
             var prim2 = new PrimitiveGroup(PrimitiveType.LINE_STRIP, Color4f.Black, GroupType.COSMETIC, 54322, 1.0f);
             // Outline traced around the arrow, ending at the tip where it started.
-            prim2.AddVertexIndexList2(new List<int> {0, 2, 1, 6, 5, 3, 4, 0});
+            prim2.AddVertexIndexList2(new List<int> {0, 1, 2, 5, 6, 3, 4, 0});
             result.AddPrimitiveGroup(prim2);
 
             var mesh = new PartMesh(result);
@@ -175,13 +175,13 @@ namespace Selmevex.Core.Framework.Documents
         {
             base.OnReadXml(reader, scriptVersion, fingerprintCatalog);
 
-            reader.ReadToNextSibling("To");
+            if (!reader.IsStartElement("To")) reader.ReadToNextSibling("To");
             To = new Vector3d(reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("From");
+            if (!reader.IsStartElement("From")) reader.ReadToNextSibling("From");
             From = new Vector3d(reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("Normal");
+            if (!reader.IsStartElement("Normal")) reader.ReadToNextSibling("Normal");
             Normal = new Vector3d(reader.ReadElementContentAsString());
         }
 
