@@ -34,6 +34,20 @@ namespace Selmevex.Core.Framework.Documents
             return Interlocked.Increment(ref timestampCounter);
         }
 
+        private static void AdvanceTimestampCounter(int loaded)
+        {
+            int current = timestampCounter;
+            while (current < loaded)
+            {
+                int observed = Interlocked.CompareExchange(ref timestampCounter, loaded, current);
+                if (observed == current)
+                {
+                    break;
+                }
+                current = observed;
+            }
+        }
+
         public int Timestamp => timestamp;
 
         public void UpdateTimestamp() => this.timestamp = CadDocDagBase.MakeTimestamp();
@@ -95,10 +109,11 @@ namespace Selmevex.Core.Framework.Documents
             this.OriginalPublishedName = reader.ReadContentAsString();
 
             // Older files may lack a timestamp, so a fresh stamp is issued in that case. A stamp
-            // read from a file does not advance the counter.
+            // read from a file advances the counter to at least that stamp.
             if (reader.MoveToAttribute("timestamp"))
             {
                 this.timestamp = reader.ReadContentAsInt();
+                CadDocDagBase.AdvanceTimestampCounter(this.timestamp);
             }
             else
             {
