@@ -1096,6 +1096,13 @@ namespace Selmevex.Core.Framework.Documents
                     current4.OwnerCadDoc = OwnerCadDoc;
                 }
             }
+            if (overlayTextBoxes != null)
+            {
+                foreach (ICadOverlayTextBox current5 in overlayTextBoxes)
+                {
+                    current5.OwnerCadDoc = OwnerCadDoc;
+                }
+            }
         }
 
         /// <summary>
