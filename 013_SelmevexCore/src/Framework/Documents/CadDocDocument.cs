@@ -139,7 +139,7 @@ namespace Selmevex.Core.Framework.Documents
         public static void CreateDocumentsFromXml(ICadDocument cadDocument, XmlReader reader, AttributeIdAndType[] attributeIds)
         {
             if (reader.IsEmptyElement) return;
-            reader.ReadToDescendant("Document");
+            if (!reader.ReadToDescendant("Document")) return;
             do
             {
                 if (reader.GetAttribute("version") == null)
@@ -185,7 +185,8 @@ namespace Selmevex.Core.Framework.Documents
                     reader.Read();
                 }
                 reader.ReadEndElement();
-            } while (reader.ReadToNextSibling("Document"));
+            } while ((reader.NodeType == XmlNodeType.Element && reader.Name == "Document")
+                     || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("Document")));
         }
 
         #endregion
