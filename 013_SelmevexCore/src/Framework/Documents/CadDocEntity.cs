@@ -114,8 +114,8 @@ namespace Selmevex.Core.Framework.Documents
         public void ResetActiveVariantKey()
         {
             // Makes the last variant active, e.g. with 3 variants the key becomes 2. With 0
-            // variants this throws nothing and stores -1.
-            activeVariantKey = NumberOfVariants - 1;
+            // variants the key becomes 0.
+            activeVariantKey = Math.Max(0, NumberOfVariants - 1);
         }
 
         // ActionId either -1 if consumed or last contributers
@@ -257,9 +257,9 @@ namespace Selmevex.Core.Framework.Documents
                     AttributeInfo value = p.Value;
                     // New AttributeInfo objects are made so that this branch no longer shares
                     // mutable instances with the original entity. Each copy takes this entity's
-                    // current actionId, not the entry's old one, and IsSuppressed is not carried
+                    // current actionId, not the entry's old one, and IsSuppressed is carried
                     // over.
-                    AttributeInfo item = new AttributeInfo(value.Value, actionId) { ImportFinished = value.ImportFinished };
+                    AttributeInfo item = new AttributeInfo(value.Value, actionId) { ImportFinished = value.ImportFinished, IsSuppressed = value.IsSuppressed };
                     importedAttributePairs[p.Key] = item;
                 }
             }
@@ -1019,7 +1019,7 @@ namespace Selmevex.Core.Framework.Documents
                 if (value.AttributeId.Id == DynamicAttributeId.ImportedAttributeIdBase)
                 {
                     // The offline section specified the full id. This indicates that the attribute is not in the fingerprint.
-                    AddOrUpdateImportedAttributeValue(value.AttributeId, value.AttributeValue, true, value.ActionId, value.Suppressed);
+                    AddOrUpdateImportedAttributeValue(value.AttributeId, value.AttributeValue, true, value.ActionId != -1 ? value.ActionId : actionId, value.Suppressed);
                     // Add the attribute to the count of imported attributes, unless this could have already been done
                     //  when the attribute was read in from the CGE/CGX offline section.
                     if (!value.Suppressed)
