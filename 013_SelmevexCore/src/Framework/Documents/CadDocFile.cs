@@ -30,7 +30,7 @@ namespace Selmevex.Core.Framework.Documents
             writer.WriteStartElement("File");
             writer.WriteAttributeString("id", EntityId.ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString("actionId", ActionId.ToString(CultureInfo.InvariantCulture));
-            writer.WriteAttributeString("path", FilePath.ToString(CultureInfo.InvariantCulture));
+            if (FilePath != null) writer.WriteAttributeString("path", FilePath);
             writer.WriteEndElement();
         }
 
@@ -42,7 +42,7 @@ namespace Selmevex.Core.Framework.Documents
         public static void CreateFilesFromXml(ICadDocument cadDocument, XmlReader reader)
         {
             if (reader.IsEmptyElement) return;
-            reader.ReadToDescendant("File");
+            if (!reader.ReadToDescendant("File")) return;
             do
             {
                 var id = int.Parse(reader.GetAttribute("id") ?? throw new Exception("File entity id is null"), CultureInfo.InvariantCulture);
