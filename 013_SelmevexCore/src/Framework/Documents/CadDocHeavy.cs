@@ -129,7 +129,7 @@ namespace Selmevex.Core.Framework.Documents
                 // Adding brep data stores the bytes under the same process key for the new owner,
                 // and in cache mode that is the new part's cache document.
                 var state = newPool.AddBrepData(newOwnerPart, oldBrepListIndices[brepSharable],
-                    ((ICadSharableHeavyData)brepSharable).ProcessKey, brepData, brepData.Length);
+                    ((ICadSharableHeavyData)brepSharable).ProcessKey, brepData, brepData == null ? 0 : brepData.Length);
                 // Faces are rebuilt from the old entry's faces, bound to the new owner part.
                 state.ClearFaces();
 
@@ -585,7 +585,11 @@ namespace Selmevex.Core.Framework.Documents
             // back needs the same mode.
             if(CoreCacheManager.Instance.GetCacheMode() != ECacheMode.ENoCache)
             {
-                AddToCache(brepData);
+                // A missing cache entry gives null data, and there is nothing to store then.
+                if (brepData != null)
+                {
+                    AddToCache(brepData);
+                }
                 return;
             }
 
