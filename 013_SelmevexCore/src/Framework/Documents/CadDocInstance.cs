@@ -138,7 +138,7 @@ namespace Selmevex.Core.Framework.Documents
                 if (OriginalReferencedEntityId == -1)
                 {
                     ValidateFingerprintModification();
-                    OriginalReferencedEntity = referencedEntity;
+                    OriginalReferencedEntityId = referencedEntity == null ? -1 : referencedEntity.Id;
                 }
             }
         }
@@ -411,9 +411,10 @@ namespace Selmevex.Core.Framework.Documents
             base.WriteXml(writer, fingerprintCatalog, idToIndexMap);
 
             // A fingerprint-only pass needs just the base data, so the instance-specific
-            // attributes are skipped, and the element is left for the caller to close.
+            // attributes are skipped; the element is still closed.
             if (fingerprintCatalog.IsFingerprintOnlyPass)
             {
+                writer.WriteEndElement();
                 return;
             }
 
