@@ -838,7 +838,10 @@ namespace Selmevex.Core.Framework.Documents
                 // GetMeshControls on a null entry throws. Slot 0 is the newest variant.
                 foreach (var sharable in this.sharableHeavyPool.GetSharableMeshes(0).DataList)
                 {
-                    sharable.GetMeshControls().MeshGeneration = EMeshGeneration.E_USER_DEFINED;
+                    if (sharable != null)
+                    {
+                        sharable.GetMeshControls().MeshGeneration = EMeshGeneration.E_USER_DEFINED;
+                    }
                 }
             }
         }
@@ -1187,8 +1190,14 @@ namespace Selmevex.Core.Framework.Documents
 
         public bool HasPerFaceCharacteristics()
         {
-            // GetBrep returns null when there is no geometry or no brep. This line then throws.
-            var anyFacesHaveColorAttribute = this.GetBrep().GetFaces().Cast<ICadBrepFace>().Any(face => face.HasColorAttribute);
+            // GetBrep returns null when there is no geometry or no brep. That case gives false.
+            var brep = this.GetBrep();
+            if (brep == null)
+            {
+                return false;
+            }
+
+            var anyFacesHaveColorAttribute = brep.GetFaces().Cast<ICadBrepFace>().Any(face => face.HasColorAttribute);
             return anyFacesHaveColorAttribute;
         }
 
@@ -1915,6 +1924,8 @@ namespace Selmevex.Core.Framework.Documents
 
             AddModifiableBody(newBody);
             OwnerCadDoc.GetProduct().AddBody(newBody);
+
+            this.HasGeometry = true;
 
             return newBody;
         }
