@@ -272,9 +272,9 @@ namespace Selmevex.Core.Framework.Documents
 
                 // Corners are rebuilt as center ± x ± y, in the same order as the stored points,
                 // so points 0 to 1 and 0 to 3 keep their direction.
-                points4[0] = center.Add(xDir).AddInPlace(yDir);
+                points4[0] = center.Subtract(xDir).SubtractInPlace(yDir);
                 points4[1] = center.Add(xDir).SubtractInPlace(yDir);
-                points4[2] = center.Subtract(xDir).SubtractInPlace(yDir);
+                points4[2] = center.Add(xDir).AddInPlace(yDir);
                 points4[3] = center.Subtract(xDir).AddInPlace(yDir);
             }
         }
