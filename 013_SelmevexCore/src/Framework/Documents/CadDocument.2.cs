@@ -290,9 +290,10 @@ namespace Selmevex.Core.Framework.Documents
 
 			// The view is removed and the replacement inserted at the same index, so a replaced
 			// view keeps its place in the user-defined order. The old view is matched by ViewId,
-			// but RemoveView is given the new view's Id.
+			// and RemoveView is given the old view's Id.
+			var oldView = allUserDefinedViews[index];
 			allUserDefinedViews.RemoveAt(index);
-			RemoveView(view.Id);
+			RemoveView(oldView.Id);
 
 			allUserDefinedViews.Insert(index, view);
 			AddView(view);
