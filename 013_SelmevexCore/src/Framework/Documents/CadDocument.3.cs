@@ -26,9 +26,9 @@ namespace Selmevex.Core.Framework.Documents
         public void RemoveComponentsAndDanglingInstances(HashSet<int> componentIds)
         {
             // find instances that don't fit W/ REMOVED components
-            ICadInstance[] danglingInstances = Instances.Where(i => componentIds.Contains(i.ReferencedEntity.Id) || !componentIds.Contains(i.ContainerAssembly.Id)).ToArray();
+            ICadInstance[] danglingInstances = Instances.Where(i => componentIds.Contains(i.ReferencedEntity.Id) || componentIds.Contains(i.ContainerAssembly.Id)).ToArray();
             // Two kinds of instance are removed: those that point at a removed component, and
-            // those whose container assembly is not itself in the set. This runs before the
+            // those whose container assembly is itself in the set. This runs before the
             // components are removed, so each instance is still reachable through its container.
             foreach (var instance in danglingInstances)
             {
