@@ -1103,9 +1103,9 @@ namespace Selmevex.Core.Framework.Documents
         {
             get
             {
-                // Each geometry item is paired with its component only to filter it, and only the
+                // Each geometry item is paired with its non-deleted component, and only the
                 // item is returned.
-                return this.Components.SelectMany(c => c.SupplementalGeometry, (c, s) => new { c, s }).Where(a => !a.s.IsDeleted).Select(a => a.s);
+                return this.ComponentsNotDeleted.SelectMany(c => c.SupplementalGeometry, (c, s) => new { c, s }).Where(a => !a.s.IsDeleted).Select(a => a.s);
             }
         }
 
