@@ -41,7 +41,7 @@ namespace Selmevex.Core.Framework.Documents
 
             entityVisibilityMap = new Dictionary<ICadEntity, bool>(product.OccurrenceCount);
 
-            var entitiesToHideOrShow = GetUnionOfRawViewEntities(cadDocument, fingerprintsToHideOrShow, viewQueries, occurrenceIdToSubTreeMap);
+            var entitiesToHideOrShow = GetUnionOfRawViewEntities(cadDocument, fingerprintsToHideOrShow, viewQueries, this.occurrenceIdToSubTreeMap);
 
             InitMap(entitiesToHideOrShow);
         }
