@@ -114,7 +114,7 @@ namespace Selmevex.Core.Framework.Documents
                 // Add evaluated animation frame.
                 eas.AddFrame(evaluatedAnimationFrame);
                 // If we've reached the last animation frame, stop.
-                if (evaluatedAnimationFrame.OriginalView.ViewId == lastStepToEvaluate)
+                if (evaluatedAnimationFrame.OriginalView != null && evaluatedAnimationFrame.OriginalView.ViewId == lastStepToEvaluate)
                 {
                     break;
                 }
