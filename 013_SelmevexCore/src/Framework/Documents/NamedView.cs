@@ -138,12 +138,13 @@ namespace Selmevex.Core.Framework.Documents
             set
             {
                 // Only a real change counts as an update and notifies the owner component's view
-                // occurrences that show this view. The loop assumes OwnerComponent is set.
+                // occurrences that show this view. The loop is skipped when OwnerComponent is null.
                 if (isDeleted != value)
                 {
                     UpdateCount++;
                     isDeleted = value;
 
+                    if (OwnerComponent != null)
                     foreach (ICadComponentOccurrence occurrence in OwnerComponent.Occurrences)
                     {
                         foreach (ICadViewOccurrence node in occurrence.ViewNodes)
@@ -881,7 +882,7 @@ namespace Selmevex.Core.Framework.Documents
             foreach (KeyValuePair<ICoreFingerprint, Color4f> kv in ColorOverride)
             {
                 writer.WriteStartElement("O");
-                if (!fingerprintCatalog.IsFingerprintOnlyPass)
+                if (!fingerprintCatalog.IsFingerprintOnlyPass && kv.Value != null)
                 {
                     writer.WriteAttributeString("color", kv.Value.ToString());
                 }
