@@ -72,31 +72,31 @@ namespace Selmevex.Core.Framework.Documents
             // ReadElementContentAsString consumes the whole element and leaves the reader after
             // it, ready for the next sibling lookup.
             this.TextBoxBoxType = reader.ReadElementContentAsString();
-            reader.ReadToNextSibling("TextBoxLeaderLineType");
+            if (!reader.IsStartElement("TextBoxLeaderLineType")) reader.ReadToNextSibling("TextBoxLeaderLineType");
             this.TextBoxLeaderLineType = reader.ReadElementContentAsString();
-            reader.ReadToNextSibling("TextBoxBorderWidth");
+            if (!reader.IsStartElement("TextBoxBorderWidth")) reader.ReadToNextSibling("TextBoxBorderWidth");
             this.TextBoxBorderWidth = reader.ReadElementContentAsString();
-            reader.ReadToNextSibling("TextBoxBorderColor");
+            if (!reader.IsStartElement("TextBoxBorderColor")) reader.ReadToNextSibling("TextBoxBorderColor");
             this.TextBoxBorderColor = reader.ReadElementContentAsString();
-            reader.ReadToNextSibling("TextBoxBackgroundColor");
+            if (!reader.IsStartElement("TextBoxBackgroundColor")) reader.ReadToNextSibling("TextBoxBackgroundColor");
             this.TextBoxBackgroundColor = reader.ReadElementContentAsString();
-            reader.ReadToNextSibling("HasLeaderLineStart");
+            if (!reader.IsStartElement("HasLeaderLineStart")) reader.ReadToNextSibling("HasLeaderLineStart");
             // bool.Parse accepts the "True"/"False" text that bool.ToString writes and throws on
             // any other content, including an empty element.
             this.HasLeaderLine3dAnchorPoint = bool.Parse(reader.ReadElementContentAsString());
-            reader.ReadToNextSibling("LeaderLineStart");
+            if (!reader.IsStartElement("LeaderLineStart")) reader.ReadToNextSibling("LeaderLineStart");
             // The anchor point is always stored and restored, even when HasLeaderLineStart is
             // false, so the file layout never varies with that flag.
             this.LeaderLine3dAnchorPoint = new Vector3d(reader.ReadElementContentAsString());
-            reader.ReadToNextSibling("LeaderLineEnd");
+            if (!reader.IsStartElement("LeaderLineEnd")) reader.ReadToNextSibling("LeaderLineEnd");
             this.LeaderLineEnd = new Vector2d(reader.ReadElementContentAsString());
-            reader.ReadToNextSibling("TextBoxWidth");
+            if (!reader.IsStartElement("TextBoxWidth")) reader.ReadToNextSibling("TextBoxWidth");
             // ReadElementContentAsFloat parses XML number syntax, which matches the
             // invariant-culture text written for TextBoxWidth.
             this.TextBoxWidth = reader.ReadElementContentAsFloat();
-            reader.ReadToNextSibling("RichText");
+            if (!reader.IsStartElement("RichText")) reader.ReadToNextSibling("RichText");
             this.RichText = reader.ReadElementContentAsString();
-            reader.ReadToNextSibling("OwnerComponent");
+            if (!reader.IsStartElement("OwnerComponent")) reader.ReadToNextSibling("OwnerComponent");
             // The element holds a catalog key produced by AddToOrUpdateCatalog on save; it must be
             // resolved against the same catalog contents.
             this.ownerComponent = fingerprintCatalog.GetFingerprint(reader.ReadElementString("OwnerComponent"));
