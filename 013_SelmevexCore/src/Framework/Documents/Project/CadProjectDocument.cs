@@ -42,7 +42,7 @@ namespace Selmevex.Core.Framework.Documents.Project
 				if (inXmlReader.IsStartElement())
 				{
 					inXmlReader.ReadStartElement("ImportEntries");
-					inXmlReader.Read();
+					inXmlReader.MoveToContent();
 					while (inXmlReader.Name == "ImportSet")
 					{
 						inXmlReader.ReadStartElement("ImportSet");
@@ -52,7 +52,7 @@ namespace Selmevex.Core.Framework.Documents.Project
 						list.AddRange(ids);
 						entityLists.Add(list);
 						inXmlReader.ReadEndElement();
-						inXmlReader.Read();
+						inXmlReader.MoveToContent();
 					}
 
 					if (inXmlReader.Name == "ImportSet")
