@@ -656,8 +656,9 @@ namespace Selmevex.Core.Framework.Documents
             // Split up into individual characters if the empty separator string is provided.
             if (string.IsNullOrEmpty(separator))
             {
-                // An empty separator splits into single characters and returns a char[].
-                return self.ToCharArray();
+                // An empty separator splits into single characters, each returned as a
+                // one-character string in an object array.
+                return self.Select(c => (object)c.ToString()).ToArray();
             }
             else
             {
@@ -1331,11 +1332,11 @@ namespace Selmevex.Core.Framework.Documents
         /// <param name="lhs">The first operand.</param>
         /// <param name="rhs">The second operand.</param>
         /// <returns>
-        /// False if the two operands are strictly equal, true if they are not.
+        /// False if the two operands are equal, true if they are not.
         /// </returns>
         public object VisitNotEquals(int sourceIndex, object lhs, object rhs)
         {
-            return !(bool)this.VisitStrictEquals(sourceIndex, lhs, rhs);
+            return !(bool)this.VisitEquals(sourceIndex, lhs, rhs);
         }
 
         /// <summary>
@@ -1349,7 +1350,7 @@ namespace Selmevex.Core.Framework.Documents
         /// </returns>
         public object VisitStrictNotEquals(int sourceIndex, object lhs, object rhs)
         {
-            return this.VisitNotEquals(sourceIndex, lhs, rhs);
+            return !(bool)this.VisitStrictEquals(sourceIndex, lhs, rhs);
         }
 
         /// <summary>
@@ -1982,9 +1983,10 @@ namespace Selmevex.Core.Framework.Documents
 
                     this.SetVariable(parameterNames[0], this.ConvertToJavascriptTypeIfNeeded(x));
                     this.SetVariable(parameterNames[1], this.ConvertToJavascriptTypeIfNeeded(y));
-                    // The comparator result is rounded to an int, so 0.4 counts as equal and -0.6
-                    // as less.
-                    return this.ToInt32(compareFunction());
+                    // Only the sign of the comparator result matters, so 0.4 counts as greater and
+                    // -0.6 as less; NaN counts as equal.
+                    double compareResult = this.ToNumber(compareFunction());
+                    return double.IsNaN(compareResult) ? 0 : Math.Sign(compareResult);
                 });
             }
             finally
@@ -2285,9 +2287,9 @@ namespace Selmevex.Core.Framework.Documents
             if (s != null)
             {
                 double parsedValue;
-                // Only surrounding whitespace and a decimal point are accepted, so "-3", "1e3",
-                // "1,000" and "" all give NaN.
-                if (Double.TryParse(s, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out parsedValue))
+                // Surrounding whitespace, a leading sign, a decimal point and an exponent are
+                // accepted, so "-3" and "1e3" parse, while "1,000" and "" give NaN.
+                if (Double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out parsedValue))
                     {
                     return parsedValue;
                     }
