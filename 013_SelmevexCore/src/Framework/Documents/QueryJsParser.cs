@@ -374,9 +374,9 @@ namespace Selmevex.Core.Framework.Documents
 
                 string modifier = "";
 
-                // A "," or "." directly after the closing "/" means no flags (as in /a/.exec(s) or
-                // replace(/a/, b)). Otherwise the next token is taken as the flag string.
-                if (this.tokenTracker.CurrentTokenText != "," && this.tokenTracker.CurrentTokenText != ".")
+                // A ",", "." or ")" directly after the closing "/" means no flags (as in /a/.exec(s),
+                // replace(/a/, b) or f(s, /a/)). Otherwise the next token is taken as the flag string.
+                if (this.tokenTracker.CurrentTokenText != "," && this.tokenTracker.CurrentTokenText != "." && this.tokenTracker.CurrentTokenText != ")")
                     modifier = this.tokenTracker.GetNextTokenAndAdvance();
 
                 // Only the m, i and g flags are accepted. Each character is checked, so "gi"
@@ -584,7 +584,7 @@ namespace Selmevex.Core.Framework.Documents
             // MinOperatorPrecedence of -1 lets every operator in; a higher value lets a nested
             // call stop at weaker operators and return its result to the caller. For "a + b * c",
             // the rhs parse for "+" starts at 13, so the "*" (14) is handled inside that level.
-            while (operatorName != null && this.GetOperatorPrecedence(-1, operatorName) >= parseOptions.MinOperatorPrecedence)
+            while (operatorName != null && (lhs == null || this.GetOperatorPrecedence(-1, operatorName) >= parseOptions.MinOperatorPrecedence))
             {
                 // The current operator name is kept separately because operatorName is overwritten
                 // by the look-ahead for the next operator below.
@@ -693,9 +693,9 @@ namespace Selmevex.Core.Framework.Documents
                     // advance past the :
                     this.tokenTracker.Advance();
 
-                    // The false branch uses "?" as its stop token, so chaining inside it does not
-                    // start another operator at a "?".
-                    QueryJsAstNode ifFalse = this.ParseStatement(new ParseOptions(parseOptions.DescendIntoOperators, "?", parseOptions.MinOperatorPrecedence, parseOptions.AllowedVariableNames), false);
+                    // The false branch uses the caller's stop token, so a following conditional is
+                    // chained inside it, which keeps conditionals right-associative.
+                    QueryJsAstNode ifFalse = this.ParseStatement(new ParseOptions(parseOptions.DescendIntoOperators, parseOptions.StopChainingOperatorsAtToken, parseOptions.MinOperatorPrecedence, parseOptions.AllowedVariableNames), false);
                     return new QueryJsConditionalOperator(sourceIndex, lhs, rhs, ifFalse);
             }
 
@@ -1059,7 +1059,7 @@ namespace Selmevex.Core.Framework.Documents
         /// <returns>An AST node representing the function.</returns>
         private QueryJsFunction ParseReplaceFunction(int sourceIndex, QueryJsAstNode subject, ParseOptions parseOptions)
         {
-            QueryJsAstNode pattern = this.ParseStatement(parseOptions, false);
+            QueryJsAstNode pattern = this.ParseStatement(new ParseOptions(true, null, -1, parseOptions.AllowedVariableNames), false);
 
             if (this.tokenTracker.CurrentTokenText != ",")
                 throw new QueryJsException(this.tokenTracker.CurrentSourceIndex, "Expected ','");
@@ -1078,7 +1078,7 @@ namespace Selmevex.Core.Framework.Documents
             else
             {
                 parameters = new List<string>(0);
-                replacement = this.ParseStatement(parseOptions, false);
+                replacement = this.ParseStatement(new ParseOptions(true, null, -1, parseOptions.AllowedVariableNames), false);
             }
 
             return new QueryJsReplaceFunction(sourceIndex, subject, pattern, replacement, parameters.ToArray());
@@ -1427,7 +1427,7 @@ namespace Selmevex.Core.Framework.Documents
                 // Move past "," token.
                 this.tokenTracker.Advance();
 
-                initialValue = this.ParseStatement(parseOptions, false);
+                initialValue = this.ParseStatement(new ParseOptions(true, null, -1, parseOptions.AllowedVariableNames), false);
             }
             else
                 initialValue = new QueryJsLiteralUndefined(sourceIndex);
@@ -1625,7 +1625,7 @@ namespace Selmevex.Core.Framework.Documents
                 if (!hasMoreRequiredArguments && this.tokenTracker.CurrentTokenText == ")")
                     break; // No more arguments.
 
-                QueryJsAstNode factor = this.ParseStatement(parseOptions, false);
+                QueryJsAstNode factor = this.ParseStatement(new ParseOptions(true, null, -1, parseOptions.AllowedVariableNames), false);
                 // Parsing another argument clears any stored comma. A comma is left behind only
                 // when the loop stops straight after one.
                 commaToken = null;
