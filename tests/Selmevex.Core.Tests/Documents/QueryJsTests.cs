@@ -53,7 +53,7 @@ namespace Selmevex.Core.Tests.Documents
 
             var error = Assert.Throws<QueryJsException>(() => Parse(statement));
 
-            Assert.Equal("{{{component.Material     HERE -->      component.Sizes}}}",
+            Assert.Equal("{{{component.Material      HERE -->     component.Sizes}}}",
                 QueryJsParser.FormatErrorAtSourceIndex(statement, error.SourceIndex));
         }
 

@@ -94,6 +94,7 @@ namespace Selmevex.Core.Framework.Documents
                     // Whitespace ends the current token and emits nothing itself.
                     AddToken(i, text);
                     currentToken = "";
+                    tokenStart = i + 1;
                 }
                 else
                 {
