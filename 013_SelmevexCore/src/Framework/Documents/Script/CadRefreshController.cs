@@ -519,7 +519,7 @@ namespace Selmevex.Core.Framework.Documents.Script {
 			ICadEntity targetEntity,
 			ICadScriptDocument scriptDocument
 		) {
-			// Null inputs are only logged and execution carries on.
+			// Null inputs are logged, and a null target fails the copy before any action is copied to it.
 			if (sourceEntity == null) {
 				LoggingDocument.LogError("CopyStickersToEntity:  " + "sourceEntity == null");
 			}
@@ -560,6 +560,12 @@ namespace Selmevex.Core.Framework.Documents.Script {
 					IFingerprintBasedArgs copiedArgs = (IFingerprintBasedArgs)args.Clone();
 					if (copiedArgs == null) {
 						LoggingDocument.LogError("CopyStickersToEntity:  " + "copiedArgs == null");
+					}
+
+					if (targetEntity == null) {
+						return CoreScriptOutputArgs.FailedArgs.WithMessage(
+							"CopyStickersToEntity:  targetEntity == null"
+						);
 					}
 
 					copiedArgs.Fingerprint = targetEntity.Fingerprint;
