@@ -282,7 +282,7 @@ namespace Selmevex.Core.Framework.Documents.Script
                             spawns.Add(target);
                             // The recursion follows outputs that are themselves inputs of further
                             // create-entity actions, collecting the whole chain.
-                            spawns.AddRange(FindAllSpawnedEntitiesRecursive(target, spawns, cadProduct, restructureCommand));
+                            spawns.AddRange(FindAllSpawnedEntitiesRecursive(target, new List<ICadEntity>(visitedEntities.Concat(spawns)), cadProduct, restructureCommand));
                         }
                     }
                 }
@@ -2836,9 +2836,11 @@ namespace Selmevex.Core.Framework.Documents.Script
             var fingerprintCatalog = new ReadOptimizedFingerprintCatalog();
 
             bool minimalRead = reader is IMinimalXmlReader;
+            bool positionedOnNext = false;
 
-            while (reader.Read())
+            while (positionedOnNext || reader.Read())
             {
+                positionedOnNext = false;
                 // End tags are skipped so that the switch only sees element starts and text nodes
                 // by name.
                 if (reader.NodeType == XmlNodeType.EndElement)
@@ -2853,6 +2855,7 @@ namespace Selmevex.Core.Framework.Documents.Script
                             // An empty Version element is treated as the fixed version below, so
                             // the commands are read with the legacy rules.
                             var versionString = reader.ReadElementContentAsString();
+                            positionedOnNext = true;
                             if (string.IsNullOrEmpty(versionString))
                             {
                                 Console.WriteLine("EMPTY VERSION STRING FOUND IN THE CAX!");
