@@ -189,7 +189,8 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
             reader.ReadToFollowing("DataConnectorId");
             this.DataConnectorId = new AttributeDataConnectorId(reader.ReadElementContentAsString());
 
-            reader.ReadToFollowing("Attributes");
+            if (!reader.IsStartElement("Attributes"))
+                reader.ReadToFollowing("Attributes");
             if (!reader.IsEmptyElement)
             {
                 // Anything other than Version="1", including a missing attribute, is read as the
@@ -240,7 +241,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                             while (reader.Name == "ApplyTo")
                             {
                                 tuples.Add(new DynamicObjectTypeAttributeIdTuple(new DynamicObjectTypeId(reader.ReadElementString()), attributeId));
-                                reader.ReadToNextSibling("ApplyTo");
+                                reader.MoveToContent();
                             }
                         }
                     }
