@@ -290,11 +290,15 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                 this.AddOrUpdateAttributeValue(value);
             }
 
-            // A None mode adopts the incoming mode; a mode already set is never overwritten here,
+            // A None mode adopts the incoming mode and keys; a mode already set is never overwritten here,
             // and the branches below merge the key lists.
             if (this.Settings.DeleteAttributesMode == AttributeDeleteMode.None && newArgs.Settings.DeleteAttributesMode != AttributeDeleteMode.None)
             {
                 this.Settings.DeleteAttributesMode = newArgs.Settings.DeleteAttributesMode;
+                foreach (var key in newArgs.DeletedAttributes)
+                {
+                    this.Settings.AddOrUpdateDeletedAttribute(key);
+                }
             }
 
             // Both selected: the deletion set becomes the union. Example: {A} with {B} deletes {A,
