@@ -247,7 +247,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
             }
             Filename = reader.ReadElementContentAsString();
 
-            if (!reader.ReadToNextSibling("Description"))
+            if (!(reader.NodeType == XmlNodeType.Element && reader.Name == "Description") && !reader.ReadToNextSibling("Description"))
             {
                 throw new Exception("Error parsing CAX file: Description element for import/export command args not found.");
             }
@@ -258,7 +258,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 
             if (scriptVersion > new Version(2,2,2,2983))
             {
-                if (!reader.ReadToNextSibling("SpecifiedFormatId"))
+                if (!(reader.NodeType == XmlNodeType.Element && reader.Name == "SpecifiedFormatId") && !reader.ReadToNextSibling("SpecifiedFormatId"))
                 {
                     throw new Exception("Error parsing CAX file: SpecifiedFormatId element for import/export command args not found.");
                 }
@@ -269,7 +269,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                 SpecifiedFormatId = FormatId.InvalidId;
             }
             
-            if (!reader.ReadToNextSibling("Options"))
+            if (!(reader.NodeType == XmlNodeType.Element && reader.Name == "Options") && !reader.ReadToNextSibling("Options"))
             {
                 throw new Exception("Error parsing CAX file: Options element for import/export command args not found.");
             }
@@ -280,7 +280,8 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
             if (scriptVersion > new Version(3, 2, 0, 5232))
             {
                 // backwards-compatible: script version < 3.2.0.5232 does not have suppression of attributes
-                reader.ReadToNextSibling("SuppressedAttributes");
+                if (!(reader.NodeType == XmlNodeType.Element && reader.Name == "SuppressedAttributes"))
+                    reader.ReadToNextSibling("SuppressedAttributes");
 
                 if (reader.ReadToDescendant("SuppressedAttribute"))
                 {
@@ -294,7 +295,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                         AddSuppressedAttribute(new SuppressedAttributeRecipeInfo(new DynamicObjectTypeId(objectTypeID), attributeName));
                         reader.ReadEndElement();
                     }
-                    while (reader.ReadToNextSibling("SuppressedAttribute"));
+                    while ((reader.NodeType == XmlNodeType.Element && reader.Name == "SuppressedAttribute") || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("SuppressedAttribute")));
                 }
             }
         }
