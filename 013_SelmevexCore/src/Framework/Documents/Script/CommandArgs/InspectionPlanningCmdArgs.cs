@@ -16,7 +16,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
     /// </summary>
     public class InspectionPlanningCmdArgs : CadCommandArgs, IInspectionPlanningCmdArgs
     {
-        readonly List<Documents.InspectionPlanningRecord> records = new List<Documents.InspectionPlanningRecord>();
+        List<Documents.InspectionPlanningRecord> records = new List<Documents.InspectionPlanningRecord>();
 
         public InspectionPlanningCmdArgs(string commandName)
             : base(commandName)
@@ -80,10 +80,12 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
         
         public void RemoveCharacteristic(Guid id)
         {
-            // Removes only direct children; grandchildren stay in the list with a ParentId that no
-            // longer exists.
+            // Removes the record together with all of its descendants.
             records.RemoveAll(r => r.Id == id);
-            records.RemoveAll(r => r.ParentId == id);
+            foreach (var childId in records.Where(r => r.ParentId == id).Select(r => r.Id).ToList())
+            {
+                RemoveCharacteristic(childId);
+            }
         }
         
         public void UpdateCharacteristicAssociations(Guid id, IEnumerable<Documents.InspectionPlanningRecordAssociation> associations, ICameraSettings cameraSettings)
@@ -124,9 +126,10 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 
         public override ICommandArgs Clone()
         {
-            // The copy shares the same records list, so changes made through either instance show
-            // up in both.
+            // The copy gets its own records list, so adding, removing or reordering records on one
+            // instance does not affect the other.
             InspectionPlanningCmdArgs clonedArgs = (InspectionPlanningCmdArgs)MemberwiseClone();
+            clonedArgs.records = new List<Documents.InspectionPlanningRecord>(records);
             return clonedArgs;
         }
 
@@ -154,7 +157,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                         records.Add(record);
                         reader.ReadEndElement();
                     }
-                    while (reader.ReadToNextSibling("Record"));
+                    while (reader.IsStartElement("Record") || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("Record")));
                 }
                 reader.ReadEndElement();
             }
