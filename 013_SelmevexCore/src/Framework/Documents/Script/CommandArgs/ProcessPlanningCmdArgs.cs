@@ -22,12 +22,12 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
     /// </summary>
     public class ProcessPlanningCmdArgs : CadCommandArgs, IProcessPlanningCmdArgs
     {
-        private readonly Dictionary<LinkingText, ProcessStepAdditionalSceneInfo> stepToAdditionalSceneInfoMap = new Dictionary<LinkingText, ProcessStepAdditionalSceneInfo>();
+        private Dictionary<LinkingText, ProcessStepAdditionalSceneInfo> stepToAdditionalSceneInfoMap = new Dictionary<LinkingText, ProcessStepAdditionalSceneInfo>();
         /// <summary>
         /// Outer key is the step, inner key is the part fingerprint, and the value is true for
         /// additive and false for subtractive.
         /// </summary>
-        private readonly MapMap<LinkingText, ICoreFingerprint, bool> stepToFingerprintMap = new MapMap<LinkingText, ICoreFingerprint, bool>(1000, 100);
+        private MapMap<LinkingText, ICoreFingerprint, bool> stepToFingerprintMap = new MapMap<LinkingText, ICoreFingerprint, bool>(1000, 100);
         /// <summary>
         /// Written into every saved file. Raising it calls for a matching branch in OnReadXml.
         /// </summary>
@@ -120,7 +120,13 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 
         public override ICommandArgs Clone()
         {
-            return (ProcessPlanningCmdArgs)MemberwiseClone();
+            var clone = (ProcessPlanningCmdArgs)MemberwiseClone();
+            clone.stepToAdditionalSceneInfoMap = new Dictionary<LinkingText, ProcessStepAdditionalSceneInfo>(stepToAdditionalSceneInfoMap);
+            clone.stepToFingerprintMap = new MapMap<LinkingText, ICoreFingerprint, bool>(1000, 100);
+            foreach (var association in Associations)
+                clone.stepToFingerprintMap.Add(association.Item1, association.Item2, association.Item3);
+            clone.UserDefinedProcessPlan = UserDefinedProcessPlan.Copy();
+            return clone;
         }
 
         [SuppressMessage("Microsoft.Usage", "CA2241:ProvideCorrectArgumentsToFormattingMethods", Justification = "This operation is performed using CultureInfo.InvariantCulture.")]
@@ -136,7 +142,8 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
             ProcessPlanTableId = new DynamicAttributeId(reader.ReadElementContentAsString());
             if (versionIndex > 1)
             {
-                reader.ReadToNextSibling("UserDefinedProcessPlan");
+                if (reader.NodeType != XmlNodeType.Element || reader.Name != "UserDefinedProcessPlan")
+                    reader.ReadToNextSibling("UserDefinedProcessPlan");
                 this.UserDefinedProcessPlan = (DataTable)AttributeXmlHelpers.ConvertValueFromXml(reader, typeof(DataTable), false);
                 // Older tables named the key column "Process". It is renamed so the primary key
                 // lookup below finds "Step".
@@ -273,7 +280,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                                                                 var fp = fingerprintCatalog.GetFingerprint(reader.ReadElementString());
                                                                 placementInfo.Add(new KeyValuePair<ICoreFingerprint, PlacementInfo>(fp, new PlacementInfo(placement, coordSyescm, animPlacement, animCoordSys)));
                                                             }
-                                                            while (reader.ReadToNextSibling("P"));
+                                                            while ((reader.NodeType == XmlNodeType.Element && reader.Name == "P") || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("P")));
                                                         }
                                                         break;
                                                     default:
@@ -291,7 +298,8 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                                     // After the ASI end tag the reader moves on to the first
                                     // assignment O. If the step has no assignments, the name check
                                     // below fails and only the PSA end tag is consumed.
-                                    reader.ReadToNextSibling("O");
+                                    if (!reader.IsStartElement("O") && reader.NodeType != XmlNodeType.EndElement)
+                                        reader.ReadToNextSibling("O");
                                 }
                                 if(reader.Name == "O")
                                 {
@@ -307,7 +315,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                                 reader.ReadEndElement();
                             }
                         }
-                        while (reader.ReadToNextSibling("PSA"));
+                        while (reader.IsStartElement("PSA") || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("PSA")));
                     }
                     reader.ReadEndElement();
                 }
