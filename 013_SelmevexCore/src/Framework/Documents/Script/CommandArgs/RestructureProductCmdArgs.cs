@@ -316,7 +316,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
             // Matching uses each fingerprint's own Equals, not reference identity.
             Predicate<ICoreFingerprint> match = item =>
             {
-                return item.Equals(fingerprint);
+                return item != null && item.Equals(fingerprint);
             };
 
             return Inputs.Find(match) != null ? true : false;
