@@ -239,6 +239,10 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                 // An argument whose root component or named GDT has disappeared is dropped from
                 // the recipe. Iterating over a copy of the list keeps these removals from
                 // disturbing the loop.
+                if ( action.Fingerprint == null )
+                {
+                    continue;
+                }
                 ICadGdtAnnotation generatedGdt = product.FindGdtAnnotationByName( ownerComponent.Id, (( GdtFingerprint ) action.Fingerprint).Name);
                 if ( generatedGdt == null )
                 {
