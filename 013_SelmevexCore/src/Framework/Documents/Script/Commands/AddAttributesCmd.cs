@@ -63,9 +63,9 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                         {
                             if (attributeSettings.HasObjectType(objectType.Id))
                             {
-                                // Conflicts found here go into initializeDataArgs, not outputArgs,
-                                // so they surface only through its error message below.
-                                AddAttributeToType(objectType, dataConnector, attributeSettings.AttributeId,argsRaw.ActionId, initializeDataArgs, CommandName);
+                                // Conflicts found here go straight into outputArgs, so their
+                                // critical problems reach the caller and can be repaired.
+                                AddAttributeToType(objectType, dataConnector, attributeSettings.AttributeId,argsRaw.ActionId, outputArgs, CommandName);
                             }
                         }
                     }
