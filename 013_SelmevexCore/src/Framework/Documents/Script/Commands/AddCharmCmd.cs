@@ -62,9 +62,9 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
             foreach ( AddCharmCmdArgs action in argsList )
             {
                 // Delete function
-                if ( action.ExecuteMode == EExecuteType.EDITED_ON_DELETED && action.Fingerprint != null )
+                if ( action.ExecuteMode == EExecuteType.EDITED_ON_DELETED )
                 {
-                    ICadPart annotated = product.FindPartByFingerprint( action.Fingerprint );
+                    ICadPart annotated = action.Fingerprint != null ? product.FindPartByFingerprint( action.Fingerprint ) : null;
                     if ( annotated != null )
                     {
                         product.RemoveComponentsAndDanglingInstances(
