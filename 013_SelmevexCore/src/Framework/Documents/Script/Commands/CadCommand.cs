@@ -70,7 +70,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         {
             foreach (var problem_arg in problemArguments)
             {
-                var fingerprintArg = (IFingerprintBasedArgs)GetCommandArgByActionId(problem_arg.ArgumentId);
+                var fingerprintArg = GetCommandArgByActionId(problem_arg.ArgumentId) as IFingerprintBasedArgs;
                 if (fingerprintArg != null)
                 {
                     EFingerprintMatchCodes matchCode;
