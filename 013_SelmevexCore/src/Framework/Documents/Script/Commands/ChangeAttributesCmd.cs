@@ -212,6 +212,10 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 						{
 							typedResult = result;
 						}
+						catch (OverflowException)
+						{
+							typedResult = result;
+						}
 						entity.SetAttributeValue(modifiedAttributeValue.AttributeId, typedResult, actionId);
 						return;
 					}
