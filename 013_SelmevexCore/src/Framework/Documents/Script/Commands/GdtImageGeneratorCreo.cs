@@ -192,6 +192,9 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
          this.Identity();
          var lookat = cameraSettings.Position.ScaleAndAdd(cameraSettings.ViewDirection, cameraSettings.TargetDistance);
          this.LookAt((float)cameraSettings.Position.X, (float)cameraSettings.Position.Y, (float)cameraSettings.Position.Z, (float)lookat.X, (float)lookat.Y, (float)lookat.Z, (float)this.up.X, (float)this.up.Y, (float)this.up.Z);
+         this.mat[12] = 0;
+         this.mat[13] = 0;
+         this.mat[14] = 0;
 
          this.MapVertex((float)x, (float)y, (float)z, result);
 
@@ -715,9 +718,8 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
          this.SetupTransform(this.upVector, this.planeNormal);
 
-         // This walks every connected-line list held by this instance. Lists added by earlier
-         // GenerateImage calls on the same object take part in the box as well.
-         for (int index = 0; index < this.connectedLines.Count; index++)
+         // This walks only the connected-line list of the current GenerateImage call.
+         for (int index = this.curGdtIndex; index < this.connectedLines.Count; index++)
          {
             foreach (var curLine in this.connectedLines[index])
             {
@@ -977,6 +979,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
                while (continueSearch)
                {
+                  continueSearch = false;
                   foreach (var group in primitives.PrimitiveGroups)
                   {
                      if (group.GroupPrimitiveType == PrimitiveType.MultipleLineStrip || group.GroupPrimitiveType == PrimitiveType.LineStrip)
@@ -1982,6 +1985,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
          this.imageLineVertex.Clear();
          this.imageLines.Clear();
          this.imageLineIndex.Clear();
+         this.imageTriangles.Clear();
          this.curPrimitives = gdt.VisualRepresentation;
       }
 
@@ -2039,7 +2043,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
       private void GetImageLinesAndTriangles()
       {
          float scale = this.GetGdtScale();
-         for (int i = 0; i < this.connectedLines.Count; i++)
+         for (int i = this.curGdtIndex; i < this.connectedLines.Count; i++)
          {
             foreach (var conLine in this.connectedLines[i])
             {
