@@ -610,9 +610,10 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                     // one 0.015 away is kept. Overlapping clusters return -1 and are always kept.
                     if (relativeDist > 2.0f && dist > 0)
                     {
-                        // Removing while indexing forward skips the element that moves into slot
-                        // i. This pass runs only once, after the merge loops.
+                        // The index steps back after a removal so the element that moves into slot
+                        // i is still checked. This pass runs only once, after the merge loops.
                         ClusterList.Remove(cluster);
+                        i--;
                     }
                 }
             }
@@ -1004,10 +1005,13 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                 (float) up.X,
                 (float) up.Y,
                 (float) up.Z);
+            mat[12] = 0;
+            mat[13] = 0;
+            mat[14] = 0;
             MapVertex((float) x, (float) y, (float) z, result);
-            // Both the axis and up are projected through the full view transform, including its
+            // Both the axis and up are projected through the view rotation, without its
             // translation, and only x and y are kept. The result is the angle on screen between
-            // the projected axis point and the projected up vector.
+            // the projected axis and the projected up vector.
             var pos = new Vector3d(result[0], result[1], 0);
             MapVertex((float) up.X, (float) up.Y, (float) up.Z, result);
             var dir = new Vector3d(result[0], result[1], 0);
