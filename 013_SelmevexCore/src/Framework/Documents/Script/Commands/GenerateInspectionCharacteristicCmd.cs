@@ -295,10 +295,10 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 			}
 
 			// now execute the cmd with all the arguments we just created...
-			new InspectionPlanningCmd().ExecuteCommand(recipe,
+			var planningResult = new InspectionPlanningCmd().ExecuteCommand(recipe,
 				new[] { inspectionPlanningArgs }, progressTracker);
 
-			return CoreCommandOutputArgs.SucceededArgs;
+			return planningResult;
 		}
 
 		/// <summary>
@@ -680,7 +680,8 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 			Vector gdtVector = new Vector(x, y);
 
 			// Now project the up vector onto the 2D screen plane
-			ProjectOnto2DPlane(yAxis, lookAtPoint, viewDirection, yAxis, out x, out y);
+			Vector3d zeroOrigin = new Vector3d(lookAtPoint, lookAtPoint);
+			ProjectOnto2DPlane(yAxis, zeroOrigin, viewDirection, yAxis, out x, out y);
 			Vector yVector = new Vector(x, y);
 
 			// Acos of the normalized dot product gives 0..180 degrees from the projected up
