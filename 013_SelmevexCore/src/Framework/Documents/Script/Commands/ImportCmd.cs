@@ -392,10 +392,10 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         if (component == null)
         {
           Log.Log( LoggingLevel.ERROR, "error", $"View {viewName}:  Could not find component with id {componentId}" );
+          return retVal;
         }
 
-        // If the component lookup failed, this line dereferences null after the error has been
-        // logged.
+        // The component lookup has succeeded by this point, so its occurrences can be walked.
         foreach (ICadComponentOccurrence cadComponentOccurrence in component.Occurrences)
         {
           if (CanShowPmiOnOccurrence( visibleOccs, partiallyVisibleFps, cadComponentOccurrence ))
@@ -425,6 +425,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         if (component == null)
         {
           Log.Log( LoggingLevel.ERROR, "error", $"View {viewName}:  Could not find component with id {componentId}" );
+          return retVal;
         }
 
         foreach (ICadComponentOccurrence cadComponentOccurrence in component.Occurrences)
@@ -550,8 +551,11 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
           List<ICoreFingerprint> convertedFps =
             ConvertImportedFingerprintToCaxFingerprint( view.PromotedFromFingerprint, view.PublishedName, null, null );
           // Only the first converted fingerprint is used. If the conversion produced no
-          // fingerprints, First() throws.
-          view.ReplacePromotedFromFingerprint( convertedFps.First() );
+          // fingerprints, the promoted-from fingerprint is left as it is.
+          if (convertedFps.Count > 0)
+          {
+            view.ReplacePromotedFromFingerprint( convertedFps.First() );
+          }
         }
 
         // STEP imports skip this validation. For other formats, any leftover temporary, GD&T or
