@@ -744,7 +744,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 						// only when that value is null.
 						if (sourcePart == null)
 						{
-                            product.CopyCadPart(copySourcePart, restructureAction.CopyPart_DestinationPartFP.Name, CopyOfPublishedName(copySourcePart.PublishedName, copySourcePart.TypeOfEntity), restructureAction.ActionId, false);
+                            product.CopyCadPart(copySourcePart, restructureAction.CopyPart_DestinationPartFP.Name, CopyOfPublishedName(copySourcePart.PublishedName, EntityType.Part), restructureAction.ActionId, false);
 						}
 					}
 					break;
@@ -912,8 +912,8 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 				// the orginalPublishedName containing a " copy #" - try to get the "#"
 				try
 				{
-					copyNumber = int.Parse(basePublishedName.Substring(copyOfPosition + 1 + " copy ".Length, basePublishedName.Length - 1 - copyOfPosition), CultureInfo.InvariantCulture);
-					unversionedBasePublishedName = basePublishedName.Substring(0, copyOfPosition) + " copy " + copyNumber.ToString();
+					copyNumber = int.Parse(basePublishedName.Substring(copyOfPosition + " copy ".Length), CultureInfo.InvariantCulture);
+					unversionedBasePublishedName = basePublishedName.Substring(0, copyOfPosition);
 				}
 				catch
 				{
