@@ -355,7 +355,8 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 							
 							Vector3d cur = new Vector3d((double)pc.X, (double)pc.Y, (double)pc.Z);
 
-							viv.Add(newVis.AddVertex(pc));    // create vertex in new list and record its index
+							ImmutablePrimitiveCoord prevPc = pc;    // previous original vertex
+							bool prevKept = false;                  // whether the previous vertex was added
 							
 							// all other vertices
 							for (int vindIndex = 1; vindIndex < oldiv.Count; vindIndex++)
@@ -369,14 +370,22 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 								Vector3d cur_t = pointOnPlane(cur, xAxis, yAxis, zAxis);
 								Vector3d cur2_t = pointOnPlane(cur2, xAxis, yAxis, zAxis);
 
-								// A segment is kept only when both ends are inside; the start
-								// vertex added above is always kept.
+								// A segment is kept only when both ends are inside; its start
+								// vertex is added when it was not added already.
 								if (PointInEnvelope(cur_t, Min_ext, Max_ext) &&
 									PointInEnvelope(cur2_t, Min_ext, Max_ext))
 								{
+									if (!prevKept)
+										viv.Add(newVis.AddVertex(prevPc));    // create vertex in new list and record its index
 									viv.Add(newVis.AddVertex(pc1));
 									hadVis = true;
+									prevKept = true;
 								}
+								else
+								{
+									prevKept = false;
+								}
+								prevPc = pc1;
 								cur = cur2;
 							}
 						}
