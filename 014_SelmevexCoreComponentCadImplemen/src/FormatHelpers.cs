@@ -389,7 +389,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.FormatUtility
                 if (part.HasMultipleColors)
                 {
                     var newParts = DivideMeshPartByColors(copyDocument, part);
-                    idMap.Add(part.Id, newParts);
+                    if (newParts.Count > 0)
+                    {
+                        idMap.Add(part.Id, newParts);
+                    }
                 }
             }
 
@@ -429,7 +432,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.FormatUtility
             var namedViews = cadDocument.GetProduct().UserDefinedViews;
             foreach (var namedView in namedViews)
             {
-                var copyview = namedView.DeepCopy(namedView.OwnerCadDoc);
+                var copyview = namedView.DeepCopy(copyDocument);
                 copyDocument.GetProduct().AddUserDefinedView(copyview);
             }
 
