@@ -1051,16 +1051,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 bool removeOriginalView;
 
                 var occurrenceDepth = GetOccurrenceDepth(view);
-                // Views whose owner occurs at depth 2 are copied to the parent component. Deeper
-                // owners are not promoted but can still lose their original view below.
+                // Views whose owner occurs at depth 2 are copied to the parent component. Other
+                // owners are not promoted and keep their original view.
                 if (occurrenceDepth == 2)
                 {
                     PromoteViewToParentComponent(view);
                 }
 
-                // Depth 0 or 1 owners keep their view. Depth 2 and deeper go on to the removal
-                // check.
-                if (occurrenceDepth < 2)
+                // Only depth 2 owners, whose view was promoted, go on to the removal check.
+                if (occurrenceDepth != 2)
                 {
                     continue;
                 }
@@ -1428,8 +1427,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     break;
                 }
                 // This is null when the matched instance references a part. A following segment
-                // then depends on FindInstanceByName accepting that.
+                // then cannot be found, so the lookup fails with null.
                 nextAssy = instance.ReferencedAssembly;
+                if (nextAssy == null && i < ancestorNames.Length - 1)
+                {
+                    instance = null;
+                    break;
+                }
             }
             GC.KeepAlive(this);
             return instance;
@@ -2262,7 +2266,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     {
                         // The geometry key is the instance prefix followed by the assembly id and
                         // the geometry id. AddEntitiesFromMapToViewCheckingParentViz strips the
-                        // last of these again.
+                        // last two of these again.
                         instanceCrumbIds.Add(instance.ReferencedAssembly.Id);
                         instanceCrumbIds.Add(child.Id);
                         crumbMap[MakeKeyFromCrumb(instanceCrumbIds)] = child;
@@ -2328,9 +2332,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 if (entity.TypeOfEntity == EntityType.eSupplementalGeometry)
                 {
                     // A supplemental geometry key ends with the geometry's own id, added after the
-                    // assembly id in AddCrumbsForWholePartOccurrenceTree. That id is dropped so
+                    // assembly id in AddCrumbsForWholePartOccurrenceTree. Both ids are dropped so
                     // the parent check works on the instance/entity pairs only.
-                    crumbIds.RemoveAt(crumbIds.Count - 1);
+                    crumbIds.RemoveRange(crumbIds.Count - 2, 2);
                 }
 
                 if (!IsCrumbAndAllParentCrumbsUpToComponentInMap(component, crumbMap, crumbIds))
