@@ -59,6 +59,7 @@ namespace Selmevex.Core.Component.UI.Implementation.CommonControls
     private CadTransformerClipboardInfo clipboard;
     private readonly ToolTipController toolTipController1 = new ToolTipController();
     private readonly Dictionary<int, bool> highlightedOccurrences = new Dictionary<int, bool>(4000);
+    private readonly Dictionary<Tuple<Font, FontStyle>, Font> styledFonts = new Dictionary<Tuple<Font, FontStyle>, Font>();
     private static readonly SelmevexViewId viewId = new SelmevexViewId(new Guid("50E957E4-F1E1-41f0-8F26-008A926B13C9"), "Tree");
 
     private int TopVisibleNodeIndex { get; set; }
@@ -531,7 +532,7 @@ namespace Selmevex.Core.Component.UI.Implementation.CommonControls
       ITreeObject treeObject;
       TreeListNode node;
       // If the anchor node is missing, node starts null, the loop is skipped and only the clicked
-      // end can be added.
+      // end is added.
       for (node = nodeToStartAt; node != null && node != hitNode; node = searchUp ? node.PrevVisibleNode : node.NextVisibleNode)
       {
         treeObject = GetTreeObjectFromNode(node);
@@ -540,7 +541,7 @@ namespace Selmevex.Core.Component.UI.Implementation.CommonControls
           makeSelectionArray.Add(treeObject.CreateSelectedItem());
         }
       }
-      treeObject = GetTreeObjectFromNode(node);
+      treeObject = GetTreeObjectFromNode(hitNode);
       if (treeObject != null)
       {
         makeSelectionArray.Add(treeObject.CreateSelectedItem());
@@ -948,7 +949,7 @@ namespace Selmevex.Core.Component.UI.Implementation.CommonControls
         style |= FontStyle.Strikeout;
       }
 
-      e.Appearance.Font = new Font(e.Appearance.Font, style);
+      e.Appearance.Font = GetStyledFont(e.Appearance.Font, style);
       e.Appearance.ForeColor = foreColor;
       e.Appearance.BackColor = backgroundColor;
 
@@ -959,6 +960,18 @@ namespace Selmevex.Core.Component.UI.Implementation.CommonControls
       {
         e.Node.Visible = isNodeVisible;
       }
+    }
+
+    private Font GetStyledFont(Font baseFont, FontStyle style)
+    {
+      var key = Tuple.Create(baseFont, style);
+      Font font;
+      if (!styledFonts.TryGetValue(key, out font))
+      {
+        font = new Font(baseFont, style);
+        styledFonts[key] = font;
+      }
+      return font;
     }
 
     /// <summary>
