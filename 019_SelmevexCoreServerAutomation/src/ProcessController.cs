@@ -86,9 +86,12 @@ namespace Selmevex.Core.Server.Automation
 		public void IncomingMessage(Guid processId, ProcessStatusMessage topic, string message)
 		{
 			IProcessTool processTool = null;
-			if (processIdToProcessToolMap.ContainsKey(processId))
+			lock (syncRoot)
 			{
-				processTool = processIdToProcessToolMap[processId];
+				if (processIdToProcessToolMap.ContainsKey(processId))
+				{
+					processTool = processIdToProcessToolMap[processId];
+				}
 			}
 
 			if (processTool == null)
@@ -153,12 +156,15 @@ namespace Selmevex.Core.Server.Automation
 		}
 		public IProcessTool GetToolByRunGuid(Guid runGuid)
 		{
-			if(runIdToProcessToolIdMap.ContainsKey(runGuid))
+			lock (syncRoot)
 			{
-				Guid toolMapId = runIdToProcessToolIdMap[runGuid];
-				if (processIdToProcessToolMap.ContainsKey(toolMapId))
+				if(runIdToProcessToolIdMap.ContainsKey(runGuid))
 				{
-					return processIdToProcessToolMap[toolMapId];
+					Guid toolMapId = runIdToProcessToolIdMap[runGuid];
+					if (processIdToProcessToolMap.ContainsKey(toolMapId))
+					{
+						return processIdToProcessToolMap[toolMapId];
+					}
 				}
 			}
 			return null;
