@@ -224,9 +224,9 @@ namespace Selmevex.Core.Workstation.Controllers
                 // A folder without an underscore carries no process id, so it is left alone.
                 if (lastUnderScore == -1) continue;
                 // The text after the last underscore is taken as a process id, so "HSF_1234" gives
-                // 1234. A name with a non-numeric suffix makes int.Parse throw, and nothing here
-                // catches it, so the exception leaves the constructor.
-                var processIdStr = int.Parse(folder.Substring(lastUnderScore + 1, (folder.Length - 1) - lastUnderScore), CultureInfo.InvariantCulture);
+                // 1234. A folder whose suffix is not numeric carries no process id, so it is left alone.
+                int processIdStr;
+                if (!int.TryParse(folder.Substring(lastUnderScore + 1, (folder.Length - 1) - lastUnderScore), NumberStyles.Integer, CultureInfo.InvariantCulture, out processIdStr)) continue;
                 // GetProcessById throws when no process with that id is running. Only then is the
                 // folder treated as stale and deleted. A folder whose id is still live, including
                 // one reused by an unrelated process, is kept.
@@ -653,17 +653,23 @@ namespace Selmevex.Core.Workstation.Controllers
 
         public void ReleaseBrokeredNotifications()
         {
-            if (this.BrokeredEvent != null)
+            KeyValuePair<BrokeredEventType, System.Collections.IEnumerable>[] pending;
+            lock (this._backgroundNotificationLockObject)
             {
-                // This reads the dictionary without taking _backgroundNotificationLockObject,
-                // while ReceiveEvent writes it under that lock.
-                foreach (var kvp in this._backgroundNotifications)
-                    this.BrokeredEvent(this, new BrokeredEventArgs(kvp.Key, kvp.Value));
+                // The dictionary is copied and emptied under _backgroundNotificationLockObject,
+                // the same lock ReceiveEvent writes it under.
+                pending = this._backgroundNotifications.ToArray();
+
+                // The queue is emptied even when nobody is subscribed, so notifications raised while
+                // there are no handlers are dropped, not held.
+                this._backgroundNotifications.Clear();
             }
 
-            // The queue is emptied even when nobody is subscribed, so notifications raised while
-            // there are no handlers are dropped, not held.
-            this._backgroundNotifications.Clear();
+            if (this.BrokeredEvent != null)
+            {
+                foreach (var kvp in pending)
+                    this.BrokeredEvent(this, new BrokeredEventArgs(kvp.Key, kvp.Value));
+            }
         }
     }
 }
