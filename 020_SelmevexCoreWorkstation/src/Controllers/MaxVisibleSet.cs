@@ -48,7 +48,7 @@ namespace Selmevex.Core.Workstation.Controllers
                     var fpp = new FingerprintIdPair( fp, entity.Id );
                     // A pair already present is skipped, so a fingerprint that resolves to an id
                     // seen before adds nothing and keeps set.Add from throwing.
-                    if ( !fingerprintedSet.Contains( fpp ) )  //Need this test because FindHideableEntityByFingerprint can (often) return more than
+                    if ( !fingerprintedSet.Contains( fpp ) && !set.ContainsKey( entity.Id ) )  //Need this test because FindHideableEntityByFingerprint can (often) return more than
                     {                                           //  one entity - means this code does not work if it is.
                         fingerprintedSet.Add( fpp );
                         set.Add( entity.Id, fp );
@@ -79,14 +79,14 @@ namespace Selmevex.Core.Workstation.Controllers
                 var areHiding = ( newState == Framework.Documents.EHideFlag.Hide );
 
                 Framework.Utility.ICoreFingerprint fp;
-                // fp stays null when the id is absent, and null doubles as "not currently in the
-                // set".
-                set.TryGetValue( id, out fp );
+                // fp stays null when the id is absent; presence is taken from TryGetValue's
+                // result, since a stored fingerprint may itself be null.
+                var present = set.TryGetValue( id, out fp );
 
                 if ( areHiding )
                 {
                     ++changeInCount;
-                    if ( fp != null )
+                    if ( present )
                     {
                         set.Remove( id );
                         // RemoveAll scans the whole list, so a hide costs time in proportion to
@@ -99,7 +99,7 @@ namespace Selmevex.Core.Workstation.Controllers
                     --changeInCount;
                     // Only ids not already present are added, which keeps set.Add from throwing on
                     // a repeated show.
-                    if ( fp == null )
+                    if ( !present )
                     {
                         var entity = fastEntityProvider.EntityById( id );
                         if ( entity != null )
