@@ -185,7 +185,7 @@ namespace Selmevex.Core.Workstation.Controllers
         {
             try
             {
-                var v = float.Parse(this.ViewModel.BoxCrossSectionMarginEditValue);
+                var v = float.Parse(this.ViewModel.BoxCrossSectionMarginEditValue, CultureInfo.InvariantCulture);
                 this.MvcView.SetBoxCrossSectionMargin(v);
                 this.MvcView.SetDirty();
             }
@@ -210,7 +210,8 @@ namespace Selmevex.Core.Workstation.Controllers
                 occ.ViewOverrideColor = new Color4f(this.ViewModel.ColorToolSelectedColor.R / 255.0, this.ViewModel.ColorToolSelectedColor.G / 255.0, this.ViewModel.ColorToolSelectedColor.B / 255.0, oc.A);
             }
             var ids = selectedOccurrences.Select(x => x.Id).ToList();
-            selectedOccurrences[0].OwnerCadDoc.SetColorForMultipleEntities(ids);
+            if (selectedOccurrences.Length > 0)
+                selectedOccurrences[0].OwnerCadDoc.SetColorForMultipleEntities(ids);
             this.MvcView.FireViewColorDirty();
         }
 
@@ -225,7 +226,8 @@ namespace Selmevex.Core.Workstation.Controllers
                 occ.ViewOverrideColor = new Color4f((double)oc.R, (double)oc.G, (double)oc.B, this.ViewModel.OpacityToolSelectedOpacity / 100.0);
             }
             var ids = selectedOccurrences.Select(x => x.Id).ToList();
-            selectedOccurrences[0].OwnerCadDoc.SetColorForMultipleEntities(ids);
+            if (selectedOccurrences.Length > 0)
+                selectedOccurrences[0].OwnerCadDoc.SetColorForMultipleEntities(ids);
             this.MvcView.FireViewColorDirty();
         }
 
