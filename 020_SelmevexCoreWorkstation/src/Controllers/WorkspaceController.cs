@@ -1143,10 +1143,13 @@ namespace Selmevex.Core.Workstation.Controllers
 								// cannot interleave with a user-driven one.
 								ow.Changed += (source, args) =>
 								{
-									lock (_workspace_ShowWorkspaceAttributesLock)
+									view.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() =>
 									{
-										view.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() => OnFileSystemWatcherChanged(updatedNotify)));
-									}
+										lock (_workspace_ShowWorkspaceAttributesLock)
+										{
+											OnFileSystemWatcherChanged(updatedNotify);
+										}
+									}));
 								};
 
 								mFileSystemWatchers.Add(ow);
