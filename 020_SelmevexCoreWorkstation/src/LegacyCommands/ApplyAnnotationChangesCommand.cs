@@ -42,9 +42,9 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         /// </summary>
         void EvaluateCanExecute()
         {
-            // This reads annotationSettings, so a selection change that arrives before the
-            // settings are bound throws a NullReferenceException.
-            this.CanExecute = this.annotationSettings.IsAnySettingChanged && 
+            // A selection change can arrive before the settings are bound, in which case the
+            // command stays disabled.
+            this.CanExecute = this.annotationSettings != null && this.annotationSettings.IsAnySettingChanged && 
                 this.CurrentSelection.GetGdtOccurrences().Any(c => c.IsAnnotation3D);
         }
 
