@@ -290,6 +290,11 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                                               entityToActionDictionary, 
                                               progressTracker,
                                               ref queryRefreshIsRequired);
+
+                    if (!_changeAttributeResult.Success)
+                    {
+                        break;
+                    }
                 }
 
                 // Init runs after the loop because the step count depends on whether any entity
