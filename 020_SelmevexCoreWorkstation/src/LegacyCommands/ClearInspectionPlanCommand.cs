@@ -74,8 +74,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                 recipe.RegenerateSingleArg(inspectionPlanningCmdArgs.ActionId, progressTracker.CreateSubtracker());
                 // clean up any inspection plan arguments that are not in the plan now that it's been regenerated
                 recipe.RemoveInspectionPlanningCmdArgs(new ProgressTracker());
-                // Only this branch marks the project unsaved; the query revert branch leaves the
-                // flag unchanged.
+                // Both this branch and the query revert branch mark the project unsaved.
                 IsProjectSaved = false;
             }
             else
@@ -93,6 +92,8 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                         progressTracker.CreateSubtracker());
                     progressTracker.FinishedItem();
                 }
+
+                IsProjectSaved = false;
             }
         }
 
