@@ -271,12 +271,12 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             var supplementalGeometries = new List<ICadSupplementalGeometry>(selection.GetSupplementalGeometry());
             var namedViews = new List<INamedView>(selection.GetViews());
             var cadProduct = CadProduct;
-            // Expand and Collapse entries are merged into one map. Dictionary.Add throws if an
-            // entity already has both.
+            // Expand and Collapse entries are merged into one map. An entity that has both is
+            // kept once.
             var entitiesWithRestructureArg = recipe.GetAllEntitiesWithActions(ECadCommandType.Expand, cadProduct);
             foreach (var commandArg in recipe.GetAllEntitiesWithActions(ECadCommandType.Collapse, cadProduct))
             {
-                entitiesWithRestructureArg.Add(commandArg.Key, commandArg.Value);
+                entitiesWithRestructureArg[commandArg.Key] = commandArg.Value;
             }
             foreach (var instance in instances)
             {
