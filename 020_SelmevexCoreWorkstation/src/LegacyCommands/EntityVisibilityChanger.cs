@@ -108,7 +108,10 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                     {
                         foreach (ICadComponentOccurrence subOccurrence in asmInstance.ReferencedEntity.Occurrences)
                         {
-                            return IsCurrentStateReversedRecursive(subOccurrence, targetState);
+                            if (IsCurrentStateReversedRecursive(subOccurrence, targetState))
+                            {
+                                return true;
+                            }
                         }
                     }
                 }
