@@ -45,7 +45,8 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             if (string.IsNullOrEmpty(message) && !executeStatus.Success)
             {
                 message = "Export Error";
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
             }
             // A message on a successful run is shown as a warning, not an error.
             if (!string.IsNullOrEmpty(message))
