@@ -30,9 +30,9 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         /// <returns>True if the command can be executed</returns>
         protected override bool OnEvaluateCanExecute()
         {
-            // The check looks the frame up in the recipe, while OnExecute reads it from
-            // CadProduct; both must hold the same frame for the result not to be null.
-            return contextStep != ViewId.InvalidId && recipe.GetAnimationFrameById(contextStep) != null;
+            // The check looks the frame up in CadProduct, the same source OnExecute
+            // reads it from, so the frame found here is the one that is applied.
+            return contextStep != ViewId.InvalidId && CadProduct.GetAnimationFrameById(contextStep) != null;
         }
 
         protected override void OnExecute(Framework.Documents.ProgressTracker progressTracker, object commandParameter)
