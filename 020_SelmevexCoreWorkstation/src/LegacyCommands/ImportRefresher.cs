@@ -131,6 +131,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
         /// </summary>
         protected override bool OnPreExecute(IUserInputService userInputService, object commandParameter = null) {
             preRefreshDocument = null;
+            oldCacheLocation = null;
 
             ClearSelection();
 
@@ -239,7 +240,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands {
                         renderToolkit.SetDocument(CadDocument);
                     }
                     // the doc was recreated, so nuke the old
-                    if (CoreCacheManager.Instance.GetCacheMode() != ECacheMode.None && !CoreCacheManager.Instance.DeleteCacheLocation(oldCacheLocation))
+                    if (oldCacheLocation != null && CoreCacheManager.Instance.GetCacheMode() != ECacheMode.None && !CoreCacheManager.Instance.DeleteCacheLocation(oldCacheLocation))
                         LoggingDocument.Instance.Log(LoggingLevel.Error, "error", "Error deleting old cache location after refresh");
                 }
             }
