@@ -365,7 +365,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
     }
   }
   /// <summary>
-  /// CommandName is the same string that ClearAddAnnotationsActionCommand returns.
+  /// CommandName is distinct from the string that ClearAddAnnotationsActionCommand returns.
   /// </summary>
   public class ClearAddOverlayTextBoxActionCommand : ActionClearer
   {
@@ -373,7 +373,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
     {
       get
       {
-        return "ClearAddAnnotationsAction";
+        return "ClearAddOverlayTextBoxAction";
       }
     }
  
