@@ -354,6 +354,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             // We've determined that the combination of the new settings and the old is valid,
             // now apply the settings as changed.
             treeObjectProvider.PauseTreeUpdates();
+            _lastRecipeCommandResult = CoreScriptOutputArgs.SucceededArgs;
 
             // A selected recipe query switches to updating that query's collapse action instead of
             // reorganizing each occurrence.
@@ -425,14 +426,14 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
         /// <summary>
         /// True when the parent of this occurrence is in the selection and the type is Instance or
-        /// Edit, or it is a Copy with a parent. Parent is dereferenced in the final check, so an
-        /// Instance or Edit root occurrence with a null parent would throw.
+        /// Edit, or it is a Copy with a parent. An occurrence with a null parent returns false.
         /// </summary>
         private static bool ShouldCrashBeAvoided(ICadComponentOccurrence componentOccurrence, List<ICadComponentOccurrence> allComponentOccurrences, IReorganizeSettings validUiSettings)
         {
             //if this occurrence has a parent and is a copy, or is an instance or edit, and there is a parent selected, we don't want to reorganize ever
             return (componentOccurrence.Parent != null && validUiSettings.RestructureType == RestructureType.Copy
                 || validUiSettings.RestructureType == RestructureType.Instance || validUiSettings.RestructureType == RestructureType.Edit)
+                && componentOccurrence.Parent != null
                 && allComponentOccurrences.Find(x => x.Id == componentOccurrence.Parent.Id) != null;
         }
 
