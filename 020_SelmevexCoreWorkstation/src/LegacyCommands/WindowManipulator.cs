@@ -96,11 +96,17 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 		#endregion
 
 		/// <summary>
-		/// Assumes windowManager is set; the WindowManagerParameter setter calls this even when the
-		/// value is null.
+		/// Disables the command while windowManager is null; the WindowManagerParameter setter calls
+		/// this even when the value is null.
 		/// </summary>
 		protected virtual void EvaluateCanExecute()
 		{
+			if (windowManager == null)
+			{
+				CanExecute = false;
+				return;
+			}
+
 			switch (_windowOperation)
 			{
 				case WindowOperation.Hide:
