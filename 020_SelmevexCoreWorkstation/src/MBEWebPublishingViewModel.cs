@@ -505,23 +505,42 @@ namespace Selmevex.Core.Workstation
 
       try
       {
-        // This changes the preferences object held by the format provider, so the values remain
-        // there after the lookup.
+        // This changes the preferences object held by the format provider, so the previous values
+        // are restored after the lookup.
         var exportPreferences = (IMBEWebExportPreferences)((ISelmevexFormatProvider)CoreToolkitFactory.Instance).GetFormat(FormatIds.MBEWebFormat).ExportPreferences;
 
-        exportPreferences.TemplateId = this.TemplateId;
-        exportPreferences.EnableFullCertificateValidation = this.EnableFullCertificateValidation;
-        // The cast to ushort keeps only the low 16 bits, so 70000 becomes 4464 and -1 becomes
-        // 65535.
-        exportPreferences.ServerTimeout = (ushort)this.ServerTimeout;
-        exportPreferences.ServerUsername = this.UploadLogin;
-        // This throws when UploadPassword or serverUrl is null. The exception is caught below and
-        // leads to the bare id fallback.
-        exportPreferences.ServerPassword = this.UploadPassword.ConvertToUnsecureString();
-        exportPreferences.ServerBaseUrl = this.serverUrl.ToString();
+        var originalTemplateId = exportPreferences.TemplateId;
+        var originalEnableFullCertificateValidation = exportPreferences.EnableFullCertificateValidation;
+        var originalServerTimeout = exportPreferences.ServerTimeout;
+        var originalServerUsername = exportPreferences.ServerUsername;
+        var originalServerPassword = exportPreferences.ServerPassword;
+        var originalServerBaseUrl = exportPreferences.ServerBaseUrl;
 
-        template = new ObservableCollection<MBEWebTemplateItem>(
-          new MBEWebServices().GetListOfTemplates(exportPreferences, outputArgs)).FirstOrDefault(p => p.TemplateId == this.TemplateId);
+        try
+        {
+          exportPreferences.TemplateId = this.TemplateId;
+          exportPreferences.EnableFullCertificateValidation = this.EnableFullCertificateValidation;
+          // The cast to ushort keeps only the low 16 bits, so 70000 becomes 4464 and -1 becomes
+          // 65535.
+          exportPreferences.ServerTimeout = (ushort)this.ServerTimeout;
+          exportPreferences.ServerUsername = this.UploadLogin;
+          // This throws when UploadPassword or serverUrl is null. The exception is caught below and
+          // leads to the bare id fallback.
+          exportPreferences.ServerPassword = this.UploadPassword.ConvertToUnsecureString();
+          exportPreferences.ServerBaseUrl = this.serverUrl.ToString();
+
+          template = new ObservableCollection<MBEWebTemplateItem>(
+            new MBEWebServices().GetListOfTemplates(exportPreferences, outputArgs)).FirstOrDefault(p => p.TemplateId == this.TemplateId);
+        }
+        finally
+        {
+          exportPreferences.TemplateId = originalTemplateId;
+          exportPreferences.EnableFullCertificateValidation = originalEnableFullCertificateValidation;
+          exportPreferences.ServerTimeout = originalServerTimeout;
+          exportPreferences.ServerUsername = originalServerUsername;
+          exportPreferences.ServerPassword = originalServerPassword;
+          exportPreferences.ServerBaseUrl = originalServerBaseUrl;
+        }
       }
       catch (Exception e)
       {
