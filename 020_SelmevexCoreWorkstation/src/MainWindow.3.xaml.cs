@@ -70,7 +70,7 @@ namespace Selmevex.Core.Workstation
                 foreach (var filesiInFormat in importExports
                     .Select(ie => new Tuple<CommandlineImportExport, ICadFileFormat>(ie, isImport ? FormatExtensions.FindImportFormat(ie.Filename) : FormatExtensions.FindExportFormat(ie.Filename)))
                     .Where(t => t.Item2 != null)
-                    .GroupBy(tup => tup.Item2.Id)) // Group it so that if multiple file types are found, they get imported in successive order
+                    .GroupBy(tup => new { tup.Item2.Id, File = tup.Item2.SupportsMultipleFiles() ? null : tup.Item1.Filename })) // Group it so that if multiple file types are found, they get imported in successive order
                 {
                     ICadFileFormat format = null;
                     var filenames = new List<string>();
@@ -95,8 +95,7 @@ namespace Selmevex.Core.Workstation
                     commandArgs.SpecifiedFormatId = format.Id;
 
                     // Formats that take several files get them in a single encoded filename; the
-                    // rest take only the first file, and any others in the group are not
-                    // translated although they were counted.
+                    // rest are grouped per file, so each of their groups holds one file.
                     if (format.SupportsMultipleFiles())
                     {
                         var encodedFiles = filenames.Select(filename => filename);
