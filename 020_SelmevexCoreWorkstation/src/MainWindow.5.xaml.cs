@@ -963,6 +963,10 @@ public partial class MainWindow : ICoreWindowManager
     public bool IsWindowHidden(string windowName)
     {
         LayoutPanel layoutPanel = FindPanel(windowName);
+        if (layoutPanel == null)
+        {
+            return true;
+        }
 
         bool isPanelClosed = DockManager.ClosedPanels?.Contains(layoutPanel) ?? false;
         return layoutPanel.Visibility != Visibility.Visible || isPanelClosed;
