@@ -34,7 +34,7 @@ namespace Selmevex.Core.Workstation
             ICadScriptDocument recipe)
         {
             // The view starts with the renderer's current render mode; AddViewInformation may then
-            // set it to Shaded.
+            // set it again from the renderer.
             var newView = new NamedView(newViewName, renderer.RenderMode, -1, cadDocument, null);
             AddViewInformation(newView,
                                renderer,
@@ -141,7 +141,7 @@ namespace Selmevex.Core.Workstation
             }
 
             if (captureRenderMode)
-                view.RenderMode = RenderMode.Shaded;
+                view.RenderMode = renderer.RenderMode;
 
             if (captureViewFlashingStates)
             {
@@ -217,10 +217,10 @@ namespace Selmevex.Core.Workstation
             List<int> occcurrenceIds = occurrences.Select(occ => occ.Id).ToList();
             var occurrencePlacements = renderer.GetPlacements(occcurrenceIds);
             var occurrenceCoordinateSystems = renderer.GetCoordinateSystems(occcurrenceIds);
-            // Getting these also resets the renderer's animation placements, so running the check
-            // path consumes them even though nothing is captured.
-            var occurrenceAnimationPlacements = renderer.GetAndResetAnimationPlacements(occcurrenceIds);
-            var occurrenceAnimationCoordinateSystems = renderer.GetAndResetAnimationCoordinateSystems(occcurrenceIds);
+            // Getting these also resets the renderer's animation placements, so the check path
+            // does not get them, leaving them for the capture.
+            var occurrenceAnimationPlacements = checkOnly ? null : renderer.GetAndResetAnimationPlacements(occcurrenceIds);
+            var occurrenceAnimationCoordinateSystems = checkOnly ? null : renderer.GetAndResetAnimationCoordinateSystems(occcurrenceIds);
 
             for (int i = 0; i < occurrencePlacements.Count(); ++i)
             {
