@@ -32,13 +32,12 @@ namespace Selmevex.Core.Component.Automation.Implementation.Documents
                     foreach (string key in parameters.Keys)
                     {
                         var value = parameters[key];
-                        // Null values are skipped rather than sent as DBNull. A placeholder in the
-                        // SQL that gets a null value therefore has no parameter at all.
-                        if (value != null)
+                        // Null values are sent as DBNull, so every placeholder in the SQL still
+                        // gets a parameter.
                         {
                             var parameter = cmd.CreateParameter();
                             parameter.ParameterName = key;
-                            parameter.Value = value;
+                            parameter.Value = value ?? DBNull.Value;
                             cmd.Parameters.Add(parameter);
                         }
                     }
