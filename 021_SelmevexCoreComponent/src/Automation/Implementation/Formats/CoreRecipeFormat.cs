@@ -114,7 +114,9 @@ namespace Selmevex.Core.Component.Automation.Implementation.Formats
                {
                   Id = (Guid) row[0],
                   Name = (string)row[1],
-                  Contents = (string)row[2]
+                  Contents = (string)row[2],
+                  IsDirty = false,
+                  IsPersisted = true
                };
                recipes.Add(recipe);
             }
