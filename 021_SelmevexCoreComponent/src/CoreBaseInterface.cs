@@ -164,9 +164,13 @@ public class CoreBaseInterface : WebService, ILicensedComponent
 
       LoggingDocument.Instance.SetApplicationType(LoggingApplicationType.SelmevexCore);
 
-      // The handler is attached on every call and never removed, so each initialisation adds one
-      // more subscription.
-      AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
+      // The handler is detached before it is attached, under the shared lock, so only one
+      // subscription exists however often initialisation runs.
+      lock(Sync)
+      {
+         AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
+         AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
+      }
    }
 
    public bool IsLicensed()
