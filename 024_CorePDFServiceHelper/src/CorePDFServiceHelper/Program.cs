@@ -278,13 +278,13 @@ namespace CorePDFServiceHelper
                     string fileName = Path.GetFileName(pdfFile);
                     foreach (var p in comments.GetComments())
                     {
-                        // Only Content is quoted, and quotes inside it are not doubled. The other
-                        // values and the metadata are written as they are, so commas in them shift
-                        // the columns.
-                        var line = string.Format("{0},{1},{2},{3},{4},\"{5}\"", fileName, p.Author, p.Type, p.PageNumber, p.Date, p.Content);
+                        // Content stays quoted with its quotes doubled; every other value, including
+                        // the metadata, goes through CsvLite.Escape so that commas, quotes and
+                        // newlines keep the columns aligned.
+                        var line = string.Format("{0},{1},{2},{3},{4},\"{5}\"", CsvLite.Escape(fileName), CsvLite.Escape(p.Author), CsvLite.Escape(p.Type), p.PageNumber, CsvLite.Escape(Convert.ToString(p.Date)), p.Content?.Replace("\"", "\"\""));
                         if (!string.IsNullOrEmpty(metaData))
                         {
-                            line = line + "," + metaData;
+                            line = line + "," + CsvLite.Escape(metaData);
                         }
                         writer.WriteLine(line);
                     }
@@ -323,7 +323,7 @@ namespace CorePDFServiceHelper
                 {
                     writer.WriteLine("Name,Value");
                     // Rows are sorted by field name so the output order is stable. Both columns go
-                    // through CsvLite.Escape, unlike the comments export.
+                    // through CsvLite.Escape.
                     foreach (var f in fields.OrderBy(p => p.Key))
                     {
                         var line = CsvLite.Escape(f.Key) + "," + CsvLite.Escape(f.Value);
