@@ -130,12 +130,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 		} //ActiveVariantKey
 
 		/// <summary>
-		/// Selects the last variant, e.g. 3 variants gives key 2. With zero variants it gives -1,
-		/// which the setter would reject.
+		/// Selects the last variant, e.g. 3 variants gives key 2. With zero variants it gives 0.
 		/// </summary>
 		public void ResetActiveVariantKey()
 		{
-			activeVariantKey = numberOfVariants - 1;
+			activeVariantKey = Math.Max(0, numberOfVariants - 1);
 		} //ResetActiveVariantKey
 
 		public virtual int ActionId
@@ -237,8 +236,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 		/// <summary>
 		/// Copies the imported values into a new dictionary so edits on this entity don't reach the
 		/// original's entries. Every copy is stamped with this entity's current actionId, and
-		/// IsSuppressed is not carried over, so it resets to false until the next
-		/// FinishAttributeImport.
+		/// IsSuppressed is carried over.
 		/// </summary>
 		protected void BranchFromOriginal()
 		{
@@ -253,6 +251,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 						new AttributeInfo(prevValseInfo.Value, actionId)
 						{
 							ImportFinished = prevValseInfo.ImportFinished,
+							IsSuppressed = prevValseInfo.IsSuppressed,
 						});
 				}
 			}
@@ -794,7 +793,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 				// the product; they are not sent through FinishAttributeImport again.
 				if (offlineValue.AttributeId.Id == DynamicAttributeId.ImportedAttributeIdBase)
 				{
-					AddOrUpdateImportedAttributeValue(offlineValue.AttributeId, offlineValue.AttributeValue, true, offlineValue.ActionId, offlineValue.Suppressed);
+					AddOrUpdateImportedAttributeValue(offlineValue.AttributeId, offlineValue.AttributeValue, true, offlineValue.ActionId != -1 ? offlineValue.ActionId : actionId, offlineValue.Suppressed);
 					if (!offlineValue.Suppressed)
 					{
 						// AttributeValue must be non-null here, otherwise GetType throws.
