@@ -116,7 +116,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 				return;
 			}
 
-			reader.ReadToDescendant("Document");
+			if (!reader.ReadToDescendant("Document"))
+			{
+				return;
+			}
 			do
 			{
 				string? versionString = reader.GetAttribute("version");
@@ -156,7 +159,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 				}
 
 				reader.ReadEndElement(); // Done with "Document"
-			} while (reader.ReadToNextSibling("Document"));
+			} while ((reader.NodeType == XmlNodeType.Element && reader.Name == "Document")
+					 || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("Document")));
 		}
 
 		/// <summary>
