@@ -200,6 +200,11 @@ namespace Selmevex.Core.Framework.Documents
                                 } while (reader.ReadToNextSibling("R"));
                                 reader.ReadEndElement();
                             }
+                            else
+                            {
+                                // Absorb the self-closing RS tag.
+                                reader.Skip();
+                            }
                             reader.ReadEndElement();
                         }
                     } while (reader.ReadToNextSibling("TR"));
