@@ -14,11 +14,11 @@ namespace Selmevex.Core.Framework.Documents
    {
       public void Add(T item)
       {
-         itemsSortedByFingerprint.Add(item);
-
-         // Dictionary.Add throws on a duplicate primary Id, and that happens after the item has
-         // already gone into the sorted list.
+         // Dictionary.Add throws on a duplicate primary Id, before the item has gone into the
+         // lists, so the views stay in step.
          primaryIdToItemMap.Add(item.PrimaryId, item);
+
+         itemsSortedByFingerprint.Add(item);
 
          itemsInOrderOfAddition.Add(item);
 
