@@ -90,8 +90,8 @@ namespace Selmevex.Core.Framework.Documents
         {
             TextNote copy = (TextNote) MemberwiseClone();
             copy.Text = (string) Text.Clone();
-            // A null font throws here. The inherited text font stays shared with the original.
-            copy.font = (Font) font.Clone();
+            // A null font stays null. The inherited text font stays shared with the original.
+            copy.font = font == null ? null : (Font) font.Clone();
             // New vectors keep the copy's locations from being shared with the original.
             copy.textLocation = new Vector3d(textLocation);
             copy.leaderLineEndLocation = new Vector3d(leaderLineEndLocation);
