@@ -77,9 +77,9 @@ namespace Selmevex.Core.Framework.Documents
             if (inDepth > 0)
             {
                 string parName = inBreadCrumbNames[inDepth - 1];
-                // The parent check uses the tree parent's name, while the assembly version uses
-                // its instance name. Parent must not be null once depth is past zero.
-                if (parName != "*" && Parent.Name != parName)
+                // The instance step is checked against this occurrence's instance name, as in the
+                // assembly version.
+                if (parName != "*" && Instance.Name != parName)
                 {
                     return null;
                 }
