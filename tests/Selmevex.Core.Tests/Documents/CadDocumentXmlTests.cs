@@ -1,9 +1,11 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
+using Selmevex.Core.Framework.Utility;
 using Xunit;
 
 namespace Selmevex.Core.Tests.Documents
@@ -59,6 +61,32 @@ namespace Selmevex.Core.Tests.Documents
             Assert.Equal(new[] { "Bolt", "Plate" }, read.RootAssembly.Instances.Select(i => i.ReferencedEntity.Name).OrderBy(n => n));
             Assert.Equal(new[] { "Flatness" }, plate.GdtAnnotations.Select(g => g.PublishedName));
             Assert.Equal(new[] { "Front" }, plate.Views.Select(v => v.Name));
+        }
+
+        [Fact]
+        public void DocumentsWrittenWithoutIndentationAllReadBack()
+        {
+            // A document holding only the imported PDF documents, written on one line.
+            StandardDynamicObjectTypes.Clear();
+            var document = new CadDocument();
+            document.CreateRootAssembly();
+            foreach (string name in new[] { "Drawing", "Manual", "Datasheet" })
+            {
+                var page = new CadDocDocumentPage(document, TestProduct.ImportActionId, 0, 1, new byte[] { 1, 2 }, name + ".png", new RotationAngleSetting());
+                document.AddDocument(new CadDocDocument(document, TestProduct.ImportActionId, 0,
+                    new List<ICadDocDocumentPage> { page }, name, name + ".pdf", 1));
+            }
+            var text = new StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(text))
+            {
+                writer.WriteStartElement("CgxFileFormat");
+                document.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+
+            CadDocument copy = Read(text.ToString());
+
+            Assert.Equal(new[] { "Drawing", "Manual", "Datasheet" }, copy.Documents.Select(d => d.Name));
         }
     }
 }
