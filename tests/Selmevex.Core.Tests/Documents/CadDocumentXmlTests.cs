@@ -88,5 +88,19 @@ namespace Selmevex.Core.Tests.Documents
 
             Assert.Equal(new[] { "Drawing", "Manual", "Datasheet" }, copy.Documents.Select(d => d.Name));
         }
+
+        [Fact]
+        public void SuppressedImportedAttributeKeepsItsActionIdThroughXml()
+        {
+            var product = TestProduct.Open();
+            var bolt = (CadDocEntity)product.Bolt;
+            bolt.AddImportedAttributeValue("Finish", "Zinc");
+            bolt.FinishAttributeImport(TestProduct.ImportActionId, new List<string> { "Finish" }, false);
+
+            CadDocument copy = Read(Write(product.Document));
+
+            var readBolt = (CadDocEntity)copy.GetProduct().Parts.Single(p => p.Name == "Bolt");
+            Assert.Contains(DynamicAttributeId.CreateImportedId("Finish"), readBolt.GetImportedAttributeIdsWithActionId(TestProduct.ImportActionId));
+        }
     }
 }
