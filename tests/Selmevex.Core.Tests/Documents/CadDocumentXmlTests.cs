@@ -6,6 +6,7 @@ using System.Xml;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Utility;
+using Selmevex.Core.Framework.Utility.Math;
 using Xunit;
 
 namespace Selmevex.Core.Tests.Documents
@@ -101,6 +102,25 @@ namespace Selmevex.Core.Tests.Documents
 
             var readBolt = (CadDocEntity)copy.GetProduct().Parts.Single(p => p.Name == "Bolt");
             Assert.Contains(DynamicAttributeId.CreateImportedId("Finish"), readBolt.GetImportedAttributeIdsWithActionId(TestProduct.ImportActionId));
+        }
+
+        [Fact]
+        public void InstancePlacedAfterItsPartIsSetKeepsThatPlacementAsOriginal()
+        {
+            var product = TestProduct.Open();
+            ICadInstance washer = product.Product.CreateCadInstance();
+            washer.Name = washer.PublishedName = "Washer.1";
+            washer.ReferencedEntity = product.Bolt;
+            var placement = new Matrix4x4();
+            placement.SetTranslate(new Vector3d(0, 0, 40));
+            washer.SetTransform(placement);
+            washer.ActionId = TestProduct.ImportActionId;
+            product.Root.AddInstance(washer);
+
+            CadDocument copy = Read(Write(product.Document));
+
+            ICadInstance read = copy.GetProduct().RootAssembly.Instances.Single(i => i.Name == "Washer.1");
+            Assert.Equal(placement.ToString(), read.OriginalTransform.ToString());
         }
     }
 }
