@@ -361,7 +361,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
         }
         public IEnumerable<ICadSupplementalGeometry> SupplementalGeometryNotDeleted
         {
-            get { return Components.SelectMany(c => c.SupplementalGeometry, (c, s) => new { c, s}).Where(a=> !a.s.IsDeleted).Select(a=> a.s); }
+            get { return ComponentsNotDeleted.SelectMany(c => c.SupplementalGeometry, (c, s) => new { c, s}).Where(a=> !a.s.IsDeleted).Select(a=> a.s); }
         }
 
         public IEnumerable<ICadBody> Bodies
