@@ -48,7 +48,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents.Project
               {
                 // Parse the import entities
                 inXmlReader.ReadStartElement("ImportEntries");
-                inXmlReader.Read();
+                inXmlReader.MoveToContent();
                 while (inXmlReader.Name == "ImportSet")
                 {
                   inXmlReader.ReadStartElement("ImportSet");
@@ -62,7 +62,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents.Project
                   inXmlReader.ReadEndElement();
                   // Moves past whitespace to the next sibling, so the loop ends at the first node
                   // that is not an ImportSet.
-                  inXmlReader.Read();
+                  inXmlReader.MoveToContent();
                 }
                 if (inXmlReader.Name == "ImportSet")
                   inXmlReader.ReadEndElement();
