@@ -166,6 +166,17 @@ namespace Selmevex.Core.Tests.Documents.Script
         }
 
         [Fact]
+        public void DeletedCharmRemovesOnlyItsPartAndInstances()
+        {
+            var charm = new AddCharmCmdArgs { ExecuteMode = EExecuteType.EDITED_ON_DELETED, Fingerprint = product.Bolt.Fingerprint };
+
+            IScriptOutputArgs run = Run(Recipe(charm));
+
+            Assert.True(run.Success, Describe(run));
+            Assert.Equal(new[] { "Plate.1" }, product.Root.Instances.Select(i => i.Name));
+        }
+
+        [Fact]
         public void RetiredCommandsAreSkippedAndUnknownOnesRefused()
         {
             const string recipe = "<CaxFileFormat><Version>4.5.56.8280</Version><FingerprintCatalog />" +
