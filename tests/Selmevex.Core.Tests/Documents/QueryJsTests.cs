@@ -85,6 +85,23 @@ namespace Selmevex.Core.Tests.Documents
             Assert.Equal(expected, Interpret(Parse(statement), product.BoltInstance));
         }
 
+        [Theory]
+        [InlineData("{{{component.Material == \"Steel\" ? \"S\" : component.Sizes ? \"Z\" : \"O\"}}}", "S")]
+        [InlineData("{{{\"x\" + component.Material.substring(0, 3 - 1)}}}", "xSt")]
+        [InlineData("{{{2 * -3 + 10}}}", "4")]
+        public void OperatorsParseWithJavaScriptPrecedence(string statement, string expected)
+        {
+            Assert.Equal(expected, Interpret(Parse(statement), product.BoltInstance));
+        }
+
+        [Fact]
+        public void LooseInequalityNumericTextAndSortComparatorFollowJavaScript()
+        {
+            QueryJsAstNode statement = Parse("{{{(1 != \"1\") + \",\" + (\"-3\" * 2) + \",\" + [0.3, 0.1, 0.2].sort((a, b) => a - b).join(\" \")}}}");
+
+            Assert.Equal("false,-6,0.1 0.2 0.3", Interpret(statement, product.BoltInstance));
+        }
+
         [Fact]
         public void DeletedAttributeIsUndefined()
         {
