@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -9,6 +10,7 @@ using Selmevex.Core.Framework.Documents.Script.CommandArgs;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Utility;
+using Selmevex.Core.Framework.Utility.Math;
 using Xunit;
 
 namespace Selmevex.Core.Tests.Documents.Script
@@ -21,10 +23,10 @@ namespace Selmevex.Core.Tests.Documents.Script
 
         private readonly TestProduct product = TestProduct.Open();
 
-        private static string Write(ICadScriptDocument recipe)
+        private static string Write(ICadScriptDocument recipe, bool indent = true)
         {
             var text = new StringBuilder();
-            using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { Indent = true }))
+            using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { Indent = indent }))
             {
                 writer.WriteStartElement("CaxFileFormat");
                 ((CadScriptDocument)recipe).WriteXml(writer);
@@ -185,6 +187,37 @@ namespace Selmevex.Core.Tests.Documents.Script
             Assert.True(CadScriptDocument.BuildFromXmlText(string.Format(recipe, "FillHolesCmd"), false).IsEmpty);
             var error = Assert.Throws<Exception>(() => CadScriptDocument.BuildFromXmlText(string.Format(recipe, "PaintCmd"), false));
             Assert.Equal("Command 'PaintCmd' is unknown.", error.Message);
+        }
+    
+
+        [Fact]
+        public void RecipeWrittenWithoutIndentationReadsBackTheSame()
+        {
+            var import = new ImportCmdArgs("ImportCmd") { Filename = "pump.cgx", SpecifiedFormatId = FormatIds.CgxFileFormat };
+            import.AddSuppressedAttribute(new SuppressedAttributeRecipeInfo(StandardDynamicObjectTypes.ComponentType.Id, "Mass"));
+            import.AddSuppressedAttribute(new SuppressedAttributeRecipeInfo(StandardDynamicObjectTypes.ComponentType.Id, "Colour"));
+            var addAttributes = new AddAttributesCmdArgs("AddAttributesCmd") { DataConnectorId = new AttributeDataConnectorId(Guid.NewGuid().ToString()) };
+            addAttributes.AddAttribute(new AttributeSettingsRecord(Sizes, new[]
+            {
+                new DynamicObjectTypeAttributeIdTuple(StandardDynamicObjectTypes.ComponentType.Id, Sizes),
+                new DynamicObjectTypeAttributeIdTuple(StandardDynamicObjectTypes.InstanceType.Id, Sizes),
+            }, typeof(string)));
+            ICadComponentOccurrence[] occurrences = product.Product.RootOccurrence.Nodes.OfType<ICadComponentOccurrence>().ToArray();
+            var plan = new ProcessPlanningCmdArgs("ProcessPlanningCmd");
+            plan.AssignToProcessStep(LinkingText.From("Fit"), occurrences[0], true);
+            plan.AssignToProcessStep(LinkingText.From("Fit"), occurrences[1], false);
+            var placement = new PlacementInfo(new Matrix4x4(), new Matrix4x4(), new Matrix4x4(), new Matrix4x4());
+            plan.SetAdditionalSceneInfo(LinkingText.From("Fit"), new ProcessStepEvaluatedAdditionalSceneInfo(new CameraSettings(), new ICadChildOccurrence[0],
+                occurrences.Select(o => new KeyValuePair<ICadComponentOccurrence, PlacementInfo>(o, placement)).ToList(), new KeyValuePair<ICadPartOccurrence, Color4f>[0]));
+            var inspection = new InspectionPlanningCmdArgs("InspectionPlanningCmd");
+            var details = new InspectionPlanningDetails("Flatness", "A", "0.1", "0.1", "0", "", "", "mm", false, "", "");
+            inspection.AddInspectionCharacteristic(Guid.Empty, new InspectionPlanningRecordAssociation[0], details, new CameraSettings());
+            inspection.AddInspectionCharacteristic(Guid.Empty, new InspectionPlanningRecordAssociation[0], details, new CameraSettings());
+            CadScriptDocument recipe = Recipe(import, addAttributes, plan, inspection);
+
+            ICadScriptDocument read = CadScriptDocument.BuildFromXmlText(Write(recipe, false), false);
+
+            Assert.Equal(Write(recipe), Write(read));
         }
     }
 }
