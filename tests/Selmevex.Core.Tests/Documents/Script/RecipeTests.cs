@@ -219,5 +219,27 @@ namespace Selmevex.Core.Tests.Documents.Script
 
             Assert.Equal(Write(recipe), Write(read));
         }
+
+        [Fact]
+        public void DependentEntitiesOfCopiesMadeFromEachOtherAreFoundOnce()
+        {
+            CadScriptDocument recipe = Recipe(CopyPart(product.Bolt, product.Plate), CopyPart(product.Plate, product.Bolt));
+
+            IEnumerable<ICadEntity> dependents = recipe.FindAllDependentEntities(product.Bolt, product.Product);
+
+            Assert.Equal(new[] { product.Bolt.Id, product.Plate.Id }.OrderBy(i => i), dependents.Select(e => e.Id).OrderBy(i => i));
+        }
+
+        private static RestructureProductCmdArgs CopyPart(ICadPart source, ICadPart copy)
+        {
+            var args = new RestructureProductCmdArgs("RestructureProductCmd")
+            {
+                RestuctureAction = ERestructureAction.CopyPart,
+                CopyPart_SourcePartFP = (IDagEntityFingerprint)source.Fingerprint,
+                CopyPart_DestinationPartFP = (IDagEntityFingerprint)copy.Fingerprint,
+            };
+            args.CalculateInputsAndOutputs();
+            return args;
+        }
     }
 }
