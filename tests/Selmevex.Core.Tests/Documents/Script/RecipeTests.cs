@@ -241,5 +241,20 @@ namespace Selmevex.Core.Tests.Documents.Script
             args.CalculateInputsAndOutputs();
             return args;
         }
+
+        [Fact]
+        public void RemovedCharacteristicTakesItsWholeSubtreeWithIt()
+        {
+            var inspection = new InspectionPlanningCmdArgs("InspectionPlanningCmd");
+            var details = new InspectionPlanningDetails("Flatness", "A", "0.1", "0.1", "0", "", "", "mm", false, "", "");
+            Guid parent = inspection.AddInspectionCharacteristic(Guid.Empty, new InspectionPlanningRecordAssociation[0], details, new CameraSettings());
+            Guid child = inspection.AddInspectionCharacteristic(parent, new InspectionPlanningRecordAssociation[0], details, new CameraSettings());
+            inspection.AddInspectionCharacteristic(child, new InspectionPlanningRecordAssociation[0], details, new CameraSettings());
+            Guid other = inspection.AddInspectionCharacteristic(Guid.Empty, new InspectionPlanningRecordAssociation[0], details, new CameraSettings());
+
+            inspection.RemoveCharacteristic(parent);
+
+            Assert.Equal(new[] { other }, inspection.UserDefinedInspectionPlan.Select(r => r.Id));
+        }
     }
 }
