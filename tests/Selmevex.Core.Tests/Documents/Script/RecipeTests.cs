@@ -135,6 +135,18 @@ namespace Selmevex.Core.Tests.Documents.Script
         }
 
         [Fact]
+        public void ChangedValueTooLargeForTheAttributeTypeIsStoredAsText()
+        {
+            TestProduct.AddAttribute(product.Bolt, "Count", 3);
+            var count = DynamicAttributeId.CreateImportedId("Count");
+
+            IScriptOutputArgs run = Run(Open(Change(product.Bolt, count, typeof(int), "{{{component.Count * 10000000000}}}")));
+
+            Assert.True(run.Success, Describe(run));
+            Assert.Equal("30000000000", product.Bolt.GetAttributeValue(count));
+        }
+
+        [Fact]
         public void ChangeOfMissingAttributeWarnsAndIsRepairedOutOfTheRecipe()
         {
             ICadScriptDocument recipe = Open(Change(product.Bolt, DynamicAttributeId.CreateImportedId("Colour"), typeof(string), "Red"));
