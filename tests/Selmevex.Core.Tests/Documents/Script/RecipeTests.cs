@@ -191,6 +191,18 @@ namespace Selmevex.Core.Tests.Documents.Script
         }
 
         [Fact]
+        public void CharmRemovedBeforeItEverRanAddsNoPart()
+        {
+            var arrow = new ArrowCharm(new Vector3d(0, 0, 0), new Vector3d(0, 0, 10), new Vector3d(0, 1, 0)) { Name = "Arrow-1" };
+            var add = new AddCharmCmdArgs(arrow) { ExecuteMode = EExecuteType.EDITED_ON_DELETED };
+
+            IScriptOutputArgs run = Run(Recipe(add));
+
+            Assert.True(run.Success, Describe(run));
+            Assert.Equal("Bolt,Plate", string.Join(",", product.Product.Parts.Select(p => p.Name)));
+        }
+
+        [Fact]
         public void RetiredCommandsAreSkippedAndUnknownOnesRefused()
         {
             const string recipe = "<CaxFileFormat><Version>4.5.56.8280</Version><FingerprintCatalog />" +
