@@ -7,6 +7,7 @@ using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
 using Selmevex.Core.Framework.Documents.Script.CommandArgs;
+using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Utility;
@@ -200,6 +201,17 @@ namespace Selmevex.Core.Tests.Documents.Script
 
             Assert.True(run.Success, Describe(run));
             Assert.Equal("Bolt,Plate", string.Join(",", product.Product.Parts.Select(p => p.Name)));
+        }
+
+        [Fact]
+        public void CopyOfACopiedPartCountsOnFromItsNumber()
+        {
+            product.Bolt.PublishedName = "Bolt copy 1";
+
+            IScriptOutputArgs run = Run(Recipe(new RestructureProductCmd().CreateCopyPartArgs(product.Bolt)));
+
+            Assert.True(run.Success, Describe(run));
+            Assert.Contains("Bolt copy 2", product.Product.Parts.Select(p => p.PublishedName));
         }
 
         [Fact]
