@@ -71,6 +71,19 @@ namespace Selmevex.Workstation.Tests
         }
 
         [Fact]
+        public void CapturingAViewStoresTheRenderModeShown()
+        {
+            var pump = Pump.Open();
+            var overview = pump.Recipe.Views.Single();
+            pump.ViewSelection.ViewId = overview.ViewId;
+            pump.Renderer.RenderMode = RenderMode.WireFrameAndShaded;
+            pump.ViewSelection.IsViewDirty = true;
+
+            Assert.True(pump.Container.ExecuteCommand("Trans_UpdateView"));
+            Assert.Equal(RenderMode.WireFrameAndShaded, pump.Product.GetViewById(overview.ViewId).RenderMode);
+        }
+
+        [Fact]
         public void CaptureAndDuplicateFramesThenSelectWhatTheyMoveHideAndShow()
         {
             var pump = Pump.Open();
@@ -324,6 +337,8 @@ namespace Selmevex.Workstation.Tests
 
             public CameraSettings Camera { get; } = new CameraSettings();
 
+            public RenderMode RenderMode { get; set; }
+
             public ICoreRenderer View => (ICoreRenderer)(object)this;
 
             /// <summary>Moves an occurrence as the placement widget does, and reports it.</summary>
@@ -362,6 +377,8 @@ namespace Selmevex.Workstation.Tests
                     case "set_CameraSettings":
                         Camera.CopySettingsFrom((ICameraSettings)args[0]);
                         return null;
+                    case "get_RenderMode":
+                        return RenderMode;
                     case "get_IsPlacementDirty":
                         return isPlacementDirty;
                     case "ResetPlacementDirtyFlag":
