@@ -93,8 +93,8 @@ namespace SolidWorks.Interop.sldworks
 
         public bool Reference { get; set; }
 
-        /// <summary>The dimension's value kind: 2 linear, 3 angular (swDimensionParamType_e).</summary>
-        public int ValueType { get; set; } = 2;
+        /// <summary>The dimension's value kind: 0 linear, 1 angular (swDimensionParamType_e).</summary>
+        public int ValueType { get; set; } = 0;
 
         /// <summary>The value in metres or radians.</summary>
         public double Value { get; set; }
