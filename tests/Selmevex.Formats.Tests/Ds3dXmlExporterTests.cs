@@ -85,6 +85,28 @@ namespace Selmevex.Formats.Tests
             File.Delete(file);
         }
 
+        [Fact]
+        public void ExportOfTwoSidedPartWritesBothSidesInItsVertexBuffer()
+        {
+            var product = new MeshProduct();
+            product.Bracket.Layer = "_2sided";
+            string file = TestMesh.TempFile(".3dxml");
+
+            IOutputArgs result = new Ds3dXmlExporter().WriteTo3dXml(product.Document, file, new Ds3dXmlExportOptions());
+
+            Assert.True(result.Success, result.ErrorMessage);
+            using (ZipArchive zip = ZipFile.OpenRead(file))
+            {
+                XElement rep = Read(zip, "Bracket_" + product.Bracket.Id + ".3DRep").Root.Element(Ns + "Root").Element(Ns + "Rep");
+                int[] indices = rep.Element(Ns + "Faces").Elements(Ns + "Face").SelectMany(f => Numbers((string)f.Attribute("strips"))).ToArray();
+                XElement buffer = rep.Element(Ns + "VertexBuffer");
+                Assert.Equal(Enumerable.Range(0, 8), indices.Distinct().OrderBy(i => i));
+                Assert.Equal(24, Numbers(buffer.Element(Ns + "Positions").Value).Length);
+                Assert.Equal(new[] { 0, 0, -1, 0, 0, -1, 0, 0, -1, 0, 0, -1, 0, 0, 1, 0, 0, 1, 0, 0, 1, 0, 0, 1 }, Numbers(buffer.Element(Ns + "Normals").Value));
+            }
+            File.Delete(file);
+        }
+
         private static XDocument Read(ZipArchive zip, string entryName)
         {
             using (Stream stream = zip.GetEntry(entryName).Open())
