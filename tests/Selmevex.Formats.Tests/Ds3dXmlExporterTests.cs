@@ -107,6 +107,33 @@ namespace Selmevex.Formats.Tests
             File.Delete(file);
         }
 
+        [Fact]
+        public void ExportOnCommaDecimalMachineWritesColoursWithPoints()
+        {
+            var product = new MeshProduct();
+            product.Plate.DefaultColor = new Selmevex.Core.Framework.Utility.Math.Color4f(0.5f, 0.25f, 0.75f);
+            string file = TestMesh.TempFile(".3dxml");
+            CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                IOutputArgs result = new Ds3dXmlExporter().WriteTo3dXml(product.Document, file, new Ds3dXmlExportOptions());
+                Assert.True(result.Success, result.ErrorMessage);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            using (ZipArchive zip = ZipFile.OpenRead(file))
+            {
+                XElement color = Read(zip, "Plate_" + product.Plate.Id + ".3DRep").Root.Element(Ns + "Root").Element(Ns + "Rep")
+                    .Element(Ns + "Faces").Element(Ns + "Face").Element(Ns + "SurfaceAttributes").Element(Ns + "Color");
+                Assert.Equal(new[] { "0.5", "0.25", "0.75" }, new[] { "red", "green", "blue" }.Select(a => (string)color.Attribute(a)));
+            }
+            File.Delete(file);
+        }
+
         private static XDocument Read(ZipArchive zip, string entryName)
         {
             using (Stream stream = zip.GetEntry(entryName).Open())
