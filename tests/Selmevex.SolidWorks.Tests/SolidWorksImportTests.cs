@@ -91,6 +91,15 @@ namespace Selmevex.SolidWorks.Tests
         }
 
         [Fact]
+        public void DimXpertToleranceArrivesWithItsToleranceData()
+        {
+            ICadProduct product = Import(Path.Combine(Models, "bracket.sldasm")).GetProduct();
+
+            ICadGdtAnnotation flatness = product.AllEntities.OfType<ICadGdtAnnotation>().Single(g => g.GdtType == GdtType.FeatureControlFrame);
+            Assert.Equal("0.05mm", ImportedValue(flatness, "DimXpert Geometric Tolerance"));
+        }
+
+        [Fact]
         public void DrawingIsRefusedByTheFormat()
         {
             var format = new SolidWorksAdvancedFormat();
