@@ -100,6 +100,25 @@ namespace Selmevex.SolidWorks.Tests
         }
 
         [Fact]
+        public void PartWithACenterLineInItsViewArrivesWithTheViewsOtherAnnotations()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "SWTemp", Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "pin.sldprt"), "<model kind='part'><body name='Pin'>"
+                + "<face name='F0'>0 0 0; 1 0 0; 1 1 0; 0 1 0</face></body><annotation-view name='*Front'/>"
+                + "<annotation type='centerline' name='CenterLine1' view='*Front' position='0.5 0.5 0'>"
+                + "<display><line>0.5 0 0 0.5 1 0</line></display></annotation>"
+                + "<annotation type='note' name='DetailItem1' view='*Front' position='0.5 1.2 0'><text>PIN</text>"
+                + "<display><text position='0.5 1.2 0'>PIN</text></display></annotation>"
+                + "<view3d name='Check' views='*Front'/></model>");
+
+            ICadProduct product = Import(Path.Combine(folder, "pin.sldprt")).GetProduct();
+
+            Assert.Contains(product.AllEntities.OfType<ICadGdtAnnotation>(), g => g.GdtType == GdtType.Note);
+            Assert.Contains(product.Views, v => v.Name == "Check (3D View)");
+        }
+
+        [Fact]
         public void DrawingIsRefusedByTheFormat()
         {
             var format = new SolidWorksAdvancedFormat();
