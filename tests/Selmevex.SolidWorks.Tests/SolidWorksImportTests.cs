@@ -119,6 +119,24 @@ namespace Selmevex.SolidWorks.Tests
         }
 
         [Fact]
+        public void HiddenAnnotationOfAPartIsNotImported()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "SWTemp", Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "tab.sldprt"), "<model kind='part'><body name='Tab'>"
+                + "<face name='F0'>0 0 0; 1 0 0; 1 1 0; 0 1 0</face></body><annotation-view name='*Front'/>"
+                + "<annotation type='note' name='DetailItem1' view='*Front' position='0.5 1.2 0'><text>SHOWN</text></annotation>"
+                + "<annotation type='note' name='DetailItem2' view='*Front' position='0.5 1.5 0' hidden='true'><text>HIDDEN</text></annotation>"
+                + "</model>");
+
+            ICadProduct product = Import(Path.Combine(folder, "tab.sldprt")).GetProduct();
+
+            var notes = product.AllEntities.OfType<ICadGdtAnnotation>().Where(g => g.GdtType == GdtType.Note).ToList();
+            Assert.NotEmpty(notes);
+            Assert.All(notes, g => Assert.Equal("SHOWN", ImportedValue(g, "Text")));
+        }
+
+        [Fact]
         public void DrawingIsRefusedByTheFormat()
         {
             var format = new SolidWorksAdvancedFormat();
