@@ -102,6 +102,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats {
                     ICadInstance inst;
                     if (cadIdToInstancesMap.TryGetValue(componentId, out inst)) {
                         ICadDagComponent cadPart = ((ICadDagComponent)inst.ReferencedAssembly ?? GetAssociatedCadPart(cadDocument, highestPartId, componentId));
+                        if (cadPart == null) {
+                            continue;
+                        }
 
                         // First, delete any existing wireframe
                         foreach (var curveGeometry in cadPart.SupplementalGeometry.ToArray()) {
