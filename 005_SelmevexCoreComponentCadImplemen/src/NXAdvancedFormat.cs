@@ -521,9 +521,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			{
 				if( cadIdToInstancesMap.TryGetValue( kvp.Key, out var cadInstance ) )
 				{
-					// An instance without an assembly is looked up by its associated part; the
-					// lookup result is used without a null check.
+					// An instance without an assembly is looked up by its associated part; a
+					// null lookup result skips the component.
 					var owningComponent = (ICadDagComponent)cadInstance.ReferencedAssembly ?? GetAssociatedCadPart( cadDocument, highestPartId, kvp.Key );
+					if( owningComponent == null )
+					{
+						continue;
+					}
 					foreach( var pmiWithMissingIdInfo in kvp.Value )
 					{
 						string stringToMatch = "(" + pmiWithMissingIdInfo.pmiIndex + ")";
