@@ -303,10 +303,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			// get the text height from this annotation
 			string textHeight = ReadString(annotIterator, "textHeight");
 			// An empty or unparsable height leaves the annotation's existing text height
-			// unchanged. The value is parsed with the current culture.
+			// unchanged. The value is parsed with the invariant culture.
 			if (textHeight != "")
 			{
-				if (Double.TryParse(textHeight, out double textHeightDouble))
+				if (Double.TryParse(textHeight, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double textHeightDouble))
 				{
 					annotation.TextHeightInMeters = textHeightDouble;
 				}
