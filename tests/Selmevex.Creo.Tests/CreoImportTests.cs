@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Selmevex.Core.Component.Cad.Implementation.Formats;
@@ -97,6 +98,33 @@ namespace Selmevex.Creo.Tests
             Assert.Equal(1.0, view.UpVector.Y, 6);
             Assert.Contains(note.TemporaryFingerprint, view.EntitiesToShow);
             Assert.Contains(dimension.TemporaryFingerprint, view.EntitiesToShow);
+        }
+
+        [Fact]
+        public void DotDecimalsAreReadOnACommaDecimalLocale()
+        {
+            var format = new ProEngineerAdvancedFileFormat();
+            var document = new CadDocument();
+            string model = AssemblyModel.Replace("at=\"50 -10 10\"", "at=\"50.5 -10.25 10\"");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            IOutputArgs result;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                result = format.ReadCreoDocument(Model("plate_asm.asm.1", model), document, ActionId, null, new ProgressTracker());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.True(result.Success, result.ErrorMessage);
+            ICadPart plate = document.GetProduct().Parts.Single(p => p.PublishedName == "PLATE");
+            ICadGdtAnnotation dimension = plate.GdtAnnotations.Single(g => g.GdtType == GdtType.Dimension);
+            Assert.Equal(50.5, dimension.QipTextLocation.X, 6);
+            Assert.Equal(-10.25, dimension.QipTextLocation.Y, 6);
+            ICadGdtAnnotation note = plate.GdtAnnotations.Single(g => g.GdtType == GdtType.Note);
+            Assert.Equal(0.0035, note.TextHeightInMeters, 6);
         }
 
         [Fact]
