@@ -100,6 +100,17 @@ namespace Selmevex.Pdf.Tests
         }
 
         [Fact]
+        public void GetCommentsKeepsAMetadataCommaInItsColumn()
+        {
+            string pdf = TestPdf.Create(folder);
+            string csv = Path.Combine(folder, "comments.csv");
+
+            Program.Main(new[] { "-id", id, "-op", "getcomments", "-file", pdf, "-csv", csv, "-metadata", "pump, rev 2" });
+
+            Assert.Equal("sample.pdf,,Highlight,2,,\"Important\",\"pump, rev 2\"", File.ReadAllLines(csv, Encoding.UTF8)[2]);
+        }
+
+        [Fact]
         public void BadArgumentsEndInTheHelpersOwnErrors()
         {
             string pdf = TestPdf.Create(folder);
