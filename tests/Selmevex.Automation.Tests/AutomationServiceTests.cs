@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Linq;
 using Selmevex.Core.Component.Automation.Implementation.Documents;
+using Selmevex.Core.Component.Automation.Implementation.Formats;
 using Selmevex.Core.Component.WebService.Implementation.Connectors;
 using Selmevex.Core.Framework.Logging;
 using Selmevex.Core.Framework.RemotingSupport;
@@ -43,6 +45,22 @@ namespace Selmevex.Automation.Tests
             Assert.Equal(EMessagingFailureCode.RecipeCannotBeRetrievedFromDatabase, service.GetRecipeByName(recipe.Name, out Recipe gone));
             Assert.Null(gone);
             Assert.Equal(EMessagingFailureCode.RecipeCannotBeDeleted, service.DeleteRecipe(byId));
+        }
+
+        [Fact]
+        public void RecipeListedByTheFormatIsSavedWithItsChange()
+        {
+            var recipe = new Recipe { Name = "listed-" + Guid.NewGuid(), Contents = "<CaxFileFormat />" };
+            Assert.Equal(EMessagingFailureCode.None, service.SaveRecipe(ref recipe));
+
+            var listed = new CoreRecipeFormat().RetrieveDocuments(new Hashtable(), new CoreDatabaseConnector()).Cast<Recipe>().Single(r => r.Id == recipe.Id);
+            listed.Contents = "<CaxFileFormat Version=\"2\" />";
+            listed.IsDirty = true;
+            Assert.Equal(EMessagingFailureCode.None, service.SaveRecipe(ref listed));
+
+            Assert.Equal(EMessagingFailureCode.None, service.GetRecipeById(recipe.Id, out Recipe saved));
+            Assert.Equal("<CaxFileFormat Version=\"2\" />", saved.Contents);
+            service.DeleteRecipe(saved);
         }
 
         [Fact]
