@@ -347,22 +347,22 @@ namespace Selmevex.Core.Framework
                 return color;
             };
 
-            reader.ReadToNextSibling("TextColor");
+            if (!reader.IsStartElement("TextColor")) reader.ReadToNextSibling("TextColor");
             TextColor = onlyNonTransparentColor();
             // No attribute means version 1. WriteXml always writes "4".
             int version = versionAttribute != null ? int.Parse(versionAttribute) : 1;
             if (version >= 4)
             {
-                reader.ReadToNextSibling("HasFillColor");
+                if (!reader.IsStartElement("HasFillColor")) reader.ReadToNextSibling("HasFillColor");
                 HasFillColor = bool.Parse(reader.ReadElementContentAsString());
 
-                reader.ReadToNextSibling("FillColor");
+                if (!reader.IsStartElement("FillColor")) reader.ReadToNextSibling("FillColor");
                 FillColor = onlyNonTransparentColor();
 
-                reader.ReadToNextSibling("HasBorderColor");
+                if (!reader.IsStartElement("HasBorderColor")) reader.ReadToNextSibling("HasBorderColor");
                 HasBorderColor = bool.Parse(reader.ReadElementContentAsString());
 
-                reader.ReadToNextSibling("BorderColor");
+                if (!reader.IsStartElement("BorderColor")) reader.ReadToNextSibling("BorderColor");
                 BorderColor = onlyNonTransparentColor();
             }
             else
@@ -376,30 +376,30 @@ namespace Selmevex.Core.Framework
             }
 
 
-            reader.ReadToNextSibling("AnnotationPlaneNormal");
+            if (!reader.IsStartElement("AnnotationPlaneNormal")) reader.ReadToNextSibling("AnnotationPlaneNormal");
             AnnotationPlaneNormal = new Vector3d(reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("AnnotationPlaneUpDirection");
+            if (!reader.IsStartElement("AnnotationPlaneUpDirection")) reader.ReadToNextSibling("AnnotationPlaneUpDirection");
             AnnotationPlaneUpDirection = new Vector3d(reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("Font");
+            if (!reader.IsStartElement("Font")) reader.ReadToNextSibling("Font");
             Font = (Font) fontConverter.ConvertFromInvariantString(reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("TextLocation");
+            if (!reader.IsStartElement("TextLocation")) reader.ReadToNextSibling("TextLocation");
             TextLocation = new Vector3d(reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("HorizontalAlignment");
+            if (!reader.IsStartElement("HorizontalAlignment")) reader.ReadToNextSibling("HorizontalAlignment");
             HorizontalAlignment = (TextHorizontalAlignment) Enum.Parse(typeof(TextHorizontalAlignment),
                 reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("VerticalAlignment");
+            if (!reader.IsStartElement("VerticalAlignment")) reader.ReadToNextSibling("VerticalAlignment");
             VerticalAlignment = (TextVerticalAlignment) Enum.Parse(typeof(TextVerticalAlignment),
                 reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("LeaderLineEndLocation");
+            if (!reader.IsStartElement("LeaderLineEndLocation")) reader.ReadToNextSibling("LeaderLineEndLocation");
             LeaderLineEndLocation = new Vector3d(reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("LeaderLineColor");
+            if (!reader.IsStartElement("LeaderLineColor")) reader.ReadToNextSibling("LeaderLineColor");
             LeaderLineColor = onlyNonTransparentColor();
 
             if (version < 3)
@@ -427,14 +427,14 @@ namespace Selmevex.Core.Framework
             }
             else
             {
-                reader.ReadToNextSibling("TextBoundsWidth");
+                if (!reader.IsStartElement("TextBoundsWidth")) reader.ReadToNextSibling("TextBoundsWidth");
                 TextBoundsWidth = reader.ReadElementContentAsFloat();
 
-                reader.ReadToNextSibling("OutlineWidth");
+                if (!reader.IsStartElement("OutlineWidth")) reader.ReadToNextSibling("OutlineWidth");
                 OutlineWidth = reader.ReadElementContentAsFloat();
             }
 
-            reader.ReadToNextSibling("TargetOccurrence");
+            if (!reader.IsStartElement("TargetOccurrence")) reader.ReadToNextSibling("TargetOccurrence");
             // An empty string means no target. WriteXml writes "" for a null target.
             string targetOccurrenceString = reader.ReadElementString("TargetOccurrence");
             if (! String.IsNullOrEmpty(targetOccurrenceString))
@@ -446,10 +446,10 @@ namespace Selmevex.Core.Framework
                 TargetOccurrence = null;
             }
 
-            reader.ReadToNextSibling("TargetOccurrenceCentroid");
+            if (!reader.IsStartElement("TargetOccurrenceCentroid")) reader.ReadToNextSibling("TargetOccurrenceCentroid");
             TargetOccurrenceCentroid = new Vector3d(reader.ReadElementContentAsString());
 
-            reader.ReadToNextSibling("TargetOccurrenceAmount");
+            if (!reader.IsStartElement("TargetOccurrenceAmount")) reader.ReadToNextSibling("TargetOccurrenceAmount");
             TargetOccurrenceAmount = reader.ReadElementContentAsDouble();
 
             // Version 1 files, with or without the attribute, hold an AssociatedEntities list.
@@ -472,7 +472,7 @@ namespace Selmevex.Core.Framework
             // defaults to the root assembly.
             if (versionAttribute != null)
             {
-                reader.ReadToNextSibling("OwnerComponent");
+                if (!reader.IsStartElement("OwnerComponent")) reader.ReadToNextSibling("OwnerComponent");
                 string componentString = reader.ReadElementString("OwnerComponent");
 
                 ownerComponent = fingerprintCatalog.GetFingerprint(componentString);
