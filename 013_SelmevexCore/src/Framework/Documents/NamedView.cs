@@ -416,7 +416,7 @@ namespace Selmevex.Core.Framework.Documents
             IsDefault = Boolean.Parse(isDefaultAttributeString);
             if (scriptVersion > new Version("3.1.0.4541"))
             {
-                reader.ReadToNextSibling("Projection");
+                if (!reader.IsStartElement("Projection")) reader.ReadToNextSibling("Projection");
                 Projection = (EViewProjectionMode)Enum.Parse(typeof(EViewProjectionMode), reader.ReadElementContentAsString());
             }
             else
@@ -424,17 +424,17 @@ namespace Selmevex.Core.Framework.Documents
                 //previous versions didn't use perspective projection
                 Projection = EViewProjectionMode.Orthographic;
             }
-            reader.ReadToNextSibling("Position");
+            if (!reader.IsStartElement("Position")) reader.ReadToNextSibling("Position");
             Position = new Selmevex.Core.Framework.Utility.Math.Vector3d(reader.ReadElementContentAsString());
-            reader.ReadToNextSibling("UpVector");
+            if (!reader.IsStartElement("UpVector")) reader.ReadToNextSibling("UpVector");
             UpVector = new Selmevex.Core.Framework.Utility.Math.Vector3d(reader.ReadElementContentAsString());
-            reader.ReadToNextSibling("ViewDirection");
+            if (!reader.IsStartElement("ViewDirection")) reader.ReadToNextSibling("ViewDirection");
             ViewDirection = new Selmevex.Core.Framework.Utility.Math.Vector3d(reader.ReadElementContentAsString());
-            reader.ReadToNextSibling("TargetDistance");
+            if (!reader.IsStartElement("TargetDistance")) reader.ReadToNextSibling("TargetDistance");
             TargetDistance = float.Parse(reader.ReadElementContentAsString(), CultureInfo.InvariantCulture);
             if (scriptVersion > new Version("3.1.0.4541"))
             {
-                reader.ReadToNextSibling("WindowSize");
+                if (!reader.IsStartElement("WindowSize")) reader.ReadToNextSibling("WindowSize");
                 WindowSize = float.Parse(reader.ReadElementContentAsString(), CultureInfo.InvariantCulture);
             }
             else
@@ -444,7 +444,7 @@ namespace Selmevex.Core.Framework.Documents
             }
             if (scriptVersion > new Version("3.2.0.5232"))
             {
-                reader.ReadToNextSibling("FieldOfView");
+                if (!reader.IsStartElement("FieldOfView")) reader.ReadToNextSibling("FieldOfView");
                 FieldOfView = float.Parse(reader.ReadElementContentAsString(), CultureInfo.InvariantCulture);
             }
             else
@@ -460,7 +460,7 @@ namespace Selmevex.Core.Framework.Documents
             }
             if (nameVersion >= 2)
             {
-                reader.ReadToNextSibling("VO");
+                if (!reader.IsStartElement("VO")) reader.ReadToNextSibling("VO");
                 // An empty VO element means no entities to show.
                 if (!reader.IsEmptyElement)
                 {
@@ -502,7 +502,7 @@ namespace Selmevex.Core.Framework.Documents
                 }
                 else
                 {
-                    reader.ReadToNextSibling("Placement");
+                    if (!reader.IsStartElement("Placement")) reader.ReadToNextSibling("Placement");
                     if (reader.ReadToDescendant("P"))
                     {
                         do
