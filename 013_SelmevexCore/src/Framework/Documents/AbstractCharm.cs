@@ -33,7 +33,7 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         public virtual void OnReadXml(XmlReader reader, Version scriptVersion, IFingerprintCatalog fingerprintCatalog)
         {
-            reader.ReadToNextSibling("Name");
+            if (!reader.IsStartElement("Name")) reader.ReadToNextSibling("Name");
             Name = reader.ReadElementContentAsString();
         }
 
