@@ -1000,7 +1000,7 @@ namespace Selmevex.Core.Framework.Documents
                     AddView(NamedView.CreateViewFromXml(reader, documentVersion, OwnerCadDoc, this, fingerprintCatalog, attributeIds));
                     reader.Skip();
                     reader.ReadEndElement();
-                    if (!reader.ReadToNextSibling("View"))
+                    if (!reader.IsStartElement("View") && (reader.NodeType == XmlNodeType.EndElement || !reader.ReadToNextSibling("View")))
                     {
                         break;
                     }
