@@ -58,7 +58,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 		{
 			// The annotation is read before ID, matching the write order in OnWriteXml.
 			Annotation3D = Annotation3d.CreateAnnotation3dFromXml(reader, scriptVersion, fingerprintCatalog);
-			if (!reader.ReadToNextSibling("ID"))
+			if (!reader.IsStartElement("ID") && !reader.ReadToNextSibling("ID"))
 			{
 				throw new Exception("Error parsing CAX file: ID element for annotation command args not found.");
 			}
