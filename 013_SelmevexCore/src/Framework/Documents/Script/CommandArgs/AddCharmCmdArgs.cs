@@ -82,7 +82,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 
 			// ID has to be a sibling that follows the charm's data; if it is missing, reading
 			// fails instead of leaving Fingerprint unset.
-			if (!reader.ReadToNextSibling("ID"))
+			if (!reader.IsStartElement("ID") && !reader.ReadToNextSibling("ID"))
 			{
 				throw new Exception("Error parsing CAX file: ID element for charm command args not found.");
 			}
