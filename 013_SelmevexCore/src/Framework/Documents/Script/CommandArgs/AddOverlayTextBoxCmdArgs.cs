@@ -68,7 +68,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 
             // The text box XML is read first, and the ID must be its next sibling, matching the
             // write order in OnWriteXml.
-            if (!reader.ReadToNextSibling("ID"))
+            if (!reader.IsStartElement("ID") && !reader.ReadToNextSibling("ID"))
                 throw new Exception("Error parsing CAX file: ID element for overlay text box command args not found.");
 
             // The ID text is a key into the script's fingerprint catalog, the same key
