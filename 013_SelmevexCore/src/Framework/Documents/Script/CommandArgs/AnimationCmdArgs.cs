@@ -85,7 +85,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
             // The sequence is built on the same frames collection that the loop below fills in.
             Sequence = new AnimationSequence(seqId, name, frames, workInstructionBinding);
 
-            reader.ReadToNextSibling("Steps");
+            if (!reader.IsStartElement("Steps")) reader.ReadToNextSibling("Steps");
             if (reader.ReadToDescendant("Step"))
             {
                 do
@@ -111,13 +111,13 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                         UseThisCamera = (cameraPref == null || bool.Parse(cameraPref))
                     };
                     //Time element
-                    reader.ReadToNextSibling("Time");
+                    if (!reader.IsStartElement("Time")) reader.ReadToNextSibling("Time");
                     animationFrame.Time = double.Parse(reader.ReadElementContentAsString(), CultureInfo.InvariantCulture);
 
                     frames.Add(animationFrame);
                     //force read of closing element
                     reader.ReadEndElement();
-                } while (reader.ReadToNextSibling("Step"));
+                } while (reader.IsStartElement("Step") || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("Step")));
             }
             
             // A trailing null frame is always appended; writing and the fingerprint methods skip
