@@ -72,7 +72,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                 }
 
                 // get command-specific parameters
-                if (reader.ReadToNextSibling("DeleteAction"))
+                if (reader.IsStartElement("DeleteAction") || reader.ReadToNextSibling("DeleteAction"))
                 {
                     this.DeleteAction = (EPartDeletionMode)Enum.Parse(typeof(EPartDeletionMode), reader.ReadElementContentAsString());
 
