@@ -86,7 +86,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                 throw new Exception("Error parsing recipe: ID element for GenerateInspectionCharacteristicCmdArgs not found.");
             }
 
-            if (reader.ReadToNextSibling("Settings"))
+            if (reader.IsStartElement("Settings") || reader.ReadToNextSibling("Settings"))
             {
                 InspectionClass = reader.GetAttribute("InspectionClass");
 
