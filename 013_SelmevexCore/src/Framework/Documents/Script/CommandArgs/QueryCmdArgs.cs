@@ -75,7 +75,7 @@ public class QueryCmdArgs : CadCommandArgs, IQueryCmdArgs, ICadCommandArgs, ICom
         // A missing Category defaults to Content; an unknown name makes Enum.Parse throw.
         Category = category == null ? QueryCategory.Content : ((QueryCategory)Enum.Parse(typeof(QueryCategory), category));
         Name = reader.ReadElementContentAsString();
-        reader.ReadToNextSibling("Query");
+        if (!reader.IsStartElement("Query")) reader.ReadToNextSibling("Query");
         Query = new QueryExpression();
         Query.ReadXml(reader, scriptVersion);
         reader.ReadToNextSibling("Actions");
@@ -108,7 +108,7 @@ public class QueryCmdArgs : CadCommandArgs, IQueryCmdArgs, ICadCommandArgs, ICom
             // this action whatever the child reader consumed.
             reader.Skip();
         }
-        while (reader.ReadToNextSibling("Action"));
+        while (reader.IsStartElement("Action") || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("Action")));
     }
 
     protected override void OnWriteXml(XmlWriter writer, IFingerprintCatalog fingerprintCatalog)
