@@ -361,7 +361,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                 Fingerprint = new RootAssemblyFingerprint();
             }
 
-            if (!reader.ReadToNextSibling("RestuctureAction"))
+            if (!reader.IsStartElement("RestuctureAction") && !reader.ReadToNextSibling("RestuctureAction"))
             {
                 throw new Exception("Error parsing CAX file: RestuctureAction element for RestructureProduct command args not found.");
             }
