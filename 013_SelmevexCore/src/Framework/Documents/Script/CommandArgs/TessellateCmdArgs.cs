@@ -55,19 +55,19 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 				Fingerprint = new RootAssemblyFingerprint();
 			}
 
-			if (!reader.ReadToNextSibling("FacetAngle"))
+			if (!reader.IsStartElement("FacetAngle") && !reader.ReadToNextSibling("FacetAngle"))
 			{
 				throw new Exception("Error parsing CAX file: FacetAngle element for tessellate command args not found.");
 			}
 
 			FacetAngle = reader.ReadElementContentAsDouble();
-			if (!reader.ReadToNextSibling("FacetChordHeight"))
+			if (!reader.IsStartElement("FacetChordHeight") && !reader.ReadToNextSibling("FacetChordHeight"))
 			{
 				throw new Exception("Error parsing CAX file: FacetChordHeight element for tessellate command args not found.");
 			}
 
 			FacetChordHeight = reader.ReadElementContentAsDouble();
-			if (!reader.ReadToNextSibling("FacetMaxSize"))
+			if (!reader.IsStartElement("FacetMaxSize") && !reader.ReadToNextSibling("FacetMaxSize"))
 			{
 				throw new Exception("Error parsing CAX file: FacetMaxSize element for tessellate command args not found.");
 			}
@@ -79,7 +79,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 			// they get the defaults.
 			if (scriptVersion > new Version("3.1.0.4541")) // Anything greater than 3.1.0.4541
 			{
-				if (!reader.ReadToNextSibling("TessellateType"))
+				if (!reader.IsStartElement("TessellateType") && !reader.ReadToNextSibling("TessellateType"))
 				{
 					throw new Exception("Error parsing CAX file: TessellateType element for tessellate command args not found.");
 				}
@@ -88,40 +88,40 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 				// throws.
 				TessellateType = (TessellationType)Enum.Parse(typeof(TessellationType), reader.ReadElementContentAsString());
 
-				if (!reader.ReadToNextSibling("MeshOptimizationPolygons"))
+				if (!reader.IsStartElement("MeshOptimizationPolygons") && !reader.ReadToNextSibling("MeshOptimizationPolygons"))
 				{
 					throw new Exception("Error parsing CAX file: MeshOptimizationPolygons element for tessellate command args not found.");
 				}
 
 				MeshOptimizationPolygons = reader.ReadElementContentAsDouble();
-				if (!reader.ReadToNextSibling("MeshOptimizationSmoothing"))
+				if (!reader.IsStartElement("MeshOptimizationSmoothing") && !reader.ReadToNextSibling("MeshOptimizationSmoothing"))
 				{
 					throw new Exception("Error parsing CAX file: MeshOptimizationSmoothing element for tessellate command args not found.");
 				}
 
 				MeshOptimizationSmoothing = reader.ReadElementContentAsDouble();
-				if (!reader.ReadToNextSibling("MeshOptimizationPreserveColorBoundaries"))
+				if (!reader.IsStartElement("MeshOptimizationPreserveColorBoundaries") && !reader.ReadToNextSibling("MeshOptimizationPreserveColorBoundaries"))
 				{
 					throw new Exception("Error parsing CAX file: MeshOptimizationPreserveColorBoundaries element for tessellate command args not found.");
 				}
 
 				MeshOptimizationPreserveColorBoundaries = reader.ReadElementContentAsBoolean();
 
-				if (!reader.ReadToNextSibling("MeshOptimizationMinHoleSize"))
+				if (!reader.IsStartElement("MeshOptimizationMinHoleSize") && !reader.ReadToNextSibling("MeshOptimizationMinHoleSize"))
 				{
 					throw new Exception("Error parsing CAX file: MeshOptimizationMinHoleSize element for tessellate command args not found.");
 				}
 
 				MeshOptimizationMinHoleSize = reader.ReadElementContentAsDouble();
 
-				if (!reader.ReadToNextSibling("MeshOptimizationMaxHoleSize"))
+				if (!reader.IsStartElement("MeshOptimizationMaxHoleSize") && !reader.ReadToNextSibling("MeshOptimizationMaxHoleSize"))
 				{
 					throw new Exception("Error parsing CAX file: MeshOptimizationMaxHoleSize element for tessellate command args not found.");
 				}
 
 				MeshOptimizationMaxHoleSize = reader.ReadElementContentAsDouble();
 
-				if (!reader.ReadToNextSibling("MeshOptimizationHolePlanarAngleTolerance"))
+				if (!reader.IsStartElement("MeshOptimizationHolePlanarAngleTolerance") && !reader.ReadToNextSibling("MeshOptimizationHolePlanarAngleTolerance"))
 				{
 					throw new Exception("Error parsing CAX file: MeshOptimizationHolePlanarAngleTolerance element for tessellate command args not found.");
 				}
