@@ -3,10 +3,12 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using System.Xml.Linq;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Core.Tests.Documents
@@ -88,6 +90,9 @@ namespace Selmevex.Core.Tests.Documents
             CadDocument copy = Read(text.ToString());
 
             Assert.Equal(new[] { "Drawing", "Manual", "Datasheet" }, copy.Documents.Select(d => d.Name));
+            // The example product (parts with views, GD&T and text heights) on one line.
+            string example = File.ReadAllText(Examples.FullPath("pump.cgx"));
+            Assert.Equal(Write(Read(example)), Write(Read(XDocument.Parse(example).ToString(SaveOptions.DisableFormatting))));
         }
 
         [Fact]

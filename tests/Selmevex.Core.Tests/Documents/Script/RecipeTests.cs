@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using System.Xml.Linq;
 using Selmevex.Core.Framework.CommandSets;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Documents.Script;
@@ -12,6 +14,7 @@ using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
+using Selmevex.Tests;
 using Xunit;
 
 namespace Selmevex.Core.Tests.Documents.Script
@@ -254,6 +257,10 @@ namespace Selmevex.Core.Tests.Documents.Script
             ICadScriptDocument read = CadScriptDocument.BuildFromXmlText(Write(recipe, false), false);
 
             Assert.Equal(Write(recipe), Write(read));
+            // The example recipe, every command of it, on one line.
+            string example = File.ReadAllText(Examples.FullPath("pump.cax"));
+            Assert.Equal(Write(CadScriptDocument.BuildFromXmlText(example, false)),
+                Write(CadScriptDocument.BuildFromXmlText(XDocument.Parse(example).ToString(SaveOptions.DisableFormatting), false)));
         }
 
         [Fact]
