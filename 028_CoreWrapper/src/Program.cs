@@ -98,7 +98,7 @@ namespace Selmevex.Core.CoreWrapper
             if (options.ContainsKey("caxId") || options.ContainsKey("runId") || options.ContainsKey("dbconn"))
             {
                 // Recipes stored by the automation server are read from its database, and the
-                // run's status goes back to the server (Program.2.cs).
+                // run's status goes back to the server (Program.StoredRecipe.cs).
                 return RunStoredRecipe(options);
             }
 
