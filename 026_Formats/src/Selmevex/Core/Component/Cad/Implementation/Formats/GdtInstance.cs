@@ -1,4 +1,4 @@
-using static Module1;
+using static JtUtil;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats
 {

@@ -53,7 +53,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 Environment.SetEnvironmentVariable("JTDebugFileName", "noDebugFile");
             }
-            using (var translationLogger = Module1.CreateTranslationLogger())
+            using (var translationLogger = JtUtil.CreateTranslationLogger())
             {
                 logger = translationLogger;
                 JtkEnvironment.Init();
@@ -186,8 +186,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             internal IOutputArgs Read(JtkHierarchy* root)
             {
-                Module1.aaw = MetresPer(((JtkUnitHierarchy*)root)->GetUnits());
-                Module1.aau = Module1.aaw;
+                JtUtil.aaw = MetresPer(((JtkUnitHierarchy*)root)->GetUnits());
+                JtUtil.aau = JtUtil.aaw;
                 ICadAssembly rootAssembly = product.RootAssembly;
                 bool newRoot = rootAssembly == null;
                 if (newRoot)
@@ -208,7 +208,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     ICadInstance instance = product.CreateCadInstance();
                     instance.Name = component.Name;
                     instance.ReferencedEntity = component;
-                    instance.SetTransform(ToMatrix(root->GetTransform(), Module1.aau));
+                    instance.SetTransform(ToMatrix(root->GetTransform(), JtUtil.aau));
                     rootAssembly.AddInstance(instance);
                 }
                 if (failure != null)
@@ -219,11 +219,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 {
                     entity.FinishAttributeImport(actionId, importOptions.SuppressedAttributeNamesList, false);
                 }
-                Module1.SetupNodeAssociations(root);
+                JtUtil.SetupNodeAssociations(root);
                 ApplyViews();
                 if (importOptions.NXAdvancedMergeBodies)
                 {
-                    Module1.MergeWrappedAssemblies(actionId, product, importOptions);
+                    JtUtil.MergeWrappedAssemblies(actionId, product, importOptions);
                 }
                 logger.Log(LogLevel.Information, "Read " + componentsByNodeId.Count + " components, " + JtPmi.pmiIdToCadDocGdtMap.Count + " PMI and " + viewInfo.viewDictionary.Count + " views");
                 return CoreOutputArgs.Succeed();
@@ -238,11 +238,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 {
                     return known;
                 }
-                double outerScale = Module1.aau;
+                double outerScale = JtUtil.aau;
                 JtkUnits units = ((JtkUnitHierarchy*)node)->GetUnits();
                 if (units != JtkUnits.JtkUNKNOWN)
                 {
-                    Module1.aau = MetresPer(units);
+                    JtUtil.aau = MetresPer(units);
                 }
                 try
                 {
@@ -255,7 +255,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     if (node->GetTypeID() == JtkEntity.TypeID.JtkPART)
                     {
                         ICadPart part = null;
-                        IOutputArgs result = Module1.ImportJtPart((JtkPart*)node, Module1.aau, importOptions, null, cadDocument, &part, actionId);
+                        IOutputArgs result = JtUtil.ImportJtPart((JtkPart*)node, JtUtil.aau, importOptions, null, cadDocument, &part, actionId);
                         if (!result.Success)
                         {
                             failure = failure ?? result;
@@ -270,7 +270,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
                 finally
                 {
-                    Module1.aau = outerScale;
+                    JtUtil.aau = outerScale;
                 }
             }
 
@@ -294,7 +294,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     instance.Name = child->GetName();
                     instance.PublishedName = child->GetName();
                     instance.ReferencedEntity = component;
-                    instance.SetTransform(ToMatrix(child->GetTransform(), Module1.aau));
+                    instance.SetTransform(ToMatrix(child->GetTransform(), JtUtil.aau));
                     assembly.AddInstance(instance);
                     if (child != original && InScope(importOptions.ImportAttributesScope, topLevel))
                     {
@@ -334,7 +334,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 gdtInfo.AddJtNode(component.Id, node);
                 if (InScope(importOptions.ImportAttributesScope, topLevel))
                 {
-                    Module1.AddOriginalUnitsAttribute(component, ((JtkUnitHierarchy*)node)->GetUnits());
+                    JtUtil.AddOriginalUnitsAttribute(component, ((JtkUnitHierarchy*)node)->GetUnits());
                     foreach (var property in node->GetProperties())
                     {
                         component.AddImportedAttributeValue(property.Key, property.Value);
@@ -387,7 +387,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         {
                             continue;
                         }
-                        ICadGdtAnnotation gdt = viewInfo.FindPmiAnnotationById(Module1.asu(viewInstance.gdtTypes[k], entry.Key.componentId, pmiId));
+                        ICadGdtAnnotation gdt = viewInfo.FindPmiAnnotationById(JtUtil.asu(viewInstance.gdtTypes[k], entry.Key.componentId, pmiId));
                         if (gdt == null)
                         {
                             logger.Log(LogLevel.Warning, "View " + viewInstance.view.Name + " shows PMI " + pmiId + ", which was not read");
@@ -425,7 +425,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 {
                     return (JtkHierarchy*)known;
                 }
-                string name = Module1.MakeUniqueNodeName(nameCounts, component, exportOptions);
+                string name = JtUtil.MakeUniqueNodeName(nameCounts, component, exportOptions);
                 JtkHierarchy* node;
                 if (component is ICadAssembly assembly)
                 {
@@ -477,7 +477,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     var jtFace = new JtkTriStripFace { FaceId = face.FacePid };
                     if (!exportOptions.ConcealColors)
                     {
-                        Color4f color = Module1.GetFaceColor(part, face);
+                        Color4f color = JtUtil.GetFaceColor(part, face);
                         if (color != null)
                         {
                             jtFace.Color = new[] { color.R, color.G, color.B, color.A };

@@ -49,13 +49,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             List<GdtAssociationId> associations = AssociationList(ownerId);
             foreach (JtkPMIEntity pmi in ((JtkUnitHierarchy*)node)->GetPMIEntities())
             {
-                ICadGdtAnnotation gdt = component.CreateCadGdtAnnotation(pmi.Id.ToString(CultureInfo.InvariantCulture), Module1.PmiTypeToGdtType(pmi.PmiType));
+                ICadGdtAnnotation gdt = component.CreateCadGdtAnnotation(pmi.Id.ToString(CultureInfo.InvariantCulture), JtUtil.PmiTypeToGdtType(pmi.PmiType));
                 gdt.Name = pmi.Name;
                 gdt.PublishedName = pmi.Name;
                 gdt.ActionId = actionId;
                 component.AddGdt(gdt);
                 gdtInfo.AddGdtId(gdt.Id, node, pmi.PmiType, pmi.Id);
-                viewInfo.AddGdt(Module1.asu(pmi.PmiType, ownerId, pmi.Id), gdt);
+                viewInfo.AddGdt(JtUtil.asu(pmi.PmiType, ownerId, pmi.Id), gdt);
                 pmiIdToCadDocGdtMap[pmi.Id] = gdt;
                 foreach (JtkPMIAssociation association in pmi.Associations)
                 {
@@ -93,7 +93,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             }
             foreach (var face in mesh.TriStripFaceList)
             {
-                Module1.AddMatchingAssociations(face.FacePid, cadPart.Id, EntityType.Face, associations, cache);
+                JtUtil.AddMatchingAssociations(face.FacePid, cadPart.Id, EntityType.Face, associations, cache);
             }
         }
 
@@ -132,7 +132,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         }
 
         /// <summary>
-        /// The PMI type code of a GD&amp;T type, the reverse of Module1.PmiTypeToGdtType; 0 for
+        /// The PMI type code of a GD&amp;T type, the reverse of JtUtil.PmiTypeToGdtType; 0 for
         /// types that have no code (they read back as Unknown).
         /// </summary>
         public static int GdtTypeToPmiType(GdtType gdtType)

@@ -20,7 +20,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             }
             Vector3d normal = viewDirection.Normalize().Scale(-1.0);
             Vector3d up = namedView.UpVector ?? new Vector3d(0, 1, 0);
-            float angle = Module1.AngleBetweenInDegrees(up, normal);
+            float angle = JtUtil.AngleBetweenInDegrees(up, normal);
             if (up.Length() < 1E-9 || angle < 1f || angle > 179f)
             {
                 up = gdtAnnotation.Orientation?.PlaneUpDirection ?? normal.AnyOrthogonalVector();

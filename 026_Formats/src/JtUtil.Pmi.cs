@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
 
-internal partial class Module1
+internal partial class JtUtil
 {
     /// <summary>
     /// LoadUsingEbom chooses between the two import paths. Both receive the same arguments.

@@ -7,7 +7,7 @@ using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
 
-internal partial class Module1
+internal partial class JtUtil
 {
     /// <summary>
     /// The unit scale in force while a node is read (metres per file unit), and the one to go

@@ -12,10 +12,10 @@ using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
 using Microsoft.Extensions.Logging;
 
-internal partial class Module1
+internal partial class JtUtil
 {
-// The std:: glue below needs the native module (Module1.cs), which stays out of the build.
-#if NATIVE_MODULE1
+// The std:: glue below needs the native module (JtUtil.Native.cs), which stays out of the build.
+#if JTUTIL_NATIVE
 	internal static unsafe void DestructBf(std.bf* self)
 	{
 		awm((std.bv*)(self));
@@ -148,9 +148,9 @@ internal partial class Module1
 		return face.Color;
 	}
 
-// The std:: container and string glue below needs the native module (Module1.cs), which stays out
+// The std:: container and string glue below needs the native module (JtUtil.Native.cs), which stays out
 // of the build.
-#if NATIVE_MODULE1
+#if JTUTIL_NATIVE
 	internal static unsafe std.bi* ConstructBi(std.bi* self, std.bw* first, std.bx* second)
 	{
 		awn((std.cg*)(self), first, second);

@@ -3,7 +3,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 
-internal partial class Module1
+internal partial class JtUtil
 {
     /// <summary>
     /// The KERNEL32 imports keep the platform default calling convention, which matches the Win32
