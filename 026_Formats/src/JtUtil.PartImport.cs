@@ -13,9 +13,9 @@ internal partial class JtUtil
     /// The unit scale in force while a node is read (metres per file unit), and the one to go
     /// back to when the node is done.
     /// </summary>
-    internal static double aau = 1.0;
+    internal static double unitScale = 1.0;
 
-    internal static double aaw = 1.0;
+    internal static double rootUnitScale = 1.0;
 
     private static uint meshTimeStamp = 1;
 
@@ -23,7 +23,7 @@ internal partial class JtUtil
     /// The key of a PMI entity in ViewInfo's lookups: its type, owning node id and PMI id, e.g.
     /// "256:1/4:7". A plain managed string in place of the native module's string building.
     /// </summary>
-    internal static string asu(int pmiType, string componentId, int pmiId)
+    internal static string PmiKey(int pmiType, string componentId, int pmiId)
     {
         return string.Concat(pmiType.ToString(CultureInfo.InvariantCulture), ":", componentId, ":", pmiId.ToString(CultureInfo.InvariantCulture));
     }
@@ -33,9 +33,9 @@ internal partial class JtUtil
     /// is the node's tri-strip set scaled to metres, each face keeping its id and colour. A part
     /// without a tri-strip set gets no mesh.
     /// </summary>
-    internal static unsafe IOutputArgs aot(JtkPart* jtPart, double currentTransformScaleFactor, JtImportOptions importOptions, ICadKernel* kernel, ICadDocument cadDoc, ICadPart* newPart, int actionId)
+    internal static unsafe IOutputArgs ImportJtPartWithMesh(JtkPart* jtPart, double currentTransformScaleFactor, JtImportOptions importOptions, ICadKernel* kernel, ICadDocument cadDoc, ICadPart* newPart, int actionId)
     {
-        ICadPart part = aou(jtPart, currentTransformScaleFactor, importOptions, kernel, cadDoc, newPart, actionId).Success ? *newPart : null;
+        ICadPart part = ImportJtPartEbom(jtPart, currentTransformScaleFactor, importOptions, kernel, cadDoc, newPart, actionId).Success ? *newPart : null;
         JtkTriStripSet strips = jtPart->GetTriStripSet();
         if (part == null || strips == null)
         {
@@ -82,7 +82,7 @@ internal partial class JtUtil
     /// Reads a JT part as a bill-of-materials entry only: a new part of the document named after
     /// the node, without geometry.
     /// </summary>
-    internal static unsafe IOutputArgs aou(JtkPart* jtPart, double currentTransformScaleFactor, JtImportOptions importOptions, ICadKernel* kernel, ICadDocument cadDoc, ICadPart* newPart, int actionId)
+    internal static unsafe IOutputArgs ImportJtPartEbom(JtkPart* jtPart, double currentTransformScaleFactor, JtImportOptions importOptions, ICadKernel* kernel, ICadDocument cadDoc, ICadPart* newPart, int actionId)
     {
         ICadPart part = cadDoc.GetProduct().CreateCadPart();
         string name = ((JtkHierarchy*)jtPart)->GetName();

@@ -15,10 +15,10 @@ internal partial class JtUtil
     {
         if (importOptions.LoadUsingEbom)
         {
-            return aou(jtPart, currentTransformScaleFactor, importOptions, kernel, cadDoc, newPart, actionId);
+            return ImportJtPartEbom(jtPart, currentTransformScaleFactor, importOptions, kernel, cadDoc, newPart, actionId);
         }
 
-        return aot(jtPart, currentTransformScaleFactor, importOptions, kernel, cadDoc, newPart, actionId);
+        return ImportJtPartWithMesh(jtPart, currentTransformScaleFactor, importOptions, kernel, cadDoc, newPart, actionId);
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ internal partial class JtUtil
 
     internal static void RestoreSharedValue()
     {
-        aau = aaw;
+        unitScale = rootUnitScale;
     }
 
     internal static void LogJtkBrep(Microsoft.Extensions.Logging.LogLevel level)

@@ -186,8 +186,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             internal IOutputArgs Read(JtkHierarchy* root)
             {
-                JtUtil.aaw = MetresPer(((JtkUnitHierarchy*)root)->GetUnits());
-                JtUtil.aau = JtUtil.aaw;
+                JtUtil.rootUnitScale = MetresPer(((JtkUnitHierarchy*)root)->GetUnits());
+                JtUtil.unitScale = JtUtil.rootUnitScale;
                 ICadAssembly rootAssembly = product.RootAssembly;
                 bool newRoot = rootAssembly == null;
                 if (newRoot)
@@ -208,7 +208,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     ICadInstance instance = product.CreateCadInstance();
                     instance.Name = component.Name;
                     instance.ReferencedEntity = component;
-                    instance.SetTransform(ToMatrix(root->GetTransform(), JtUtil.aau));
+                    instance.SetTransform(ToMatrix(root->GetTransform(), JtUtil.unitScale));
                     rootAssembly.AddInstance(instance);
                 }
                 if (failure != null)
@@ -238,11 +238,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 {
                     return known;
                 }
-                double outerScale = JtUtil.aau;
+                double outerScale = JtUtil.unitScale;
                 JtkUnits units = ((JtkUnitHierarchy*)node)->GetUnits();
                 if (units != JtkUnits.JtkUNKNOWN)
                 {
-                    JtUtil.aau = MetresPer(units);
+                    JtUtil.unitScale = MetresPer(units);
                 }
                 try
                 {
@@ -255,7 +255,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     if (node->GetTypeID() == JtkEntity.TypeID.JtkPART)
                     {
                         ICadPart part = null;
-                        IOutputArgs result = JtUtil.ImportJtPart((JtkPart*)node, JtUtil.aau, importOptions, null, cadDocument, &part, actionId);
+                        IOutputArgs result = JtUtil.ImportJtPart((JtkPart*)node, JtUtil.unitScale, importOptions, null, cadDocument, &part, actionId);
                         if (!result.Success)
                         {
                             failure = failure ?? result;
@@ -270,7 +270,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
                 finally
                 {
-                    JtUtil.aau = outerScale;
+                    JtUtil.unitScale = outerScale;
                 }
             }
 
@@ -294,7 +294,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     instance.Name = child->GetName();
                     instance.PublishedName = child->GetName();
                     instance.ReferencedEntity = component;
-                    instance.SetTransform(ToMatrix(child->GetTransform(), JtUtil.aau));
+                    instance.SetTransform(ToMatrix(child->GetTransform(), JtUtil.unitScale));
                     assembly.AddInstance(instance);
                     if (child != original && InScope(importOptions.ImportAttributesScope, topLevel))
                     {
@@ -387,7 +387,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         {
                             continue;
                         }
-                        ICadGdtAnnotation gdt = viewInfo.FindPmiAnnotationById(JtUtil.asu(viewInstance.gdtTypes[k], entry.Key.componentId, pmiId));
+                        ICadGdtAnnotation gdt = viewInfo.FindPmiAnnotationById(JtUtil.PmiKey(viewInstance.gdtTypes[k], entry.Key.componentId, pmiId));
                         if (gdt == null)
                         {
                             logger.Log(LogLevel.Warning, "View " + viewInstance.view.Name + " shows PMI " + pmiId + ", which was not read");

@@ -55,7 +55,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 gdt.ActionId = actionId;
                 component.AddGdt(gdt);
                 gdtInfo.AddGdtId(gdt.Id, node, pmi.PmiType, pmi.Id);
-                viewInfo.AddGdt(JtUtil.asu(pmi.PmiType, ownerId, pmi.Id), gdt);
+                viewInfo.AddGdt(JtUtil.PmiKey(pmi.PmiType, ownerId, pmi.Id), gdt);
                 pmiIdToCadDocGdtMap[pmi.Id] = gdt;
                 foreach (JtkPMIAssociation association in pmi.Associations)
                 {

@@ -338,7 +338,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 if (!gdtIdString.StartsWith("("))
                 {
                     int gdtId = int.Parse(gdtIdString, System.Globalization.CultureInfo.InvariantCulture);
-                    string pid = JtUtil.asu(gdtTypes[k], componentId, gdtId);
+                    string pid = JtUtil.PmiKey(gdtTypes[k], componentId, gdtId);
                     ICadGdtAnnotation gdt = null;
                     pidToGdtMap.TryGetValue(pid, out gdt);
                     if (gdt != null)
