@@ -10,6 +10,6 @@ internal struct SPAIopEntityIter
 	{
 		// Destroys the instance through the IGES entity iterator's deleting destructor, so the
 		// pointer must address that native type.
-		Module1.STU_SPAIopIGESEntityIter__STU_SPAIopIGESEntityIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopIGESEntityIter__STU_SPAIopIGESEntityIter_delDtor(instance);
 	}
 }

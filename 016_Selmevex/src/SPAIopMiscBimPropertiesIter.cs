@@ -12,6 +12,6 @@ internal struct SPAIopMiscBimPropertiesIter
 	[SpecialName]
 	public unsafe static void ReleaseMiscBimProperties(SPAIopMiscBimPropertiesIter* instance)
 	{
-		Module1.STU_SPAIopMiscBimPropertiesIter__STU_SPAIopMiscBimPropertiesIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopMiscBimPropertiesIter__STU_SPAIopMiscBimPropertiesIter_delDtor(instance);
 	}
 }

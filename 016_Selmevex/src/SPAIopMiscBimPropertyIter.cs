@@ -13,6 +13,6 @@ internal struct SPAIopMiscBimPropertyIter
 	public unsafe static void ReleaseMiscBimProperty(SPAIopMiscBimPropertyIter* instance)
 	{
 		// Deleting destructor: the pointer is invalid afterwards and must not be released twice.
-		Module1.STU_SPAIopMiscBimPropertyIter__STU_SPAIopMiscBimPropertyIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopMiscBimPropertyIter__STU_SPAIopMiscBimPropertyIter_delDtor(instance);
 	}
 }

@@ -12,6 +12,6 @@ internal struct SPAIopMiscNoteParametersIter
 	[SpecialName]
 	public unsafe static void ReleaseMiscNoteParameters(SPAIopMiscNoteParametersIter* instance)
 	{
-		Module1.STU_SPAIopMiscNoteParametersIter__STU_SPAIopMiscNoteParametersIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopMiscNoteParametersIter__STU_SPAIopMiscNoteParametersIter_delDtor(instance);
 	}
 }

@@ -12,6 +12,6 @@ internal struct SPAIopMiscPropertyIter
 	[SpecialName]
 	public unsafe static void ReleaseMiscProperty(SPAIopMiscPropertyIter* instance)
 	{
-		Module1.STU_SPAIopMiscPropertyIter__STU_SPAIopMiscPropertyIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopMiscPropertyIter__STU_SPAIopMiscPropertyIter_delDtor(instance);
 	}
 }

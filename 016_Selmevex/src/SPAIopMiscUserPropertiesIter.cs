@@ -12,6 +12,6 @@ internal struct SPAIopMiscUserPropertiesIter
 	[SpecialName]
 	public unsafe static void ReleaseMiscUserProperties(SPAIopMiscUserPropertiesIter* instance)
 	{
-		Module1.STU_SPAIopMiscUserPropertiesIter__STU_SPAIopMiscUserPropertiesIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopMiscUserPropertiesIter__STU_SPAIopMiscUserPropertiesIter_delDtor(instance);
 	}
 }

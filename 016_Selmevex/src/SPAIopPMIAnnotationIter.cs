@@ -11,6 +11,6 @@ internal struct SPAIopPMIAnnotationIter
 	[SpecialName]
 	public unsafe static void ReleasePMIAnnotation(SPAIopPMIAnnotationIter* instance)
 	{
-		Module1.STU_SPAIopPMIAnnotationIter__STU_SPAIopPMIAnnotationIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMIAnnotationIter__STU_SPAIopPMIAnnotationIter_delDtor(instance);
 	}
 }

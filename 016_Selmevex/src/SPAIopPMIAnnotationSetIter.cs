@@ -12,6 +12,6 @@ internal struct SPAIopPMIAnnotationSetIter
 	[SpecialName]
 	public unsafe static void ReleasePMIAnnotationSet(SPAIopPMIAnnotationSetIter* instance)
 	{
-		Module1.STU_SPAIopPMIAnnotationSetIter__STU_SPAIopPMIAnnotationSetIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMIAnnotationSetIter__STU_SPAIopPMIAnnotationSetIter_delDtor(instance);
 	}
 }

@@ -12,6 +12,6 @@ internal struct SPAIopPMIAnnotationViewIter
 	[SpecialName]
 	public unsafe static void ReleasePMIAnnotationView(SPAIopPMIAnnotationViewIter* instance)
 	{
-		Module1.STU_SPAIopPMIAnnotationViewIter__STU_SPAIopPMIAnnotationViewIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMIAnnotationViewIter__STU_SPAIopPMIAnnotationViewIter_delDtor(instance);
 	}
 }

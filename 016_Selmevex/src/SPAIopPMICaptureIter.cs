@@ -11,6 +11,6 @@ internal struct SPAIopPMICaptureIter
 	[SpecialName]
 	public unsafe static void ReleasePMICapture(SPAIopPMICaptureIter* instance)
 	{
-		Module1.STU_SPAIopPMICaptureIter__STU_SPAIopPMICaptureIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMICaptureIter__STU_SPAIopPMICaptureIter_delDtor(instance);
 	}
 }

@@ -12,6 +12,6 @@ internal struct SPAIopPMIDatumRefIter
 	[SpecialName]
 	public unsafe static void ReleasePMIDatumRef(SPAIopPMIDatumRefIter* instance)
 	{
-		Module1.STU_SPAIopPMIDatumRefIter__STU_SPAIopPMIDatumRefIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMIDatumRefIter__STU_SPAIopPMIDatumRefIter_delDtor(instance);
 	}
 }

@@ -12,6 +12,6 @@ internal struct SPAIopPMIDatumTargetIter
 	[SpecialName]
 	public unsafe static void ReleasePMIDatumTarget(SPAIopPMIDatumTargetIter* instance)
 	{
-		Module1.STU_SPAIopPMIDatumTargetIter__STU_SPAIopPMIDatumTargetIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMIDatumTargetIter__STU_SPAIopPMIDatumTargetIter_delDtor(instance);
 	}
 }

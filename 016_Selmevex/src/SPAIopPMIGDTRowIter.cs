@@ -11,6 +11,6 @@ internal struct SPAIopPMIGDTRowIter
 	[SpecialName]
 	public unsafe static void ReleasePMIGDTRow(SPAIopPMIGDTRowIter* instance)
 	{
-		Module1.STU_SPAIopPMIGDTRowIter__STU_SPAIopPMIGDTRowIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMIGDTRowIter__STU_SPAIopPMIGDTRowIter_delDtor(instance);
 	}
 }

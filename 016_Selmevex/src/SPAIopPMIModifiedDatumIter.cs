@@ -12,6 +12,6 @@ internal struct SPAIopPMIModifiedDatumIter
 	[SpecialName]
 	public unsafe static void ReleasePMIModifiedDatum(SPAIopPMIModifiedDatumIter* instance)
 	{
-		Module1.STU_SPAIopPMIModifiedDatumIter__STU_SPAIopPMIModifiedDatumIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMIModifiedDatumIter__STU_SPAIopPMIModifiedDatumIter_delDtor(instance);
 	}
 }

@@ -12,6 +12,6 @@ internal struct SPAIopPMINoteTextIter
 	[SpecialName]
 	public unsafe static void ReleasePMINoteText(SPAIopPMINoteTextIter* instance)
 	{
-		Module1.STU_SPAIopPMINoteTextIter__STU_SPAIopPMINoteTextIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMINoteTextIter__STU_SPAIopPMINoteTextIter_delDtor(instance);
 	}
 }

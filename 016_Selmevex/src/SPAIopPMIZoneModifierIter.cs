@@ -12,6 +12,6 @@ internal struct SPAIopPMIZoneModifierIter
 	[SpecialName]
 	public unsafe static void ReleasePMIZoneModifier(SPAIopPMIZoneModifierIter* instance)
 	{
-		Module1.STU_SPAIopPMIZoneModifierIter__STU_SPAIopPMIZoneModifierIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopPMIZoneModifierIter__STU_SPAIopPMIZoneModifierIter_delDtor(instance);
 	}
 }

@@ -11,6 +11,6 @@ internal struct SPAIopVisuCaptureIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuCapture(SPAIopVisuCaptureIter* instance)
 	{
-		Module1.STU_SPAIopVisuCaptureIter__STU_SPAIopVisuCaptureIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuCaptureIter__STU_SPAIopVisuCaptureIter_delDtor(instance);
 	}
 }

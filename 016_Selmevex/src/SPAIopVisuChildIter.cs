@@ -11,6 +11,6 @@ internal struct SPAIopVisuChildIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuChild(SPAIopVisuChildIter* instance)
 	{
-		Module1.STU_SPAIopVisuChildIter__STU_SPAIopVisuChildIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuChildIter__STU_SPAIopVisuChildIter_delDtor(instance);
 	}
 }

@@ -11,6 +11,6 @@ internal struct SPAIopVisuEdgeIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuEdge(SPAIopVisuEdgeIter* instance)
 	{
-		Module1.STU_SPAIopVisuEdgeIter__STU_SPAIopVisuEdgeIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuEdgeIter__STU_SPAIopVisuEdgeIter_delDtor(instance);
 	}
 }

@@ -11,6 +11,6 @@ internal struct SPAIopVisuFaceIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuFace(SPAIopVisuFaceIter* instance)
 	{
-		Module1.STU_SPAIopVisuFaceIter__STU_SPAIopVisuFaceIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuFaceIter__STU_SPAIopVisuFaceIter_delDtor(instance);
 	}
 }

@@ -11,6 +11,6 @@ internal struct SPAIopVisuIDIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuId(SPAIopVisuIDIter* instance)
 	{
-		Module1.STU_SPAIopVisuIDIter__STU_SPAIopVisuIDIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuIDIter__STU_SPAIopVisuIDIter_delDtor(instance);
 	}
 }

@@ -12,6 +12,6 @@ internal struct SPAIopVisuPSReferenceIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuPSReference(SPAIopVisuPSReferenceIter* instance)
 	{
-		Module1.STU_SPAIopVisuPSReferenceIter__STU_SPAIopVisuPSReferenceIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuPSReferenceIter__STU_SPAIopVisuPSReferenceIter_delDtor(instance);
 	}
 }

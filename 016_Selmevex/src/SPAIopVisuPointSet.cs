@@ -11,6 +11,6 @@ internal struct SPAIopVisuPointSet
 	[SpecialName]
 	public unsafe static void ReleaseVisuPointSet(SPAIopVisuPointSet* instance)
 	{
-		Module1.STU_SPAIopVisuPointSet__STU_SPAIopVisuPointSet_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuPointSet__STU_SPAIopVisuPointSet_delDtor(instance);
 	}
 }

@@ -11,6 +11,6 @@ internal struct SPAIopVisuPointsIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuPoints(SPAIopVisuPointsIter* instance)
 	{
-		Module1.STU_SPAIopVisuPointsIter__STU_SPAIopVisuPointsIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuPointsIter__STU_SPAIopVisuPointsIter_delDtor(instance);
 	}
 }

@@ -11,6 +11,6 @@ internal struct SPAIopVisuPolygonIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuPolygon(SPAIopVisuPolygonIter* instance)
 	{
-		Module1.STU_SPAIopVisuPolygonIter__STU_SPAIopVisuPolygonIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuPolygonIter__STU_SPAIopVisuPolygonIter_delDtor(instance);
 	}
 }

@@ -11,6 +11,6 @@ internal struct SPAIopVisuTextIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuText(SPAIopVisuTextIter* instance)
 	{
-		Module1.STU_SPAIopVisuTextIter__STU_SPAIopVisuTextIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuTextIter__STU_SPAIopVisuTextIter_delDtor(instance);
 	}
 }

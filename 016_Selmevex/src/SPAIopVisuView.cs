@@ -11,6 +11,6 @@ internal struct SPAIopVisuView
 	[SpecialName]
 	public unsafe static void ReleaseVisuView(SPAIopVisuView* instance)
 	{
-		Module1.STU_SPAIopVisuView__STU_SPAIopVisuView_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuView__STU_SPAIopVisuView_delDtor(instance);
 	}
 }

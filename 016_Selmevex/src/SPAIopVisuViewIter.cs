@@ -11,6 +11,6 @@ internal struct SPAIopVisuViewIter
 	[SpecialName]
 	public unsafe static void ReleaseVisuViewIter(SPAIopVisuViewIter* instance)
 	{
-		Module1.STU_SPAIopVisuViewIter__STU_SPAIopVisuViewIter_delDtor(instance);
+		GraphicalInteropUtil.STU_SPAIopVisuViewIter__STU_SPAIopVisuViewIter_delDtor(instance);
 	}
 }

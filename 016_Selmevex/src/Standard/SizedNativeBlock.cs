@@ -19,7 +19,7 @@ namespace Standard
 			// A null destination is ignored; the source is passed through unchecked.
 			if (destination != null)
 			{
-				Module1.bfw(destination, source);
+				GraphicalInteropUtil.bfw(destination, source);
 			}
 		}
 	}

@@ -682,7 +682,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         private string OriginalViewType(INamedView view)
         {
             // Views with no imported type attribute count as "Unknown", never as "View".
-            var catiaTag = Module1.GetImportedAttribute("Spec Tree Node Type", view);
+            var catiaTag = GraphicalInteropUtil.GetImportedAttribute("Spec Tree Node Type", view);
             if (catiaTag != null)
             {
                 GC.KeepAlive(this);
@@ -697,7 +697,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 bool isChild = IsInstanceAChildOfComponent(instance, component);
                 
-                bool isConstructionGeo = (instance.ReferencedPart != null) && Module1.GetImportedBool("isConstructionGeometry", instance.ReferencedPart);
+                bool isConstructionGeo = (instance.ReferencedPart != null) && GraphicalInteropUtil.GetImportedBool("isConstructionGeometry", instance.ReferencedPart);
 
                 if ((isChild && skipChildren) || isConstructionGeo)
                 {
@@ -959,8 +959,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         private void FixUpViewGeometry(INamedView view, BBox modelBoundingBox)
         {
-            bool validView = Module1.IsUsableVector(view.ViewDirection);
-            bool validUp = Module1.IsUsableVector(view.UpVector);
+            bool validView = GraphicalInteropUtil.IsUsableVector(view.ViewDirection);
+            bool validUp = GraphicalInteropUtil.IsUsableVector(view.UpVector);
             if (validView)
             {
                 if (validUp)
@@ -974,7 +974,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     // A replacement up vector is tried before falling back to the default camera,
                     // so the original view direction is kept when possible.
                     view.UpVector = view.ViewDirection.AnyOrthogonalVector();
-                    validUp = Module1.IsUsableVector(view.UpVector);
+                    validUp = GraphicalInteropUtil.IsUsableVector(view.UpVector);
                 }
             }
             // A fit is needed when the camera was bad, the window size is negative, or the view's
@@ -991,7 +991,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // One bad normal is enough to drop every clipping plane of the view.
             foreach (var plane in view.ClippingPlanes)
             {
-                if (!Module1.IsUsableVector(plane.NormalVector))
+                if (!GraphicalInteropUtil.IsUsableVector(plane.NormalVector))
                 {
                     detectedBadClippingData = true;
                 }
@@ -1095,8 +1095,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             var additionalFps = new List<ICoreFingerprint>();
 
             // Don't do this if the view specifies bodies and geometry explicitly.
-            bool manageBodies = Module1.GetImportedBool("ManageBodies", view);
-            bool manageGeo = Module1.GetImportedBool("ManageGeo", view);
+            bool manageBodies = GraphicalInteropUtil.GetImportedBool("ManageBodies", view);
+            bool manageGeo = GraphicalInteropUtil.GetImportedBool("ManageGeo", view);
             // Views that manage bodies or geometry themselves keep their own list; otherwise every
             // visible non-construction instance is added.
             if (!manageBodies && !manageGeo)
@@ -2218,7 +2218,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         [return: MarshalAs(UnmanagedType.U1)]
         private bool EntityIsA(ICadEntity entity, string type)
         {
-            var catiaType = Module1.GetImportedAttribute("Spec Tree Node Type", entity);
+            var catiaType = GraphicalInteropUtil.GetImportedAttribute("Spec Tree Node Type", entity);
             if (catiaType != null && (string)catiaType == type)
             {
                 return true;

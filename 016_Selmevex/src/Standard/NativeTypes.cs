@@ -273,7 +273,7 @@ namespace Standard
 		{
 			if (node != null)
 			{
-				Module1.LinkNodes(node, next);
+				GraphicalInteropUtil.LinkNodes(node, next);
 			}
 		}
 	}

@@ -8,7 +8,7 @@ using System.Security.Principal;
 
 using CadNavigator;
 
-partial class Module1
+partial class GraphicalInteropUtil
 
 {
 
@@ -886,4 +886,4 @@ switch(iValueType)
 return "Unknown";
 }
 
-} //Module1
+} //GraphicalInteropUtil

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
 
-internal partial class Module1
+internal partial class GraphicalInteropUtil
 {
 	/// <summary>
 	/// Maps a dimension subtype to a display name; any value not listed, including values added to
