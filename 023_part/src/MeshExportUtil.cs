@@ -2,7 +2,7 @@ using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Primitives.Mesh;
 using Selmevex.Core.Framework.Utility.Math;
 
-internal class Module1
+internal class MeshExportUtil
 {
   internal static Color4f GetFaceColor(ICadPart cadPart, ITriStripFace face) => !face.HasColorAttribute ? cadPart.DefaultColor : face.Color;
 
