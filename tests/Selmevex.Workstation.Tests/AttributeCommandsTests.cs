@@ -118,7 +118,7 @@ namespace Selmevex.Workstation.Tests
                     {
                         ApplicableObjectTypeId = typeData.Key,
                         Fingerprint = entity.Fingerprint,
-                        Settings = (ISetAttributesData)((ICloneable)typeData.Value).Clone()
+                        Settings = (ISetAttributesData)typeData.Value.Clone()
                     };
                     Assert.True(refresh.ModifyAndRegenerateWithoutCheckingForMatchingCommandArg(args, null, EStickerType.None, ECadCommandType.ChangeAttributesOnEntity, pump.Recipe).Success);
                 }

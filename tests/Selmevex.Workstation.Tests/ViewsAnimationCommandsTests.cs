@@ -65,7 +65,7 @@ namespace Selmevex.Workstation.Tests
             pump.ViewSelection.IsViewDirty = true;
             Assert.True(container.ExecuteCommand("Trans_UpdateView"));
             var captured = pump.Product.GetViewById(overview.ViewId);
-            Assert.Equal(30f, ((ICameraSettings)captured).FieldOfView);
+            Assert.Equal(30f, captured.FieldOfView);
             Assert.True(captured.EntitiesToShowCount > 0);
             Assert.False(pump.ViewSelection.IsViewDirty);
         }

@@ -89,7 +89,7 @@ namespace Selmevex.Core.Framework.Documents
                     id = new CoreEntityId(EntityType.Occurrence, occurrence.Id, none, BreadcrumbOf(occurrence));
                     break;
                 case ICadGdtOccurrence gdtOccurrence:
-                    id = new CoreEntityId(EntityType.GdtAnnotation, gdtOccurrence.Gdt.Id, none, BreadcrumbOf(gdtOccurrence.Parent as ICadComponentOccurrence));
+                    id = new CoreEntityId(EntityType.GdtAnnotation, gdtOccurrence.Gdt.Id, none, BreadcrumbOf(gdtOccurrence.Parent));
                     break;
                 case ICadSupplementalGeometryOccurrence geometryOccurrence:
                     id = new CoreEntityId(EntityType.SupplementalGeometry, geometryOccurrence.SupplementalGeometry.Id, none, BreadcrumbOf(ParentOf(entity)));
@@ -130,7 +130,7 @@ namespace Selmevex.Core.Framework.Documents
 
         private static ICadComponentOccurrence ParentOf(ICadEntity childOccurrence)
         {
-            return (childOccurrence as ICadOccurrence)?.Parent as ICadComponentOccurrence;
+            return (childOccurrence as ICadOccurrence)?.Parent;
         }
 
         private static IEnumerable<int> BreadcrumbOf(ICadComponentOccurrence occurrence)

@@ -219,12 +219,12 @@ namespace Selmevex.Core.Framework.Utility
             var current = occurrence;
             while (current != null)
             {
-                var found = product.FindOccurrenceByFingerprint(current.Fingerprint) as ICadComponentOccurrence;
+                var found = product.FindOccurrenceByFingerprint(current.Fingerprint);
                 if (found != null)
                 {
                     return found;
                 }
-                current = current.Parent as ICadComponentOccurrence;
+                current = current.Parent;
             }
             return null;
         }

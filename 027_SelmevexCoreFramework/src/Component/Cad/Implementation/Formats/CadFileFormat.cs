@@ -285,7 +285,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 errorMessage = result.ErrorMessage;
                 return null;
             }
-            return cadDocument as IDocument;
+            return cadDocument;
         }
 
         public virtual bool SaveDocument(object document, IDataConnector dataConnector, ProgressTracker progressTracker)
