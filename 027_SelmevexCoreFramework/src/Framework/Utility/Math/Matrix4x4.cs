@@ -418,14 +418,13 @@ namespace Selmevex.Core.Framework.Utility.Math
 
             norm = System.Math.Sqrt(norm);
             double x = q[0] / norm, y = q[1] / norm, z = q[2] / norm, w = q[3] / norm;
-            var result = new Matrix4x4(new[]
+            return new Matrix4x4(new[]
             {
                 1 - 2 * (y * y + z * z), 2 * (x * y + z * w), 2 * (x * z - y * w), 0,
                 2 * (x * y - z * w), 1 - 2 * (x * x + z * z), 2 * (y * z + x * w), 0,
                 2 * (x * z + y * w), 2 * (y * z - x * w), 1 - 2 * (x * x + y * y), 0,
                 a.M41 + (b.M41 - a.M41) * t, a.M42 + (b.M42 - a.M42) * t, a.M43 + (b.M43 - a.M43) * t, 1
             });
-            return result;
         }
 
         /// <summary>The rotation of a row-vector transform as a unit quaternion (x, y, z, w).</summary>
