@@ -302,7 +302,7 @@ namespace DevExpress.XtraGrid.Views.Grid
             foreach (var column in Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex))
             {
                 DataGridViewColumn gridColumn = column.ColumnEdit is RepositoryItemCheckEdit
-                    ? (DataGridViewColumn)new DataGridViewCheckBoxColumn()
+                    ? new DataGridViewCheckBoxColumn()
                     : new DataGridViewTextBoxColumn();
                 gridColumn.Name = column.Name ?? column.FieldName;
                 gridColumn.HeaderText = column.Caption;

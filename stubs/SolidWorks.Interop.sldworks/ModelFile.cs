@@ -66,7 +66,7 @@ namespace SolidWorks.Interop.sldworks
             string path = Path.GetFullPath(fileName);
             string kind = (string)root.Attribute("kind") ?? "part";
             SwDocument document = kind == "assembly" ? new SwAssemblyDocument(path)
-                : kind == "drawing" ? (SwDocument)new SwDrawingDocument(path)
+                : kind == "drawing" ? new SwDrawingDocument(path)
                 : new SwPartDocument(path);
             application.Register(document);
             document.ModelViews.Add(new SwModelView(document));

@@ -37,7 +37,7 @@ namespace Selmevex.Core.Framework.DynamicObjectModel
         /// What tells the object apart within its type: the entity id (an int), or the ids of the
         /// breadcrumb path (an int array).
         /// </summary>
-        public object IdentifyingObject => isPath ? (object)path.ToArray() : path[0];
+        public object IdentifyingObject => isPath ? path.ToArray() : path[0];
 
         public bool Equals(DynamicObjectId other)
         {

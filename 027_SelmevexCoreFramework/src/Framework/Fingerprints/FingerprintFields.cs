@@ -204,13 +204,13 @@ namespace Selmevex.Core.Framework.Fingerprints
         public int? GetNullableInt(string name)
         {
             string value = GetString(name);
-            return value == null ? (int?)null : int.Parse(value, CultureInfo.InvariantCulture);
+            return value == null ? null : int.Parse(value, CultureInfo.InvariantCulture);
         }
 
         public uint? GetNullableUInt(string name)
         {
             string value = GetString(name);
-            return value == null ? (uint?)null : uint.Parse(value, CultureInfo.InvariantCulture);
+            return value == null ? null : uint.Parse(value, CultureInfo.InvariantCulture);
         }
 
         public bool GetBool(string name)

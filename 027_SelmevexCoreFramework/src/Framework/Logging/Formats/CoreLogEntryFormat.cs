@@ -53,7 +53,7 @@ namespace Selmevex.Core.Framework.Logging.Formats
             var parameters = new Hashtable
             {
                 { "@log_entry_pk", entry.Id },
-                { "@run_fk", entry.RunId == Guid.Empty ? (object)null : entry.RunId },
+                { "@run_fk", entry.RunId == Guid.Empty ? null : entry.RunId },
                 { "@entry_time", entry.Time },
                 { "@level", (int)entry.Level },
                 { "@application", entry.Application },

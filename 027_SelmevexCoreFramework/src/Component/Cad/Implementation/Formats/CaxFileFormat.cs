@@ -37,7 +37,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         public override IDocument RetrieveDocument(IDataConnector dataConnector, out string errorMessage)
         {
             var recipe = new CadScriptDocument();
-            return XmlDocumentFile.Read(dataConnector, recipe, PerformMinimalRead ? reader => new CaxXmlImportExportReader(reader) : (System.Func<XmlReader, XmlReader>)null, out errorMessage)
+            return XmlDocumentFile.Read(dataConnector, recipe, PerformMinimalRead ? reader => new CaxXmlImportExportReader(reader) : null, out errorMessage)
                 ? recipe
                 : null;
         }

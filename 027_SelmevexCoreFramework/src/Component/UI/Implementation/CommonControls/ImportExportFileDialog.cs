@@ -95,7 +95,7 @@ namespace Selmevex.Core.Component.UI.Implementation.CommonControls
                 InitializeFilterIndex(null);
             }
             var opening = Direction == FileDirection.Import || Direction == FileDirection.Open;
-            FileDialog dialog = opening ? (FileDialog)new OpenFileDialog { Multiselect = MultiSelect, CheckFileExists = true } : new SaveFileDialog { OverwritePrompt = true };
+            FileDialog dialog = opening ? new OpenFileDialog { Multiselect = MultiSelect, CheckFileExists = true } : new SaveFileDialog { OverwritePrompt = true };
             using (dialog)
             {
                 dialog.Filter = FileNameFilter ?? string.Empty;
