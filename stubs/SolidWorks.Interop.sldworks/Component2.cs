@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks
 {
@@ -143,7 +144,7 @@ namespace SolidWorks.Interop.sldworks
         public object GetBodies3(int bodyType, out object bodiesInfo)
         {
             var part = GetModelDoc2() as SwPartDocument;
-            var bodies = part?.Bodies.Where(b => bodyType == -1 || b.BodyType == bodyType).Cast<object>().ToArray();
+            var bodies = part?.Bodies.Where(b => bodyType == (int)swBodyType_e.swAllBodies || b.BodyType == bodyType).Cast<object>().ToArray();
             if (bodies == null || bodies.Length == 0)
             {
                 bodiesInfo = null;

@@ -28,6 +28,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
+using SolidWorks.Interop.swconst;
 using SolidWorks.Interop.swdimxpert;
 
 namespace SolidWorks.Interop.sldworks
@@ -37,13 +38,17 @@ namespace SolidWorks.Interop.sldworks
     {
         private static readonly Dictionary<string, int> annotationTypes = new Dictionary<string, int>
         {
-            { "thread", 1 }, { "datum", 2 }, { "datum-target", 3 }, { "dimension", 4 }, { "gtol", 5 }, { "note", 6 },
-            { "finish", 7 }, { "weld", 8 }, { "table", 14 }
+            { "thread", (int)swAnnotationType_e.swCThread }, { "datum", (int)swAnnotationType_e.swDatumTag },
+            { "datum-target", (int)swAnnotationType_e.swDatumTargetSym }, { "dimension", (int)swAnnotationType_e.swDisplayDimension },
+            { "gtol", (int)swAnnotationType_e.swGTol }, { "note", (int)swAnnotationType_e.swNote }, { "finish", (int)swAnnotationType_e.swSFSymbol },
+            { "weld", (int)swAnnotationType_e.swWeldSymbol }, { "table", (int)swAnnotationType_e.swTableAnnotation }
         };
 
         private static readonly Dictionary<string, int> propertyTypes = new Dictionary<string, int>
         {
-            { "text", 30 }, { "number", 3 }, { "double", 5 }, { "yesno", 11 }, { "date", 64 }
+            { "text", (int)swCustomInfoType_e.swCustomInfoText }, { "number", (int)swCustomInfoType_e.swCustomInfoNumber },
+            { "double", (int)swCustomInfoType_e.swCustomInfoDouble }, { "yesno", (int)swCustomInfoType_e.swCustomInfoYesOrNo },
+            { "date", (int)swCustomInfoType_e.swCustomInfoDate }
         };
 
         /// <summary>Reads a document file, registering it (and the documents its components place) with the application.</summary>
@@ -212,7 +217,7 @@ namespace SolidWorks.Interop.sldworks
             var body = new SwBody
             {
                 Name = (string)b.Attribute("name") ?? "Body" + (part.Bodies.Count + 1),
-                BodyType = (string)b.Attribute("type") == "sheet" ? 1 : 0,
+                BodyType = (string)b.Attribute("type") == "sheet" ? (int)swBodyType_e.swSheetBody : (int)swBodyType_e.swSolidBody,
                 MaterialPropertyValues2 = Colour((string)b.Attribute("colour"))
             };
             foreach (var f in b.Elements("face"))

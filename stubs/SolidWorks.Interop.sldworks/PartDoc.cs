@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks
 {
@@ -40,7 +41,7 @@ namespace SolidWorks.Interop.sldworks
 
         public object GetBodies2(int bodyType, bool bVisibleOnly)
         {
-            var bodies = Bodies.Where(b => (bodyType == -1 || b.BodyType == bodyType) && (!bVisibleOnly || b.Visible))
+            var bodies = Bodies.Where(b => (bodyType == (int)swBodyType_e.swAllBodies || b.BodyType == bodyType) && (!bVisibleOnly || b.Visible))
                                .Cast<object>().ToArray();
             return bodies.Length == 0 ? null : bodies;
         }
@@ -80,7 +81,7 @@ namespace SolidWorks.Interop.sldworks
             var body = source.CopyInto(this);
             body.BodyType = bodyType;
             Bodies.Add(body);
-            var feature = new SwFeature(bodyType == 0 ? "Imported" : "SurfaceImported", "Imported" + Bodies.Count) { Document = this };
+            var feature = new SwFeature(bodyType == (int)swBodyType_e.swSolidBody ? "Imported" : "SurfaceImported", "Imported" + Bodies.Count) { Document = this };
             feature.Faces.AddRange(body.Faces);
             foreach (var face in body.Faces)
             {

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PkKernel;
+using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.sldworks
 {
@@ -34,7 +35,7 @@ namespace SolidWorks.Interop.sldworks
                 foreach (var body in part.Bodies.Where(b => b.Faces.Count > 0))
                 {
                     var loops = body.Faces.Select(f => f.Outer.ToArray()).ToList();
-                    int status = PK.BODY_create(body.BodyType == 0 ? PkBodyType.Solid : PkBodyType.Sheet, loops, out int tag);
+                    int status = PK.BODY_create(body.BodyType == (int)swBodyType_e.swSolidBody ? PkBodyType.Solid : PkBodyType.Sheet, loops, out int tag);
                     if (status != PK.NoErrors)
                     {
                         return status;
