@@ -1,5 +1,5 @@
 // Stand-in for the vendor utility library's cell appearance (DevExpress.Utils.AppearanceObject and
-// its options); only the members the Windows Forms controls of 018 call.
+// its options); only the members the Windows Forms controls of Selmevex.Core.Component.UI.Implementation.CommonControls call.
 using System.Drawing;
 using System.Drawing.Drawing2D;
 

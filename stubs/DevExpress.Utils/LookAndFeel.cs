@@ -1,5 +1,5 @@
 // Stand-in for the vendor utility library's look-and-feel settings (DevExpress.LookAndFeel); only
-// the members the designer code of 018 sets. Painting here always uses the plain system style.
+// the members the designer code of Selmevex.Core.Component.UI.Implementation.CommonControls sets. Painting here always uses the plain system style.
 namespace DevExpress.LookAndFeel
 {
     public enum LookAndFeelStyle

@@ -1,6 +1,6 @@
 // Stand-in for the vendor editors library's repository items (DevExpress.XtraEditors.Repository):
 // editor settings that grids, trees and property grids hand to their cells. Only the members the
-// Windows Forms controls of 018 call.
+// Windows Forms controls of Selmevex.Core.Component.UI.Implementation.CommonControls call.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

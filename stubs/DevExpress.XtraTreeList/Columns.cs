@@ -1,5 +1,5 @@
 // Stand-in for the vendor tree list's columns (DevExpress.XtraTreeList.Columns); only the members
-// the Windows Forms controls of 018 call.
+// the Windows Forms controls of Selmevex.Core.Component.UI.Implementation.CommonControls call.
 using System.Collections.Generic;
 using System.Drawing;
 using DevExpress.Utils;

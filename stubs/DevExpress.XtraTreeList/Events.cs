@@ -1,5 +1,5 @@
 // Stand-in for the vendor tree list's event arguments and enumerations (DevExpress.XtraTreeList);
-// only the members the Windows Forms controls of 018 call.
+// only the members the Windows Forms controls of Selmevex.Core.Component.UI.Implementation.CommonControls call.
 using System;
 using System.Drawing;
 using DevExpress.Utils;

@@ -1,5 +1,5 @@
 // Stand-in for the vendor tree list's nodes (DevExpress.XtraTreeList.Nodes); only the members the
-// Windows Forms controls of 018 call.
+// Windows Forms controls of Selmevex.Core.Component.UI.Implementation.CommonControls call.
 using System.Collections.Generic;
 
 namespace DevExpress.XtraTreeList.Nodes

@@ -1,7 +1,7 @@
 // Stand-in for the vendor tree list control (DevExpress.XtraTreeList.TreeList): a data-bound tree
 // with columns that paints itself as a plain Windows Forms control. Records of DataSource become
 // nodes by their ID and ParentID fields; a record whose parent is RootValue or missing is a root.
-// Only the members the Windows Forms controls of 018 call.
+// Only the members the Windows Forms controls of Selmevex.Core.Component.UI.Implementation.CommonControls call.
 using System;
 using System.Collections;
 using System.Collections.Generic;

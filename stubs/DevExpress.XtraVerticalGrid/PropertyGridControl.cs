@@ -1,7 +1,7 @@
 // Stand-in for the vendor property grid (DevExpress.XtraVerticalGrid.PropertyGridControl): the
 // plain Windows Forms property grid, raising the focused-row event over its grid items. The plain
 // grid picks its own cell editors (it masks password properties itself), so the editor settings
-// (CustomRecordCellEdit, DefaultEditors) are taken and not used. Only the members 018 calls.
+// (CustomRecordCellEdit, DefaultEditors) are taken and not used. Only the members Selmevex.Core.Component.UI.Implementation.CommonControls calls.
 using System.ComponentModel;
 using System.Windows.Forms;
 using DevExpress.LookAndFeel;

@@ -1,5 +1,5 @@
 // Stand-in for the vendor vertical grid's rows and events (DevExpress.XtraVerticalGrid.Rows,
-// .Events); only the members the property grid control of 018 calls.
+// .Events); only the members the property grid control of Selmevex.Core.Component.UI.Implementation.CommonControls calls.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,5 +1,5 @@
 // Stand-in for the NX host program's launcher (run_managed.exe) running the NX translator. It is
-// started by the NX advanced format (005) as
+// started by the NX advanced format (NXAdvancedFormat) as
 //   run_managed.exe "<translator exe>" -i <part file> -o <JT folder> -p <NX base> -pid <format pid> -version <v> -debugFileName <f>
 // and writes <JT folder>/<part name>.jt, then calls the format's service back over the named pipe
 // net.pipe://localhost/NXAdvanced/<pid>/CoreNXOpenTranslatorService.

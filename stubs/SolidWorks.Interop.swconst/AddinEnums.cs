@@ -1,4 +1,4 @@
-// Stand-in for the CAD system's API constants: the enumerations the add-in (017) uses: messages to
+// Stand-in for the CAD system's API constants: the enumerations the add-in (Selmevex.Core.Solidworks.Addin) uses: messages to
 // the user, the command manager, property-manager pages, saving and activation.
 using System;
 

@@ -1,4 +1,4 @@
-// Stand-in for the CAD system's API constants: the enumerations the translator (004) uses, with the
+// Stand-in for the CAD system's API constants: the enumerations the translator (CoreSWTranslator) uses, with the
 // values the code compares as plain numbers kept where it does so (table and annotation types).
 namespace SolidWorks.Interop.swconst
 {

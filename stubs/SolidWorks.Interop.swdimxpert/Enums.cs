@@ -1,4 +1,4 @@
-// Stand-in for the enumerations of the CAD system's DimXpert API that the translator (004) uses.
+// Stand-in for the enumerations of the CAD system's DimXpert API that the translator (CoreSWTranslator) uses.
 namespace SolidWorks.Interop.swdimxpert
 {
     /// <summary>Values of swDimXpertAnnotationType_e.</summary>

@@ -10,7 +10,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// Runs the PDF helper's start as 015's Fields route and 019's ProcessTool start it, with the
+    /// Runs the PDF helper's start as CoreServiceAPI's Fields route and Selmevex.Core.Server.Automation's ProcessTool start it, with the
     /// daemon's endpoint played by <see cref="DaemonRecorder"/>.
     /// </summary>
     [Collection(PdfCollection.Name)]

@@ -12,8 +12,8 @@ using Xunit;
 namespace Selmevex.SolidWorks.Tests
 {
     /// <summary>
-    /// The import of the CAD system's files. The format (008) normally starts the translator
-    /// (004) as a process that calls back over a named pipe, which does not run under Mono here;
+    /// The import of the CAD system's files. The format (SolidWorksAdvancedFileFormat) normally starts the translator
+    /// (CoreSWTranslator) as a process that calls back over a named pipe, which does not run under Mono here;
     /// these tests start behind the format's read licence check and do the translator's part in
     /// process: the translator's settings as its Main sets them from the arguments the format
     /// passes, with the format itself as the translator's service.

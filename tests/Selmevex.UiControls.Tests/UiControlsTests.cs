@@ -18,7 +18,7 @@ using Xunit;
 namespace Selmevex.UiControls.Tests
 {
     /// <summary>
-    /// 018's Windows Forms controls built (not shown) on the pump of examples/pump.cgx.
+    /// Selmevex.Core.Component.UI.Implementation.CommonControls's Windows Forms controls built (not shown) on the pump of examples/pump.cgx.
     /// </summary>
     [Collection("X display")]
     public class UiControlsTests

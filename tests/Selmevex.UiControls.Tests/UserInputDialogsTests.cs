@@ -12,7 +12,7 @@ using Xunit;
 namespace Selmevex.UiControls.Tests
 {
     /// <summary>
-    /// 020's entity picker and the workstation's Windows Forms dialogs, shown modally on the
+    /// Selmevex.Core.Workstation's entity picker and the workstation's Windows Forms dialogs, shown modally on the
     /// virtual display and answered as a user would. CadTransformerUserInputService itself holds
     /// the WPF MainWindow and does not load under Mono, so its dialogs are set up and read back
     /// here as its behaviours do.

@@ -6,7 +6,7 @@ using Xunit;
 namespace Selmevex.WebServices.Tests
 {
     /// <summary>
-    /// The SOAP automation service (025) as the server runs it.
+    /// The SOAP automation service (AutomationServiceInterface) as the server runs it.
     /// </summary>
     [Collection(WebServerCollection.Name)]
     public class AutomationSoapTests

@@ -74,7 +74,7 @@ namespace Selmevex.WebServices.Tests
             Assert.Equal(refusal, Read(web.Client.DeleteAsync("coreservice/api/Watermark?pdfLocation=/tmp/a.pdf").Result));
             Assert.Equal(refusal, Get("coreservice/api/Fields?pdfLocation=/tmp/a.pdf", HttpStatusCode.InternalServerError));
 
-            // 012 hands the PDF request on to /coreservice/api/pdf and returns its answer as a SOAP fault.
+            // CadTransformerServiceInterface hands the PDF request on to /coreservice/api/pdf and returns its answer as a SOAP fault.
             XNamespace ns = "http://selmevex.com/webservices/core";
             XElement fault = web.SoapTo("CadTransformer/CadTransformerServiceInterface.asmx", ns, "GeneratePdf",
                 new XElement(ns + "serviceInputParameters", new XElement(ns + "RecipeId", Guid.NewGuid()), new XElement(ns + "CadFileLocation", "/tmp/pump.cgx")));
