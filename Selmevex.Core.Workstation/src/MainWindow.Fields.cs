@@ -136,7 +136,7 @@ namespace Selmevex.Core.Workstation
             _selectImageList.Images.SetKeyName(19, "overlaytextbox-partial.bmp");
             _selectImageList.Images.SetKeyName(20, "overlaytextbox-hidden.bmp");
 
-            // The named controls (AssemblyTreeControl, tv, ur, tx, ut, up and others) exist only after this call,
+            // The named controls (AssemblyTreeControl, DockManager, ViewsView, FindView, AnnotationTool, WorkspaceView and others) exist only after this call,
             // so everything that uses them must come after it.
             InitializeComponent();
             // This captures the UI synchronization context after InitializeComponent. Handlers
@@ -181,7 +181,7 @@ namespace Selmevex.Core.Workstation
             _keyHandler = new KeyHandlerWpf(CommandContainer, Dispatcher);
             _acwDragHandler = new AcwDragHandler();
 
-            RenderView = new RenderView(browserType, uj, this as IKeyboardHandler, _acwDragHandler);
+            RenderView = new RenderView(browserType, RenderViewGrid, this as IKeyboardHandler, _acwDragHandler);
 
             // The loading-state and file-drop handlers are hooked only for the on-screen browser.
             // Other browser types never raise OnLoadingStateEvent.
@@ -256,11 +256,11 @@ namespace Selmevex.Core.Workstation
             this.DockManager.DockItemClosed += new DockItemClosedEventHandler(this.onWindowPanel_Closed);
 
             ObjectTypeFilter objectTypeFilter = new ObjectTypeFilter(this);
-            _viewsController = new ViewsController(ur, _appController, RenderView, Selection, _resetViewCommand, UserInputService, selectionInfo, TreeObjectProvider, this);
-            _findController = new FindController(tx, _appController, Selection, new FindViewModel(), objectTypeFilter, _mainWindowModel.DocumentStructureViewModel);
-            _queryController = new QueryController(InspectorView.QueryView, uc, ue, _appController, _columnsImageList, Selection, objectTypeFilter, _mainWindowModel.DocumentStructureViewModel, _mainWindowModel);
+            _viewsController = new ViewsController(ViewsView, _appController, RenderView, Selection, _resetViewCommand, UserInputService, selectionInfo, TreeObjectProvider, this);
+            _findController = new FindController(FindView, _appController, Selection, new FindViewModel(), objectTypeFilter, _mainWindowModel.DocumentStructureViewModel);
+            _queryController = new QueryController(InspectorView.QueryView, QueryListView, ViewQueryListView, _appController, _columnsImageList, Selection, objectTypeFilter, _mainWindowModel.DocumentStructureViewModel, _mainWindowModel);
             _documentStructureController = new DocumentStructureController(_mainWindowModel.DocumentStructureViewModel, _appController, Selection, this);
-            _transformPropertiesController = new TransformationInspectorController(AssemblyTreeControl, AssemblyTreeControl, _renderController, CommandContainer, uv, TreeObjectProvider, _appController, UserInputService, new ReorganizeSettingsMapper(GetLoadedProduct), Selection, animationToolKit, objectTypeFilter, _mainWindowModel);
+            _transformPropertiesController = new TransformationInspectorController(AssemblyTreeControl, AssemblyTreeControl, _renderController, CommandContainer, TransformationInspector, TreeObjectProvider, _appController, UserInputService, new ReorganizeSettingsMapper(GetLoadedProduct), Selection, animationToolKit, objectTypeFilter, _mainWindowModel);
 
             Inspector.ActiveCommandChanged += UpdateTitle;
             // This is called once by hand so that the initial active command is reflected before
@@ -278,9 +278,9 @@ namespace Selmevex.Core.Workstation
                 }
             };
 
-            ut.ViewModel = new AnnotationToolViewModel();
-            _annotationController = new AnnotationController(CommandContainer, ut.ViewModel, Selection, _appController, selectionInfo);
-            _workspaceController = new WorkspaceController(up, AppController, UserInputService, Selection, _mainWindowModel);
+            AnnotationTool.ViewModel = new AnnotationToolViewModel();
+            _annotationController = new AnnotationController(CommandContainer, AnnotationTool.ViewModel, Selection, _appController, selectionInfo);
+            _workspaceController = new WorkspaceController(WorkspaceView, AppController, UserInputService, Selection, _mainWindowModel);
             InitialiseCommands();
             CreateCommandBindings();
             CreateContextMenu();

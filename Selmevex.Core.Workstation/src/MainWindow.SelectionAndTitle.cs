@@ -33,15 +33,15 @@ namespace Selmevex.Core.Workstation
             private set => CommandContainer.SetVariable("CoreSelectionList", value);
         }
 
-        public FindViewModel FindViewModel => tx.ViewModel;
+        public FindViewModel FindViewModel => FindView.ViewModel;
 
-        public QueryViewModel QueryViewModel => uc.ViewModel;
+        public QueryViewModel QueryViewModel => QueryListView.ViewModel;
 
-        public WorkspaceViewModel WorkspaceViewModel => up.ViewModel;
+        public WorkspaceViewModel WorkspaceViewModel => WorkspaceView.ViewModel;
 
         public RenderController RenderController => _renderController;
 
-        public TransformationInspectorView InspectorView => uv;
+        public TransformationInspectorView InspectorView => TransformationInspector;
 
         public WorkspaceController WorkspaceController => _workspaceController;
 
