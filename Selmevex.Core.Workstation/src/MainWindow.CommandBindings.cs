@@ -222,7 +222,7 @@ namespace Selmevex.Core.Workstation
 
 			exportActionViewMBECommandButton.Command = new CoreCommandWrapper(CommandContainer, publishToMBECommand, Dispatcher);
 
-			applySettingsSettingsCommandButton.Command = new CoreCommandWrapper(CommandContainer, _saveProjectGuid, Dispatcher);
+			applySettingsSettingsCommandButton.Command = new CoreCommandWrapper(CommandContainer, _saveProjectCommand, Dispatcher);
 
 			saveCommandButton.Command = new CoreCommandWrapper(CommandContainer, saveProjectAsCommand, Dispatcher);
 
@@ -326,7 +326,7 @@ namespace Selmevex.Core.Workstation
 
 			_keyHandler.AddKeyShortcut("Ctrl+E", exportFileCommand);
 
-			_keyHandler.AddKeyShortcut("Ctrl+S", _saveProjectGuid);
+			_keyHandler.AddKeyShortcut("Ctrl+S", _saveProjectCommand);
 
 			_keyHandler.AddKeyShortcut("Ctrl+N", newProjectCommand);
 

@@ -34,7 +34,7 @@ namespace Selmevex.Core.Workstation
         private bool _f1ReloadsBrowser;
         private bool _renderInitialized;
         /// <summary>Trans_SaveProject.</summary>
-        private ICommand _saveProjectGuid;
+        private ICommand _saveProjectCommand;
         private ICommand _resetViewCommand;
         private ICommand _zoomToExtentsCommand;
         /// <summary>Trans_Context_ApplyDeleteAction: the reorganize action on the tree's items.</summary>

@@ -252,7 +252,7 @@ namespace Selmevex.Core.Workstation
             assemblyHiddenItemOperations = CommandContainer.AddCommand("Trans_Context_ApplyDeleteAction", new ApplyReorganizeActionCommand(_reorganizeOptimizeViewModel));
             _zoomToExtentsCommand = CommandContainer.AddCommand("Trans_ZoomToExtents", new ZoomToExtentsCommand());
             _resetViewCommand = CommandContainer.AddCommand("Trans_ResetView", new ResetViewCommand());
-            _saveProjectGuid = CommandContainer.AddCommand("Trans_SaveProject", new SaveProjectCommand());
+            _saveProjectCommand = CommandContainer.AddCommand("Trans_SaveProject", new SaveProjectCommand());
             this.DockManager.DockItemClosed += new DockItemClosedEventHandler(this.onWindowPanel_Closed);
 
             ObjectTypeFilter objectTypeFilter = new ObjectTypeFilter(this);

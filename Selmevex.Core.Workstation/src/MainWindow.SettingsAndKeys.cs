@@ -377,7 +377,7 @@ public partial class MainWindow : ICoreWindowManager
         ConfirmationResponse response = UserInputService.AskWhetherToSaveTheProjectOrCancelTheAction();
         if (response == ConfirmationResponse.Yes)
         {
-            CommandContainer.ExecuteCommand(_saveProjectGuid, null);
+            CommandContainer.ExecuteCommand(_saveProjectCommand, null);
             if (!IsProjectSaved)
             {
                 response = ConfirmationResponse.Cancel;
