@@ -283,19 +283,19 @@ namespace Selmevex.Core.Workstation.Controllers
             if (queryExpr != null)
             {
                 var productSearcher = new ProductSearcher(AppController.CadDocument, includeUserCreatedViews: true);
-                var rr = new List<int>();
+                var occurrenceIdsToHighlight = new List<int>();
 
                 foreach (var entity in productSearcher.Search(queryExpr, null))
                 {
-                    var pb = entity as ICadOccurrence;
-                    if (pb != null)
+                    var occurrence = entity as ICadOccurrence;
+                    if (occurrence != null)
                     {
-                        var objId = pb.Id;
+                        var objId = occurrence.Id;
                         assemblyTree.HighlightOccurrence(objId);
                         // View occurrences are highlighted only in the assembly tree, never in the
                         // 3D renderer.
-                        if (pb is ICadViewOccurrence) continue;
-                        rr.Add(objId);
+                        if (occurrence is ICadViewOccurrence) continue;
+                        occurrenceIdsToHighlight.Add(objId);
                     }
                     else if ((entity.TypeOfEntity & (EntityType.AnyViewObject | EntityType.Otem)) != 0)
                     {
@@ -303,7 +303,7 @@ namespace Selmevex.Core.Workstation.Controllers
                     }
                 }
 
-                renderer.HighlightQueryMultipleObjects(rr, EHighlightMode.ghmQuery);
+                renderer.HighlightQueryMultipleObjects(occurrenceIdsToHighlight, EHighlightMode.ghmQuery);
             }
             // This runs even when queryExpr is null: an empty set clears the document-structure
             // highlighting, matching the clears above.

@@ -1127,7 +1127,7 @@ namespace Selmevex.Core.Workstation.Controllers
 								// Captured in its own local so each watcher's handler refreshes
 								// the export item it was created for.
 								var updatedNotify = exportItem;
-								var ow = new FileSystemWatcher(dirname, filename)
+								var watcher = new FileSystemWatcher(dirname, filename)
 								{
 									EnableRaisingEvents = true,
 									NotifyFilter = NotifyFilters.FileName
@@ -1141,7 +1141,7 @@ namespace Selmevex.Core.Workstation.Controllers
 								// refresh is marshalled onto the view's dispatcher. The lock is
 								// the same one Item_RefreshItem takes, so a watcher-driven refresh
 								// cannot interleave with a user-driven one.
-								ow.Changed += (source, args) =>
+								watcher.Changed += (source, args) =>
 								{
 									view.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() =>
 									{
@@ -1152,7 +1152,7 @@ namespace Selmevex.Core.Workstation.Controllers
 									}));
 								};
 
-								mFileSystemWatchers.Add(ow);
+								mFileSystemWatchers.Add(watcher);
 							}
 						}
 					}

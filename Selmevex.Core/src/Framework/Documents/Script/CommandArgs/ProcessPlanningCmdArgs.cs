@@ -272,13 +272,13 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                                                             do
                                                             {
                                                                 var placement = new Matrix4x4(reader.GetAttribute("T"));
-                                                                var coordSyescm = new Matrix4x4(reader.GetAttribute("C"));
+                                                                var coordSys = new Matrix4x4(reader.GetAttribute("C"));
                                                                 var animPlacement = new Matrix4x4(reader.GetAttribute("TA"));
                                                                 var animCoordSys = new Matrix4x4(reader.GetAttribute("CA"));
                                                                 // ReadElementString consumes the whole P element, so
                                                                 // all four matrix attributes must be read before it.
                                                                 var fp = fingerprintCatalog.GetFingerprint(reader.ReadElementString());
-                                                                placementInfo.Add(new KeyValuePair<ICoreFingerprint, PlacementInfo>(fp, new PlacementInfo(placement, coordSyescm, animPlacement, animCoordSys)));
+                                                                placementInfo.Add(new KeyValuePair<ICoreFingerprint, PlacementInfo>(fp, new PlacementInfo(placement, coordSys, animPlacement, animCoordSys)));
                                                             }
                                                             while ((reader.NodeType == XmlNodeType.Element && reader.Name == "P") || (reader.NodeType != XmlNodeType.EndElement && reader.ReadToNextSibling("P")));
                                                         }

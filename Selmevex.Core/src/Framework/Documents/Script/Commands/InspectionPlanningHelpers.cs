@@ -58,9 +58,9 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                 {
                     // A copy is taken so the characteristic keeps its own camera rather than
                     // sharing the view's object.
-                    var ro = new CameraSettings();
-                    ro.CopySettingsFrom(view);
-                    cameraSettings = ro;
+                    var viewCamera = new CameraSettings();
+                    viewCamera.CopySettingsFrom(view);
+                    cameraSettings = viewCamera;
                 }
             }
 
