@@ -97,7 +97,7 @@ namespace Selmevex.Core.Workstation
 			// 
 			// okButton
 			// 
-			this.okBtn.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+			this.okBtn.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
 			this.okBtn.Location = new System.Drawing.Point(203, 403);
 			this.okBtn.Name = "okButton";
 			this.okBtn.Size = new System.Drawing.Size(75, 23);
@@ -108,7 +108,7 @@ namespace Selmevex.Core.Workstation
 			// 
 			// cancelButton
 			// 
-			this.cancelBtn.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+			this.cancelBtn.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
 			this.cancelBtn.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.cancelBtn.Location = new System.Drawing.Point(284, 403);
 			this.cancelBtn.Name = "cancelButton";
@@ -119,9 +119,9 @@ namespace Selmevex.Core.Workstation
 			// 
 			// listBox1
 			// 
-			this.entityList.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+			this.entityList.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            | System.Windows.Forms.AnchorStyles.Right);
 			this.entityList.FormattingEnabled = true;
 			this.entityList.Location = new System.Drawing.Point(0, 0);
 			this.entityList.Name = "listBox1";

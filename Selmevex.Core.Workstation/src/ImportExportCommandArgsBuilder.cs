@@ -44,7 +44,7 @@ namespace Selmevex.Core.Workstation
       // Bit 32 of the group type splits server publishing formats from file formats, so each
       // builder sees only one of the two sets, never both.
       var search = isServerPublishing ? 32u : 0u;
-      this.formats = ((ISelmevexFormatProvider)CoreToolkitFactory.Instance).GetAllFormats().Where(f => (f.GetFormatGroupType() & 32u) == search).ToArray();
+      this.formats = CoreToolkitFactory.Instance.GetAllFormats().Where(f => (f.GetFormatGroupType() & 32u) == search).ToArray();
     }
 
     /// <summary>

@@ -507,7 +507,7 @@ namespace Selmevex.Core.Workstation
       {
         // This changes the preferences object held by the format provider, so the previous values
         // are restored after the lookup.
-        var exportPreferences = (IMBEWebExportPreferences)((ISelmevexFormatProvider)CoreToolkitFactory.Instance).GetFormat(FormatIds.MBEWebFormat).ExportPreferences;
+        var exportPreferences = (IMBEWebExportPreferences)CoreToolkitFactory.Instance.GetFormat(FormatIds.MBEWebFormat).ExportPreferences;
 
         var originalTemplateId = exportPreferences.TemplateId;
         var originalEnableFullCertificateValidation = exportPreferences.EnableFullCertificateValidation;

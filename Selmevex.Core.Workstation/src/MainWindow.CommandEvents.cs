@@ -88,7 +88,7 @@ namespace Selmevex.Core.Workstation
 
                     // Every group gets fresh args, so options set for one format never leak into
                     // the next.
-                    IImportExportCmdArgs commandArgs = isImport ? new ImportCmdArgs("ImportCmd") : (IImportExportCmdArgs)new ExportCmdArgs("ExportCmd");
+                    IImportExportCmdArgs commandArgs = isImport ? new ImportCmdArgs("ImportCmd") : new ExportCmdArgs("ExportCmd");
             
                     // format is never null here because each group holds at least one element with
                     // a non-null format.

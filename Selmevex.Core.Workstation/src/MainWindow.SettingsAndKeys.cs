@@ -489,7 +489,7 @@ public partial class MainWindow : ICoreWindowManager
         _preferences.IdeLocation = new System.Drawing.Point((int)Left, (int)Top);
         _preferences.IdeSize = new System.Drawing.Size((int)Width, (int)Height);
         _preferences.SetCustomColors(CustomColorSingleton.CustomColors);
-        ((ICoreApplicationSettings)_preferences).Save();
+        _preferences.Save();
     }
 
     private void save3DRenderOptions()
@@ -502,7 +502,7 @@ public partial class MainWindow : ICoreWindowManager
         saveCommandContainerSettings();
         _preferences.SelectedCadCommandName = SelectedCadCommandName;
 
-        ((ICoreApplicationSettings)_preferences).Save();
+        _preferences.Save();
     }
 
     /// <summary>

@@ -137,7 +137,7 @@ namespace Selmevex.Core.Workstation.Controllers
         public IRenderToolkit RenderTK
         {
             get { return (IRenderToolkit)CommandContainer.GetVariable("RenderToolkit"); }
-            set { CommandContainer.SetVariable("RenderToolkit", (IRenderToolkit)value); }
+            set { CommandContainer.SetVariable("RenderToolkit", value); }
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace Selmevex.Core.Workstation.Controllers
         /// <param name="inProjectDoc"></param>
         private void SetProjectDocumentVariable(ICadProjectDocument inProjectDoc)
         {
-            CommandContainer.SetVariable("ProjectDoc", (ICadProjectDocument)inProjectDoc);
+            CommandContainer.SetVariable("ProjectDoc", inProjectDoc);
         }
 
         #region Caching code
@@ -182,7 +182,7 @@ namespace Selmevex.Core.Workstation.Controllers
         public ICadScriptDocument CadScriptDocument
         {
             get { return (ICadScriptDocument)CommandContainer.GetVariable("Recipe"); }
-            set { CommandContainer.SetVariable("Recipe", (ICadScriptDocument)value); }
+            set { CommandContainer.SetVariable("Recipe", value); }
         }
 
         public IScriptDocument CommandContainer
@@ -354,7 +354,7 @@ namespace Selmevex.Core.Workstation.Controllers
         {
             // The document is captured before the cache is terminated and before the render view
             // is detached, so it can be disposed afterwards.
-            var cadDocument = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+            var cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
             // Terminate the cache manager
             TerminateCacheManager();
 
@@ -369,12 +369,12 @@ namespace Selmevex.Core.Workstation.Controllers
                 // The factory reference is cleared before disposal, so nothing obtains the
                 // document through the factory while it is being torn down.
                 CoreToolkitFactory.Instance.SetCadDocument(null);
-                ((IDisposable)cadDocument).Dispose();
+                cadDocument.Dispose();
             }
 
             // Kernel shutdown
-            ((ICadKernel)CoreToolkitFactory.Instance.CadKernel)?.Clear();
-            ((ICadKernel)CoreToolkitFactory.Instance.CadKernel)?.KernelShutdown(true);
+            CoreToolkitFactory.Instance.CadKernel?.Clear();
+            CoreToolkitFactory.Instance.CadKernel?.KernelShutdown(true);
             // The kernel is cleared and shut down before its reference is set to null. The
             // null-conditional calls make a repeated shutdown do nothing to the kernel.
             CoreToolkitFactory.Instance.CadKernel = null;
@@ -592,7 +592,7 @@ namespace Selmevex.Core.Workstation.Controllers
         {
             get
             {
-                return (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+                return CoreToolkitFactory.Instance.GetCadDocument();
             }
         }
 
@@ -601,7 +601,7 @@ namespace Selmevex.Core.Workstation.Controllers
         /// </summary>
         public void DisposeOfCadDocument()
         {
-            ((IDisposable)CadDocument).Dispose();
+            CadDocument.Dispose();
         }
 
         #endregion IUIBaseController Members

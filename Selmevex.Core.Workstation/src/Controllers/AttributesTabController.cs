@@ -318,7 +318,7 @@ namespace Selmevex.Core.Workstation.Controllers
                 // The page image is replaced by one shared 1x1 bitmap. This avoids reading the
                 // image for every object, and every object gives the same value, so the image
                 // never shows as a conflict.
-                var attributeValue = attribute.Id == StandardAttributeIds.DocumentPageImage ? BogusBitmap : (object)dynamicObject.GetAttributeValue(attribute.Id);
+                var attributeValue = attribute.Id == StandardAttributeIds.DocumentPageImage ? BogusBitmap : dynamicObject.GetAttributeValue(attribute.Id);
                 attributes[attribute].ProcessFieldValue("Value", attributeValue);
             }
         }
@@ -375,7 +375,7 @@ namespace Selmevex.Core.Workstation.Controllers
                     continue;
                 }
 
-                entry.Value.ProcessFieldValue("Value", (object)dynamicObject.GetAttributeValue(entry.Key.Id));
+                entry.Value.ProcessFieldValue("Value", dynamicObject.GetAttributeValue(entry.Key.Id));
                 if (entry.Value.HasConflict("Value"))
                 {
                     if (conflictFieldAttributes == null)
@@ -981,7 +981,7 @@ namespace Selmevex.Core.Workstation.Controllers
             {
                 var dynamicObjectType = StandardDynamicObjectTypes.TypeById(StandardDynamicObjectTypes.AllTypes.First(t => t.Id.Id == activeViewModel.ObjectTypeId).Id);
                 var query = currentSelection.SelectedRecipeQuery;
-                var attributesCmd = (ICadFingerprintBasedCmd)((IScriptDocument)this.appController.CadScriptDocument).FindFirstCommandWithName("ChangeAttributesCmd");
+                var attributesCmd = (ICadFingerprintBasedCmd)this.appController.CadScriptDocument.FindFirstCommandWithName("ChangeAttributesCmd");
                 this.UpdateAttributes(this.GetEntitiesForObjectType(currentSelection, dynamicObjectType), activeViewModel, dynamicObjectType, attributesCmd, query);
                 activeViewModel.NeedsUpdate = false;
             }

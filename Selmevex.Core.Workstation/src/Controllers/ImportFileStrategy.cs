@@ -66,7 +66,7 @@ namespace Selmevex.Core.Workstation.Controllers
                 // (no error) is returned once the files exist.
                 if ( importArgs.SpecifiedFormatId != FormatId.InvalidId )
                 {
-                    var cadFileFormat = ( (ISelmevexFormatProvider)CoreToolkitFactory.Instance ).GetFormat( importArgs.SpecifiedFormatId ) as ICadFileFormat;
+                    var cadFileFormat = CoreToolkitFactory.Instance.GetFormat( importArgs.SpecifiedFormatId ) as ICadFileFormat;
                     // A null here means the provider returned no format for the id or the format
                     // is not an ICadFileFormat.
                     if ( cadFileFormat == null )
@@ -256,7 +256,7 @@ namespace Selmevex.Core.Workstation.Controllers
             {
                 // The dictionary holds only Component, Instance and Gdt type ids; an entity whose
                 // object type is any other type makes this indexer throw KeyNotFoundException.
-                entity.FinishAttributeImport( actionId , suppressedAttributes[((IDynamicObject)entity).ObjectType.Id], false );
+                entity.FinishAttributeImport( actionId , suppressedAttributes[entity.ObjectType.Id], false );
             }
             // Then remove suppressed attribute values
             foreach ( IDynamicObjectType objectType in StandardDynamicObjectTypes.AllTypes )

@@ -789,7 +789,7 @@ namespace Selmevex.Core.Workstation.Controllers
             // Faces map to a face item on the first occurrence of the owning part; anything else
             // is assumed to be a GD&T occurrence and is cast without checking.
             return fingerprintable is ICadFace
-                       ? (ISelectedItem) new SelectedFaceItem (
+                       ? new SelectedFaceItem (
                            this.Product.PartById (((ICadFace) fingerprintable).OwnerPartId).Occurrences.First ().Id,
                            ((ICadFace) fingerprintable).FacePid)
                        : new SelectedChildOccurrenceItem (

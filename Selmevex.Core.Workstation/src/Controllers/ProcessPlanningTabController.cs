@@ -79,7 +79,7 @@ namespace Selmevex.Core.Workstation.Controllers {
 
             treeObjectProvider = (ITreeObjectProvider)commandContainer.GetVariable("TreeObjectProvider");
             updateAnimationFrameCommand = commandContainer.AddCommand("Trans_UpdateAnimationFrame", new UpdateAnimationFrameCommand());
-            ((INotifyPropertyChanged)updateAnimationFrameCommand).PropertyChanged += UpdateCommand_PropertyChanged;
+            updateAnimationFrameCommand.PropertyChanged += UpdateCommand_PropertyChanged;
 
             viewModel.VisibilityLabelText = "";
             viewModel.AssignToSelectedStepAdditive = AddOccurrencesToStep;
@@ -196,7 +196,7 @@ namespace Selmevex.Core.Workstation.Controllers {
                                                                        name => allProcessSteps.ContainsKey(LinkingText.From(name))
                                                                                    ? "Duplicate name"
                                                                                    : null));
-            if (newName == (LinkingText)null) return;
+            if (newName == null) return;
 
             var text = ProcessPlanningTableTextConverter.ConvertToText(WorkInstructionDataTable,
                                                                        x => x == oldName ? newName : x);
@@ -957,7 +957,7 @@ namespace Selmevex.Core.Workstation.Controllers {
                         return;
                     }
 
-                    parent = (ICadComponentOccurrence)parent.Parent;
+                    parent = parent.Parent;
                 }
             }
 
@@ -1112,13 +1112,13 @@ namespace Selmevex.Core.Workstation.Controllers {
             foreach (var occurrence in product.Occurrences) {
                 if (occurrence.DagComponent is ICadAssembly) continue;
                 var steps = ppi.GetProcessStepAssignments(occurrence).ToArray();
-                var parent = (ICadComponentOccurrence)occurrence.Parent;
+                var parent = occurrence.Parent;
                 // A part with no assignment to a current step inherits the first ancestor's
                 // assignments that it reaches. When no ancestor has any, the root's assignment
                 // list decides.
                 while (parent != null && (steps.Length == 0 || steps.All(a => !allProcessSteps.ContainsKey(a.Item1)))) {
                     steps = ppi.GetProcessStepAssignments(parent).ToArray();
-                    parent = (ICadComponentOccurrence)parent.Parent;
+                    parent = parent.Parent;
                 }
 
                 if (steps.Any(a => a.Item1 == stepName)) {
@@ -1327,7 +1327,7 @@ namespace Selmevex.Core.Workstation.Controllers {
 
             PopulatePlanItemsAndBindings(lateBoundProcessPlanInformation.Table, stack, planItems);
 
-            if (currentStepName != (LinkingText)null) {
+            if (currentStepName != null) {
                 allProcessSteps.TryGetValue(currentStepName, out var processStep);
                 ignoringOtherPcEvents = true;
                 viewModel.SelectedProcessStep = processStep;
@@ -1723,7 +1723,7 @@ namespace Selmevex.Core.Workstation.Controllers {
             dialog.ShowDialog();
 
             if (dialog.Remove) {
-                sequence.WorkInstructionBinding = new KeyCellBinding(null, (LinkingText)null);
+                sequence.WorkInstructionBinding = new KeyCellBinding(null, null);
                 LoadPlanFromDataTable();
                 RefreshAnimationSequences();
                 return;
@@ -1863,7 +1863,7 @@ namespace Selmevex.Core.Workstation.Controllers {
                     SetCameraToFrameCamera(changedFrame, sequence);
                 }
                 else {
-                    ((ICameraSettings)changedFrame.ContainedView).CopySettingsFrom(renderController.MvcView.CameraSettings);
+                    changedFrame.ContainedView.CopySettingsFrom(renderController.MvcView.CameraSettings);
                     UpdateSequence(sequence);
                 }
             }
@@ -1899,7 +1899,7 @@ namespace Selmevex.Core.Workstation.Controllers {
                 return;
             }
 
-            renderController.MvcView.CameraSettings = (ICameraSettings)frame.ContainedView;
+            renderController.MvcView.CameraSettings = frame.ContainedView;
         }
 
         private void SetCameraToFrameCamera(IAnimationFrame frame, IAnimationSequence sequence) {
@@ -2067,7 +2067,7 @@ namespace Selmevex.Core.Workstation.Controllers {
             // Moving past either end of the list is ignored.
             if (newIndex < 0 || newIndex >= viewModel.AnimationSequences.Count) return;
 
-            var command = ((IScriptDocument)CadScriptDocument).FindFirstCommandWithName("AnimationCmd");
+            var command = CadScriptDocument.FindFirstCommandWithName("AnimationCmd");
             var animCadCommandArgs = command.CommandArgsList.Cast<IAnimationCmdArgs>().ToList();
             var firstAnimation = animCadCommandArgs.First(x => x.Sequence.Id == relevantAnimationSequence.Id);
             var secondAnimation = animCadCommandArgs.First(x => x.Sequence.Id == viewModel.AnimationSequences[newIndex].Id);

@@ -1009,7 +1009,7 @@ namespace Selmevex.Core.Workstation.Controllers
             }
             else
             {
-                var cameraSettings = overrideViewCameraSettings ?? (ICameraSettings)namedView;
+                var cameraSettings = overrideViewCameraSettings ?? namedView;
                 this.renderer.SetCameraSettings(cameraSettings, true);
             }
 

@@ -646,7 +646,7 @@ namespace Selmevex.Core.Workstation.Controllers
 			{
 				var binding = new BindingList<DisplayedDocumentImageInfo>();
 				binding.AddRange(doc.Pages.Select(page =>
-					new DisplayedDocumentImageInfo((ImageSource) ImageHelpers.CreateImageSource(page.PageImageData), doc.IsTruncated)).AsParallel());
+					new DisplayedDocumentImageInfo(ImageHelpers.CreateImageSource(page.PageImageData), doc.IsTruncated)).AsParallel());
 				doc.CachedImageSource = binding;
 			}
 			mainWindowViewModel.DisplayedDocumentInfo = new DisplayedDocumentInfo(actionId, doc.CachedImageSource, doc.Id);
@@ -1143,13 +1143,13 @@ namespace Selmevex.Core.Workstation.Controllers
 								// cannot interleave with a user-driven one.
 								watcher.Changed += (source, args) =>
 								{
-									view.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() =>
+									view.Dispatcher.Invoke(DispatcherPriority.Normal, () =>
 									{
 										lock (_workspace_ShowWorkspaceAttributesLock)
 										{
 											OnFileSystemWatcherChanged(updatedNotify);
 										}
-									}));
+									});
 								};
 
 								mFileSystemWatchers.Add(watcher);

@@ -75,7 +75,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
     {
       get
       {
-        ICadDocument document = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+        ICadDocument document = CoreToolkitFactory.Instance.GetCadDocument();
         return document?.GetProduct();
       }
     }

@@ -107,7 +107,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             {
                 // The product is looked up from the current document on every read, so it follows
                 // document changes. With no document open it yields null.
-                var doc = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+                var doc = CoreToolkitFactory.Instance.GetCadDocument();
                 return doc?.GetProduct();
             }
         }

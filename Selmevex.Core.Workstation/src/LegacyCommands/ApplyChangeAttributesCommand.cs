@@ -326,7 +326,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                     //Clone contents because we don't want to keep the actual CommandArgs, we want to create a new
                     //CmdArgs and set that on the document in case the document is in use while we're editing
                     ISetAttributesData clonedAttributeValues =
-                       (ISetAttributesData)((ICloneable)typeData.Value).Clone();
+                       (ISetAttributesData)typeData.Value.Clone();
 
                     //Does the action have to be created, or can we update the attributes on the action that's already there?
                     IChangeAttributesCommandArgs cmdArgs = commandArgs.Cast<IChangeAttributesCommandArgs>().FirstOrDefault(x => x.ApplicableObjectTypeId == typeData.Key);
@@ -345,7 +345,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                                 Settings = clonedAttributeValues
                             };
 
-                            commandArgs.Add((ICadCommandArgs)cmdArgs);
+                            commandArgs.Add(cmdArgs);
                         }
                     }
                     else
@@ -517,7 +517,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                 || changeAttributesArgs.Settings.DeletedAttributeCount > 0
                 || changeAttributesArgs.Settings.DeleteAttributesMode == AttributeDeleteMode.AllAttributes)
             {
-                result = RefreshController.ModifyAndRegenerateWithoutCheckingForMatchingCommandArg((IFingerprintBasedArgs)changeAttributesArgs, 
+                result = RefreshController.ModifyAndRegenerateWithoutCheckingForMatchingCommandArg(changeAttributesArgs, 
                                                                                                    null, 
                                                                                                    EStickerType.None, 
                                                                                                    ECadCommandType.ChangeAttributesOnEntity, 
@@ -527,7 +527,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                 {
                     // The map is updated only on success, so a later entity in the same run sees
                     // this action as existing.
-                    entityToActionDictionary[dynEntity] = (ICadCommandArgs)changeAttributesArgs;
+                    entityToActionDictionary[dynEntity] = changeAttributesArgs;
                 }
             }
             else

@@ -90,7 +90,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 				// Occurrences and the root assembly are checked; other selected entity types never
 				// enable the command.
 				foreach (ICadDagComponent item in from component in currentSelection.GetComponents()
-					where component.TypeOfEntity == EntityType.Occurrence || (object)component == rootAssembly
+					where component.TypeOfEntity == EntityType.Occurrence || component == rootAssembly
 					select component)
 				{
 					// ActiveConfiguration never enables the command, from a component or from a
@@ -156,7 +156,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 						// Per-component application targets parts and the root assembly, unlike
 						// the enablement check, which looks at occurrences.
 						foreach (ICadDagComponent item in from component in dictionary.Keys
-							where component is ICadPart || (object)component == cadProduct.RootAssembly
+							where component is ICadPart || component == cadProduct.RootAssembly
 							select component)
 						{
 							progressTracker.SetStatus(string.Format(CultureInfo.CurrentCulture, "Applying tessellation to '{0}'...", item.PublishedName));

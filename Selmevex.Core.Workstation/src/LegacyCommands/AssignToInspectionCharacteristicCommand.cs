@@ -98,14 +98,14 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             var selFaces = currentSelection.GetFaces();
             foreach (var face in selFaces)
             {
-                _currentSelFingerprintables[(IFingerprintable)face] = (IFingerprintable)face;
+                _currentSelFingerprintables[face] = face;
             }
 
             var gdtOccurrencesCur = currentSelection.GetGdtOccurrences();
             var allGdtsCur = gdtOccurrencesCur.Where(o => !o.Gdt.IsBalloon);
             foreach (var gdtOccurrence in allGdtsCur)
             {
-                _currentSelFingerprintables[(IFingerprintable)gdtOccurrence] = (IFingerprintable)gdtOccurrence;
+                _currentSelFingerprintables[gdtOccurrence] = gdtOccurrence;
             }
 
             selectionFingerprintsCount = _currentSelFingerprintables.Count;
@@ -184,7 +184,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             ICadGdtOccurrence[] gdtOccurrences = CurrentSelection.GetSelectedNonBalloonGdtOccurrences().ToArray();
 
             // look for non-gdt selections (i.e. hole centers and hole cones)
-            IEnumerable<InspectionPlanningRecordAssociation> fingerprints = gdtOccurrences.Select(g => ((IFingerprintable)g).Fingerprint).Concat(
+            IEnumerable<InspectionPlanningRecordAssociation> fingerprints = gdtOccurrences.Select(g => g.Fingerprint).Concat(
                 InspectionPlanningHelpers.GetAdditionalNonGdtSelectedAssociationFingerprints(
                     CurrentSelection)).Select(f => new InspectionPlanningRecordAssociation(f, -1));
 

@@ -61,7 +61,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         {
             get
             {
-                return (CoreToolkitFactory.Instance.GetCadDocument() as ICadDocument)?.GetProduct();
+                return CoreToolkitFactory.Instance.GetCadDocument()?.GetProduct();
             }
         }
 

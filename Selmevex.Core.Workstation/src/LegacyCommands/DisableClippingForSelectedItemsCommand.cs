@@ -33,7 +33,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         {
             get
             {
-                var cadDocument = CoreToolkitFactory.Instance.GetCadDocument() as ICadDocument;
+                var cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
                 return cadDocument?.GetProduct();
             }
         }

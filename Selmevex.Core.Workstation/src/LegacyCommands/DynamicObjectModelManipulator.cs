@@ -77,7 +77,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         {
             get
             {
-                var cadDocument = CoreToolkitFactory.Instance.GetCadDocument() as ICadDocument;
+                var cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
                 return cadDocument?.GetProduct();
             }
         }

@@ -364,7 +364,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                     FilePath = projectFileName
                 };
                 string errorStr;
-                IDocument document = ((ISelmevexFormatProvider)CoreToolkitFactory.Instance).GetFormat(EFactoryTypes.XpertCpxFile).RetrieveDocument(connector, out errorStr);
+                IDocument document = CoreToolkitFactory.Instance.GetFormat(EFactoryTypes.XpertCpxFile).RetrieveDocument(connector, out errorStr);
                 legacyDocument = document as ICadProjectDocument;
             }
             return legacyDocument;
@@ -646,14 +646,14 @@ namespace Selmevex.Core.Workstation.LegacyCommands
                 var exportArgs = (IImportExportCmdArgs)pdfExportCommand.CommandArgsList.First();
                 if (exportArgs.Filename.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    var pdfFormat = ((ISelmevexFormatProvider)CoreToolkitFactory.Instance).GetFormat(EFactoryTypes.Pdf);
+                    var pdfFormat = CoreToolkitFactory.Instance.GetFormat(EFactoryTypes.Pdf);
                     if (pdfFormat != null)
                     {
                         var pdfPreferences = (IPdfExportPreferences)pdfFormat.ExportPreferences;
                         // The export arguments' options are applied to the PDF preferences before
                         // the template is read, so the template file named by this recipe is the
                         // one measured.
-                        PreferenceOptionMapper.SetPreferencesFromOptions((IArgsWithOptions)exportArgs, (ICoreApplicationSettings)pdfPreferences);
+                        PreferenceOptionMapper.SetPreferencesFromOptions(exportArgs, (ICoreApplicationSettings)pdfPreferences);
                         if (pdfPreferences.GetTemplateSettings() != null &&
                             System.IO.File.Exists(pdfPreferences.GetTemplateSettings().TemplateFile))
                         {
@@ -790,7 +790,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
         private void CleanupKernel()
         {
-            ((ICadKernel)CoreToolkitFactory.Instance.CadKernel)?.KernelShutdown(true);
+            CoreToolkitFactory.Instance.CadKernel?.KernelShutdown(true);
             CoreToolkitFactory.Instance.CadKernel = null;
         }
 
@@ -810,7 +810,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             }
 
             //Clear kernel
-            ((ICadKernel)CoreToolkitFactory.Instance.CadKernel)?.Clear();
+            CoreToolkitFactory.Instance.CadKernel?.Clear();
             CleanupKernel();
 
             CurrentProjectFileName = string.Empty;

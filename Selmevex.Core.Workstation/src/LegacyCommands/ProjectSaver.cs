@@ -93,7 +93,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 			}
 		}
 		
-		protected virtual ICadProduct CadProduct => ((ICadDocument)CoreToolkitFactory.Instance.GetCadDocument())?.GetProduct();
+		protected virtual ICadProduct CadProduct => CoreToolkitFactory.Instance.GetCadDocument()?.GetProduct();
 
 		/// <summary>
 		/// Sets the current project FileName
@@ -183,7 +183,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
 		public ICadDocument CadDocument
 		{
-			get { return (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument(); }
+			get { return CoreToolkitFactory.Instance.GetCadDocument(); }
 			set { CoreToolkitFactory.Instance.SetCadDocument(value); }
 		}
 		#endregion
@@ -402,7 +402,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 					return ret;
 				}
 				IDataConnector dataConnector = new CoreFileConnector();
-				IFormat format = ((ISelmevexFormatProvider)CoreToolkitFactory.Instance).GetFormat(EFactoryTypes.ICadScriptFormat);
+				IFormat format = CoreToolkitFactory.Instance.GetFormat(EFactoryTypes.ICadScriptFormat);
 
 				dataConnector.FilePath = fileName;
 				if (!format.SaveDocument(Recipe, dataConnector, progressTracker))

@@ -91,7 +91,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
         private ICadDocument CADDoc
         {
-            get { return (ICadDocument) CoreToolkitFactory.Instance.GetCadDocument(); }
+            get { return CoreToolkitFactory.Instance.GetCadDocument(); }
         }
 
         /// <summary>
@@ -333,7 +333,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         {
             return () =>
                    {
-                       return (IMBEWebExportPreferences) ((ISelmevexFormatProvider) CoreToolkitFactory.Instance)
+                       return (IMBEWebExportPreferences) CoreToolkitFactory.Instance
                                                                             .GetFormat(FormatIds.MBEWebFormat).ExportPreferences;
                    };
         }
@@ -497,7 +497,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             viewModel.CrossSectionCapColor = System.Windows.Media.Color.FromArgb(mbeWebExportPreferences.CrossSectionCapColor.A, mbeWebExportPreferences.CrossSectionCapColor.R, mbeWebExportPreferences.CrossSectionCapColor.G,
                                                 mbeWebExportPreferences.CrossSectionCapColor.B);
             // The cast narrows the stored size to int.
-            viewModel.MinimumPacketDownloadSizeInKilobytes = (int) mbeWebExportPreferences.MinimumPacketDownloadSizeInKilobytes;
+            viewModel.MinimumPacketDownloadSizeInKilobytes = mbeWebExportPreferences.MinimumPacketDownloadSizeInKilobytes;
             viewModel.UsePartOccurrenceColor = mbeWebExportPreferences.UsePartOccurrenceColor;
             viewModel.ImageQuality = mbeWebExportPreferences.ImageQuality;
             viewModel.PointFont = mbeWebExportPreferences.PointFont;

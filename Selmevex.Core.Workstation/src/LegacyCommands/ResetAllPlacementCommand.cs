@@ -58,7 +58,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             return null;
         }
 
-        protected virtual ICadProduct CadProduct => ((ICadDocument)CoreToolkitFactory.Instance.GetCadDocument())?.GetProduct();
+        protected virtual ICadProduct CadProduct => CoreToolkitFactory.Instance.GetCadDocument()?.GetProduct();
 
         /// <summary>
         /// Called to begin executing a command on the main thread (when CommandArgs is not required).

@@ -43,7 +43,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             set { _renderControl = value; }
         }
 
-        protected virtual ICadProduct CadProduct => ((ICadDocument)CoreToolkitFactory.Instance.GetCadDocument())?.GetProduct();
+        protected virtual ICadProduct CadProduct => CoreToolkitFactory.Instance.GetCadDocument()?.GetProduct();
 
         /// <summary>
         /// Creates the command args associated with this command

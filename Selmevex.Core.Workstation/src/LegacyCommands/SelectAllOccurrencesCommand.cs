@@ -40,7 +40,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
             // A null instance stands for the root, so the root occurrence is selected instead.
             if (inst == null)
             {
-                newSelection[(ICadComponentOccurrence)CadProduct.RootOccurrence] = false;
+                newSelection[CadProduct.RootOccurrence] = false;
                 return;
             }
 

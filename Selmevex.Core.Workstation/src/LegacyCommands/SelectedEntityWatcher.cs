@@ -96,7 +96,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
         /// Read from the factory on every access, so it follows document switches and may be null.
         /// </summary>
         protected virtual Selmevex.Core.Framework.Documents.ICadProduct CadProduct => Core.Framework.Factory.CoreToolkitFactory.Instance.GetCadDocument()?.GetProduct();
-        protected ICadDocument CadDocument => (ICadDocument)Core.Framework.Factory.CoreToolkitFactory.Instance.GetCadDocument();
+        protected ICadDocument CadDocument => Core.Framework.Factory.CoreToolkitFactory.Instance.GetCadDocument();
 
         void selection_SelectionChanged(object sender, EventArgs e)
         {

@@ -70,7 +70,7 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 
 		protected override void OnExecute(ProgressTracker progressTracker, object commandParameter)
 		{
-			var doc = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+			var doc = CoreToolkitFactory.Instance.GetCadDocument();
 			if (doc == null) return;
 
 			// With no reports nothing is written and nothing is opened.

@@ -106,14 +106,14 @@ namespace Selmevex.Core.Workstation.LegacyCommands
 		{
 			get
 			{
-				var doc = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+				var doc = CoreToolkitFactory.Instance.GetCadDocument();
 				return doc?.GetProduct();
 			}
 		}
 
 		protected ICadDocument CadDocument
 		{
-			get { return (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument(); }
+			get { return CoreToolkitFactory.Instance.GetCadDocument(); }
 		}
 
 		protected INamedView SelectedView

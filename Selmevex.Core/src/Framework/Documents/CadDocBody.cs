@@ -206,7 +206,7 @@ namespace Selmevex.Core.Framework.Documents
         /// A new fingerprint object is built each time this property is read.
         /// </summary>
         public ICoreFingerprint EntityIdFingerprint =>
-            new EntityIdFingerprint(CoreEntityIdFactory.CreateCoreEntityId((ICadBody)this));
+            new EntityIdFingerprint(CoreEntityIdFactory.CreateCoreEntityId(this));
 
         #endregion Fingerprint
 

@@ -22,7 +22,7 @@ namespace Selmevex.Core.Framework.Documents
             Body = body;
 
             // use the parent's action so that this doesn't show up in change history
-            actionId = ((ICadEntity) parent).ActionId;
+            actionId = parent.ActionId;
 
             Name = body.PublishedName;
         }

@@ -808,7 +808,7 @@ namespace Selmevex.Core.Framework.Documents
                 }
                 // ToList takes a snapshot, so later deletions are not reflected in an enumeration
                 // that was already obtained.
-                return Views.Where(view => view.IsDeleted == false).ToList() as IEnumerable<INamedView>;
+                return Views.Where(view => view.IsDeleted == false).ToList();
             }
         }
 
@@ -1199,17 +1199,17 @@ namespace Selmevex.Core.Framework.Documents
 
         public ICadGdtAnnotation CreateCadGdtAnnotation(string gdtId, GdtType gdtType)
         {
-            return new CadDocGdtAnnotation(gdtId, gdtType, this) as ICadGdtAnnotation;
+            return new CadDocGdtAnnotation(gdtId, gdtType, this);
         }
         public ICadOverlayTextBox CreateCadOverlayTextBox(string gdtId)
         {
-            return new CadDocOverlayTextBox(gdtId, this) as ICadOverlayTextBox;
+            return new CadDocOverlayTextBox(gdtId, this);
         }
 
 
         public ICadSupplementalGeometry CreateCadGeometry(string supplementalGeometryId, SupplementalGeometryType supplementalGeometryType)
         {
-            return new CadDocSupplementalGeometry(supplementalGeometryId, supplementalGeometryType, this) as ICadSupplementalGeometry;
+            return new CadDocSupplementalGeometry(supplementalGeometryId, supplementalGeometryType, this);
         }
 
         public BBox CalculateBoundingBox(bool geometryOnly)

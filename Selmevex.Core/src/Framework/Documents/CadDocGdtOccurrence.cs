@@ -23,7 +23,7 @@ namespace Selmevex.Core.Framework.Documents
             Gdt = gdt;
 
             // use the action of the gdt, not of the occurrence
-            actionId = ((ICadEntity) gdt).ActionId;
+            actionId = gdt.ActionId;
         }
 
         #region ICadEntity Implementation

@@ -129,7 +129,7 @@ namespace Selmevex.Core.Framework.Documents
                 // Adding brep data stores the bytes under the same process key for the new owner,
                 // and in cache mode that is the new part's cache document.
                 var state = newPool.AddBrepData(newOwnerPart, oldBrepListIndices[brepSharable],
-                    ((ICadSharableHeavyData)brepSharable).ProcessKey, brepData, brepData == null ? 0 : brepData.Length);
+                    brepSharable.ProcessKey, brepData, brepData == null ? 0 : brepData.Length);
                 // Faces are rebuilt from the old entry's faces, bound to the new owner part.
                 state.ClearFaces();
 
@@ -147,7 +147,7 @@ namespace Selmevex.Core.Framework.Documents
             {
                 var mesh = oldMeshes[meshSharable];
                 var newMesh = newPool.AddMeshData(newOwnerPart, oldMeshListIndices[meshSharable],
-                    ((ICadSharableHeavyData)meshSharable).ProcessKey, mesh, meshSharable.GetMeshControls(), meshSharable.TimeStamp,
+                    meshSharable.ProcessKey, mesh, meshSharable.GetMeshControls(), meshSharable.TimeStamp,
                     meshSharable.IsDoubleSided, meshSharable.SourceBrepVariantKey);
                 // Visual face data is built only after all breps are added, because it may depend
                 // on the copied faces.

@@ -207,7 +207,7 @@ namespace Selmevex.Core.Framework.Documents
 				{
 					string processKey2 = reader.GetAttribute("processKey");
 					int toolIndex2 = Int32.Parse(reader.GetAttribute("toolIndex"), System.Globalization.CultureInfo.InvariantCulture);
-					ICadBody body = new CadDocBody("", ownerPart) as ICadBody;
+					ICadBody body = new CadDocBody("", ownerPart);
 					body.ReadXml(reader, documentVersion, fingerprintCatalog, attributeIds);
 					bodyStates.Add(new BodyState(body, processKey2, toolIndex2));
 					// Moves back to the BodyState element so ReadToNextSibling looks for the next

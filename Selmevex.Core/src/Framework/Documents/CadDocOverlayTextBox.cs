@@ -159,7 +159,7 @@ namespace Selmevex.Core.Framework.Documents
             // box in the product.
             foreach (var occ in OwnerCadDoc.GetProduct().GetChildOccurrencesForEntity(this.Id))
             {
-                ((ICadEntity)occ).NotifyObservers(null, docUpdateType);
+                occ.NotifyObservers(null, docUpdateType);
             }
         }
 

@@ -1131,7 +1131,7 @@ namespace Selmevex.Core.Framework.Documents
                         {
                             // The returned face has no sharable mesh. It carries only this part
                             // and the pid.
-                            var vizFace = new CadDocVizFace(this, (ICadSharableMeshData)null, facePid);
+                            var vizFace = new CadDocVizFace(this, null, facePid);
                             return vizFace;
                         }
                     }

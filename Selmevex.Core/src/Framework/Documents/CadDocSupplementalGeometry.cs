@@ -346,7 +346,7 @@ namespace Selmevex.Core.Framework.Documents
                 value.MakeNewId();
             }
 
-            value.VisualRepresentation = (Primitives.Primitives)this.VisualRepresentation.DeepCopy();
+            value.VisualRepresentation = this.VisualRepresentation.DeepCopy();
             return value;
         }
 
@@ -516,7 +516,7 @@ namespace Selmevex.Core.Framework.Documents
             // to this object's own observers.
             foreach (var occ in OwnerCadDoc.GetProduct().GetChildOccurrencesForEntity(this.Id))
             {
-                ((ICadEntity)occ).NotifyObservers(null, docUpdateType);
+                occ.NotifyObservers(null, docUpdateType);
             }
         }
 
@@ -535,7 +535,7 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         public ICoreFingerprint EntityIdFingerprint
         {
-            get { return new EntityIdFingerprint(CoreEntityIdFactory.CreateCoreEntityId((ICadSupplementalGeometry)this)); }
+            get { return new EntityIdFingerprint(CoreEntityIdFactory.CreateCoreEntityId(this)); }
         }
 
         public override string ToString()

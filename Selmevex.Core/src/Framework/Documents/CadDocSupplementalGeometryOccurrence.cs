@@ -29,7 +29,7 @@ namespace Selmevex.Core.Framework.Documents
 		{
 			// Parent and geometry must both carry fingerprints of the exact types cast here, or
 			// this throws InvalidCastException.
-			return new SupplementalGeometryOccurrenceFingerprint((OccurrenceFingerprint)((IFingerprintable)Parent).Fingerprint, (SupplementalGeometryFingerprint)((IFingerprintable)SupplementalGeometry).Fingerprint);
+			return new SupplementalGeometryOccurrenceFingerprint((OccurrenceFingerprint)Parent.Fingerprint, (SupplementalGeometryFingerprint)SupplementalGeometry.Fingerprint);
 		}
 
 		public override IDynamicObjectType ObjectType
@@ -48,7 +48,7 @@ namespace Selmevex.Core.Framework.Documents
 			{
 				// A deleted geometry hides every occurrence of it, even when the occurrence itself
 				// is not marked deleted.
-				if (((ICadDisplayableChild)SupplementalGeometry).IsDeleted)
+				if (SupplementalGeometry.IsDeleted)
 				{
 					return true;
 				}
@@ -71,7 +71,7 @@ namespace Selmevex.Core.Framework.Documents
 
 		public override string ToString()
 		{
-			return "CadDocSupplementalGeometryOccurrence '" + ((ICadDisplayableChild)SupplementalGeometry).PublishedName + "'";
+			return "CadDocSupplementalGeometryOccurrence '" + SupplementalGeometry.PublishedName + "'";
 		}
 	}
 }

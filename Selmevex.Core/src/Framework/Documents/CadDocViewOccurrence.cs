@@ -26,7 +26,7 @@ namespace Selmevex.Core.Framework.Documents
 
 		protected override ICoreFingerprint CreateFingerprint()
 		{
-			return new ViewOccurrenceFingerprint((OccurrenceFingerprint)((IFingerprintable)Parent).Fingerprint, (ViewFingerprint)((IFingerprintable)View).Fingerprint);
+			return new ViewOccurrenceFingerprint((OccurrenceFingerprint)Parent.Fingerprint, (ViewFingerprint)View.Fingerprint);
 		}
 
 		public override IDynamicObjectType ObjectType

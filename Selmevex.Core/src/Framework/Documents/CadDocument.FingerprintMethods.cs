@@ -71,7 +71,7 @@ namespace Selmevex.Core.Framework.Documents
             // Exactly one match returns that instance, no match returns the initial null, and two
             // or more equal names also return null so a caller never gets an arbitrary one of
             // several.
-            return iCount > 1 ? (CadDocInstance)null : instance;
+            return iCount > 1 ? null : instance;
         }
 
 
@@ -305,7 +305,7 @@ namespace Selmevex.Core.Framework.Documents
 
             foreach (ICadDagBase e in entityCollection)
             {
-                int entityActionId = ((ICadEntity)e).ActionId;
+                int entityActionId = e.ActionId;
 
                 // An action id of -1 on either the fingerprint or the entity acts as a wildcard.
                 // For example, fingerprint 5 against entity -1 passes, and 5 against 6 does not.
@@ -314,15 +314,15 @@ namespace Selmevex.Core.Framework.Documents
                     // One entity can land in both lists when its name and signature both match.
                     if ((e.GeometricSignature).Equals(fingerprint.Signature))
                     {
-                        signatureMatches.Add((ICadEntity)e);
+                        signatureMatches.Add(e);
                     }
 
-                    if (((ICadEntity)e).Name == fingerprint.Name)
+                    if (e.Name == fingerprint.Name)
                     {
                         // Dictionary.Add throws ArgumentException if two matching entities yield
                         // the same name index, so name indexes must be distinct among same-named
                         // entities.
-                        nameMatches.Add(this.FindIndexOfName(e), (ICadEntity)e);
+                        nameMatches.Add(this.FindIndexOfName(e), e);
                     }
                 }
             }
@@ -433,7 +433,7 @@ namespace Selmevex.Core.Framework.Documents
 
             if (dynamicObjectTypeId == StandardDynamicObjectTypes.ComponentOccurrenceType.Id)
             {
-                return includeDeleted ? (IEnumerable<IDynamicObject>)this.Occurrences : this.OccurrencesNotDeleted;
+                return includeDeleted ? this.Occurrences : this.OccurrencesNotDeleted;
             }
 
             if (dynamicObjectTypeId == StandardDynamicObjectTypes.GdtType.Id)
@@ -934,8 +934,8 @@ namespace Selmevex.Core.Framework.Documents
                 occurrence.Instance = this.allInstances.FindByPrimaryId(occurrence.Instance.Id);
                 // An instance with no referenced assembly is treated as a part.
                 occurrence.DagComponent = occurrence.Instance.ReferencedAssembly == null ?
-                                   (ICadDagComponent)this.allParts.FindByPrimaryId(occurrence.Instance.ReferencedPart.Id) :
-                                   (ICadDagComponent)this.allAssemblies.FindByPrimaryId(occurrence.Instance.ReferencedAssembly.Id);
+                                   this.allParts.FindByPrimaryId(occurrence.Instance.ReferencedPart.Id) :
+                                   this.allAssemblies.FindByPrimaryId(occurrence.Instance.ReferencedAssembly.Id);
 
                 occurrence.DagComponent.OwnerCadDoc = this;
                 this.AddOccurrence(occurrence);

@@ -270,7 +270,7 @@ namespace Selmevex.Core.Framework.Documents
             {
                 // Views from all components are ordered by entity id so that the order stays the
                 // same between calls.
-                return this.Components.SelectMany(c => c.Views).Select(c => new {v = c}).OrderBy(a => ((ICadEntity)a.v).Id).Select(a => a.v);
+                return this.Components.SelectMany(c => c.Views).Select(c => new {v = c}).OrderBy(a => a.v.Id).Select(a => a.v);
             }
         }
 
@@ -285,7 +285,7 @@ namespace Selmevex.Core.Framework.Documents
                     return new INamedView[0];
                 }
                 // These use the same deleted and occurrence filter as Views, ordered by entity id.
-                return this.RootComponentForExport.Views.Where(v => !v.IsDeleted && GetChildOccurrencesForEntity(v.Id).Any(o => !o.IsDeleted)).OrderBy(v => ((ICadEntity)v).Id);
+                return this.RootComponentForExport.Views.Where(v => !v.IsDeleted && GetChildOccurrencesForEntity(v.Id).Any(o => !o.IsDeleted)).OrderBy(v => v.Id);
             }
         }
 

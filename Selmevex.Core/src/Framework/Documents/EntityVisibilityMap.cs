@@ -25,7 +25,7 @@ namespace Selmevex.Core.Framework.Documents
             entityVisibilityMap = new Dictionary<ICadEntity, bool>(product.OccurrenceCount);
 
             // Ids that resolve to null are skipped later in InitMap.
-            var entitiesToHideOrShow = entityIdsToHideOrShow.Select(((IFastEntityProvider)product).EntityById);
+            var entitiesToHideOrShow = entityIdsToHideOrShow.Select(product.EntityById);
 
             InitMap(entitiesToHideOrShow);
         }
@@ -51,7 +51,7 @@ namespace Selmevex.Core.Framework.Documents
 
             // Fingerprints that match no hideable entity give null and are dropped.
             IEnumerable<ICadEntity> hideEntities = fingerprintsToHideOrShow
-                .Select(((IHideableEntityProvider)product).FindHideableEntityByFingerprint)
+                .Select(product.FindHideableEntityByFingerprint)
                 .Where(e => e != null);
 
             HashSet<ICadEntity> hideEntitySets;

@@ -33,7 +33,7 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         /// <param name="namedView">NamedView object.</param>
         public EvaluatedNamedView(INamedView namedView)
-            : this(namedView, ((ICadEntity)namedView).OwnerCadDoc, null)
+            : this(namedView, namedView.OwnerCadDoc, null)
         {
         }
 
@@ -321,7 +321,7 @@ namespace Selmevex.Core.Framework.Documents
                 {
                     // If the product is not an IHideableEntityProvider, the cast gives null and
                     // this call throws.
-                    var entity = (product as IHideableEntityProvider).FindHideableEntityByFingerprint(keyValuePair.Key);
+                    var entity = product.FindHideableEntityByFingerprint(keyValuePair.Key);
                     var occurence = entity as ICadComponentOccurrence;
                     if ((occurence != null && occurence.IsDeleted))
                         continue;
@@ -375,7 +375,7 @@ namespace Selmevex.Core.Framework.Documents
                 {
                     if (!(colorOverride.Key is OccurrenceFingerprint))
                         continue;
-                    var entity = (product as IHideableEntityProvider).FindHideableEntityByFingerprint(colorOverride.Key);
+                    var entity = product.FindHideableEntityByFingerprint(colorOverride.Key);
                     var partOccurrence = entity as ICadPartOccurrence;
                     if (partOccurrence == null ||
                         (filterOutDeletedParts && partOccurrence.IsDeleted))
@@ -451,7 +451,7 @@ namespace Selmevex.Core.Framework.Documents
                 if (!(coreFingerprint is OccurrenceFingerprint))
                     continue;
 
-                var entity = (product as IHideableEntityProvider).FindHideableEntityByFingerprint(coreFingerprint);
+                var entity = product.FindHideableEntityByFingerprint(coreFingerprint);
                 var predicate = entity as ICadPartOccurrence;
                 if (predicate == null ||
                     (filterOutDeletedParts && predicate.IsDeleted))

@@ -2001,7 +2001,7 @@ namespace Selmevex.Core.Framework.Documents
                 (entity as ICadComponentOccurrence)?.Instance.SetOriginalValue(StandardAttributeIds.IsShownInAnImportedView, true);
                 (entity as ICadGdtOccurrence)?.Gdt.SetOriginalValue(StandardAttributeIds.IsShownInAnImportedView, true);
                 (entity as ICadSupplementalGeometryOccurrence)?.SupplementalGeometry.SetOriginalValue(StandardAttributeIds.IsShownInAnImportedView, true);
-                ((IDynamicObject)entity).SetOriginalValue(StandardAttributeIds.IsShownInAnImportedView, true); // if it's a body
+                entity.SetOriginalValue(StandardAttributeIds.IsShownInAnImportedView, true); // if it's a body
                 // What I need is a map of all occurrences to the views they are in - including those assemblies with no geometry seen through this view
                 // to do that I need to collect all the occurrences in a sub assembly that were included in the current view.
                 occurrenceToViewNamesMap[entity, PublishedName] = true;

@@ -774,11 +774,11 @@ namespace Selmevex.Core.Framework.Documents
             {
                 // The table lives on the product workspace, not on the searched object. A null
                 // product would throw here.
-                dataTable = (((IDynamicObject)product.Workspace).GetOriginalAttributeValue(columnSpecification.AttributeId) as DataTable);
+                dataTable = (product.Workspace.GetOriginalAttributeValue(columnSpecification.AttributeId) as DataTable);
             }
             else
             {
-                dataTable = (((IDynamicObject)product.Workspace).GetAttributeValue(columnSpecification.AttributeId) as DataTable);
+                dataTable = (product.Workspace.GetAttributeValue(columnSpecification.AttributeId) as DataTable);
             }
 
             // A missing table or column makes the token match nothing rather than raising an

@@ -2629,7 +2629,7 @@ namespace Selmevex.Core.Framework.Documents
             }
 
             // Values within 0..255 still go through ToInt32, which rounds rather than truncates.
-            return (int)this.ToInt32(originalValue);
+            return this.ToInt32(originalValue);
         }
 
         /// <summary>

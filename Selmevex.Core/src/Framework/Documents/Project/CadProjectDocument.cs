@@ -92,7 +92,7 @@ namespace Selmevex.Core.Framework.Documents.Project
 			foreach (IImportExportCmdArgs args in importCmd.CommandArgsList)
 			{
 				foreach (var data in entityLists[i++].Select(entityId =>
-					(ICadDagBase)((IFastEntityProvider)cadDocument.GetProduct()).EntityById(entityId)))
+					(ICadDagBase)cadDocument.GetProduct().EntityById(entityId)))
 				{
 					data.ActionId = args.ActionId;
 				}

@@ -17,7 +17,7 @@ namespace Selmevex.Core.Framework.Documents.Script {
 	public class CadRefreshController : ICadRefreshController {
 		#region Private methods...
 		private static ICadDocument GetCadDocument() {
-			return (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+			return CoreToolkitFactory.Instance.GetCadDocument();
 		}
 
 		private static ICadProduct CadProduct {
@@ -693,13 +693,13 @@ namespace Selmevex.Core.Framework.Documents.Script {
 					IFingerprintBasedArgs revertAction = (IFingerprintBasedArgs)cmd.CreateCommandArgs();
 					revertAction.Fingerprint = selectedEntity.Fingerprint;
 
-					((ICadCommandArgs)revertAction).ExecuteMode = EExecuteType.RevertSuppressed;
+					revertAction.ExecuteMode = EExecuteType.RevertSuppressed;
 					cmd.AddCommandArgsToList(revertAction);
 				} else {
 					IFingerprintBasedArgs revertAction = (IFingerprintBasedArgs)coverage.LookupEntity(selectedEntity).GoverningSticker.Clone();
 					revertAction.Fingerprint = selectedEntity.Fingerprint;
 
-					((ICadCommandArgs)revertAction).ExecuteMode = cmdType == ECadCommandType.GeometricRelationship ?
+					revertAction.ExecuteMode = cmdType == ECadCommandType.GeometricRelationship ?
 						EExecuteType.RevertOnlyAnnotation :
 						EExecuteType.MovePlacementAfterPrev
 					;

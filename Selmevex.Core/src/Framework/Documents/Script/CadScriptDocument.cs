@@ -265,7 +265,7 @@ namespace Selmevex.Core.Framework.Documents.Script
         private static List<ICadEntity> FindAllSpawnedEntitiesRecursive(ICadEntity entity, ICollection<ICadEntity> visitedEntities, ICadProduct cadProduct, IRestructureProductCmd restructureCommand)
         {
             var spawns = new List<ICadEntity>();
-            foreach (IRestructureProductCmdArgs restructureProductCmdArgs in ((ICommand)restructureCommand).CommandArgsList)
+            foreach (IRestructureProductCmdArgs restructureProductCmdArgs in restructureCommand.CommandArgsList)
             {                
                 // Only create-entity restructure args spawn new entities. Other restructure
                 // actions are ignored here.
@@ -582,7 +582,7 @@ namespace Selmevex.Core.Framework.Documents.Script
         {
             ICadScriptDocument cadScriptDocument = null;
 
-            IFormat format = ((ISelmevexFormatProvider)CoreToolkitFactory.Instance).GetFormat(EFactoryTypes.CaxFormat);
+            IFormat format = CoreToolkitFactory.Instance.GetFormat(EFactoryTypes.CaxFormat);
             if (format != null)
             {
                 // The minimal read flag is set on the shared format before it reads the connector.
@@ -591,7 +591,7 @@ namespace Selmevex.Core.Framework.Documents.Script
                 if (scriptDocument != null)
                 {
                     cadScriptDocument = new CadScriptDocument();
-                    ((IScriptDocument)cadScriptDocument).CopyFromAndFixUp(scriptDocument, onlyReadImportAndExport);
+                    cadScriptDocument.CopyFromAndFixUp(scriptDocument, onlyReadImportAndExport);
                 }
                 else
                 {
@@ -778,7 +778,7 @@ namespace Selmevex.Core.Framework.Documents.Script
                     if (entity != null)
                     {
                         // When several args target the same entity, the last one wins.
-                        returnedEntityCommandArgsMap[entity] = (ICadCommandArgs)fpArgs;
+                        returnedEntityCommandArgsMap[entity] = fpArgs;
                     }
                 }
             }
@@ -1209,7 +1209,7 @@ namespace Selmevex.Core.Framework.Documents.Script
         {
             // The searcher runs on the current CAD document of the toolkit, not on any product
             // passed to the caller.
-            var productSearcher = new ProductSearcher((ICadDocument)CoreToolkitFactory.Instance.GetCadDocument(), true, false);
+            var productSearcher = new ProductSearcher(CoreToolkitFactory.Instance.GetCadDocument(), true, false);
             foreach (var query in Queries)
             {
                 // The query is evaluated against just this one object. Any hit means the queries
@@ -1492,7 +1492,7 @@ namespace Selmevex.Core.Framework.Documents.Script
                             var balloonFingerPrints = view.EntitiesToShow.OfType<GdtOccurrenceFingerprint>().ToArray();
                             foreach (var fp in balloonFingerPrints)
                             {
-                                var holder = ((IHideableEntityProvider)product).FindHideableEntityByFingerprint(fp) as ICadGdtOccurrence;
+                                var holder = product.FindHideableEntityByFingerprint(fp) as ICadGdtOccurrence;
                                 // Only balloon annotations are dropped from the views. Other GD&T
                                 // occurrences stay visible.
                                 if (holder != null && holder.IsBalloon)
@@ -1855,7 +1855,7 @@ namespace Selmevex.Core.Framework.Documents.Script
 
         private void RemoveDeadEntitiesFromViews(int actionId)
         {
-            ICadDocument cadDocument = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+            ICadDocument cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
 
             var anythingRemoved = false;
             foreach (var view in Views)

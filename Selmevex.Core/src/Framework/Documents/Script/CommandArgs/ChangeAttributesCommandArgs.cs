@@ -208,13 +208,13 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
                 // fingerprint and must then implement IFingerprintable, or the cast throws.
                 if (!CoreEntityIdFactory.IsGenericCreationSupported(entity))
                 {
-                    fingerprint = ((IFingerprintable)entity).Fingerprint;
+                    fingerprint = entity.Fingerprint;
                 }
                 else
                 {
                     fingerprint = new EntityIdFingerprint(CoreEntityIdFactory.CreateCoreEntityId(entity));
                 }
-                ((IFingerprintBasedArgs)changeArgs).Fingerprint = fingerprint;
+                changeArgs.Fingerprint = fingerprint;
             };
             createCommandFunc = () => new ChangeAttributesCmd();
         }
@@ -231,7 +231,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
             this.Fingerprint = source.Fingerprint;
             // The fingerprint reference is shared, but the settings are cloned so the attribute
             // lists stay independent.
-            this.Settings = ((ICloneable)source.Settings).Clone() as ISetAttributesData;
+            this.Settings = source.Settings.Clone() as ISetAttributesData;
         }
 
         /// <summary>
@@ -241,7 +241,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
         public override IEnumerable<AttributeUsage> GetAttributeUsages()
         {
             var attributeUsages = new List<AttributeUsage>();
-            var doc = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+            var doc = CoreToolkitFactory.Instance.GetCadDocument();
             ICommandOutputArgs rbArgs = CoreCommandOutputArgs.SucceededArgs;
             // The fingerprint is rebound against the current document; entity is used below
             // without a null check, so this assumes the entity still resolves.

@@ -123,7 +123,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 
             // GetCadDocument is called again here; the cast assumes the returned document is an
             // ICadDocument.
-            ICadProduct product = ((ICadDocument) CoreToolkitFactory.Instance.GetCadDocument()).GetProduct();
+            ICadProduct product = CoreToolkitFactory.Instance.GetCadDocument().GetProduct();
 
             // Check for a product that can not be found. This will be the case
             // when the framework is trying to match an 'AddXXX' to a 'SaveAsXXX'

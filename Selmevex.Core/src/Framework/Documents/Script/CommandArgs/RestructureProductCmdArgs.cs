@@ -438,7 +438,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
 
         private ICadDocument GetCadDocument()
         {
-            return (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+            return CoreToolkitFactory.Instance.GetCadDocument();
         }
 
         /// <summary>

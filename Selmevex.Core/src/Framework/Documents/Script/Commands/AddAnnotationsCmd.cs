@@ -183,7 +183,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
             if ( addedGdt )
             {
-                (( ICadDocument ) Factory.CoreToolkitFactory.Instance.GetCadDocument()).GetProduct().RebuildOccurrenceTree();
+                Factory.CoreToolkitFactory.Instance.GetCadDocument().GetProduct().RebuildOccurrenceTree();
             }
             
             return outArgs;
@@ -194,7 +194,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         {
             // Rebind never happens to a successful command since its already embedded the right identity when it went away successfully.
             // However, rebinding is completely meaningful when the command can't execute, even and especially when the command is removed, since that having been cleaned from the recipe, the fingerprints that were created for it downstream are less useful and so they may be remapped 
-            ICadEntity entity = CadCommand.RebindFingerprint( action.Fingerprint, ( ICadDocument ) Framework.Factory.CoreToolkitFactory.Instance.GetCadDocument(), action, ref outArgs );
+            ICadEntity entity = CadCommand.RebindFingerprint( action.Fingerprint, Framework.Factory.CoreToolkitFactory.Instance.GetCadDocument(), action, ref outArgs );
             // Rebinding may fail, in which case nothing is removed and any problem is left in
             // outArgs.
             if ( entity != null )

@@ -98,7 +98,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                 if ( addedPart == null )
                 {
                     newCharm = true;
-                    addedPart = new CadDocPart( ( ICadDocument ) CoreToolkitFactory.Instance.GetCadDocument(), null );
+                    addedPart = new CadDocPart( CoreToolkitFactory.Instance.GetCadDocument(), null );
                     addedPart.Name = name;
                     addedPart.PublishedName = name;
                     addedPart.DefaultColor = Color4f.Green;

@@ -29,7 +29,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         {
             // Both casts throw if the factory is not a format provider or the PDF format lacks the
             // manipulator interface.
-            IDocumentPropertiesManipulator format = (IDocumentPropertiesManipulator)((ISelmevexFormatProvider)CoreToolkitFactory.Instance).GetFormat(FormatIds.PdfFileFormat);
+            IDocumentPropertiesManipulator format = (IDocumentPropertiesManipulator)CoreToolkitFactory.Instance.GetFormat(FormatIds.PdfFileFormat);
 
             foreach (IAddOrUpdateDocumentPropertiesCmdArgs args in argsList)
             {

@@ -130,7 +130,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
             {
                 // The occurrence tree is rebuilt once after all arguments, and only when a box was
                 // added or removed.
-                var product2 = ((ICadDocument)CoreToolkitFactory.Instance.GetCadDocument()).GetProduct();
+                var product2 = CoreToolkitFactory.Instance.GetCadDocument().GetProduct();
                 product2.RebuildOccurrenceTree();
             }
 
@@ -141,7 +141,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         {
             // Rebinding problems land in the given outArgs; a fingerprint that no longer resolves
             // is tolerated and nothing is removed.
-            ICadEntity entity = CadCommand.RebindFingerprint(action.Fingerprint, (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument(),
+            ICadEntity entity = CadCommand.RebindFingerprint(action.Fingerprint, CoreToolkitFactory.Instance.GetCadDocument(),
                 action, ref outArgs);
             // invalid tag keep going
             if (entity != null)

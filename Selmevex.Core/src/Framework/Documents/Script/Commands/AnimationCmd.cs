@@ -51,7 +51,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                     }
 
                     // since we have updated, set our values correctly. copy this back into the product.
-                    CadProduct.ReplaceAnimation(seq.DeepCopy((ICadDocument)CoreToolkitFactory.Instance.GetCadDocument()));
+                    CadProduct.ReplaceAnimation(seq.DeepCopy(CoreToolkitFactory.Instance.GetCadDocument()));
                 }
             }
 

@@ -130,7 +130,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
             else
             {
                 entity = inCadDocument.GetProduct()
-                    .FindEntityByFingerprint((ICoreFingerprint)inFingerprint, out matchCode);
+                    .FindEntityByFingerprint(inFingerprint, out matchCode);
             }
 
             if (entity == null)

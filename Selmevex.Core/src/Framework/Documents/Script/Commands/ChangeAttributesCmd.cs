@@ -20,7 +20,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 		public override ICommandOutputArgs ExecuteCommand(IScriptDocument recipe, IEnumerable<ICommandArgs> argsList, ProgressTracker progressTracker, bool refreshErrorChecking = true)
 		{
 			ICommandOutputArgs outputArgs = CoreCommandOutputArgs.SucceededArgs;
-			var cadDocument = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+			var cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
 
 			// Args are grouped per entity so the expression context is set once per entity. Args
 			// whose fingerprint does not rebind are skipped and not counted for progress.
@@ -77,7 +77,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 							{
 								if (executeMode == EExecuteType.Process)
 								{
-									SetAttributeValue(modifiedAttributeValue, parsedExpressions, interpreter, (args as ICommandArgs).ActionId);
+									SetAttributeValue(modifiedAttributeValue, parsedExpressions, interpreter, args.ActionId);
 								}
 								else
 								{
@@ -91,7 +91,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 								// RepairWarnings can drop that value.
 								outputArgs.Success = false;
 								var msg = $"Attribute '{err.SourceId.Name}' not found";
-								outputArgs.AddProblem(new CommandArgumentProblems((args as ICommandArgs).ActionId, CommandName,
+								outputArgs.AddProblem(new CommandArgumentProblems(args.ActionId, CommandName,
 									entity.Name, ECommandErrorClassification.Warning,
 									msg)
 								{

@@ -23,7 +23,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         {
             ICommandOutputArgs outputArgs = CoreCommandOutputArgs.SucceededArgs;
 
-            var cadDocument = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+            var cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
 
             // Root fingerprints are sorted first, so whole-assembly changes run before per-entity
             // changes, and a later entity can override the flag set at the root.

@@ -70,7 +70,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                 // because it writes both 2D and 3D.
                 if (args.SpecifiedFormatId == FormatIds.MBEWebFormat)
                 {
-                    iOutputArgs = ImportExportFileHelpers.ExportFile((ICadDocument)CoreToolkitFactory.Instance.GetCadDocument(), args,
+                    iOutputArgs = ImportExportFileHelpers.ExportFile(CoreToolkitFactory.Instance.GetCadDocument(), args,
                         itemTracker, out assy3DFile);
                 }
                 else

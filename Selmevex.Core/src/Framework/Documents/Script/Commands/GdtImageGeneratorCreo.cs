@@ -22,7 +22,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
       private const int AntialiasFactor = 4; // fudge factor for antialiasing
       private const float BitmapConstantScale = 5525;
-      private const float BitmapScale = (float)(4 * BitmapConstantScale);
+      private const float BitmapScale = 4 * BitmapConstantScale;
 
       private Selmevex.Core.Framework.Primitives.Primitives curPrimitives;
       private Selmevex.Core.Framework.Primitives.Mesh.Coords3f leftFull;

@@ -87,7 +87,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 		{
 			IInspectionPlanningCmdArgs inspectionPlanningArgs = new CommandArgs.InspectionPlanningCmdArgs("InspectionPlanningCmd") { IsAutomation = true };
 
-			ICadDocument cadDocument = (ICadDocument)CoreToolkitFactory.Instance.GetCadDocument();
+			ICadDocument cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
 			ICadProduct cadProduct = cadDocument.GetProduct();
 			string errorMessage;
 

@@ -17,7 +17,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         {
             // The lookup runs each time the delegate is invoked, not here; the setter lets another
             // source of the manipulator be supplied.
-            GetDocumentPropertiesManipulator = () => (IDocumentPropertiesManipulator) ((ISelmevexFormatProvider) CoreToolkitFactory.Instance).GetFormat(FormatIds.PdfFileFormat);
+            GetDocumentPropertiesManipulator = () => (IDocumentPropertiesManipulator) CoreToolkitFactory.Instance.GetFormat(FormatIds.PdfFileFormat);
         }
 
         public override ICommandOutputArgs ExecuteCommand(IScriptDocument recipe, IEnumerable<ICommandArgs> argsList,

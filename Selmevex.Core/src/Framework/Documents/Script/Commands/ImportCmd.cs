@@ -208,7 +208,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
       bool usingExistingDocument = false;
       if (CoreToolkitFactory.Instance.GetCadDocument() != null && CoreToolkitFactory.Instance.GetCadDocument().HasAnyData)
       {
-        cadDocument = (ICadDocument) CoreToolkitFactory.Instance.GetCadDocument();
+        cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
         usingExistingDocument = true;
       }
 
@@ -461,7 +461,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
               {
                 retVal.Add(
                   new OccurrenceFingerprint( occurrence,
-                    (ICadComponentOccurrence) CadProduct.RootOccurrence ) );
+                    CadProduct.RootOccurrence ) );
               }
             }
           }
@@ -476,7 +476,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
             {
               retVal.Add(
                 new OccurrenceFingerprint( cadComponentOccurrence,
-                  (ICadComponentOccurrence) CadProduct.RootOccurrence ) );
+                  CadProduct.RootOccurrence ) );
             }
           }
         }
@@ -491,7 +491,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
           else
           {
             retVal.Add( new OccurrenceFingerprint( cadComponentOccurrence,
-              (ICadComponentOccurrence) CadProduct.RootOccurrence ) );
+              CadProduct.RootOccurrence ) );
           }
         }
 
@@ -626,7 +626,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
       // We want to indiscriminately show all PMI in the root assembly because it is the owning assembly for temporary
       // fingerprints and replacing the occurrence with the actual root breadcrumb requires too much processing.
-      if (componentOccurrence is ICadAssemblyOccurrence && componentOccurrence.Parent != null && ((ICadOccurrence)componentOccurrence.Parent).Parent == null)
+      if (componentOccurrence is ICadAssemblyOccurrence && componentOccurrence.Parent != null && componentOccurrence.Parent.Parent == null)
       {
         return true;
       }
@@ -777,7 +777,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
       Dictionary<int, ICadOccurrence[]> occurrenceIdToSubTreeMap,
       HashSet<int> actionIdsToIgnore )
     {
-      ICadDocument cadDocument = (ICadDocument) CoreToolkitFactory.Instance.GetCadDocument();
+      ICadDocument cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
       ICadProduct product = cadDocument.GetProduct();
       if (product?.RootOccurrence == null)
       {
@@ -918,7 +918,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         suppressedAttributesMap.SetList( typeId, args.GetSuppressedAttributes( typeId ) );     
       }
 
-      ICadProduct product = ((ICadDocument) CoreToolkitFactory.Instance.GetCadDocument()).GetProduct();
+      ICadProduct product = CoreToolkitFactory.Instance.GetCadDocument().GetProduct();
       ICadAssembly rootAssembly = product.RootAssembly;
       List<ICadEntity> allNewEntities = GetNewEntities( product.AllEntitiesExceptOccurrences, beforeImportHighestId );
 
@@ -1169,7 +1169,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
     public IList<ICadPart> GetNewlyImportedParts()
     {
-      return GetNewEntities( ((ICadDocument) CoreToolkitFactory.Instance.GetCadDocument()).GetProduct().Parts,
+      return GetNewEntities( CoreToolkitFactory.Instance.GetCadDocument().GetProduct().Parts,
         beforeImportHighestId ).AsReadOnly();
     }
 
@@ -1185,10 +1185,10 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
     public IList<ICadAssembly> GetNewlyImportedAssemblies()
     {
-      ICadAssembly rootAssembly = ((ICadDocument) CoreToolkitFactory.Instance.GetCadDocument()).GetProduct().RootAssembly;
+      ICadAssembly rootAssembly = CoreToolkitFactory.Instance.GetCadDocument().GetProduct().RootAssembly;
       if (rootAssembly != null)
       {
-        return GetNewEntities( ((ICadDocument) CoreToolkitFactory.Instance.GetCadDocument()).GetProduct().Assemblies.Where( a => ( a != rootAssembly ) ),
+        return GetNewEntities( CoreToolkitFactory.Instance.GetCadDocument().GetProduct().Assemblies.Where( a => ( a != rootAssembly ) ),
           beforeImportHighestId ).AsReadOnly();
       }
 
@@ -1197,7 +1197,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
     public IList<ICadInstance> GetNewlyImportedInstances()
     {
-      return GetNewEntities( ((ICadDocument) CoreToolkitFactory.Instance.GetCadDocument()).GetProduct().Instances,
+      return GetNewEntities( CoreToolkitFactory.Instance.GetCadDocument().GetProduct().Instances,
         beforeImportHighestId ).AsReadOnly();
     }
 

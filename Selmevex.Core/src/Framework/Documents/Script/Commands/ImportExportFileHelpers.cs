@@ -55,7 +55,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
                 return CoreOutputArgs.Fail(e.Message);
             }
 
-            var cadDocument = (ICadDocument) CoreToolkitFactory.Instance.GetCadDocument();
+            var cadDocument = CoreToolkitFactory.Instance.GetCadDocument();
             if (cadDocument == null)
             {
                 return CoreOutputArgs.Fail("No CAD document to export");

@@ -32,7 +32,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 		{
 			get
 			{
-				return CoreToolkitFactory.Instance.GetCadDocument() as ICadDocument;
+				return CoreToolkitFactory.Instance.GetCadDocument();
 			}
 		}
 
@@ -126,7 +126,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 		/// <returns></returns>
 		public IRestructureProductCmdArgs CreateMoveInstanceToAssemblyArgs(ICadComponentOccurrence sourceOccurrence, ICadComponentOccurrence destinationAssemblyOccurrence)
 		{
-			var sourceInstance = sourceOccurrence.Instance as ICadInstance;
+			var sourceInstance = sourceOccurrence.Instance;
 			var destinationAssembly = destinationAssemblyOccurrence.DagComponent as ICadAssembly;
 			// The transform is relative to the destination assembly's resolved frame, so the moved
 			// contents keep their place in world space.
@@ -500,7 +500,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 			// Only the first two rows and the translation go into the signature. The third axis is
 			// treated as derivable from the first two.
 			var transformSignature = new CadGeometricSignature(new Vector3d(transform.M11, transform.M12, transform.M13), new Vector3d(transform.M21, transform.M22, transform.M23), transform.GetTranslate());
-			return new InstanceFingerprint(((InstanceFingerprint) originalInstance.Fingerprint).ComponentFingerprint as IDagEntityFingerprint, MakeNameWithGuid(originalInstance.Name), transformSignature, restructureArgs.ActionId);
+			return new InstanceFingerprint(((InstanceFingerprint) originalInstance.Fingerprint).ComponentFingerprint, MakeNameWithGuid(originalInstance.Name), transformSignature, restructureArgs.ActionId);
 		}
 
 		/// <summary>

@@ -95,16 +95,16 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
 			float[] result = new float[3];
 			mapVertex((float)Min.X, (float)Min.Y, (float)Min.Z, result);
-			Vector3d aa3D = new Vector3d((double)result[0], (double)result[1], (double)result[2]);
+			Vector3d aa3D = new Vector3d(result[0], result[1], result[2]);
 
 			mapVertex((float)Max.X, (float)Max.Y, (float)Max.Z, result);
-			Vector3d bb3D = new Vector3d((double)result[0], (double)result[1], (double)result[2]);
+			Vector3d bb3D = new Vector3d(result[0], result[1], result[2]);
 
 			mapVertex((float)Max2.X, (float)Max2.Y, (float)Max2.Z, result);
-			Vector3d cc3D = new Vector3d((double)result[0], (double)result[1], (double)result[2]);
+			Vector3d cc3D = new Vector3d(result[0], result[1], result[2]);
 
 			mapVertex((float)Min2.X, (float)Min2.Y, (float)Min2.Z, result);
-			Vector3d dd3D = new Vector3d((double)result[0], (double)result[1], (double)result[2]);
+			Vector3d dd3D = new Vector3d(result[0], result[1], result[2]);
 
 			// The corners go back in the same slot order the callers read them: p[2] is a, p[3] is
 			// b, p[0] is c and p[1] is d.
@@ -137,7 +137,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 			Vector3d Min_ext = new Vector3d(Min.X - ext, Min.Y - ext, Min.Z);
 			Vector3d Max_ext = new Vector3d(Min2.X + ext, Min2.Y + ext, Min2.Z);
 
-			Primitives.Primitives oldVis = (gdt as ICadDisplayableChild).VisualRepresentation;
+			Primitives.Primitives oldVis = gdt.VisualRepresentation;
 			Primitives.Primitives newVis = new Primitives.Primitives();
 
 			foreach (PrimitiveGroup group in oldVis.PrimitiveGroups)
@@ -259,7 +259,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
 			}
 
-			(gdt as ICadDisplayableChild).VisualRepresentation = newVis;
+			gdt.VisualRepresentation = newVis;
 		}
 
 		public void KeepVisDataInEnvelope(ICadGdtAnnotation gdt, GdtSplitEnvelope envelope)
@@ -285,7 +285,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 			Vector3d Min_ext = new Vector3d(Min.X - ext, Min.Y - ext, Min.Z);
 			Vector3d Max_ext = new Vector3d(Min2.X + ext, Min2.Y + ext, Min2.Z);
 
-			Primitives.Primitives oldVis = (gdt as ICadDisplayableChild).VisualRepresentation;
+			Primitives.Primitives oldVis = gdt.VisualRepresentation;
 			Primitives.Primitives newVis = new Primitives.Primitives();
 
 			foreach (PrimitiveGroup group in oldVis.PrimitiveGroups)
@@ -403,7 +403,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 
 			}
 
-			(gdt as ICadDisplayableChild).VisualRepresentation = newVis;
+			gdt.VisualRepresentation = newVis;
 		}
 
 		//-------------------------------------------------------
@@ -433,7 +433,7 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
 			float[] result = new float[3];
 			mapVertex((float)p.X, (float)p.Y, (float)p.Z, result);
 
-			return new Vector3d((double)result[0], (double)result[1], (double)result[2]);
+			return new Vector3d(result[0], result[1], result[2]);
 		}
 
 		//-------------------------------------------------------
