@@ -147,7 +147,7 @@ namespace Selmevex.Core.Workstation.Controllers
 
             // The per-occurrence merge is skipped above 100 selected items, so large selections
             // show the combiner defaults (Move, no collapse, no referenced part).
-            if (currentSelection.Count <= 100)
+            if (currentSelection.Count <= ControllerSettings.SelectionLimit)
             {
                 Dictionary<int, List<IFingerprintBasedArgs>> entityIdToCommandArgsMap = mapper.BuildEntityIdToRestructureArgMap(appController.CadScriptDocument, product);
 
