@@ -418,7 +418,7 @@ namespace Selmevex.Core.Workstation
                 // since this event is not raised on it.
                 _synchronizationContext.Post(HandleOnLoadingStateEvent, null);
 
-                #region PLM-88497
+                #region Browser context menu
                 if (RenderView.browser.BrowserType == Selmevex.Core.Component.Render.Implementation.Toolkits.Browser.Type.OnScreen)
                 {
                     _synchronizationContext.Post(DisableBrowserEmbeddedContextMenu, null);

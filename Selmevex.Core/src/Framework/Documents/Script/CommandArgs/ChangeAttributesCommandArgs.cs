@@ -137,7 +137,7 @@ namespace Selmevex.Core.Framework.Documents.Script.CommandArgs
             // anything else is handed to the settings reader.
             if (reader.Name == "NameAttribute")
             {
-                // UNC-53702 - upgrade from legacy script content
+                // Upgrade from legacy script content
                 UpgradeFromOldVersion(reader.ReadElementString());
             }
             else

@@ -220,7 +220,6 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
         public override void RepairWarnings( IList<CommandArgumentProblems> problemArguments, ICadDocument cadDocument, ICadScriptDocument recipe )
         {
             base.RepairWarnings( problemArguments, cadDocument, recipe );
-            // EXT-2336
             ICadProduct product = CadProduct;
             
             // We can edit the recipe's list in place and pass it out to be part of the output, this
