@@ -30,7 +30,7 @@ namespace CoreSWTranslator
 
         private static void ReplaceDataContractSerializerOperationBehavior(OperationDescription description)
         {
-            var dcsOperationBehavior = description.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+            var dcsOperationBehavior = description.Behaviors.Find<DataContractSerializerOperationBehavior>();
 
             if (dcsOperationBehavior != null)
             {

@@ -905,7 +905,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         {
             List<List<IAnnotation>> distributedAnnotations = new List<List<IAnnotation>>();
             var dimXpertFeatureNameToAnnotationsMap = new Dictionary<string, List<IAnnotation>>();
-            var swAnnotationList = (object[])((IModelDocExtension)swModelDoc.Extension).GetAnnotations();
+            var swAnnotationList = (object[])swModelDoc.Extension.GetAnnotations();
             foreach (IAnnotation swAnnotation in swAnnotationList)
             {
                 var swDimXpertFeature = swAnnotation.GetDimXpertFeature() as IDimXpertFeature;
@@ -1108,7 +1108,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 processAllAnnotations = true;
             }
 
-            swDimXpertManager = ((IModelDocExtension)((IModelDoc2)swOriginalPart).Extension).get_DimXpertManager(configurationName, false);
+            swDimXpertManager = ((IModelDoc2)swOriginalPart).Extension.get_DimXpertManager(configurationName, false);
             cadDagComponent = cadComponent;
 
             // A temporary part copy also limits work to assembly attachments. It disables the view
@@ -1126,7 +1126,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 try
                 {
-                    if (((IModelDocExtension)((IModelDoc2)swOriginalPart).Extension).GetAnnotationCount() > 0)
+                    if (((IModelDoc2)swOriginalPart).Extension.GetAnnotationCount() > 0)
                     {
                         // The sub-document is activated only when it has annotations. The finally
                         // block deactivates it even if view processing throws.
@@ -1181,7 +1181,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             object firstPlane = swSectionViewData.FirstPlane;
             if (firstPlane is IRefPlane)
             {
-                Matrix4x4 transformMatrix = SWImporter.GetTransform((firstPlane as IRefPlane).Transform as IMathTransform);
+                Matrix4x4 transformMatrix = SWImporter.GetTransform((firstPlane as IRefPlane).Transform);
 
                 Vector3d localAxisZ = transformMatrix.GetZRotation();
                 Vector3d localOrigin = transformMatrix.GetTranslate();
@@ -1278,7 +1278,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         swAnnotationView.Orient();
                     }
 
-                    var swSectionViewData = (ISectionViewData)((IModelViewManager)swModelDoc.ModelViewManager).GetSectionViewData(string.Empty);
+                    var swSectionViewData = (ISectionViewData)swModelDoc.ModelViewManager.GetSectionViewData(string.Empty);
                     // Only a single cutting plane can be turned into a clipping plane. Sections
                     // that use a second or third plane are logged and skipped.
                     if (swSectionViewData == null || swSectionViewData.SecondPlane != null || swSectionViewData.ThirdPlane != null)
@@ -1360,7 +1360,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             var primitives = coreSWAnnotationsVizDataExtracter.GetAnnotationPrimitives(swAnnotation);
                             if (primitives != null)
                             {
-                                ICadDisplayableChild gdt = (ICadDisplayableChild)SWImporter.swAnnotationToCadDocGdtMap[swAnnotation];
+                                ICadDisplayableChild gdt = SWImporter.swAnnotationToCadDocGdtMap[swAnnotation];
                                 gdt.VisualRepresentation = (Primitives)primitives;
                             }
                         }
@@ -1498,7 +1498,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         // other views combine the known feature, DimXpert and reference dimensions with the view's own annotations.
         public static object[] GetAllAnnotations(IAnnotationView annotationView, bool displayFeatureDimensions, bool displayDimXpertDimensions, bool displayReferenceDimensions)
         {
-            var currentViewName = ((IFeature)(Feature)annotationView).Name;
+            var currentViewName = ((Feature)annotationView).Name;
 
             // A view that is not shown returns null, not an empty array, and callers check for
             // that null.
@@ -1683,7 +1683,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     namedView.NameWasFixed = true;
 
                     // Dimension Rig
-                    var swSectionViewData = ((IModelViewManager)swModelDoc.ModelViewManager).GetSectionViewData(string.Empty);
+                    var swSectionViewData = swModelDoc.ModelViewManager.GetSectionViewData(string.Empty);
                     if (swSectionViewData != null && swSectionViewData.SecondPlane == null && swSectionViewData.ThirdPlane == null)
                     {
                         var plane = GetSectionPlane(swSectionViewData, swModelDoc);
@@ -1792,9 +1792,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                 ICadDagComponent childCadComponent = null;
                                 // This is the identity transform: a 3x3 rotation, zero
                                 // translation, a scale of 1 and three unused zeros.
-                                IMathTransform parentTransform = ((IMathUtility)SWTranslator.SolidWorksApp.GetMathUtility()).CreateTransform(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 }) as IMathTransform;
+                                IMathTransform parentTransform = SWTranslator.SolidWorksApp.GetMathUtility().CreateTransform(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 }) as IMathTransform;
 
-                                ((IConfiguration)((IConfigurationManager)swCompModelDoc.ConfigurationManager).ActiveConfiguration).ApplyDisplayState(namedView.NonUniqueName);
+                                swCompModelDoc.ConfigurationManager.ActiveConfiguration.ApplyDisplayState(namedView.NonUniqueName);
 
                                 // Different subcomponents => Can't use the GetModelPaths from component API
                                 if (swCompModelDoc as IAssemblyDoc != null)
@@ -1829,7 +1829,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         IPartDoc swPartDoc = SWTranslator.ActiveDocument as IPartDoc;
                         if (swPartDoc.IsWeldment())
                         {
-                            IMathTransform weldmentTransform = ((IMathUtility)SWTranslator.SolidWorksApp.GetMathUtility()).CreateTransform(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 }) as IMathTransform;
+                            IMathTransform weldmentTransform = SWTranslator.SolidWorksApp.GetMathUtility().CreateTransform(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 }) as IMathTransform;
                             SWImporter.HandleWeldmentPart(swPartDoc, cadProduct.RootAssembly, weldmentTransform, SWTranslator.ActiveDocument.FirstFeature() as IFeature, rootComponent, true, out ICadAssembly weldmentAssembly);
                             foreach (var part in weldmentAssembly.Instances.Select(e => e.ReferencedPart))
                             {
@@ -1916,7 +1916,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                 // transform multiplied by the inverse of the instance transform
                                 // already stored. It therefore holds only the change that this
                                 // view makes to the placement.
-                                instanceTransform = (parentTransform == null ? GetTransform((IMathTransform)component.Transform2) : GetTransform(component, parentTransform)).Multiply(cadInstanceTransform.Inverse());
+                                instanceTransform = (parentTransform == null ? GetTransform(component.Transform2) : GetTransform(component, parentTransform)).Multiply(cadInstanceTransform.Inverse());
                             }
                         }
                     }
@@ -2140,7 +2140,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 return;
             }
 
-            ICadDisplayableChild gdt = (ICadDisplayableChild)gdtAnnotation;
+            ICadDisplayableChild gdt = gdtAnnotation;
             gdt.VisualRepresentation = (Primitives)vizData;
         }
 

@@ -1144,8 +1144,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 						{
 							// If we're not on the annotation itself we should check
 							// what has changed so we can move the other one
-							if ((object)badAnnotationValueElt != (object)badAnnotationValue &&
-								(object)badAnnotationValueElt.AnnotationView != (object)badAnnotationValue.AnnotationView)
+							if (badAnnotationValueElt != badAnnotationValue &&
+								badAnnotationValueElt.AnnotationView != badAnnotationValue.AnnotationView)
 							{
 								double newLocation = GetAnnotationLocation(badAnnotationValue);
 

@@ -142,7 +142,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             docSpec.IgnoreHiddenComponents = true;
             docSpec.InteractiveAdvancedOpen = false;
             docSpec.Silent = true;
-            SWTranslator.ActiveDocument = (IModelDoc2)SWTranslator.SolidWorksApp.OpenDoc7(docSpec);
+            SWTranslator.ActiveDocument = SWTranslator.SolidWorksApp.OpenDoc7(docSpec);
             IsDocOpenedByCore = true;
         }
 
@@ -1043,15 +1043,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                 if (faceIdToColorMap.ContainsKey(faceId))
                 {
-                    face.MaterialPropertyValues = (object)faceIdToColorMap[faceId];
+                    face.MaterialPropertyValues = faceIdToColorMap[faceId];
                 }
                 else if (bodyColor != null)
                 {
-                    face.MaterialPropertyValues = (object)bodyColor;
+                    face.MaterialPropertyValues = bodyColor;
                 }
                 else if (partDocColor != null)
                 {
-                    face.MaterialPropertyValues = (object)partDocColor;
+                    face.MaterialPropertyValues = partDocColor;
                 }
             }
         }
@@ -1365,7 +1365,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                     if (swComponent2Doc != null)
                     {
-                        var allBodies = (object)swComponent2Doc.GetBodies2((int)swBodyType_e.swAllBodies, true);
+                        var allBodies = swComponent2Doc.GetBodies2((int)swBodyType_e.swAllBodies, true);
                         if (allBodies != null && ((object[])allBodies).Length > 0)
                         {
                             return true;
@@ -3177,7 +3177,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             // Set Named views to component
             View3D view = swModelDoc.Extension.Get3DView(namedView.NonUniqueName);
             view.Activate(true);
-            (swModelDoc.ConfigurationManager.ActiveConfiguration as IConfiguration).ApplyDisplayState(namedView.NonUniqueName);
+            swModelDoc.ConfigurationManager.ActiveConfiguration.ApplyDisplayState(namedView.NonUniqueName);
             if (cadComponent is ICadAssembly)
             {
                 if (swModelDoc is IPartDoc)
