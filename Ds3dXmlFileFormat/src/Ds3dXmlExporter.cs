@@ -280,10 +280,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             // Attributes with a null name or value, or an unmapped data type, are skipped
             // silently.
-            foreach (IDynamicAttributeType ifcAttrib in ((IDynamicObject)component).AttributesNotDeleted)
+            foreach (IDynamicAttributeType ifcAttrib in component.AttributesNotDeleted)
             {
                 var name = ifcAttrib.DisplayName;
-                var val = ((IDynamicObject)component).GetAttributeValueAsText(ifcAttrib.Id);
+                var val = component.GetAttributeValueAsText(ifcAttrib.Id);
 
                 if (name != null && val != null)
                 {

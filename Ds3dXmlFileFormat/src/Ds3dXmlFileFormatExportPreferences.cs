@@ -36,7 +36,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             }
             set
             {
-                this["RestructureByLayer"] = (bool)value;
+                this["RestructureByLayer"] = value;
             }
         }
 
@@ -58,7 +58,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             }
             set
             {
-                this["UseDefaultViewPlacements"] = (bool)value;
+                this["UseDefaultViewPlacements"] = value;
             }
         }
     }
