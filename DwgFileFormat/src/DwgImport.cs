@@ -205,7 +205,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				currentBlockReferenceLayer = blockReference.Layer;
 				BlockTableRecord blockTableRecord = (BlockTableRecord)(blockReference.BlockTableRecord.GetObject(OpenMode.ForRead));
 				BlockTableRecordEnumerator blockTableEnumerator =
-					(BlockTableRecordEnumerator)(blockTableRecord.GetEnumerator());
+					blockTableRecord.GetEnumerator();
 				// The unit setting stays changed after the block, so later model-space entities
 				// use this block's units until the next SetLengthUnits call.
 				SetLengthUnits(blockTableRecord.Units);
