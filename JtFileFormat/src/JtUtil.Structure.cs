@@ -40,7 +40,7 @@ internal partial class JtUtil
 	internal static string MakeUniqueNodeName(Dictionary<string, int> nameCounts, ICadDagBase dagBase, JtExportOptions exportOptions)
 	{
 		string name = "";
-		if (!((ExportOptions)exportOptions).ConcealNames)
+		if (!exportOptions.ConcealNames)
 		{
 			if (!string.IsNullOrEmpty(dagBase.PublishedName))
 			{
@@ -264,62 +264,62 @@ internal partial class JtUtil
 		{
 			case JtkUnits.JtkUNKNOWN:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "UNKNOWN");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "UNKNOWN");
 				break;
 			}
 			case JtkUnits.JtkMICROMETERS:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "MICROMETERS");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "MICROMETERS");
 				break;
 			}
 			case JtkUnits.JtkMILLIMETERS:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "MILLIMETERS");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "MILLIMETERS");
 				break;
 			}
 			case JtkUnits.JtkCENTIMETERS:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "CENTIMETERS");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "CENTIMETERS");
 				break;
 			}
 			case JtkUnits.JtkDECIMETERS:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "DECIMETERS");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "DECIMETERS");
 				break;
 			}
 			case JtkUnits.JtkMETERS:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "METERS");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "METERS");
 				break;
 			}
 			case JtkUnits.JtkKILOMETERS:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "KILOMETERS");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "KILOMETERS");
 				break;
 			}
 			case JtkUnits.JtkINCHES:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "INCHES");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "INCHES");
 				break;
 			}
 			case JtkUnits.JtkFEET:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "FEET");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "FEET");
 				break;
 			}
 			case JtkUnits.JtkYARDS:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "YARDS");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "YARDS");
 				break;
 			}
 			case JtkUnits.JtkMILES:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "MILES");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "MILES");
 				break;
 			}
 			case JtkUnits.JtkMILS:
 			{
-				((ICadEntity)dagComponent).AddImportedAttributeValue("OriginalUnits", "MILS");
+				dagComponent.AddImportedAttributeValue("OriginalUnits", "MILS");
 				break;
 			}
 		}
@@ -332,12 +332,12 @@ internal partial class JtUtil
 	internal static CadDocBreadCrumbPath ReplaceLastPathId(CadDocBreadCrumbPath assyCrumbPath, int partId)
 	{
 		CadDocBreadCrumbPath cadDocBreadCrumbPath = new CadDocBreadCrumbPath();
-		for (int i = 0; i < ((IdBasedPath<int>)assyCrumbPath).Path.Count - 1; i++)
+		for (int i = 0; i < assyCrumbPath.Path.Count - 1; i++)
 		{
-			IList<int> path = ((IdBasedPath<int>)assyCrumbPath).Path;
-			((IdBasedPath<int>)cadDocBreadCrumbPath).AddId(path[i]);
+			IList<int> path = assyCrumbPath.Path;
+			cadDocBreadCrumbPath.AddId(path[i]);
 		}
-		((IdBasedPath<int>)cadDocBreadCrumbPath).AddId(partId);
+		cadDocBreadCrumbPath.AddId(partId);
 		return cadDocBreadCrumbPath;
 	}
 
@@ -348,14 +348,14 @@ internal partial class JtUtil
 	/// </summary>
 	internal static void MergeDeadAssemblyIntoPart(ICadAssembly fromDeadAssembly, ICadPart targetPart)
 	{
-		((ICadDagComponent)targetPart).CopyImportedAttributesFromComponent((ICadDagComponent)fromDeadAssembly);
-		IEnumerator<ICadSupplementalGeometry> geometryEnumerator = ((ICadDagComponent)fromDeadAssembly).SupplementalGeometry.GetEnumerator();
+		targetPart.CopyImportedAttributesFromComponent(fromDeadAssembly);
+		IEnumerator<ICadSupplementalGeometry> geometryEnumerator = fromDeadAssembly.SupplementalGeometry.GetEnumerator();
 		try
 		{
 			while (geometryEnumerator.MoveNext())
 			{
 				ICadSupplementalGeometry geometry = geometryEnumerator.Current;
-				((ICadDagComponent)targetPart).AddGeometry(geometry.DeepCopy((ICadDagComponent)targetPart, false));
+				targetPart.AddGeometry(geometry.DeepCopy(targetPart, false));
 			}
 		}
 		finally
@@ -365,13 +365,13 @@ internal partial class JtUtil
 				geometryEnumerator.Dispose();
 			}
 		}
-		IEnumerator<ICadGdtAnnotation> gdtEnumerator = ((ICadDagComponent)fromDeadAssembly).GdtAnnotations.GetEnumerator();
+		IEnumerator<ICadGdtAnnotation> gdtEnumerator = fromDeadAssembly.GdtAnnotations.GetEnumerator();
 		try
 		{
 			while (gdtEnumerator.MoveNext())
 			{
 				ICadGdtAnnotation gdtAnnotation = gdtEnumerator.Current;
-				((ICadDagComponent)targetPart).AddGdt(gdtAnnotation.DeepCopy((ICadDagComponent)targetPart));
+				targetPart.AddGdt(gdtAnnotation.DeepCopy(targetPart));
 			}
 		}
 		finally
@@ -383,15 +383,15 @@ internal partial class JtUtil
 		}
 		// Views are copied only when the part has none of its own, so existing part views are
 		// never mixed with wrapper views.
-		if (((ICadDagComponent)targetPart).ViewCount == 0)
+		if (targetPart.ViewCount == 0)
 		{
-			IEnumerator<INamedView> viewEnumerator = ((ICadDagComponent)fromDeadAssembly).Views.GetEnumerator();
+			IEnumerator<INamedView> viewEnumerator = fromDeadAssembly.Views.GetEnumerator();
 			try
 			{
 				while (viewEnumerator.MoveNext())
 				{
-					INamedView view = viewEnumerator.Current.DeepCopy((ICadDagComponent)targetPart);
-					((ICadDagComponent)targetPart).AddView(view);
+					INamedView view = viewEnumerator.Current.DeepCopy(targetPart);
+					targetPart.AddView(view);
 					// The copied views still address entities through paths that end at the
 					// wrapper. The last path id and the component id are redirected to the target
 					// part so the views resolve after the wrapper is removed.
@@ -404,8 +404,8 @@ internal partial class JtUtil
 							TemporaryGdtFingerprint temporaryGdtFingerprint = fingerprint as TemporaryGdtFingerprint;
 							if (temporaryGdtFingerprint != null)
 							{
-								temporaryGdtFingerprint.ResetComponentId(((ICadEntity)targetPart).Id);
-								int gdtPartId = ((ICadEntity)targetPart).Id;
+								temporaryGdtFingerprint.ResetComponentId(targetPart.Id);
+								int gdtPartId = targetPart.Id;
 								CadDocBreadCrumbPath occurrencePath = temporaryGdtFingerprint.OccurrencePath;
 								temporaryGdtFingerprint.WithSpecifiedOccurrence(ReplaceLastPathId(occurrencePath, gdtPartId));
 							}
@@ -414,8 +414,8 @@ internal partial class JtUtil
 								TemporarySupplementalGeometryFingerprint temporarySupplementalGeometryFingerprint = fingerprint as TemporarySupplementalGeometryFingerprint;
 								if (temporarySupplementalGeometryFingerprint != null)
 								{
-									temporarySupplementalGeometryFingerprint.ResetComponentId(((ICadEntity)targetPart).Id);
-									int geometryPartId = ((ICadEntity)targetPart).Id;
+									temporarySupplementalGeometryFingerprint.ResetComponentId(targetPart.Id);
+									int geometryPartId = targetPart.Id;
 									CadDocBreadCrumbPath cadDocBreadCrumbPath = temporarySupplementalGeometryFingerprint.OccurrencePath;
 									temporarySupplementalGeometryFingerprint.WithSpecifiedOccurrence(ReplaceLastPathId(cadDocBreadCrumbPath, geometryPartId));
 								}
@@ -424,11 +424,11 @@ internal partial class JtUtil
 									TemporaryOccurrencesFingerprint temporaryOccurrencesFingerprint = fingerprint as TemporaryOccurrencesFingerprint;
 									if (temporaryOccurrencesFingerprint != null)
 									{
-										int occurrencePartId = ((ICadEntity)targetPart).Id;
+										int occurrencePartId = targetPart.Id;
 										CadDocBreadCrumbPath originalPath = temporaryOccurrencesFingerprint.BreadCrumbPath;
 										CadDocBreadCrumbPath replacedPath = ReplaceLastPathId(originalPath, occurrencePartId);
-										((IdBasedPath<int>)temporaryOccurrencesFingerprint.BreadCrumbPath).Clear();
-										((IdBasedPath<int>)temporaryOccurrencesFingerprint.BreadCrumbPath).AddPath((IdBasedPath<int>)replacedPath);
+										temporaryOccurrencesFingerprint.BreadCrumbPath.Clear();
+										temporaryOccurrencesFingerprint.BreadCrumbPath.AddPath(replacedPath);
 									}
 								}
 							}
@@ -451,8 +451,8 @@ internal partial class JtUtil
 				}
 			}
 		}
-		((ICadEntity)targetPart).Name = ((ICadEntity)fromDeadAssembly).Name;
-		((ICadDagBase)targetPart).PublishedName = ((ICadEntity)fromDeadAssembly).Name;
+		targetPart.Name = fromDeadAssembly.Name;
+		targetPart.PublishedName = fromDeadAssembly.Name;
 	}
 
 	/// <summary>
@@ -467,7 +467,7 @@ internal partial class JtUtil
 		if (assy.InstanceCount == 1 || (assy.InstanceCount == 2 && cadInstances[1].Name == "Section Geometry"))
 		{
 			ICadInstance firstInstance = cadInstances[0];
-			if (firstInstance.Transform.IsIdentity() && firstInstance.ReferencedPart != null && firstInstance.ReferencedPart.Name.Contains(((ICadEntity)assy).Name))
+			if (firstInstance.Transform.IsIdentity() && firstInstance.ReferencedPart != null && firstInstance.ReferencedPart.Name.Contains(assy.Name))
 			{
 				return firstInstance;
 			}
@@ -498,7 +498,7 @@ internal partial class JtUtil
 			wrappedInstance = FindWrappedPartInstance(referencedAssembly);
 			// "Section Geometry" assemblies are always detached and marked dead, whatever the
 			// merge option says. They are not descended into.
-			if (((ICadEntity)referencedAssembly).Name == "Section Geometry")
+			if (referencedAssembly.Name == "Section Geometry")
 			{
 				if (!deadAssemblies.Contains(referencedAssembly))
 				{
@@ -636,7 +636,7 @@ internal partial class JtUtil
 				{
 					continue;
 				}
-				CoreEntityId faceCoreEntityId = new CoreEntityId(EntityType.Face, facePid, ((ICadEntity)inToCadPart).Id, null);
+				CoreEntityId faceCoreEntityId = new CoreEntityId(EntityType.Face, facePid, inToCadPart.Id, null);
 				entityIdMap.Add(faceEntityId, faceCoreEntityId);
 			}
 			foreach (int edgePid in inFromKernelPart.GetEdgePids())
@@ -646,7 +646,7 @@ internal partial class JtUtil
 				{
 					continue;
 				}
-				CoreEntityId edgeCoreEntityId = new CoreEntityId(EntityType.Edge, edgePid, ((ICadEntity)inToCadPart).Id, null);
+				CoreEntityId edgeCoreEntityId = new CoreEntityId(EntityType.Edge, edgePid, inToCadPart.Id, null);
 				entityIdMap.Add(edgeEntityId, edgeCoreEntityId);
 			}
 			JtPmi.jtEntityId2CoreEntityId.Add(jtKId, entityIdMap);

@@ -103,7 +103,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             else
             {
                 // Return: We are done if the adding view is the same as what is already stored
-                if ((object)viewInstance.view == namedView && !(viewInstance.viewId != viewId) && viewInstance.selmevexComponentId == selmevexComponentId)
+                if (viewInstance.view == namedView && !(viewInstance.viewId != viewId) && viewInstance.selmevexComponentId == selmevexComponentId)
                 {
                     return;
                 }
