@@ -121,7 +121,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                         foreach (var childOccurrence in occurrencesToRelateTo)
                         {
-                            var coreEntityId = CoreEntityIdFactory.CreateCoreEntityId((ICadComponentOccurrence)childOccurrence);
+                            var coreEntityId = CoreEntityIdFactory.CreateCoreEntityId(childOccurrence);
                             foreach (var gdtAnnotation in gdtAnnotations)
                             {
                                 logger.Log(LogLevel.Debug, "Adding association: pmi (" + gdtAnnotation.Name + " = " + gdtAnnotation.Id + ") is associated with " + childOccurrence.Id + " of type " + childOccurrence.TypeOfEntity + " and coreEntityId: " + coreEntityId);

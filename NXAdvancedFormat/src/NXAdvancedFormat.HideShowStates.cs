@@ -343,7 +343,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     // path, so geometry of other components sharing the same cad ids is left out.
                     if (componentEntity != null && suppGeometry.OwnerComponentId == componentEntity.Id)
                     {
-                        view.AddEntityToShow(  ((TemporarySupplementalGeometryFingerprint)suppGeometry.TemporaryFingerprint).WithSpecifiedOccurrence((IdBasedPath<int>)reversedCrumbPath));
+                        view.AddEntityToShow(  ((TemporarySupplementalGeometryFingerprint)suppGeometry.TemporaryFingerprint).WithSpecifiedOccurrence(reversedCrumbPath));
 
                     AddEntityToShowLocal(view, suppGeometry);
                 }
@@ -380,7 +380,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 if (referencedComponent != null && suppGeometry.OwnerComponentId == referencedComponent.Id)
                 { 
-                    view.AddEntityToShow(((TemporarySupplementalGeometryFingerprint)suppGeometry.TemporaryFingerprint).WithSpecifiedOccurrence((IdBasedPath<int>)reversedCrumbPath));
+                    view.AddEntityToShow(((TemporarySupplementalGeometryFingerprint)suppGeometry.TemporaryFingerprint).WithSpecifiedOccurrence(reversedCrumbPath));
                     AddEntityToShowLocal(view, suppGeometry);
                 }
             }
@@ -452,7 +452,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             {
                 if (pmi.OwnerComponentId == componentEntity.Id)
                 {
-                    view.AddEntityToShow(((TemporaryGdtFingerprint)pmi.TemporaryFingerprint).WithSpecifiedOccurrence((IdBasedPath<int>)reversedCrumbPath));
+                    view.AddEntityToShow(((TemporaryGdtFingerprint)pmi.TemporaryFingerprint).WithSpecifiedOccurrence(reversedCrumbPath));
                     AddEntityToShowLocal(view, pmi);
                 }
             }

@@ -146,7 +146,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     // The options object is also updated because the translator fetches its
                     // settings back through GetImportPreferences.
                     nxAdvImportPrefs.DeleteComponentsWithEmptyReferenceSets = true;
-                    ((ImportOptions)nxAdvancedImportOptions).DeleteComponentsWithEmptyReferenceSets = true;
+                    nxAdvancedImportOptions.DeleteComponentsWithEmptyReferenceSets = true;
                 }
 
                 #region NXPrim to Prim
@@ -175,7 +175,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
                     this.logger.Log(LogLevel.Information, "setting DeleteComponentsWithEmptyReferenceSets to false" );
                     nxAdvImportPrefs.DeleteComponentsWithEmptyReferenceSets = false;
-                    ((ImportOptions)nxAdvancedImportOptions).DeleteComponentsWithEmptyReferenceSets = false;
+                    nxAdvancedImportOptions.DeleteComponentsWithEmptyReferenceSets = false;
 
                    this.logger.Log(LogLevel.Information, "Attempting Second Translation");
                    outputArgs = TranslateNXFile( Path.GetFullPath( fileName ), tempFolder, tempSaveLoc );
@@ -504,7 +504,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         public NXAdvancedImportOptions GetNXAdvancedImportOptions()
         {
-            Console.WriteLine("In GetNXAdvancedImportOptions :: DeleteComponentsWithEmptyReferenceSets = " + ((ImportOptions)nxAdvancedImportOptions).DeleteComponentsWithEmptyReferenceSets.ToString());
+            Console.WriteLine("In GetNXAdvancedImportOptions :: DeleteComponentsWithEmptyReferenceSets = " + nxAdvancedImportOptions.DeleteComponentsWithEmptyReferenceSets.ToString());
             return nxAdvancedImportOptions;
         }
 

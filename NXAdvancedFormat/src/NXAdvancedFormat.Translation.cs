@@ -464,7 +464,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 // vector is the Y axis of that orientation.
                 cutView.ViewDirection = new Vector3d(-zRotation.X, -zRotation.Y, -zRotation.Z);
                 cutView.Projection = EViewProjectionMode.Orthographic;
-                var originalLocation = (Vector3d)viewData.origin;
+                var originalLocation = viewData.origin;
                 
                 var transform = new Matrix4x4();
                 transform.SetRotations(cameraOrientation.GetXRotation(), sysUpVec);
