@@ -636,7 +636,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.FormatUtility
             }
 
             // reset faceIDs
-            int largestFaceId = (int)outMesh.GetLargestFaceId();
+            int largestFaceId = outMesh.GetLargestFaceId();
             foreach (var face in outMesh.TriStripFaceList)
             {
                 face.FacePid = ++largestFaceId;
