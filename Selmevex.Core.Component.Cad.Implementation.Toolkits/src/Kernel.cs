@@ -32,12 +32,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Toolkits
                 CoreToolkitFactory.Instance.CadKernel = new Kernel( true /*first instance per client starts the session up*/);
             }
 
-            else if (((ICadKernel) CoreToolkitFactory.Instance.CadKernel).IsKernelStopped())
+            else if (CoreToolkitFactory.Instance.CadKernel.IsKernelStopped())
             {
-                ((ICadKernel) CoreToolkitFactory.Instance.CadKernel).KernelStartup(true);
+                CoreToolkitFactory.Instance.CadKernel.KernelStartup(true);
             }
 
-            return (ICadKernel) CoreToolkitFactory.Instance.CadKernel;
+            return CoreToolkitFactory.Instance.CadKernel;
         }
 
         public Kernel(bool inStartSession)
