@@ -13,7 +13,7 @@ namespace Selmevex.Core.Solidworks.Addin
             swModel = (ModelDoc2)iSwApp.ActiveDoc;
             pDoc = swModel as PartDoc;
             rootComponent = pDoc == null && swModel is IAssemblyDoc
-                ? ((IModelDoc2)swModel).ConfigurationManager.ActiveConfiguration.GetRootComponent3(true)
+                ? swModel.ConfigurationManager.ActiveConfiguration.GetRootComponent3(true)
                 : null;
 
             mView.DestroyNotify2 += OnDestroy;

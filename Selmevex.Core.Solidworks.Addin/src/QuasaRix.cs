@@ -1044,7 +1044,7 @@ namespace Selmevex.Core.Solidworks.Addin
 				stepFilePath += sameFileIndex++;
 			stepFilePath += ".step";
 			int errors = 0, warnings = 0;
-			((IModelDoc2)iSwApp.IActiveDoc2).Extension.SaveAs(stepFilePath, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)(swSaveAsOptions_e.swSaveAsOptions_Silent | swSaveAsOptions_e.swSaveAsOptions_Copy), null, ref errors, ref warnings);
+			iSwApp.IActiveDoc2.Extension.SaveAs(stepFilePath, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)(swSaveAsOptions_e.swSaveAsOptions_Silent | swSaveAsOptions_e.swSaveAsOptions_Copy), null, ref errors, ref warnings);
 			if (errors != 0)
 			{
 				var errorMessage = GetSaveErrorMessage(errors);
@@ -1221,7 +1221,7 @@ namespace Selmevex.Core.Solidworks.Addin
 
 		private void SaveActiveDocument()
 		{
-			var activeDoc = (ModelDoc2) iSwApp.IActiveDoc2;
+			var activeDoc = iSwApp.IActiveDoc2;
 			if (activeDoc == null)
 				return;
 			int warnings = 0, errors = 0;
@@ -1231,14 +1231,14 @@ namespace Selmevex.Core.Solidworks.Addin
 		{
 			get
 			{
-				var activeDoc = (ModelDoc2) iSwApp.IActiveDoc2;
-				return activeDoc != null && ((IModelDoc2) activeDoc).GetSaveFlag();
+				var activeDoc = iSwApp.IActiveDoc2;
+				return activeDoc != null && activeDoc.GetSaveFlag();
 			}
 		}
 
 		private PdfLengthUnit GetActiveLengthUnit()
 		{
-			switch ((swLengthUnit_e) ((IModelDoc2) iSwApp.IActiveDoc2).LengthUnit)
+			switch ((swLengthUnit_e) iSwApp.IActiveDoc2.LengthUnit)
 			{
 				case swLengthUnit_e.swMM:
 					return PdfLengthUnit.Millimeters;
@@ -1289,7 +1289,7 @@ namespace Selmevex.Core.Solidworks.Addin
 
 		private String GetActiveFilePath()
 		{
-			var activeDoc = (ModelDoc2) iSwApp.IActiveDoc2;
+			var activeDoc = iSwApp.IActiveDoc2;
 			return activeDoc == null ? null : activeDoc.GetPathName();
 		}
 		
@@ -1474,7 +1474,7 @@ namespace Selmevex.Core.Solidworks.Addin
 		{
 			double[] viewRotation = swView.GetViewRotation() as double[];
 
-			IMathUtility swMath = (IMathUtility) iSwApp.GetMathUtility();
+			IMathUtility swMath = iSwApp.GetMathUtility();
 
 			var anchor = (IMathPoint)swMath.CreatePoint(new double[] { 0.0, 0.0, 0.0 });
 
@@ -1590,7 +1590,7 @@ namespace Selmevex.Core.Solidworks.Addin
 					return;
 
 				var swModelViewMgr = swActiveDoc.ModelViewManager;
-				SectionViewData swSectionViewData = ((IModelViewManager) swModelViewMgr).CreateSectionViewData();
+				SectionViewData swSectionViewData = swModelViewMgr.CreateSectionViewData();
 				swSectionViewData.FirstColor = 16711680;
 				swSectionViewData.FirstPlane = swCustomPlane;
 				swSectionViewData.FirstReverseDirection = false;
@@ -1611,7 +1611,7 @@ namespace Selmevex.Core.Solidworks.Addin
 
 		private static void RemoveSectionView(IModelDoc2 swActiveDoc)
 		{
-			((IModelViewManager)swActiveDoc.ModelViewManager).RemoveSectionView();
+			swActiveDoc.ModelViewManager.RemoveSectionView();
 		}
 		#endregion
 

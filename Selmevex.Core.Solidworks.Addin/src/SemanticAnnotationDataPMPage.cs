@@ -127,7 +127,7 @@ namespace Selmevex.Core.Solidworks.Addin
 
             // ElementHost turns the WPF control into a Win32 window. Reading its Handle creates
             // that window so it can be embedded.
-            ElementHost host = new ElementHost {Child = (UserControl) semanticDataControl};
+            ElementHost host = new ElementHost {Child = semanticDataControl};
 
             // The handle is passed at the width that matches the operating system's bitness.
             if (!OperatingSystemSpecific.Is64BitOperatingSystem)
