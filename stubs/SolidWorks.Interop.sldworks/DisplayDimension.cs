@@ -94,7 +94,7 @@ namespace SolidWorks.Interop.sldworks
         public bool Reference { get; set; }
 
         /// <summary>The dimension's value kind: 0 linear, 1 angular (swDimensionParamType_e).</summary>
-        public int ValueType { get; set; } = 0;
+        public int ValueType { get; set; }
 
         /// <summary>The value in metres or radians.</summary>
         public double Value { get; set; }

@@ -227,7 +227,6 @@ namespace Selmevex.Core.Tests.Documents.Script
             var error = Assert.Throws<Exception>(() => CadScriptDocument.BuildFromXmlText(string.Format(recipe, "PaintCmd"), false));
             Assert.Equal("Command 'PaintCmd' is unknown.", error.Message);
         }
-    
 
         [Fact]
         public void RecipeWrittenWithoutIndentationReadsBackTheSame()
