@@ -17,6 +17,23 @@ namespace Selmevex.Dwg.Tests
             Assert.Equal(Color4f.Blue.ToUint32(), AutoCadColors.GetColor(Color.FromColorIndex(ColorMethod.ByAci, 5)).ToUint32());
         }
 
+        [Theory]
+        [InlineData(100, 0, 255, 63)]
+        [InlineData(131, 127, 255, 255)]
+        [InlineData(143, 82, 145, 165)]
+        [InlineData(180, 63, 0, 255)]
+        [InlineData(212, 165, 0, 165)]
+        [InlineData(249, 38, 19, 23)]
+        [InlineData(250, 51, 51, 51)]
+        [InlineData(254, 214, 214, 214)]
+        public void UpperPaletteRowsHoldTheStandardHuesAndGreys(int index, int red, int green, int blue)
+        {
+            var color = new Color4f(red / 255f, green / 255f, blue / 255f);
+
+            Assert.Equal(color.ToUint32(), AutoCadColors.ConvertAci2Rgb(index).ToUint32());
+            Assert.Equal(index, AutoCadColors.ConvertRgbToAci(color));
+        }
+
         [Fact]
         public void OffPaletteColourHasNoIndexAndIsReadAsRgb()
         {
