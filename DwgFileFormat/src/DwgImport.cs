@@ -387,11 +387,29 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				case UnitsValue.Millimeters:
 					dwgLengthUnits = ELengthUnit.Millimeter;
 					break;
+				case UnitsValue.Centimeters:
+					dwgLengthUnits = ELengthUnit.Centimeter;
+					break;
 				case UnitsValue.Meters:
 					dwgLengthUnits = ELengthUnit.Meter;
 					break;
+				case UnitsValue.Kilometers:
+					dwgLengthUnits = ELengthUnit.Kilometer;
+					break;
 				case UnitsValue.MicroInches:
 					dwgLengthUnits = ELengthUnit.Microinch;
+					break;
+				case UnitsValue.Mils:
+					dwgLengthUnits = ELengthUnit.Mil;
+					break;
+				case UnitsValue.Microns:
+					dwgLengthUnits = ELengthUnit.Micron;
+					break;
+				case UnitsValue.Decimeters:
+					dwgLengthUnits = ELengthUnit.Decimeters;
+					break;
+				case UnitsValue.Nanometers:
+					dwgLengthUnits = ELengthUnit.NanoMeter;
 					break;
 				default:
 					dwgLengthUnits = ELengthUnit.Meter;

@@ -53,6 +53,31 @@ namespace Selmevex.Dwg.Tests
             Assert.True(pipes.GetMesh().GetNumberOfPolygons() > 0);
         }
 
+        [Theory]
+        [InlineData("Centimeters", 0.01)]
+        [InlineData("Decimeters", 0.1)]
+        [InlineData("Kilometers", 1000.0)]
+        [InlineData("Microns", 1e-6)]
+        [InlineData("Mils", 0.0254e-3)]
+        public void DrawingUnitsScaleCoordinatesToMetres(string units, double metresPerUnit)
+        {
+            string file = TestMesh.TempFile(".dwg");
+            File.WriteAllText(file,
+                "<Drawing insunits=\"" + units + "\"><Layer name=\"Pipes\" color=\"aci:5\" />" +
+                "<Block name=\"*Model_Space\" units=\"" + units + "\">" +
+                "<Circle layer=\"Pipes\" center=\"0 0 0\" radius=\"1\" thickness=\"2\" />" +
+                "</Block></Drawing>");
+            ICadDocument document = new CadDocument();
+
+            IOutputArgs result = new DwgImport().ReadDwgDocument(file, document, new DwgImportOptions(), 1);
+            File.Delete(file);
+
+            Assert.True(result.Success, result.ErrorMessage);
+            BBox box = document.GetProduct().Parts.Single().GetMesh().GetBBox();
+            Assert.Equal(1.0, box.Max.X / metresPerUnit, 3);
+            Assert.Equal(2.0, box.Max.Z / metresPerUnit, 3);
+        }
+
         [Fact]
         public void HostFindsSupportFileByTheHintsExtension()
         {

@@ -14,6 +14,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         MicroInches,
         Microns,
         Decimeters,
-        Nanometers
+        Nanometers,
+        Mils
     }
 }
