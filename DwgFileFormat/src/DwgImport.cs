@@ -734,7 +734,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 		readonly Dictionary<int, IPartMesh> partMeshes = new Dictionary<int, IPartMesh>();
 
 		private static UInt32 s_IdGenerator = 70707;
-		private ELengthUnit dwgLengthUnits;
+		private ELengthUnit dwgLengthUnits = ELengthUnit.UnknownUnit;
 		private string currentBlockReferenceLayer;
 		private Color4f currentBlockReferenceColor;
 		private ICadDocument cadDoc;

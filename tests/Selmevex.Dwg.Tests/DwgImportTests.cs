@@ -59,6 +59,7 @@ namespace Selmevex.Dwg.Tests
         [InlineData("Kilometers", 1000.0)]
         [InlineData("Microns", 1e-6)]
         [InlineData("Mils", 0.0254e-3)]
+        [InlineData("Undefined", 0.0254)]
         public void DrawingUnitsScaleCoordinatesToMetres(string units, double metresPerUnit)
         {
             string file = TestMesh.TempFile(".dwg");
