@@ -127,8 +127,8 @@ namespace Selmevex.Core.Solidworks.Addin
 </CaxFileFormat>";
 
         /// <summary>
-        /// Export with a template. Argument order must match ExportRecipe_WithPdfTemplate: the Bom
-        /// check fills {13} (GeneratePdfForTitleBlock) and the TitleBlock check fills {14}
+        /// Export with a template. Argument order must match ExportRecipe_WithPdfTemplate: the
+        /// TitleBlock check fills {13} (GeneratePdfForTitleBlock) and the Bom check fills {14}
         /// (GeneratePdfForBillOfMaterials), exactly as placed here.
         /// </summary>
         public static string CreateExportRecipe(
@@ -144,8 +144,8 @@ namespace Selmevex.Core.Solidworks.Addin
             return string.Format(CultureInfo.InvariantCulture, ExportRecipe_WithPdfTemplate,
                 XmlEncode(solidworksImportFile), pmiScope, attributesScope, supplementalGeometryScope, GetFacetAngle(meshQuality), XmlEncode(pdfExportFile), XmlEncode(XmlEncode(pdfTemplateFile)),
                 XmlEncode(XmlEncode(attachedFiles)), XmlEncode(XmlEncode(embeddedFiles)), toolbarVisible, lengthUnit, GetColorString(sceneBackgroundColor), !meshDataOnly,
-                pdfSectionOrder.Any(s => s.SectionId == PdfSectionId.Bom && s.FileNames != null && s.FileNames.Count > 0),
                 pdfSectionOrder.Any(s => s.SectionId == PdfSectionId.TitleBlock && s.FileNames != null && s.FileNames.Count > 0),
+                pdfSectionOrder.Any(s => s.SectionId == PdfSectionId.Bom && s.FileNames != null && s.FileNames.Count > 0),
                 fitViewsToVisibleGDT, optimizeForReader11);
         }
 
@@ -165,8 +165,8 @@ namespace Selmevex.Core.Solidworks.Addin
             return string.Format(CultureInfo.InvariantCulture, ExportRecipe_WithBasicPdf,
                 XmlEncode(solidworksImportFile), pmiScope, attributesScope, supplementalGeometryScope, GetFacetAngle(meshQuality), XmlEncode(pdfExportFile),
                 XmlEncode(XmlEncode(attachedFiles)), XmlEncode(XmlEncode(embeddedFiles)), toolbarVisible, lengthUnit, GetColorString(sceneBackgroundColor), !meshDataOnly,
-                pdfSectionOrder.Any(s => s.SectionId == PdfSectionId.Bom && s.FileNames != null && s.FileNames.Count > 0),
                 pdfSectionOrder.Any(s => s.SectionId == PdfSectionId.TitleBlock && s.FileNames != null && s.FileNames.Count > 0),
+                pdfSectionOrder.Any(s => s.SectionId == PdfSectionId.Bom && s.FileNames != null && s.FileNames.Count > 0),
                 fitViewsToVisibleGDT, optimizeForReader11);
         }
 

@@ -164,13 +164,35 @@ namespace Selmevex.SolidWorksAddin.Tests
             Assert.Equal("/data/a&b.sldprt", document.Descendants("ID").First().Value);
             Assert.Equal("All", options["Selmevex.Core.CadAdapter.Import.PmiScope"]);
             Assert.Equal("0.25", options["Selmevex.Core.CadAdapter.Import.AngleTolerance"]);
-            Assert.Equal("True", options["Selmevex.Core.CadAdapter.Import.GeneratePdfForTitleBlock"]);
+            Assert.Equal("True", options["Selmevex.Core.CadAdapter.Import.GeneratePdfForBillOfMaterials"]);
             var bindings = System.Xml.Linq.XElement.Parse(options["Selmevex.Core.CadAdapter.Export.Pdf.TemplateSettings"]).Element("Bindings");
             Assert.Equal("/tmp/a.step|?|/data/notes.txt", (string)bindings.Attribute("AttachedFiles"));
             Assert.Equal("<3D & Template>|?|/tmp/table1.pdf|?|/data/notes.txt", (string)bindings.Attribute("EmbeddedFiles"));
             ICadScriptDocument read = OpenRecipe(recipe);
             Assert.Equal("/data/a&b.sldprt", read.Imports.Single().Filename);
             Assert.Equal("/out/a.pdf", read.Exports.Single().Filename);
+        }
+
+        [Fact]
+        public void TheExportRecipesGeneratePdfOnlyForTheTableSectionsThatHaveFiles()
+        {
+            var order = new ObjectOrderViewModel();
+            order.InitFromString(new AddInPreferences().ObjectOrder);
+            order.ObjectOrder.First(sd => sd.SectionId == PdfSectionId.BillOfMaterials).FileNames = new System.Collections.Generic.List<string> { "/tmp/table1.pdf" };
+
+            string basic = RecipeCreator.CreateExportRecipe("/data/a.sldprt", RecipeCreator.Scope.All, RecipeCreator.Scope.All, RecipeCreator.Scope.All,
+                false, RecipeCreator.Quality.High, "/out/a.pdf", PdfLengthUnit.Inches, "/tmp/a.step", true, System.Drawing.Color.White,
+                true, false, order.ObjectOrder);
+            string withTemplate = RecipeCreator.CreateExportRecipe("/data/a.sldprt", RecipeCreator.Scope.All, RecipeCreator.Scope.All, RecipeCreator.Scope.All,
+                false, RecipeCreator.Quality.High, "/out/a.pdf", PdfLengthUnit.Inches, "/data/template.pdf", "/tmp/a.step", true, System.Drawing.Color.White,
+                true, false, order.ObjectOrder);
+
+            foreach (string recipe in new[] { basic, withTemplate })
+            {
+                var options = System.Xml.Linq.XDocument.Parse(recipe).Descendants("Option").ToDictionary(o => (string)o.Attribute("Key"), o => o.Value);
+                Assert.Equal("False", options["Selmevex.Core.CadAdapter.Import.GeneratePdfForTitleBlock"]);
+                Assert.Equal("True", options["Selmevex.Core.CadAdapter.Import.GeneratePdfForBillOfMaterials"]);
+            }
         }
 
         [Fact]
