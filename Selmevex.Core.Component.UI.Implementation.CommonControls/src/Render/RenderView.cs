@@ -867,7 +867,9 @@ namespace Selmevex.Core.Component.UI.Implementation.CommonControls.Render
 
         public List<Matrix4x4> GetAndResetAnimationPlacements(List<int> entityIds)
         {
-            return renderer.GetAnimationPlacements(entityIds);
+            var result = renderer.GetAnimationPlacements(entityIds);
+            renderer.SetAnimationPlacements(entityIds, entityIds.Select(id => new Matrix4x4()).ToList());
+            return result;
         }
 
         public List<Matrix4x4> GetCoordinateSystems(List<int> entityIds)
