@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
@@ -74,6 +75,24 @@ namespace Selmevex.Core.Tests.Documents
             QueryRelationship relationship, string expectedNames)
         {
             string[] found = Search(new[] { Token(attributeName, op, searchText, not, relationship) });
+
+            Assert.Equal(expectedNames, string.Join(",", found));
+        }
+
+        [Theory]
+        [InlineData(QueryOperator.Equals, "Bolt")]
+        [InlineData(QueryOperator.InColumn, "")]
+        public void SearchesASuppliedCollectionWithoutADocument(QueryOperator op, string expectedNames)
+        {
+            QueryToken token = Token("Material", op, "Steel");
+            token.ColumnSpecification = new AttributeIdAndColumnName(new DynamicAttributeId(Guid.NewGuid(), "Parts"), "Material");
+            var query = new QueryExpression();
+            query.AddGroup();
+            query.AddToken(token);
+
+            string[] found = new ProductSearcher(null).Search(query, product.Product.AllOccurrencesExceptRoot)
+                .Select(e => ((ICadComponentOccurrence)e).DagComponent.Name)
+                .ToArray();
 
             Assert.Equal(expectedNames, string.Join(",", found));
         }

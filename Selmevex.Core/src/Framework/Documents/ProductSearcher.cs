@@ -246,8 +246,8 @@ namespace Selmevex.Core.Framework.Documents
                 return new ICadEntity[0];
             }
 
-            // With no product a caller-supplied collection is still searched, but building the
-            // evaluated query above already dereferences product.
+            // With no product a caller-supplied collection is still searched; scripts then find no
+            // top-level objects and empty object collections.
             if (product == null && collection == null)
                 return new ICadEntity[0];
             collection = collection ?? GetObjectCollection(product.RootOccurrence);
@@ -772,13 +772,13 @@ namespace Selmevex.Core.Framework.Documents
             DataTable dataTable;
             if (useOriginalAttributeValues)
             {
-                // The table lives on the product workspace, not on the searched object. A null
-                // product would throw here.
-                dataTable = (product.Workspace.GetOriginalAttributeValue(columnSpecification.AttributeId) as DataTable);
+                // The table lives on the product workspace, not on the searched object. Without a
+                // product there is no table.
+                dataTable = (product?.Workspace.GetOriginalAttributeValue(columnSpecification.AttributeId) as DataTable);
             }
             else
             {
-                dataTable = (product.Workspace.GetAttributeValue(columnSpecification.AttributeId) as DataTable);
+                dataTable = (product?.Workspace.GetAttributeValue(columnSpecification.AttributeId) as DataTable);
             }
 
             // A missing table or column makes the token match nothing rather than raising an
@@ -911,8 +911,8 @@ namespace Selmevex.Core.Framework.Documents
                 // search uses.
                 var optimizer = new QueryJsOptimizer(StandardDynamicObjectTypes.GetAttributeIdByAttributeName,
                     productSearcher.GetAttributeValue,
-                    productSearcher.product.GetTopLevelObject,
-                    productSearcher.product.GetDynamicObjectCollectionForEditingSession,
+                    id => productSearcher.product?.GetTopLevelObject(id),
+                    id => productSearcher.product?.GetDynamicObjectCollectionForEditingSession(id) ?? new IDynamicObject[0],
                     QueryJsHelpers.GetAttributeNames, null);
                 var parser = new QueryJsParser(optimizer);
 
@@ -1057,8 +1057,8 @@ namespace Selmevex.Core.Framework.Documents
                 this.statement = statement;
                 interpreter = new QueryJsInterpreter(StandardDynamicObjectTypes.GetAttributeIdByAttributeName,
                     productSearcher.GetAttributeValue, null,
-                    productSearcher.product.GetTopLevelObject,
-                    productSearcher.product.GetDynamicObjectCollectionForEditingSession,
+                    id => productSearcher.product?.GetTopLevelObject(id),
+                    id => productSearcher.product?.GetDynamicObjectCollectionForEditingSession(id) ?? new IDynamicObject[0],
                     QueryJsHelpers.GetAttributeNames, null);
                 // The script must yield a string. Any other result is expected to surface as a
                 // QueryJsException, which is caught below.
