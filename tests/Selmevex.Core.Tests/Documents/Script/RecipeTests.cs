@@ -12,6 +12,7 @@ using Selmevex.Core.Framework.Documents.Script.CommandArgs;
 using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Fingerprints;
+using Selmevex.Core.Framework.Primitives;
 using Selmevex.Core.Framework.Utility;
 using Selmevex.Core.Framework.Utility.Math;
 using Selmevex.Tests;
@@ -260,6 +261,38 @@ namespace Selmevex.Core.Tests.Documents.Script
             string example = File.ReadAllText(Examples.FullPath("pump.cax"));
             Assert.Equal(Write(CadScriptDocument.BuildFromXmlText(example, false)),
                 Write(CadScriptDocument.BuildFromXmlText(XDocument.Parse(example).ToString(SaveOptions.DisableFormatting), false)));
+        }
+
+        [Theory]
+        [InlineData(0, false)]
+        [InlineData(5, true)]
+        public void ImageOfAnAnnotationRowIsDrawnOrBlankWhenTheRowKeepsNoLines(int row, bool blank)
+        {
+            // A frame of two rows, each split by its own divider, drawn the way an importer of
+            // placed annotations gives it.
+            var lines = new Primitives();
+            var strip = new PrimitiveGroup(PrimitiveType.LineStrip, Color4f.Black);
+            float[][] points =
+            {
+                new[] { 0f, 0f }, new[] { 0.02f, 0f }, new[] { 0.02f, 0.012f }, new[] { 0f, 0.012f },
+                new[] { 0f, 0.006f }, new[] { 0.02f, 0.006f }, new[] { 0.008f, 0.006f }, new[] { 0.008f, 0.012f },
+                new[] { 0.012f, 0f }, new[] { 0.012f, 0.006f },
+            };
+            foreach (float[] point in points)
+            {
+                lines.AddVertex(point[0], point[1], 0);
+            }
+            lines.AddVertexIndexList(strip, new List<int> { 0, 1, 2, 3, 0 });
+            lines.AddVertexIndexList(strip, new List<int> { 4, 5 });
+            lines.AddVertexIndexList(strip, new List<int> { 6, 7 });
+            lines.AddVertexIndexList(strip, new List<int> { 8, 9 });
+            product.Gdt.VisualRepresentation = lines;
+            product.Gdt.NumberOfLines = 2;
+            product.Gdt.QipTextLocation = new Vector3d(0.01, 0.006, 0);
+
+            GdtImage image = new GdtImageGenerator().GenerateImage(new CameraSettings(), 0.005f, new GdtImageAnnotation(product.Gdt, row));
+
+            Assert.Equal(blank, image.Bitmap.Width == 1 && image.Bitmap.Height == 1);
         }
 
         [Fact]

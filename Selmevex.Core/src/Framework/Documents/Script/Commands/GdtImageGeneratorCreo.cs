@@ -148,7 +148,8 @@ namespace Selmevex.Core.Framework.Documents.Script.Commands
             }
 
             this.CalcFullBoundingRect(true);
-            return this.DrawImage(this.leftFull, this.rightFull, this.topFull, this.bottomFull);
+            if (this.imageLines.Any(ln => ln.OnLine))
+               return this.DrawImage(this.leftFull, this.rightFull, this.topFull, this.bottomFull);
          }
 
          // Placeholder returned when nothing is left to draw: a 1x1 bitmap at the origin facing +Z
