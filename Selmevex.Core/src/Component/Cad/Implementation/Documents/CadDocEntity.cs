@@ -214,8 +214,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 			set
 			{
 				//Note that None is defined in the DB as an empty string, so it is valid and is properly reflected as such traveling through the service
-				name = SanitizeName(value);
+				var valueToUse = SanitizeName(value);
+				// The field is changed only when no fingerprint has been handed out, because a
+				// fingerprint keeps resolving to this entity by name.
 				ValidateFingerprintModification();
+				name = valueToUse;
 				NotifyObservers(null, DocUpdateType.AttributeApply);
 			}
 		}
