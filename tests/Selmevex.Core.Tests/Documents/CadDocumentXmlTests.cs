@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using Selmevex.Core.Framework.Documents;
@@ -93,6 +95,30 @@ namespace Selmevex.Core.Tests.Documents
             // The example product (parts with views, GD&T and text heights) on one line.
             string example = File.ReadAllText(Examples.FullPath("pump.cgx"));
             Assert.Equal(Write(Read(example)), Write(Read(XDocument.Parse(example).ToString(SaveOptions.DisableFormatting))));
+        }
+
+        [Fact]
+        public void RotatedAndProcessedPagesStillNeedAProcessedImageAfterXml()
+        {
+            StandardDynamicObjectTypes.Clear();
+            var document = new CadDocument();
+            document.CreateRootAssembly();
+            var pages = new List<ICadDocDocumentPage>
+            {
+                new CadDocDocumentPage(document, TestProduct.ImportActionId, 0, 1, new byte[] { 1, 2 }, "1.png", new RotationAngleSetting(RotateFlipType.Rotate90FlipNone)),
+                new CadDocDocumentPage(document, TestProduct.ImportActionId, 0, 2, new byte[] { 3, 4 }, "2.png", new RotationAngleSetting(), true),
+                new CadDocDocumentPage(document, TestProduct.ImportActionId, 0, 3, new byte[] { 5, 6 }, "3.png", new RotationAngleSetting()),
+            };
+            document.AddDocument(new CadDocDocument(document, TestProduct.ImportActionId, 0, pages, "Drawing", "Drawing.pdf", 3));
+
+            string xml = Write(document);
+
+            Assert.Equal(new[] { true, true, false },
+                Read(xml).Documents.Single().Pages.Cast<CadDocDocumentPage>().Select(p => p.IsProcessedImageRequired));
+            // Files written before these settings were stored still read, as unrotated pages.
+            string older = Regex.Replace(xml, " (rotateFlipType|processedOnImport)=\"[^\"]*\"", "");
+            Assert.Equal(new[] { false, false, false },
+                Read(older).Documents.Single().Pages.Cast<CadDocDocumentPage>().Select(p => p.IsProcessedImageRequired));
         }
 
         [Fact]

@@ -43,10 +43,9 @@ namespace Selmevex.Core.Framework.Documents
         }
 
         /// <summary>
-        /// This constructor is used when reading from XML. The rotation setting is left at its
-        /// default and processedOnImport is always false.
+        /// This constructor is used when reading from XML.
         /// </summary>
-        private CadDocDocumentPage(ICadDocument ownerDoc, int actionId, int importIndex, int pageNumber, byte[] pageImageData, int id, string fileName)
+        private CadDocDocumentPage(ICadDocument ownerDoc, int actionId, int importIndex, int pageNumber, byte[] pageImageData, int id, string fileName, RotationAngleSetting pageRotationAngleSetting, bool processedOnImport)
             : base(ownerDoc, id)
         {
             this.importIndex = importIndex;
@@ -54,7 +53,8 @@ namespace Selmevex.Core.Framework.Documents
             PageNumber = pageNumber;
             PageImageFile = fileName;
             PageImageData = pageImageData;
-            processedOnImport = false;
+            this.pageRotationAngleSetting = pageRotationAngleSetting;
+            this.processedOnImport = processedOnImport;
         }
 
         /// <summary>
@@ -144,6 +144,8 @@ namespace Selmevex.Core.Framework.Documents
             // int.Parse.
             writer.WriteAttributeString("name", PageNumber.ToString());
             writer.WriteAttributeString("fileName", PageImageFile);
+            writer.WriteAttributeString("rotateFlipType", ((int)pageRotationAngleSetting.RotateFlipType).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("processedOnImport", XmlConvert.ToString(processedOnImport));
 
             writer.WriteStartElement("I");
             XmlHelpers.WriteBytesAsBase64(writer, PageImageData);
@@ -179,6 +181,12 @@ namespace Selmevex.Core.Framework.Documents
                 {
                     fileName = null;
                 }
+                // Files written before the rotation and the processed flag were stored have
+                // neither attribute; their pages read as unrotated and not processed.
+                var rotateFlipType = reader.GetAttribute("rotateFlipType");
+                var rotation = rotateFlipType == null ? new RotationAngleSetting()
+                    : new RotationAngleSetting((RotateFlipType)int.Parse(rotateFlipType, CultureInfo.InvariantCulture));
+                var processedOnImport = reader.GetAttribute("processedOnImport");
 
                 reader.ReadToDescendant("I");
                 byte[] image = XmlHelpers.ReadBytesFromBase64(reader);
@@ -217,7 +225,7 @@ namespace Selmevex.Core.Framework.Documents
                 }
 
                 CadDocDocumentPage page = new CadDocDocumentPage(ownerDoc, actionId, importIndex, int.Parse(name),
-                    image, id, fileName);
+                    image, id, fileName, rotation, processedOnImport != null && XmlConvert.ToBoolean(processedOnImport));
 
                 pages.Add(page);
 
