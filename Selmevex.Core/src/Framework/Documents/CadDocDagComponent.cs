@@ -138,6 +138,17 @@ namespace Selmevex.Core.Framework.Documents
                 }
                 generatedSectionCapsGeometricSignatureIndexes = null;
             }
+            if (overlayTextBoxes != null)
+            {
+                ICadOverlayTextBox[] boxArray = overlayTextBoxes.Select(box => ((CadDocOverlayTextBox)box).DeepCopy(this)).ToArray();
+                overlayTextBoxes = new OrderedFingerprintedCollection<ICadOverlayTextBox>();
+                foreach (ICadOverlayTextBox box in boxArray)
+                {
+                    OwnerCadDoc.GetProduct().AddOverlayTextBox(box);
+                    overlayTextBoxes.Add(box);
+                }
+                overlayTextBoxesGeometricSignatureIndexes = null;
+            }
             if (views != null)
             {
                 // Views are copied in Id order, so any name suffixing done during the copy follows

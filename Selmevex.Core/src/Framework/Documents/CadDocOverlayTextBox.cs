@@ -86,6 +86,20 @@ namespace Selmevex.Core.Framework.Documents
 
         #endregion
 
+        /// <summary>
+        /// Makes a deep copy of this text box, owned by newOwner and with a new id.
+        /// </summary>
+        public ICadOverlayTextBox DeepCopy(ICadDagComponent newOwner)
+        {
+            CadDocOverlayTextBox copy = (CadDocOverlayTextBox)MemberwiseClone();
+            copy.OwnerComponent = newOwner;
+            copy.BranchFromOriginal();
+            copy.SetOwnerCadDocNoUpdate(newOwner.OwnerCadDoc);
+            copy.MakeNewId();
+            copy.VisualRepresentation = VisualRepresentation.DeepCopy();
+            return copy;
+        }
+
         #region XML
         public override void WriteXml (XmlWriter writer, IFingerprintCatalog fingerprintCatalog, Dictionary<DynamicAttributeId, int> idToIndexMap)
         {
