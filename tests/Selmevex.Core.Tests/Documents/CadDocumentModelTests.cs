@@ -1,5 +1,7 @@
 using System.Linq;
 using Selmevex.Core.Framework.Documents;
+using Selmevex.Core.Framework.Primitives.Mesh;
+using Selmevex.Core.Framework.Utility.Math;
 using Xunit;
 
 namespace Selmevex.Core.Tests.Documents
@@ -23,6 +25,21 @@ namespace Selmevex.Core.Tests.Documents
 
             Assert.Same(copy, copiedNote.OwnerComponent);
             Assert.Equal(new[] { "Deburr" }, plate.OverlayTextBoxes.Select(b => b.RichText));
+        }
+
+        [Fact]
+        public void BodiesAndBoxOfACopiedPartAreItsOwn()
+        {
+            var product = TestProduct.Open();
+            product.Bolt.AddNamedBody(new PartMesh(), "Shank");
+
+            ICadPart copy = product.Document.CopyCadPart(product.Bolt, "Bolt copy", "Bolt copy", TestProduct.ImportActionId, true);
+            copy.AddNamedBody(new PartMesh(), "Head");
+            copy.BBox.Add(new Vector3d(1, 2, 3));
+
+            Assert.Equal(new[] { "Shank", "Head" }, copy.Bodies.Select(b => b.Name));
+            Assert.Equal(new[] { "Shank" }, product.Bolt.Bodies.Select(b => b.Name));
+            Assert.True(product.Bolt.BBox.IsEmpty());
         }
     }
 }

@@ -101,6 +101,12 @@ namespace Selmevex.Core.Framework.Documents
             // instead.
             newPart.sharableHeavyPool = sharableHeavyPool.Copy(newPart);
 
+            // The copy gets its own body list, face pid offsets and box, so bodies added to it
+            // or growth of its box leave this part as it is.
+            newPart.modifiableBodies = modifiableBodies == null ? null : new List<ICadModifiableBody>(modifiableBodies);
+            newPart.PartBodyFacePidOffsets = PartBodyFacePidOffsets == null ? null : new List<int>(PartBodyFacePidOffsets);
+            newPart.bBox = new BBox(bBox.Min, bBox.Max);
+
             // don't want contributors from Demo document :(
             newPart.sourceCadIdTrails = null;
 

@@ -90,7 +90,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 
         /// <summary>
         /// MemberwiseClone copies every field reference; the steps below then give the copy its own
-        /// signature, tessellation lists, id and pool.
+        /// signature, tessellation lists, id, pool, body list and box.
         /// </summary>
         public ICadPart DeepCopy(ICadDocument ownerDocument, bool keepOriginalId, string newName, string newPublishedName, int newActionId, bool keepOriginalSupplementalGeometryIds, bool copyAll)
         {
@@ -124,6 +124,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 
             // Deep copy shared stuff off the doc
             newPart.sharableHeavyPool = sharableHeavyPool.Copy(newPart);
+
+            // The copy gets its own body list and box, so bodies added to it or growth of its box
+            // leave this part as it is.
+            newPart.modifiableBodies = modifiableBodies == null ? null : new List<ICadModifiableBody>(modifiableBodies);
+            newPart.bBox = new BBox(bBox.Min, bBox.Max);
 
 
             // The copy starts with no source id trails of its own.
