@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.ServiceModel.Description;
 using Selmevex.Core.Component.Cad.Implementation.Formats;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
@@ -134,6 +136,32 @@ namespace Selmevex.SolidWorks.Tests
             var notes = product.AllEntities.OfType<ICadGdtAnnotation>().Where(g => g.GdtType == GdtType.Note).ToList();
             Assert.NotEmpty(notes);
             Assert.All(notes, g => Assert.Equal("SHOWN", ImportedValue(g, "Text")));
+        }
+
+        [Fact]
+        public void AssemblyCrossesTheServiceSerializerWithItsInstances()
+        {
+            // The serializer the service contract's assembly operations use on both ends of the pipe.
+            var behaviour = new CoreSWTranslator.NetDataContractSerializerOperationBehavior(
+                new OperationDescription("AppendAssemblyToCadDocument", new ContractDescription("ISWAdvancedFormatService")));
+            var serializer = behaviour.CreateSerializer(typeof(ICadAssembly), "cadAssembly", "http://tempuri.org/", new List<Type>());
+
+            ICadProduct product = new CadDocument().GetProduct();
+            ICadAssembly root = product.CreateRootAssembly();
+            ICadPart plate = product.CreateCadPart();
+            plate.Name = "plate";
+            ICadInstance instance = product.CreateCadInstance();
+            instance.Name = "plate-1";
+            instance.ReferencedEntity = plate;
+            root.AddInstance(instance);
+
+            var message = new MemoryStream();
+            serializer.WriteObject(message, root);
+            message.Position = 0;
+            var received = (ICadAssembly)serializer.ReadObject(message);
+
+            Assert.Equal("plate-1", received.Instances.Single().Name);
+            Assert.Equal("plate", received.Instances.Single().ReferencedEntity.Name);
         }
 
         [Fact]

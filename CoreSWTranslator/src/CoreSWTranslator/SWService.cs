@@ -10,7 +10,7 @@ namespace CoreSWTranslator
     /// The contract is shared with the import service over the named pipe; changes must match on
     /// both ends.
     /// </summary>
-    [ServiceContract(SessionMode = SessionMode.Allowed, ProtectionLevel = System.Net.Security.ProtectionLevel.None)]
+    [ServiceContract(SessionMode = SessionMode.Allowed)]
     public interface ISWAdvancedFormatService
     {
         /// <summary>
