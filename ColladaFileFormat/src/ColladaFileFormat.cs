@@ -124,10 +124,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     // previous unit is kept.
                     ELengthUnit s = (ELengthUnit)Enum.Parse(typeof(ELengthUnit), (string) optionSettings[ColladaFileFormatExportPreferences.LengthUnitKey]);
                     exportOptions.DesiredLengthUnit = s;
-                    // Each option block overwrites Success, so the returned result reflects only
-                    // the last option present. A failure from an earlier option can be masked by a
-                    // later one that succeeds.
-                    retVal.Success = true;
                 }
                 catch (ArgumentException ex)
                 {
@@ -142,7 +138,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     // A wrong type here throws InvalidCastException, not ArgumentException, so it
                     // escapes the catch below. The same holds for the other bool options.
                     exportOptions.CreateTriangleStrips = (bool)optionSettings[ColladaFileFormatExportPreferences.CreateTriangleStripsKey];
-                    retVal.Success = true;
                 }
                 catch (ArgumentException ex)
                 {
@@ -155,7 +150,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 try
                 {
                     exportOptions.UseDefaultViewPlacements = (bool)optionSettings[ColladaFileFormatExportPreferences.UseDefaultViewPlacementsKey];
-                    retVal.Success = true;
                 }
                 catch (ArgumentException ex)
                 {
@@ -168,7 +162,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 try
                 {
                     exportOptions.HideEmptyAssemblies = (bool)optionSettings[ColladaFileFormatExportPreferences.HideEmptyAssembliesKey];
-                    retVal.Success = true;
                 }
                 catch (ArgumentException ex)
                 {
@@ -181,7 +174,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 try
                 {
                     exportOptions.Rotate90AboutX = (bool)optionSettings[ColladaFileFormatExportPreferences.Rotate90AboutXKey];
-                    retVal.Success = true;
                 }
                 catch (ArgumentException ex)
                 {

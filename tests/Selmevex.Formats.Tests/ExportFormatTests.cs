@@ -58,6 +58,18 @@ namespace Selmevex.Formats.Tests
             Assert.False(result.Success);
             Assert.StartsWith(ColladaFileFormatExportPreferences.LengthUnitKey + " has bad setting", result.ErrorMessage);
             Assert.Equal(ELengthUnit.Inches, options.DesiredLengthUnit);
+
+            // A valid option after the bad unit does not turn the result back into success.
+            settings = new ListDictionary
+            {
+                { ColladaFileFormatExportPreferences.LengthUnitKey, "Cubits" },
+                { ColladaFileFormatExportPreferences.Rotate90AboutXKey, true }
+            };
+            result = format.SetNamedOptions(settings);
+
+            Assert.False(result.Success);
+            Assert.StartsWith(ColladaFileFormatExportPreferences.LengthUnitKey + " has bad setting", result.ErrorMessage);
+            Assert.True(options.Rotate90AboutX);
         }
     }
 }
