@@ -181,10 +181,8 @@ namespace Selmevex.Core.Component.Cad.Parasolid
         /// </summary>
         public static int GetNumberOfShellRegions(int inPartId)
         {
-            // The value stored here is the number of solid regions, despite the variable name; the
-            // result is all regions minus solid regions.
-            int numVoids = GetNumberOfSolidRegions(inPartId);
-            return GetNumberOfRegions(inPartId) - numVoids;
+            // The kernel's region count holds the solid regions and the voids alike.
+            return GetNumberOfRegions(inPartId);
         }
         /// <summary>
         /// Upgrades the brep data to the latest saved brep version

@@ -181,6 +181,17 @@ namespace Selmevex.Kernel.Tests
             Assert.False(((KernelPart)part).RemoveConvexInnerLoops(3));
         }
 
+        [Fact]
+        public void ShellRegionCountHoldsTheSolidRegionAndTheVoid()
+        {
+            // A closed cube: the solid inside and the void outside.
+            PK.BODY_create(PkBodyType.Solid, Cube(2), out int body);
+            var part = (KernelPart)kernel.GetFactory().CreateKernelPart(kernel, new KernelId(body));
+
+            Assert.Equal(1, part.GetNumberOfSolidRegions());
+            Assert.Equal(2, part.GetNumberOfShellRegions());
+        }
+
         private static double[][] Square(double x, double y, double size)
         {
             return new[] { new[] { x, y, 0 }, new[] { x, y + size, 0 }, new[] { x + size, y + size, 0 }, new[] { x + size, y, 0 } };
