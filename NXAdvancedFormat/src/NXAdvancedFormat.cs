@@ -560,9 +560,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				object val = cadSupplementalGeometry.GetImportedAttributeValue( cadIdAttributeId );
 				cadSupplementalGeometry.RemoveImportedAttribute( cadIdAttributeId );
 				uint supplGeomCadId = 0;
-				// Geometry with no CAD id attribute falls back to its source id. When the source
-				// id is empty, the branch skips it, because supplGeomCadId is still 0 at that
-				// point.
+				// Geometry with no CAD id attribute falls back to its source id. When that gives no
+				// id (0), it is skipped, unless it is a plane.
 				if (val == null)
 				{
 					if ( !string.IsNullOrEmpty( cadSupplementalGeometry.SourceCadId ) )
@@ -570,11 +569,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 						supplGeomCadId = GetCadIdFromSourceCadId( cadSupplementalGeometry.SourceCadId );
 
 					}
-					else if( supplGeomCadId == 0 || cadSupplementalGeometry.SupplementalGeometryType == SupplementalGeometryType.NX_ARC_CENTERMARKS )
-					{
-						continue;
-					}
-					else if( cadSupplementalGeometry.SupplementalGeometryType != SupplementalGeometryType.NX_PLANE )
+					if( supplGeomCadId == 0 && cadSupplementalGeometry.SupplementalGeometryType != SupplementalGeometryType.NX_PLANE )
 					{	// Center mark named Center_Marks on NX_PLANE types shouldn't be screened out.  The rest that have no Cad ID are.
 						continue;
 					}
